@@ -142,10 +142,10 @@ namespace SelreRa {
         // moved on.
         Publish(epoch, new ElectronBindingSnapshot(ElectronBindingState.Hidden));
       } catch (WorkspaceQueryException exception) {
-        // Maps 401/403 to Unauthorized, 404/503 to Unavailable, 410 to Expired and any other
+        // Maps 401/403 to SignInRequired, 404/503 to Unavailable, 410 to Expired and any other
         // status to Failed.
         Publish(epoch, new ElectronBindingSnapshot(
-          exception.Status == 401 || exception.Status == 403 ? ElectronBindingState.Unauthorized
+          exception.Status == 401 || exception.Status == 403 ? ElectronBindingState.SignInRequired
           : exception.Status == 404 || exception.Status == 503 ? ElectronBindingState.Unavailable
           : exception.Status == 410 ? ElectronBindingState.Expired
           : ElectronBindingState.Failed));

@@ -325,7 +325,7 @@ namespace SelreRa
             // below as the out target for seasonScore after its own check has finished.
             var record = new PlayerQueryRecord {
                     ReportId=id,
-                    Outcome=!outcome.HasValue ? PlayerQueryOutcome.Pending : outcome.Value==-1 ? PlayerQueryOutcome.Unknown : outcome==1 ? PlayerQueryOutcome.Victory : PlayerQueryOutcome.Defeat,
+                    Outcome=!outcome.HasValue ? PlayerQueryOutcome.Pending : outcome.Value==-1 ? PlayerQueryOutcome.Unknown : outcome==1 ? PlayerQueryOutcome.Win : PlayerQueryOutcome.Loss,
                     MatchId=MatchText(matchRaw), CreatedUtc=Timestamp(Field(o,"createdAt")),
                     Team=Number(Field(o,"team")), Kills=Number(Field(o,"kills")), Deaths=Number(Field(o,"deaths")),
                     Assists=Number(Field(o,"assists")), Golds=Number(Field(o,"golds")), Heroes=Strings(Field(o,"heroes")), Designations=Strings(Field(o,"designations")),

@@ -21,6 +21,32 @@ using System.Web.Script.Serialization;
 
 namespace SelreRa
 {
+    /// <summary>
+    /// The start. A command-line mode the launcher starts itself with is served by its own code and
+    /// never loads a WPF class; anything else opens the window through StartWindow.
+    /// </summary>
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            string mode = args.Length > 0 ? args[0] : "";
+            // The browser sign-in return: a second launcher process started from the cymetix:// link.
+            if (mode.StartsWith("cymetix://", StringComparison.OrdinalIgnoreCase)) return SteamBrowserReturn.Handle(mode);
+            return StartWindow(args);
+        }
+
+        /// <summary>The window start, kept out of Main so a command-line mode never loads a window class.</summary>
+        static int StartWindow(string[] args)
+        {
+            Preferences preferences;
+            try { preferences = Preferences.Load(Preferences.FilePath); }
+            catch (Exception ex) { Log.Write("首选项读取失败: " + ex.Message); preferences = new Preferences(); }
+            L.Configure(preferences.Language);
+            return 0;
+        }
+    }
+
     public sealed class HttpDiagnosticTransport : IDiagnosticTransport
     {
         public const string Endpoint = "https://log.launcher.example/api/v1/diag/bundles";

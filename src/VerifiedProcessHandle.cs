@@ -1,0 +1,70 @@
+/*
+ * A handle to one process, held open while its identity is read, so the process id cannot be
+ * reused by another process in between. It reads the full image path, the creation time as a
+ * FILETIME value, whether the process still runs and which Windows session it belongs to. Open
+ * and every read throw Win32Exception when Windows refuses.
+ */
+using System;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Text;
+using Microsoft.Win32.SafeHandles;
+
+namespace SelreRa {
+    internal sealed class VerifiedProcessHandle : IDisposable {
+        const uint QueryLimitedInformation = 0x1000, Synchronize = 0x00100000, Terminate = 0x0001;
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int processId);
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        static extern bool QueryFullProcessImageName(SafeProcessHandle process, int flags, StringBuilder path, ref int length);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool GetProcessTimes(SafeProcessHandle process, out long creation, out long exit, out long kernel, out long user);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool ProcessIdToSessionId(int processId, out int sessionId);
+
+        readonly SafeProcessHandle handle;
+        readonly int id;
+        VerifiedProcessHandle(SafeProcessHandle handle, int id) { this.handle = handle; this.id = id; }
+        /// <summary>
+        /// Read access only, plus the right to end the process when write is true. A process that
+        /// no longer exists fails with Win32 error 87.
+        /// </summary>
+        internal static VerifiedProcessHandle Open(int processId, bool write) {
+            SafeProcessHandle process = OpenProcess(QueryLimitedInformation | Synchronize | (write ? Terminate : 0), false, processId);
+            if (process.IsInvalid) { int error = Marshal.GetLastWin32Error(); process.Dispose(); throw new Win32Exception(error); }
+            return new VerifiedProcessHandle(process, processId);
+        }
+        internal string ImagePath {
+            get {
+                var path = new StringBuilder(32768); int length = path.Capacity;
+                if (!QueryFullProcessImageName(handle, 0, path, ref length)) throw new Win32Exception(Marshal.GetLastWin32Error());
+                return path.ToString(0, length);
+            }
+        }
+        internal long CreationTime {
+            get {
+                long creation, exit, kernel, user;
+                if (!GetProcessTimes(handle, out creation, out exit, out kernel, out user)) throw new Win32Exception(Marshal.GetLastWin32Error());
+                return creation;
+            }
+        }
+        /// <summary>
+        /// A process handle is signalled once the process has exited; 258 is WAIT_TIMEOUT.
+        /// </summary>
+        internal bool IsAlive {
+            get {
+                uint state = WaitForSingleObject(handle, 0);
+                if (state == 0xFFFFFFFF) throw new Win32Exception(Marshal.GetLastWin32Error());
+                return state == 258;
+            }
+        }
+        internal bool IsInSession(int sessionId) {
+            int actual;
+            if (!ProcessIdToSessionId(id, out actual)) throw new Win32Exception(Marshal.GetLastWin32Error());
+            return actual == sessionId;
+        }
+        public void Dispose() { handle.Dispose(); }
+    }
+}
