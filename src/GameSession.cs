@@ -34,6 +34,11 @@ namespace SelreRa {
         public WorkshopGameSession(Func<IGameControlInput> finder, Action validate, Func<bool> busy, IGameLaunchControl channel, int releaseTimeout, int readyTimeout) {
             find=finder; validateClient=validate; appBusy=busy; control=channel; releaseMilliseconds=releaseTimeout; readyMilliseconds=readyTimeout; }
         /// <summary>
+        /// The session of the selected installation's game: 60 seconds for the client to release
+        /// it, 90 for the control channel.
+        /// </summary>
+        public WorkshopGameSession(Installation installation, IGameLaunchControl channel) : this(() => WindowsGameControlInput.Find(installation), () => LauncherOperations.ValidateLaunch(installation.SteamExe), () => AppBusy(installation.SteamExe), channel, 60000, 90000) { }
+        /// <summary>
         /// Checks three registry roots, but a root counts only if one of its install candidates
         /// matches selectedSteam by full path, ignoring case. Busy means its app subkey has Running
         /// equal to "1".

@@ -1,8 +1,8 @@
 /*
  * A handle to one process, held open while its identity is read, so the process id cannot be
  * reused by another process in between. It reads the full image path, the creation time as a
- * FILETIME value, whether the process still runs and which Windows session it belongs to. Open
- * and every read throw Win32Exception when Windows refuses.
+ * FILETIME value, whether the process still runs, which Windows session it belongs to and its
+ * integrity level. Open and every read throw Win32Exception when Windows refuses.
  */
 using System;
 using System.ComponentModel;
@@ -65,6 +65,7 @@ namespace SelreRa {
             if (!ProcessIdToSessionId(id, out actual)) throw new Win32Exception(Marshal.GetLastWin32Error());
             return actual == sessionId;
         }
+        internal int IntegrityLevel { get { return ProcessSecurity.Integrity(handle.DangerousGetHandle()); } }
         public void Dispose() { handle.Dispose(); }
     }
 }
