@@ -33,7 +33,25 @@ namespace SelreRa
             string mode = args.Length > 0 ? args[0] : "";
             // The browser sign-in return: a second launcher process started from the cymetix:// link.
             if (mode.StartsWith("cymetix://", StringComparison.OrdinalIgnoreCase)) return SteamBrowserReturn.Handle(mode);
+            // Map and Steam helper workers the launcher starts as its own children (LauncherOperations,
+            // SteamPartyTicketWorker); malformed arguments end with 3.
+            if (mode == "--update-worker" || mode == "--import-workshop-worker" || mode == "--steam-party-ticket-worker") return RunWorker(args);
             return StartWindow(args);
+        }
+
+        static int RunWorker(string[] args)
+        {
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
+            int parent; uint account; ulong verifier;
+            if (args[0] == "--steam-party-ticket-worker")
+                return args.Length == 5 && int.TryParse(args[1], System.Globalization.NumberStyles.None, invariant, out parent)
+                    && uint.TryParse(args[3], System.Globalization.NumberStyles.None, invariant, out account)
+                    && ulong.TryParse(args[4], System.Globalization.NumberStyles.None, invariant, out verifier)
+                    ? SteamPartyTicketWorker.Execute(parent, args[2], account, verifier) : 3;
+            bool import = args[0] == "--import-workshop-worker";
+            if (args.Length != (import ? 6 : 5) || !int.TryParse(args[2], System.Globalization.NumberStyles.None, invariant, out parent)) return 3;
+            return import ? NativeWorkshopWorker.ExecuteImport(args[1], parent, args[3], args[4], args[5])
+                : NativeWorkshopWorker.Execute(args[1], parent, args[3], args[4]);
         }
 
         /// <summary>The window start, kept out of Main so a command-line mode never loads a window class.</summary>

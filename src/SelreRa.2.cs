@@ -91,8 +91,11 @@ namespace SelreRa
             // Protecting the ACL discards inherited entries, so only the current user and
             // LocalSystem are granted rights when this call creates the mutex.
             security.SetAccessRuleProtection(true, false);
+            // Mono has no Windows account identity, so off Windows the mutex gets no rules.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
             security.AddAccessRule(new MutexAccessRule(WindowsIdentity.GetCurrent().User, MutexRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), MutexRights.FullControl, AccessControlType.Allow));
+            }
             bool created;
             // The mutex is not initially owned; ownership comes only from the WaitOne in Locked.
             return new Mutex(false, mutexName, out created, security);
