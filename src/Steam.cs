@@ -252,5 +252,13 @@ namespace SelreRa {
                 return MatchConnectionDelivery.ReadProtocolAssociation(scheme, out handler) == 0 && InstallationPath.Same(handler, steamExe);
             }, requestElevation);
         }
+        /// <summary>
+        /// The client keeps one signed-in account; the selected client is brought to the front so
+        /// the user switches the account there.
+        /// </summary>
+        public static void SwitchFixedClientAccount(LauncherSteamAccount account, string clientPath) {
+            Log.Info("client", "account_switch_requested", "client=" + clientPath + "; account=" + (account == null ? 0 : account.AccountId));
+            ShowClient(clientPath);
+        }
     }
 }

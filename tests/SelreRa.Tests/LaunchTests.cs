@@ -149,6 +149,21 @@ namespace SelreRa.Tests
             Assert.False(Directory.Exists(target + ".selrera-backup") || Directory.Exists(target + ".selrera-incoming"));
         }
 
+        [Fact]
+        public void ColdPreparationWritesTheOwnedControlFileButKeepsAUsersFile()
+        {
+            Installation installation = Steam.Inspect(Client());
+            string file = Path.Combine(installation.DotaDirectory, "game", "dota", "cfg", "selrera_control.cfg");
+            var control = new RunningGameControl(installation);
+            control.PrepareCold(CancellationToken.None);
+            Assert.False(control.ColdWithoutConfiguration);
+            Assert.True(OwnedControlConfiguration.HasMarker(File.ReadAllText(file)));
+            File.WriteAllText(file, "bind F1 say_team mine");
+            control.PrepareCold(CancellationToken.None);
+            Assert.True(control.ColdWithoutConfiguration);
+            Assert.Equal("bind F1 say_team mine", File.ReadAllText(file));
+        }
+
         static string RunLauncher(string arguments, out int code)
         {
             var start = new ProcessStartInfo("mono", "\"" + typeof(Steam).Assembly.Location + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
