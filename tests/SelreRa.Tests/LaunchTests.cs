@@ -86,7 +86,7 @@ namespace SelreRa.Tests
             return tool;
         }
         /// <summary>A client folder whose libraryfolders.vdf names a second library holding Dota 2.</summary>
-        string Client()
+        string Client(string installed = "1111")
         {
             string client = Path.Combine(root, "Steam"), library = Path.Combine(root, "Library"), steamapps = Path.Combine(library, "steamapps");
             Directory.CreateDirectory(Path.Combine(client, "steamapps"));
@@ -98,8 +98,9 @@ namespace SelreRa.Tests
             File.WriteAllText(Path.Combine(bin, "dota2.exe"), "");
             File.WriteAllText(Path.Combine(bin, "steam_api64.dll"), "");
             File.WriteAllText(Path.Combine(steamapps, "appmanifest_570.acf"), "\"AppState\"\n{\n\t\"appid\"\t\t\"570\"\n\t\"installdir\"\t\t\"dota 2 beta\"\n\t\"buildid\"\t\t\"777\"\n\t\"StateFlags\"\t\t\"4\"\n}\n");
-            WorkshopState(steamapps, "1111");
+            WorkshopState(steamapps, installed);
             Directory.CreateDirectory(Path.Combine(steamapps, "workshop", "content", "570", "3013669896"));
+            if (installed == Manifest) Vpk(Path.Combine(steamapps, "workshop", "content", "570", "3013669896", "pak01_dir.vpk"));
             return Path.Combine(client, "steam.exe");
         }
 
@@ -162,6 +163,40 @@ namespace SelreRa.Tests
             control.PrepareCold(CancellationToken.None);
             Assert.True(control.ColdWithoutConfiguration);
             Assert.Equal("bind F1 say_team mine", File.ReadAllText(file));
+        }
+
+        sealed class Accounts : ILauncherSteamAccounts
+        {
+            public LauncherSteamAccount Account;
+            public LauncherSteamAccount Read(string selectedClient, bool includePersona) { return LaunchAccountGuard.Copy(Account); }
+        }
+        sealed class ColdGame : IGameLaunchControl
+        {
+            public int Cold;
+            public bool TryReuse(CancellationToken token) { return false; }
+            public void PrepareCold(CancellationToken token) { Cold++; }
+            public void LaunchRunning(CancellationToken token) { throw new InvalidOperationException(); }
+        }
+        sealed class Phases : IProgress<OperationProgress>
+        {
+            public readonly List<string> Seen = new List<string>();
+            public void Report(OperationProgress value) { Seen.Add(value.Phase); }
+        }
+
+        [Fact]
+        public void OperationsProveACurrentMapThenStartTheClientAndNeedAFreshProofForTheNextLaunch()
+        {
+            string steamExe = Client(Manifest);
+            var account = new LauncherSteamAccount { State = "ready", AccountId = 5, SteamId = LauncherSteamAccount.SteamIdFromAccount(5), ClientPath = steamExe, SessionKey = "k" };
+            var game = new ColdGame();
+            var operations = new LauncherOperations(steamExe, "launcher", i => game, (i, t) => new WorkshopVersionCheck(Manifest, true, null), new Accounts { Account = account });
+            var session = new LaunchSession();
+            session.Move(LaunchState.Preparing);
+            var phases = new Phases();
+            // The stand-in steam.exe is an empty file, so starting the client is the step that fails.
+            Assert.Throws<InvalidOperationException>(() => LaunchWorkflow.Run(operations, session, CancellationToken.None, phases));
+            Assert.Equal(new object[] { LaunchState.Failed, 1, "complete", "launch" }, new object[] { session.State, game.Cold, phases.Seen[phases.Seen.Count - 3], phases.Seen.Last() });
+            Assert.Contains("地图版本未确认", Assert.Throws<InvalidOperationException>(() => operations.Launch(CancellationToken.None, phases)).Message);
         }
 
         static string RunLauncher(string arguments, out int code)
