@@ -9,7 +9,6 @@
  * be handed out as delegates. DesktopMemberPopup closes when its anchor goes away and unhooks its
  * anchor handlers once closed.
  */
-using IKun.ModernUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -315,8 +314,8 @@ namespace SelreRa
                 surface.BorderBrush = card.IsKeyboardFocused
                     ? ElectronDesktopTheme.Focus
                     : joined ? ElectronDesktopTheme.Gold
-                    : interactive ? global::IKun.ModernUI.ModernControls.Brush("#8CDFBF80") : ElectronDesktopTheme.Line;
-                surface.Background = interactive ? global::IKun.ModernUI.ModernControls.Brush("#25262B") : ElectronDesktopTheme.Room;
+                    : interactive ? global::SelreRa.ModernControls.Brush("#8CDFBF80") : ElectronDesktopTheme.Line;
+                surface.Background = interactive ? global::SelreRa.ModernControls.Brush("#25262B") : ElectronDesktopTheme.Room;
                 card.Cursor = enterable ? Cursors.Hand : Cursors.Arrow;
                 card.ToolTip = enterable ? lobby.RoomJoinHint(live) : null;
             }

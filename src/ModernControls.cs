@@ -262,6 +262,14 @@ namespace SelreRa {
             return menu;
         }
         /// <summary>
+        /// Adds an item with the given header to the menu; clicking it runs action.
+        /// </summary>
+        internal static void Add(ContextMenu menu, string header, Action action) {
+            MenuItem item = new MenuItem { Header = header };
+            item.Click += delegate { action(); };
+            menu.Items.Add(item);
+        }
+        /// <summary>
         /// The template is set locally after the style, and a local value outranks a style setter,
         /// so the inherited library template always applies here. Each input also gets its own edit
         /// menu from LauncherGlyphs.EditMenu.

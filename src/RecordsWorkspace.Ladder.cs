@@ -21,7 +21,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using SelreRa.Launcher;
 
 namespace SelreRa {
 internal sealed partial class RecordsWorkspace : Grid {

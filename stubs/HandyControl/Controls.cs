@@ -1,7 +1,8 @@
 /*
  * Stand-in for the HandyControl WPF library (no package registry here serves it). It holds only the
  * types the launcher names: the BorderElement.CornerRadius attached property, SearchBar and
- * MessageBox, plus the namespaces the launcher's files import.
+ * MessageBox, plus the namespaces the launcher's files import; Themes/ holds the two theme
+ * dictionaries ModernControls merges.
  */
 using System.Windows;
 using System.Windows.Controls;
