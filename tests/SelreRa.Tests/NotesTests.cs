@@ -29,7 +29,7 @@ namespace SelreRa.Tests
         [Fact]
         public void SourceReadsDetailsAndLatestChangeAndCacheKeepsThemForReader()
         {
-            steam.Publish(Id, "4411", 1700000100, "[b]Rules[/b]\n重要：请先更新客户端");
+            steam.Publish(Id, "4411", 1700000100, "[b]Rules[/b]");
             steam.AddChange(Id, 1700000000, "Old balance");
             steam.AddChange(Id, 1700000100, "New heroes <3 & items\nline two");
 
@@ -41,7 +41,7 @@ namespace SelreRa.Tests
             string text = NotesMarkup.Export(NotesMarkup.Document(reader));
             Assert.Contains("New heroes <3 & items\nline two", text);
             Assert.Contains("Rules", text);
-            Assert.Equal("重要：请先更新客户端", NotesText.Important(NotesText.FromBbCode(reader.Notes.Description)));
+            Assert.StartsWith("最新改动：New heroes", NotesText.CardSummary(reader.Notes, reader.Notes.ChangesCurrent));
         }
 
         [Fact]
