@@ -199,6 +199,28 @@ namespace SelreRa.Tests
             Assert.Contains("地图版本未确认", Assert.Throws<InvalidOperationException>(() => operations.Launch(CancellationToken.None, phases)).Message);
         }
 
+        [Fact]
+        public void ProtocolRepairBacksUpTheOldLinkBeforePointingItAtTheSelectedClient()
+        {
+            string steamExe = Client(), keyPath = @"SelreRaTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (Microsoft.Win32.RegistryKey user = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyPath))
+                {
+                    using (var old = user.CreateSubKey(@"Software\Classes\steam\shell\open\command")) old.SetValue("", "old -- \"%1\"");
+                    int notified = 0;
+                    SteamProtocolRegistration.RegisterApproved("steam", steamExe, user, () => notified++);
+                    Assert.Throws<ArgumentException>(() => SteamProtocolRegistration.RegisterApproved("steamchina", steamExe, user, () => notified++));
+                    using (var command = user.OpenSubKey(@"Software\Classes\steam\shell\open\command"))
+                        Assert.Equal("\"" + steamExe + "\" -- \"%1\"", command.GetValue(""));
+                    using (var backups = user.OpenSubKey(@"Software\CYMETIX\ProtocolBackups"))
+                    using (var backup = backups.OpenSubKey(backups.GetSubKeyNames().Single() + @"\Registration\shell\open\command"))
+                        Assert.Equal(new object[] { "old -- \"%1\"", 1 }, new object[] { backup.GetValue(""), notified });
+                }
+            }
+            finally { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(keyPath, false); }
+        }
+
         static string RunLauncher(string arguments, out int code)
         {
             var start = new ProcessStartInfo("mono", "\"" + typeof(Steam).Assembly.Location + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
