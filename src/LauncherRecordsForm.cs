@@ -1210,7 +1210,7 @@ namespace SelreRa
                 e.Graphics.DrawImage(artwork, art);
                 // A horizontal gradient from opaque background to transparent fades the left edge
                 // of the banner into the form.
-                using (LinearGradientBrush fade = new LinearGradientBrush(art, Theme.Background, Color.FromArgb(0, Theme.Background), 0))
+                using (LinearGradientBrush fade = new LinearGradientBrush(art, Theme.Background, Color.FromArgb(0, Theme.Background), 0f))
                     e.Graphics.FillRectangle(fade, art);
                 using (SolidBrush wash = new SolidBrush(Color.FromArgb(80, Theme.Background)))
                     e.Graphics.FillRectangle(wash, art);

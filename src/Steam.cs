@@ -94,5 +94,20 @@ namespace SelreRa {
             result.SelectionReason = "dota_not_found";
             return result;
         }
+        /// <summary>
+        /// Opens a web address or a steam:// link with the program the shell registers for it.
+        /// </summary>
+        public static void Open(string target) {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
+        }
+        /// <summary>
+        /// The hinted client when it names an existing steam.exe or steamchina.exe, otherwise the
+        /// client Steam records in the registry, otherwise "".
+        /// </summary>
+        public static string FindExe(string hint) {
+            if (IsClientExecutable(hint) && File.Exists(hint)) return Path.GetFullPath(hint);
+            string registered = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamExe", null) as string;
+            return IsClientExecutable(registered) && File.Exists(registered) ? Path.GetFullPath(registered) : "";
+        }
     }
 }

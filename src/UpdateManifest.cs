@@ -20,6 +20,10 @@ namespace SelreRa
         public string[] Urls;
         public DateTime PublishedUtc;
         public int MinimumFramework, MinimumProtocol;
+        /// <summary>
+        /// Interim (issue 3): the self-update issue fills this in from the manifest's notes.
+        /// </summary>
+        public UpdateNotes LocalNotes(string language) { throw new System.NotSupportedException(); }
     }
     public static class UpdateManifestVerifier
     {
