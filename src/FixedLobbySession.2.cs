@@ -22,7 +22,7 @@ namespace SelreRa
         /// A caller that bumps friendActivityEpoch or changes zone makes an in-flight run return
         /// without touching any friend field.
         /// </summary>
-        async Task RefreshFriendActivity(int epoch, string[] ids, string zone, bool matchmaking)
+        async Task ReadFriendActivityAsync(int epoch, string[] ids, string zone, bool matchmaking)
         {
             try
             {
@@ -80,14 +80,14 @@ namespace SelreRa
             }
         }
 
-        async Task AuthenticateSessionAsync(int? knownRevision)
+        async Task AuthenticateCore(int? knownRevision)
         {
             await CheckIdentity();
             // A supplied revision skips the worker-thread read, which is cancelled with the
             // session lifetime.
             int revision = knownRevision.HasValue
                 ? knownRevision.GetValueOrDefault()
-                : await Task.Run<int>(new Func<int>(ReadRevisionForAuthentication), lifetime.Token);
+                : await Task.Run<int>(new Func<int>(ReadInstalledRevision), lifetime.Token);
             await CheckIdentity();
             // Feeds and friend activity are cleared so nothing fetched under the earlier sign-in
             // survives it.
@@ -128,7 +128,7 @@ namespace SelreRa
         async Task EnsureLaunchIdentityAsync()
         {
             lifetime.Token.ThrowIfCancellationRequested();
-            bool matches = await Task.Run<bool>(new Func<bool>(VerifyLaunchIdentity)).ConfigureAwait(false);
+            bool matches = await Task.Run<bool>(new Func<bool>(IdentityMatches)).ConfigureAwait(false);
             if (!matches)
             {
                 // Cancelling lifetime stops every operation using its token before the error is

@@ -42,7 +42,7 @@ namespace SelreRa {
                 Log.Info("lobby", "ping_unavailable", exception is MatcherRequestException ? ((MatcherRequestException)exception).Code : exception.GetType().Name);
             }
         }
-        async Task StartFullRoomAsync() {
+        public async Task AutoStartFullRoomAsync() {
             if (!CanAutoStartFullRoom) return;
             // fullStartPending stays true until the finally block, covering both the refresh and
             // the start command.
@@ -69,7 +69,7 @@ namespace SelreRa {
                 { "accept", true }
             });
         }
-        async Task ChangeZoneAsync(string zone) {
+        public async Task ChangeZoneAsync(string zone) {
             if (!CanWrite || ActiveMatch ||
                 !Snapshot.Remote.Zones.Any(delegate(FixedLobbyZone z) { return z.Id == zone; }) ||
                 client.Zone == zone) return;

@@ -22,7 +22,7 @@ namespace SelreRa {
         /// Version, so a command built from a stale view is rejected. matchToAbandon names a match
         /// to release before joining.
         /// </summary>
-        public async Task SendAsync(FixedLobbyRoom room, string command, Dictionary<string, object> body, bool fullStart = false, string matchToAbandon = null) {
+        async Task CommandCoreAsync(FixedLobbyRoom room, string command, Dictionary<string, object> body, bool fullStart = false, string matchToAbandon = null) {
             // Splits the room_sync_confirmed log into time before the write, time of the write,
             // and time to confirm.
             var writePerf = Stopwatch.StartNew();

@@ -24,7 +24,7 @@ public sealed partial class FixedLobbySession:IDisposable{
         await Read();
         return false;
     }
-    async Task<T> Authenticate<T>(Func<Task<T>> send,string context){
+    async Task<T> ExecuteWithPartyGatewayRecoveryAsync<T>(Func<Task<T>> send,string context){
         try{return await send();}
         catch(MatcherRequestException x){
             // Self-leave runs only for PARTY_GATEWAY_REQUIRED when no Party is known, no Steam
@@ -50,7 +50,7 @@ public sealed partial class FixedLobbySession:IDisposable{
         // message.
         try{return await send();}catch(MatcherRequestException x){if(x.Code=="PARTY_GATEWAY_REQUIRED")throw new InvalidOperationException(L.T("检测到账号仍在游廊组队中，请先在游戏内退出队伍，或等待 30 秒后重试。"),x);throw;}
     }
-    async Task<MatcherReply> Room(int number,string command,IDictionary<string,object> body){
+    async Task<MatcherReply> RoomRequestAsync(int number,string command,IDictionary<string,object> body){
         InvalidateZoneFeeds();
         bool roomIdentityRefreshed=false;MatcherReply response=null;
         try{response=await client.RoomCommandAsync(number,command,body,lifetime.Token);}

@@ -20,7 +20,7 @@ namespace SelreRa
         /// connectionObservations even on an early return, with success false and a 10-second
         /// retry.
         /// </summary>
-        private async void ConnectionObservationAsync(string match, bool positive)
+        private async void SendConnectionObservationAsync(string match, bool positive)
         {
             bool success = false;
             double retryAfter = 10;
@@ -68,7 +68,7 @@ namespace SelreRa
             seenAnnouncements[zone] = Math.Max(current, version);
         }
 
-        private async Task<MatcherPlayerConnectionStatus> SelfConnectionAsync(string id)
+        private async Task<MatcherPlayerConnectionStatus> ReadMatchEntryCoreAsync(string id)
         {
             // Returns null when there is no unfinished match or the id is not the current match.
             if (!HasUnfinishedMatch || Snapshot.Remote.MatchId != id) return null;
@@ -85,13 +85,13 @@ namespace SelreRa
             return await client.ActivePlayersAsync(lifetime.Token);
         }
 
-        private async Task<LauncherSteamAccount> CopyAccountAsync()
+        public async Task<LauncherSteamAccount> ReadCommerceIdentityAsync()
         {
             await CheckIdentity();
             return LaunchAccountGuard.Copy(Account);
         }
 
-        private async Task SyncActivePlayersAsync()
+        private async Task ReadActiveCoreAsync()
         {
             int epoch = activeZoneEpoch;
             // Scheduled before the request, so failures that set no other delay retry after 15
@@ -104,9 +104,9 @@ namespace SelreRa
                 ActivePlayers = FixedLobbyProtocol.ParseActivePlayers(reply.Data);
                 activePlayersValidUntil = clock.Elapsed.TotalSeconds + 15;
                 // Mode 1 is counted as waiting and mode 2 as playing.
-                Log.Info("lobby", "active_players_sync", "waiting=" + ActivePlayers.Count(p => p.Mode == 1)
-                    + "; playing=" + ActivePlayers.Count(p => p.Mode == 2)
-                    + "; selfListed=" + ActivePlayers.Any(p => p.Self));
+                Log.Info("lobby", "active_players_sync", "waiting=" + ActivePlayers.Count(p => !p.Playing)
+                    + "; playing=" + ActivePlayers.Count(p => p.Playing)
+                    + "; selfListed=" + ActivePlayers.Any(p => p.Id == player));
             }
             catch (MatcherRequestException ex)
             {
@@ -135,11 +135,5 @@ namespace SelreRa
             }
         }
 
-        private async Task<bool> QuickMatchAsync()
-        {
-            await client.QuickMatchAsync(lifetime.Token);
-            // Reached only when the request did not throw; failures propagate to the caller.
-            return true;
-        }
     }
 }

@@ -27,7 +27,7 @@ namespace SelreRa {
                 // them only when no room and no unfinished match resulted.
                 if (!LobbyWritable || !QuickMatchEligible || client.Zone != start || (HasTeam ? Party.Id : null) != observedTeam) throw new InvalidOperationException(L.T("房间状态已变化，请刷新后重试。")); await CheckIdentity(); ownQuick = true; activeFlow = true;
                 // The call counts as successful only when the reply status is "joined".
-                await ExecuteWithPartyGatewayRecoveryAsync(async()=>(await client.QuickMatchAsync(lifetime.Token)).Status=="joined","quick-match");
+                await ExecuteWithPartyGatewayRecoveryAsync(async()=>(await client.QuickMatchAsync(lifetime.Token)).Data.TryGetValue("status",out var status)&&status as string=="joined","quick-match");
                 await Read();
             } catch (MatcherRequestException ex) { bool prior=Uncertain; NoteFailure(ex,null,false); Uncertain|=prior; if(Room==null && !HasUnfinishedMatch){ownQuick=false;activeFlow=false;} throw; }
             catch { if(Room==null && !HasUnfinishedMatch){ownQuick=false;activeFlow=false;} throw; }
@@ -53,14 +53,14 @@ namespace SelreRa {
             // Uncertain stays true while Read runs, and remains set if Read throws.
             pendingAbandon=match; activeFlow=false; Uncertain=true; await Read(); Uncertain=false;
         }
-        public async Task AcceptMatchAsync(string match) {
+        async Task ReleaseMatchForRoomEntryAsync(string match) {
             if (HasUnfinishedMatch && Snapshot.Remote.MatchId == match && !AbandonPending) await AbandonMatchCoreAsync(match); var sw=Stopwatch.StartNew();
             // Polls every 400 ms for at most about 6 seconds, roughly 15 reads. Stops early once
             // the abandon is no longer pending or the snapshot's match changes.
             while (AbandonPending && Snapshot.Remote.MatchId==match && sw.Elapsed<TimeSpan.FromSeconds(6)) { WatchdogReprobeRequested?.Invoke(); await Task.Delay(400,lifetime.Token); await Read(); }
             if (HasUnfinishedMatch) throw new InvalidOperationException(L.T("正在读取服务器状态，请勿重复提交。"));
         }
-        public async Task<ActiveAuthority> OwnedActiveMatch(string match,CancellationToken token,bool requireScope) {
+        async Task<ActiveAuthority> OwnedActiveMatch(string match,CancellationToken token,bool requireScope) {
             MatcherReply me=await client.MeAsync(token); IDictionary<string,object> data=me.Data;
             object value;
             // A different player id means the account changed, so this raises a 401-coded error.

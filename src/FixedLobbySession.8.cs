@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace SelreRa {
     public sealed partial class FixedLobbySession : IDisposable {
-        public async Task<MatcherConnection> PrepareConnectionAsync(
+        public async Task<MatcherConnection> ConnectionAsync(
             string match, CancellationToken token) {
             var context = CheckConnectionContext(match);
             // The linked source cancels when either the caller's token or the session lifetime
@@ -48,7 +48,7 @@ namespace SelreRa {
             }
         }
 
-        async Task<MatcherReply> SendSteamPartyTicket(int revision) {
+        async Task<MatcherReply> ReadVerifiedPartySessionAsync(int revision) {
             await CheckIdentity();
             // The client scheme is read once and the same flag is passed to every verify call made
             // from the callback.
@@ -68,14 +68,14 @@ namespace SelreRa {
             return reply;
         }
 
-        public async Task AnswerPartySteamTicketAuthAsync() {
+        async Task VerifyPartySteamCoreAsync() {
             VerifyingPartySteam = true;
             PartyVerificationStatus = null;
             bool started = false;
             bool verified = false;
             try {
                 // Rendering here shows the VerifyingPartySteam state before any awaits.
-                if (renderSnapshot != null) renderSnapshot();
+                if (Changed != null) Changed();
                 var cached = await ReadVerifiedPartySessionAsync(authenticatedRevision);
                 var deadline = clock.Elapsed.TotalSeconds + 10;
                 await CheckIdentity();
@@ -150,8 +150,8 @@ namespace SelreRa {
                 nextPartyVerification = clock.Elapsed.TotalSeconds +
                     (verified ? 60 :
                         Math.Min(60, 5 << (partyVerificationFailures - 1)));
-                if (!IsClosed && renderSnapshot != null)
-                    renderSnapshot();
+                if (!IsClosed && Changed != null)
+                    Changed();
             }
         }
     }

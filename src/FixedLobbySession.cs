@@ -219,58 +219,6 @@ namespace SelreRa
 			// any of them changed before it stores results.
 			return friendActivityTask = ReadFriendActivityAsync(friendActivityEpoch, friendIds, client.Zone, Snapshot.Remote.MatchmakingEnabled);
 		}
-		/// <summary>
-		/// Authenticates a second session on the same client and account and checks compatibility.
-		/// It reads activity and keeps only requested ids on known servers in listed rooms, then
-		/// waits 120 ms and reads again. The rows are stored only if the tokens come back identical
-		/// and in the same order. Success gives 15 seconds of validity and allows the next read
-		/// after 20.
-		/// </summary>
-		async Task ReadFriendActivityAsync(int epoch, string[] ids, string zone, bool matchmaking) {
-			// A two-match result may overlap a reconnect only on a fresh session state.
-			// It must remain private to that client instance and never enter LIVE/refresh.
-			var local = new FixedLobbySession(client, identities, Account, readRevision, detectGame) { ServersSupported = true };
-			try {
-				await local.Authenticate();
-				// Requires OK capability, an unchanged matchmaking flag, at least one server,
-				// every server supported and every room fully compatible.
-				if (local.Snapshot == null || local.Snapshot.Remote.CapabilityStatus != "OK" || local.Snapshot.Remote.MatchmakingEnabled != matchmaking || local.Servers.Length == 0 || !local.Servers.All(SupportsClient) || !local.Snapshot.Remote.Rooms.All(FullyCompatible)) throw new MatcherException("COMPATIBILITY_REFRESH", L.T("正在等待进入的房间完成兼容性信息更新"));
-				var freshZone = client.Zone;
-				if (freshZone != zone) throw new MatcherException("ZONE_CHANGED", L.T("房间列表已更新，正在重新读取"));
-				if (client.ActivityGenerationSupported != ActivityGenerationSupported) throw new MatcherException("ZONE_CHANGED", L.T("房间列表已更新，正在重新读取"));
-				var parsed = (await local.client.ReadActivityAsync(ids, ActivePlayers, cancellation)).Players;
-				var rows = parsed.Where(row => Array.IndexOf(ids, row.Id) >= 0 && Servers.Select(n => n.Id).Contains(row.ServerId) && local.Snapshot.Remote.Rooms.Any(room => room.Summary.Id == row.RoomId)).ToArray();
-				// This filtered response can be a valid "no favourite found" reply; its
-				// generation is independent of the ordinary active-player baseline.
-				local.client.ActivityGenerationSupported = client.ActivityGenerationSupported;
-				await Task.Delay(TimeSpan.FromMilliseconds(120), cancellation);
-				if (client.Zone != freshZone) throw new MatcherException("ZONE_CHANGED", L.T("房间列表已更新，正在重新读取"));
-				var settled = await local.client.ReadActivityAsync(ids, rows, cancellation);
-				// Example: a first read with tokens [t1,t2] and a second with t2 then t1 gives an
-				// order mismatch and the ZONE_CHANGED failure, not stored rows.
-				var confirmed = settled.Players.Where(row => rows.Any(n => string.Equals(n.Token, row.Token, StringComparison.Ordinal))).ToArray();
-				if (epoch != friendActivityEpoch || !confirmed.Select(n => n.Token).SequenceEqual(rows.Select(n => n.Token))) throw new MatcherException("ZONE_CHANGED", L.T("房间列表已更新，正在重新读取"));
-				client.ActivityGenerationSupported = local.client.ActivityGenerationSupported;
-				// The favourites projection deliberately has no sequential fallback: an
-				// older protocol row would have to reconstruct current preference state.
-				friendActivityValidUntil = clock.Elapsed.TotalSeconds + 15;
-				nextFriendActivity = clock.Elapsed.TotalSeconds + 20;
-				friendEndpointMissing = false;
-				// The old array is kept when EqualsPlayers reports no difference, so readers
-				// comparing references see no change.
-				if (!friendPlayers.EqualsPlayers(confirmed)) friendPlayers = confirmed;
-			}
-			catch (EndpointNotFoundException) {
-				// Clearing validity and setting a 20-second backoff switches FriendPlayers to the
-				// party fallback.
-				if (epoch == friendActivityEpoch) { friendEndpointMissing = true; friendActivityValidUntil = 0; nextFriendActivity = clock.Elapsed.TotalSeconds + 20; }
-			}
-			catch (TooManyRequestsException e) { if (epoch == friendActivityEpoch) friendRateLimitedUntil = clock.Elapsed.TotalSeconds + ((e.Code ?? 0) > 1000 ? (long)e.Code.Value : 60); }
-			catch (TransientFailureException e) { if (epoch == friendActivityEpoch) nextFriendActivity = clock.Elapsed.TotalSeconds + FixedLobbyProtocol.TransientBackoff(e.Code); }
-			catch (MatcherException e) when (e.Network || e.Code >= 500) { if (epoch == friendActivityEpoch) nextFriendActivity = clock.Elapsed.TotalSeconds + FixedLobbyProtocol.TransientBackoff(e.Code); }
-			catch (OperationCanceledException) { }
-			finally { local.Dispose(); }
-		}
 		public bool ServersSupported { get; private set; }
 		public FixedLobbySnapshot Snapshot { get; private set; }
 		public bool Busy { get; private set; }
@@ -371,65 +319,6 @@ namespace SelreRa
 		int ReadInstalledRevision() {
 			try { return readRevision(); } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is InvalidDataException) { Log.Info("lobby", "map_revision_unreadable", e.GetType().Name); return 0; }
 		}
-		async Task AuthenticateCore(int? knownRevision) {
-			// -1 reuses the last authenticated revision, null reads the installed one, and any
-			// other value is used as given.
-			var revision = knownRevision == -1 ? authenticatedRevision : knownRevision ?? ReadInstalledRevision();
-			int request;
-			var reinstate = false;
-			string difficulty;
-			if (revision == authenticatedRevision && revision != 0) {
-				request = await client.GetChallengeAsync(cancellation);
-				difficulty = null;
-			} else {
-				var reply = await client.StartSteamAuthenticationAsync(Account.Ticket, FixedLobbyProtocol.MapRevision(revision), FixedLobbyProtocol.LauncherRevision, cancellation);
-				string suppressedZone;
-				if (client.TransparentTransition(reply, out suppressedZone)) {
-					EndZoneTransition();
-					client.Zone = suppressedZone;
-					ChangingZone = true;
-					client.DisableActivitySeed();
-					reinstate = true;
-				}
-				request = reply.ChallengeRequest;
-				difficulty = reply.SafeDifficulty;
-				// With ChangingZone set, whether by this reply or earlier, the attempt is logged
-				// and ends with a transient failure.
-				if (ChangingZone) { Log.Info("lobby", "zone_state_lost", "Matchmaking suppressed the zone-change authentication envelope."); throw new TransientFailureException(); }
-			}
-			// A requested delay of 1 to 2500 ms is honoured; anything else waits 2500, so 800
-			// waits 800 and 0 or 4000 wait 2500.
-			await Task.Delay(request > 0 && request <= 2500 ? request : 2500, cancellation);
-			// Re-checked after the wait because the Steam client may have switched accounts
-			// meanwhile.
-			if (!IdentityMatches()) throw new MatcherException("STEAM_IDENTITY_CHANGED", null);
-			// The ticket object has just been consumed; never reuse a stored pointer.
-			var exchange = await client.ExchangeChallengeAsync(Account.Ticket, FixedLobbyProtocol.MapRevision(revision), FixedLobbyProtocol.LauncherRevision, cancellation);
-			string next;
-			// Without a reinstate from the start step, a transition on the exchange reply is
-			// logged and fails as transient; a pending transition with a plain reply is finished
-			// and the zone cleared.
-			if (client.TransparentTransition(exchange, out next)) {
-				EndZoneTransition();
-				client.Zone = next;
-				ChangingZone = true;
-				client.DisableActivitySeed();
-				if (!reinstate) { Log.Info("lobby", "zone_state_lost", "Matchmaking suppressed the zone-change identity envelope."); throw new TransientFailureException(); }
-			}
-			else if (ChangingZone) {
-				await EndZoneTransitionAsync();
-				client.Zone = null;
-			}
-			// Fail closed: a static region catalogue is not the room-visible status probe.
-			else client.ProtectedServersReady = false;
-			if (reinstate) client.ConfirmZoneTransition();
-			// Recording the revision enables the challenge-only path for the next authentication
-			// with the same revision.
-			authenticated = true;
-			authenticatedRevision = revision;
-			if (!string.IsNullOrEmpty(difficulty))
-				Log.Info("lobby", "matchmaking_difficulty_state", "The matchmaking server reported a difficulty baseline state during lobby authentication.");
-		}
 		/// <summary>
 		/// Waits for any authentication but swallows its failure through the continuation, then
 		/// throws identity-changed unless the session is cancelled.
@@ -484,7 +373,7 @@ namespace SelreRa
 			LobbyMapFreshness next;
 			try { next = await Task.Run(() => probe(token), token); }
 			catch (OperationCanceledException) { if (!token.IsCancellationRequested) next = LobbyMapFreshness.Unknown; else return; }
-			catch (Exception e) { Log.Exception("lobby", "map_freshness_probe", e); next = LobbyMapFreshness.Unknown; }
+			catch (Exception e) { Log.Error("lobby", "map_freshness_probe", e.GetType().Name, e); next = LobbyMapFreshness.Unknown; }
 			if (token.IsCancellationRequested) return;
 			PublishMapFreshness(next);
 		}
@@ -504,7 +393,8 @@ namespace SelreRa
 		/// </summary>
 		async Task Read(FixedLobbySnapshot previous, CancellationToken token) {
 			if (ChangingZone) return;
-			var final = await client.ReadCompletionAsync(previous, token);
+			var reply = await client.SyncAsync(previous == null ? null : previous.Cursor, previous == null ? 0 : 20, token);
+			var final = FixedLobbyProtocol.ParseSnapshot(reply, player, previous, client.WorkshopId, client.Map);
 			var now = clock.Elapsed.TotalSeconds;
 			if (final == null || token.IsCancellationRequested) return;
 			ApplySnapshot(final, now);
