@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using SelreRa.Stubs;
 using Xunit;
 
@@ -37,11 +39,15 @@ namespace SelreRa.Tests
             Assert.Equal(new object[] { "4411", 1700000100L, "New heroes <3 & items\nline two", true, false },
                 new object[] { fresh.Notes.ContentManifest, fresh.Notes.UpdatedUnix, fresh.Notes.ChangeText, fresh.Notes.ChangesCurrent, fresh.Offline });
 
-            var reader = new NotesResult { Notes = new NotesCache(Path.Combine(folder, "notes.json"), Id).Load(), Offline = true };
-            string text = NotesMarkup.Export(NotesMarkup.Document(reader));
-            Assert.Contains("New heroes <3 & items\nline two", text);
-            Assert.Contains("Rules", text);
-            Assert.StartsWith("最新改动：New heroes", NotesText.CardSummary(reader.Notes, reader.Notes.ChangesCurrent));
+            var cached = new NotesResult { Notes = new NotesCache(Path.Combine(folder, "notes.json"), Id).Load(), Offline = true };
+            Assert.StartsWith("最新改动：New heroes", NotesText.CardSummary(cached.Notes, cached.Notes.ChangesCurrent));
+            using (var reader = new NotesReader(cached))
+            {
+                reader.Show();
+                string text = reader.Controls.OfType<NotesDocument>().Single().Controls.OfType<RichTextBox>().Single().Text;
+                Assert.Contains("New heroes <3 & items\nline two", text);
+                Assert.Contains("Rules", text);
+            }
         }
 
         [Fact]
