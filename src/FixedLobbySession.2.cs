@@ -82,13 +82,13 @@ namespace SelreRa
 
         async Task AuthenticateCore(int? knownRevision)
         {
-            await CheckIdentity();
+            RequireIdentity();
             // A supplied revision skips the worker-thread read, which is cancelled with the
             // session lifetime.
             int revision = knownRevision.HasValue
                 ? knownRevision.GetValueOrDefault()
                 : await Task.Run<int>(new Func<int>(ReadInstalledRevision), lifetime.Token);
-            await CheckIdentity();
+            RequireIdentity();
             // Feeds and friend activity are cleared so nothing fetched under the earlier sign-in
             // survives it.
             InvalidateZoneFeeds();
@@ -114,10 +114,10 @@ namespace SelreRa
             }
             if (!steamPartySessionVerified)
             {
-                await CheckIdentity();
+                RequireIdentity();
                 await client.AuthenticateAsync(Account.AccountId, Account.PersonaName, L.Current, revision, lifetime.Token);
             }
-            await CheckIdentity();
+            RequireIdentity();
             // These are set last, so a sign-in that fails leaves the previous authentication state
             // unchanged.
             authenticatedRevision = revision;

@@ -327,6 +327,12 @@ namespace SelreRa
 			if (authentication != null) {
 				try { await authentication; } catch { await authentication.ContinueWith(_ => { }); }
 			}
+			RequireIdentity();
+		}
+		/// <summary>
+		/// The identity check without the wait, for the authentication itself.
+		/// </summary>
+		void RequireIdentity() {
 			if (!cancellation.IsCancellationRequested && !IdentityMatches()) throw new MatcherException("STEAM_IDENTITY_CHANGED", null);
 		}
 		/// <summary>
