@@ -31,7 +31,7 @@ namespace SelreRa; public sealed partial class FixedLobbySession : IDisposable
     {
         return connections.Begin(id, false, clock.Elapsed.TotalSeconds);
     }
-    internal bool CompleteConnect(string id, bool accepted, bool retryableFailure, int retryAfterSeconds = 0)
+    internal bool CompleteConnect(string id, bool accepted, bool retryableFailure = false, int retryAfterSeconds = 0)
     {
         return connections.Complete(id, accepted, retryableFailure, clock.Elapsed.TotalSeconds, retryAfterSeconds);
     }

@@ -77,6 +77,7 @@ namespace SelreRa.Tests
             await b.CommandAsync(Room(b, 1), "join", new Dictionary<string, object> { { "password", "4321" } });
             Assert.Equal(2, b.Room.Members.Length);
             Assert.False(b.Owner);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => b.CommandAsync(b.Room, "start"));
         }
 
         [Fact]
