@@ -1,11 +1,12 @@
 /*
- * Keeps one player's lobby session. After authenticating through a Steam ticket and challenge
- * exchange, it applies each server snapshot to decide room ownership, ready-check rounds, whether
- * the launcher or the running game drives the match, and when friend activity must be reset. Most
- * timers are seconds on one stopwatch started at construction, not wall-clock times. Background
- * work such as authentication, friend reads and map-freshness probes is shared by keeping the
- * in-flight task and handing it to repeat callers. Friend reads carry an epoch so that results
- * from a superseded request are dropped, and all loops end when the lifetime token is cancelled.
+ * Keeps one player's lobby session. After signing in to the matcher (plain or with a verified
+ * Steam party session), it applies each server snapshot to decide room ownership, ready-check
+ * rounds, whether the launcher or the running game drives the match, and when friend activity must
+ * be reset. Most timers are seconds on one stopwatch started at construction, not wall-clock
+ * times. Background work such as authentication, friend reads and map-freshness probes is shared
+ * by keeping the in-flight task and handing it to repeat callers. Friend reads carry an epoch so
+ * that results from a superseded request are dropped, and all loops end when the lifetime token is
+ * cancelled.
  */
 using System;
 using System.Collections.Generic;

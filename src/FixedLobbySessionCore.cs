@@ -1,12 +1,10 @@
 /*
  * Keeps the lobby session in step with the matchmaking server and sends room, party and match
  * commands. Background reads come from RefreshAsync, a full read with no cursor, and WatchAsync,
- * an incremental read from the snapshot cursor. Both run SyncCoreAsync, which parses the reply
- * into a new Snapshot and reconciles party, room, match, map and zone state, or rebuilds that
- * state from the data carried by specific server exceptions. Writes go through CommandCoreAsync:
- * BeginWrite pauses background sync, the request is sent with gateway-timeout retries, the result
- * is confirmed from the reply or from repeated refreshes, and sync is restarted. All paths share
- * syncEpoch, and async results whose captured epoch no longer matches are dropped.
+ * an incremental read from the snapshot cursor. Both run SyncCoreAsync, which signs in when
+ * needed, reloads the catalog when due and applies the parsed snapshot. Writes go through
+ * CommandCoreAsync: BeginWrite pauses background sync, the request is sent, and the result is
+ * confirmed from the reply or from repeated refreshes.
  */
 using System;
 using System.Collections.Generic;

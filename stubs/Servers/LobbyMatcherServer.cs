@@ -47,15 +47,35 @@ namespace SelreRa.Stubs
                 object result;
                 lock (gate)
                 {
+                    Expire();
+                    if (request.HttpMethod == "GET" && string.Join("/", path) == "v1/lobby/sync") Await(request);
                     if (request.HttpMethod == "POST" && string.Join("/", path) == "v1/session") result = SignIn(body);
                     else result = Serve(request.HttpMethod, path, body, Caller(request), request);
-                    cursor++;
+                    if (request.HttpMethod == "POST") { cursor++; System.Threading.Monitor.PulseAll(gate); }
                 }
                 Reply(context, 200, result);
             }
             catch (Failure failure)
             {
                 Reply(context, failure.Status, new Dictionary<string, object> { { "error", new Dictionary<string, object> { { "code", failure.Code }, { "message", failure.Code } } } });
+            }
+        }
+
+        /// <summary>A sync that names the current cursor waits up to its wait seconds for a change.</summary>
+        void Await(HttpListenerRequest request)
+        {
+            int.TryParse(request.QueryString["wait"], out int wait);
+            var until = DateTime.UtcNow.AddSeconds(Math.Min(20, Math.Max(0, wait)));
+            while (request.QueryString["cursor"] == "c" + cursor && DateTime.UtcNow < until) System.Threading.Monitor.Wait(gate, until - DateTime.UtcNow);
+        }
+
+        /// <summary>A ready check past its deadline fails and its room leaves the queue.</summary>
+        void Expire()
+        {
+            foreach (var room in rooms.Where(r => r.State == "READY_CHECK" && r.Deadline < DateTime.UtcNow))
+            {
+                foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
+                room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Version++; cursor++;
             }
         }
 
