@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -42,6 +43,10 @@ public sealed class DiagnosticUploadController : IDisposable
     public DiagnosticResult Result { get; private set; }
     public List<DiagnosticReport> Reports { get; private set; }
     public DateTime RetryUtc { get; private set; }
+    /// <summary>
+    /// Set by UploadConsent; an automatic upload after a failed launch asks for it first.
+    /// </summary>
+    public bool Consent { get; private set; }
     /// <summary>
     /// A replaceable clock; every time comparison and every time passed to the store goes through
     /// it.
@@ -265,6 +270,39 @@ public sealed class DiagnosticUploadController : IDisposable
         // 413 or 415.
         return DiagnosticResult.Failure("invalid_response", "诊断服务返回异常，请稍后重试。",
             reply.Status != 400 && reply.Status != 413 && reply.Status != 415);
+    }
+
+    /// <summary>
+    /// Records the consent an automatic upload goes out under: the trigger, the notice the user
+    /// was given and whether it was granted are written to the log.
+    /// </summary>
+    public void UploadConsent(string trigger, string notice, string contact, bool granted)
+    {
+        Log.Info("diagnostics", "consent", "trigger=" + trigger + "; granted=" + granted + "; notice=" + notice);
+        Consent = granted;
+    }
+    /// <summary>
+    /// The report history and the wait are read in the constructor, so what the views disclose
+    /// of past uploads is ready as soon as the controller exists.
+    /// </summary>
+    public Task DisclosureReadyAsync()
+    {
+        return Task.FromResult(0);
+    }
+    /// <summary>
+    /// Writes the bundle's zip to a new file in the exports folder beside the diagnostic state,
+    /// sets its FilePath and hands the same bundle back.
+    /// </summary>
+    public async Task<DiagnosticBundle> ExportAsync(DiagnosticBundle bundle)
+    {
+        string folder = Path.Combine(store.DirectoryPath, "exports");
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, "SelreRa-diagnostics-" + UtcNow().ToLocalTime().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".zip");
+        using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
+            await stream.WriteAsync(bundle.Zip, 0, bundle.Zip.Length);
+        bundle.FilePath = path;
+        Log.Info("diagnostics", "exported", "bytes=" + bundle.Zip.Length);
+        return bundle;
     }
 
     public void Cancel()

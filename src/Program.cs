@@ -200,6 +200,7 @@ namespace SelreRa
     public sealed class DiagnosticStore
     {
         private readonly string directory, path, mutexName;
+        public string DirectoryPath { get { return directory; } }
         public DiagnosticStore(string dataDirectory)
         {
             directory = Path.GetFullPath(dataDirectory);
@@ -215,10 +216,14 @@ namespace SelreRa
             // access; the ACL applies when this call creates the mutex.
             var security = new System.Security.AccessControl.MutexSecurity();
             security.SetAccessRuleProtection(true, false);
+            // Mono has no Windows account identity, so off Windows the mutex gets no rules.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
             security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,
                 System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
                 System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            }
             bool created, owned;
             using (var mutex = new Mutex(false, mutexName, out created, security))
             {

@@ -91,8 +91,11 @@ namespace SelreRa
             // Protecting the ACL discards inherited entries, so only the current user and
             // LocalSystem are granted rights when this call creates the mutex.
             security.SetAccessRuleProtection(true, false);
+            // Mono has no Windows account identity, so off Windows the mutex gets no rules.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
             security.AddAccessRule(new MutexAccessRule(WindowsIdentity.GetCurrent().User, MutexRights.FullControl, AccessControlType.Allow));
             security.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), MutexRights.FullControl, AccessControlType.Allow));
+            }
             bool created;
             // The mutex is not initially owned; ownership comes only from the WaitOne in Locked.
             return new Mutex(false, mutexName, out created, security);
@@ -385,9 +388,9 @@ namespace SelreRa
     }
     /// <summary>
     /// The result of Build: the metadata JSON, the zipped files and the total file size before
-    /// compression.
+    /// compression. FilePath is set once DiagnosticUploadController.ExportAsync has written the zip.
     /// </summary>
-    public sealed class DiagnosticBundle { public string MetaJson, Version; public byte[] Zip; public int UncompressedBytes; }
+    public sealed class DiagnosticBundle { public string MetaJson, Version, FilePath; public byte[] Zip; public int UncompressedBytes; }
     public sealed class DiagnosticReply { public int Status, RetryAfterSeconds; public string Body; }
     public sealed class DiagnosticResult
     {
