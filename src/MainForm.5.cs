@@ -336,11 +336,10 @@ public sealed partial class MainForm : ChromeForm
  internal async Task UploadSupportAsync(string description,string contact)
  {
   try{
-   await diagnostics.Search(new DiagnosticSubmission{Description=description,Contact=contact,IncludeHardware=true},
-    CancellationToken.None).ConfigureAwait(true);
-   // A success notice appears only when the upload ends in the Uploaded state. Cancellation clears
-   // the notice, other errors show their message, and the view is redrawn in every case.
-   if(diagnostics.State==DiagnosticUploadState.Uploaded)SupportNotice=L.T("问题报告已发送。");
+   await diagnostics.UploadAsync("manual",description,contact).ConfigureAwait(true);
+   // A success notice appears only when the upload ends in a successful result; a cancelled or
+   // failed upload shows in the controller's result, and the view is redrawn in every case.
+   if(diagnostics.Result!=null&&diagnostics.Result.Success)SupportNotice=L.T("问题报告已发送。");
   }catch(OperationCanceledException){SupportNotice="";}catch(Exception x){SupportNotice=x.Message;}
   RefreshPresentation();
  }
