@@ -51,6 +51,12 @@ public sealed class DiagnosticPanel : ChromeForm
  /// Only chooses which explanatory line OnPaint draws.
  /// </summary>
  internal bool AutoDiagnostics = true;
+ /// <summary>
+ /// The outcome of the last export, shown in place of the upload message until the next upload
+ /// starts; noticeFailed draws it in the error colour.
+ /// </summary>
+ string notice;
+ bool noticeFailed;
  public DiagnosticPanel(DiagnosticUploadController uploadController)
  {
   controller=uploadController; Size=new Size(760,650); MinimumSize=new Size(608,520); Text=L.T("日志与诊断");
@@ -59,7 +65,7 @@ public sealed class DiagnosticPanel : ChromeForm
   description.AccessibleName=L.T("问题描述（选填）"); contact.AccessibleName=L.T("联系方式（选填）");
   // UploadPreparing is raised before the upload starts. The upload is tagged manual and carries
   // the description and contact text. With no controller the button does nothing.
-  close.Click+=delegate{Close();}; upload.Click+=async delegate{if(controller!=null){if(UploadPreparing!=null)UploadPreparing();await controller.UploadAsync("manual",description.Text,contact.Text);}};
+  close.Click+=delegate{Close();}; upload.Click+=async delegate{if(controller!=null){notice=null;if(UploadPreparing!=null)UploadPreparing();await controller.UploadAsync("manual",description.Text,contact.Text);}};
   cancel.Click+=delegate{if(controller!=null)controller.Cancel();};
   // A copy failure is logged instead of escaping the click handler. A CopyRequested listener
   // replaces the clipboard fallback.
@@ -136,9 +142,10 @@ public sealed class DiagnosticPanel : ChromeForm
   var result=controller==null?null:controller.Result;
   // Message priority: no controller, then busy with percent, then result (fixed success text or
   // the result's own message), then an idle hint.
-  string message=controller==null?"诊断服务暂不可用，可导出日志。":controller.Busy?L.F("正在上传诊断 · {0}%",controller.Progress):result!=null?(result.Success?"诊断已上传。请将报告码发到 QQ 群 100000001，并描述问题。":result.Message):"诊断包含最近日志和基本环境信息，游戏文件不会上传。";
+  bool showNotice=notice!=null&&(controller==null||!controller.Busy);
+  string message=showNotice?notice:controller==null?"诊断服务暂不可用，可导出日志。":controller.Busy?L.F("正在上传诊断 · {0}%",controller.Progress):result!=null?(result.Success?"诊断已上传。请将报告码发到 QQ 群 100000001，并描述问题。":result.Message):"诊断包含最近日志和基本环境信息，游戏文件不会上传。";
   // The error colour is used only for a failed result that was not cancelled.
-  Theme.TextAt(g,message,12,result!=null&&!result.Success&&!result.Cancelled?Theme.Error:Theme.Text,new RectangleF(46,382,666,44),false,true,false);
+  Theme.TextAt(g,message,12,showNotice?(noticeFailed?Theme.Error:Theme.Text):result!=null&&!result.Success&&!result.Cancelled?Theme.Error:Theme.Text,new RectangleF(46,382,666,44),false,true,false);
   if(controller!=null&&controller.Busy)
   {
    Theme.CardBox(g,new RectangleF(46,438,666,3),Theme.Border,1);
@@ -154,6 +161,9 @@ public sealed class DiagnosticPanel : ChromeForm
   var wait=controller!=null&&DateTime.UtcNow<controller.RetryUtc?L.F("请在 {0} 秒后重试。",(int)Math.Ceiling((controller.RetryUtc-DateTime.UtcNow).TotalSeconds)):"QQ 群 100000001 · 仅保留最近 5 次报告码";
   Theme.TextAt(g,wait,10,Theme.Muted,new RectangleF(46,523,666,24),false,true,false);
  }
+ public void NotifySaved(string path) { notice=L.T("报告已保存：")+path;noticeFailed=false;Invalidate(); }
+ public void NotifyFailure(string message) { notice=message;noticeFailed=true;Invalidate(); }
+ public void SetAutoDiagnostics(bool enabled) { AutoDiagnostics=enabled;Invalidate(); }
  protected override void Dispose(bool disposing)
  {
   // Unsubscribing from L.Changed and the controller stops either source from keeping the panel

@@ -209,34 +209,6 @@ public sealed partial class MainForm : ChromeForm {
         }
     }
 
-    private async Task ExportLogs() {
-        try {
-            // In preview mode the upload delegate runs on the calling context. Otherwise each
-            // upload is moved to the thread pool through Task.Run so the UI thread stays free.
-            Func<string, TransparentUpload, Task<string>> upload =
-                (path, artifact) => DiagnosticApi.UploadManual(path, artifact);
-            if (!preview) {
-                upload = (path, artifact) => Task.Run(
-                    () => DiagnosticApi.UploadManual(path, artifact));
-            }
-            var report = await ManualDiagnostics.UploadAsync(upload);
-            // The ordinary report's code is shown when there is one, else the rescue code. With
-            // neither and no local report path there was nothing to upload, which counts as an
-            // error.
-            if (report.Ordinary != null || report.Rescue != null) {
-                status = L.T("诊断已上传：") + Environment.NewLine +
-                    (report.Ordinary ?? report.Rescue).Code;
-                Log.Write("Manual diagnostics uploaded.");
-            }
-            else if (report.ReportPath == null) {
-                SetError(L.T("没有可上传的日志。"));
-                return;
-            }
-            else status = L.T("日志已整理：") + report.ReportPath;
-        }
-        catch (Exception x) { SetError(x.Message); }
-    }
-
     private Task Run() { return Run(false); }
 
     internal async Task Run(bool wtfMap) {

@@ -343,7 +343,7 @@ public sealed partial class MainForm : ChromeForm
   }catch(OperationCanceledException){SupportNotice="";}catch(Exception x){SupportNotice=x.Message;}
   RefreshPresentation();
  }
- internal Task ExportSupportAsync(){return ExportLogs();}
+ internal Task ExportSupportAsync(){return ExportDiagnosticsAsync();}
  private bool CanApplyLauncherUpdate()
  {
   // An update may apply only when the launcher is completely idle: no operation, inspection, game

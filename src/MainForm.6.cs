@@ -123,9 +123,9 @@ namespace SelreRa {
     /// because an open is in progress, focus is deferred through the flag.
     /// </summary>
     void OpenEnhanced() { recordsWindow.Hide(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Show(); ShowSettings(false); Activate(); recordsReturnFocusPending = true; if (playerRecords.Enabled) { playerRecords.Focus(); recordsReturnFocusPending = false; } }
-    async void UploadLogs() { await ExportLogs(); }
-    async void OpenDiagnostics() { await ExportLogs(); }
-    async void ExportDiagnostics() { await ExportLogs(); }
+    async void UploadLogs() { await ExportDiagnosticsAsync(); }
+    async void OpenDiagnostics() { await ExportDiagnosticsAsync(); }
+    async void ExportDiagnostics() { await ExportDiagnosticsAsync(); }
 
     void OnClosing(object sender, FormClosingEventArgs e) {
       // Closing is blocked while an update applies, except once the updater has reached its
