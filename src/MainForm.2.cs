@@ -187,14 +187,14 @@ namespace SelreRa
                     string received = LauncherLogging.RootDirectory;
                     Status(L.T("正在导出诊断包…"));
                     var bundle = await System.Threading.Tasks.Task.Run(() =>
-                        diagnostics.ExportAsync(LaunchForDiagnostics(null, null)));
+                        diagnostics.ExportAsync(BuildDiagnostics("export", "", "", true)));
                     received = bundle.FilePath;
                     Explorer.Reveal(received);
                     Status(L.T("诊断包已导出并已在资源管理器中定位。"));
                 }
                 catch (Exception error)
                 {
-                    using (var d = new UploadDialog(RootDirectory(), error.Message))
+                    using (var d = new UploadDialog(LauncherLogging.RootDirectory, error.Message))
                         d.ShowDialog(DialogOwner);
                     SetError(error.Message, RecoveryAction.Retry);
                 }
@@ -238,7 +238,7 @@ namespace SelreRa
                     string received = LauncherLogging.RootDirectory;
                     Status(L.T("正在导出诊断包…"));
                     var bundle = await System.Threading.Tasks.Task.Run(() =>
-                        diagnostics.ExportAsync(LaunchForDiagnostics(null, null)));
+                        diagnostics.ExportAsync(BuildDiagnostics("export", "", "", true)));
                     received = bundle.FilePath;
                     Explorer.Reveal(received);
                     Status(L.T("诊断包已导出并已在资源管理器中定位。"));

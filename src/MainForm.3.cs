@@ -108,7 +108,7 @@ namespace SelreRa
                     try
                     {
                         CaptureDiagnosticContext();
-                        DiagnosticBundle bundle = BuildDiagnostics("build", model.Description, model.Contact, model.IncludeLogs);
+                        DiagnosticBundle bundle = BuildDiagnostics("build", SupportDraft.Description, SupportDraft.Contact, true);
                         // NotifySaved runs only when a path comes back from SaveAsync.
                         string path = await DiagnosticHtmlExport.SaveAsync(bundle, diagnosticPanel);
                         if (path != null) diagnosticPanel.NotifySaved(path);
