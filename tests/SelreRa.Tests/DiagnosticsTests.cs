@@ -3,7 +3,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using SelreRa.Stubs;
 using Xunit;
 
@@ -86,6 +88,37 @@ namespace SelreRa.Tests
             now = now.AddSeconds(2);
             await controller.UploadAsync("manual", "", "");
             Assert.True(controller.Result.Success, controller.Result.Message);
+        }
+
+        [Fact]
+        public void PanelUploadsThroughTheControllerAndCopiesTheCode()
+        {
+            // Mono posts every WindowsFormsSynchronizationContext continuation to the first thread
+            // that used Windows Forms, which an earlier test may have left; here they run on the pool.
+            var previous = SynchronizationContext.Current;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                var controller = Controller();
+                using (var panel = new DiagnosticPanel(controller))
+                {
+                    string copied = null;
+                    panel.CopyRequested += code => copied = code;
+                    panel.Show();
+                    var buttons = panel.Controls.OfType<ArtButton>().ToList();
+                    buttons.Single(b => b.Text == "上传诊断").InvokeAction();
+                    for (int i = 0; i < 1000 && (controller.Busy || controller.Result == null); i++) { Application.DoEvents(); Thread.Sleep(10); }
+                    Assert.True(controller.Result.Success, controller.Result.Message);
+                    buttons.Single(b => b.Text == "复制报告码").InvokeAction();
+                    Assert.Equal(server.Accepted.Single().Code, copied);
+                }
+            }
+            finally
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = true;
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
         }
 
         [Fact]
