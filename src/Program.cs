@@ -71,7 +71,11 @@ namespace SelreRa
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
         private readonly Uri endpoint;
         private readonly int deadlineMilliseconds;
-        public HttpDiagnosticTransport() : this(new Uri(Endpoint), 120 * 1000) { }
+        /// <summary>
+        /// The SELRERA_DIAGNOSTICS_URL setting points a run at a diagnostics service on this machine
+        /// (plain http on loopback, such as the stand-in); without it the fixed endpoint is used.
+        /// </summary>
+        public HttpDiagnosticTransport() : this(new Uri(Environment.GetEnvironmentVariable("SELRERA_DIAGNOSTICS_URL") ?? Endpoint), 120 * 1000) { }
         public HttpDiagnosticTransport(Uri address, int totalMilliseconds)
         {
             // Accepts the fixed endpoint exactly; any other address must be plain http on
