@@ -108,7 +108,7 @@ namespace SelreRa
                     try
                     {
                         CaptureDiagnosticContext();
-                        DiagnosticBundle bundle = BuildDiagnostics("build", model.Description, model.Contact, model.IncludeLogs);
+                        DiagnosticBundle bundle = BuildDiagnostics("build", SupportDraft.Description, SupportDraft.Contact, true);
                         // NotifySaved runs only when a path comes back from SaveAsync.
                         string path = await DiagnosticHtmlExport.SaveAsync(bundle, diagnosticPanel);
                         if (path != null) diagnosticPanel.NotifySaved(path);
@@ -160,7 +160,7 @@ namespace SelreRa
             UpdateDiagnosticUi();
             // The context is captured here and not earlier so that it holds the failure phase and
             // status set by SetError just before.
-            try { CaptureDiagnosticContext(); await diagnostics.UploadAsync(BuildDiagnostics("launch_failure", status, "", false)); }
+            try { CaptureDiagnosticContext(); await diagnostics.UploadAsync("launch_failure", status, ""); }
             catch (Exception exception) { Log.Error("diagnostics", "launch_failure_upload_failed", "", exception); }
             finally { if (diagnosticPanel != null && !diagnosticPanel.IsDisposed) diagnosticPanel.SetAutoDiagnostics(preferences.AutoDiagnostics); UpdateDiagnosticUi(); }
         }
