@@ -49,7 +49,7 @@ namespace SelreRa {
         }
 
         async Task<MatcherReply> ReadVerifiedPartySessionAsync(int revision) {
-            await CheckIdentity();
+            RequireIdentity();
             // The client scheme is read once and the same flag is passed to every verify call made
             // from the callback.
             bool steamChina = Steam.ClientScheme(Account.ClientPath) == "steamchina";
@@ -59,12 +59,12 @@ namespace SelreRa {
                 async (ticket, token) => {
                     // The callback runs once per ticket that ExchangeSteamPartyTicket supplies,
                     // with an identity check before each verify request.
-                    await CheckIdentity();
+                    RequireIdentity();
                     return await client.VerifySteamPartyTicketAsync(
                         player, Account.PersonaName, L.Current, revision,
                         steamChina, ticket, token);
                 }, cancellation);
-            await CheckIdentity();
+            RequireIdentity();
             return reply;
         }
 
