@@ -1,0 +1,143 @@
+/*
+ * Stand-in for the commerce (store) server that NativeCommerceClient talks to, on 127.0.0.1 only.
+ * It is not a billing service: it serves the account and catalog it is given, creates orders with a
+ * WeChat and an Alipay QR code, and reports every order unpaid. Only a test's own MarkPaid call marks
+ * an order paid. Paths the client signs must carry a dota-signature header equal to the SHA3-512 of
+ * the exact body; a wrong one is refused with a message.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Org.BouncyCastle.Crypto.Digests;
+using QRCoder;
+
+namespace SelreRa.Stubs
+{
+    public sealed class CommerceServer : LoopbackServer
+    {
+        static readonly string[] Unsigned = { "/recharge", "/product", "/orders", "/voucher/redeem", "/first-purchase-gift/status", "/first-purchase-gift/orders", "/first-purchase-gift/claim" };
+        static readonly string[] Reads = { "/recharge", "/product", "/battle-pass/seasons", "/battle-pass/daily-tasks", "/first-purchase-gift/status" };
+        readonly IDictionary<string, object> account;
+        readonly IDictionary<string, object> catalog;
+        // Order id of either rail -> the purchase it belongs to.
+        readonly ConcurrentDictionary<string, Order> orders = new ConcurrentDictionary<string, Order>();
+        int next;
+
+        sealed class Order { public string SteamId, ProductId, Wechat, Alipay; public volatile bool Paid; }
+
+        public CommerceServer() : this(null, null) { }
+
+        /// <summary>account is the /info reply; catalog maps a read path ("/recharge", "/product",
+        /// "/battle-pass/seasons", "/battle-pass", …) to its reply.</summary>
+        public CommerceServer(IDictionary<string, object> account, IDictionary<string, object> catalog)
+        {
+            this.account = account ?? new Dictionary<string, object>();
+            this.catalog = catalog ?? new Dictionary<string, object>();
+        }
+
+        /// <summary>The test's own call: marks the purchase that owns this order id paid.</summary>
+        public bool MarkPaid(string orderId)
+        {
+            Order order;
+            if (!orders.TryGetValue(orderId, out order)) return false;
+            order.Paid = true;
+            return true;
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            string path = context.Request.Url.AbsolutePath;
+            if (path.StartsWith("/api/client/", StringComparison.Ordinal)) path = path.Substring("/api/client".Length);
+            if (context.Request.HttpMethod == "GET" && path == "/orders/image") { Image(context); return; }
+            if (context.Request.HttpMethod != "POST") { Refuse(context, 405, "POST only"); return; }
+            byte[] body = ReadBody(context.Request);
+            if (!Unsigned.Contains(path) && context.Request.Headers["dota-signature"] != Sha3(body)) { Refuse(context, 401, "签名校验失败"); return; }
+            var request = Json.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(body));
+            string steamId = Text(request, "steam-id");
+            if (steamId.Length == 0) { Refuse(context, 400, "缺少 steam-id"); return; }
+            if (path == "/info") { Reply(context, 200, new Dictionary<string, object> { { "data", account } }); return; }
+            if (Reads.Contains(path)) { Reply(context, 200, new Dictionary<string, object> { { "data", Catalog(path) } }); return; }
+            if (path == "/battle-pass")
+            {
+                // The reply names the season asked for; the client rejects one for another season.
+                var pass = new Dictionary<string, object>(Catalog(path)) { ["season"] = Text(request, "season") };
+                Reply(context, 200, new Dictionary<string, object> { { "data", pass } });
+                return;
+            }
+            if (path == "/orders" || path == "/first-purchase-gift/orders") { Create(context, steamId, path == "/orders" ? Text(request, "productId") : "first-purchase-gift"); return; }
+            if (path == "/orders/status")
+            {
+                Order order;
+                if (!orders.TryGetValue(Text(request, "orderId"), out order) || order.SteamId != steamId) { Refuse(context, 404, "订单不存在"); return; }
+                Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> { { "status", order.Paid ? "SUCCESS" : "PADDING" }, { "message", order.Paid ? "支付成功" : "等待支付" } } } });
+                return;
+            }
+            // Vouchers, daily coins and pass rewards: the stand-in keeps no ledger to grant them from.
+            Refuse(context, 409, "暂无可领取或兑换的内容");
+        }
+
+        void Create(HttpListenerContext context, string steamId, string productId)
+        {
+            if (productId.Length == 0) { Refuse(context, 400, "缺少 productId"); return; }
+            int n = Interlocked.Increment(ref next);
+            var order = new Order { SteamId = steamId, ProductId = productId, Wechat = "WX" + n.ToString("D8"), Alipay = "ALI" + n.ToString("D8") };
+            orders[order.Wechat] = order; orders[order.Alipay] = order;
+            Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> {
+                { "productId", productId },
+                { "priceCents", Price(productId) },
+                { "expiresAt", DateTime.UtcNow.AddMinutes(15).ToString("o") },
+                { "orders", new Dictionary<string, object> {
+                    { "wechat", new Dictionary<string, object> { { "orderId", order.Wechat }, { "qrCode", "weixin://wxpay/bizpayurl?pr=" + order.Wechat } } },
+                    { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", "https://qr.alipay.com/" + order.Alipay } } } } } } } });
+        }
+
+        // priceCents of the catalog row whose productId (or id) matches; 0 when the catalog has none.
+        decimal Price(string productId)
+        {
+            var row = catalog.Values.OfType<IDictionary<string, object>>().SelectMany(c => c.Values.OfType<object[]>()).SelectMany(rows => rows)
+                .OfType<IDictionary<string, object>>().FirstOrDefault(r => Text(r, "productId") == productId || Text(r, "id") == productId);
+            decimal cents;
+            return decimal.TryParse(Text(row, "priceCents"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cents) ? cents : 0;
+        }
+
+        void Image(HttpListenerContext context)
+        {
+            Order order;
+            string type = context.Request.QueryString["type"], id = context.Request.QueryString["orderId"] ?? "";
+            if (!orders.TryGetValue(id, out order) || (type == "wechat" ? order.Wechat : type == "alipay" ? order.Alipay : null) != id) { Refuse(context, 404, "订单不存在"); return; }
+            string code = type == "wechat" ? "weixin://wxpay/bizpayurl?pr=" + id : "https://qr.alipay.com/" + id;
+            using (var generator = new QRCodeGenerator())
+            using (var data = generator.CreateQrCode(code, QRCodeGenerator.ECCLevel.M))
+                Reply(context, 200, new PngByteQRCode(data).GetGraphic(8), "image/png");
+        }
+
+        IDictionary<string, object> Catalog(string path)
+        {
+            object value;
+            return catalog.TryGetValue(path, out value) && value is IDictionary<string, object> ? (IDictionary<string, object>)value : new Dictionary<string, object>();
+        }
+
+        static string Text(IDictionary<string, object> data, string key)
+        {
+            object value;
+            return data != null && data.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
+        }
+
+        static void Refuse(HttpListenerContext context, int status, string message)
+        {
+            Reply(context, status, new Dictionary<string, object> { { "message", message } });
+        }
+
+        static string Sha3(byte[] body)
+        {
+            var digest = new Sha3Digest(512);
+            digest.BlockUpdate(body, 0, body.Length);
+            var hash = new byte[64];
+            digest.DoFinal(hash, 0);
+            return string.Concat(hash.Select(b => b.ToString("x2")));
+        }
+    }
+}
