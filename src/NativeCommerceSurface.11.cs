@@ -22,10 +22,10 @@ async Task CreateOrder(string field,string id){
   int epoch=passViewEpoch;
   if(pass&&passOrderBook.Creating)return;
   if(pass&&(field!="productId"||!PassPurchaseReady()||!PassProductAvailable(id)))return;
-  // With season "3" and id "12", the offer key is "pass:3:12". ResumePendingOffer can claim this
+  // With season "3" and id "12", the offer key is "pass:3:12". ResumePendingOrder can claim this
   // key and end the call.
   string offer=pass?"pass:"+season+":"+id:tab+":"+id;
-  if(await ResumePendingOffer(offer))return;
+  if(await ResumePendingOrder(offer))return;
   creatingPassOrder=pass?OrderSelection(id):null;
   // A pass order expires 10 minutes from now, and never later than PassDeadline().
   if(pass){creatingPassOrder.Offer=offer;creatingPassOrder.Expires=DateTime.UtcNow.AddMinutes(10);if(PassDeadline()<creatingPassOrder.Expires)creatingPassOrder.Expires=PassDeadline();}
@@ -104,7 +104,7 @@ async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool cov
       // becomes the same retryable exception.
       BitmapSource decoded=await Task.Run(()=>{try{return DecodeGiftImage(encoded);}catch(Exception){throw new NativeCommerceException(L.T("暂时无法确认结果，请先刷新原订单再重试"),200,true);}},lifetime.Token);
       pictures.Source=decoded;
-    }else LoadPaymentImage(pictures,client.OrderImage(key,id));
+    }else LoadPassImage(pictures,client.OrderImage(key,id));
   }
   foreach(string id in owners)orderIds.Add(id);
   if(image){

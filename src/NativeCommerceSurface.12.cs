@@ -47,7 +47,7 @@ namespace SelreRa {
         /// </summary>
         async void LoadPassImage(Image target,Uri uri) { try { var image=await Task.Run(()=>LoadPassImageAsync(uri),lifetime.Token); if (!disposed) target.Source=image; } catch (OperationCanceledException) { } catch (Exception) { if (!disposed) status.Text=L.T("二维码加载失败，可重新查询当前订单。"); } }
 
-        async Task CheckPassOrders(IEnumerable<string> ids) {
+        async Task CheckOrders(IEnumerable<string> ids) {
             // Re-entry guard: a check requested while another is awaiting is dropped, not queued.
             if (checkingOrders || disposed) return;
             RestorePassOrders();
@@ -63,7 +63,7 @@ namespace SelreRa {
                 // closed starts true so the plain-order loop reports closed only when every
                 // queried order came back CLOSED.
                 bool success=false,closed=true;string message="";
-                bool pass=owned.Any(blm);
+                bool pass=owned.Any(passOrders.ContainsKey);
                 if (pass) {
                     try {
                         PassOrderResult query=await passOrderBook.Query(passOrderClient,session.Account.SessionKey,owned);
@@ -74,7 +74,7 @@ namespace SelreRa {
                         passFresh=false;status.Text=ex.Message;return;
                     }
                 }
-                else if (retailOrders.Read(session.Account.SessionKey).Any(x=>x.Pass&&owned.Contains(x.Id))) {
+                else if (retailOrders.Read(session.Account.SessionKey).Any(x=>x.Ids.Any(owned.Contains))) {
                     // Retail pass orders share the receipts store with the rest of the panel.
                     PassOrderResult query=await retailOrders.Query(passOrderClient,session.Account.SessionKey,owned,receipts,null);
                     success=query.State=="SUCCESS";closed=query.State=="CLOSED";message=query.Message;

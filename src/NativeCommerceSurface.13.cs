@@ -1,9 +1,6 @@
 /*
- * Runs the coupon redemption and related pass views inside the commerce control. The nested vh
- * class owns the coupon editor. Refresh recomputes stock, limit and button state. InputChanged and
- * the first Accept call arm a two-step confirmation, and the second Accept builds a record with a
- * fresh requestId, stores it, closes the editor and hands it to SubmitCoupon. SubmitCoupon posts
- * the request and then either shows a rejection dialog, whose acknowledgment removes the stored
+ * Runs the coupon redemption and related pass views inside the commerce control. SubmitCoupon
+ * posts the request and then either shows a rejection dialog, whose acknowledgment removes the stored
  * record, or verifies the echoed fields, marks the record settled and saves it again. Daily tasks
  * load under a generation counter that drops stale replies, and order history and pending-order
  * resumption both read RecentOrders.
@@ -23,121 +20,6 @@ namespace SelreRa
 {
     internal sealed partial class NativeCommerceSurface : UserControl, IDisposable
     {
-        private sealed partial class vh
-        {
-            /// <summary>
-            /// Accept must be called twice: the first call only sets confirmed and redraws, and the
-            /// second submits. Refresh and InputChanged reset confirmed whenever the quantity,
-            /// stock or limit changes, so a confirmation covers only the values shown when it was
-            /// given.
-            /// </summary>
-            public async Task Accept()
-            {
-                if (!valid())
-                {
-                    return;
-                }
-                if (!confirmed)
-                {
-                    confirmed = true;
-                    update();
-                    return;
-                }
-                int quantity = int.Parse(input.Text, CultureInfo.InvariantCulture);
-                Dictionary<string, object> record = new Dictionary<string, object>();
-                record.Add("steam", fza.session.Account.SteamId);
-                record.Add("season", selectedSeason);
-                record.Add("quantity", quantity);
-                // Each confirmed submit gets a new requestId. SubmitCoupon checks the reply
-                // against it, and AcknowledgeCoupon deletes the stored file only when its id
-                // matches.
-                record.Add("requestId", Guid.NewGuid().ToString("N"));
-                // If storing fails, the message is shown in reason and the exception is rethrown,
-                // so the request is never sent without a stored copy.
-                try
-                {
-                    fza.SaveCoupon(record);
-                }
-                catch (Exception error)
-                {
-                    reason.Text = error.Message;
-                    throw;
-                }
-                // The editor closes before the awaited submit, so it is gone while the request
-                // runs.
-                fza.ClosePassEditor();
-                await fza.SubmitCoupon(record);
-            }
-            public void Refresh()
-            {
-                // Setting input.Text below raises TextChanged. While updating is set, InputChanged
-                // ignores that event, which stops Refresh from re-entering itself through
-                // update().
-                if (updating)
-                {
-                    return;
-                }
-                updating = true;
-                try
-                {
-                    IDictionary<string, object> a = CommerceData.Object(fza.passData, "levelCoupon");
-                    decimal b = CommerceData.Number(a, "quantity");
-                    int c = fza.CouponLimit();
-                    // A change in stock or limit drops the confirmation. For example, if stock
-                    // falls from 5 to 3, the player must confirm again.
-                    if (b != stock || c != limit)
-                    {
-                        confirmed = false;
-                        stock = b;
-                        limit = c;
-                    }
-                    // When normalization rewrites the text, the caret keeps its old index clipped
-                    // to the new length. For example, caret 4 in text that becomes "12" ends at 2.
-                    string d = NormalizeCouponQuantity(input.Text, limit);
-                    int e;
-                    if (input.Text != d)
-                    {
-                        e = input.CaretIndex;
-                        confirmed = false;
-                        input.Text = d;
-                        input.CaretIndex = Math.Min(e, input.Text.Length);
-                    }
-                    int f;
-                    // TryParse leaves f at 0 on empty or non-numeric text, which disables minus (f
-                    // > 1), while plus still depends on f < limit.
-                    int.TryParse(input.Text, out f);
-                    minus.IsEnabled = !fza.pending && !fza.loading && f > 1;
-                    plus.IsEnabled = fza.PassPurchaseReady() && f < limit;
-                    input.IsEnabled = fza.PassPurchaseReady() && limit > 0;
-                    accept.IsEnabled = valid();
-                    accept.Content = confirmed ? L.F("确认使用{0}张", f) : L.T("使用升级券");
-                    // A server-supplied disabledReason takes precedence; otherwise the hint
-                    // depends on PassPurchaseReady.
-                    string g = CommerceData.Text(a, "disabledReason");
-                    if (g.Length == 0)
-                    {
-                        g = fza.PassPurchaseReady() ? L.F("本次最多可用{0}张", limit) : L.T("仅限有效当前期操作，请刷新期次。");
-                    }
-                    if (reason.Text != g)
-                    {
-                        reason.Text = g;
-                    }
-                }
-                finally
-                {
-                    updating = false;
-                }
-            }
-            public void InputChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
-            {
-                if (!updating)
-                {
-                    confirmed = false;
-                    update();
-                }
-            }
-        }
-
         private async Task SubmitCoupon(IDictionary<string, object> record)
         {
             // Returns silently while another submit or load runs or after disposal, and the stored

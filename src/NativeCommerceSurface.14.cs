@@ -2,7 +2,7 @@
  * Part of a store user control that shows order details, polls payment status, confirms retail
  * orders and redeems vouchers. ShowOrderDetail builds a dialog from an order's response
  * dictionary, draws a QR image for each payment channel while the order is pending and unexpired,
- * and starts a payment clock. The tick handler in StartCountdown calls CheckOrders on every third
+ * and starts a payment clock. The clock's tick handler calls CheckOrders on every third
  * tick until the deadline passes or the dialog is dismissed. The shared pending and checkingOrders
  * flags keep polling, manual queries and redemption from overlapping. passViewEpoch is captured
  * before each await so results are discarded once the view has changed.
@@ -69,7 +69,7 @@ namespace SelreRa {
                     // For gift retail orders the image is decoded from the qrCode text itself; for
                     // other orders it is loaded from the client by channel and id.
                     if (retail != null && retail.Gift) image.Source = DecodeGiftImage(qrCode);
-                    else LoadPaymentImage(image, client.OrderImage(channel, id));
+                    else LoadPassImage(image, client.OrderImage(channel, id));
                     panel.Children.Add(image);
                     pictures.Children.Add(panel);
                 }
@@ -90,47 +90,11 @@ namespace SelreRa {
             // The clock runs only for pending orders that have ids and whose expiry is still
             // ahead.
             if (order.IsPending && order.Ids.Length > 0 && DateTime.UtcNow < order.Expires)
-                StartRetailPaymentClock(pictures, order.Ids, order.Expires, false);
+                StartPaymentClock(pictures, order.Ids, order.Expires);
         }
 
         async Task RefreshAfterVoucherUse() {
             await RefreshStoreAccount();
-        }
-
-        async void ContinueFirstGift(Task<IDictionary<string, object>> read, int request) {
-            await ApplyFirstGift(read, request);
-        }
-
-        void StartCountdown(UIElement pictures, IEnumerable<string> ids, DateTime deadline) {
-            // The old handler is stopped and unhooked first, so only one countdown polls even when
-            // a new dialog replaces an old one.
-            passCountdown.Stop();
-            passCountdown.Tick -= passCountdownTick;
-            int ticks = 0;
-            passCountdownTick = async (o, e) => {
-                // The clock stops once the control is disposed or hidden, or once the dialog no
-                // longer shows a retail payment or an order detail.
-                if (disposed || !IsVisible || dialog.Visibility != Visibility.Visible ||
-                    dialog.Tag as string != "retail-payment" && dialog.Tag as string != "pass-order-detail") {
-                    StopPaymentClock(); return; }
-                UpdateRetailQuery();
-                // After the deadline the QR images are hidden, but the payment result can still be
-                // checked.
-                if (DateTime.UtcNow >= deadline) {
-                    pictures.Visibility = Visibility.Collapsed;
-                    status.Text = L.T("二维码已到期，仍可核对支付结果");
-                    StopPaymentClock(); return; }
-                // Polling happens only on ticks 3, 6, 9 and so on, and is skipped while another
-                // request or check is running.
-                if (++ticks % 3 != 0 || pending || checkingOrders) return;
-                // Cancellation is ignored, and other failures go to the status text instead of
-                // escaping the async event handler.
-                try { await CheckOrders(ids);
-                } catch (OperationCanceledException) {
-                } catch (Exception ex) { if (!disposed) status.Text = ex.Message; }
-            };
-            passCountdown.Tick += passCountdownTick;
-            passCountdown.Start();
         }
 
         async void ConfirmRetailOrder(RetailOrder order, int view) {

@@ -1,10 +1,8 @@
 /*
- * Builds the store panel's purchase, payment and coupon flows around shared state: passData, the
- * passEditor dialog slot, paymentClock, paidOrders and the disposed flag. Level-bundle and coupon
- * dialogs are opened with ShowPassEditor and refreshed through passDialogUpdate. Confirming an
- * order runs CreateOrder, which posts the order and passes the server reply to PaymentCore, which
- * dispatches on the reply's provider. Gift payments are polled by a dispatcher clock that calls
- * CheckOrders until orders resolve, the dialog changes or a deadline passes. Coupon use writes a
+ * Builds the store panel's purchase and coupon flows around shared state: passData, paymentClock
+ * and the disposed flag. Level-bundle and coupon dialogs are opened with ShowPassEditor and
+ * refreshed through passDialogUpdate. Confirming an order runs CreateOrder, which posts the order
+ * and passes the server reply to PaymentCore. Coupon use writes a
  * journal file before the request and after the reply, and deletes it only after the server
  * accepts the settle call, so an interrupted redemption resumes the next time Coupon opens.
  */
@@ -148,7 +146,7 @@ namespace SelreRa {
                 rewards.ItemsSource = shown;
                 preview.Text = shownLevels > 0 ? string.Format(CultureInfo.CurrentCulture,
                     L.T("通行证等级礼包×{0}"), shownLevels) : "";
-                cost.Text = L.T("合计 ") + RetailPrice(shownPrice);
+                cost.Text = L.T("合计 ") + OrderMoney(shownPrice);
                 empty.Visibility = shown.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 bool available = valid();
                 notice.Text = available ? "" : L.T("当前通行证等级不允许购买");
@@ -167,12 +165,12 @@ namespace SelreRa {
         private async Task ConfirmPurchase(string field, string id, string title, decimal price) {
             var content = new StackPanel();
             content.Children.Add(Text(title, 16));
-            var money = Text(RetailPrice(price), 22);
+            var money = Text(OrderMoney(price), 22);
             money.Foreground = ElectronDesktopTheme.Gold; money.FontWeight = FontWeights.SemiBold;
             content.Children.Add(money);
             var actions = new WrapPanel { Margin = new Thickness(0, 16, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
             var cancel = DismissPass("取消", false); actions.Children.Add(cancel);
-            var buy = Action("创建订单", () => CreateOrder(field, id, price), true, false);
+            var buy = Action("创建订单", () => CreateOrder(field, id), true, false);
             actions.Children.Add(buy);
             ShowPassEditor("pass-order-confirm", DesktopOverlay.Dialog(L.T("确认订单"), content, actions, 480));
             FocusCommerce(cancel);
@@ -185,7 +183,7 @@ namespace SelreRa {
         private Task ConfirmOffer(string title, decimal price, Func<Task> buy) {
             var content = new StackPanel();
             content.Children.Add(Text(title, 16));
-            var money = Text(RetailPrice(price), 22);
+            var money = Text(OrderMoney(price), 22);
             money.Foreground = ElectronDesktopTheme.Gold; money.FontWeight = FontWeights.SemiBold;
             content.Children.Add(money);
             var actions = new WrapPanel { Margin = new Thickness(0, 16, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
@@ -206,10 +204,10 @@ namespace SelreRa {
             if (id.Length == 0) return Task.FromResult(false);
             if (tab == "pass") {
                 if (!PassPurchaseReady()) return Task.FromResult(false);
-                return CreateOrder(field, id, price);
+                return CreateOrder(field, id);
             }
             if (!RetailProductAvailable(field, id)) return Task.FromResult(false);
-            return CreateOrder(field, id, price);
+            return CreateOrder(field, id);
         }
         /// <summary>
         /// If the id is the bundle's productId, only the bundle's canPurchase flag and a positive
@@ -226,64 +224,8 @@ namespace SelreRa {
                     && !CommerceData.Flag(pass, "purchased")
                     || CommerceData.Text(pass, "levelProductId") == id);
         }
-        /// <summary>
-        /// Posts a pass order and hands the reply to Payment. Ids that IsCommerceProductId rejects
-        /// get the itemId from passData's nextLevel; the server reply, not the price passed in,
-        /// decides what PaymentCore shows.
-        /// </summary>
-        private async Task CreateOrder(string field, string id, decimal expected) {
-            GiftPaymentSession(false);
-            int itemId = CommerceData.IsCommerceProductId(id) ? 0 : (int)CommerceData.Number(
-                CommerceData.Object(passData, "nextLevel"), "itemId");
-            IDictionary<string, object> body = new Dictionary<string, object>
-                { { field, id }, { "steamId", session.Account.SteamId },
-                  { "honeyQuantity", VoucherQuantity() } };
-            // An itemId of zero or less is left out of the body rather than sent as 0.
-            if (itemId > 0) body["itemId"] = itemId;
-            var payment = FormValues(await Request("POST", "/api/store/pass-orders", body));
-            await Payment(payment);
-        }
         private Task Payment(IDictionary<string, object> result, bool giftOrder = false) =>
             PaymentCore(result, giftOrder, false);
-        /// <summary>
-        /// Captures generation before any await and passes it to WeChatPayment. It stops the
-        /// payment clock and closes the open editor first, so the previous payment dialog stops
-        /// polling before a new one is shown.
-        /// </summary>
-        private async Task PaymentCore(IDictionary<string, object> result, bool giftOrder,
-            bool coveredChecked) {
-            int gen = generation;
-            StopPaymentClock();
-            ClosePassEditor();
-            try {
-                string provider = CommerceData.Text(result, "provider");
-                // Only the providers "wxpay", "alipay" and "lvch" are accepted; any other value
-                // throws and ends up in the error dialog below.
-                if (provider != "wxpay" && provider != "alipay" && provider != "lvch") throw new InvalidDataException(
-                    global::SelreRa.L.T("创建订单失败：无效的自动上号订单 ID"));
-                // A reply that is already paid and covered skips provider dispatch. With a
-                // positive honeyDiscount, the user first sees a zero-price confirmation whose
-                // button closes the editor and calls Payment with the same reply. Without one, the
-                // method re-enters with coveredChecked true, which skips this block and dispatches
-                // on provider.
-                if (!coveredChecked && CommerceData.Text(result, "status") == "paid"
-                    && CommerceData.Flag(result, "covered")) {
-                    if (CommerceData.Number(result, "honeyDiscount") > 0)
-                        await ConfirmOffer(L.T("本次使用的50%豆泥折扣券已核销，请确认。"), 0,
-                            () => { ClosePassEditor(); return Payment(result, false); });
-                    else await PaymentCore(result, giftOrder, true);
-                    return;
-                }
-                if (provider == "wxpay") await WeChatPayment(result, giftOrder, gen);
-                else if (provider == "alipay") AlipayPayment(result);
-                else if (provider == "lvch") await LionPayment(result);
-            } catch (Exception ex) {
-                // Once the panel is disposed, errors are dropped without UI. Otherwise the clock
-                // stops and the exception message is shown in a dialog.
-                if (disposed) return; StopPaymentClock();
-                ShowDialog(L.T("商品与支付"), Text(ex.Message, 16), null, L.T("完成"), true, null);
-            }
-        }
         /// <summary>
         /// A gift channel needs an orderId of 1–200 characters and a string qrCode that starts with
         /// the fixed prefix and is at most 180000 characters. 180000 base64 characters decode to at
@@ -324,137 +266,11 @@ namespace SelreRa {
         }
         /// <summary>
         /// Can be called more than once. Removing the stored handler stops the next
-        /// StartGiftPaymentClock from adding a second handler to the same clock.
+        /// StartPaymentClock from adding a second handler to the same clock.
         /// </summary>
         private void StopPaymentClock() {
             paymentClock.Stop();
             if (paymentTick != null) { paymentClock.Tick -= paymentTick; paymentTick = null; }
-        }
-        private void StartGiftPaymentClock(UIElement pictures,
-            IEnumerable<string> ids, DateTime deadline) {
-            // Each tick first checks that the panel is alive, still selected and still showing
-            // this pictures dialog, and that the deadline, compared with DateTime.UtcNow, has not
-            // passed; if any check fails it stops the clock and closes the editor. Errors from
-            // CheckOrders are dropped, so the next tick simply tries again.
-            paymentTick = async (sender, args) => {
-                if (disposed || !IsSelected || passEditor != pictures || DateTime.UtcNow >= deadline) {
-                    StopPaymentClock(); if (!disposed) ClosePassEditor(); return;
-                }
-                try { await CheckOrders(ids); } catch { }
-            };
-            paymentClock.Tick += paymentTick; paymentClock.Start();
-        }
-        /// <summary>
-        /// Downloads the image bytes and decodes them at DesktopWindow.S(256) pixels wide. OnLoad
-        /// is needed because the memory stream is disposed right after EndInit; Freeze happens
-        /// after that.
-        /// </summary>
-        private async Task<BitmapSource> ReadPaymentImage(Uri uri) {
-            using (var imageClient = new System.Net.WebClient()) {
-                byte[] bytes = await imageClient.DownloadDataTaskAsync(uri);
-                var image = new BitmapImage();
-                using (var stream = new MemoryStream(bytes)) {
-                    image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad;
-                    image.StreamSource = stream; image.DecodePixelWidth = DesktopWindow.S(256);
-                    image.EndInit();
-                }
-                image.Freeze(); return image;
-            }
-        }
-        /// <summary>
-        /// Fire-and-forget loader. A failed download or decode leaves the target's current Source
-        /// as it was.
-        /// </summary>
-        private async void LoadPaymentImage(Image target, Uri uri) {
-            try { target.Source = await ReadPaymentImage(uri); } catch { }
-        }
-        /// <summary>
-        /// Polls order status for ids that pass IsCommerceOrderId and are not already in
-        /// paidOrders. Ids are sent in batches of DesktopWindow.OrderQueryBatchSize, and each order
-        /// the server returns is dropped from remaining whatever its status.
-        /// </summary>
-        private async Task CheckOrders(IEnumerable<string> ids) {
-            var active = new HashSet<string>(ids.Where(
-                id => CommerceData.IsCommerceOrderId(id) && !paidOrders.Contains(id)));
-            if (active.Count == 0) return;
-            var remaining = new HashSet<string>(active);
-            while (remaining.Count > 0 && !disposed) {
-                List<string> batch = remaining.Take(
-                    DesktopWindow.OrderQueryBatchSize).ToList();
-                // Example: ids "a" and "b" give "orderId[]=a&orderId[]=b", followed by the escaped
-                // steamId.
-                string query = string.Join("&", batch.Select(
-                    id => "orderId[]=" + Uri.EscapeDataString(id)));
-                var summary = FormValues(await Request("GET",
-                    string.Concat("/api/store/orders?", query, "&steamId=",
-                        Uri.EscapeDataString(session.Account.SteamId))));
-                var orders = CommerceData.Rows(summary, "orders")
-                    .OfType<IDictionary<string, object>>().ToList();
-                var foundIds = new HashSet<string>(orders.Select(
-                    order => CommerceData.Text(order, "id")));
-                bool requestedResolved = false, failed = false;
-                foreach (var order in orders) {
-                    string orderId = CommerceData.Text(order, "id"), tradeState = CommerceData.Text(order, "tradeState");
-                    string error = CommerceData.Text(order, "error"), status = CommerceData.Text(order, "status");
-                    // A paid or approved order with a successful trade state that is not covered
-                    // gets a zero-price acknowledgment dialog that calls AccountGiftReceipt.
-                    // ConfirmOffer returns once the dialog is shown, so polling goes on.
-                    if (!CommerceData.Flag(order, "covered") && (status == "paid" || status == "approved")
-                            && (tradeState == "SUCCESS" || tradeState == "approved"))
-                        await ConfirmOffer(L.T("支付已完成，请确认账户入账。"), 0,
-                            () => AccountGiftReceipt(order));
-                    // "paid" and "pending" count as resolved. A "rolled_back" status, a non-empty
-                    // error, or a non-empty status with a trade state outside the listed set marks
-                    // the batch failed and resolved. "issue_failed" with NOTPAY only sets the
-                    // error text.
-                    if (status == "paid") { failed = false; requestedResolved = true; }
-                    else if (status == "pending") { failed = false; requestedResolved = true; }
-                    else if (status == "issue_failed" && tradeState == "NOTPAY")
-                        error = global::SelreRa.L.T("Steam 未确认入库，礼包已退回");
-                    else if (status == "rolled_back" || error.Length > 0 || (status != ""
-                        && tradeState != "SUCCESS" && tradeState != "REFUND"
-                        && tradeState != "NOTPAY" && tradeState != "CLOSED"
-                        && tradeState != "PAYERROR" && tradeState != "approved"))
-                        { error = global::SelreRa.L.T("金币支付未确认，请重新创建订单");
-                          failed = foundIds.Contains(orderId) || failed;
-                          requestedResolved = foundIds.Contains(orderId) || requestedResolved; }
-                    else if (status == "rejected")
-                        { error = global::SelreRa.L.T("支付已取消，礼包未入账，请重新创建订单");
-                          failed = foundIds.Contains(orderId) || failed;
-                          requestedResolved = foundIds.Contains(orderId) || requestedResolved; }
-                    // Every order the server returned leaves remaining, so later batches only ask
-                    // for ids not yet answered.
-                    remaining.Remove(orderId);
-                }
-                // Ids with tradeState SUCCESS or status approved go into paidOrders, and the
-                // filter at the top skips them on later ticks.
-                paidOrders.UnionWith(orders.Where(order =>
-                    CommerceData.Text(order, "tradeState") == "SUCCESS"
-                    || CommerceData.Text(order, "status") == "approved")
-                    .Select(order => CommerceData.Text(order, "id")));
-                // No id has been removed since polling began, meaning the server returned none of
-                // them, so the method waits for the next tick.
-                if (remaining.Count == active.Count) return;
-                if (requestedResolved && StatusStore()) return;
-            }
-            // Reached when every queried id was answered without StatusStore ending the check, or
-            // when disposal stopped the loop. The active ids are posted back through Mutate and
-            // the unconfirmed-payment dialog is shown.
-            ClosePassEditor(); await Mutate("/api/store/orders", new Dictionary<string, object> {
-                    { "orderIds", active.ToArray() }, { "method", "POST" },
-                    { "steamId", session.Account.SteamId } });
-            ShowDialog(L.T("支付未确认"), Text(L.T("请重新创建订单；如果实际已经支付，请保留订单号联系客服。"), 16),
-                null, L.T("完成"), true, null);
-        }
-        /// <summary>
-        /// Copies the fields so the caller's dictionary is not changed, and always overwrites
-        /// steamId. If the reply has an "id", that payment is cleared; a non-string id throws
-        /// InvalidCastException.
-        /// </summary>
-        private async Task Mutate(string path, IDictionary<string, object> fields) {
-            var body = new Dictionary<string,object> (fields); body["steamId"] = session.Account.SteamId;
-            var order = await Request("POST", path, body);
-            if (FormValues(order).TryGetValue("id", out object id)) ClearPayment((string)id);
         }
         /// <summary>
         /// couponJournalPath wins when set. Otherwise the path is a per-account file next to the
@@ -608,59 +424,9 @@ namespace SelreRa {
                     CultureInfo.InvariantCulture, out parsed)) return "";
             return Math.Min(parsed, limit).ToString(CultureInfo.InvariantCulture);
         }
-        /// <summary>
-        /// The journal is written before the request, so a crash or network failure leaves an
-        /// unsettled record that Coupon offers to retry. A record without a 32-character requestId
-        /// is not sent at all.
-        /// </summary>
-        private async Task SubmitCoupon(IDictionary<string, object> record) {
-            if (!record.TryGetValue("requestId", out object requestId) ||
-                    CommerceData.Text(record, "requestId").Length != 32)
-                { ClosePassEditor(); return; }
-            SaveCoupon(record); ClosePassEditor();
-            try {
-                var response = await Request("POST", "/api/store/pass-level-coupon", new Dictionary<string, object> {
-                    { "steamId", session.Account.SteamId }, { "season", record["season"] },
-                    { "requestId", (string)requestId }, { "quantity", record["quantity"] } });
-                // The server reply is kept as "order" and saved with settled true, so the later
-                // settle call can send it even after a restart.
-                record["settled"] = true; record["order"] = FormValues(response);
-                SaveCoupon(record); passData = null;
-                CouponReceipt(record);
-            } catch (Exception ex) {
-                // On failure the unsettled journal stays on disk, so the next Coupon call offers
-                // to retry this request.
-                ShowDialog(DesktopWindow.StoreTitle, Text(UseErrorMessage("", ex), 16), null, L.T("完成"), true, null);
-            }
-        }
         private void CouponReceipt(IDictionary<string, object> record) {
             ShowDialog(L.T("升级券请求已确认"), Text(CommerceData.Text(record, "season") + " · " + L.T("使用") + " " + CommerceData.Number(record, "quantity") + " " + L.T("张升级券"), 18),
                 () => AcknowledgeCoupon(record), "确认", true, null);
-        }
-        /// <summary>
-        /// Sends the stored order to the settle endpoint and deletes the journal only after that
-        /// succeeds. If the request fails, the settled record remains and the receipt appears again
-        /// next time.
-        /// </summary>
-        private async Task AcknowledgeCoupon(IDictionary<string, object> record) {
-            try {
-                await Request("POST", "/api/store/pass-level-coupon/settle", new Dictionary<string, object> {
-                    { "steamId", session.Account.SteamId }, { "order", record["order"] } });
-                string path = CouponPath;
-                try {
-                    // File.Delete does not throw for a missing file. Any exception it does throw
-                    // stops here, before passData is cleared or the store reloads.
-                    File.Delete(path);
-                } catch (Exception) {
-                    ShowDialog(L.T("升级券请求记录无效。"), null, null, L.T("完成"), true, null);
-                    return;
-                }
-                passData = null;
-                StorefrontChanged?.Invoke();
-                if (!disposed) LoadStore();
-            } catch (Exception ex) {
-                ShowDialog(DesktopWindow.StoreTitle, Text(UseErrorMessage("", ex), 16), null, L.T("完成"), true, null);
-            }
         }
         /// <summary>
         /// Runs only once because of the disposed flag. The generation counters are bumped, clocks

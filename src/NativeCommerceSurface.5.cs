@@ -200,7 +200,7 @@ namespace SelreRa {
                 storeVoucherText = Text("", 18);
                 voucherInput = new TextBox { FontSize = 17, MaxLength = 128, MinWidth = 190, MinHeight = 32, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(28, 0, 8, 0), VerticalContentAlignment = System.Windows.VerticalAlignment.Center, Background = ElectronDesktopTheme.Room, Foreground = ElectronDesktopTheme.Ink, BorderBrush = ElectronDesktopTheme.Line, Style = ElectronDesktopTheme.Style("Input") };
                 voucherInput.TextChanged += StoreVoucherChanged;
-                storeRedeemButton = StoreAction("兑换", RedeemStoreVoucher, false);
+                storeRedeemButton = StoreAction("兑换", RedeemVoucher, false);
                 storeRedeemButton.Tag = "store-redeem";
                 storeRetryButton = StoreAction("刷新", () => RefreshStoreAccount(), false);
                 storeRetryButton.Margin = new Thickness(16, 0, 0, 0);
@@ -280,39 +280,6 @@ namespace SelreRa {
             if (amount <= 0 || session.Cancellation.IsCancellationRequested) return;
             grantQueue.Enqueue(new[] { new Grant { Name = L.T("贝币"), Quantity = amount, Art = "gold" } });
             if (receipts.Changed != null) receipts.Changed();
-        }
-
-        /// <summary>
-        /// Handles a first-gift claim started elsewhere. `request` must still equal `generation`,
-        /// otherwise the result belongs to an older view. The account is refreshed before rewards
-        /// are queued so the shown balances match them.
-        /// </summary>
-        private async void CompleteFirstGift(Task<IDictionary<string, object>> read, int request) {
-            try {
-                IDictionary<string, object> result = await read;
-                if (disposed || request != generation || session.Cancellation.IsCancellationRequested || !IsVisible) return;
-                storeAccountError = "";
-                await RefreshStoreAccount();
-                if (disposed || request != generation || session.Cancellation.IsCancellationRequested) return;
-                QueueStoreRewards(result);
-                // The plain success status is used only when the response produced no reward
-                // notice.
-                if (grantQueue.Count == 0) session.Status(L.TF("领取成功"));
-            } catch (Exception error) {
-                if (disposed || request != generation || session.Cancellation.IsCancellationRequested) return;
-                // Maps code substrings found in the error message to status texts. The chain is
-                // checked in order and the first match wins; unmatched errors fall back to the
-                // generic failure text.
-                string message = error.Message.Contains("20015") ? L.TF("代金券不足")
-                    : error.Message.Contains("20002") || error.Message.Contains("20004") ? L.TF("登录已情况")
-                    : error.Message.Contains("20005") ? L.TF("服务器拥堵")
-                    : error.Message.Contains("30024") || error.Message.Contains("30025") ? L.TF("商品已领取")
-                    : error.Message.Contains("30027") ? L.TF("当前尚未简历角色")
-                    : error.Message.Contains("30028") ? L.TF("金币数量不足")
-                    : error.Message.Contains("30020") || error.Message.Contains("30021") ? L.TF("商品已下架")
-                    : L.TF("领取失败");
-                session.Status(message);
-            }
         }
 
         /// <summary>
@@ -425,7 +392,7 @@ namespace SelreRa {
             ShowPassEditor("retail-payment", DesktopOverlay.Dialog(L.T("扫码完成支付"), paymentBody, footer, gift ? 600 : 900));
             passDialogUpdate = null;
             UpdateRetailQuery();
-            StartRetailPaymentClock(pictures, ids, deadline, gift);
+            StartPaymentClock(pictures, ids, deadline);
             FocusCommerce(close);
         }
 
@@ -435,50 +402,6 @@ namespace SelreRa {
                 // running, or after disposal.
                 retailQuery.IsEnabled = !pending && !checkingOrders && !disposed;
             }
-        }
-
-        private void StartRetailPaymentClock(UIElement pictures, IEnumerable<string> ids, DateTime deadline, bool gift) {
-            // Any earlier tick handler is stopped first so only one payment poll runs.
-            StopPaymentClock();
-            int ticks = 0;
-            paymentTick = (sender, args) => {
-                if (disposed || session.Cancellation.IsCancellationRequested
-                    || passOverlay == null || !passOverlay.IsVisible) {
-                    StopPaymentClock();
-                    return;
-                }
-                ticks++;
-                // Remaining whole seconds until the deadline, clamped to be at least zero and at
-                // most int.MaxValue.
-                int remaining = (int)Math.Min(int.MaxValue, Math.Max(0, Math.Ceiling((deadline - DateTime.UtcNow).TotalSeconds)));
-                // Computes a delay in milliseconds from time spent in a 600-second window, a
-                // per-phase offset and the tick count. Example: remaining 600 and tick 1 gives
-                // slots 1,020,000 and elapsed 400, so the delay is 0. With remaining 0, elapsed
-                // 600,000 is already past slots 420,000, so the delay becomes int.MaxValue and the
-                // task does not fire in practice.
-                Func<int, int> spread = phase => {
-                    long slots = Math.Max(1, (long)remaining * 1000 + 420000);
-                    long elapsed = Math.Max(0, (long)(600 - remaining) * 1000 + phase * 120000 + ticks * 400);
-                    return elapsed >= slots ? int.MaxValue : (int)(elapsed / (slots - elapsed));
-                };
-                // Continuations run on the UI context so CheckOrders and the picture changes touch
-                // WPF objects on their own thread.
-                Task.Delay(spread(0)).ContinueWith(task => {
-                    if (!task.IsCanceled && !task.IsFaulted) CheckOrders(ids);
-                }, TaskScheduler.FromCurrentSynchronizationContext());
-                Task.Delay(spread(1)).ContinueWith(task => {
-                    if (task.IsCanceled || task.IsFaulted || disposed || session.Cancellation.IsCancellationRequested
-                        || !pictures.IsVisible || passOverlay == null || !passOverlay.IsVisible) return;
-                    // Clears the cached image under the pictures' tag, then hides and shows the
-                    // element again so it is drawn fresh.
-                    ImageProvider.Invalidate((string)((FrameworkElement)pictures).Tag);
-                    RenderOptions.SetBitmapScalingMode(pictures, BitmapScalingMode.NearestNeighbor);
-                    pictures.Visibility = Visibility.Hidden;
-                    pictures.Visibility = Visibility.Visible;
-                }, TaskScheduler.FromCurrentSynchronizationContext());
-            };
-            paymentClock.Tick += paymentTick;
-            paymentClock.Start();
         }
 
         /// <summary>
@@ -524,94 +447,6 @@ namespace SelreRa {
         }
 
         /// <summary>
-        /// Bumping the view epoch first makes any older overlay work stale. Results are then
-        /// applied only if this same view and overlay are still shown.
-        /// </summary>
-        private async void ConfirmRetailCoverage(RetailOrder order, int view) {
-            passViewEpoch++;
-            PassView(L.T("订单校验中"));
-            try {
-                CommerceClient.Path path = new CommerceClient.Path(CommerceClient.Base, "/trade/wx/pay/retail/confirm");
-                IDictionary<string, object> result = await client.Post(path,
-                    new Dictionary<string, object> { { "tok", session.Account.AccessToken }, { "accid", session.Account.Account }, { "goods", new[] { order.Goods } } },
-                    session.Cancellation.Token, token => session.IsCurrentSession(token), "retail-confirm", session.Update);
-                if (disposed || view != passViewEpoch || passOverlay == null || !passOverlay.IsVisible) return;
-                // A missing result, or one that ExactCancellation rejects for this order id and
-                // account, ends with an order-review status and no payment dialog.
-                if (result == null || !FixedLobbySession.ExactCancellation(result, OrderId(order), session.Account.Account)) {
-                    session.Status(L.TF("订单审核"));
-                    return;
-                }
-                // The payment deadline is ten minutes from now, which is the 600-second window
-                // used by the polling clock.
-                ShowRetailPayment(result, RetailPictures(result), new List<string> { OrderId(order) }, false, DateTime.UtcNow.AddMinutes(10));
-            } catch (Exception error) {
-                if (disposed || view != passViewEpoch || passOverlay == null) return;
-                UpdateDialog("payment-issue", CommerceMessage(error, L.TF("订单未创建")), true, null);
-                // The same issue update is kept in `passDialogUpdate`, so it can be applied again
-                // after the first call.
-                passDialogUpdate = () => UpdateDialog("payment-issue", CommerceMessage(error, L.TF("订单未创建")), true, null);
-                session.Status(error is TokenDesync || (error is CommerceRejection && ((CommerceRejection)error).Code == "20004") ? L.TF("登录已情况") : L.TF("订单未创建"));
-            }
-        }
-
-        /// <summary>
-        /// `pending` stops a second redemption from starting while one is running. The captured
-        /// session token makes every later step stop if the session changes during an await.
-        /// </summary>
-        private async Task RedeemStoreVoucher() {
-            if (pending) return;
-            pending = true;
-            UpdateAccountControls();
-            passViewEpoch++;
-            string token = session.Account.SessionToken;
-            string code = voucherInput.Text.Trim();
-            try {
-                if (!storeAccountReady) await RefreshStoreAccount();
-                if (disposed || session.Account.SessionToken != token) return;
-                decimal available = RetailCents(Alias(CommerceData.Object(account, "player"),
-                    "voucherRmbCents", "rmbCents"));
-                // Nothing is sent for an empty code, an unverified account, an unknown voucher
-                // balance or a cancelled session.
-                if (code.Length == 0 || !storeAccountReady || available < 0 || session.Cancellation.IsCancellationRequested) return;
-                IDictionary<string, object> response = await client.Post(CommerceClient.Voucher,
-                    new Dictionary<string, object> { { "tok", session.Account.AccessToken }, { "accid", session.Account.Account }, { "goods", new object[] { new Dictionary<string, object> { { "exchangeCode", code } } } } },
-                    session.Cancellation.Token, value => session.IsCurrentSession(value), "store-voucher", session.Update);
-                if (disposed || session.Account.SessionToken != token) return;
-                if (session.Cancellation.IsCancellationRequested) return;
-                // The input is cleared only after the server accepted the code. The account is
-                // refreshed before rewards are queued so balances match them.
-                voucherInput.Text = "";
-                storeAccountError = "";
-                await RefreshStoreAccount();
-                if (disposed || session.Account.SessionToken != token) return;
-                QueueStoreRewards(response);
-                if (grantQueue.Count == 0) {
-                    session.Status(L.TF("领取成功"));
-                }
-            } catch (Exception error) {
-                if (disposed || session.Account.SessionToken != token || session.Cancellation.IsCancellationRequested) return;
-                // Code substrings in the message select the status text. The first match in this
-                // order wins.
-                session.Status(error.Message.Contains("20015") ? L.TF("代金券不足")
-                    : error.Message.Contains("20002") || error.Message.Contains("20004") ? L.TF("登录已情况")
-                    : error.Message.Contains("20005") ? L.TF("服务器拥堵")
-                    : error.Message.Contains("30024") || error.Message.Contains("30025") ? L.TF("商品已领取")
-                    : error.Message.Contains("30021") || error.Message.Contains("30026") ? L.TF("兑换码无效")
-                    : error.Message.Contains("30027") ? L.TF("当前尚未简历角色")
-                    : error.Message.Contains("30020") || error.Message.Contains("30021") ? L.TF("商品已下架")
-                    : L.TF("领取失败"));
-            } finally {
-                // `pending` is reset only for the same session. A session switch leaves the reset
-                // to whatever reset the control.
-                if (!disposed && session.Account.SessionToken == token) {
-                    pending = false;
-                    UpdateAccountControls();
-                }
-            }
-        }
-
-        /// <summary>
         /// Callers in the same generation share one in-flight refresh. A new generation, or a
         /// refresh that has finished, starts a new request.
         /// </summary>
@@ -628,35 +463,32 @@ namespace SelreRa {
         }
 
         private async Task<bool> RefreshStoreAccountCore(int request, int view) {
-            string token = session.Account.SessionToken;
+            string token = session.Account.SessionKey;
             try {
-                IDictionary<string, object> player = await client.Account(session.Account, session.Cancellation.Token,
-                    value => session.IsCurrentSession(token) && request == generation);
+                IDictionary<string, object> player = await client.Post("/info");
                 // Results for an older generation, another session token, a cancelled session or a
                 // disposed control are discarded and return false.
-                if (disposed || request != generation || session.Account.SessionToken != token || session.Cancellation.IsCancellationRequested) return false;
+                if (disposed || request != generation || session.Account.SessionKey != token || session.Cancellation.IsCancellationRequested) return false;
                 // Replacing `account` with a new object also makes MonthlyMembers parse the vip
                 // rows again.
                 account = player;
-                storeAccountReady = session.Account.Verified;
+                storeAccountReady = session.Account.Active;
                 storeAccountError = storeAccountReady ? "" : L.T("账号状态正在确认");
-                session.UpdateCommerce(null, new CommerceFacts(account, offers ?? FixedLobbySession.CommerceStartupFacts.Offers),
-                    session.Cancellation.Token, value => session.IsCurrentSession(token) && request == generation);
                 // The surface is redrawn unless it is still on the pass tab with the same view and
                 // a visible overlay, so an open pass dialog is not rebuilt under the user.
-                if (request != generation || tab != "pass" || view != passViewEpoch || passOverlay == null || !passOverlay.IsVisible) Redraw();
+                if (request != generation || tab != "pass" || view != passViewEpoch || !dialog.IsVisible) { DrawAccount(); Draw(); }
                 return true;
             } catch (Exception error) {
-                if (disposed || request != generation || session.Account.SessionToken != token || session.Cancellation.IsCancellationRequested) return false;
+                if (disposed || request != generation || session.Account.SessionKey != token || session.Cancellation.IsCancellationRequested) return false;
                 // The error text depends on code substrings in the message. Otherwise it depends
                 // on whether a cached account exists.
-                string message = error.Message.Contains("20004") ? L.T("登录已情况") : error.Message.Contains("20001") ? L.T("服务器繁忙") : cachedAccount != null ? L.T("凭证继续获取中") : L.T("商店继续获取中");
+                string message = error.Message.Contains("20004") ? L.T("登录已情况") : error.Message.Contains("20001") ? L.T("服务器繁忙") : account != null ? L.T("凭证继续获取中") : L.T("商店继续获取中");
                 // Without a cached account, the private shell message replaces the store in every
                 // case. With one, the error is stored and shown only when this is still the
                 // current pass view; otherwise the method returns false without touching the view.
-                if (tab != "pass" || view != passViewEpoch) { if (cachedAccount == null) PrivateShell(message); return false; }
-                else if (cachedAccount == null) PrivateShell(message);
-                else { storeAccountError = message; Redraw(); }
+                if (tab != "pass" || view != passViewEpoch) { if (account == null) body.Content = Text(message, 16); return false; }
+                else if (account == null) body.Content = Text(message, 16);
+                else { storeAccountError = message; DrawAccount(); Draw(); }
                 return false;
             }
         }

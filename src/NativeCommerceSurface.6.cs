@@ -25,10 +25,6 @@ using System.Windows.Threading;
 namespace SelreRa {
   sealed partial class NativeCommerceSurface : UserControl, IDisposable {
     /// <summary>
-    /// Shared by every instance of the panel, because it is static.
-    /// </summary>
-    static readonly Dictionary<string, BitmapSource> artwork = new Dictionary<string, BitmapSource>();
-    /// <summary>
     /// Yields null when the value is missing, a bool, unparsable as an invariant-culture float, or
     /// negative. For example "12.5" gives 12.5, while "-3" or true gives null.
     /// </summary>
@@ -319,84 +315,6 @@ namespace SelreRa {
       }
       public bool Creating { get { return creating; } }
       public bool Checking { get { return checks.Count>0; } }
-      // Explicit query/wait actions get their own bound request instead of
-      // rendering a cached PADDING snapshot for up to a day.  Each unique
-      // order performs at most one query and clears itself on completion.
-      public Task<PassOrderResult> Query(NativeCommerceClient client,
-          string owner,IEnumerable<string> ids) {
-        var requested=new HashSet<string>(ids,StringComparer.Ordinal);
-        // Picks the first pending order of this owner whose ids include every requested id. An
-        // empty id set therefore matches the owner's first pending order.
-        var order=Read(owner).FirstOrDefault(
-          candidate=>requested.All(id=>candidate.Ids.Contains(id)));
-        if (order==null || requested.Any(id=>!order.Ids.Contains(id)))
-          throw new InvalidOperationException("Unknown payment order");
-        Task<PassOrderResult> existing;
-        if (checks.TryGetValue(order,out existing)) return existing;
-        var completion=new TaskCompletionSource<PassOrderResult>();
-        // The entry goes into checks before the query starts, so the removal in CompleteQuery's
-        // finally always finds it, even if the query finishes synchronously.
-        checks.Add(order,completion.Task);CompleteQuery(client,order,completion);
-        return completion.Task;
-      }
-      async void CompleteQuery(NativeCommerceClient client,OwnedPassOrder order,
-          TaskCompletionSource<PassOrderResult> completion) {
-        // Every exception is caught here because an async void method cannot report failures to a
-        // caller. Cancellation becomes a cancelled task, and any other error faults the task.
-        try {
-          completion.SetResult(await Query(client,order,true));
-        } catch (Exception error) {
-          if (!NativeCommerceClient.IsCancelled(error)) completion.SetException(error);
-          else completion.SetCanceled();
-        } finally {
-          checks.Remove(order);
-        }
-      }
-      // A passive page render may never create one from an ambiguous 429/503.
-      // Only an explicit create action may call this path.
-      public async Task<PassOrderResult> Create(NativeCommerceClient client,
-          string owner,object product,PassOrderView selection) {
-        // A second create while one is in progress returns a waiting result instead of posting
-        // again.
-        if (creating) return Waiting(L.T("正在确认订单结果"));
-        creating=true;
-        IDictionary<string,object> response=null;
-        try {
-          response=await client.PostAsync("/api/payment/order/create",product);
-          Record(owner,response,selection);
-          // Locates the pending order just recorded by its exact id sequence. Record skips an
-          // identical pending order, so this can also find an earlier one with the same ids.
-          var order=Recent(owner).First(
-            candidate=>candidate.IsPending && candidate.Ids.SequenceEqual(
-              PaymentOrderIds(response)));
-          return await Query(client,order,false);
-        } catch (NativeCommerceException error) {
-          var code=error.Message ?? "";
-          // Known server codes map to fixed statuses instead of a waiting message.
-          if (code=="PASS_UPGRADE_ORDER_APPROVAL") return Status("APPROVAL");
-          if (code=="PASS_LEVEL_OVER_LIMIT" || code=="INVALID_LEVEL_OPTION")
-            return Status("LIMIT");
-          if (code=="PASS_PURCHASE_ALREADY_APPROVED") return Status("COMPLETED");
-          // A response lost on the client cannot prove that the cluster stopped
-          // before HTTP handling.  Replaying the same level quantity is the
-          // idempotent recovery path and either returns its order or full pay.
-          if (error.IsAmbiguousCommit && response==null &&
-              NativeCommerceClient.HasIdentifier(
-                CommerceData.Text(product,"pass_level_option_id"))) {
-            // creating must be cleared before the recursive call, or the call would hit the guard
-            // above and only return a waiting result. The retry happens only when no response was
-            // received and the product carries a level option identifier.
-            await client.MaintenanceDelay();
-            creating=false;
-            return await Create(client,owner,product,selection);
-          }
-          // An ambiguous failure without a visible QR shows the generic refresh message; other
-          // failures pass the code through as the message.
-          var message=error.IsAmbiguousCommit && !HasPaymentQr(response)
-            ? L.T("暂时无法确认结果，请先刷新原订单再重试") : code;
-          return Waiting(message);
-        } finally { creating=false; }
-      }
       // The server owns the request identity.  Keep only a bounded monitor;
       // do not expose deletion or try to override its automatic 24h timeout.
       public void Record(string owner,IDictionary<string,object> response,PassOrderView selection) {

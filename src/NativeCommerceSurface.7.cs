@@ -32,7 +32,7 @@ namespace SelreRa {
                     Record(owner, response, selection);
                     var result = new PassOrderResult { Response = response, State = "PADDING" };
                     var channels = PaymentChannels(response);
-                    if (new[] { "wechat", "alipay" }.Any(channels.Contains)) return result;
+                    if (new[] { "wechat", "alipay" }.Any(channels.ContainsKey)) return result;
                     // Polls the last order Read lists for the owner, in at most 10 rounds that all
                     // fit inside 10000 ms.
                     var order = Read(owner).Last();
@@ -206,7 +206,7 @@ namespace SelreRa {
                 if (checks.TryGetValue(order, out existing)) return existing;
                 var completion = new TaskCompletionSource<PassOrderResult>();
                 checks.Add(order, completion.Task);
-                Complete(client, order, receipts, completion, covered, known);
+                CheckAsync(client, order, receipts, completion, covered, known);
                 return completion.Task;
             }
             private static PassOrderResult Status(IDictionary<string, object> response) {

@@ -118,7 +118,7 @@ status.Visibility=target=="pass"?Visibility.Collapsed:Visibility.Visible;
 // Other tabs show the non-empty account and catalog errors, one per line, and nothing when both
 // succeeded.
 status.Text=target=="pass"?L.T("点击高亮奖励单领；全部一键领取可领取所有已开放档位的奖励。"):String.Join("\n",new[]{storeAccountError,storeCatalogError}.Where(value=>!String.IsNullOrEmpty(value)));
-if(target=="shop")CompleteFirstGift(ReadFirstGift(),request);
+if(target=="shop")LoadFirstGift(ReadFirstGift(),request);
 return !disposed&&request==generation;
 }
 catch(Exception error)
@@ -185,7 +185,7 @@ async Task BuyFirstGift(decimal expectedPrice)
 {
 // Blocks overlapping purchases and purchases made from stale or hidden gift data.
 if(pending||retailOrders.Creating||disposed||!IsVisible||tab!="shop"||!firstGiftFresh)return;
-if(await ResumePendingOffer("shop:firstGift"))return;
+if(await ResumePendingOrder("shop:firstGift"))return;
 // If the pass view epoch changes while the order is being created, payment is skipped, but the
 // order is still recorded.
 int epoch=passViewEpoch;

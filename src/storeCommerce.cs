@@ -47,6 +47,10 @@ namespace SelreRa {
         /// places.
         /// </summary>
         public static string Money(decimal cents) { var value = cents / 100; return "¥" + value.ToString(value % 1 == 0 ? "0" : "0.00", CultureInfo.InvariantCulture); }
+        /// <summary>
+        /// Hex of that many cryptographically random bytes, two lowercase digits per byte.
+        /// </summary>
+        public static string HexRandom(int bytes) { var data = new byte[bytes]; using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) random.GetBytes(data); return string.Concat(data.Select(b => b.ToString("x2", CultureInfo.InvariantCulture))); }
     }
 
     public static class CommerceHash {
