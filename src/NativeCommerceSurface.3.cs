@@ -362,11 +362,11 @@ namespace SelreRa {
             var reason = DesktopOverlay.Body(""); reason.Margin = new Thickness(0, 16, 0, 0); content.Children.Add(reason);
             Func<bool> valid = () => DesktopWindow.TextValue(input.Text, 1, limit, 0) > 0 && confirmed;
             var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
-            // Each click builds a new record with a fresh requestId and settled set to false;
-            // SubmitCoupon writes it to the journal before sending.
-            var accept = Action("使用升级券", () => SubmitCoupon(new Dictionary<string, object>{ { "steam", session.Account.SteamId },
+            // Each click builds a new record with a fresh requestId and settled set to false, and
+            // writes it to the journal before SubmitCoupon sends it.
+            var accept = Action("使用升级券", () => { var record = new Dictionary<string, object>{ { "steam", session.Account.SteamId },
                 { "season", selectedSeason }, { "requestId", CommerceData.HexRandom(16) },
-                { "quantity", DesktopWindow.TextValue(input.Text, 1, limit, 0) }, { "settled", false } }), true, false);
+                { "quantity", DesktopWindow.TextValue(input.Text, 1, limit, 0) }, { "settled", false } }; SaveCoupon(record); ClosePassEditor(); return SubmitCoupon(record); }, true, false);
             accept.Tag = "coupon-confirm";
             buttons.Children.Add(Action("取消", () => { ClosePassEditor(); return Task.FromResult(false); }, false, false));
             buttons.Children.Add(accept);
