@@ -152,11 +152,31 @@ namespace SelreRa
             membershipClock.Start();
         }
 
+        /// <summary>Raised when the store's dialog or its receipt shows or hides.</summary>
+        internal event EventHandler DialogVisibilityChanged;
+
+        internal bool DialogVisible { get { return dialog.IsVisible || receiptDialog.IsVisible; } }
+
+        internal bool IsDisposed { get { return disposed; } }
+
+        /// <summary>An order, an order check or a command is still running.</summary>
+        internal bool HasCommerceWork { get { return !disposed && (pending || checkingOrders || passOrderBook.Creating || passOrderBook.Checking || retailOrders.Creating || retailOrders.Checking); } }
+
+        /// <summary>Receipts then show on the host's layer, also while the store itself is hidden.</summary>
+        internal void AttachReceiptLayer(Panel layer)
+        {
+            receiptDialog.Visibility = Visibility.Collapsed;
+            layer.Children.Add(receiptDialog);
+            receiptExternal = true;
+        }
+
         void InitializeReceipts()
         {
             grantQueue = receipts.Queue;
             receiptListener = delegate { if (!disposed) Dispatcher.BeginInvoke(new Action(ReceiptChanged)); };
             receipts.Changed += receiptListener;
+            dialog.IsVisibleChanged += delegate { if (DialogVisibilityChanged != null) DialogVisibilityChanged(this, EventArgs.Empty); };
+            receiptDialog.IsVisibleChanged += delegate { if (DialogVisibilityChanged != null) DialogVisibilityChanged(this, EventArgs.Empty); };
         }
 
         void ReleaseReceipts()
@@ -171,15 +191,25 @@ namespace SelreRa
 
         void ShowGrantEditor(FrameworkElement content, Button confirm)
         {
-            ShowPassEditor("pass-receipt", content);
             receiptConfirm = confirm;
+            if (!receiptExternal) ShowPassEditor("pass-receipt", content);
+            else
+            {
+                // The host's layer takes clicks only while a receipt shows on it.
+                receiptDialog.Child = CommerceDialogViewport(content);
+                receiptDialog.Visibility = Visibility.Visible;
+                ((UIElement)receiptDialog.Parent).IsHitTestVisible = true;
+            }
             FocusCommerce(confirm);
         }
 
         void CloseGrantEditor()
         {
             receiptConfirm = null;
-            if ((string)dialog.Tag == "pass-receipt") ClosePassOverlay();
+            if (!receiptExternal) { if ((string)dialog.Tag == "pass-receipt") ClosePassOverlay(); return; }
+            receiptDialog.Visibility = Visibility.Collapsed;
+            receiptDialog.Child = null;
+            ((UIElement)receiptDialog.Parent).IsHitTestVisible = false;
         }
 
         void IdlePassTasks()
