@@ -67,7 +67,8 @@ namespace SelreRa.Stubs
                 Reply(context, 200, new Dictionary<string, object> { { "data", pass } });
                 return;
             }
-            if (path == "/orders" || path == "/first-purchase-gift/orders") { Create(context, steamId, path == "/orders" ? Text(request, "productId") : "first-purchase-gift"); return; }
+            if (path == "/orders") { Create(context, steamId, Text(request, "productId") + Text(request, "rechargeId"), false); return; }
+            if (path == "/first-purchase-gift/orders") { Create(context, steamId, "first-purchase-gift", true); return; }
             if (path == "/orders/status")
             {
                 Order order;
@@ -79,7 +80,8 @@ namespace SelreRa.Stubs
             Refuse(context, 409, "暂无可领取或兑换的内容");
         }
 
-        void Create(HttpListenerContext context, string steamId, string productId)
+        // A gift order carries its QR codes as base64 PNG images; other orders carry the payment links.
+        void Create(HttpListenerContext context, string steamId, string productId, bool gift)
         {
             if (productId.Length == 0) { Refuse(context, 400, "缺少 productId"); return; }
             int n = Interlocked.Increment(ref next);
@@ -87,20 +89,38 @@ namespace SelreRa.Stubs
             orders[order.Wechat] = order; orders[order.Alipay] = order;
             Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> {
                 { "productId", productId },
-                { "priceCents", Price(productId) },
+                { "priceCents", gift ? Cents(Catalog("/first-purchase-gift/status"), "priceCents") : Price(productId) },
                 { "expiresAt", DateTime.UtcNow.AddMinutes(15).ToString("o") },
                 { "orders", new Dictionary<string, object> {
-                    { "wechat", new Dictionary<string, object> { { "orderId", order.Wechat }, { "qrCode", "weixin://wxpay/bizpayurl?pr=" + order.Wechat } } },
-                    { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", "https://qr.alipay.com/" + order.Alipay } } } } } } } });
+                    { "wechat", new Dictionary<string, object> { { "orderId", order.Wechat }, { "qrCode", Code("wechat", order.Wechat, gift) } } },
+                    { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", Code("alipay", order.Alipay, gift) } } } } } } } });
         }
 
-        // priceCents of the catalog row whose productId (or id) matches; 0 when the catalog has none.
+        // The price of the catalog row whose id matches, in cents; 0 when the catalog has none.
         decimal Price(string productId)
         {
             var row = catalog.Values.OfType<IDictionary<string, object>>().SelectMany(c => c.Values.OfType<object[]>()).SelectMany(rows => rows)
-                .OfType<IDictionary<string, object>>().FirstOrDefault(r => Text(r, "productId") == productId || Text(r, "id") == productId);
+                .OfType<IDictionary<string, object>>().FirstOrDefault(r => Text(r, "id") == productId);
+            return Cents(row, "price");
+        }
+
+        static decimal Cents(IDictionary<string, object> row, string key)
+        {
             decimal cents;
-            return decimal.TryParse(Text(row, "priceCents"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cents) ? cents : 0;
+            return decimal.TryParse(Text(row, key), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cents) ? cents : 0;
+        }
+
+        static string Code(string type, string id, bool gift)
+        {
+            string link = type == "wechat" ? "weixin://wxpay/bizpayurl?pr=" + id : "https://qr.alipay.com/" + id;
+            return gift ? Convert.ToBase64String(Png(link)) : link;
+        }
+
+        static byte[] Png(string text)
+        {
+            using (var generator = new QRCodeGenerator())
+            using (var data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M))
+                return new PngByteQRCode(data).GetGraphic(8);
         }
 
         void Image(HttpListenerContext context)
@@ -108,10 +128,7 @@ namespace SelreRa.Stubs
             Order order;
             string type = context.Request.QueryString["type"], id = context.Request.QueryString["orderId"] ?? "";
             if (!orders.TryGetValue(id, out order) || (type == "wechat" ? order.Wechat : type == "alipay" ? order.Alipay : null) != id) { Refuse(context, 404, "订单不存在"); return; }
-            string code = type == "wechat" ? "weixin://wxpay/bizpayurl?pr=" + id : "https://qr.alipay.com/" + id;
-            using (var generator = new QRCodeGenerator())
-            using (var data = generator.CreateQrCode(code, QRCodeGenerator.ECCLevel.M))
-                Reply(context, 200, new PngByteQRCode(data).GetGraphic(8), "image/png");
+            Reply(context, 200, Png(Code(type, id, false)), "image/png");
         }
 
         IDictionary<string, object> Catalog(string path)

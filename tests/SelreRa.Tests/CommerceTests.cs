@@ -15,7 +15,7 @@ namespace SelreRa.Tests
         static readonly LauncherSteamAccount Player = new LauncherSteamAccount { State = "ready", AccountId = 42, SteamId = LauncherSteamAccount.SteamIdFromAccount(42), SessionKey = "session-42" };
         readonly CommerceServer server = new CommerceServer(
             new Dictionary<string, object> { { "player", new Dictionary<string, object> { { "gold", 120 } } } },
-            new Dictionary<string, object> { { "/recharge", new Dictionary<string, object> { { "items", new object[] { new Dictionary<string, object> { { "productId", "shell-60" }, { "priceCents", 600 } } } } } } });
+            new Dictionary<string, object> { { "/recharge", new Dictionary<string, object> { { "items", new object[] { new Dictionary<string, object> { { "id", "shell-60" }, { "price", 600 } } } } } } });
         readonly NativeCommerceClient client;
 
         public CommerceTests()
@@ -30,7 +30,7 @@ namespace SelreRa.Tests
         {
             Assert.Equal(120m, CommerceData.Number(CommerceData.Object(await client.Post("/info"), "player"), "gold"));
             var item = (IDictionary<string, object>)CommerceData.Rows(await client.Post("/recharge"), "items")[0];
-            Assert.Equal("shell-60", CommerceData.Text(item, "productId"));
+            Assert.Equal("shell-60", CommerceData.Text(item, "id"));
         }
 
         [Fact]
