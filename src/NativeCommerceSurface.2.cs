@@ -3,8 +3,8 @@
  * buttons), an account bar, a status line and a body that is redrawn for the current tab. Every
  * tab switch goes through Load, which fetches account, catalog, gift or pass data through the
  * client. After each await it checks that no newer load started before it stores anything and
- * redraws. Action wraps every button in one shared pending flag, so only one
- * command runs at a time. One dialog host is reused for confirmations, pass editors and receipts,
+ * redraws. Action routes every button through Op, which skips a click while a command holds
+ * the shared pending flag. One dialog host is reused for confirmations, pass editors and receipts,
  * and closing it puts keyboard focus back.
  */
 namespace SelreRa
@@ -326,8 +326,8 @@ namespace SelreRa
                     box.TextChanged += delegate { accept.IsEnabled = valid == null || valid(); };
                     box.KeyDown += delegate(object sender, KeyEventArgs e)
                     {
-                        // Enter calls confirm directly, without Action's pending guard and without
-                        // hiding the dialog.
+                        // Enter runs confirm through Op like the button, but without hiding the
+                        // dialog.
                         if (e.Key == Key.Enter && accept.IsEnabled) { e.Handled = true; new Op { Self = this, Execute = confirm }.Run(sender, e); }
                     };
                 }
