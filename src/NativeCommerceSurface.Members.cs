@@ -332,6 +332,8 @@ namespace SelreRa
                 taskHost = new ContentControl();
                 page.Children.Add(taskHost);
                 DrawPassTasks(taskFailed);
+                // Load runs the queue once it has finished, so a reload also reads the tasks again.
+                passTasks.Enqueue(LoadPassTasks);
                 return;
             }
             IDictionary<string, object>[] tiers = PassTiers();
