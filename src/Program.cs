@@ -33,8 +33,31 @@ namespace SelreRa
             string mode = args.Length > 0 ? args[0] : "";
             // The browser sign-in return: a second launcher process started from the cymetix:// link.
             if (mode.StartsWith("cymetix://", StringComparison.OrdinalIgnoreCase)) return SteamBrowserReturn.Handle(mode);
+            // The self-update helper: a copy of the launcher that swaps in a new release, or
+            // finishes one a restart left unfinished.
+            if (mode == "--apply-launcher-update" || mode == "--recover-launcher-update") return RunUpdateHelper(args);
             return StartWindow(args);
         }
+
+        /// <summary>
+        /// Exits with RunHelper's code (0 healthy, 1 failed or rolled back, 3 busy or aborted); a
+        /// failure before the helper could start its transaction also gives 1.
+        /// </summary>
+        static int RunUpdateHelper(string[] args)
+        {
+            try { return new SelfUpdateInstaller(UpdateDeployment.Current).RunHelper(args[1], args[2], args[0] == "--recover-launcher-update"); }
+            catch (Exception ex) { Log.Write("Self-update helper: " + ex); return 1; }
+        }
+
+        /// <summary>
+        /// What SelfUpdateInstaller.Startup said about this start (including the
+        /// --updated-launcher and --rolled-back-launcher restarts), for the main window: its
+        /// SkipIdentity is the release not to offer, and the window reports Healthy with it once
+        /// it works. UpdateError is the code of a failed Startup, shown as the updater's
+        /// initialization error.
+        /// </summary>
+        internal static UpdateStartup UpdateStart = new UpdateStartup();
+        internal static string UpdateError;
 
         /// <summary>The window start, kept out of Main so a command-line mode never loads a window class.</summary>
         static int StartWindow(string[] args)
@@ -43,6 +66,10 @@ namespace SelreRa
             try { preferences = Preferences.Load(Preferences.FilePath); }
             catch (Exception ex) { Log.Write("首选项读取失败: " + ex.Message); preferences = new Preferences(); }
             L.Configure(preferences.Language);
+            // Errors follow the updater's own start: a SelfUpdateError gives its code, anything
+            // else CHECK_NETWORK.
+            try { SelfUpdateInstaller installer = new SelfUpdateInstaller(UpdateDeployment.Current); UpdateStart = installer.Startup(args); installer.StartRecovery(UpdateStart); }
+            catch (Exception ex) { UpdateError = ex is SelfUpdateError ? ((SelfUpdateError)ex).Code : "CHECK_NETWORK"; Log.Write("Self-update startup: " + ex); }
             return 0;
         }
     }

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using SelreRa.Stubs;
+using Xunit;
+
+namespace SelreRa.Tests
+{
+    public class SelfUpdateTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "selrera-update-" + Guid.NewGuid().ToString("N"));
+        readonly string release;
+        public SelfUpdateTests()
+        {
+            // The release is a copy of the stand-ins' own executable: a PE file carrying file version 1.0.0.0.
+            Directory.CreateDirectory(folder); release = Path.Combine(folder, "SelreRa.exe");
+            File.Copy(typeof(UpdateServer).Assembly.Location, release);
+        }
+        public void Dispose() { try { Directory.Delete(folder, true); } catch (IOException) { } }
+
+        SelfUpdateController Controller(UpdateServer server, string trustedKey = null)
+        {
+            var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", trustedKey ?? server.PublicKey } });
+            return new SelfUpdateController(deployment, new HttpUpdateTransport(), new Version(0, 9, 0, 0), new Version(10, 0), 528040, null);
+        }
+        static async Task<SelfUpdateSnapshot> Settled(SelfUpdateController controller)
+        {
+            for (int i = 0; i < 200 && (controller.Snapshot.Checking || controller.Snapshot.State == SelfUpdateState.Available || controller.Snapshot.State == SelfUpdateState.Downloading); i++) await Task.Delay(50);
+            return controller.Snapshot;
+        }
+
+        [Fact]
+        public async Task CheckFindsNewerReleaseAndDownloadsItVerifiedToReady()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                await controller.CheckAsync(true);
+                SelfUpdateSnapshot view = await Settled(controller);
+                Assert.Equal(SelfUpdateState.Ready, view.State);
+                Assert.Equal(new Version(1, 0, 0, 0), view.Release.Version);
+                Assert.Equal(new FileInfo(release).Length, view.Received);
+                Assert.Equal(server.BaseAddress + "files/SelreRa.exe", controller.ManualDownloadUrl);
+            }
+        }
+
+        [Fact]
+        public async Task ManifestSignedWithAnUntrustedKeyIsRefused()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (var other = new RSACryptoServiceProvider(2048))
+            using (SelfUpdateController controller = Controller(server, other.ToXmlString(false)))
+            {
+                await controller.CheckAsync(true);
+                Assert.Equal(SelfUpdateState.CheckFailed, controller.Snapshot.State);
+                Assert.Equal("SIGNATURE_INVALID", controller.Snapshot.Error);
+            }
+        }
+
+        [Fact]
+        public async Task ManifestWithAnOlderSequenceIsRefused()
+        {
+            using (var server = (UpdateServer)new UpdateServer(null) { Sequence = 5 }.Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                await controller.CheckAsync(false);
+                Assert.Equal(SelfUpdateState.UpToDate, controller.Snapshot.State);
+                server.Sequence = 4;
+                await controller.CheckAsync(false);
+                Assert.Equal("MANIFEST_ROLLBACK", controller.Snapshot.CheckError);
+                Assert.Equal(5, controller.Snapshot.ManifestSequence);
+            }
+        }
+
+        [Fact]
+        public async Task ArtifactNotMatchingTheManifestHashFailsVerification()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                // The file changes after it was published: same size, other content.
+                byte[] bytes = File.ReadAllBytes(release); bytes[bytes.Length - 1] ^= 0xFF; File.WriteAllBytes(release, bytes);
+                await controller.CheckAsync(true);
+                SelfUpdateSnapshot view = await Settled(controller);
+                Assert.Equal(SelfUpdateState.VerificationFailed, view.State);
+                Assert.Equal("HASH_MISMATCH", view.Error);
+            }
+        }
+    }
+}
