@@ -77,8 +77,8 @@ namespace SelreRa
         {
             var json = new JavaScriptSerializer();
             SignedEnvelope signed; byte[] body, signature;
-            try { signed = json.Deserialize<SignedEnvelope>(new UTF8Encoding(false, true).GetString(envelope)); body = Convert.FromBase64String(signed.Manifest); signature = Convert.FromBase64String(signed.Signature); }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException || e is NullReferenceException) { throw new SelfUpdateError("MANIFEST_INVALID", "Unreadable update envelope."); }
+            try { signed = json.Deserialize<SignedEnvelope>(new UTF8Encoding(false, true).GetString(envelope)) ?? new SignedEnvelope(); body = Convert.FromBase64String(signed.Manifest); signature = Convert.FromBase64String(signed.Signature); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException) { throw new SelfUpdateError("MANIFEST_INVALID", "Unreadable update envelope."); }
             string key;
             if (signed.Key == null || !deployment.TrustedKeys.TryGetValue(signed.Key, out key)) throw new SelfUpdateError("SIGNATURE_INVALID", "Update manifest is signed with an unknown key.");
             using (var rsa = new RSACryptoServiceProvider())
@@ -90,7 +90,7 @@ namespace SelreRa
             UpdateManifest manifest = new UpdateManifest { Envelope = envelope };
             try
             {
-                content = json.Deserialize<ManifestBody>(Encoding.UTF8.GetString(body));
+                content = json.Deserialize<ManifestBody>(Encoding.UTF8.GetString(body)) ?? new ManifestBody();
                 manifest.Sequence = content.Sequence;
                 manifest.ExpiresUtc = Time(content.ExpiresUtc);
                 ReleaseBody release = content.Latest;
@@ -100,7 +100,7 @@ namespace SelreRa
                     manifest.Latest = new UpdateRelease { Version = VersionOf(release.Version, 4), Identity = release.Identity, Hash = release.Hash, Priority = release.Priority, Size = release.Size, Urls = release.Urls, PublishedUtc = Time(release.PublishedUtc), MinimumWindows = VersionOf(release.MinimumWindows, 4), MinimumFramework = release.MinimumFramework, MinimumProtocol = release.MinimumProtocol, Notes = release.Notes };
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException || e is NullReferenceException) { throw new SelfUpdateError("MANIFEST_INVALID", "Unreadable update manifest."); }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException) { throw new SelfUpdateError("MANIFEST_INVALID", "Unreadable update manifest."); }
             if (fresh && utcNow > manifest.ExpiresUtc) throw new SelfUpdateError("MANIFEST_EXPIRED", "Update manifest has expired.");
             return manifest;
         }
