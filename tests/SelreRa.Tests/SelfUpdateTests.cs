@@ -46,6 +46,24 @@ namespace SelreRa.Tests
             }
         }
 
+        // Applying and rolling back run only on Windows (account SIDs, ACL'd Global mutex, kernel32
+        // process handles), none of which Mono has; what Prepare refuses before that is checked here.
+        [Fact]
+        public void PrepareRefusesStaleConfirmationAndATargetOtherThanTheRunningLauncher()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            {
+                var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", server.PublicKey } });
+                UpdateManifest manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(System.Threading.CancellationToken)).Manifest;
+                string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(System.Threading.CancellationToken));
+                string target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+                var installer = new SelfUpdateInstaller(deployment);
+                Assert.Equal("CHECK_NETWORK", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow.AddMinutes(-12))).Code);
+                Assert.Equal("MANIFEST_INVALID", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow)).Code);
+                Assert.False(Directory.Exists(Path.Combine(deployment.DataDirectory, "transactions")));
+            }
+        }
+
         [Fact]
         public async Task ManifestSignedWithAnUntrustedKeyIsRefused()
         {
