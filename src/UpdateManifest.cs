@@ -38,7 +38,6 @@ namespace SelreRa
             return notes;
         }
     }
-    public sealed class UpdateNotes { public string Title, Body; }
     /// <summary>Envelope is the signed bytes the manifest was read from, kept to verify again later.</summary>
     public sealed class UpdateManifest
     {
