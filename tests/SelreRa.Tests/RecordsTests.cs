@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using SelreRa.Stubs;
+using Xunit;
+
+namespace SelreRa.Tests
+{
+    public class RecordsTests : IDisposable
+    {
+        const string Self = "76561198000000001", Other = "76561198000000002";
+        readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        readonly StatsQueryServer server = new StatsQueryServer();
+
+        public RecordsTests()
+        {
+            // 25 matches of the player against one opponent; the odd ones are won.
+            string matches = string.Join(",", Enumerable.Range(1, 25).Select(i => "{reportId:" + i + ",endedAt:'2026-12-01T10:00:00Z',durationSeconds:1800,winner:" + (i % 2 == 1 ? 2 : 3)
+                + ",players:[{steamId:'" + Self + "',team:2,heroes:['npc_dota_hero_axe']},{steamId:'" + Other + "',team:3,heroes:['npc_dota_hero_lina']}]}"));
+            server.Load("{players:[{steamId:'" + Self + "',nickname:'Self',seasonScore:1200,balance:30},{steamId:'" + Other + "',nickname:'Other',seasonScore:900}],matches:[" + matches + "]}");
+            server.Start();
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+
+        WorkspaceDeviceQuery Query(bool web = false)
+        {
+            var account = web ? null : new LauncherSteamAccount { State = "ready", AccountId = 39734273, SteamId = Self, SessionKey = "session" };
+            return new WorkspaceDeviceQuery(account, () => "", CancellationToken.None, server.BaseAddress.AbsoluteUri, false, () => true, folder, web);
+        }
+
+        [Fact]
+        public async Task DeviceSignsInAndReadsHistoryPageAndItsNextPage()
+        {
+            using (var query = Query())
+            {
+                await query.ConnectAsync();
+                var first = await query.GetAsync("/v1/player/history?limit=20", CancellationToken.None);
+                var next = await query.GetAsync("/v1/player/history?limit=20&beforeId=" + first["nextBeforeId"], CancellationToken.None);
+                Assert.Equal(Enumerable.Range(1, 25).Reverse(), ((object[])first["items"]).Concat((object[])next["items"]).Select(item => (int)((IDictionary<string, object>)item)["reportId"]));
+                Assert.Null(next["nextBeforeId"]);
+                Assert.True(query.Connected);
+            }
+        }
+
+        [Fact]
+        public async Task RefusedAccessTokenIsRenewedOnceWithTheRefreshToken()
+        {
+            using (var query = Query())
+            {
+                await query.ConnectAsync();
+                server.RevokeAccessTokens();
+                var rate = await query.GetAsync("/v1/player/win-rate", CancellationToken.None);
+                Assert.Equal(new object[] { 25, 13, 12 }, new[] { rate["matches"], rate["wins"], rate["losses"] });
+                Assert.Equal(1, server.Requests.Count(r => r.StartsWith("POST /v1/auth/device/refresh")));
+                Assert.Equal(1, server.Requests.Count(r => r.StartsWith("POST /v1/auth/device/challenge")));
+            }
+        }
+
+        [Fact]
+        public async Task BrowserSessionReadsOnlyPublicRoutes()
+        {
+            using (var query = Query(web: true))
+            {
+                query.RememberWebIdentity(Self, DateTime.UtcNow);
+                var page = await query.GetAsync("/v1/player/history?limit=20", CancellationToken.None);
+                var battle = await query.GetAsync("/v1/player/history/25/battle", CancellationToken.None);
+                var refused = await Assert.ThrowsAsync<WorkspaceQueryException>(() => query.GetAsync("/v1/player/balance", CancellationToken.None));
+                Assert.Equal(20, ((object[])page["items"]).Length);
+                Assert.Equal(new object[] { true, false }, ((object[])battle["players"]).Select(p => ((IDictionary<string, object>)p)["isSelf"]));
+                Assert.Equal(501, refused.Status);
+                Assert.All(server.Requests, r => Assert.StartsWith("GET /v1/public/", r));
+            }
+        }
+
+        [Fact]
+        public async Task BindingFlowShowsQrThenEndsBoundOrExpired()
+        {
+            using (var query = Query())
+            {
+                var seen = new BlockingCollection<ElectronBindingSnapshot>();
+                using (var flow = new ElectronBindingFlow(query, seen.Add))
+                {
+                    Task run = flow.StartAsync();
+                    var ready = await Until(seen, ElectronBindingState.Ready);
+                    Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, ready.QrPng.Take(4));
+                    server.MarkBound(Self);
+                    await Until(seen, ElectronBindingState.Bound);
+                    await run;
+                    server.BindingSeconds = 3;
+                    run = flow.StartAsync();
+                    await Until(seen, ElectronBindingState.Ready);
+                    await Until(seen, ElectronBindingState.Expired);
+                    await run;
+                }
+            }
+        }
+
+        static Task<ElectronBindingSnapshot> Until(BlockingCollection<ElectronBindingSnapshot> seen, ElectronBindingState state)
+        {
+            return Task.Run(() =>
+            {
+                ElectronBindingSnapshot snapshot;
+                while (seen.TryTake(out snapshot, 20000)) if (snapshot.State == state) return snapshot;
+                throw new TimeoutException(state.ToString());
+            });
+        }
+
+        [Fact]
+        public async Task SteamLoopbackReturnAcceptsVerifiedAnswerAndRefusesTamperedOne()
+        {
+            // The verify hook plays the provider: it confirms only answers whose signed fields are unchanged.
+            Func<IDictionary<string, string>, string> sign = fields => Convert.ToBase64String(new HMACSHA256(Encoding.UTF8.GetBytes("provider")).ComputeHash(
+                Encoding.UTF8.GetBytes(string.Join("\n", fields["openid.signed"].Split(',').Select(name => name + ":" + fields["openid." + name])))));
+            Task<int[]> browser = null;
+            string steamId = await SteamBrowserIdentity.LoginAsync(uri => browser = Task.Run(() =>
+            {
+                string callback = SteamBrowserIdentity.Parse(uri.Query)["openid.return_to"];
+                var answer = new Dictionary<string, string>
+                {
+                    { "openid.ns", "http://specs.openid.net/auth/2.0" }, { "openid.mode", "id_res" }, { "openid.op_endpoint", SteamBrowserIdentity.Provider },
+                    { "openid.claimed_id", "https://steamcommunity.com/openid/id/" + Self }, { "openid.identity", "https://steamcommunity.com/openid/id/" + Self },
+                    { "openid.return_to", callback }, { "openid.response_nonce", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "n1" },
+                    { "openid.assoc_handle", "1234567890" }, { "openid.signed", "signed,op_endpoint,claimed_id,identity,return_to,response_nonce,assoc_handle" },
+                };
+                answer["openid.sig"] = sign(answer);
+                var tampered = new Dictionary<string, string>(answer);
+                tampered["openid.identity"] = tampered["openid.claimed_id"] = "https://steamcommunity.com/openid/id/" + Other;
+                return new[] { Visit(callback, tampered), Visit(callback, answer) };
+            }), CancellationToken.None, (fields, token) => Task.FromResult(fields["openid.sig"] == sign(fields)));
+            Assert.Equal(Self, steamId);
+            Assert.Equal(new[] { 403, 200 }, await browser);
+        }
+
+        static int Visit(string callback, IDictionary<string, string> fields)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(callback + "?" + SteamBrowserIdentity.Form(fields));
+            request.KeepAlive = false;
+            try { using (var response = (HttpWebResponse)request.GetResponse()) return (int)response.StatusCode; }
+            catch (WebException failure) when (failure.Response != null) { using (var response = (HttpWebResponse)failure.Response) return (int)response.StatusCode; }
+        }
+    }
+}
