@@ -683,59 +683,5 @@ namespace SelreRa
             ladderRows = 0;
             ladderOffset = 0;
         }
-
-        private async Task SelectLadderSeasonAsync(string code)
-        {
-            // An unknown code throws before any state changes.
-            if (ladderSeasons.All(season => V(season, "code") != code))
-            {
-                throw new InvalidOperationException("INVALID_QUERY_RESPONSE");
-            }
-
-            var previous = ladderSeasonCode;
-            ladderSeasonCode = code;
-            status.Text = L.T("正在加载排行榜…");
-            SetClientHit(LadderBoards, false);
-            var request = ++ladderGeneration;
-            RenderLadderHeader();
-            RefreshLadder();
-            IDictionary<string, object> result;
-            try
-            {
-                result = await LoadLadder(true, request);
-            }
-            catch
-            {
-                // The previous season and header come back only if this is still the latest
-                // request.
-                if (request == ladderGeneration)
-                {
-                    ladderSeasonCode = previous;
-                    RenderLadderHeader();
-                    status.Text = L.T("无法加载排行榜");
-                }
-
-                return;
-            }
-
-            if (request != ladderGeneration)
-            {
-                return;
-            }
-
-            // A season change always fully resets: clear, header, first page, then backfill from
-            // index 1 under this request's generation.
-            ClearLadderSeasonRows();
-            RenderLadderHeader();
-            ladderData.Add(result);
-            ladderLoaded = true;
-            ladderFreshness =
-                (IDictionary<string, object>)Get(result, "freshness");
-            CaptureLadderPin(result);
-            PublishLadderData();
-            RefreshLadder();
-            ResetLadderPosition();
-            BackfillLadderByIndex(1, ladderRows, request);
-        }
     }
 }

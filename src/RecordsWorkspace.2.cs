@@ -82,47 +82,6 @@ namespace SelreRa {
             gamePage = target;
             await NavigateGamePageAsync(target, map);
         }
-        private async Task NavigateGamePageAsync(GamePage target, string map) {
-            // Reads gamePage, which OpenGamePage has already set to target, so this is true for
-            // any target other than the five listed pages.
-            bool enteringDetails = !(gamePage == GamePage.Home || gamePage == GamePage.Library ||
-                gamePage == GamePage.Catalog || gamePage == GamePage.News || gamePage == GamePage.Messages);
-            // If another navigation or launch holds the claim, nothing changes and no refresh
-            // happens.
-            if (!await libraryController.TryClaimGameLaunchAsync()) {
-                return;
-            }
-            try {
-                bool hideBeforeDraw = (gamePage == GamePage.Support ||
-                        ((gamePage == GamePage.Home || gamePage == GamePage.Library ||
-                                gamePage == GamePage.Catalog) && target == GamePage.Details));
-                if (hideBeforeDraw) {
-                    HideGamePage();
-                }
-                gamePage = target;
-                launcherSurface.Surface = LauncherSurface.View.Games;
-                SyncNavigationStyle();
-                DrawGamePage();
-                if (!GamePageVisible) {
-                    Visibility = Visibility.Visible;
-                    gamePageHost.Visibility = Visibility.Visible;
-                }
-                // Entrance motion for the new page: the host slides up from 12 to 0 pixels over
-                // 220 ms. It is skipped when the host has no children, and the cast requires the
-                // host's RenderTransform to be a TranslateTransform.
-                if (enteringDetails && gamePageHost.Children.Count > 0) {
-                    ((TranslateTransform)gamePageHost.RenderTransform).Y = 0;
-                    DoubleAnimation enter = new DoubleAnimation { From = 12, To = 0,
-                            Duration = TimeSpan.FromMilliseconds(220) };
-                    Electron.ApplyEase(enter);
-                    ((TranslateTransform)gamePageHost.RenderTransform).BeginAnimation(
-                        System.Windows.Media.TranslateTransform.YProperty, enter);
-                }
-            } finally {
-                libraryController.ReleaseGameLaunchClaim();
-            }
-            launcherSurface.Refresh();
-        }
         /// <summary>
         /// Clears the callbacks of the previous page first, so a stale preview, state, news or
         /// catalog callback cannot act on controls that were just removed. Only the builder for the

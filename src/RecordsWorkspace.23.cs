@@ -107,7 +107,7 @@ namespace SelreRa
             finally { if (WalletCurrent(request)) { walletBalanceBusy = false; UpdateWalletStatus(); } }
         }
 
-        async Task ReadRechargesAsync(int request, bool restart)
+        async Task ReadRechargesAsync(int request, bool restart = false)
         {
             if (!WalletCurrent(request) || rechargeBusy) return; rechargeBusy = true; rechargeMore.IsEnabled = false;
             rechargeStatus.Text = L.T("正在读取充值记录…"); rechargeStatus.Foreground = Muted;

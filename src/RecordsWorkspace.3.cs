@@ -45,7 +45,7 @@ internal sealed partial class RecordsWorkspace : Grid {
     /// Starts as an already completed false task, so awaiting it before any summary read has been
     /// started returns at once.
     /// </summary>
-    Task<bool> optionalSummary = Task.FromResult(false);
+    Task optionalSummary = Task.FromResult(false);
     /// <summary>
     /// Unlike lifetime, selection and reportRead, these two are not readonly and can be swapped for
     /// fresh sources, which matters because a cancelled CancellationTokenSource cannot be reset.
@@ -98,7 +98,7 @@ internal sealed partial class RecordsWorkspace : Grid {
     /// Readonly, so each of these sources lasts for the whole life of the workspace and, once
     /// cancelled, stays cancelled.
     /// </summary>
-    readonly CancellationTokenSource lifetime = new CancellationTokenSource(), selection = new CancellationTokenSource(), reportRead = new CancellationTokenSource();
+    CancellationTokenSource lifetime = new CancellationTokenSource(), selection = new CancellationTokenSource(), reportRead = new CancellationTokenSource();
     readonly Border headerPartyReserve = new Border { IsHitTestVisible = false };
     Button refreshRecords;
     DispatcherTimer singlePressTimer;

@@ -147,31 +147,6 @@ sealed partial class RecordsWorkspace : Grid
         UpdateLadderSeasonStatus();
     }
     /// <summary>
-    /// Resolves the player's own id and re-renders the ladder so the row can be marked. Demo mode
-    /// and a missing or unready identity skip the read. They clear the pending flag and re-render
-    /// only if the ladder has loaded.
-    /// </summary>
-    async Task ResolveLadderIdentityAsync(int request, Func<Task<IDictionary<string, object>>> read)
-    {
-        if (demo) { ladderIdentityPending = false; if (ladderLoaded) FinishLadderRender(); return; }
-        if (identity == null || !identity.QueryReady) { ladderIdentityPending = false; if (ladderLoaded) FinishLadderRender(); return; }
-        try { var account = await read(); if (LadderCurrent(request)) { ownPlayerId = Int(Get(account, "playerId")); ladderIdentityPending = false; FinishLadderRender(); } }
-        catch (Exception exception)
-        {
-            // Authorization failures are left to AuthorizationFailed, which resets the connection
-            // for the current request. Other failures clear ownPlayerId and the pending flag, and
-            // the ladder re-renders only for the current, loaded request.
-            if (AuthorizationFailed(request, exception)) return;
-            ownPlayerId = null;
-            ladderIdentityPending = false;
-            if (LadderCurrent(request) && ladderLoaded) FinishLadderRender();
-        }
-    }
-    async Task ResolveLadderIdentityInBackgroundAsync(int request)
-    {
-        await ResolveLadderIdentityAsync(request, () => query.GetAsync("/v1/player/account", CancellationToken.None));
-    }
-    /// <summary>
     /// Marks or unmarks a row as the player's own. Names and values turn Gold and the demo or
     /// own-player suffix is added. The automation name and tooltip text are rebuilt from the row
     /// dictionary in Tag.
@@ -290,10 +265,6 @@ sealed partial class RecordsWorkspace : Grid
         // delay wording only when stale is a true bool.
         status.Text = sync == null ? L.T("查询时间") + " " + Time(Get(freshness, "queriedAt")) : L.T(Get(sync, "stale") is bool && (bool)Get(sync, "stale") ? "统计更新延迟" : "数据同步时间") + " " + Time(Get(sync, "sourceReadStartedAt"));
     }
-    Task StatisticsAsync(bool abilities, int request)
-    {
-        return OpenDesktopStatisticsAsync(abilities, request);
-    }
 
     void RenderStatistics(bool abilities, IDictionary<string, object>[] available)
     {
@@ -387,109 +358,6 @@ sealed partial class RecordsWorkspace : Grid
             return L.T(stale ? "数据更新延迟" : "数据同步时间") + " " + DisplayTime(Get(sync, "sourceReadStartedAt"), "yyyy-MM-dd HH:mm:ss");
         }
         return L.T("查询时间") + " " + DisplayTime(Get(freshness, "queriedAt"), "yyyy-MM-dd HH:mm:ss");
-    }
-    async Task ReadWalletBalanceAsync(int request)
-    {
-        try
-        {
-            var data = await ReadWalletDataAsync("/v1/player/balance", CancellationToken.None);
-            // A response for a request that is no longer current is dropped before any field
-            // changes.
-            if (!WalletCurrent(request)) return;
-            walletBalance = Get(data, "balance");
-            // Balance is stored in hundredths, so 12800 becomes 128.00 in the UI culture. An
-            // unparseable amount throws inside WalletNumber and lands in the catch below as 500.
-            balanceValue.Text = WalletNumber(walletBalance, new decimal(100), "N2");
-            walletFreshness.Text = WalletFreshness(data);
-            walletBalanceFailure = null;
-            UpdateWalletStatus();
-        }
-        catch (Exception exception)
-        {
-            if (AuthorizationFailed(request, exception)) return;
-            if (!WalletCurrent(request)) return;
-            // WalletAsync resets walletBalanceFailure, so the first failure shows "—" and a
-            // repeated failure shows the unavailable text.
-            balanceValue.Text = walletBalanceFailure == null ? "—" : L.T("暂不可用");
-            walletFreshness.Text = L.T("暂不可用");
-            walletBalanceFailure = exception is WorkspaceQueryException failure && failure.Status == 404 ? 404 : 500;
-            UpdateWalletStatus();
-        }
-    }
-    /// <summary>
-    /// Reads one page of recharges. A call made while another is in flight returns at once. A
-    /// restart clears the paging cursor and rows before reading the first page.
-    /// </summary>
-    async Task ReadRechargesAsync(int request, bool restart = false)
-    {
-        if (rechargesBusy) return;
-        rechargesBusy = true;
-        if (restart)
-        {
-            rechargesAppending = false; walletHasNext = false; walletRecharges = null;
-            rechargeRequestId = null; RebuildRechargeHistory(); UpdateWalletStatus();
-        }
-        try
-        {
-            // beforeId is the cursor from the previous page's nextBeforeId, and it is absent on
-            // the first page.
-            IDictionary<string, object> data = await ReadWalletDataAsync(("/v1/player/recharges" + (rechargeRequestId.HasValue ? "?beforeId=" + rechargeRequestId.Value : "")), CancellationToken.None);
-            IDictionary<string, object>[] rows = Rows(data, "items");
-            if (!WalletCurrent(request)) return;
-            // An append concatenates the new rows onto the existing ones, and any other read
-            // replaces them.
-            walletRecharges = rechargesAppending ? (walletRecharges ?? new IDictionary<string, object>[0]).Concat(rows).ToArray() : rows;
-            var next = Get(data, "nextBeforeId");
-            // A null or blank nextBeforeId ends paging and clears the cursor.
-            walletHasNext = next != null && !(next is string text && string.IsNullOrWhiteSpace(text));
-            rechargeRequestId = walletHasNext ? (int?)Int(next) : null;
-            int selected = selectedRechargeOrderId == null ? -1 : ((WalletOrderRow)rechargeRows.SelectedItem)?.Id ?? -1;
-            // ItemsSource is set to null before reassignment so the list re-reads walletRows even
-            // when the reference is unchanged.
-            rechargeRows.ItemsSource = null; rechargeRows.ItemsSource = walletRows;
-            // With no saved selection, any selection is cleared. Otherwise the previous order is
-            // looked up by Id. If it is gone, selection drops to -1 and the empty detail is shown.
-            if (selectedRechargeOrderId == null && walletRows.Count > 0)
-                rechargeRows.SelectedIndex = -1;
-            else
-            {
-                int index = walletRows.FindIndex(row => row.Id == selected);
-                rechargeRows.SelectedIndex = index;
-                if (index >= 0) rechargeRows.ScrollIntoView(walletRows[index]);
-                else
-                {
-                    selected = -1;
-                    Remember(recharges, "selected");
-                    ShowWalletEmptyDetail();
-                }
-            }
-            if (selected < 0) LoadState(recharges);
-            walletMore.IsEnabled = true; rechargeRows.IsEnabled = true; rechargesAppending = false;
-            rechargeFailure = null;
-            UpdateWalletStatus();
-            UpdateWalletScrollHints();
-        }
-        catch (Exception exception)
-        {
-            // Busy is cleared here before the early returns, and the finally block clears it
-            // again.
-            rechargesAppending = false;
-            rechargesBusy = false;
-            if (AuthorizationFailed(request, exception)) return;
-            if (!WalletCurrent(request)) return;
-            rechargeFailure = exception is WorkspaceQueryException failure && failure.Status == 404 ? 404 : 500;
-            walletMore.IsEnabled = true; rechargeRows.IsEnabled = true;
-            UpdateWalletStatus();
-            // LoadState is called only on the first recharge failure, because rechargeAnnounced
-            // blocks later calls.
-            if (!rechargeAnnounced) LoadState(recharges);
-            rechargeAnnounced = true;
-            if (selectedRechargeOrderId == null) ShowWalletEmptyDetail();
-        }
-        finally
-        {
-            rechargesBusy = false;
-        }
     }
     /// <summary>
     /// A balance failure takes precedence over a recharge failure for PageFailure. Demo text is

@@ -29,25 +29,6 @@ namespace SelreRa {
         GamePage gamePage;
         GamePage gameReturnPage;
         GamePage newsReturnPage;
-        /// <summary>
-        /// Host for the game pages. BuildGameNavigation places it in column 1, spanning both rows
-        /// at z-index 6, so it covers the workspace body when shown.
-        /// </summary>
-        readonly Grid gamePageHost;
-        /// <summary>
-        /// The only map keys the shelf file may name. They are also appended after pinned and
-        /// recent games when the shortcuts are ordered. Any key other than "dota" is shown with the
-        /// WTF button.
-        /// </summary>
-        readonly string[] libraryMaps = { "dota", "wtf" };
-        string gameMap;
-        string posterMap;
-        string catalogSearch, catalogFilter, catalogSort;
-        /// <summary>
-        /// Ordered map keys read from and written to the shelf file. ReadShelf adds each key at
-        /// most once per list, so the earliest row for a map decides its position.
-        /// </summary>
-        readonly List<string> pinnedGames, recentGames;
         MainForm libraryController;
         Button wtfNavigation, libraryNavigation;
         TextBlock gameNewsPreview, gameLocalState;
@@ -84,7 +65,6 @@ namespace SelreRa {
         Task accountCheckTask;
         ConnectionStage connectionStage;
         bool resuming;
-        Border resumeCover;
         Button accountEntry;
         Border accountMenu;
         Grid accountMenuHost;
@@ -93,12 +73,9 @@ namespace SelreRa {
         TextBlock accountName;
         TextBlock clientName;
         TextBlock brandCaption;
-        Action<string> launchSelectedClient;
         readonly bool demo;
         readonly bool documentedIntegration;
-        readonly Grid body;
         DockPanel header;
-        readonly ContentControl lobbyHeader;
         FrameworkElement headerBrand;
         DockPanel destinationRail;
         StackPanel destinationList;
@@ -106,18 +83,8 @@ namespace SelreRa {
         StackPanel gameContext;
         FrameworkElement accountChevron;
         Button playerNavigation;
-        readonly StackPanel content;
-        readonly StackPanel profile;
-        readonly StackPanel dataHeader;
-        readonly RecyclingRowsList matches;
-        readonly TextBlock account;
-        readonly TextBlock summary;
-        readonly TextBlock status;
-        readonly TextBlock source;
-        readonly Button[] navigation;
         readonly Button recentToggle;
         readonly Button latestMatches;
-        readonly StackPanel recordActions;
         Button historyMore;
         TextBlock historyError;
         Func<string, CancellationToken, Task<IDictionary<string, object>>> recordsRead;
@@ -133,9 +100,6 @@ namespace SelreRa {
         string savedRecordSource;
         string committedRecordStatus;
         int summaryEpoch;
-        Task optionalSummary;
-        CancellationTokenSource latestRead;
-        CancellationTokenSource summaryRead;
         FrameworkElement matchRail;
         ScrollViewer reportScroll;
         DockPanel reportHost;
@@ -145,11 +109,8 @@ namespace SelreRa {
         Button reportRetry;
         int pendingReportId;
         bool compactOpen;
-        readonly List<FrameworkElement> frozenCells;
-        readonly List<KeyValuePair<Grid, FrameworkElement>> battleHeaders;
         FrameworkElement reportContext;
         int displayedReportId;
-        int ladderRows;
         int? ownPlayerId;
         string nextRecharges;
         int rechargeRows;
@@ -166,7 +127,6 @@ namespace SelreRa {
         bool rechargeBusy;
         int? walletBalanceFailure;
         int? rechargeFailure;
-        readonly HashSet<int> rechargeIds;
         Button ladderMore;
         Button ladderRefresh;
         Button ladderLocate;
@@ -176,10 +136,8 @@ namespace SelreRa {
         TextBlock ladderCount;
         TextBlock ladderIdentityNote;
         TextBlock ladderEmpty;
-        int ladderInputVersion;
         bool ladderIdentityPending;
         Task ladderIdentityTask;
-        readonly List<IDictionary<string, object>> ladderData;
         Func<string, CancellationToken, Task<IDictionary<string, object>>> ladderRead;
         Func<CancellationToken, Task<IDictionary<string, object>>> ladderIdentityRead;
         IDictionary<string, object> ladderFreshness;
@@ -190,21 +148,9 @@ namespace SelreRa {
         double ladderOffset;
         Button heroStatistics;
         Button abilityStatistics;
-        readonly Dictionary<int, StatisticsMemory> statisticsCache;
-        readonly List<Grid> statisticsGrids;
         bool headerMaterialHooked;
         TextBox statisticsSearch;
-        int lastStatisticsPage;
-        readonly Dictionary<int, Grid> ladderViews;
-        readonly HashSet<int> ladderPlayers;
-        readonly DispatcherTimer accountWatch;
         bool connecting;
-        readonly WorkspaceImages images;
-        readonly List<IDictionary<string, object>> history;
-        readonly TaskCompletionSource<bool> ready;
-        CancellationTokenSource lifetime;
-        CancellationTokenSource selection;
-        CancellationTokenSource reportRead;
         WorkspaceDeviceQuery query;
         LauncherSteamAccount identity;
         int page;
@@ -215,14 +161,11 @@ namespace SelreRa {
         bool choosing;
         string nextHistory;
         IDictionary<string, object> ladderCursor;
-        readonly Border headerPartyReserve;
         StackPanel headerWindowActions;
         ContextMenu windowMenu;
         ControlTemplate recentRowTemplate;
         ViewportRows ladderEntries;
         Grid statisticsColumnHeader;
-        string historySearch;
-        string historyResult;
         TextBlock historyFilterState;
         TextBlock historySearchHint;
         TextBlock historyEmptyText;
@@ -239,7 +182,6 @@ namespace SelreRa {
         bool desktopBattleCompact;
         Popup battlePlayerDetails;
         TextBlock matchPosition;
-        readonly Dictionary<int, FrameworkElement> teamAnchors;
         Popup battleAssetPopup;
         bool statisticsPersonal;
         bool usageBusy;
@@ -257,39 +199,26 @@ namespace SelreRa {
         TextBlock usageSource;
         TextBlock usageError;
         TextBlock usageEmpty;
-        IDictionary<string, object>[] usageMatched;
-        readonly Dictionary<string, CheckBox> usageChecks;
-        readonly Dictionary<int, Button> usagePresets;
         Grid ladderPodium;
         Grid ladderColumnHeader;
         Border ladderPodiumScene;
         TextBox ladderSearch;
         bool ladderFiltering;
-        string ladderSearchValue;
-        readonly List<IDictionary<string, object>> ladderVisible;
         Popup ladderIdentityPopup;
         Popup ladderCopyPopup;
         Action refreshLadderView;
-        Action<string> copyLadderIdentity;
-        Action<string> openLadderProfile;
-        readonly List<IDictionary<string, object>> ladderSeasons;
         string ladderSeasonCode;
         string ladderCurrentSeason;
         bool ladderSeasonsLoaded;
-        bool ladderFollowCurrent;
         IDictionary<string, object> ladderSeason;
-        string ladderBoard;
         WrapPanel ladderSeasonChoices;
         WrapPanel ladderBoardChoices;
         TextBlock ladderSeasonCaption;
         TextBlock ladderDescription;
         FrameworkElement ladderTableFrame;
         FrameworkElement ladderFooter;
-        readonly PublicSteamAvatars publicAvatars;
         Border accountPortrait;
         string accountPortraitKey;
-        readonly Dictionary<Border, CancellationToken> pendingAvatars;
-        bool webQuerySelected;
         LauncherSteamAccount localLaunchIdentity;
         CancellationTokenSource browserLogin;
         bool localAccountReadBusy;
@@ -298,15 +227,12 @@ namespace SelreRa {
         FixedLobbySurface lobbySurface;
         FrameworkElement lobbyCriticalLayer;
         Button lobbyNavigation;
-        readonly ColumnDefinition partyColumn;
-        readonly ContentControl partyCommandHost;
         Button openPartySession;
         internal Func<LauncherSteamAccount, string, Task<FixedLobbySurface>> CreatePartyInbox;
         LauncherSteamAccount inboxIdentity;
         LauncherSteamAccount disconnectedIdentity;
         string inboxMap;
         int inboxGeneration;
-        int openingInboxGeneration;
         DateTime retryPartyInboxUtc;
         FrameworkElement queryFooter;
         Exception connectionError;
@@ -314,7 +240,6 @@ namespace SelreRa {
         Button homeNavigation;
         Button settingsNavigation;
         Button queryLobbyEntry;
-        bool settingsReturnToLauncher;
         bool settingsFromLobby;
         bool settingsFromGame;
         LauncherSupportPanel supportPanel;

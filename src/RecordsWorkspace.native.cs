@@ -170,17 +170,6 @@ internal sealed partial class RecordsWorkspace {
             menu.IsOpen=true;
         }
         /// <summary>
-        /// Returns null without any request unless the map is wtf and the client build info is
-        /// valid and not in arrears.
-        /// </summary>
-        private async Task<NotesResult> LoadWtfNews(bool force) {
-            BuildInfo client = ClientNotes.Info;
-            // RequestWtf runs on the thread pool and receives the inverse of force, so a forced
-            // read passes false.
-            return gameMap == "wtf" && client.Valid && !BuildIdentity.Arrears(client)
-                ? await Task.Run(() => ClientNotes.RequestWtf(!force)) : null;
-        }
-        /// <summary>
         /// Applies the latest launcher snapshot to the controls that BuildGameScene stored.
         /// </summary>
         private void UpdateGameState() {

@@ -143,6 +143,13 @@ namespace SelreRa.Tests
             Assert.Equal(new[] { 403, 200 }, await browser);
         }
 
+        [Fact]
+        public void QueryCatalogNamesDemoHeroesItemsAndHonorsFromItsResources()
+        {
+            Assert.Equal(new[] { "Lina", "Black King Bar", "MVP", "Damage King" }, new[] { QueryGameCatalog.Name("heroes", "npc_dota_hero_lina"),
+                QueryGameCatalog.Name("items", "item_black_king_bar"), QueryGameCatalog.Name("honors", "MVP"), QueryGameCatalog.HonorDescription("damage-king") });
+        }
+
         static int Visit(string callback, IDictionary<string, string> fields)
         {
             var request = (HttpWebRequest)WebRequest.Create(callback + "?" + SteamBrowserIdentity.Form(fields));
