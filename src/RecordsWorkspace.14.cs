@@ -161,60 +161,8 @@ namespace SelreRa
             // would fail the same way.
             if(!reauth)panel.Children.Add(Action("重新连接查询账号",RetryAccountAsync));panel.Children.Add(Action("通过 Steam 网页登录",LoginSteamWebAsync));panel.Children.Add(Action("退出网页登录，使用本机账号",UseLocalQueryAccountAsync));
             content.Children.Add(panel);status.Text=L.T(reauth?"请重新登录 Steam 网页账号":"网页账号暂时无法连接");}
-        /// <summary>
-        /// Reads the active local account on a worker thread. Without a bridge that has an explicit
-        /// credential and a single account, the local account becomes the launch account. Otherwise
-        /// the bridge account is used, reusing the current identity when it has the same SteamId.
-        /// If it matches the local account, it is promoted to the full identity and the bridge is
-        /// dropped.
-        /// </summary>
-        async Task RefreshLocalLaunchIdentityAsync(){
-            LauncherSteamAccount local=await Task.Run(()=>LauncherSteamAccounts.TryReadActive());
-            if(stopped)return;
-            // Snapshot of the field, since awaits below may let it change.
-            var bridge=identityBridge;
-            if(bridge==null||!bridge.HasExplicitCredential||bridge.SoleAccount==null){publicLaunchSteamAccount=local;UpdateAccountEntry();UpdateAccountPortrait();return;}
-            AccountIdentity value=identity!=null&&identity.QueryReady&&identity.SteamId==bridge.SoleAccount.SteamId?new AccountIdentity(bridge.SoleAccount.SteamId,bridge.SoleAccount.AccountName,bridge.SoleAccount.PersonaName,true):await ResolveLauncherAccountAsync(bridge.SoleAccount);
-            if(stopped)return;
-            if(value!=null&&value.QueryReady&&local!=null&&value.SteamId==local.SteamId){publicLaunchSteamAccount=null;identityBridge=null;identity=value;disconnectedIdentity=null;UpdateAccountEntry();UpdateAccountPortrait();return;}
-            publicLaunchSteamAccount=bridge.SoleAccount;
-            UpdateAccountEntry();UpdateAccountPortrait();
-        }
 
-        /// <summary>
-        /// Deactivates the party before anything else. A cancelled bridge leaves its account behind
-        /// as a disconnected, non-query-ready identity. When there was a bridge, its single account
-        /// (possibly null) becomes the launch account instead of the detected local one.
-        /// </summary>
-        async Task UseLocalQueryAccountAsync(){
-            if(partyController!=null)await partyController.DeactivateByLogoutAsync();
-            var bridge=identityBridge;
-            if(bridge!=null){bridge.Cancel();identityBridge=null;if(bridge.Account!=null)disconnectedIdentity=new AccountIdentity(bridge.Account.SteamId,bridge.Account.AccountName,bridge.Account.PersonaName,false);}
-            identity=null;chartRoles=new Dictionary<long,ChartCareerRole>();
-            LauncherSteamAccount detected=await Task.Run(()=>LauncherSteamAccounts.TryReadActive());
-            if(stopped)return;
-            publicLaunchSteamAccount=bridge!=null?bridge.SoleAccount:detected;
-            if(libraryController!=null)libraryController.SetDisconnectedLaunchOwner(publicLaunchSteamAccount);
-            // Every view that depends on the account is refreshed after the switch, including
-            // ladder ownership.
-            UpdateAccountEntry();UpdateAccountPortrait();UpdateChartProfile();RenderChartCurrent();UpdateLadderOwnership();
-        }
 
-        async Task LoginSteamWebAsync(){
-            // The previous identity is kept so that it can be restored after a cancelled or failed
-            // sign-in.
-            AccountIdentity old=identity;TryMinimize();
-            SteamAuthSession session=new SteamAuthSession(runtime);status.Dispatcher.Invoke(()=>website.AttachSteamServicePage(session));bool ok=false;
-            // A failed result is turned into an exception with its message, so the general catch
-            // handles it like any other error. On success the local fallback, bridge and
-            // disconnected identity are cleared before the workspace is bound.
-            try{var result=await session.LoginAsync();await browserTask;if(stopped)return;if(!result.Success)throw new InvalidOperationException(result.Message??"Steam 登录失败。");identity=result.Identity;publicLaunchSteamAccount=null;identityBridge=null;disconnectedIdentity=null;DisposeBrowserReturn();BindWorkspaceIdentity();ok=true;if(libraryController!=null)libraryController.SetAccountIdentity(identity.SteamId,identity.PersonaName,real:true);UpdateAccountPortrait();UpdateUser();UpdateChartProfile();UpdateLoginAppearanceIfOpen();}
-            catch(OperationCanceledException){await FinishCanceledBrowserAsync(session,RestoreOldIdentityAsync);}catch(Exception error){await FinishWithoutIdentityAsync(LocalText(error,"Steam 登录失败。"),session,RestoreOldIdentityAsync);}finally{payment.ShowRuntime();try{await session.CloseAsync();}catch(OperationCanceledException){}catch(Exception error){TerminalDiagnostics.Suppress("depot/package-publish",error);}if(ok){identityDone.TrySetResult(true);await RefreshWorkspaceAsync();}}
-            // Acts only if the old identity could query. It refreshes that identity from local
-            // data on a worker thread: cancellation propagates, and other errors are logged and
-            // give null. If the refresh fails, the identity is cleared and the old account becomes
-            // the launch account.
-            async Task RestoreOldIdentityAsync(){if(old!=null&&old.QueryReady){AccountIdentity current=old;AccountIdentity refreshed=await Task.Run(()=>{try{return RefreshIdentityFromLocal(current);}catch(OperationCanceledException){throw;}catch(Exception error){TerminalDiagnostics.Suppress("depot/package-publish",error);return null;}});if(stopped)return;bool restored=refreshed!=null&&refreshed.QueryReady;identity=restored?refreshed:null;publicLaunchSteamAccount=restored?null:current;if(restored)BindWorkspaceIdentity();UpdateAccountPortrait();UpdateUser();UpdateChartProfile();}}}
 
         bool LobbyVisible { get { return lobbySurface != null && lobbySurface.Visibility == Visibility.Visible; } }
 
@@ -264,28 +212,6 @@ namespace SelreRa
             Panel.SetZIndex(element, z); Children.Add(element);
         }
 
-        internal async Task EnsurePartyInboxAsync(LauncherSteamAccount local) {
-            // Skips when this account already owns the inbox or has no profile folder.
-            if (stopped || local == null || partyController == null || partyInboxOwner == local.SteamId || !Directory.Exists(Path.Combine(local.AccountRoot, "profile"))) return;
-            try {
-                await Task.Run(() => SteamAccountDataGuard.WaitForNoGameAccountWrites(local));
-                // Re-reads the active account after pending writes finish, taking the coupled
-                // reading only under the shown claim condition. All guards are checked again after
-                // the awaits.
-                local = await Task.Run(() => !SteamMachineStateMigration.ActiveMachineDataClaimed() || SteamLoopbackConnectionMigration.ActiveMachineDataClaimed() ? LauncherSteamAccounts.TryReadActiveCoupled() : null);
-                if (stopped || local == null || partyController == null || partyInboxOwner == local.SteamId || !Directory.Exists(Path.Combine(local.AccountRoot, "profile"))) return;
-                lobbyServices.SetPartyPublicInbox(local.SteamId, local.AccountName, local.PersonaName);
-                if (dotaMailbox != null) dotaMailbox.PublicInbox = local.SteamId;
-                // Loaded messages are released before the inbox changes, so messages from the old
-                // account do not stay on screen.
-                if (email != null) { email.ReleaseLoadedMessages(); email.PublicInbox = local.SteamId; await email.LoadPublicInboxAsync(); }
-                await partyController.SetLocalAccountAsync(local.SteamId, local.AccountName, local.PersonaName);
-                if (libraryController != null) libraryController.SetAccountIdentity(local.SteamId, local.PersonaName, real: false);
-                // Set last, so a cancelled or interrupted switch is retried on the next call.
-                partyInboxOwner = local.SteamId;
-            } catch (OperationCanceledException) {
-            }
-        }
 
         /// <summary>
         /// Undoes AttachLobbySurface: handlers are removed and layers pulled out before disposal,

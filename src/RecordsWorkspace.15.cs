@@ -419,7 +419,7 @@ namespace SelreRa {
         if(webQuerySelected) storeButton.ToolTip = L.T("网页登录仅用于公开战绩查询，暂不支持贝币。");
       }
       AddAccountMenuAction("refresh", L.T(webQuerySelected ? "重新连接查询账号" : "重新检测账号"), async delegate {
-        await RefreshAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"), false);
+        await WatchAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"), false);
       }, !demo && !connecting, lobbyActions, false);
       // Without a confirmed local account or a client path, the management section is omitted.
       if(!fixedClientReady && string.IsNullOrWhiteSpace(clientPath)) return;

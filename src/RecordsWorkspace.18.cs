@@ -256,7 +256,7 @@ internal sealed partial class RecordsWorkspace : Grid
         // The party inbox is ensured only if no connection is in progress after the account watch
         // finishes.
         if (!connecting)
-            await EnsurePartyInboxAsync(DisplayedLaunchAccount);
+            await ObservePartyInboxAsync(DisplayedLaunchAccount);
     }
 
     private sealed partial class RunButton

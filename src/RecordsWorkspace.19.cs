@@ -2,7 +2,7 @@
  * Connects the records workspace to an account and drives page loading. Each await is followed by
  * a check of the stopped flag and an epoch snapshot, so a reset or shutdown during a pending call
  * discards the stale result. ConnectAsync reads the Steam account, may swap in a web query's
- * account, fills the labels and marks the stage Ready. ReconnectAsync and SelectPageFromShellAsync
+ * account, fills the labels and marks the stage Ready. RetryAccountAsync and SelectPageAsync
  * then load the requested page only once that stage is reached. The nested classes let ladder work
  * check that its request and entry list are still current.
  */
@@ -17,7 +17,7 @@ namespace SelreRa
     {
         async Task ConnectAsync()
         {
-            // The connecting flag stays set for the whole call, so ReconnectAsync returns early
+            // The connecting flag stays set for the whole call, so RetryAccountAsync returns early
             // instead of starting a second pass.
             connecting = true;
             int request = epoch;
@@ -69,7 +69,7 @@ namespace SelreRa
                 // query.ConnectAsync.
                 if (!webQuerySelected) await connectSession();
                 if (stopped || request != epoch) throw new OperationCanceledException();
-                ConnectionFailure = null;
+                connectionError = null;
                 connectionStage = ConnectionStage.Ready;
                 UpdateAccountEntry();
                 UpdateNavigationAvailability();
@@ -95,7 +95,7 @@ namespace SelreRa
             await query.ConnectAsync();
         }
 
-        async Task ReconnectAsync()
+        async Task RetryAccountAsync()
         {
             if (stopped || connecting) return;
             ResetConnection();
@@ -112,7 +112,7 @@ namespace SelreRa
             }
         }
 
-        async Task OpenClientForAccountAsync(string clientPath, Action<string> announce)
+        async Task OpenAccountClientAsync(string clientPath, Action<string> announce)
         {
             try
             {
@@ -133,7 +133,7 @@ namespace SelreRa
                 announce(L.T(exception.Message == "另一个 Steam 或蒸汽平台客户端正在运行，请先退出该客户端，或在设置中选择正在使用的客户端。" ? "另一个 Steam 或蒸汽平台客户端正在运行，请先退出该客户端，或在设置中选择正在使用的客户端。" : "无法打开所选客户端，请从桌面打开后登录。"));
             }
         }
-        async Task SelectPageFromShellAsync(int value)
+        internal async Task SelectPageAsync(int value)
         {
             // Only pages 0 to 4 are accepted.
             if (stopped || value < 0 || value > 4) return;
@@ -157,7 +157,7 @@ namespace SelreRa
                 if (token != shellNavigation || LauncherVisible || stopped) return;
             }
             // Outside demo mode loading waits for a Ready connection; requestedPage is kept so
-            // ReconnectAsync loads it later.
+            // RetryAccountAsync loads it later.
             if (!demo && (resuming || connectionStage != ConnectionStage.Ready || query == null)) return;
             await LoadPageAsync(requestedPage);
         }

@@ -22,7 +22,7 @@ namespace SelreRa
         /// first checks return early when the target page already shows current data, or when a
         /// statistics cache entry is fresh and no failure is set.
         /// </summary>
-        async Task Select(int value)
+        async Task LoadPageAsync(int value)
         {
             if (stopped || value == 0 && page == 0 && recordsLoaded && matchRail != null) return;
             if (value == 1 && page == 1 && ladderLoaded) return;

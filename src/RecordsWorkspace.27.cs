@@ -62,7 +62,7 @@ namespace SelreRa {
                 if (openingInboxGeneration == generation) openingInboxGeneration = -1;
             }
         }
-        async Task SignInWithBrowserAsync(LauncherSteamAccount local) {
+        async Task LoginSteamWebAsync() {
             if (connecting || stopped || demo) return;
             CloseAccountMenu(false);
             ResetConnection();
@@ -126,7 +126,7 @@ namespace SelreRa {
                 identity = query.WebAccount;
                 account.Text = identity.SteamId;
                 summary.Text = identity.SteamId;
-                ConnectionFailure = null;
+                connectionError = null;
                 connectionStage = ConnectionStage.Ready;
                 UpdateAccountEntry();
                 UpdateNavigationAvailability();
@@ -157,7 +157,7 @@ namespace SelreRa {
             if (launcherSurface != null) launcherSurface.SetAccountNotice(result);
             accountEntry.Focus();
         }
-        async Task SignOutBrowserAsync() {
+        async Task UseLocalQueryAccountAsync() {
             if (connecting || stopped) return;
             connecting = true;
             try {

@@ -194,7 +194,7 @@ internal sealed partial class RecordsWorkspace : Grid {
       // The read runs on the thread pool, and selected() is called there at read time, so it sees
       // the selection of that moment, not the one at construction.
       accountRead = persist => Task.Run(() => new WindowsLauncherSteamAccounts().Read(selected(), persist));
-      connectSession = OpenDeviceAsync;
+      connectSession = ApplyAccountAsync;
       recordsRead = ReadRecordDataAsync;
       walletRead = ReadWalletDataAsync;
       // Statistics reads pass the caller's path straight to query.GetAsync, while the ladder

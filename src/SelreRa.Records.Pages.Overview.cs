@@ -174,12 +174,12 @@ namespace SelreRa
             }
         }
 
-        private async void OpenPartyInbox(LauncherSteamAccount detected)
+        private async void StartPartyInboxForAccount(LauncherSteamAccount detected)
         {
-            await EnsurePartyInboxAsync(detected);
+            await ObservePartyInboxAsync(detected);
         }
 
-        private async Task OnAccountObservedAsync(LauncherSteamAccount observedAccount)
+        internal async Task RefreshLaunchAccountAsync(LauncherSteamAccount observedAccount)
         {
             if (demo || stopped)
             {
@@ -192,7 +192,8 @@ namespace SelreRa
             if (webQuerySelected)
             {
                 localLaunchIdentity = LaunchAccountGuard.Copy(observedAccount);
-                await RefreshLocalLaunchIdentityAsync();
+                UpdateAccountEntry();
+                UpdateAccountPortrait();
                 return;
             }
 
@@ -238,7 +239,7 @@ namespace SelreRa
             }
         }
 
-        private async Task RefreshAccountAsync()
+        private async Task WatchAccountAsync()
         {
             int startEpoch = epoch;
             try
