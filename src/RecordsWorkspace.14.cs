@@ -209,7 +209,7 @@ namespace SelreRa
             if (element.Parent is Panel from) from.Children.Remove(element);
             Grid.SetRow(element, 1); Grid.SetRowSpan(element, 3);
             Grid.SetColumn(element, 1); Grid.SetColumnSpan(element, fullWorkspace ? 2 : 1);
-            Panel.SetZIndex(element, z); Children.Add(element);
+            System.Windows.Controls.Panel.SetZIndex(element, z); Children.Add(element);
         }
 
 

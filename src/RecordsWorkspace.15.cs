@@ -62,7 +62,7 @@ namespace SelreRa {
       // Row 1, column 1 is the body's cell, and z-index 5 draws the surface over it.
       launcherSurface = new LauncherSurface(controller);
       launcherSurface.CloseSettingsRequested += CloseLauncherSettings;
-      Grid.SetRow(launcherSurface, 1); Grid.SetColumn(launcherSurface, 1); Panel.SetZIndex(launcherSurface, 5);
+      Grid.SetRow(launcherSurface, 1); Grid.SetColumn(launcherSurface, 1); System.Windows.Controls.Panel.SetZIndex(launcherSurface, 5);
       Children.Add(launcherSurface);
       // Inserting at index 2 pushes the old row 2 down to index 3, so the footer is moved to row 3
       // (made Auto), and the new row 2 holds the task bar.
@@ -70,7 +70,7 @@ namespace SelreRa {
       Grid.SetRow(queryFooter, 3); RowDefinitions[3].Height = GridLength.Auto;
       Grid.SetRow(launcherSurface.TaskBar, 2); Grid.SetColumn(launcherSurface.TaskBar, 1); Children.Add(launcherSurface.TaskBar);
       // Keeps the resume cover above the launcher surface, which has z-index 5.
-      Panel.SetZIndex(resumeCover, 10);
+      System.Windows.Controls.Panel.SetZIndex(resumeCover, 10);
       // Returns an already completed task because RailAction expects a Task-returning delegate.
       homeNavigation = RailAction("主页", "home", delegate { OpenGamePage(GamePage.Home, "dota"); return Task.FromResult(false); });
       homeNavigation.Content = LodArt(36); homeNavigation.Template = LauncherGlyphs.QuietTemplate();
@@ -419,7 +419,7 @@ namespace SelreRa {
         if(webQuerySelected) storeButton.ToolTip = L.T("网页登录仅用于公开战绩查询，暂不支持贝币。");
       }
       AddAccountMenuAction("refresh", L.T(webQuerySelected ? "重新连接查询账号" : "重新检测账号"), async delegate {
-        await WatchAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"), false);
+        await CheckAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"), false);
       }, !demo && !connecting, lobbyActions, false);
       // Without a confirmed local account or a client path, the management section is omitted.
       if(!fixedClientReady && string.IsNullOrWhiteSpace(clientPath)) return;

@@ -235,17 +235,7 @@ namespace SelreRa {
   /// A history item that is not a string-keyed dictionary makes this cast throw.
   /// </summary>
   void PrepareHistoryItem(ListBoxItem container, object item){PrepareHistoryItem(container, (IDictionary<string, object>)item);}
-  /// <summary>
-  /// As an async void handler it traces its own exceptions; the counter increments only when
-  /// opening reports true.
-  /// </summary>
-  async void SelectionChg(object sender,SelectionChangedEventArgs e){try{if(await OpenSelectedHistoryAsync(matches.SelectedItem as IDictionary<string,object>))ladderInputVersion++;}catch(Exception ex){Trace.WriteLine("SelreRa launcher was unable to activate the selected ladder game: "+ex.GetType().FullName+": "+ex.Message);}}
 
-  /// <summary>
-  /// Only WorkspaceHttpException is caught, and the status is not updated once the workspace has
-  /// stopped.
-  /// </summary>
-  async Task SaveWebSessionQuietlyAsync(){try{await query.SaveWebSessionIfPresentAsync();}catch(WorkspaceHttpException ex){if(!stopped)idCapsule.Status=L.Get("mobile.query.rememberFailed",WorkspaceDeviceQuery.StatusText(ex));}}
 
   sealed class QueryNoticeVisibility : IValueConverter {
    public object Convert(object value,Type targetType,object parameter,CultureInfo culture){ string text=value as string;

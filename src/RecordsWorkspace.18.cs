@@ -121,7 +121,7 @@ internal sealed partial class RecordsWorkspace : Grid
         {
             // Clicks are ignored when currentAccount returns false or the frame is hidden.
             if (!currentAccount() || !frame.IsVisible) return;
-            if (flow == null) flow = new ElectronBindingFlow(session, render);
+            if (flow == null) flow = new ElectronBindingFlow(session, Render);
             // Loading and Ready mean a flow is running, so the button cancels it. Every other
             // state starts a new attempt, passing true only after Failed.
             if (current == ElectronBindingState.Loading || current == ElectronBindingState.Ready)
@@ -139,7 +139,7 @@ internal sealed partial class RecordsWorkspace : Grid
             {
                 flow.Dispose();
                 flow = null;
-                render(new ElectronBindingSnapshot(ElectronBindingState.Hidden, null, 0));
+                Render(new ElectronBindingSnapshot(ElectronBindingState.Hidden, null, 0));
             }
         }
     }
@@ -185,7 +185,7 @@ internal sealed partial class RecordsWorkspace : Grid
             Grid.SetColumn(nextStore, 1);
             Grid.SetRow(nextStore, 1);
             Grid.SetRowSpan(nextStore, 3);
-            Panel.SetZIndex(nextStore, 12);
+            System.Windows.Controls.Panel.SetZIndex(nextStore, 12);
             Children.Add(nextStore);
             storePage = nextStore;
             nextStore.UsePlayerCenter();
@@ -213,7 +213,7 @@ internal sealed partial class RecordsWorkspace : Grid
             Task.Run(() => new WindowsLauncherSteamAccounts().Read(selected(), persist));
     }
 
-    private async void Workspace_KeyDown(object sender, KeyEventArgs e)
+    private async void OnPreviewShortcut(object sender, KeyEventArgs e)
     {
         // Bumped on every key press, including non-F5 keys and keys pressed while an overlay is
         // visible.
@@ -242,7 +242,7 @@ internal sealed partial class RecordsWorkspace : Grid
         }
     }
 
-    private async void WatchLatest(object sender, RoutedEventArgs e)
+    private async void OnHistorySelectionChanged(object sender, RoutedEventArgs e)
     {
         // Does nothing while choosing or when the selected row isn't a dictionary. Otherwise the
         // row's reportId goes through Int before the report is selected.

@@ -153,7 +153,7 @@ namespace SelreRa
                 HideLauncher();
                 await Ready;
                 if (token != shellNavigation || LauncherVisible || stopped) return;
-                await RevalidateForDisplayAsync();
+                await WatchAccountAsync();
                 if (token != shellNavigation || LauncherVisible || stopped) return;
             }
             // Outside demo mode loading waits for a Ready connection; requestedPage is kept so

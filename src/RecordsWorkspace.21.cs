@@ -3,7 +3,7 @@
  * records service, and swaps the result into the workspace only if no newer request has started in
  * the meantime. Each read stamps itself with the current epoch, which belongs to the session, and
  * with a reportEpoch or summaryEpoch counter. When the reply arrives, these stamps are checked
- * before anything is drawn. Refresh rebuilds the list and report together and then starts the
+ * before anything is drawn. LatestMatchesAsync rebuilds the list and report together and then starts the
  * summary read. SelectReportAsync replaces only the report and keeps the old battle on screen
  * until the new one is verified.
  */
@@ -21,9 +21,9 @@ namespace SelreRa
 {
     internal sealed partial class RecordsWorkspace : Grid
     {
-        async Task Refresh()
+        async Task LatestMatchesAsync()
         {
-            // Refresh runs only on the first page, after the first load, and when no other list or
+            // LatestMatchesAsync runs only on the first page, after the first load, and when no other list or
             // latest read is running, so two full rebuilds never overlap.
             if (stopped || SupportVisible || resuming || page != 0 || latestBusy || historyBusy || !recordsLoaded) return;
             ClearReportNotice();

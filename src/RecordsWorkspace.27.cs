@@ -79,7 +79,7 @@ namespace SelreRa {
             overlay.Focusable = true;
             Grid.SetRowSpan(overlay, RowDefinitions.Count);
             Grid.SetColumnSpan(overlay, ColumnDefinitions.Count);
-            Panel.SetZIndex(overlay, 160);
+            System.Windows.Controls.Panel.SetZIndex(overlay, 160);
             StackPanel content = new StackPanel();
             FrameworkElement mark = LauncherGlyphs.Create("steam", 36, Gold);
             mark.HorizontalAlignment = HorizontalAlignment.Left;

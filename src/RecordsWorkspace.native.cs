@@ -228,10 +228,6 @@ internal sealed partial class RecordsWorkspace {
             // another object.
             return CreateBindingPanel(session, delegate { return !stopped && query==session; });
         }
-        /// <summary>
-        /// All binding state lives in closure locals: the running flow, the last rendered state and
-        /// the last QR image. Each returned panel therefore works on its own.
-        /// </summary>
         internal static FrameworkElement CreateBindingPanel(IElectronBindingSession session, Func<bool> currentAccount) {
             StackPanel root=new StackPanel { Margin=new Thickness(12,10,12,10) };
             Border frame=new Border { Background=ElectronDesktopTheme.Room, CornerRadius=new CornerRadius(8), Child=root, Margin=new Thickness(0,0,0,10) };
@@ -239,48 +235,23 @@ internal sealed partial class RecordsWorkspace {
             TextBlock caption=T("",13,ElectronDesktopTheme.Muted,false); caption.TextWrapping=TextWrapping.Wrap; caption.Margin=new Thickness(0,6,0,6); root.Children.Add(caption);
             Image code=new Image { Width=164,Height=164,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,4,0,8) }; RenderOptions.SetBitmapScalingMode(code,BitmapScalingMode.NearestNeighbor); System.Windows.Automation.AutomationProperties.SetName(code,L.T("当前本机 Steam 账号的小程序绑定二维码")); root.Children.Add(code);
             Button button=new Button { Style=ElectronDesktopTheme.Style("Button"),HorizontalAlignment=System.Windows.HorizontalAlignment.Left }; root.Children.Add(button);
-            // flow stays null until the frame first becomes visible.
-            ClientCoroutine flow=null; ElectronBindingState current=ElectronBindingState.Hidden;
-            System.Windows.Media.ImageSource previousImage=null;
-            // Redraws the panel from one snapshot; ElectronBindingCopy decides visibility, caption
-            // and button text.
-            Action<ElectronBindingSnapshot> render=delegate(ElectronBindingSnapshot state) {
-                current=state.State; ElectronBindingCopy copy=ElectronBindingCopy.For(state);
-                frame.Visibility=copy.Visible?Visibility.Visible:Visibility.Collapsed;
-                // During Starting and Canceling the button is disabled and the caption hidden.
-                bool busy=state.State==ElectronBindingState.Starting||state.State==ElectronBindingState.Canceling; button.IsEnabled=!busy;
-                caption.Visibility=!busy?Visibility.Visible:Visibility.Collapsed; caption.IsEnabled=!busy;
-                caption.Foreground=state.State==ElectronBindingState.Failed?new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF,0x99,0x99)):ElectronDesktopTheme.Muted;
-                bool awaiting=state.State==ElectronBindingState.Waiting||state.State==ElectronBindingState.PhoneScanned||state.State==ElectronBindingState.Confirming;
-                bool coverred=state.State==ElectronBindingState.TemporarilyUnavailable;
-                // In waiting states a snapshot with a code yields a new QR image, and a null
-                // snapshot keeps the shown one. TemporarilyUnavailable keeps the last image. Any
-                // other state clears it.
-                if (awaiting) { previousImage=state.Snapshot!=null ? ElectronDesktopTheme.QrImage(state.Snapshot.QrContent) : code.Source; code.Source=previousImage; }
-                else if (coverred && previousImage!=null) code.Source=previousImage;
-                else if (!coverred) { previousImage=null; code.Source=null; }
-                caption.Text=L.T(copy.Caption);
-                button.Content=L.T(copy.Button); button.Visibility=copy.Cancel?Visibility.Visible:Visibility.Collapsed; System.Windows.Automation.AutomationProperties.SetName(button,L.T(copy.Button));
-            };
-            // Renders the Hidden state first so the frame starts collapsed before any flow runs.
-            render(new ElectronBindingSnapshot(ElectronBindingState.Hidden,null,0));
-            // Clicks are ignored while busy. In waiting states the flow is cancelled if the
-            // account is no longer current, or re-rendered otherwise. In any other state it
-            // requests a new binding.
-            button.Click+=delegate {
-                if (current==ElectronBindingState.Starting || current==ElectronBindingState.Canceling) return;
-                if (current==ElectronBindingState.Waiting || current==ElectronBindingState.PhoneScanned || current==ElectronBindingState.Confirming) {
-                    if (currentAccount != null && !currentAccount()) flow.Cancel(); else flow.Render();
-                } else flow.Request(); };
-            // Each visibility change first pumps the previous flow through a probe and logs any
-            // prior-account closes still pending.
-            frame.IsVisibleChanged += delegate {
-                if (flow!=null) flow.ForProbe(new Probe(delegate{flow.Pump();int n=flow.PendingDiagnostics;if(n>0)SoundDisk.Log("binding: "+n+" prior-account close(s) could not be confirmed before a new flow; they settle on the next root pump",0);}));
-                // Every show starts a new flow with render as its callback, and every hide cancels
-                // the current one.
-                if (frame.IsVisible) { flow=ClientCoroutine.Run(session,render); }
-                else { if (flow!=null) flow.Cancel(); } };
+            // The panel object keeps the running flow, the last rendered state and the last QR
+            // image, so each returned panel works on its own.
+            BindingPanel panel=new BindingPanel { session=session, currentAccount=currentAccount, frame=frame, caption=caption, code=code, button=button };
+            button.Click+=panel.Button_Click; frame.IsVisibleChanged+=panel.Frame_VisibleChanged;
+            panel.Render(new ElectronBindingSnapshot(ElectronBindingState.Hidden,null,0));
             return frame;
+        }
+        private sealed partial class BindingPanel {
+            internal IElectronBindingSession session;
+            internal Func<bool> currentAccount;
+            internal Border frame;
+            internal TextBlock caption;
+            internal Image code;
+            internal Button button;
+            ElectronBindingFlow flow;
+            ElectronBindingState current;
+            byte[] previousImage;
         }
     }
 }
