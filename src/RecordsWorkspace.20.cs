@@ -124,7 +124,7 @@ namespace SelreRa
                 }
                 else
                 {
-                    await WalletAsync(request);
+                    await BuildWalletSectionAsync(request);
                 }
                 // The status changes only while it still shows the placeholder, so messages set by
                 // the loaders stay.

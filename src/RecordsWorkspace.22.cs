@@ -27,7 +27,7 @@ namespace SelreRa
 		/// list is replaced from the first page. refreshSeasons reloads the season list first, and
 		/// only on a fresh load of a non-designation board.
 		/// </summary>
-		private async Task ReadLadderAsync(bool append, int request, bool refreshSeasons = false)
+		private async Task ReadSeasonLadderAsync(bool append, int request, bool refreshSeasons = false)
 		{
 			// Outside demo mode, nothing loads until the connection is Ready, a query exists and
 			// no resume is underway.

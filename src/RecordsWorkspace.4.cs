@@ -126,9 +126,9 @@ namespace SelreRa {
 		StackPanel ProgressPanel(string title,string detail){var panel=new StackPanel{MaxWidth=560,Margin=new Thickness(24,64,24,32),HorizontalAlignment=HorizontalAlignment.Center};var heading=T(L.T(title),28,Ink,true);heading.TextWrapping=TextWrapping.Wrap;panel.Children.Add(heading);var body=T(L.T(detail),16,Muted,false);body.TextWrapping=TextWrapping.Wrap;body.Margin=new Thickness(0,18,0,0);panel.Children.Add(body);return panel;}
 		/// <summary>
 		/// The stage is set first because UpdateNavigationAvailability reads it: while Authorizing
-		/// or Identifying, the rail is disabled unless a launcher surface or demo mode exists.
+		/// or Detecting, the rail is disabled unless a launcher surface or demo mode exists.
 		/// </summary>
-		void ShowConnecting(bool authorizing){connectionStage=authorizing?ConnectionStage.Authorizing:ConnectionStage.Identifying;ResetBody(false);content.Children.Add(ProgressPanel(authorizing?"正在连接战绩服务…":"正在识别所选Steam账户…",authorizing?"正在为当前账号建立查询连接。":"确认当前登录账号后，将继续查询。"));status.Text=L.T(authorizing?"正在连接战绩服务…":"正在识别所选Steam账户…");UpdateAccountEntry();UpdateNavigationAvailability();}
+		void ShowConnecting(bool authorizing){connectionStage=authorizing?ConnectionStage.Authorizing:ConnectionStage.Detecting;ResetBody(false);content.Children.Add(ProgressPanel(authorizing?"正在连接战绩服务…":"正在识别所选Steam账户…",authorizing?"正在为当前账号建立查询连接。":"确认当前登录账号后，将继续查询。"));status.Text=L.T(authorizing?"正在连接战绩服务…":"正在识别所选Steam账户…");UpdateAccountEntry();UpdateNavigationAvailability();}
 		/// <summary>
 		/// The account entry stays usable after a failed connection, even though the rail is off,
 		/// so the user can still switch accounts; it is always off while stopped or resuming.

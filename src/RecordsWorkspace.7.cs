@@ -88,7 +88,7 @@ sealed partial class RecordsWorkspace : Grid
     /// re-enabled and refocused only if its own request is still the current epoch, so a newer read
     /// keeps control.
     /// </summary>
-    Button LadderReadAction(bool append) { Button b = null; b = new Button { Content = L.T(append ? "继续读取榜单" : "刷新"), Template = LauncherGlyphs.ActionTemplate(append ? "more" : "refresh") }; b.Click += async (_, __) => { int request = NextRequest(); b.IsEnabled = false; await (append ? ReadLadderMoreAsync(request) : ReadLadderAsync(request, true)); if (!stopped && request == epoch) { b.IsEnabled = true; b.Focus(); } }; return b; }
+    Button LadderReadAction(bool append) { Button b = null; b = new Button { Content = L.T(append ? "继续读取榜单" : "刷新"), Template = LauncherGlyphs.ActionTemplate(append ? "more" : "refresh") }; b.Click += async (_, __) => { int request = ++epoch; b.IsEnabled = false; await (append ? ReadLadderAsync(true, request) : ReadSeasonLadderAsync(false, request, true)); if (!stopped && request == epoch) { b.IsEnabled = true; b.Focus(); } }; return b; }
     /// <summary>
     /// Scrolls the row's frame to the top of reportScroll, then focuses it and opens its tooltip.
     /// </summary>
@@ -280,19 +280,6 @@ sealed partial class RecordsWorkspace : Grid
         Func<IDictionary<string, object>, decimal?> value = row => Get(row, column) == null ? (decimal?)null : Convert.ToDecimal(Get(row, column), CultureInfo.InvariantCulture);
         var ordered = rows.OrderBy(row => !value(row).HasValue);
         return (descending ? ordered.ThenByDescending(value) : ordered.ThenBy(value)).ThenBy(row => V(row, key), StringComparer.Ordinal);
-    }
-    /// <summary>
-    /// Clears all wallet state before both reads start. Each read catches its own errors, so
-    /// WhenAll finishes even when one side fails.
-    /// </summary>
-    async Task WalletAsync(int request)
-    {
-        walletBalance = null; walletRecharges = null; walletHasNext = false;
-        walletBalanceFailure = rechargeFailure = null;
-        UpdateWalletStatus();
-        var balance = ReadWalletBalanceAsync(request);
-        var recharges = ReadRechargesAsync(request);
-        await Task.WhenAll(balance, recharges);
     }
     bool WalletCurrent(int request)
     {
