@@ -2,12 +2,9 @@
  * Lays out one leaderboard entry and switches between boards and seasons. StyleLadderEntry
  * rebuilds an existing row grid in place, as either a centered podium card or a flat list row. It
  * reuses controls cached on the LadderPlayerRow frame, so styling the same row again neither
- * duplicates buttons nor leaves a popup pointing at a detached element. SelectBoardAsync and
- * SelectLadderSeasonAsync increment the shared ladderGeneration counter before awaiting
- * LoadLadder, drop any result whose generation is no longer current, and restore the previous
- * selection when loading fails. ReadLadderSeasonsAsync checks the season list through ReadSeason
- * and SeasonCode, throwing on any malformed field, and picks a default season.
- * ClearLadderSeasonRows resets all per-season state before a new first page is added.
+ * duplicates buttons nor leaves a popup pointing at a detached element. ReadSeason and SeasonCode
+ * check one season of the season list, throwing on any malformed field. ClearLadderSeasonRows
+ * resets all per-season state before a new first page is added.
  */
 using System;
 using System.Collections.Generic;
@@ -478,76 +475,6 @@ namespace SelreRa
             return FormatLadderCount(
                 Get(row, ladderBoard == "score" ? "seasonScore" : "total"));
         }
-        /// <summary>
-        /// Switches the board before loading, so the new board shows at once. The incremented
-        /// generation marks this request as the current one.
-        /// </summary>
-        private async Task SelectBoardAsync(string board)
-        {
-            var previousBoard = ladderBoard;
-            ladderBoard = board;
-            status.Text = L.T("正在加载排行榜…");
-            SetClientHit(LadderBoards, false);
-            var generation = ++ladderGeneration;
-            RefreshLadder();
-            System.Collections.Generic.IDictionary<string, object> result;
-            try
-            {
-                result = await LoadLadder(true, generation);
-            }
-            catch
-            {
-                // A failure is handled only if no newer request has started; then the previous
-                // board comes back. Failures of stale requests are dropped silently.
-                if (generation == ladderGeneration)
-                {
-                    ladderBoard = previousBoard;
-                    RefreshLadder();
-                    status.Text = L.T("无法加载排行榜");
-                }
-                return;
-            }
-
-            // A null result or a newer generation ends this call and leaves the state to the newer
-            // request.
-            if (result == null || generation != ladderGeneration)
-            {
-                return;
-            }
-            // If the board did not actually change, the first page is replaced in place and the
-            // scroll position is kept. This requires ladderData to already hold a page, or the
-            // index throws.
-            if (previousBoard == ladderBoard)
-            {
-                ladderData[0] = result;
-                ladderLoaded = true;
-                ladderFailure = null;
-                ladderFailedAppend = false;
-                ladderFreshness = (System.Collections.Generic.IDictionary<string, object>)Get(result, "freshness");
-                CaptureLadderPin(result);
-                PublishLadderData();
-                RefreshLadder();
-                status.Text = L.T("排行榜已上线，正在后台填充历史记录");
-                // Backfill starts after the first page and is given the current ladderRows and
-                // this request's generation.
-                BackfillLadderByIndex(1, ladderRows, generation);
-                return;
-            }
-
-            // For a real board change, all season rows are cleared, the result becomes the first
-            // page, and the position resets.
-            ClearLadderSeasonRows();
-            RenderLadderHeader();
-            ladderData.Add(result);
-            ladderLoaded = true;
-            ladderFreshness =
-                (IDictionary<string, object>)Get(result, "freshness");
-            CaptureLadderPin(result);
-            PublishLadderData();
-            RefreshLadder();
-            ResetLadderPosition();
-            BackfillLadderByIndex(1, ladderRows, generation);
-        }
 
         /// <summary>
         /// Accepts only a non-empty string of at most 32 ASCII letters, digits, underscores or
@@ -594,68 +521,6 @@ namespace SelreRa
             return season;
         }
 
-        /// <summary>
-        /// Returns false when a newer generation has started or when there are no seasons. Returns
-        /// true once a listed season is selected.
-        /// </summary>
-        private async Task<bool> ReadLadderSeasonsAsync(int request)
-        {
-            var response = await LoadPlayerProfileAsync("identity.seasons");
-            if (request != System.Threading.Volatile.Read(ref ladderGeneration))
-            {
-                return false;
-            }
-
-            var data = (IDictionary<string, object>)
-                response["data"];
-            var list = data["list"] as ElectronJsonArray;
-            // A list that is not an array, or that has more than 12 entries, is rejected outright.
-            if (list == null || list.Count > 12)
-            {
-                throw new InvalidOperationException("INVALID_QUERY_RESPONSE");
-            }
-
-            ladderSeasons.Clear();
-            foreach (var value in list)
-            {
-                var season = ReadSeason(value);
-                // A duplicate code throws, so every code in ladderSeasons is unique.
-                if (ladderSeasons.Any(existing =>
-                        V(existing, "code") == V(season, "code")))
-                {
-                    throw new InvalidOperationException("INVALID_QUERY_RESPONSE");
-                }
-
-                ladderSeasons.Add(season);
-            }
-
-            RenderLadderHeader();
-            // With no seasons, the selection is set to null, rows are cleared and the empty list
-            // is drawn.
-            if (ladderSeasons.Count == 0)
-            {
-                ladderSeasonCode = null;
-                ClearLadderSeasonRows();
-                RenderLadderList();
-                status.Text = L.T("暂无可查看的赛季");
-                return false;
-            }
-
-            // The current season is kept if it is still listed. Otherwise the first listed season
-            // is chosen and the view is rebuilt for it.
-            if (ladderSeasonCode == null ||
-                ladderSeasons.All(season =>
-                    V(season, "code") != ladderSeasonCode))
-            {
-                ladderSeasonCode = V(ladderSeasons[0], "code");
-                ClearLadderSeasonRows();
-                RenderLadderList();
-                RenderLadderHeader();
-                RefreshLadder();
-            }
-
-            return true;
-        }
 
         /// <summary>
         /// Closes any open tip, then resets every per-season collection, cursor, flag and counter

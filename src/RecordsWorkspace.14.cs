@@ -35,7 +35,7 @@ namespace SelreRa
         /// click selects its own board rather than the last one in the loop.
         /// </summary>
         void BuildLadderSeasonChoices(){var copy=new StackPanel{Orientation=Orientation.Horizontal}; ladderBoardChoices=new WrapPanel();
-            for(int i=0;i<BoardKeys.Length;i++){string board=BoardKeys[i]; ladderBoardChoices.Children.Add(CompetitiveTab(BoardLabels[i],()=>SelectBoardAsync(board),board==ladderBoard));}
+            for(int i=0;i<BoardKeys.Length;i++){string board=BoardKeys[i]; ladderBoardChoices.Children.Add(CompetitiveTab(BoardLabels[i],()=>SelectLadderBoardAsync(board),board==ladderBoard));}
             copy.Children.Add(ladderBoardChoices);
             dataHeader.Children.Add(new Border{Child=copy,BorderBrush=B("#0BFFFFFF"),BorderThickness=new Thickness(0,0,0,1)});
             // The columns are auto, star and auto: the season buttons sit left, the search box

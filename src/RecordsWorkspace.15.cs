@@ -247,20 +247,6 @@ namespace SelreRa {
       // without a prompt.
       return LauncherVisible && launcherSurface.SettingsVisible ? launcherSurface.CanLeaveSettingsAsync(closeWindow) : Task.FromResult(true);
     }
-    /// <summary>
-    /// Returns only after the leave check succeeds. It then goes to launcher page 1 if settings
-    /// were opened from there, else to the lobby if they came from it, else to launcher page 0,
-    /// else back to the lobby.
-    /// </summary>
-    async void CloseLauncherSettings() {
-      if(!await CanLeaveSettingsAsync()) return;
-      launcherSurface.CloseExpandedSettings();
-      ShowLauncherFrame(false);
-      if(settingsReturnToLauncher) launcherSurface.ActivatePage(1);
-      else if(settingsFromLobby && LobbyVisible) ReturnToLobby(Back, Search);
-      else if(launcherSurface != null && LauncherVisible) launcherSurface.ActivatePage(0);
-      else ReturnToLobby(Back, Search);
-    }
     void AdaptLauncherNavigation() {
       if(destinationRail == null) return;
       // Spans every row but the last, so the rail stops above the bottom row.
@@ -318,31 +304,6 @@ namespace SelreRa {
     internal void DetachLauncher() { if(libraryController != null) libraryController.ShellChanged -= UpdateGameState; CloseSupport(false); DetachLobbySurface(true); if(launcherSurface != null) launcherSurface.Dispose(); }
     internal void ShowNotes(NotesResult notes) { if(launcherSurface != null && LauncherVisible) launcherSurface.ShowNotes(notes); }
 
-    internal async void RelocalizeLauncher(MainForm controller) {
-      AttachLanguage(controller);
-      HideGamePage();
-      if(storePage != null && !storePage.IsDisposed) StoreBackRequested(false);
-      if(store != null) { store.Dispose(); store = null; }
-      // Any open report, order or lobby is left first, so none of them survive the rebuild.
-      if(report != null || order != null || LobbyVisible || ReportVisible || OrderVisible) ReturnToLauncher();
-      if(launcherSurface != null) {
-        CloseLauncherSettings();
-        launcherSurface.Dispose(); launcherSurface = null;
-      }
-      // Rows and navigation lists are emptied because the controller's chrome rebuild and
-      // AttachLauncher add them again.
-      RowDefinitions.Clear(); navigation.Clear();
-      if(logo != null) logoButtons.Clear();
-      // Nulled so AttachLauncher builds new buttons rather than reusing ones from the old chrome.
-      queryLobbyEntry = openPartySession = null;
-      controller.RebuildWorkspaceChrome();
-      AttachLauncher(controller);
-      ShowLauncher(false);
-      // Yielding lets the continuation run after the UI work that is already queued, before the
-      // notes are shown.
-      await Task.Yield();
-      controller.ShowNotes();
-    }
     /// <summary>
     /// A read-only field with a copy button. If the clipboard throws ExternalException, which
     /// happens when another process holds it, the text is selected instead for a manual copy; the
@@ -409,7 +370,7 @@ namespace SelreRa {
       // Only the first matching lobby action is added: enter the connected lobby, connect the
       // local account (enabled only outside demo, preview and when the shell can launch), open the
       // client, or manage the path.
-      if(connected) AddAccountMenuAction("gamepad", L.T("进入游戏大厅"), delegate { CloseAccountMenu(); return OpenFixedChild(lobbySurface); }, true, lobbyActions, true);
+      if(connected) AddAccountMenuAction("gamepad", L.T("进入游戏大厅"), delegate { CloseAccountMenu(); ShowLobby(lobbySurface); return Task.FromResult(false); }, true, lobbyActions, true);
       else if(fixedClientReady && libraryController != null) AddAccountMenuAction("gamepad", L.T("连接本机账号的游戏大厅"), delegate { return libraryController.OpenFixedLobby(gameMap); }, !demo && !libraryController.LibraryPreview && libraryController.ShellSnapshot().CanLaunch, lobbyActions, true);
       else if(!string.IsNullOrWhiteSpace(clientPath)) AddAccountMenuAction("steam", L.T(label), official, !demo && CanOpenSelectedClient(clientPath), lobbyActions, true);
       else if(launcherSurface != null) AddAccountMenuAction("folder", L.T("管理客户端路径"), delegate { return OpenSettingsCategory("client"); }, true, lobbyActions, true);
@@ -419,7 +380,7 @@ namespace SelreRa {
         if(webQuerySelected) storeButton.ToolTip = L.T("网页登录仅用于公开战绩查询，暂不支持贝币。");
       }
       AddAccountMenuAction("refresh", L.T(webQuerySelected ? "重新连接查询账号" : "重新检测账号"), async delegate {
-        await CheckAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"), false);
+        await CheckAccountAsync(true); launcherSurface.SetAccountNotice(L.T("已重新检测账号。"));
       }, !demo && !connecting, lobbyActions, false);
       // Without a confirmed local account or a client path, the management section is omitted.
       if(!fixedClientReady && string.IsNullOrWhiteSpace(clientPath)) return;
@@ -451,7 +412,7 @@ namespace SelreRa {
         var connectedLobby = lobbySurface;
         AddAccountMenuAction("close", L.T("断开大厅连接"), delegate { connectedLobby.DisconnectFromAccountAsync(); return Task.FromResult(false); }, connectedLobby.CanDisconnectFromAccount, toolActions, false);
       }
-      if(fixedClientReady) AddAccountMenuAction("external", L.T("本机账号 Steam 资料"), delegate { return LobbyAccount.OpenProfileAsync(local.SteamId); }, !demo, toolActions, false);
+      if(fixedClientReady) AddAccountMenuAction("external", L.T("本机账号 Steam 资料"), delegate { Steam.Open("https://steamcommunity.com/profiles/" + local.SteamId); return Task.FromResult(false); }, !demo, toolActions, false);
       Action<bool> expand = delegate(bool open) {
         tools.Visibility = open ? Visibility.Visible : Visibility.Collapsed; arrow.Text = open ? "⌄" : "›";
         AutomationProperties.SetHelpText(manage, L.T(active ? "展开账号管理" : "查看账号状态")); AutomationProperties.SetItemStatus(manage, L.F("{0}，{1}", managementLabel, L.T(open ? "已展开" : "已收起")));

@@ -139,7 +139,7 @@ namespace SelreRa
 				// ownPlayerId.
 				if (webQuerySelected && identity != null)
 				{
-					ownRow = ladderData.FirstOrDefault(row => LadderInteger(Get(row, "playerId"), 1) && V(row, "username") == identity.Account);
+					ownRow = ladderData.FirstOrDefault(row => LadderInteger(Get(row, "playerId"), 1) && V(row, "username") == identity.SteamId);
 					ownPlayerId = ownRow == null ? (int?)null : Int(Get(ownRow, "playerId"));
 				}
 				RenderLadder();

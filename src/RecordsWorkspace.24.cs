@@ -26,6 +26,13 @@ namespace SelreRa
     {
         private sealed partial class adc
         {
+            public RecordsWorkspace hjq;
+            public Popup popup;
+            public FrameworkElement trigger;
+            public TextBox value;
+            public RoutedEventHandler unloaded;
+            public string kind, id;
+
             /// <summary>
             /// Closing here lets `PopupClosed` run, which unhooks handlers and may return focus to
             /// the trigger.

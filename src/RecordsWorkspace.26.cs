@@ -84,7 +84,7 @@ namespace SelreRa
         /// Returns true only when a season is selected and the caller may load its rows. Returns
         /// false when the request is superseded or the catalog has no season to show.
         /// </summary>
-        async Task<bool> ReadCatalogAsync(int request)
+        async Task<bool> ReadLadderSeasonsAsync(int request)
         {
             // In demo mode the existing season state is left untouched.
             if (demo) return true;

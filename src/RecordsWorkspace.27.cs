@@ -10,7 +10,7 @@ using System.Windows.Input;
 
 namespace SelreRa {
     internal sealed partial class RecordsWorkspace : Grid {
-        private async void CloseSettings() {
+        private async void CloseLauncherSettings() {
             if (!LauncherVisible || !launcherSurface.SettingsVisible) return;
             if (!await CanLeaveSettingsAsync(false)) return;
             launcherSurface.ShowPage(false, false);

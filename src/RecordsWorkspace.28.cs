@@ -20,7 +20,7 @@ using System.Threading.Tasks;
 using QRCoder;
 namespace SelreRa{internal sealed partial class RecordsWorkspace:Grid{private enum ConnectionStage{Detecting,Authorizing,Ready,Failed}
 private enum GamePage{None,Library,Catalog,Home,Details,News,Messages}
-async void RefreshLanguage(MainForm controller)
+internal async void RelocalizeLauncher(MainForm controller)
 {
 	// Nothing happens once stopped or before a surface exists, because every later step reads from
 	// the current surface.

@@ -22,6 +22,8 @@ namespace SelreRa
         int? PageFailure;
         /// <summary>Number of player rows in the battle report on screen.</summary>
         int ReportPlayers;
+        /// <summary>Runs before an account entry or a ladder entry is restyled, when set; nothing sets it.</summary>
+        Action bov;
 
         /// <summary>Completes once the first connection and page load have finished, whether or not they succeeded.</summary>
         internal Task Ready { get { return ready.Task; } }

@@ -327,15 +327,8 @@ namespace SelreRa
             // characters.
             if ((kind == "heroes" || kind == "abilities") && id.Length <= nativeIdentifierLimit)
             {
-                statistics = RecordButton("查看出场统计", null, () =>
-                {
-                    // Before the search, the popup closes and the history list, selected match and
-                    // page are reset and rendered, so the search starts from an empty records
-                    // list.
-                    popup.IsOpen = false; history.Clear(); selectedMatchId = null; matchPage = 0; RenderRecords();
-                    // The search is run by the catalog display name, not by the raw id.
-                    CatalogControl.NativeSearch(kind == "heroes" ? "hero" : "ability", QueryGameCatalog.Name(kind, id), true);
-                });
+                // The popup closes and the hero or ability statistics page opens searching for this id.
+                statistics = RecordButton("查看出场统计", null, new adc { hjq = this, popup = popup, kind = kind, id = id }.OpenStatistics);
                 statistics.HorizontalAlignment = HorizontalAlignment.Left; statistics.Margin = new Thickness(0, 10, 0, 0);
                 body.Children.Add(statistics);
             }
