@@ -80,6 +80,9 @@ namespace SelreRa {
             // at build time.
             placeholder.Visibility=state.Search.Length==0?Visibility.Visible:Visibility.Collapsed;
             searchGrid.Children.Add(placeholder);
+            // The toolbar's buttons and the search box act on this page's memory through one
+            // context.
+            UsageToolbarContext usageContext=new UsageToolbarContext{workspace=this, abilities=abilities, state=state, placeholder=placeholder};
             FrameworkElement searchIcon=LauncherGlyphs.Create("search", 16, LadderQuiet);
             searchIcon.IsHitTestVisible=false;
             searchIcon.HorizontalAlignment=HorizontalAlignment.Left;
@@ -106,7 +109,7 @@ namespace SelreRa {
             // highlight the applied one.
             foreach(int days in new[]{1,7,30}) {
                 int captured=days;
-                Button preset=CompetitiveAction(days==1?"今天":days==7?"近 7 天":"近 30 天", ()=>LoadUsageRange(abilities, days).ContinueWith(_=>false), null);
+                Button preset=CompetitiveAction(days==1?"今天":days==7?"近 7 天":"近 30 天", new UsageRangeContext{toolbar=usageContext, days=captured}.ApplyAsync, null);
                 preset.MinHeight=preset.Height=34;
                 preset.Padding=new Thickness(13, 4, 13, 4);
                 usagePresets[captured]=preset;
@@ -117,36 +120,20 @@ namespace SelreRa {
             // The action body does nothing; the real work is the Click handler, which opens the
             // date and sample filter with the same state.
             Button filters=CompetitiveAction("日期与样本", ()=>Task.FromResult(false), "sliders");
-            filters.Click += delegate{ OpenUsageFilters(abilities, state); };
+            usageContext.filters=filters;
+            filters.Click += usageContext.OpenFilters;
             Grid.SetColumn(filters, 2);
             toolbar.Children.Add(filters);
             StackPanel tools=new StackPanel{Orientation=Orientation.Horizontal};
-            // Refresh reloads the range currently stored in state.RangeDays, not a fixed preset.
-            usageRefresh=CompetitiveAction("刷新", ()=>LoadUsageRange(abilities, state.RangeDays), null);
+            // Refresh rereads the range that is applied, not half-edited filter dates.
+            usageRefresh=CompetitiveAction("刷新", usageContext.RefreshAsync, null);
             usageRefresh.Content=LauncherGlyphs.Create("refresh", 16, LadderQuiet);
             usageRefresh.Width=34;
             tools.Children.Add(usageRefresh);
-            // Toggles the chart: when visible, the scroll offset is saved before a 115 ms fade,
-            // then the chart is collapsed, the toggle's highlight is cleared and the list is
-            // re-rendered with reset false so the reader stays at the saved offset; when hidden,
-            // LoadUsageChart is started and not awaited.
-            Button columns=usageChartToggle=CompetitiveAction("图表", () => {
-                bool wasEnabled=usageChart.Visibility==Visibility.Visible;
-                if(wasEnabled) {
-                    double offset=reportScroll.VerticalOffset;
-                    ElectronDesktopTheme.AnimateOpacity(usageChart, 1, 0, 115, delegate {
-                        usageChart.Visibility=Visibility.Collapsed;
-                        usageChartToggle.Background=Brushes.Transparent;
-                        usageChartToggle.Foreground=LadderQuiet;
-                        usageChartToggle.BorderBrush=Brushes.Transparent;
-                        usageChartToggle.BorderThickness=new Thickness(0);
-                        RenderUsageAtOffset(abilities, state, false, offset);
-                    });
-                } else LoadUsageChart(abilities).ContinueWith(_=>false);
-                return Task.FromResult(false);
-            }, "statistics");
+            // Toggles the chart and redraws it from the page's memory.
+            Button columns=usageChartToggle=CompetitiveAction("图表", usageContext.ToggleChartAsync, "statistics");
             tools.Children.Add(columns);
-            usageCompare=CompetitiveAction("对比", () => LoadUsageComparison(abilities, state), "columns");
+            usageCompare=CompetitiveAction("对比", usageContext.ToggleComparisonAsync, "columns");
             tools.Children.Add(usageCompare);
             Grid.SetColumn(tools, 4);
             toolbar.Children.Add(tools);
@@ -170,15 +157,8 @@ namespace SelreRa {
             info.Width=28;
             info.MinHeight=info.Height=28;
             info.Padding=new Thickness(4);
-            info.Click += (s, e) =>{
-                // A second click while this info popup is open closes it instead of opening
-                // another.
-                if(usagePopup!=null&&usagePopup.Tag=="statistics-info"){ usagePopup.IsOpen=false; return;}
-                StackPanel panel=new StackPanel();
-                panel.Children.Add(T("统计口径", 12, Ink, true));
-                panel.Children.Add(T(L.T("参与人次指六个位置的选择事件，不是人数。")+"\n"+L.T("有效人次会按唯一比赛、玩家和位置去重。")+"\n"+L.T("胜率 = 胜利人次 ÷ 有效人次。"), 11.5, LadderQuiet, false));
-                usagePopup=Popup(panel, info, s, "statistics-info");
-            };
+            usageContext.info=info;
+            info.Click += usageContext.OpenInformation;
             DockPanel.SetDock(info, Dock.Right);
             footer.Children.Add(info);
             usageCount=T("", 12, LadderQuiet, false);
@@ -192,19 +172,7 @@ namespace SelreRa {
             body.Children.Add(usageFooter);
             // Each keystroke cancels any pending search timer and active animation, and captures
             // the current ViewportRows before a 75 ms fade of the content.
-            statisticsSearch.TextChanged += delegate{
-                if(searchTimer!=null) searchTimer.Stop();
-                PauseActiveMotion();
-                page=abilities?3:2;
-                var rendered=usageRows;
-                ElectronDesktopTheme.AnimateOpacity(content, 1, 0, 75, delegate {
-                    // When the fade ends the re-render is dropped if the page changed, a newer row
-                    // list replaced the captured one, or comparison mode opened meanwhile, so a
-                    // late callback cannot overwrite a newer view.
-                    if(page!=(abilities?3:2) || usageRows!=rendered || state.ComparisonOpen) return;
-                    RenderDesktopUsageRows(abilities, state, true);
-                });
-            };
+            statisticsSearch.TextChanged += usageContext.SearchChanged;
             // Escape clears the search and is marked handled so it does not reach other handlers.
             statisticsSearch.PreviewKeyDown+=(sender, e)=>{ if(e.Key==Key.Escape){statisticsSearch.Clear(); e.Handled=true;} };
             // Rows are null until a query result arrives, so only a waiting message is shown and
@@ -402,7 +370,7 @@ namespace SelreRa {
                     Grid.SetColumn(trigger, 0);
                     stats.Children.Add(trigger);
                     UsageCell(stats, T(UsageNumber(Get(row, "appearances")), 16, ElectronDesktopTheme.Ink, false), 1);
-                    UsageCell(stats, UsageRate(Get(row, "pickRate"), maximum, true), 2);
+                    UsageCell(stats, UsageComparisonRate(Get(row, "pickRate"), maximum, ElectronDesktopTheme.Gold), 2);
                     UsageCell(stats, T(UsageNumber(Get(row, "wins"))+" / "+UsageNumber(Get(row, "valid")), 16, ElectronDesktopTheme.Ink, false), 3);
                     UsageCell(stats, T(Percent(Get(row, "winRate")), 18, ElectronDesktopTheme.Ink, false), 4);
                     // A checkbox stays enabled when its entry is already selected or fewer than

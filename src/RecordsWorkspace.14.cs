@@ -67,12 +67,12 @@ namespace SelreRa
             Grid.SetColumn(searchHost,1);divider.Children.Add(searchHost);
             // Jump-to-top clears any filter first, so index 0 is the top of the full ladder and
             // not the first match.
-            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",ReadOrLocateLadderAsync,"locate"); actions.Children.Add(ladderLocate);
+            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",LoadAkrePageAsync,"locate"); actions.Children.Add(ladderLocate);
             if (ladderBoard == "score") {
                 // The button is declared as null first so the lambda can capture it and pass the
                 // button itself to ShowLadderSummaryAsync.
                 Button personal = null;
-                personal = CompetitiveAction("当前赛季概览", () => ShowLadderSummaryAsync(personal));
+                personal = CompetitiveAction("当前赛季概览", () => OpenLadderPanelAsync(personal));
                 personal.Content = LauncherGlyphs.Create("user", 17, LadderQuiet);
                 personal.Width = 36;
                 // Checked only when the header is built. It is true in demo mode or when the
@@ -133,13 +133,6 @@ namespace SelreRa
             // Unloading cancels the request and drops the pending entry. A border that is already
             // loaded starts at once; otherwise it waits for its Loaded event.
             binding.Loaded=(sender,e)=>start();binding.Unloaded=(sender,e)=>{binding.Cancel();pendingAvatars.Remove(target);};target.Loaded+=binding.Loaded;target.Unloaded+=binding.Unloaded;if(target.IsLoaded)start();}
-        /// <summary>
-        /// After the download, the image is discarded if the token was cancelled, the workspace
-        /// stopped, a page-scoped selection ended, the epoch or selected client changed, the border
-        /// was rebound, or the window handle is no longer a live window. Otherwise the image
-        /// replaces the placeholder child.
-        /// </summary>
-        async Task LoadPublicAvatarAsync(Border target,string steamId,string client,int revision,bool pageScoped,object binding,CancellationToken token){var avatar=await avatars.RequestAsync(steamId,token);if(token.IsCancellationRequested||stopped||pageScoped&&selection.IsCancellationRequested||revision!=epoch||selected()!=client||!ReferenceEquals(target.GetValue(AvatarBindingProperty),binding))return;if(Handle.HasValue&&NativeWindow.IsWindow(Handle.Value)==0)return;target.Background=new ImageBrush{ImageSource=avatar,Stretch=System.Windows.Media.Stretch.UniformToFill};target.Child=null;}
         /// <summary>
         /// The key is empty in demo mode or without a query-ready identity. With the same key it
         /// skips only when there is no key, an image is already shown, or a load is pending. So a
@@ -261,7 +254,7 @@ namespace SelreRa
             partyCommandHost.Content = surface.socialToggle;
             // Invite notices are held back while the account menu is open or any visible layer
             // sits above z 23, the critical layer.
-            surface.SuppressPartyInviteNotice = () => accountMenuHost != null || Children.OfType<FrameworkElement>().Any(layer => layer.IsVisible && Panel.GetZIndex(layer) > 23);
+            surface.SuppressPartyInviteNotice = () => accountMenuHost != null || Children.OfType<FrameworkElement>().Any(layer => layer.IsVisible && System.Windows.Controls.Panel.GetZIndex(layer) > 23);
             // Z order from here: notice 19, backdrop BodyInset, drawer 21, dialog 22, critical
             // layer 23. Only the dialog and critical layer span the full workspace.
             AddLobbyLayer(surface.PartyInviteNotice, 19, false);

@@ -203,7 +203,7 @@ namespace SelreRa
             }
         }
 
-        async void MoveReport(int offset)
+        async void MoveBattle(int offset)
         {
             int index = VisibleReportIndex();
             // Stepping past either end, or stepping when no report is visible, does nothing. For

@@ -25,16 +25,19 @@ namespace SelreRa
 {
     internal sealed partial class RecordsWorkspace : Grid
     {
-        private async Task ReloadDesktopUsageAsync()
+        private sealed partial class adx
+        {
+        public async Task ReloadDesktopUsageAsync()
         {
             // The date text boxes are held in the Tag of the start and end controls, and their
             // current text becomes the query range.
             state.StartDate = ((TextBox)start.Tag).Text;
             state.EndDate = ((TextBox)end.Tag).Text;
-            await ReadDesktopUsageAsync(abilities, state, epoch, false);
+            await workspace.ReadDesktopUsageAsync(abilities, state, workspace.epoch, false);
             // Only a non-empty usage error is copied into the dates note, so a successful reload
             // leaves the note as it was.
-            if (usageError.Text.Length > 0) datesNote.Text = usageError.Text;
+            if (workspace.usageError.Text.Length > 0) datesNote.Text = workspace.usageError.Text;
+        }
         }
 
         private void OpenCalendar(TextBox input)

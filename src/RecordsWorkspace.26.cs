@@ -176,7 +176,7 @@ namespace SelreRa
             await ReadLadderAsync(false, epochAtStart).ConfigureAwait(true);
         }
 
-        async Task DrawPublicAvatarAsync(Border target, string steamId, string client, int revision, bool pageScoped, object binding, CancellationToken token)
+        async Task LoadPublicAvatarAsync(Border target, string steamId, string client, int revision, bool pageScoped, object binding, CancellationToken token)
         {
             try
             {

@@ -177,13 +177,11 @@ internal sealed partial class RecordsWorkspace : Grid {
       reportNoticeTarget.Margin = new Thickness(0, 4, 0, 0);
       noticeText.Children.Add(reportNoticeText); noticeText.Children.Add(reportNoticeTarget);
       noticeContent.Children.Add(noticeText);
-      // The retry reads the attempt number when clicked and hides itself and the notice before
-      // calling ReadReportAsync with the current source, id and stage.
+      // The retry hides itself and the notice before reading the pending report again.
       reportRetry = Action("重试", async () => {
-        int attempt = reportAttempt; reportRetry.Visibility = Windows.Visibility.Collapsed;
+        reportRetry.Visibility = Windows.Visibility.Collapsed;
         reportNotice.Visibility = Windows.Visibility.Collapsed;
-        await ReadReportAsync(reportSource, reportId, reportRequestStage, attempt)
-          .ConfigureAwait(false);
+        await SelectReportAsync(pendingReportId);
       });
       reportRetry.MinHeight = 32; reportRetry.Margin = new Thickness(16, 0, 0, 0);
       reportRetry.VerticalAlignment = VerticalAlignment.Center;

@@ -35,12 +35,13 @@ internal sealed partial class RecordsWorkspace : Grid {
         RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
         Border frame = new Border { Width = width, Height = height, Child = image, Background = kind == "honors" ? Brushes.Transparent : Ground, BorderBrush = B("#47515A"), BorderThickness = new Thickness(kind == "honors" ? 0 : 1) };
         CancellationTokenSource read = null;
-        frame.Loaded += delegate {
+        frame.Loaded += async delegate {
             read = new CancellationTokenSource();
             CancellationToken token = read.Token;
-            images.Load(kind, value, delegate(BitmapSource source) {
+            try {
+                BitmapSource source = await images.LoadAsync(QueryGameCatalog.Icon(kind, value), WorkspaceImages.Pixels(frame, width), token);
                 if (!token.IsCancellationRequested && frame.IsLoaded) image.Source = source;
-            }, token);
+            } catch (OperationCanceledException) { }
         };
         // Unloading cancels the pending read and releases the bitmap. A later Loaded starts a new
         // read with a new token.
@@ -311,19 +312,6 @@ internal sealed partial class RecordsWorkspace : Grid {
         if (displayedReportId <= 0) return -1;
         for (int i = 0; i < matches.Items.Count; i++) if (Int(Get((IDictionary<string, object>)matches.Items[i], "reportId")) == displayedReportId) return i;
         return -1;
-    }
-    /// <summary>
-    /// Selects the target, then sets latestBusy to block re-entry and disable stepping while the
-    /// read runs under a cursor override. If the target is not displayed afterwards, focus goes to
-    /// the next button when moving forward and otherwise to the previous one.
-    /// </summary>
-    private async void MoveBattle(int offset) {
-        int index = VisibleReportIndex(); if (index < 0) return;
-        int target = index + offset; if (target < 0 || target >= matches.Items.Count || latestBusy) return;
-        matches.SelectedItem = matches.Items[target]; latestBusy = true; UpdateRecordBrowseControls();
-        using (new CursorOverride()) { await ReadSelectedAsync(); }
-        latestBusy = false; UpdateRecordBrowseControls();
-        if (displayedReportId <= 0 || VisibleReportIndex() != target) { if (nextBattle != null && offset > 0) nextBattle.Focus(); else if (previousBattle != null) previousBattle.Focus(); }
     }
     /// <summary>
     /// The row width is measured against ViewportWidth. Below 1050 the thumbnail is 44 wide in a

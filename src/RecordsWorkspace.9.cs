@@ -325,8 +325,8 @@ sealed partial class RecordsWorkspace:Grid
  {
   DockPanel heading=new DockPanel {LastChildFill=true,Height=42};
   StackPanel scope=new StackPanel {Orientation=Orientation.Horizontal};
-  scope.Children.Add(CompetitiveTab("全服统计",delegate{return SwitchStatisticsScope(false);},!personal));
-  scope.Children.Add(CompetitiveTab("个人概览",delegate{return SwitchStatisticsScope(true);},personal));
+  scope.Children.Add(CompetitiveTab("全服统计",delegate{return SwitchStatisticsScopeAsync(false);},!personal));
+  scope.Children.Add(CompetitiveTab("个人概览",delegate{return SwitchStatisticsScopeAsync(true);},personal));
   if(personal)
   {
    // With fill turned off, the right-docked actions keep their natural size and the scope tabs

@@ -22,6 +22,17 @@ namespace SelreRa
         int? PageFailure;
         /// <summary>Number of player rows in the battle report on screen.</summary>
         int ReportPlayers;
+        /// <summary>Like Int, but a value that is not a whole number gives fallback.</summary>
+        static int Int(object value, int fallback) { int number; return value != null && int.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), out number) ? number : fallback; }
+        static string Text(object value) { return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) ?? ""; }
+
+        static void RecordLog(Exception error)
+        {
+            Log.Error("query", "workspace_action_failed", "A records workspace action failed.", error);
+        }
+
+        /// <summary>The width the records layouts adapt to: the workspace's own width.</summary>
+        double ViewportWidth { get { return ActualWidth; } }
         /// <summary>Runs before an account entry or a ladder entry is restyled, when set; nothing sets it.</summary>
         Action bov;
 

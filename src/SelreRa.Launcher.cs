@@ -153,7 +153,7 @@ namespace SelreRa
             }
             Grid.SetColumn(center, 1); headerGrid.Children.Add(center);
             var actions = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
-            actions.Children.Add(RecordButton("刷新战报", "↻", async () => await Load()));
+            actions.Children.Add(RecordButton("刷新战报", "↻", ReloadDisplayedReport));
             // The lobby button forwards a Click event to lobbyNavigation. Its enabled state is
             // fixed when the header is built, so the handler checks availability again at click
             // time.
