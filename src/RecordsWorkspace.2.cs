@@ -328,7 +328,7 @@ namespace SelreRa {
             TextBox search = new TextBox { Width = 168, Text = catalogSearch, Style = ElectronDesktopTheme.Style("Input"),
                 Margin = new Thickness(0, 0, 8, 0), ToolTip = L.T("搜索游戏") };
             AutomationProperties.SetName(search, L.T("搜索游戏"));
-            HashSet<string> installed = libraryController.LibraryMapInstalled;
+            bool installed = libraryController.LibraryMapInstalled;
             List<Button> lobbyButtons = new List<Button>();
             // Enables the refresh button only when ActionsUsable equals true. It runs once, right
             // after the toolbar is built.
@@ -343,14 +343,14 @@ namespace SelreRa {
                 // Selecting a filter stores it, then updates the shelf, the game state and the
                 // catalog. The highlight below is set only when the page is built.
                 Button filterButton = GameButton(L.T(item), () => {
-                    catalogFilter = item; UpdateShelf(); UpdateGameState(); RefreshCatalog();
+                    catalogFilter = item; RefreshGameShortcuts(); UpdateGameState(); updateCatalog();
                 }, false);
                 filterButton.Background = item == catalogFilter ? ElectronDesktopTheme.Raised : Brushes.Transparent;
                 toolbar.Children.Add(filterButton);
             }
             AutomationProperties.SetHelpText(search, L.T("搜索游戏"));
             // catalogSearch keeps the text, so it reappears when the catalog is rebuilt.
-            search.TextChanged += (sender, e) => { catalogSearch = search.Text; RefreshCatalog(); };
+            search.TextChanged += (sender, e) => { catalogSearch = search.Text; updateCatalog(); };
             toolbar.Children.Add(search);
             ComboBox sort = new ComboBox { Width = 118, Style = ElectronDesktopTheme.Style("Select"), ToolTip = L.T("排序") };
             AutomationProperties.SetName(sort, L.T("排序"));
@@ -362,24 +362,57 @@ namespace SelreRa {
             // The index is set before the handler is attached, so building the page does not
             // trigger an extra refresh.
             sort.SelectedIndex = catalogSort == "名称" ? 0 : 1;
-            sort.SelectionChanged += (sender, e) => { catalogSort = (string)((ComboBoxItem)sort.SelectedItem).Tag; RefreshCatalog(); };
+            sort.SelectionChanged += (sender, e) => { catalogSort = (string)((ComboBoxItem)sort.SelectedItem).Tag; updateCatalog(); };
             toolbar.Children.Add(sort);
             filter();
+            // One card per map that passes the search and the filter: the cover opens the
+            // details, the name the game home, and the lobby button follows the launcher state.
+            void Add(string map, bool mapInstalled, bool usable) {
+                if ((GameName(map) + " 3013669896").IndexOf(catalogSearch ?? "", StringComparison.CurrentCultureIgnoreCase) < 0) return;
+                if (catalogFilter == "已固定" && !pinnedGames.Contains(map) || catalogFilter == "最近游玩" && !recentGames.Contains(map)
+                    || catalogFilter == "已安装" && !mapInstalled) return;
+                Grid row = new Grid { MinHeight = 122, Margin = new Thickness(0, 0, 12, 12), Background = ElectronDesktopTheme.Room };
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(46, GridUnitType.Star) });
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(54, GridUnitType.Star) });
+                Button cover = GameButton(GameName(map) + " · " + L.T("游戏详情"), () => OpenGamePage(GamePage.Details, map));
+                cover.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+                cover.VerticalContentAlignment = VerticalAlignment.Stretch;
+                cover.Content = new Border { Background = GameImage(map, "Cover", 640) };
+                cover.Template = LauncherGlyphs.QuietTemplate();
+                cover.Padding = cover.Margin = new Thickness(0);
+                cover.BorderBrush = Brushes.Transparent;
+                row.Children.Add(cover);
+                StackPanel details = new StackPanel { Margin = new Thickness(10), VerticalAlignment = VerticalAlignment.Center };
+                Grid.SetColumn(details, 1);
+                row.Children.Add(details);
+                Button fullName = GameButton(GameName(map), () => OpenGamePage(GamePage.Home, map));
+                fullName.FontSize = 20; fullName.FontWeight = FontWeights.SemiBold;
+                fullName.Padding = new Thickness(0, 2, 4, 2);
+                fullName.HorizontalAlignment = HorizontalAlignment.Left;
+                details.Children.Add(fullName);
+                details.Children.Add(T(GameDescription(map), 13, ElectronDesktopTheme.Muted, false));
+                Button open = GameButton(L.T("进入游戏大厅"), () => OpenFixedLobby(map), true);
+                open.IsEnabled = usable && !libraryController.LibraryPreview;
+                open.Margin = new Thickness(0, 8, 0, 0);
+                open.HorizontalAlignment = HorizontalAlignment.Left;
+                lobbyButtons.Add(open);
+                details.Children.Add(open);
+                cards.Children.Add(row);
+            }
             updateCatalog = () => {
                 cards.Children.Clear();
                 List<string> list = new List<string>(libraryMaps);
                 string sortBy = catalogSort;
                 // The name sort compares display names. The other sort orders by position in
-                // libraryShortcuts, highest first: with shortcuts ["wtf","lod"], "lod" (index 1)
-                // comes before "wtf" (index 0). Maps that are not in the shortcuts get -1 and go
+                // recentGames, highest first: with recent ["wtf","lod"], "lod" (index 1)
+                // comes before "wtf" (index 0). Maps that are not recent get -1 and go
                 // last.
                 list.Sort((left, right) => sortBy == "名称" ? GameName(left).CompareTo(GameName(right)) :
-                    libraryShortcuts.IndexOf(right).CompareTo(libraryShortcuts.IndexOf(left)));
+                    recentGames.IndexOf(right).CompareTo(recentGames.IndexOf(left)));
                 foreach (string map in list) {
                     bool usable = launcherSurface.ActionsUsable == true;
-                    // The installed check uses the key "wtf" for the wtf map and "opendota" for
-                    // every other map.
-                    Add(map, installed.Contains(map == "wtf" ? "wtf" : "opendota"), usable);
+                    // One installed flag covers every map.
+                    Add(map, installed, usable);
                 }
             };
             updateCatalog();

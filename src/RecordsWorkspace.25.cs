@@ -111,7 +111,7 @@ namespace SelreRa
             popup.IsOpen = true;
         }
 
-        private async Task LoadPersonalWarrenAsync(int request)
+        private async Task OpenPersonalStatisticsAsync(int request)
         {
             // Each load takes a new revision, and any older load still in flight will fail the
             // revision check and draw nothing.
@@ -198,7 +198,7 @@ namespace SelreRa
                 content.Children.Add(message);
                 // Retry passes the epoch current when clicked, so it passes the check even if the
                 // epoch changed after the failure.
-                content.Children.Add(CompetitiveAction("重试", () => LoadPersonalWarrenAsync(epoch), "refresh"));
+                content.Children.Add(CompetitiveAction("重试", () => OpenPersonalStatisticsAsync(epoch), "refresh"));
             }
         }
 

@@ -63,22 +63,9 @@ internal sealed partial class RecordsWorkspace {
                 about.Click += delegate { ContextMenu gameInfo=LauncherGlyphs.CreateMenu(); MenuItem info=new MenuItem { IsEnabled=false, Header=new TextBlock { Text=L.T(gameMap=="wtf"?"自由选择六个技能组成搭配，以极短冷却连续施放。WTF 又称无限火力，使用独立大厅和房间。":"在 Dota 2 中自由选择六个技能组成搭配，与队友完成对局。本机 Steam 或蒸汽平台账号用于游戏，公开战绩和天梯可独立查询。"), MaxWidth=310, TextWrapping=TextWrapping.Wrap } }; gameInfo.Items.Add(info); gameInfo.PlacementTarget=about; gameInfo.Placement=System.Windows.Controls.Primitives.PlacementMode.Left; gameInfo.IsOpen=true; };
                 entries.Children.Add(about);
                 if (gameMap == "dota") {
-                    entries.Children.Add(SceneShortcut("战绩", "swords", async delegate {
-                        // Each press bumps RefreshToken and keeps its own stamp. A slower earlier
-                        // load that finishes later is then discarded instead of overwriting a
-                        // newer one.
-                        System.Threading.Interlocked.Increment(ref matchLog.RefreshToken); var stamp = matchLog.RefreshToken; matchLog.Loading = true;
-                        // The history load runs on the thread pool in read-only mode, using the
-                        // Dota path from a fresh snapshot.
-                        var result = await Task.Run(() => LocalMatchHistory.Load(libraryController.ShellSnapshot().Dota, LogicalFileAddress.ReadOnly));
-                        // The result is dropped if the page stopped, was hidden or a newer load
-                        // started. When GlobalAvailable is set the handler ends here; otherwise it
-                        // opens the result window.
-                        if (stopped || stamp != matchLog.RefreshToken || !GamePageVisible) return; matchLog = result; if (matchLog.GlobalAvailable) return; LaunchResultWindow.Open(RecordsWorkspace.T);
-                    }));
-                    // The ladder window opens only if the refresh leaves LadderAvailable set and
-                    // the page is still live.
-                    entries.Children.Add(SceneShortcut("天梯", "ladder", async delegate { await RefreshLadderStandings(); if (!stopped && GamePageVisible && matchLog.LadderAvailable) LaunchResultWindow.Open(RecordsWorkspace.T); }));
+                    // The records and ladder shortcuts open those pages of the workspace.
+                    entries.Children.Add(SceneShortcut("战绩", "swords", SearchGame));
+                    entries.Children.Add(SceneShortcut("天梯", "ladder", OpenLibraryMap));
                 }
             } else entries.Children.Add(GameButton(L.T("游戏详情"), delegate { OpenGamePage(GamePage.Details, gameMap); }, false));
             // In this shortcut both link flags are false. The overview button further down passes
@@ -124,7 +111,7 @@ internal sealed partial class RecordsWorkspace {
             StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
             // The hint text doubles as the lobby button's accessibility help text. The minimum
             // width follows the 1100 break: 232 or 280.
-            gameLobbyEntry = GameButton(L.T("进入游戏大厅"), delegate { OpenGameLobby(gameMap); }, true); System.Windows.Automation.AutomationProperties.SetHelpText(gameLobbyEntry, hint.Text); gameLobbyEntry.MinWidth = ActualWidth <= 1100 ? 232 : 280; gameLobbyEntry.MinHeight = 58; gameLobbyEntry.FontSize = 20; actions.Children.Add(gameLobbyEntry);
+            gameLobbyEntry = GameButton(L.T("进入游戏大厅"), delegate { OpenFixedLobby(gameMap); }, true); System.Windows.Automation.AutomationProperties.SetHelpText(gameLobbyEntry, hint.Text); gameLobbyEntry.MinWidth = ActualWidth <= 1100 ? 232 : 280; gameLobbyEntry.MinHeight = 58; gameLobbyEntry.FontSize = 20; actions.Children.Add(gameLobbyEntry);
             // The constructor gets an empty action and the real handler is added afterwards,
             // because it needs the button as the menu anchor.
             Button local=gameLocalEntry= GameButton("☰", delegate { }, false); local.ToolTip=L.T("本机状态"); System.Windows.Automation.AutomationProperties.SetName(local,L.T("本机状态")); local.Content=LauncherGlyphs.Create("sliders",20,ElectronDesktopTheme.Ink); local.Width=local.Height=58; local.Click+=delegate { OpenLocalGameMenu(local); }; actions.Children.Add(local); play.Children.Add(actions);
