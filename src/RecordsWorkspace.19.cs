@@ -53,7 +53,7 @@ namespace SelreRa
                     // web query supplies its own account.
                     localLaunchIdentity = steam;
                     identity = null;
-                    query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, "http://203.0.113.10:23010", true, null, null, true);
+                    query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, WorkspaceDeviceQuery.ConfiguredEndpoint, true, null, null, true);
                     await query.ConnectAsync();
                     identity = query.WebAccount;
                     if (stopped || request != epoch) throw new OperationCanceledException();
@@ -91,7 +91,7 @@ namespace SelreRa
         {
             LauncherSteamAccountMemory.Default().Remember(identity);
             // The remembered identity becomes the query's account, with the web flag off.
-            query = new WorkspaceDeviceQuery(identity, selected, lifetime.Token, "http://203.0.113.10:23010", true, null, null, false);
+            query = new WorkspaceDeviceQuery(identity, selected, lifetime.Token, WorkspaceDeviceQuery.ConfiguredEndpoint, true, null, null, false);
             await query.ConnectAsync();
         }
 

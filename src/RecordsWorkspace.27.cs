@@ -116,7 +116,7 @@ namespace SelreRa {
                 });
                 browserReturn = returnBinding;
                 enabled = true;
-                query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, "http://203.0.113.10:23010", true, null, null, true);
+                query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, WorkspaceDeviceQuery.ConfiguredEndpoint, true, null, null, true);
                 await query.LoginInBrowserAsync(delegate(Uri uri){
                     Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
                     message.Text = L.T("请在系统浏览器中完成 Steam 登录，允许打开 CYMETIX 后将自动返回。链接五分钟内有效，验证结果仅保存在本机。");

@@ -39,6 +39,15 @@ namespace SelreRa
         /// it without a proxy.
         /// </summary>
         internal const string DeploymentEndpoint = "http://203.0.113.10:23010";
+        /// <summary>
+        /// The endpoint the records workspace connects to: DeploymentEndpoint, unless the
+        /// SELRERA_STATS_QUERY_ENDPOINT environment variable names another one, such as a stand-in
+        /// on this machine.
+        /// </summary>
+        internal static string ConfiguredEndpoint
+        {
+            get { return Environment.GetEnvironmentVariable("SELRERA_STATS_QUERY_ENDPOINT") ?? DeploymentEndpoint; }
+        }
 
         /// <summary>
         /// Not readonly: browser mode replaces it on login or restore, and Dispose and

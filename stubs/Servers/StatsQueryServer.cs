@@ -216,18 +216,21 @@ namespace SelreRa.Stubs
                         return result;
                     }
                 case "/player/seasons":
-                    return D("list", seasons.ToArray());
+                    {
+                        var ongoing = seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "status") == "ONGOING");
+                        return D("items", seasons.ToArray(), "current", ongoing == null ? null : ongoing["code"], "freshness", Freshness());
+                    }
                 case "/player/leaderboard":
-                    return Board(p => Num(p, "seasonScore"), query);
+                    return Board(p => Num(p, "seasonScore"), query, null);
                 case "/player/season-stat-leaderboard":
                     {
                         string metric = query["metric"] ?? "matches";
                         return Board(p => matches.Where(m => Seat(m, Str(p, "steamId")) != null).Sum(m => metric == "wins" ? (Outcome(m, Str(p, "steamId")) == 1 ? 1 : 0)
-                            : metric == "matches" ? 1 : Num(Seat(m, Str(p, "steamId")), metric)), query);
+                            : metric == "matches" ? 1 : Num(Seat(m, Str(p, "steamId")), metric)), query, D("metric", metric));
                     }
                 case "/player/stat-leaderboard":
                     return Board(p => matches.Select(m => Seat(m, Str(p, "steamId"))).Where(s => s != null)
-                        .Sum(s => Strings(s, "designations").Count(d => d == query["designation"])), query);
+                        .Sum(s => Strings(s, "designations").Count(d => d == query["designation"])), query, D("metric", "designations", "designation", query["designation"]));
                 case "/zenrilia/heroes":
                 case "/zenrilia/abilities":
                     return Usage(route.EndsWith("abilities") ? "abilities" : "heroes", query["startDate"], query["endDate"]);
@@ -307,17 +310,42 @@ namespace SelreRa.Stubs
             return matches.FirstOrDefault(m => Num(m, "reportId").ToString(CultureInfo.InvariantCulture) == id);
         }
 
-        object Board(Func<IDictionary<string, object>, long> score, System.Collections.Specialized.NameValueCollection query)
+        /// <summary>
+        /// One page of a board. Players are numbered by their place in the data (or their own
+        /// playerId). The score board pages by beforeScore and beforeId, or by afterRank once its
+        /// season is FINAL; the statistic boards (echo set) page with an opaque cursor and give
+        /// their totals as digit strings.
+        /// </summary>
+        object Board(Func<IDictionary<string, object>, long> score, System.Collections.Specialized.NameValueCollection query, Dictionary<string, object> echo)
         {
-            var rows = players.Values.Select(p => new { Player = p, Score = score(p) }).OrderByDescending(r => r.Score).ThenBy(r => Str(r.Player, "steamId"), StringComparer.Ordinal)
-                .Select((r, i) => (IDictionary<string, object>)D("rank", i + 1, "playerId", Str(r.Player, "steamId"), "steamId", Str(r.Player, "steamId"),
-                    "nickname", Str(r.Player, "nickname"), "seasonScore", r.Score, "value", r.Score)).ToList();
+            var all = players.Values.ToList();
+            var rows = all.Select((p, i) => new { Player = p, Id = p.ContainsKey("playerId") ? Num(p, "playerId") : i + 1, Score = score(p) })
+                .OrderByDescending(r => r.Score).ThenBy(r => r.Id)
+                .Select((r, i) => (IDictionary<string, object>)D("rank", i + 1, "playerId", r.Id, "steamId", Str(r.Player, "steamId"),
+                    "dotaId", (long)(ulong.Parse(Str(r.Player, "steamId"), CultureInfo.InvariantCulture) - 76561197960265728UL),
+                    "nickname", Str(r.Player, "nickname"), "seasonScore", r.Score, "total", r.Score.ToString(CultureInfo.InvariantCulture))).ToList();
+            bool designation = echo != null && echo.ContainsKey("designation");
+            var season = designation ? null : seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "code") == (query["season"] ?? ""))
+                ?? seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "status") == "ONGOING");
+            bool final = echo == null && season != null && Str(season, "status") == "FINAL";
+            int skip = 0;
             long beforeScore;
-            if (long.TryParse(query["beforeScore"], NumberStyles.Integer, CultureInfo.InvariantCulture, out beforeScore))
-                rows = rows.SkipWhile(r => (long)r["seasonScore"] > beforeScore || (long)r["seasonScore"] == beforeScore && string.CompareOrdinal(Str(r, "playerId"), query["beforeId"] ?? "") <= 0).ToList();
+            if (echo != null && query["cursor"] != null && !int.TryParse(query["cursor"], NumberStyles.None, CultureInfo.InvariantCulture, out skip)) throw new Refusal(400, "INVALID_CURSOR");
+            if (query["afterRank"] != null) skip = int.Parse(query["afterRank"], CultureInfo.InvariantCulture);
+            else if (long.TryParse(query["beforeScore"], NumberStyles.Integer, CultureInfo.InvariantCulture, out beforeScore))
+            {
+                long beforeId = Num(D("id", query["beforeId"]), "id");
+                skip = rows.TakeWhile(r => (long)r["seasonScore"] > beforeScore || (long)r["seasonScore"] == beforeScore && (long)r["playerId"] <= beforeId).Count();
+            }
             int limit = Limit(query, 50);
-            var items = rows.Take(limit).ToArray();
-            return D("items", items, "nextCursor", rows.Count > limit ? D("beforeScore", items.Last()["seasonScore"], "beforeId", items.Last()["playerId"]) : null, "freshness", Freshness());
+            var items = rows.Skip(skip).Take(limit).ToArray();
+            bool more = rows.Count > skip + limit;
+            object next = !more ? null : echo != null ? (object)(skip + limit).ToString(CultureInfo.InvariantCulture)
+                : final ? D("afterRank", skip + limit) : D("beforeScore", items.Last()["seasonScore"], "beforeId", items.Last()["playerId"]);
+            var result = D("items", items, "nextCursor", next, "freshness", Freshness());
+            if (season != null) result["season"] = season;
+            if (echo != null) foreach (var pair in echo) result[pair.Key] = pair.Value;
+            return result;
         }
 
         object Usage(string kind, string startDate, string endDate)
