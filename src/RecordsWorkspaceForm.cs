@@ -13,7 +13,7 @@ using System.Windows.Forms.Integration;
 
 namespace SelreRa
 {
-    internal sealed class RecordsWorkspaceForm : Form
+    public sealed class RecordsWorkspaceForm : Form
     {
         private readonly RecordsWorkspace workspace;
 
