@@ -40,6 +40,8 @@ namespace SelreRa.Stubs
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
         public int AccessSeconds = 300;
         public int BindingSeconds = 120;
+        /// <summary>When set, every signed data request is refused with 401, as for an account the service no longer serves.</summary>
+        public bool RefuseData;
 
         public StatsQueryServer()
         {
@@ -146,7 +148,7 @@ namespace SelreRa.Stubs
         {
             string header = request.Headers["Authorization"] ?? "";
             Token token;
-            if (!header.StartsWith("DPoP ", StringComparison.Ordinal) || !access.TryGetValue(header.Substring(5), out token) || token.Expires <= DateTime.UtcNow)
+            if (RefuseData || !header.StartsWith("DPoP ", StringComparison.Ordinal) || !access.TryGetValue(header.Substring(5), out token) || token.Expires <= DateTime.UtcNow)
                 throw new Refusal(401, "TOKEN_REJECTED");
             string thumb;
             Proof(request, path, header.Substring(5), out thumb);

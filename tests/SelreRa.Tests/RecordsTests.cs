@@ -65,6 +65,10 @@ namespace SelreRa.Tests
                 Assert.Equal(new object[] { 25, 13, 12 }, new[] { rate["matches"], rate["wins"], rate["losses"] });
                 Assert.Equal(1, server.Requests.Count(r => r.StartsWith("POST /v1/auth/device/refresh")));
                 Assert.Equal(1, server.Requests.Count(r => r.StartsWith("POST /v1/auth/device/challenge")));
+                // A token refused again after its renewal is not renewed a second time.
+                server.RefuseData = true;
+                Assert.Equal(401, (await Assert.ThrowsAsync<WorkspaceQueryException>(() => query.GetAsync("/v1/player/win-rate", CancellationToken.None))).Status);
+                Assert.Equal(2, server.Requests.Count(r => r.StartsWith("POST /v1/auth/device/refresh")));
             }
         }
 
@@ -148,6 +152,35 @@ namespace SelreRa.Tests
         {
             Assert.Equal(new[] { "Lina", "Black King Bar", "MVP", "Damage King" }, new[] { QueryGameCatalog.Name("heroes", "npc_dota_hero_lina"),
                 QueryGameCatalog.Name("items", "item_black_king_bar"), QueryGameCatalog.Name("honors", "MVP"), QueryGameCatalog.HonorDescription("damage-king") });
+        }
+
+        [Fact]
+        public void BindingTicketRefusesForeignQrPayloadLongLifetimeAndCodeInStatusReply()
+        {
+            string id = new string('A', 43), other = new string('B', 43), now = DateTime.UtcNow.ToString("o");
+            Func<string, int, IDictionary<string, object>> reply = (payload, seconds) => new Dictionary<string, object> { { "transactionId", id }, { "steamId", Self }, { "status", "pending" },
+                { "identitySource", "client-asserted-current-steam" }, { "serverTime", now }, { "expiresAt", DateTime.Parse(now).ToUniversalTime().AddSeconds(seconds).ToString("o") }, { "pollAfterSeconds", 2 }, { "qrPayload", payload } };
+            Assert.Equal(id, ElectronBindingTicket.Parse(reply("dota66:bind:v1:" + id + "." + other, 90), Self, true).Id);
+            Assert.Throws<InvalidDataException>(() => ElectronBindingTicket.Parse(reply("dota66:bind:v1:" + other + "." + id, 90), Self, true));
+            Assert.Throws<InvalidDataException>(() => ElectronBindingTicket.Parse(reply("dota66:bind:v1:" + id + "." + other, 121), Self, true));
+            Assert.Throws<InvalidDataException>(() => ElectronBindingTicket.Parse(reply("dota66:bind:v1:" + id + "." + other, 90), Self, false));
+        }
+
+        [Fact]
+        public void SteamAnswerWithForeignReturnOrStaleNonceIsRefused()
+        {
+            string callback = "http://127.0.0.1:5000/steam/" + new string('x', 43);
+            DateTime started = DateTime.UtcNow;
+            Func<string, DateTime, Dictionary<string, string>> answer = (returnTo, signed) => new Dictionary<string, string>
+            {
+                { "openid.ns", "http://specs.openid.net/auth/2.0" }, { "openid.mode", "id_res" }, { "openid.op_endpoint", SteamBrowserIdentity.Provider },
+                { "openid.claimed_id", "https://steamcommunity.com/openid/id/" + Self }, { "openid.identity", "https://steamcommunity.com/openid/id/" + Self },
+                { "openid.return_to", returnTo }, { "openid.response_nonce", signed.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "n1" }, { "openid.assoc_handle", "1" },
+                { "openid.signed", "signed,op_endpoint,claimed_id,identity,return_to,response_nonce,assoc_handle" }, { "openid.sig", "s" },
+            };
+            Assert.Equal(Self, SteamBrowserIdentity.Validate(answer(callback, started.AddSeconds(-90)), callback, started));
+            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(answer(callback + "x", started), callback, started));
+            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(answer(callback, started.AddSeconds(-150)), callback, started));
         }
 
         static int Visit(string callback, IDictionary<string, string> fields)
