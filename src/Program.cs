@@ -71,7 +71,11 @@ namespace SelreRa
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
         private readonly Uri endpoint;
         private readonly int deadlineMilliseconds;
-        public HttpDiagnosticTransport() : this(new Uri(Endpoint), 120 * 1000) { }
+        /// <summary>
+        /// The SELRERA_DIAGNOSTICS_URL setting points a run at a diagnostics service on this machine
+        /// (plain http on loopback, such as the stand-in); without it the fixed endpoint is used.
+        /// </summary>
+        public HttpDiagnosticTransport() : this(new Uri(Environment.GetEnvironmentVariable("SELRERA_DIAGNOSTICS_URL") ?? Endpoint), 120 * 1000) { }
         public HttpDiagnosticTransport(Uri address, int totalMilliseconds)
         {
             // Accepts the fixed endpoint exactly; any other address must be plain http on
@@ -218,6 +222,7 @@ namespace SelreRa
     public sealed class DiagnosticStore
     {
         private readonly string directory, path, mutexName;
+        public string DirectoryPath { get { return directory; } }
         public DiagnosticStore(string dataDirectory)
         {
             directory = Path.GetFullPath(dataDirectory);
@@ -233,10 +238,14 @@ namespace SelreRa
             // access; the ACL applies when this call creates the mutex.
             var security = new System.Security.AccessControl.MutexSecurity();
             security.SetAccessRuleProtection(true, false);
+            // Mono has no Windows account identity, so off Windows the mutex gets no rules.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
             security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,
                 System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             security.AddAccessRule(new System.Security.AccessControl.MutexAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
                 System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            }
             bool created, owned;
             using (var mutex = new Mutex(false, mutexName, out created, security))
             {

@@ -388,9 +388,9 @@ namespace SelreRa
     }
     /// <summary>
     /// The result of Build: the metadata JSON, the zipped files and the total file size before
-    /// compression.
+    /// compression. FilePath is set once DiagnosticUploadController.ExportAsync has written the zip.
     /// </summary>
-    public sealed class DiagnosticBundle { public string MetaJson, Version; public byte[] Zip; public int UncompressedBytes; }
+    public sealed class DiagnosticBundle { public string MetaJson, Version, FilePath; public byte[] Zip; public int UncompressedBytes; }
     public sealed class DiagnosticReply { public int Status, RetryAfterSeconds; public string Body; }
     public sealed class DiagnosticResult
     {
