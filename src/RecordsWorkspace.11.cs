@@ -4,8 +4,7 @@
  * personal statistics summary with its recent-match rows. The comparison and the chart both read
  * the shared StatisticsMemory (Selected, Rows, Sort, Offset, ChartOpen, ComparisonOpen) and the
  * usageMatched array. Their buttons change that state and then rebuild through RenderUsageAtOffset
- * or UpdateUsageChart. Personal statistics use the personalStatistics state with a request number,
- * and any awaited result is dropped once personalStatisticsRequest has moved on.
+ * or UpdateUsageChart. A recent-match row of the personal statistics opens that match's report.
  */
 using System; using System.Collections.Generic;
 using System.Linq; using System.Threading.Tasks;

@@ -1,9 +1,8 @@
 /*
  * Builds and refreshes the ladder header and its status captions, loads public Steam avatars onto
- * borders, switches the query identity between Steam web sign-in and the local account, and docks
- * the party lobby surface and its layers into this grid. The state they share includes identity,
- * identityBridge, publicLaunchSteamAccount, disconnectedIdentity, epoch, the selection and
- * lifetime cancellation sources, pendingAvatars and lobbySurface. BuildLadderSeasonChoices ends by
+ * borders, and docks the party lobby surface and its layers into this grid. The state they share
+ * includes identity, disconnectedIdentity, epoch, the selection and lifetime cancellation sources,
+ * pendingAvatars and lobbySurface. BuildLadderSeasonChoices ends by
  * calling UpdateLadderSeasonChoices, which always ends in UpdateLadderSeasonStatus. Avatar loads
  * check epoch, the selected client and the border's current binding after every await, so that
  * stale images are dropped. AttachLobbySurface always detaches the previous surface before it adds

@@ -1,11 +1,7 @@
 /*
- * Builds the library page of map cards with search, filter, sort and pin controls, and loads
- * cached workshop news for the "wtf" map in the background. DrawGameCatalog adds the controls to
- * Panel, and a shared filter closure rebuilds the cards from libraryMaps using the catalogSearch,
- * catalogFilter and catalogSort fields. Search and sort rerun only the closure, while filter and
- * pin buttons redraw the whole page through DrawGamePage. A one-second timer keeps the button
- * states current until Panel unloads. LoadWtfNews lets callers join one shared read task and
- * stores its result in wtfNews.
+ * Opens the lobby, records and ladder pages from the library, and loads cached workshop news for
+ * the "wtf" map in the background. LoadWtfNews lets callers join one shared read task and stores
+ * its result in wtfNews.
  */
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,7 @@
  * update later in fields. UpdateGameState fills those fields from a launcher snapshot and must run
  * after the scene is built. The local menu, the news loader and the async shortcuts all re-check
  * stopped and GamePageVisible before touching the page. The wallet history view can also host a
- * mini-program binding panel, whose QR state lives in closure locals driven by a coroutine.
+ * mini-program binding panel, whose QR state a BindingPanel keeps and an ElectronBindingFlow drives.
  */
 using System;
 using System.Threading.Tasks;
