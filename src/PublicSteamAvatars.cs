@@ -55,6 +55,11 @@ namespace SelreRa {
                 || error is NotSupportedException || error is System.Security.SecurityException;
         }
 
+        /// <summary>The public profile of a valid Steam ID; anything else gives null.</summary>
+        internal Task<PublicSteamProfile> ProfileAsync(string steamId, CancellationToken token) {
+            return ValidSteamId(steamId) == null ? Task.FromResult<PublicSteamProfile>(null) : profiles.LoadAsync(steamId, token);
+        }
+
         internal async Task<BitmapSource> LoadAsync(string steamId, string client, int pixels, CancellationToken token) {
             if (ValidSteamId(steamId) == null) return null;
             PublicSteamProfile profile = await profiles.LoadAsync(steamId, token).ConfigureAwait(false);
