@@ -1,9 +1,8 @@
 /*
  * Builds and refreshes the ladder header and its status captions, loads public Steam avatars onto
- * borders, switches the query identity between Steam web sign-in and the local account, and docks
- * the party lobby surface and its layers into this grid. The state they share includes identity,
- * identityBridge, publicLaunchSteamAccount, disconnectedIdentity, epoch, the selection and
- * lifetime cancellation sources, pendingAvatars and lobbySurface. BuildLadderSeasonChoices ends by
+ * borders, and docks the party lobby surface and its layers into this grid. The state they share
+ * includes identity, disconnectedIdentity, epoch, the selection and lifetime cancellation sources,
+ * pendingAvatars and lobbySurface. BuildLadderSeasonChoices ends by
  * calling UpdateLadderSeasonChoices, which always ends in UpdateLadderSeasonStatus. Avatar loads
  * check epoch, the selected client and the border's current binding after every await, so that
  * stale images are dropped. AttachLobbySurface always detaches the previous surface before it adds
@@ -35,7 +34,7 @@ namespace SelreRa
         /// click selects its own board rather than the last one in the loop.
         /// </summary>
         void BuildLadderSeasonChoices(){var copy=new StackPanel{Orientation=Orientation.Horizontal}; ladderBoardChoices=new WrapPanel();
-            for(int i=0;i<BoardKeys.Length;i++){string board=BoardKeys[i]; ladderBoardChoices.Children.Add(CompetitiveTab(BoardLabels[i],()=>SelectBoardAsync(board),board==ladderBoard));}
+            for(int i=0;i<BoardKeys.Length;i++){string board=BoardKeys[i]; ladderBoardChoices.Children.Add(CompetitiveTab(BoardLabels[i],()=>SelectLadderBoardAsync(board),board==ladderBoard));}
             copy.Children.Add(ladderBoardChoices);
             dataHeader.Children.Add(new Border{Child=copy,BorderBrush=B("#0BFFFFFF"),BorderThickness=new Thickness(0,0,0,1)});
             // The columns are auto, star and auto: the season buttons sit left, the search box
@@ -67,12 +66,12 @@ namespace SelreRa
             Grid.SetColumn(searchHost,1);divider.Children.Add(searchHost);
             // Jump-to-top clears any filter first, so index 0 is the top of the full ladder and
             // not the first match.
-            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",ReadOrLocateLadderAsync,"locate"); actions.Children.Add(ladderLocate);
+            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",LoadAkrePageAsync,"locate"); actions.Children.Add(ladderLocate);
             if (ladderBoard == "score") {
                 // The button is declared as null first so the lambda can capture it and pass the
                 // button itself to ShowLadderSummaryAsync.
                 Button personal = null;
-                personal = CompetitiveAction("当前赛季概览", () => ShowLadderSummaryAsync(personal));
+                personal = CompetitiveAction("当前赛季概览", () => OpenLadderPanelAsync(personal));
                 personal.Content = LauncherGlyphs.Create("user", 17, LadderQuiet);
                 personal.Width = 36;
                 // Checked only when the header is built. It is true in demo mode or when the
@@ -134,13 +133,6 @@ namespace SelreRa
             // loaded starts at once; otherwise it waits for its Loaded event.
             binding.Loaded=(sender,e)=>start();binding.Unloaded=(sender,e)=>{binding.Cancel();pendingAvatars.Remove(target);};target.Loaded+=binding.Loaded;target.Unloaded+=binding.Unloaded;if(target.IsLoaded)start();}
         /// <summary>
-        /// After the download, the image is discarded if the token was cancelled, the workspace
-        /// stopped, a page-scoped selection ended, the epoch or selected client changed, the border
-        /// was rebound, or the window handle is no longer a live window. Otherwise the image
-        /// replaces the placeholder child.
-        /// </summary>
-        async Task LoadPublicAvatarAsync(Border target,string steamId,string client,int revision,bool pageScoped,object binding,CancellationToken token){var avatar=await avatars.RequestAsync(steamId,token);if(token.IsCancellationRequested||stopped||pageScoped&&selection.IsCancellationRequested||revision!=epoch||selected()!=client||!ReferenceEquals(target.GetValue(AvatarBindingProperty),binding))return;if(Handle.HasValue&&NativeWindow.IsWindow(Handle.Value)==0)return;target.Background=new ImageBrush{ImageSource=avatar,Stretch=System.Windows.Media.Stretch.UniformToFill};target.Child=null;}
-        /// <summary>
         /// The key is empty in demo mode or without a query-ready identity. With the same key it
         /// skips only when there is no key, an image is already shown, or a load is pending. So a
         /// load cancelled by unloading gets re-attached with the placeholder glyph reset.
@@ -161,60 +153,8 @@ namespace SelreRa
             // would fail the same way.
             if(!reauth)panel.Children.Add(Action("重新连接查询账号",RetryAccountAsync));panel.Children.Add(Action("通过 Steam 网页登录",LoginSteamWebAsync));panel.Children.Add(Action("退出网页登录，使用本机账号",UseLocalQueryAccountAsync));
             content.Children.Add(panel);status.Text=L.T(reauth?"请重新登录 Steam 网页账号":"网页账号暂时无法连接");}
-        /// <summary>
-        /// Reads the active local account on a worker thread. Without a bridge that has an explicit
-        /// credential and a single account, the local account becomes the launch account. Otherwise
-        /// the bridge account is used, reusing the current identity when it has the same SteamId.
-        /// If it matches the local account, it is promoted to the full identity and the bridge is
-        /// dropped.
-        /// </summary>
-        async Task RefreshLocalLaunchIdentityAsync(){
-            LauncherSteamAccount local=await Task.Run(()=>LauncherSteamAccounts.TryReadActive());
-            if(stopped)return;
-            // Snapshot of the field, since awaits below may let it change.
-            var bridge=identityBridge;
-            if(bridge==null||!bridge.HasExplicitCredential||bridge.SoleAccount==null){publicLaunchSteamAccount=local;UpdateAccountEntry();UpdateAccountPortrait();return;}
-            AccountIdentity value=identity!=null&&identity.QueryReady&&identity.SteamId==bridge.SoleAccount.SteamId?new AccountIdentity(bridge.SoleAccount.SteamId,bridge.SoleAccount.AccountName,bridge.SoleAccount.PersonaName,true):await ResolveLauncherAccountAsync(bridge.SoleAccount);
-            if(stopped)return;
-            if(value!=null&&value.QueryReady&&local!=null&&value.SteamId==local.SteamId){publicLaunchSteamAccount=null;identityBridge=null;identity=value;disconnectedIdentity=null;UpdateAccountEntry();UpdateAccountPortrait();return;}
-            publicLaunchSteamAccount=bridge.SoleAccount;
-            UpdateAccountEntry();UpdateAccountPortrait();
-        }
 
-        /// <summary>
-        /// Deactivates the party before anything else. A cancelled bridge leaves its account behind
-        /// as a disconnected, non-query-ready identity. When there was a bridge, its single account
-        /// (possibly null) becomes the launch account instead of the detected local one.
-        /// </summary>
-        async Task UseLocalQueryAccountAsync(){
-            if(partyController!=null)await partyController.DeactivateByLogoutAsync();
-            var bridge=identityBridge;
-            if(bridge!=null){bridge.Cancel();identityBridge=null;if(bridge.Account!=null)disconnectedIdentity=new AccountIdentity(bridge.Account.SteamId,bridge.Account.AccountName,bridge.Account.PersonaName,false);}
-            identity=null;chartRoles=new Dictionary<long,ChartCareerRole>();
-            LauncherSteamAccount detected=await Task.Run(()=>LauncherSteamAccounts.TryReadActive());
-            if(stopped)return;
-            publicLaunchSteamAccount=bridge!=null?bridge.SoleAccount:detected;
-            if(libraryController!=null)libraryController.SetDisconnectedLaunchOwner(publicLaunchSteamAccount);
-            // Every view that depends on the account is refreshed after the switch, including
-            // ladder ownership.
-            UpdateAccountEntry();UpdateAccountPortrait();UpdateChartProfile();RenderChartCurrent();UpdateLadderOwnership();
-        }
 
-        async Task LoginSteamWebAsync(){
-            // The previous identity is kept so that it can be restored after a cancelled or failed
-            // sign-in.
-            AccountIdentity old=identity;TryMinimize();
-            SteamAuthSession session=new SteamAuthSession(runtime);status.Dispatcher.Invoke(()=>website.AttachSteamServicePage(session));bool ok=false;
-            // A failed result is turned into an exception with its message, so the general catch
-            // handles it like any other error. On success the local fallback, bridge and
-            // disconnected identity are cleared before the workspace is bound.
-            try{var result=await session.LoginAsync();await browserTask;if(stopped)return;if(!result.Success)throw new InvalidOperationException(result.Message??"Steam 登录失败。");identity=result.Identity;publicLaunchSteamAccount=null;identityBridge=null;disconnectedIdentity=null;DisposeBrowserReturn();BindWorkspaceIdentity();ok=true;if(libraryController!=null)libraryController.SetAccountIdentity(identity.SteamId,identity.PersonaName,real:true);UpdateAccountPortrait();UpdateUser();UpdateChartProfile();UpdateLoginAppearanceIfOpen();}
-            catch(OperationCanceledException){await FinishCanceledBrowserAsync(session,RestoreOldIdentityAsync);}catch(Exception error){await FinishWithoutIdentityAsync(LocalText(error,"Steam 登录失败。"),session,RestoreOldIdentityAsync);}finally{payment.ShowRuntime();try{await session.CloseAsync();}catch(OperationCanceledException){}catch(Exception error){TerminalDiagnostics.Suppress("depot/package-publish",error);}if(ok){identityDone.TrySetResult(true);await RefreshWorkspaceAsync();}}
-            // Acts only if the old identity could query. It refreshes that identity from local
-            // data on a worker thread: cancellation propagates, and other errors are logged and
-            // give null. If the refresh fails, the identity is cleared and the old account becomes
-            // the launch account.
-            async Task RestoreOldIdentityAsync(){if(old!=null&&old.QueryReady){AccountIdentity current=old;AccountIdentity refreshed=await Task.Run(()=>{try{return RefreshIdentityFromLocal(current);}catch(OperationCanceledException){throw;}catch(Exception error){TerminalDiagnostics.Suppress("depot/package-publish",error);return null;}});if(stopped)return;bool restored=refreshed!=null&&refreshed.QueryReady;identity=restored?refreshed:null;publicLaunchSteamAccount=restored?null:current;if(restored)BindWorkspaceIdentity();UpdateAccountPortrait();UpdateUser();UpdateChartProfile();}}}
 
         bool LobbyVisible { get { return lobbySurface != null && lobbySurface.Visibility == Visibility.Visible; } }
 
@@ -261,31 +201,9 @@ namespace SelreRa
             if (element.Parent is Panel from) from.Children.Remove(element);
             Grid.SetRow(element, 1); Grid.SetRowSpan(element, 3);
             Grid.SetColumn(element, 1); Grid.SetColumnSpan(element, fullWorkspace ? 2 : 1);
-            Panel.SetZIndex(element, z); Children.Add(element);
+            System.Windows.Controls.Panel.SetZIndex(element, z); Children.Add(element);
         }
 
-        internal async Task EnsurePartyInboxAsync(LauncherSteamAccount local) {
-            // Skips when this account already owns the inbox or has no profile folder.
-            if (stopped || local == null || partyController == null || partyInboxOwner == local.SteamId || !Directory.Exists(Path.Combine(local.AccountRoot, "profile"))) return;
-            try {
-                await Task.Run(() => SteamAccountDataGuard.WaitForNoGameAccountWrites(local));
-                // Re-reads the active account after pending writes finish, taking the coupled
-                // reading only under the shown claim condition. All guards are checked again after
-                // the awaits.
-                local = await Task.Run(() => !SteamMachineStateMigration.ActiveMachineDataClaimed() || SteamLoopbackConnectionMigration.ActiveMachineDataClaimed() ? LauncherSteamAccounts.TryReadActiveCoupled() : null);
-                if (stopped || local == null || partyController == null || partyInboxOwner == local.SteamId || !Directory.Exists(Path.Combine(local.AccountRoot, "profile"))) return;
-                lobbyServices.SetPartyPublicInbox(local.SteamId, local.AccountName, local.PersonaName);
-                if (dotaMailbox != null) dotaMailbox.PublicInbox = local.SteamId;
-                // Loaded messages are released before the inbox changes, so messages from the old
-                // account do not stay on screen.
-                if (email != null) { email.ReleaseLoadedMessages(); email.PublicInbox = local.SteamId; await email.LoadPublicInboxAsync(); }
-                await partyController.SetLocalAccountAsync(local.SteamId, local.AccountName, local.PersonaName);
-                if (libraryController != null) libraryController.SetAccountIdentity(local.SteamId, local.PersonaName, real: false);
-                // Set last, so a cancelled or interrupted switch is retried on the next call.
-                partyInboxOwner = local.SteamId;
-            } catch (OperationCanceledException) {
-            }
-        }
 
         /// <summary>
         /// Undoes AttachLobbySurface: handlers are removed and layers pulled out before disposal,
@@ -335,7 +253,7 @@ namespace SelreRa
             partyCommandHost.Content = surface.socialToggle;
             // Invite notices are held back while the account menu is open or any visible layer
             // sits above z 23, the critical layer.
-            surface.SuppressPartyInviteNotice = () => accountMenuHost != null || Children.OfType<FrameworkElement>().Any(layer => layer.IsVisible && Panel.GetZIndex(layer) > 23);
+            surface.SuppressPartyInviteNotice = () => accountMenuHost != null || Children.OfType<FrameworkElement>().Any(layer => layer.IsVisible && System.Windows.Controls.Panel.GetZIndex(layer) > 23);
             // Z order from here: notice 19, backdrop BodyInset, drawer 21, dialog 22, critical
             // layer 23. Only the dialog and critical layer span the full workspace.
             AddLobbyLayer(surface.PartyInviteNotice, 19, false);

@@ -4,7 +4,7 @@
  * update later in fields. UpdateGameState fills those fields from a launcher snapshot and must run
  * after the scene is built. The local menu, the news loader and the async shortcuts all re-check
  * stopped and GamePageVisible before touching the page. The wallet history view can also host a
- * mini-program binding panel, whose QR state lives in closure locals driven by a coroutine.
+ * mini-program binding panel, whose QR state a BindingPanel keeps and an ElectronBindingFlow drives.
  */
 using System;
 using System.Threading.Tasks;
@@ -63,22 +63,9 @@ internal sealed partial class RecordsWorkspace {
                 about.Click += delegate { ContextMenu gameInfo=LauncherGlyphs.CreateMenu(); MenuItem info=new MenuItem { IsEnabled=false, Header=new TextBlock { Text=L.T(gameMap=="wtf"?"自由选择六个技能组成搭配，以极短冷却连续施放。WTF 又称无限火力，使用独立大厅和房间。":"在 Dota 2 中自由选择六个技能组成搭配，与队友完成对局。本机 Steam 或蒸汽平台账号用于游戏，公开战绩和天梯可独立查询。"), MaxWidth=310, TextWrapping=TextWrapping.Wrap } }; gameInfo.Items.Add(info); gameInfo.PlacementTarget=about; gameInfo.Placement=System.Windows.Controls.Primitives.PlacementMode.Left; gameInfo.IsOpen=true; };
                 entries.Children.Add(about);
                 if (gameMap == "dota") {
-                    entries.Children.Add(SceneShortcut("战绩", "swords", async delegate {
-                        // Each press bumps RefreshToken and keeps its own stamp. A slower earlier
-                        // load that finishes later is then discarded instead of overwriting a
-                        // newer one.
-                        System.Threading.Interlocked.Increment(ref matchLog.RefreshToken); var stamp = matchLog.RefreshToken; matchLog.Loading = true;
-                        // The history load runs on the thread pool in read-only mode, using the
-                        // Dota path from a fresh snapshot.
-                        var result = await Task.Run(() => LocalMatchHistory.Load(libraryController.ShellSnapshot().Dota, LogicalFileAddress.ReadOnly));
-                        // The result is dropped if the page stopped, was hidden or a newer load
-                        // started. When GlobalAvailable is set the handler ends here; otherwise it
-                        // opens the result window.
-                        if (stopped || stamp != matchLog.RefreshToken || !GamePageVisible) return; matchLog = result; if (matchLog.GlobalAvailable) return; LaunchResultWindow.Open(RecordsWorkspace.T);
-                    }));
-                    // The ladder window opens only if the refresh leaves LadderAvailable set and
-                    // the page is still live.
-                    entries.Children.Add(SceneShortcut("天梯", "ladder", async delegate { await RefreshLadderStandings(); if (!stopped && GamePageVisible && matchLog.LadderAvailable) LaunchResultWindow.Open(RecordsWorkspace.T); }));
+                    // The records and ladder shortcuts open those pages of the workspace.
+                    entries.Children.Add(SceneShortcut("战绩", "swords", SearchGame));
+                    entries.Children.Add(SceneShortcut("天梯", "ladder", OpenLibraryMap));
                 }
             } else entries.Children.Add(GameButton(L.T("游戏详情"), delegate { OpenGamePage(GamePage.Details, gameMap); }, false));
             // In this shortcut both link flags are false. The overview button further down passes
@@ -124,7 +111,7 @@ internal sealed partial class RecordsWorkspace {
             StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal };
             // The hint text doubles as the lobby button's accessibility help text. The minimum
             // width follows the 1100 break: 232 or 280.
-            gameLobbyEntry = GameButton(L.T("进入游戏大厅"), delegate { OpenGameLobby(gameMap); }, true); System.Windows.Automation.AutomationProperties.SetHelpText(gameLobbyEntry, hint.Text); gameLobbyEntry.MinWidth = ActualWidth <= 1100 ? 232 : 280; gameLobbyEntry.MinHeight = 58; gameLobbyEntry.FontSize = 20; actions.Children.Add(gameLobbyEntry);
+            gameLobbyEntry = GameButton(L.T("进入游戏大厅"), delegate { OpenFixedLobby(gameMap); }, true); System.Windows.Automation.AutomationProperties.SetHelpText(gameLobbyEntry, hint.Text); gameLobbyEntry.MinWidth = ActualWidth <= 1100 ? 232 : 280; gameLobbyEntry.MinHeight = 58; gameLobbyEntry.FontSize = 20; actions.Children.Add(gameLobbyEntry);
             // The constructor gets an empty action and the real handler is added afterwards,
             // because it needs the button as the menu anchor.
             Button local=gameLocalEntry= GameButton("☰", delegate { }, false); local.ToolTip=L.T("本机状态"); System.Windows.Automation.AutomationProperties.SetName(local,L.T("本机状态")); local.Content=LauncherGlyphs.Create("sliders",20,ElectronDesktopTheme.Ink); local.Width=local.Height=58; local.Click+=delegate { OpenLocalGameMenu(local); }; actions.Children.Add(local); play.Children.Add(actions);
@@ -168,17 +155,6 @@ internal sealed partial class RecordsWorkspace {
             foreach (string value in new[]{"folder","refresh","settings"}) { string cmd=value;
                 MenuItem item=new MenuItem { Header=L.T(cmd=="folder"?"打开地图目录":cmd=="settings"?"设置":"重新检测"), IsEnabled=cmd=="refresh"?state.CanRefresh:state.CanConfigure}; item.Click+=delegate { libraryController.ShellCommand(cmd); DrawGamePage(); }; menu.Items.Add(item); }
             menu.IsOpen=true;
-        }
-        /// <summary>
-        /// Returns null without any request unless the map is wtf and the client build info is
-        /// valid and not in arrears.
-        /// </summary>
-        private async Task<NotesResult> LoadWtfNews(bool force) {
-            BuildInfo client = ClientNotes.Info;
-            // RequestWtf runs on the thread pool and receives the inverse of force, so a forced
-            // read passes false.
-            return gameMap == "wtf" && client.Valid && !BuildIdentity.Arrears(client)
-                ? await Task.Run(() => ClientNotes.RequestWtf(!force)) : null;
         }
         /// <summary>
         /// Applies the latest launcher snapshot to the controls that BuildGameScene stored.
@@ -239,10 +215,6 @@ internal sealed partial class RecordsWorkspace {
             // another object.
             return CreateBindingPanel(session, delegate { return !stopped && query==session; });
         }
-        /// <summary>
-        /// All binding state lives in closure locals: the running flow, the last rendered state and
-        /// the last QR image. Each returned panel therefore works on its own.
-        /// </summary>
         internal static FrameworkElement CreateBindingPanel(IElectronBindingSession session, Func<bool> currentAccount) {
             StackPanel root=new StackPanel { Margin=new Thickness(12,10,12,10) };
             Border frame=new Border { Background=ElectronDesktopTheme.Room, CornerRadius=new CornerRadius(8), Child=root, Margin=new Thickness(0,0,0,10) };
@@ -250,48 +222,23 @@ internal sealed partial class RecordsWorkspace {
             TextBlock caption=T("",13,ElectronDesktopTheme.Muted,false); caption.TextWrapping=TextWrapping.Wrap; caption.Margin=new Thickness(0,6,0,6); root.Children.Add(caption);
             Image code=new Image { Width=164,Height=164,HorizontalAlignment=System.Windows.HorizontalAlignment.Left,Margin=new Thickness(0,4,0,8) }; RenderOptions.SetBitmapScalingMode(code,BitmapScalingMode.NearestNeighbor); System.Windows.Automation.AutomationProperties.SetName(code,L.T("当前本机 Steam 账号的小程序绑定二维码")); root.Children.Add(code);
             Button button=new Button { Style=ElectronDesktopTheme.Style("Button"),HorizontalAlignment=System.Windows.HorizontalAlignment.Left }; root.Children.Add(button);
-            // flow stays null until the frame first becomes visible.
-            ClientCoroutine flow=null; ElectronBindingState current=ElectronBindingState.Hidden;
-            System.Windows.Media.ImageSource previousImage=null;
-            // Redraws the panel from one snapshot; ElectronBindingCopy decides visibility, caption
-            // and button text.
-            Action<ElectronBindingSnapshot> render=delegate(ElectronBindingSnapshot state) {
-                current=state.State; ElectronBindingCopy copy=ElectronBindingCopy.For(state);
-                frame.Visibility=copy.Visible?Visibility.Visible:Visibility.Collapsed;
-                // During Starting and Canceling the button is disabled and the caption hidden.
-                bool busy=state.State==ElectronBindingState.Starting||state.State==ElectronBindingState.Canceling; button.IsEnabled=!busy;
-                caption.Visibility=!busy?Visibility.Visible:Visibility.Collapsed; caption.IsEnabled=!busy;
-                caption.Foreground=state.State==ElectronBindingState.Failed?new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xFF,0x99,0x99)):ElectronDesktopTheme.Muted;
-                bool awaiting=state.State==ElectronBindingState.Waiting||state.State==ElectronBindingState.PhoneScanned||state.State==ElectronBindingState.Confirming;
-                bool coverred=state.State==ElectronBindingState.TemporarilyUnavailable;
-                // In waiting states a snapshot with a code yields a new QR image, and a null
-                // snapshot keeps the shown one. TemporarilyUnavailable keeps the last image. Any
-                // other state clears it.
-                if (awaiting) { previousImage=state.Snapshot!=null ? ElectronDesktopTheme.QrImage(state.Snapshot.QrContent) : code.Source; code.Source=previousImage; }
-                else if (coverred && previousImage!=null) code.Source=previousImage;
-                else if (!coverred) { previousImage=null; code.Source=null; }
-                caption.Text=L.T(copy.Caption);
-                button.Content=L.T(copy.Button); button.Visibility=copy.Cancel?Visibility.Visible:Visibility.Collapsed; System.Windows.Automation.AutomationProperties.SetName(button,L.T(copy.Button));
-            };
-            // Renders the Hidden state first so the frame starts collapsed before any flow runs.
-            render(new ElectronBindingSnapshot(ElectronBindingState.Hidden,null,0));
-            // Clicks are ignored while busy. In waiting states the flow is cancelled if the
-            // account is no longer current, or re-rendered otherwise. In any other state it
-            // requests a new binding.
-            button.Click+=delegate {
-                if (current==ElectronBindingState.Starting || current==ElectronBindingState.Canceling) return;
-                if (current==ElectronBindingState.Waiting || current==ElectronBindingState.PhoneScanned || current==ElectronBindingState.Confirming) {
-                    if (currentAccount != null && !currentAccount()) flow.Cancel(); else flow.Render();
-                } else flow.Request(); };
-            // Each visibility change first pumps the previous flow through a probe and logs any
-            // prior-account closes still pending.
-            frame.IsVisibleChanged += delegate {
-                if (flow!=null) flow.ForProbe(new Probe(delegate{flow.Pump();int n=flow.PendingDiagnostics;if(n>0)SoundDisk.Log("binding: "+n+" prior-account close(s) could not be confirmed before a new flow; they settle on the next root pump",0);}));
-                // Every show starts a new flow with render as its callback, and every hide cancels
-                // the current one.
-                if (frame.IsVisible) { flow=ClientCoroutine.Run(session,render); }
-                else { if (flow!=null) flow.Cancel(); } };
+            // The panel object keeps the running flow, the last rendered state and the last QR
+            // image, so each returned panel works on its own.
+            BindingPanel panel=new BindingPanel { session=session, currentAccount=currentAccount, frame=frame, caption=caption, code=code, button=button };
+            button.Click+=panel.Button_Click; frame.IsVisibleChanged+=panel.Frame_VisibleChanged;
+            panel.Render(new ElectronBindingSnapshot(ElectronBindingState.Hidden,null,0));
             return frame;
+        }
+        private sealed partial class BindingPanel {
+            internal IElectronBindingSession session;
+            internal Func<bool> currentAccount;
+            internal Border frame;
+            internal TextBlock caption;
+            internal Image code;
+            internal Button button;
+            ElectronBindingFlow flow;
+            ElectronBindingState current;
+            byte[] previousImage;
         }
     }
 }
