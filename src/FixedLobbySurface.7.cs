@@ -457,19 +457,6 @@ namespace SelreRa {
     if (IsCurrent && target.IsVisible && name!=null && name.Length>0) target.Text=name+suffix;
    }
    /// <summary>
-   /// The own account uses its stored id and other players are resolved. Another player with no
-   /// resolvable id opens the "ddm" tab, and everyone else opens "stats". The control hides after
-   /// the guarded call, and the callback passed to ViewProfile shows it again.
-   /// </summary>
-   async Task OpenProfile(string player) {
-    await GuardAsync(async () => {
-     var steam = player.Equals(session.Account.AccountId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) ? session.Account.SteamId : await session.ResolveSteamAsync(player);
-     var tab = string.IsNullOrWhiteSpace(steam) && !player.Equals(session.Account.AccountId.ToString(CultureInfo.InvariantCulture), StringComparison.OrdinalIgnoreCase) ? "ddm" : "stats";
-     LaunchSys.ViewProfile(player, steam, tab, () => Visibility = Visibility.Visible);
-    });
-    Visibility = Visibility.Collapsed;
-   }
-   /// <summary>
    /// The profile entry and its identifier item appear only when FromDotaId returns a value; the
    /// player id item is always added. Identifier popups anchor to the element the menu opened on,
    /// or else to this control.
