@@ -112,7 +112,7 @@ namespace SelreRa
             {
                 StartResponseProbe();
             }
-            await SyncLobbyAsync();
+            await WatchLoopAsync();
         }
 
         /// <summary>
@@ -120,7 +120,7 @@ namespace SelreRa
         /// by a reconnect. With automaticRefresh set, the call is treated as a background refresh
         /// and quieter error handling applies.
         /// </summary>
-        private async Task Act(Func<Task> action, bool renderPending, bool automaticRefresh)
+        private async Task Act(Func<Task> action, bool renderPending = false, bool automaticRefresh = false)
         {
             if (stopped)
             {
@@ -155,7 +155,7 @@ namespace SelreRa
                 Render();
                 if (!automaticRefresh)
                 {
-                    await Connect(true);
+                    await OnConnect(true);
                 }
             }
             catch (OperationCanceledException)

@@ -49,7 +49,7 @@ namespace SelreRa {
         }
 
         async Task RestartConnectionAsync() {
-            await Act(session.RestartLobbyAsync, ready: true);
+            await Act(session.RestartLobbyAsync, true);
             // The connection wait is cleared only after Act completes, so it survives if Act
             // throws.
             connectionWait = null;
@@ -200,7 +200,7 @@ namespace SelreRa {
         }
 
         async Task ConnectLobbyAsync() {
-            await Connect(false);
+            await OnConnect(false);
         }
 
         async Task ConfirmDesktopModal_Click(

@@ -62,14 +62,14 @@ namespace SelreRa {
                 panel.Children.Add(wait);
                 Action update = null;
                 update = () => {
-                    input.IsEnabled = !session.PartySending;
+                    input.IsEnabled = !partySending;
                     // For a solo player, invite needs an existing party id and request needs none,
                     // so at most one of the two is enabled here. With two or more members there is
                     // no request button and invite starts enabled before UpdatePartyButtonState
                     // adjusts it.
-                    send.IsEnabled = request == null || session.Snapshot.PartyId.Length > 0;
+                    send.IsEnabled = request == null || (session.Party?.Id ?? "").Length > 0;
                     if (request != null) {
-                        request.IsEnabled = session.Snapshot.PartyId.Length == 0;
+                        request.IsEnabled = (session.Party?.Id ?? "").Length == 0;
                         request.ToolTip = request.IsEnabled ? null : L.T("当前队伍不能向队伍申请入队。");
                         // Shows the tooltip even while the button is disabled, so the reason it is
                         // unavailable is still visible.
@@ -108,7 +108,7 @@ namespace SelreRa {
         /// </summary>
         async Task SubmitPartyDraft(string action, TextBox input) {
             partyDraft = input.Text;
-            if (await session.SubmitPartyMessageAsync(action, input.Text)) {
+            if (await SubmitPartyCommandAsync(action, input.Text.Trim(), null, null)) {
                 input.Clear();
                 partyDraft = "";
                 ClosePartyModal();
@@ -235,7 +235,7 @@ namespace SelreRa {
             // and keeps the dialog open; success closes it. The second argument is not used.
             submit = async (action, _) => {
                 checking = false;
-                if (!await session.SubmitPartyMessageAsync(action, target))
+                if (!await SubmitPartyCommandAsync(action, target, null, null))
                     UpdatePartyButtonState(action == "invite" ? invite : request);
                 else ClosePartyModal();
             };
@@ -248,7 +248,7 @@ namespace SelreRa {
             Func<Task> reload = async () => {
                 checking = true;
                 partyDialogUpdate?.Invoke();
-                try { await session.RefreshPartyActivityAsync(); }
+                try { await session.RefreshPartyFriendsAsync(); }
                 finally {
                     checking = false;
                     partyDialogUpdate?.Invoke();
@@ -289,7 +289,7 @@ namespace SelreRa {
             // The dialog counts as valid only while nothing is being sent and UpdateFieldFeedback
             // with an empty value returns true. No initial button is passed, so focus starts on
             // the close button.
-            OpenPartyModal("组队", content, actions, () => !session.PartySending &&
+            OpenPartyModal("组队", content, actions, () => !partySending &&
                 UpdateFieldFeedback(""), update, () => {
                     SetPartyButtonLabel(retry, "刷新");
                     SetPartyButtonLabel(request, "申请入队");
@@ -333,7 +333,7 @@ namespace SelreRa {
             // the dialog; a null result leaves it open.
             confirm = PartyButton("确认", async () => {
                 if (!valid() || !confirm.IsEnabled) return;
-                var result = await session.PartyActionAsync(action, target);
+                var result = await SubmitPartyCommandAsync(action, target, null, null) ? action : null;
                 if (result != null) ClosePartyModal();
             }, action == "transfer");
             // Every action except transfer gets the danger style; OpenPartyModal reads that style
