@@ -258,7 +258,7 @@ namespace SelreRa
                 // The enabled state is computed when the menu opens. The click checks again, since
                 // party state can change while the menu is showing.
                 string command = item, label = item == "leave" ? "退出队伍" : "解散队伍"; var entry = new MenuItem { Header = L.T(label), IsEnabled = CanWriteParty && session.CanPartyAction(command) };
-                entry.Click += delegate { if(CanWriteParty && session.CanPartyAction(command)) ConfirmPartyAction(label, command); };
+                entry.Click += delegate { if(CanWriteParty && session.CanPartyAction(command)) ConfirmPartyAction(label, command, null); };
                 menu.Items.Add(entry);
             }
             menu.IsOpen = true;

@@ -187,7 +187,7 @@ namespace SelreRa
             var player=member.Id;var avatar=new Image{Width=22,Height=22,Stretch=System.Windows.Media.Stretch.UniformToFill};
             var details=ReplicaButton(member.Name,()=>OpenProfile(player),"profile",true);details.Content=Portrait(avatar);details.Margin=new Thickness(0,0,6,0);
             details.ContextMenu=PlayerMenu(player);details.ToolTip=L.T("Steam 个人资料");Grid.SetColumn(details,1);row.Children.Add(details);BindAvatar(avatar,player,null);
-            var name=RoomText(member.Name,16,ModernControls.Brush("#F3F6FA"),true);BindName(name,player);var nameHost=ReplicaName(name);Grid.SetColumn(nameHost,2);row.Children.Add(nameHost);
+            var name=RoomText(member.Name,16,ModernControls.Brush("#F3F6FA"),true);BindName(name,player,"");var nameHost=ReplicaName(name);Grid.SetColumn(nameHost,2);row.Children.Add(nameHost);
             if(member.Owner){var mark=RoomText("★",14,ModernControls.Brush("#F5C56F"),false);mark.ToolTip=L.T("房主");Grid.SetColumn(mark,3);row.Children.Add(mark);}
             if(member.Ready){var check=ReplicaPath("M1,6 L5,10 L12,1",12,13,FmRoomStyle.Radiant);check.ToolTip=L.T("已确认");Grid.SetColumn(check,4);row.Children.Add(check);}
             // The rating shows only in rank rooms with a value; the tooltip repeats the full

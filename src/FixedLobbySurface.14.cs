@@ -400,11 +400,10 @@ namespace SelreRa
             CaptureDesktopModalFocus();
             string id = room.Summary.Id;
             string player = member.Id;
-            // True only while the same room is current, the session says self is owner and the
-            // model's isOwner is true (null counts as false). It is checked on opening, before the
-            // kick, inside ConfirmedAction and on every refresh.
+            // True only while the same room is current and the session says self is owner. It is
+            // checked on opening, before the kick, inside KickScope.ConfirmAsync and on every refresh.
             Func<bool> context = () => session.Room != null && session.Room.Summary.Id == id
-                && session.SelfIsOwner && session.Model != null && (session.Model.isOwner ?? false);
+                && session.Owner;
             // Without ownership of this room or edit rights, no modal is shown.
             if (!context() || !session.Editable) {
                 return;
@@ -426,13 +425,13 @@ namespace SelreRa
                 CloseDesktopModal();
                 return Task.FromResult(false);
             }, "neutral");
-            // Rechecks the context before the kick and passes the same predicate to
-            // ConfirmedAction, which also receives the kick call and a copy key.
+            // Rechecks the context before the kick; KickScope.ConfirmAsync checks it again, closes
+            // the modal and sends the kick.
             var confirm = ReplicaDialogButton(FixedLobbyCopy.T("TEXT_LOBBY_REMOVE_PLAYER"), async () => {
                 if (!context()) {
-                    return false;
+                    return;
                 }
-                return await ConfirmedAction(() => session.KickAsync(player), () => context(), "TEXT_ELECTRON_LOBBY_KICK_CONFIRM");
+                await new KickScope { id = id, player = player, context = context, owner = this }.ConfirmAsync();
             }, "danger", session.Editable);
             var content = new StackPanel();
             content.Children.Add(detail);

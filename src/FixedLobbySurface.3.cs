@@ -88,7 +88,7 @@ namespace SelreRa {
                 // Enter always routes to the invite button, never the request button, and goes
                 // through the same Click handler a mouse click would.
                 input.KeyDown += (_, event_) => { if (event_.Key == Key.Enter) send.RaiseEvent(
-                    new RoutedEventArgs(Button.ClickEvent)); };
+                    new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
                 // Kept in partyUpdates with the other panel updates, so it can be rerun when
                 // session state changes and not only on typing.
                 partyUpdates.Add(update);
@@ -176,13 +176,11 @@ namespace SelreRa {
             catch (Exception error) { DesktopAwait(error); }
         }
         /// <summary>
-        /// A true result from StartCloudPhoneLoginAsync ends here with the dialog left open.
-        /// Otherwise the party dialog is closed unless phoneAuthorized is already set.
+        /// Party writes need the Steam-verified party session; the session starts (or reuses) its
+        /// verification when one is due.
         /// </summary>
         async Task EnsurePartyAuthorizationAsync() {
-            var artifact = LocalArtifacts.RequiredDota66Account(session.ArtifactDirectory);
-            if (await StartCloudPhoneLoginAsync(session.ChinaTime, artifact, false)) return;
-            if (!phoneAuthorized) ClosePartyModal();
+            await session.AutoVerifyPartySteamAsync();
         }
         /// <summary>
         /// After authorization, stops if partyTargetGeneration moved on, meaning another dialog

@@ -3,9 +3,8 @@
  * partial FixedLobbySurface control. ShowModal hosts any content in the shared modal overlay and
  * moves focus to its buttons once input is processed. ShowActive and ShowActiveList reuse it to
  * show the list that UpdateActiveList fills with ActiveEntry items, which ActiveContent turns into
- * header, heading or player rows. Player rows lead to profiles, identifier popups and
- * ShowDesktopPlayerRoom, which fetches a room, may join it, wires chat and refresh, and writes
- * fetched rooms back into session.Rooms. Join and RoomJoinHint choose block or hint text from the
+ * header, heading or player rows. Player rows lead to profiles, identifier popups and the
+ * player's room on the room board (OpenDesktopActiveRoom). Join and RoomJoinHint choose block or hint text from the
  * same session checks, and ServerPing formats latency from either UDP probes or the server's last
  * ping.
  */
@@ -250,7 +249,7 @@ namespace SelreRa {
       // The view-room button appears only for waiting players who are in a room.
       if (!player.Playing && player.RoomNumber > 0)
       {
-       room = DesktopButton(L.T("查看房间"),() => ShowDesktopPlayerRoom(player),false);
+       room = DesktopButton(L.T("查看房间"),() => OpenDesktopActiveRoom(player),false);
        room.Style=ElectronDesktopTheme.Style("LobbyPlayerAction");
        room.ToolTip=L.T("查看房间");
        actions.Children.Add(room);
@@ -287,100 +286,6 @@ namespace SelreRa {
       // the account id formatted with the invariant culture.
       return new Border { Child = row, BorderBrush = ElectronDesktopTheme.Line, BorderThickness = new Thickness(0,0,0,1), Background = player.Id == session.Account.AccountId.ToString(CultureInfo.InvariantCulture) ? ModernControls.Brush("#0ADFBF80") : Brushes.Transparent };
      }
-   /// <summary>
-   /// A fetched room without a summary is replaced by one built from local data. Exceptions are
-   /// reported only while the control is current and the modal is still visible.
-   /// </summary>
-   async Task ShowDesktopPlayerRoom(FixedActivePlayer player) {
-    try {
-     FixedLobbyRoom fetched = await session.RoomAsync(player.RoomNumber);
-     FixedLobbyRoom room = fetched?.Summary == null ? LocalLobbyRoom(player) : fetched;
-     // If the player is no longer listed, a member whose name is the id is used, so the view
-     // always has a member.
-     FixedRoomMember member = room.Members.FirstOrDefault(item => item.Id == player.Id) ?? new FixedRoomMember { Id = player.Id, Name = player.Id };
-     Grid frame = ShowReplicaPlayerRoom(room,member);
-     // Writes the given room into session.Rooms, replacing any room with the same id, then fetches
-     // it again. On success it replaces that entry with the newer copy, redraws and returns true.
-     // Otherwise the passed copy stays in place and it returns false.
-     Func<FixedLobbyRoom,Task<bool>> refresh = async target => {
-      session.Rooms.ReplaceAll(session.Rooms.Rooms.Where(item => item.Summary.Id != target.Summary.Id).Concat(new[] { target }));
-      FixedLobbyRoom fresher = await session.RoomAsync(target.Summary.Id);
-      if (fresher != null) {
-       session.Rooms.ReplaceAll(session.Rooms.Rooms.Where(item => item.Summary.Id != fresher.Summary.Id).Concat(new[] { fresher }));
-       RefreshDesktopPlayerRoom(frame,fresher,member);
-       return true;
-      }
-      return false;
-     };
-     FixedLobbyRoom joinRoom = room;
-     ChatMessages chat;
-     // When viewing the room the session is already in, chat follows the live room and RoomChanged
-     // drives updates. Any other room reads its own scoped messages.
-     if (session.Room != null && session.Room.Summary.Id == room.Summary.Id) {
-      // With an external chat mirror the room's own chat list is used, or an empty list when there
-      // is no room.
-      chat = ChatMessages.Create(() => EmbeddedMessages?.UseExternalChatMirror == true ? session.Rooms.Room?.Chat ?? new FixedChatMessage[0] : session.ChatMessagesForScope(ChatScope.Room,session.Rooms.Room?.Id??room.Summary.Id),text => session.SendLobbyChatAsync(ChatScope.Room,text),ChatScope.Room);
-      // Assigning replaces any earlier RoomChanged handler.
-      session.Rooms.RoomChanged=() => {
-       EmbeddedMessages?.Refresh();
-       chat.Refresh();
-       FixedLobbyRoom updated = session.Rooms.Room;
-       // A room that disappears is reported as cancelled by its host, and the dialog is hidden.
-       if (updated == null) {
-        ReportReplicaError(L.T("主机已取消该面对面房间。"));
-        modal.Visibility=Visibility.Collapsed;
-        return;
-       }
-       RefreshDesktopPlayerRoom(frame,updated,session.Account);
-       // A STARTING room with a match id hides the dialog and opens matchmaking without awaiting
-       // it.
-       if (updated.State == "STARTING" && updated.MatchId.Length > 0) {
-        modal.Visibility=Visibility.Collapsed;
-        _ = OpenMatchmakingDialog(ResourceString("Public_Match"),false);
-       }
-      };
-      _=session.LoadLobbyChatAsync(ChatScope.Room,room.Summary.Id);
-     } else {
-      // Viewing another room also joins it at once, but only when entry is allowed and no password
-      // is needed. RoomEntryAbandonMatch is read first and passed along, and the join is not
-      // awaited.
-      if (CanEnterRoom(joinRoom) && !session.RoomJoinRequiresPassword(joinRoom)) {
-       string abandon = RoomEntryAbandonMatch;
-       _=session.JoinRoomAsync(joinRoom,new Dictionary<string,object>{{ "password","" }},abandon);
-      }
-      chat = ChatMessages.Create(() => session.ChatMessagesForScope(ChatScope.Room,room.Summary.Id),text => session.SendLobbyChatAsync(ChatScope.Room,text,room.Summary.Id),ChatScope.Room);
-      _=session.LoadLobbyChatAsync(ChatScope.Room,room.Summary.Id);
-     }
-     if (frame.FindName("DesktopPlayerRoomChat") is ContentPresenter presenter) presenter.Content=chat.View;
-     // After the refresh the dialog closes if the session is now in a room; otherwise the room is
-     // fetched again, falling back to local data.
-     if (frame.FindName("DesktopPlayerRoomRefresh") is System.Windows.Controls.Button refreshButton) refreshButton.Click+=async (_,__) => {
-      await refresh(room);
-      if (session.Rooms.Room != null) modal.Visibility=Visibility.Collapsed;
-      else RefreshDesktopPlayerRoom(frame,(await session.RoomAsync(room.Summary.Id)) ?? LocalLobbyRoom(player),member);
-     };
-     // Both a click release and Enter set EmbeddedText to room.Password and send it to
-     // SetRoomPasswordAsync. Success refreshes the room, and failure resets the text to the room's
-     // password.
-     if (frame.FindName("DesktopPlayerRoomPassword") is FixedPasswordBox passwordBox) {
-      passwordBox.Text=room.Password;
-      passwordBox.PreviewMouseLeftButtonUp+=async (_,__) => {
-       passwordBox.EmbeddedText=room.Password;
-       if (await session.SetRoomPasswordAsync(room,passwordBox.EmbeddedText)) await refresh(room);
-       else passwordBox.Text=room.Password;
-      };
-      passwordBox.PreviewKeyDown+=async (_,e) => {
-       if (e.Key != Key.Enter) return;
-       passwordBox.EmbeddedText=room.Password;
-       if (await session.SetRoomPasswordAsync(room,passwordBox.EmbeddedText)) await refresh(room);
-       else passwordBox.Text=room.Password;
-      };
-     }
-    } catch (Exception ex) {
-     if (!IsCurrent || modal.Visibility != Visibility.Visible) return;
-     ReportReplicaError(ex.Message);
-    }
-   }
    /// <summary>
    /// Checks in order: the connection guard blocking a room other than the current one, then a
    /// party entry issue, then party or solo entry combined with the password need. A solo player
@@ -436,25 +341,20 @@ namespace SelreRa {
     return chrome;
    }
    /// <summary>
-   /// Applies the loaded image only when the control is still current, an image came back and the
-   /// visibility check passes; the optional callback then receives the image.
+   /// Loads the player's public avatar into the image; ShowPlayerAvatarAsync passes it on to the
+   /// optional callback once it is set.
    /// </summary>
-   async void BindAvatar(Image target, string player, Action<BitmapSource> loaded = null)
+   void BindAvatar(Image target, string player, Action<BitmapSource> loaded = null)
    {
-    BitmapSource image = await PublicSteamAvatars.LoadAsync(player);
-    if (!IsCurrent || image == null || !(ReferenceEquals(target, this) ? modal.Visibility == Visibility.Visible : target.IsVisible))
-     return;
-    target.Source = image;
-    loaded?.Invoke(image);
+    ShowPlayerAvatarAsync(target, player, loaded);
    }
    /// <summary>
-   /// Shows the raw id plus the suffix at once, then swaps in the resolved name if a non-empty one
-   /// arrives while the block is visible.
+   /// Shows the raw id plus the suffix at once; ShowPlayerProfileNameAsync swaps in the public
+   /// profile name when one arrives.
    /// </summary>
-   async void BindName(TextBlock target, string player, string suffix) {
+   void BindName(TextBlock target, string player, string suffix) {
     target.Text=player+suffix;
-    string name=await PublicSteamAvatars.ResolveNameAsync(player);
-    if (IsCurrent && target.IsVisible && name!=null && name.Length>0) target.Text=name+suffix;
+    ShowPlayerProfileNameAsync(target, player, suffix);
    }
    /// <summary>
    /// The profile entry and its identifier item appear only when FromDotaId returns a value; the
@@ -466,7 +366,7 @@ namespace SelreRa {
     var steam = PublicSteamAvatars.FromDotaId(player);
     if(steam!=null) {
      var openSteam = new MenuItem { Header = L.T("Steam 个人资料") };
-     openSteam.Click += (_,__) => LaunchSys.ViewProfile(player, steam, "stats", Hide);
+     openSteam.Click += async (_,__) => await OpenProfile(player);
      menu.Items.Add(openSteam);
     }
     Action<string,string> addIdentifier = (label,value) => ModernControls.Add(menu,label,()=>ShowIdentifier(menu.PlacementTarget as FrameworkElement??this,label,value,"点击右侧按钮可复制；按 Esc 或点击关闭可直接关闭。"));

@@ -92,7 +92,7 @@ namespace SelreRa
             DraftState state;
             if (!drafts.TryGetValue(key, out state) || state.Original != contextualOriginal)
                 drafts[key] = state = new DraftState { Original = contextualOriginal, Value = original };
-            TextBox input = Input(length);
+            TextBox input = DesktopInput(length);
             input.MinHeight = 28; input.Padding = new Thickness(6, 3, 6, 3); input.FontSize = 13; input.Text = state.Value; input.IsEnabled = enabled;
             // The handler writes into the captured state object, so text typed here survives a
             // re-render that builds a new box for the same key.
@@ -201,25 +201,8 @@ namespace SelreRa
             };
             refresh = DesktopButton(L.T("刷新"), () => Act(session.RetryAsync, true), false);
             refresh.Content = ReplicaPath("M17,7 A7,7 0 1 0 17,13 M17,2 L17,7 12,7", 18, 18, ElectronDesktopTheme.Ink); refresh.Width = 36; refresh.Padding = new Thickness(6); refresh.ToolTip = L.T("刷新");
-            // Starts the reconnect with a 30-second limit and requires an operation context from
-            // it, passing a message for when none is created. The context is tagged with this
-            // control, and the completion wait then allows 35 seconds, which is longer than the
-            // reconnect limit itself.
-            reconnect = DesktopButton(L.T("返回对局"), async () => {
-                using (CancellationTokenSource tokenSource = new CancellationTokenSource())
-                {
-                    PlatformOperationContext context = PlatformOperationRegistry.Require(
-                        await session.ReconnectAsync(
-                            TimeSpan.FromSeconds(30),
-                            tokenSource.Token).ConfigureAwait(true), "无法创建恢复对局操作。");
-                    context.SourceReference = this;
-                    await AwaitManagedAction(
-                        PlatformOperationRegistry.WaitForCompletionAsync(
-                            context.OperationId,
-                            TimeSpan.FromSeconds(35)),
-                        L.T("全局操作已超时；正在向恢复对局发送取消请求。"));
-                }
-            }, true);
+            // Returning to the match is the manual connect.
+            reconnect = DesktopButton(L.T("返回对局"), () => OnConnect(false), true);
             abandon = DesktopButton(FixedLobbyCopy.T("TEXT_LOBBY_ABANDON_RETURN"), AbandonCurrentMatch, false);
             // While the local map is outdated or updating, quick match is blocked and the user
             // gets feedback instead.
