@@ -245,7 +245,7 @@ namespace SelreRa {
                     if (connecting || !session.RoomSettingsAvailable || !session.Owner || session.Room.Summary.Id != target.Summary.Id || session.Room.Version != target.Version) {
                         return Task.FromResult(false);
                     }
-                    ShowDesktopRoomRule(settings, target, true);
+                    OpenDesktopRoomSettings(target, settings);
                     return Task.FromResult(false);
                 }, false);
                 settings.Content = LauncherGlyphs.Create("sliders", 14, ElectronDesktopTheme.Muted);
@@ -283,7 +283,7 @@ namespace SelreRa {
                     if (connecting || !session.Editable || !session.Owner || session.Room.Summary.Id != target.Summary.Id || session.Room.Version != target.Version) {
                         return Task.FromResult(false);
                     }
-                    ShowDesktopRoomPassword(limits, target);
+                    ShowReplicaRating(target, limits);
                     return Task.FromResult(false);
                 }, false);
                 limits.Padding = new Thickness(2, 0, 3, 0);
@@ -293,14 +293,11 @@ namespace SelreRa {
                 limits.Content = range;
                 DockPanel.SetDock(limits, Dock.Left);
                 ratingRow.Children.Add(limits);
-                // Enabled only when the room is editable and neither limit equals
-                // TargetRatingLimitValue; a null or empty limit never blocks.
+                // Enabled only while the room is editable.
                 updates.Add(delegate {
                     FixedLobbyRoom target = current();
                     if (limits != null) {
-                        limits.IsEnabled = CanEditDesktopRoom(target)
-                            && (string.IsNullOrEmpty(target.Summary.RatingMinLimit) || !TargetRatingLimitValue.Equals(target.Summary.RatingMinLimit))
-                            && (string.IsNullOrEmpty(target.Summary.RatingMaxLimit) || !TargetRatingLimitValue.Equals(target.Summary.RatingMaxLimit));
+                        limits.IsEnabled = CanEditDesktopRoom(target);
                     }
                 });
             } else {
@@ -396,22 +393,6 @@ namespace SelreRa {
                     updates[index]();
                 }
                 ApplyDesktopCardModeVisual(card, room, updates);
-                // The edge flags merge event-derived slots, vocal activity, and a ready-check
-                // flag. The flag is true only in READY_CHECK and when the last event is
-                // ready_check_answered or some member is still pending; the parentheses make
-                // READY_CHECK apply to both.
-                bool[] drip = EdgeDrip.MergeGold(
-                    EdgeDrip.GoldSlots(room.Events, 3),
-                    room.Vocal.Active,
-                    room.State == "READY_CHECK"
-                        && (UpstreamLastMessage(room.Events) != null
-                            && UpstreamLastMessage(room.Events).EventType == "ready_check_answered"
-                            || room.Members.Any(delegate (FixedRoomMember member) {
-                                return member.ReadyPending;
-                            })));
-                // The encoded flags ride on surface.Tag, so whatever draws the edge highlight
-                // reads them from there.
-                surface.Tag = EdgeDrip.Encode(drip);
             };
             // Repainting on hover and focus also re-runs every update delegate, so enabled states
             // refresh at these moments too.
@@ -435,7 +416,6 @@ namespace SelreRa {
                 // DesktopTransitionLocked is a single field shared by all cards, so the most
                 // recently refreshed card decides its value.
                 DesktopTransitionLocked = CountdownLocked(value);
-                card.LastRoomEvent = UpstreamLastMessage(value.Events);
                 paint();
             };
             // Keys aimed at text boxes, password boxes or buttons are left alone, so typing and
@@ -460,7 +440,7 @@ namespace SelreRa {
                             return session.CommandAsync(current(), current().State == "READY_CHECK" ? "cancel" : owner ? "start" : "leave", new Dictionary<string, object>());
                         }, true, owner);
                     } else {
-                        JoinDefaultRoomAsync(current());
+                        Join(current());
                     }
                     eventArgs.Handled = true;
                 }
@@ -469,9 +449,6 @@ namespace SelreRa {
             // Keyed by room id, so a rebuilt card for the same room replaces the older card's
             // pulse handler.
             upstreamMetrics[initial.Summary.Id] = delegate {
-                card.LastPulse = session.LastPulseLocal;
-                card.NextPulse = session.NextPulse;
-                card.TouchVisual();
                 paint();
             };
             // Called last, after every update delegate is registered, so the first paint covers

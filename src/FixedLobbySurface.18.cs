@@ -33,12 +33,8 @@ namespace SelreRa {
                     if (stopped ||
                         row.Parent == null ||
                         !ReferenceEquals(row.Tag, member)) return;
-                    member.CanKickPlayers = identity.CanKickPlayers;
-                    member.CanDemote = identity.CanDemote;
-                    member.CanSwapTeam = identity.CanSwapTeam;
-                    member.CanToggleCoaches = identity.CanToggleCoaches;
-                    member.CanSetReadyState = identity.CanSetReadyState;
-                    member.LeaveReason = identity.LeaveReason;
+                    // A member with a current monthly card is shown with a red name.
+                    if (identity.IsRed) member.Author.Foreground = ElectronDesktopTheme.Dire;
                 });
             } catch (OperationCanceledException) {
             } finally {

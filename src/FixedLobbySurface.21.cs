@@ -149,9 +149,8 @@ namespace SelreRa
             row.Children.Add(info);
             row.Children.Add(bounds);
             refresh(room);
-            // The card and the refresh delegate are handed to Cache, and its result is kept in the
-            // border's Tag.
-            return new Border { CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 4, 0, 0), VerticalAlignment = VerticalAlignment.Top, Tag = Cache(Card(row), refresh) };
+            // The refresh delegate is kept in the border's Tag.
+            return new Border { CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 4, 0, 0), VerticalAlignment = VerticalAlignment.Top, Child = row, Tag = refresh };
         }
         private async Task ReplicaSetting(string roomId, string key, string value)
         {
@@ -176,7 +175,7 @@ namespace SelreRa
             {
                 // Visibility never goes into a settings payload; it is handled by the privacy
                 // toggle instead.
-                await ToggleReplicaPrivacy(currentRoom);
+                await ToggleRoomVisibilityAsync(currentRoom);
                 return;
             }
             Dictionary<string, object> payload = new Dictionary<string, object>
@@ -231,13 +230,6 @@ namespace SelreRa
             // Closing on Unloaded keeps the menu from staying open after its button leaves the
             // tree.
             button.Unloaded += delegate { menu.IsOpen = false; };
-        }
-        private async Task ReplicaSettings(FixedLobbyRoom room)
-        {
-            // Sends every setting at once from the room's current values, with the name taken
-            // trimmed from the roomNames text box and the version under the key "version".
-            var body = new Dictionary<string, object> { { "name", roomNames.Text.Trim() }, { "mode", room.Mode }, { "visibility", room.Visibility }, { "joinMode", room.JoinMode }, { "startMode", room.StartMode }, { "version", room.Version }, { "regionId", room.RegionId }, { "serverId", room.ServerId }, { "mapChoiceId", room.MapChoiceId } };
-            await Act(() => session.CommandAsync(room, "settings", body));
         }
     }
 }

@@ -353,7 +353,7 @@ namespace SelreRa
             foreach (var row in chatRows.Values)
             {
                 var member = row.Tag as ChatMemberRow;
-                if (member != null && !member.Loading && member.SteamId != null) BindChatMembership(row, member);
+                if (member != null && !member.Loading && member.SteamId != null) StartMemberIdentityLoadAsync(row, member);
             }
         }
         private StackPanel Overlay(string kind)

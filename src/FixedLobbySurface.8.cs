@@ -268,67 +268,19 @@ namespace SelreRa
             UpdateDesktopLobby();
         }
         /// <summary>
-        /// The press state lives in variables captured by the closures and shared by all the
-        /// handlers below. A press on a room column records the point, the offset and the room id,
-        /// and captures the mouse to the board subtree so move and release still arrive when the
-        /// pointer leaves a child.
+        /// A DesktopRoomDrag holds the press state shared by the board's pointer handlers: a
+        /// sideways drag pans the board, and a click that lands on the pressed room joins it.
         /// </summary>
         private void BindDesktopRoomPointer()
         {
-            Point start = default(Point);
-            double offset = 0;
-            string roomId = null;
-            bool pressed = false, dragging = false;
-            Action reset = () => { pressed = dragging = false; roomId = null; Mouse.Capture(null); };
-            board.PreviewMouseLeftButtonDown += (sender, e) => {
-                FixedLobbySurface.UpstreamRoomColumn column = DesktopRoomAt(e.OriginalSource as DependencyObject);
-                if (column == null) return;
-                start = e.GetPosition(board); offset = board.HorizontalOffset; roomId = column.Room.Id; pressed = true; dragging = false;
-                Mouse.Capture(board, CaptureMode.SubTree);
-            };
-            board.PreviewMouseMove += (sender, e) => {
-                if (!pressed || e.LeftButton != MouseButtonState.Pressed) return;
-                Vector delta = e.GetPosition(board) - start;
-                // A drag starts once horizontal movement passes the system drag distance and is
-                // larger than the vertical movement. After that, ScrollRoomDragIntoView and the
-                // auto-scroll take over.
-                if (!dragging && Math.Abs(delta.X) > SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.X) > Math.Abs(delta.Y)) {
-                    dragging = true;
-                    ScrollRoomDragIntoView(e.GetPosition(board));
-                    ScheduleRoomDragAutoScroll();
-                }
-                if (dragging) {
-                    ScrollRoomDragIntoView(e.GetPosition(board));
-                    e.Handled = true;
-                    return;
-                }
-                // Before the drag threshold, the board follows the pointer, clamped to 0 through
-                // ScrollableWidth; an offset of 200 and a delta.X of 30 give 170.
-                e.Handled = board.ScrollableWidth > 0 || board.ScrollableHeight > 0;
-                board.ScrollToHorizontalOffset(Math.Max(0, Math.Min(board.ScrollableWidth, offset - delta.X)));
-            };
-            board.PreviewMouseLeftButtonUp += (sender, e) => {
-                FixedLobbySurface.UpstreamRoomColumn column = pressed ? DesktopRoomAt(e.OriginalSource as DependencyObject) : null;
-                CancelRoomDragAutoScroll();
-                double elapsed = (DateTime.UtcNow - desktopLastManualScroll).TotalMilliseconds;
-                // A drag, or a wheel scroll less than 1000 ms ago, marks the release handled; the
-                // elapsed >= 0 test ignores a clock that moved backwards.
-                bool handled = dragging || elapsed >= 0 && elapsed < 1000;
-                // A click joins only when the release lands on the same room id as the press and
-                // no drag happened, and BANNED rooms use bannedEntry instead of joinRoom.
-                if (!dragging && column != null && string.Equals(column.Room.Id, roomId, StringComparison.Ordinal)) {
-                    RunDesktopRoomAction("加入房间", () => roomActionAsync(column.Room, column.Room.Status == "BANNED" ? "bannedEntry" : "joinRoom"));
-                }
-                // Releasing capture here can raise LostMouseCapture, which calls reset a second
-                // time; reset only clears state, so repeating it changes nothing.
-                reset();
-                if (handled) e.Handled = true;
-            };
-            board.LostMouseCapture += (_, __) => reset();
-            // If the button was released outside the board, the stale press is cleared when the
-            // pointer leaves.
-            board.MouseLeave += (_, e) => { if (pressed && e.LeftButton != MouseButtonState.Pressed) reset(); };
-            board.IsVisibleChanged += (_, e) => { if (!(bool)e.NewValue) CancelRoomDragAutoScroll(); };
+            DesktopRoomDrag drag = new DesktopRoomDrag { lobby = this };
+            drag.reset = drag.Reset;
+            board.PreviewMouseLeftButtonDown += drag.BoardMouseDown;
+            board.PreviewMouseMove += drag.BoardMouseMove;
+            board.PreviewMouseLeftButtonUp += drag.BoardMouseUp;
+            board.LostMouseCapture += drag.BoardLostCapture;
+            board.MouseLeave += drag.BoardMouseLeave;
+            board.IsVisibleChanged += drag.BoardVisibilityChanged;
         }
         /// <summary>
         /// Walks up the visual parents, or the logical parents for non-visual content, to find a

@@ -183,7 +183,7 @@ namespace SelreRa
         private readonly StackPanel transcript = new StackPanel();
         private readonly ScrollViewer chatScroll = new ScrollViewer();
         private readonly Dictionary<string, FrameworkElement> chatRows = new Dictionary<string, FrameworkElement>();
-        private readonly LobbyMembershipStore chatMembership = new LobbyMembershipStore();
+        private readonly LobbyMembershipStore chatMembership;
         private Button chatJump;
         private Button chatSend;
         private string pendingChatDraft, passwordDraftContext, ratingDraftContext;
