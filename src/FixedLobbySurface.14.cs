@@ -253,7 +253,7 @@ namespace SelreRa
             // The clock and buttons are refreshed on every call, including calls that reuse the
             // existing dialog, before the ready-check sound notification.
             UpdateReplicaReadyClock();
-            NotifyReadyCheckSound();
+            PlayReadyCheckSound();
         }
 
         /// <summary>

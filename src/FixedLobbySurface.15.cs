@@ -50,7 +50,7 @@ namespace SelreRa
         {
             if (mailboxWorkspace != null)
                 return mailboxWorkspace;
-            var view = new DesktopMailboxView(ReadMailboxEntries, ReadMailboxEntryAsync, ReadAllMailboxEntriesAsync, () => stopped ? null : session.MailboxScope);
+            var view = new DesktopMailboxView(ReadMailboxEntries, MarkMailboxEntryReadAsync, ReadAllMailboxEntriesAsync, () => stopped ? null : session.MailboxScope);
             mailboxWorkspace = view;
             // Holds the lifetime registration so that deactivation can dispose it; a default
             // registration does nothing when disposed, so going inactive before any activation is
@@ -118,53 +118,6 @@ namespace SelreRa
             return entries.ToArray();
         }
         /// <summary>
-        /// Announcement entries, those with a version, go through read-announcement and then
-        /// claim-rewards; notices are sent to the server and then recorded locally. The current
-        /// delegate tells whether the view still shows this entry.
-        /// </summary>
-        private async Task ReadMailboxEntryAsync(MailboxEntry entry, Func<bool> current)
-        {
-            if (stopped || string.IsNullOrWhiteSpace(entry.Id))
-                return;
-            try
-            {
-                // The scope is captured before any await; if it changed or the surface stopped
-                // meanwhile, the result is ignored so it cannot mark an entry in a different
-                // mailbox.
-                var scope = session.MailboxScope;
-                if (entry.AnnouncementVersion != null)
-                {
-                    await session.ReadAnnouncementAsync();
-                    if (stopped || scope != session.MailboxScope)
-                        return;
-                    // The cast unwraps the version checked above; the announcement stays unread
-                    // whenever the claim returns a non-zero value.
-                    session.SetAnnouncementUnread(await session.ClaimAnnouncementRewardsAsync((int)entry.AnnouncementVersion) != 0);
-                    return;
-                }
-                // Notices already read locally make no server call.
-                if (!mailboxRead.Contains(entry.Id))
-                {
-                    await session.ReadNoticeAsync(entry.Id);
-                    if (stopped || scope != session.MailboxScope)
-                        return;
-                    MarkMailboxRead(entry.Id);
-                }
-            }
-            catch (MatcherRequestException cause)
-            {
-                Log.Info("lobby", "mailbox_read_failed", cause.Code);
-                // Unlike the button handlers, this path shows no toast; it only logs, and marks
-                // the server surface rejected for the listed content key or detail codes.
-                if ((Content as DependencyObject) != null && current() && !stopped)
-                {
-                    var feedback = FixedLobbyCopy.MatcherIssue(cause.Code, "队伍状态已变化，请刷新后重试。", true);
-                    if (feedback.Content == "TEXT_LOBBY_BAN_UNKNOWN" || feedback.Detail == "11014" || feedback.Detail == "10024" || feedback.Detail == "10055")
-                        session.MarkServerSurfaceRejected();
-                }
-            }
-        }
-        /// <summary>
         /// Records every notice as read locally without any server call; the announcement is
         /// skipped because its state lives in the session. The task is always already complete.
         /// </summary>
@@ -191,6 +144,7 @@ namespace SelreRa
             var snapshot = session.Snapshot;
             var items = snapshot.Notices ?? new FixedLobbyNotice[0];
             var hasAnnouncement = !string.IsNullOrWhiteSpace(snapshot.Remote.Announcement);
+            var listScope = new MailboxListScope { items = items, owner = this, list = list };
             if (hasAnnouncement)
             {
                 var announcement = DesktopText(snapshot.Remote.Announcement, 14, ElectronDesktopTheme.Ink, false);
@@ -202,40 +156,7 @@ namespace SelreRa
                     // version that was displayed even if the snapshot changes before the click.
                     var version = snapshot.Remote.AnnouncementVersion;
                     var mark = MailboxButton("标为已读");
-                    mark.Click += async (_, __) =>
-                    {
-                        var scope = session.MailboxScope;
-                        // Disabling and relabelling before the await keeps repeated clicks from
-                        // sending a second request while one is in flight.
-                        mark.IsEnabled = false;
-                        mark.Content = L.T("处理中…");
-                        try
-                        {
-                            await session.ReadAnnouncementAsync();
-                            if (stopped || scope != session.MailboxScope)
-                                return;
-                            session.SetAnnouncementUnread(await session.ClaimAnnouncementRewardsAsync(version) != 0);
-                        }
-                        catch (MatcherRequestException cause)
-                        {
-                            Log.Info("lobby", "mailbox_read_failed", cause.Code);
-                            if ((Content as DependencyObject) != null && !stopped)
-                            {
-                                var feedback = FixedLobbyCopy.MatcherIssue(cause.Code, "队伍状态已变化，请刷新后重试。", true);
-                                if (feedback.Content == "TEXT_LOBBY_BAN_UNKNOWN" || feedback.Detail == "11014" || feedback.Detail == "10024" || feedback.Detail == "10055")
-                                    session.MarkServerSurfaceRejected();
-                                else
-                                    Dialogs.Toast(feedback);
-                            }
-                        }
-                        finally
-                        {
-                            // Runs after success, a stale result or a failure, redrawing from
-                            // current state; it is skipped once the control has no content.
-                            if ((Content as DependencyObject) != null)
-                                Render();
-                        }
-                    };
+                    mark.Click += new AnnouncementScope { mailbox = listScope, version = version, mark = mark }.MarkAnnouncementRead;
                     list.Children.Add(mark);
                 }
             }
@@ -250,34 +171,7 @@ namespace SelreRa
                 {
                     var read = MailboxButton("标为已读");
                     DockPanel.SetDock(read, Dock.Right);
-                    read.Click += async (_, __) =>
-                    {
-                        var scope = session.MailboxScope;
-                        read.IsEnabled = false;
-                        read.Content = L.T("处理中…");
-                        try
-                        {
-                            await session.ReadNoticeAsync(id);
-                            if (stopped || scope != session.MailboxScope)
-                                return;
-                            MarkMailboxRead(id);
-                        }
-                        catch (MatcherRequestException cause)
-                        {
-                            Log.Info("lobby", "mailbox_read_failed", cause.Code);
-                            if ((Content as DependencyObject) != null)
-                            {
-                                // Every failure on a single notice is shown as a toast; this path
-                                // never marks the server surface rejected.
-                                Dialogs.Toast(FixedLobbyCopy.MatcherIssue(cause.Code, "队伍状态已变化，请刷新后重试。", true));
-                            }
-                        }
-                        finally
-                        {
-                            if ((Content as DependencyObject) != null)
-                                Render();
-                        }
-                    };
+                    read.Click += new NoticeScope { mailbox = listScope, id = id }.MarkRead;
                     row.Children.Add(read);
                 }
                 // The body goes on a new line only when it is not blank and differs from the
@@ -292,49 +186,7 @@ namespace SelreRa
             if (items.Any(n => !mailboxRead.Contains(n.Id)))
             {
                 var all = MailboxButton("全部标为已读");
-                all.Click += async (_, __) =>
-                {
-                    all.IsEnabled = false;
-                    all.Content = L.T("处理中…");
-                    var scope = session.MailboxScope;
-                    try
-                    {
-                        // ToArray fixes the unread set before the loop, because MarkMailboxRead
-                        // changes mailboxRead while it runs. Requests go one at a time, so a
-                        // failure partway leaves earlier notices marked read and later ones
-                        // unread.
-                        foreach (var n in items.Where(item => !mailboxRead.Contains(item.Id)).ToArray())
-                        {
-                            await session.ReadNoticeAsync(n.Id);
-                            if (stopped || scope != session.MailboxScope)
-                                return;
-                            if (scope == session.MailboxScope)
-                                MarkMailboxRead(n.Id);
-                        }
-                        if (stopped || scope != session.MailboxScope)
-                            return;
-                        // The announcement flag is cleared only after every notice succeeded in
-                        // the same scope, and no announcement request is sent here.
-                        session.SetAnnouncementUnread(false);
-                    }
-                    catch (MatcherRequestException cause)
-                    {
-                        Log.Info("lobby", "mailbox_read_all_failed", cause.Code);
-                        if ((Content as DependencyObject) != null && !stopped)
-                        {
-                            var feedback = FixedLobbyCopy.MatcherIssue(cause.Code, "队伍状态已变化，请刷新后重试。", true);
-                            if (feedback.Content == "TEXT_LOBBY_BAN_UNKNOWN" || feedback.Detail == "11014" || feedback.Detail == "10024" || feedback.Detail == "10055")
-                                session.MarkServerSurfaceRejected();
-                            else
-                                Dialogs.Toast(feedback);
-                        }
-                    }
-                    finally
-                    {
-                        if ((Content as DependencyObject) != null)
-                            Render();
-                    }
-                };
+                all.Click += listScope.MarkAllRead;
                 list.Children.Add(all);
             }
             if (!hasAnnouncement && items.Length == 0)

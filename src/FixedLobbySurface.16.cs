@@ -215,7 +215,7 @@ namespace SelreRa
                         notice.Text = LobbyMapJoinNotice();
                         if (session.MapFreshnessProbe != null)
                         {
-                            CheckLobbyMapAfterRejection();
+                            RefreshMap();
                         }
                     }
                     else if (partyError != null)

@@ -351,7 +351,7 @@ public sealed partial class FixedLobbySurface : UserControl, IDisposable
                 if (requestException != null && requestException.Code == "CLIENT_OUTDATED") {
                     error.Text = surface.LobbyMapJoinNotice();
                     surface.ReportReplicaError(error.Text);
-                    surface.CheckLobbyMapAfterRejection();
+                    surface.RefreshMap();
                 } else {
                     string text;
                     // A leave cooldown leaves the error empty, so the frame stays collapsed.

@@ -347,7 +347,7 @@ namespace SelreRa {
             actions.Children.Add(cancel);
             actions.Children.Add(confirm);
             Action update = () => {
-                description.UpdateMessage(L.F(messageKey, name), ElectronDesktopTheme.Muted);
+                description.Text = L.F(messageKey, name); description.Foreground = ElectronDesktopTheme.Muted;
                 UpdatePartyButtonState(confirm);
             };
             // Cancel is passed as the initial button, so focus starts on cancel rather than on

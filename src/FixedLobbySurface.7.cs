@@ -89,21 +89,6 @@ namespace SelreRa {
    ShowReplicaKick(room,member);
   }
    /// <summary>
-   /// Takes the third child of the native panel as the list, so it depends on that panel's child
-   /// order. Clearing activeSignature forces the next update to rebuild the rows. The yield lets
-   /// the modal be shown before the first fill.
-   /// </summary>
-   async Task ShowActive() {
-    var children = NativeLobbyOverlay.CreateActivePanel();
-    var list = children.Children[2] as System.Windows.Controls.ListBox;
-    activeList = list;
-    activeSignature = null;
-    ConfigureReplicaActiveList(list);
-    ShowModal(L.T("活跃玩家"), children, null);
-    await Task.Yield();
-    UpdateActiveList();
-   }
-   /// <summary>
    /// Builds a plain list 420 high and fills it before the modal opens, so the dialog appears
    /// already populated.
    /// </summary>
