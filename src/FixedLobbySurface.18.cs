@@ -95,7 +95,7 @@ namespace SelreRa {
                     target.ActualWidth : target.Width;
                 int avatarSize = (int)Math.Max(32d, Math.Min(128d,
                     Math.Ceiling(requestedSize)));
-                BitmapSource source = await avatars.LoadPublicAsync(
+                BitmapSource source = await avatars.LoadAsync(
                     PublicSteamAvatars.FromDotaId(player),
                     session.Account.ClientPath,
                     avatarSize,
