@@ -1,13 +1,11 @@
 /*
- * One entry of the lobby mailbox: the platform announcement (which carries its version) or a
- * notice from the snapshot. Unread drives the list's marker and the mark-read actions.
+ * One row of the lobby mailbox: the platform announcement (which carries its version) or a
+ * matcher notice, with its read state.
  */
-namespace SelreRa
-{
-    internal sealed class MailboxEntry
-    {
-        internal string Id, Title, Body;
-        internal bool Unread;
-        internal int? AnnouncementVersion;
+namespace SelreRa {
+    public sealed class MailboxEntry {
+        public string Id, Title, Body;
+        public bool Unread;
+        public int? AnnouncementVersion;
     }
 }

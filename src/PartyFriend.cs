@@ -1,11 +1,9 @@
 /*
- * A Steam friend offered in the party drawer: the Dota player id used for invitations, the 64-bit
- * Steam ID for profile pages and avatars, and the display name.
+ * A Steam friend shown in the party drawer: the player id the party commands take, the name and
+ * the 64-bit Steam id the profile opens.
  */
-namespace SelreRa
-{
-    internal sealed class PartyFriend
-    {
-        internal string Id, SteamId, Name;
+namespace SelreRa {
+    public sealed class PartyFriend {
+        public string Id, Name, SteamId;
     }
 }
