@@ -2,7 +2,7 @@
  * Builds the room cards of a horizontally scrolling lobby board and moves keyboard focus and
  * scrolling between them. CreateDesktopRoom puts together a card: a header, seat rows split into
  * two teams, and a row of actions. It also collects update delegates that one shared paint routine
- * runs again on hover, focus, pulse and every Refresh. Refresh stores the new room snapshot in
+ * runs again on hover, focus, metrics updates and every Refresh. Refresh stores the new room snapshot in
  * card.Tag, rebuilds each seat row through BuildDesktopSeat and repaints. Handlers read the room
  * through that Tag, so they always act on the latest snapshot. Arrow, Home and End keys on a card
  * go to MoveDesktopRoomFocus, which re-renders, refocuses the target card and scrolls it into view
@@ -447,7 +447,7 @@ namespace SelreRa {
             };
 
             // Keyed by room id, so a rebuilt card for the same room replaces the older card's
-            // pulse handler.
+            // metrics handler.
             upstreamMetrics[initial.Summary.Id] = delegate {
                 paint();
             };

@@ -238,7 +238,7 @@ namespace SelreRa
                     session.CompleteConnect(id,false,false);nonBlockingMatch=id;return;
                 }
                 accepted = await connect(id, automatic);
-                session.CompleteConnect(id, accepted, false);
+                session.CompleteConnect(id, accepted);
                 // Every return still passes through finally, which clears connecting, re-renders
                 // and, when accepted, queues an entry observation.
                 if (stopped || !accepted) return;
@@ -252,7 +252,7 @@ namespace SelreRa
             }
             catch (OperationCanceledException)
             {
-                session.CompleteConnect(id, false, false);
+                session.CompleteConnect(id, false);
                 nonBlockingMatch = id;
                 if (!stopped) match.Text = L.T("连接请求已取消。");
             }

@@ -3,7 +3,7 @@
  * act on. Buttons, combo boxes and option menus all route their work through RunDesktopAction,
  * which turns failures into a player notice and re-renders afterwards unless the surface is
  * stopped. ReplicaSetting checks a single setting change against the current session room before
- * sending it. ReplicaSettings sends the whole settings set at once. ReplicaModeRow builds the mode
+ * sending it. ReplicaModeRow builds the mode
  * row with its rating-range label and tip popover, and passes a refresh delegate so the row can be
  * updated from later room states.
  */

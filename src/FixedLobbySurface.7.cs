@@ -1,10 +1,10 @@
 /*
  * Builds the lobby's active-player list and the dialogs and popups it leads to, as part of the
  * partial FixedLobbySurface control. ShowModal hosts any content in the shared modal overlay and
- * moves focus to its buttons once input is processed. ShowActive and ShowActiveList reuse it to
- * show the list that UpdateActiveList fills with ActiveEntry items, which ActiveContent turns into
- * header, heading or player rows. Player rows lead to profiles, identifier popups and the
- * player's room on the room board (OpenDesktopActiveRoom). Join and RoomJoinHint choose block or hint text from the
+ * moves focus to its buttons once input is processed. ShowActiveList reuses it to show the list
+ * that UpdateActiveList fills with ActiveEntry items, which ActiveContent turns into header,
+ * heading or player rows. Player rows lead to profiles, identifier popups and the player's room on
+ * the room board (OpenDesktopActiveRoom). Join and RoomJoinHint choose block or hint text from the
  * same session checks, and ServerPing formats latency from either UDP probes or the server's last
  * ping.
  */
