@@ -1,7 +1,8 @@
 /*
  * Asynchronous handlers for the lobby surface: they load chat members' membership into rows,
- * restart or connect the lobby session, refresh the active-player list, navigate to a player's room, fill
- * avatar images and profile names, build a player context menu, and run the modal confirm flow.
+ * restart or connect the lobby session, refresh the active-player list, navigate to a player's
+ * room, fill avatar images and profile names, build a player context menu, and run the modal
+ * confirm flow.
  * Most work goes through the shared session object. The stopped flag is checked after each await
  * so that results arriving after shutdown are dropped.
  */

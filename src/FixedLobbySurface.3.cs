@@ -246,7 +246,7 @@ namespace SelreRa {
             Func<Task> reload = async () => {
                 checking = true;
                 partyDialogUpdate?.Invoke();
-                try { await session.RefreshPartyFriendsAsync(); }
+                try { await (IsPartyFriend(target) ? session.RefreshPartyFriendsAsync() : session.RefreshActiveAsync()); }
                 finally {
                     checking = false;
                     partyDialogUpdate?.Invoke();
@@ -327,12 +327,11 @@ namespace SelreRa {
             var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
             Button cancel = null, confirm = null;
             cancel = PartyButton("取消", () => { ClosePartyModal(); return Task.FromResult(false); }, false);
-            // Rechecks validity and enabled state before sending. Only a non-null result closes
-            // the dialog; a null result leaves it open.
+            // Rechecks validity and enabled state before sending. Only a sent command closes the
+            // dialog; a refused one leaves it open.
             confirm = PartyButton("确认", async () => {
                 if (!valid() || !confirm.IsEnabled) return;
-                var result = await SubmitPartyCommandAsync(action, target, null, null) ? action : null;
-                if (result != null) ClosePartyModal();
+                if (await SubmitPartyCommandAsync(action, target, null, null)) ClosePartyModal();
             }, action == "transfer");
             // Every action except transfer gets the danger style; OpenPartyModal reads that style
             // when it lays out the buttons.
