@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using SelreRa.Stubs;
 using Xunit;
 
@@ -42,7 +45,32 @@ namespace SelreRa.Tests
                 Assert.Equal(SelfUpdateState.Ready, view.State);
                 Assert.Equal(new Version(1, 0, 0, 0), view.Release.Version);
                 Assert.Equal(new FileInfo(release).Length, view.Received);
-                Assert.Equal(server.BaseAddress + "files/SelreRa.exe", controller.ManualDownloadUrl);
+            }
+        }
+
+        [Fact]
+        public void UpdateWindowChecksDownloadsToReadyThenDefersAndOpensTheDownloadPage()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            using (var panel = new SelfUpdatePanel(controller, null))
+            {
+                string opened = null; panel.BrowserRequested += uri => opened = uri;
+                panel.Show();
+                ArtButton[] buttons = panel.Controls.OfType<ArtButton>().ToArray();
+                ArtButton action = buttons.Single(b => b.Text == "重试更新");
+                // Mono's WinForms context posts to the thread that made the first one (maybe another
+                // test's); without it the controller continues on the pool and the panel marshals
+                // its refresh to this thread, pumped below.
+                SynchronizationContext.SetSynchronizationContext(null);
+                action.InvokeAction();
+                for (int i = 0; i < 200 && controller.Snapshot.State != SelfUpdateState.Ready; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Application.DoEvents();
+                Assert.Equal("立即重启更新", action.Text);
+                buttons.Single(b => b.Text.StartsWith("浏览器手动下载")).InvokeAction();
+                Assert.Equal(server.BaseAddress + "files/SelreRa.exe", opened);
+                buttons.Single(b => b.Text == "稍后").InvokeAction();
+                Assert.Equal(SelfUpdateState.Deferred, controller.Snapshot.State);
             }
         }
 
