@@ -29,7 +29,7 @@ namespace SelreRa
             if (request.Address.Scheme != Uri.UriSchemeHttps && (!request.Address.IsLoopback || request.Address.Scheme != Uri.UriSchemeHttp)) throw new SelfUpdateError("MANIFEST_INVALID", "Unexpected update address.");
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var web = (HttpWebRequest)WebRequest.Create(request.Address);
-            web.UserAgent = "SelreRaLauncher/" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version; web.Timeout = 15000; web.ReadWriteTimeout = 15000; web.KeepAlive = false;
+            web.UserAgent = "SelreRaLauncher/" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version; web.Timeout = 15000; web.ReadWriteTimeout = 15000;
             web.AddRange(request.Offset, request.Offset + request.MaximumBytes - 1);
             using (token.Register(web.Abort))
             {
