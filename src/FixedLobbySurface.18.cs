@@ -1,7 +1,8 @@
 /*
- * Asynchronous handlers for the lobby surface: they load member permissions into rows, restart or
- * connect the lobby session, refresh the active-player list, navigate to a player's room, fill
- * avatar images and profile names, build a player context menu, and run the modal confirm flow.
+ * Asynchronous handlers for the lobby surface: they load chat members' membership into rows,
+ * restart or connect the lobby session, refresh the active-player list, navigate to a player's
+ * room, fill avatar images and profile names, build a player context menu, and run the modal
+ * confirm flow.
  * Most work goes through the shared session object. The stopped flag is checked after each await
  * so that results arriving after shutdown are dropped.
  */
@@ -33,12 +34,8 @@ namespace SelreRa {
                     if (stopped ||
                         row.Parent == null ||
                         !ReferenceEquals(row.Tag, member)) return;
-                    member.CanKickPlayers = identity.CanKickPlayers;
-                    member.CanDemote = identity.CanDemote;
-                    member.CanSwapTeam = identity.CanSwapTeam;
-                    member.CanToggleCoaches = identity.CanToggleCoaches;
-                    member.CanSetReadyState = identity.CanSetReadyState;
-                    member.LeaveReason = identity.LeaveReason;
+                    // A member with a current monthly card is shown with a red name.
+                    if (identity.IsRed) member.Author.Foreground = ElectronDesktopTheme.Dire;
                 });
             } catch (OperationCanceledException) {
             } finally {
@@ -49,7 +46,7 @@ namespace SelreRa {
         }
 
         async Task RestartConnectionAsync() {
-            await Act(session.RestartLobbyAsync, ready: true);
+            await Act(session.RestartLobbyAsync, true);
             // The connection wait is cleared only after Act completes, so it survives if Act
             // throws.
             connectionWait = null;
@@ -99,7 +96,7 @@ namespace SelreRa {
                     target.ActualWidth : target.Width;
                 int avatarSize = (int)Math.Max(32d, Math.Min(128d,
                     Math.Ceiling(requestedSize)));
-                BitmapSource source = await avatars.LoadPublicAsync(
+                BitmapSource source = await avatars.LoadAsync(
                     PublicSteamAvatars.FromDotaId(player),
                     session.Account.ClientPath,
                     avatarSize,
@@ -200,7 +197,7 @@ namespace SelreRa {
         }
 
         async Task ConnectLobbyAsync() {
-            await Connect(false);
+            await OnConnect(false);
         }
 
         async Task ConfirmDesktopModal_Click(

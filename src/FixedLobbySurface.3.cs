@@ -62,14 +62,14 @@ namespace SelreRa {
                 panel.Children.Add(wait);
                 Action update = null;
                 update = () => {
-                    input.IsEnabled = !session.PartySending;
+                    input.IsEnabled = !partySending;
                     // For a solo player, invite needs an existing party id and request needs none,
                     // so at most one of the two is enabled here. With two or more members there is
                     // no request button and invite starts enabled before UpdatePartyButtonState
                     // adjusts it.
-                    send.IsEnabled = request == null || session.Snapshot.PartyId.Length > 0;
+                    send.IsEnabled = request == null || (session.Party?.Id ?? "").Length > 0;
                     if (request != null) {
-                        request.IsEnabled = session.Snapshot.PartyId.Length == 0;
+                        request.IsEnabled = (session.Party?.Id ?? "").Length == 0;
                         request.ToolTip = request.IsEnabled ? null : L.T("当前队伍不能向队伍申请入队。");
                         // Shows the tooltip even while the button is disabled, so the reason it is
                         // unavailable is still visible.
@@ -88,7 +88,7 @@ namespace SelreRa {
                 // Enter always routes to the invite button, never the request button, and goes
                 // through the same Click handler a mouse click would.
                 input.KeyDown += (_, event_) => { if (event_.Key == Key.Enter) send.RaiseEvent(
-                    new RoutedEventArgs(Button.ClickEvent)); };
+                    new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); };
                 // Kept in partyUpdates with the other panel updates, so it can be rerun when
                 // session state changes and not only on typing.
                 partyUpdates.Add(update);
@@ -108,7 +108,7 @@ namespace SelreRa {
         /// </summary>
         async Task SubmitPartyDraft(string action, TextBox input) {
             partyDraft = input.Text;
-            if (await session.SubmitPartyMessageAsync(action, input.Text)) {
+            if (await SubmitPartyCommandAsync(action, input.Text.Trim(), null, null)) {
                 input.Clear();
                 partyDraft = "";
                 ClosePartyModal();
@@ -176,13 +176,11 @@ namespace SelreRa {
             catch (Exception error) { DesktopAwait(error); }
         }
         /// <summary>
-        /// A true result from StartCloudPhoneLoginAsync ends here with the dialog left open.
-        /// Otherwise the party dialog is closed unless phoneAuthorized is already set.
+        /// Party writes need the Steam-verified party session; the session starts (or reuses) its
+        /// verification when one is due.
         /// </summary>
         async Task EnsurePartyAuthorizationAsync() {
-            var artifact = LocalArtifacts.RequiredDota66Account(session.ArtifactDirectory);
-            if (await StartCloudPhoneLoginAsync(session.ChinaTime, artifact, false)) return;
-            if (!phoneAuthorized) ClosePartyModal();
+            await session.AutoVerifyPartySteamAsync();
         }
         /// <summary>
         /// After authorization, stops if partyTargetGeneration moved on, meaning another dialog
@@ -235,7 +233,7 @@ namespace SelreRa {
             // and keeps the dialog open; success closes it. The second argument is not used.
             submit = async (action, _) => {
                 checking = false;
-                if (!await session.SubmitPartyMessageAsync(action, target))
+                if (!await SubmitPartyCommandAsync(action, target, null, null))
                     UpdatePartyButtonState(action == "invite" ? invite : request);
                 else ClosePartyModal();
             };
@@ -248,7 +246,7 @@ namespace SelreRa {
             Func<Task> reload = async () => {
                 checking = true;
                 partyDialogUpdate?.Invoke();
-                try { await session.RefreshPartyActivityAsync(); }
+                try { await (IsPartyFriend(target) ? session.RefreshPartyFriendsAsync() : session.RefreshActiveAsync()); }
                 finally {
                     checking = false;
                     partyDialogUpdate?.Invoke();
@@ -289,7 +287,7 @@ namespace SelreRa {
             // The dialog counts as valid only while nothing is being sent and UpdateFieldFeedback
             // with an empty value returns true. No initial button is passed, so focus starts on
             // the close button.
-            OpenPartyModal("组队", content, actions, () => !session.PartySending &&
+            OpenPartyModal("组队", content, actions, () => !partySending &&
                 UpdateFieldFeedback(""), update, () => {
                     SetPartyButtonLabel(retry, "刷新");
                     SetPartyButtonLabel(request, "申请入队");
@@ -329,12 +327,11 @@ namespace SelreRa {
             var actions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
             Button cancel = null, confirm = null;
             cancel = PartyButton("取消", () => { ClosePartyModal(); return Task.FromResult(false); }, false);
-            // Rechecks validity and enabled state before sending. Only a non-null result closes
-            // the dialog; a null result leaves it open.
+            // Rechecks validity and enabled state before sending. Only a sent command closes the
+            // dialog; a refused one leaves it open.
             confirm = PartyButton("确认", async () => {
                 if (!valid() || !confirm.IsEnabled) return;
-                var result = await session.PartyActionAsync(action, target);
-                if (result != null) ClosePartyModal();
+                if (await SubmitPartyCommandAsync(action, target, null, null)) ClosePartyModal();
             }, action == "transfer");
             // Every action except transfer gets the danger style; OpenPartyModal reads that style
             // when it lays out the buttons.
@@ -349,7 +346,7 @@ namespace SelreRa {
             actions.Children.Add(cancel);
             actions.Children.Add(confirm);
             Action update = () => {
-                description.UpdateMessage(L.F(messageKey, name), ElectronDesktopTheme.Muted);
+                description.Text = L.F(messageKey, name); description.Foreground = ElectronDesktopTheme.Muted;
                 UpdatePartyButtonState(confirm);
             };
             // Cancel is passed as the initial button, so focus starts on cancel rather than on
