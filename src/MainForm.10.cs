@@ -217,9 +217,9 @@ namespace SelreRa {
 		private async Task<bool> SaveClientSettingsAsync(string path, bool minimizeAfter) {
 			if (!ShellSnapshot().CanConfigure) return false;
 			int revision = settingsRevision; steamPath.Text = path; autoMinimize.Checked = minimizeAfter;
-			await SaveSettings(false);
+			await SaveSettingsAsync(false);
 			// The values are written into the form's controls first. The result is true only if
-			// settingsRevision moved during SaveSettings.
+			// settingsRevision moved during SaveSettingsAsync.
 			return settingsRevision != revision;
 		}
 	}

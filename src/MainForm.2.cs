@@ -30,11 +30,6 @@ namespace SelreRa
         /// drawn without a real client.
         /// </summary>
         Installation installation = new Installation();
-        /// <summary>
-        /// Non-null while a cancellable operation runs; both the cancel button and FormClosing call
-        /// Cancel on it rather than stopping anything directly.
-        /// </summary>
-        ILauncherOperation operation;
         Process operationProcess;
         /// <summary>
         /// Passed through ApplyLanguage when saving finds no usable client path, so the stored text
@@ -98,7 +93,7 @@ namespace SelreRa
         readonly CancellationTokenSource newsLifetime = new CancellationTokenSource();
         LocalWorkshopVersion localVersion = new LocalWorkshopVersion();
         DateTime nextNewsCheck = DateTime.MinValue;
-        readonly LaunchSession launchSession = new LaunchSession();
+        LaunchSession launchSession = new LaunchSession();
         string status = "正在检测本地游戏环境…";
         string phase = "等待操作";
         int percent = -1;
@@ -113,8 +108,8 @@ namespace SelreRa
         /// </summary>
         readonly HashSet<string> protocolPrompted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         readonly WindowsLauncherSteamAccounts lobbyAccounts = new WindowsLauncherSteamAccounts();
-        SupportDraft SupportDraft = new SupportDraft();
-        string SupportNotice = "";
+        internal readonly SupportDraft SupportDraft = new SupportDraft();
+        internal string SupportNotice = "";
 
         public MainForm(Preferences prefs, bool renderPreview, string skipRelease,
             string initializationError)
@@ -316,7 +311,7 @@ namespace SelreRa
             };
             foreach (CanvasText text in semanticTexts) text.Bind(this);
 
-            timer.Interval = 1000; timer.Tick += (s, e) => { PollGame(); if (updater != null) updater.Tick(); };
+            timer.Interval = 1000; timer.Tick += (s, e) => { PollGameAsync(); if (updater != null) updater.Tick(); };
             // Cached notes load synchronously and are marked Offline, so the notes panel has
             // content before any network check.
             CachedNotes cached = new NotesCache(NotesCache.DefaultPath,

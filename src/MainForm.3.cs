@@ -553,54 +553,5 @@ namespace SelreRa
             // controls, repaints and tells any presentationChanged listener.
             SyncSemanticState(); if (languageMenu.Visible) languageMenu.BringToFront(); Invalidate(); if (presentationChanged != null) presentationChanged();
         }
-        /// <summary>
-        /// Requests made while a read is in flight share that task. A forced request also queues
-        /// one extra forced read after it. A non-forced request is covered by the current read.
-        /// </summary>
-        Task RefreshNews(bool force)
-        {
-            if (activeNewsRead != null && !activeNewsRead.IsCompleted) { if (force) queuedNewsRefresh = true; return activeNewsRead; }
-            return activeNewsRead = RefreshNewsCore(force);
-        }
-        /// <summary>
-        /// Continuations stay on the UI thread through ConfigureAwait(true) because fields and
-        /// controls are touched after each await.
-        /// </summary>
-        async Task RefreshNewsCore(bool force)
-        {
-            refreshingNews = true; RefreshPresentation();
-            try
-            {
-                // A major version of 99 reads the preview cache file; every other version reads
-                // the public one.
-                WorkshopNews refreshed = await WorkshopApi.ReadAsync(Path.Combine(Preferences.DataDirectory, Assembly.GetExecutingAssembly().GetName().Version.Major == 99 ? CacheIdentity.PreviewFile : CacheIdentity.PublicFile), force).ConfigureAwait(true);
-                // Only non-forced reads wait for the diagnostics disclosure to be ready before
-                // applying results.
-                if (!force) await diagnostics.DisclosureReadyAsync().ConfigureAwait(true);
-                // The local version is rebuilt for each read because it depends on the item id
-                // just fetched.
-                localVersion = new LocalMapVersion(installation.WorkshopDirectory, refreshed.Id);
-                refreshError = null;
-                // When effectiveNotes returns null, the card falls back to cleanNotes, but recent
-                // maps are recorded with the raw null value.
-                PublicItemNotes refreshedNotes = effectiveNotes(refreshed);
-                news = new WorkshopNews
-                {
-                    Id = refreshed.Id, Notes = refreshedNotes ?? cleanNotes, ChangelogTitle = refreshed.ChangelogTitle, ChangelogObservedUtc = refreshed.ChangelogObservedUtc, ChangelogFetchedUtc = refreshed.ChangelogFetchedUtc,
-                    Changelog = refreshed.Changelog, ChangelogParsed = refreshed.ChangelogParsed, ChangelogTruncated = refreshed.ChangelogTruncated, ChangesUnavailable = refreshed.ChangesUnavailable, Offline = false, FetchedUtc = refreshed.FetchedUtc
-                };
-                recentMaps = new RecentPublicMaps(Application.StartupPath).Record(refreshedNotes, news.ChangesCurrent && !news.ChangesUnavailable);
-                // An InstalledUtc of DateTime.MinValue means no install time is known and is
-                // passed as null.
-                launcherRecord(localVersion.InstalledUtc == DateTime.MinValue ? default(System.Nullable<DateTime>) : localVersion.InstalledUtc, localVersion.BuildId, localVersion.Observed);
-                if (updater != null) updater.MapSnapshotChanged();
-                RefreshPresentation();
-                // The queued read runs inside the current task, so activeNewsRead still covers it
-                // and new callers keep joining this task.
-                if (queuedNewsRefresh) { queuedNewsRefresh = false; await RefreshNewsCore(true).ConfigureAwait(true); }
-            }
-            catch (Exception) { refreshError = "公告刷新失败，继续使用最近读取的内容。"; RefreshPresentation(); }
-            finally { refreshingNews = false; if (!IsDisposed) { RefreshPresentation(); LayoutUi(); } activeNewsRead = null; }
-        }
     }
 }

@@ -25,21 +25,21 @@ namespace SelreRa
 public sealed partial class MainForm : ChromeForm
 {
  /// <summary>
- /// Add and remove retry with CompareExchange until the field ang is unchanged between read and
+ /// Add and remove retry with CompareExchange until the field presentationChanged is unchanged between read and
  /// write, so concurrent subscribers are never lost.
  /// </summary>
  internal event Action ShellChanged
  {
   add
   {
-   Action seen=ang,previous;
-   do{previous=seen;seen=Interlocked.CompareExchange(ref ang,(Action)Delegate.Combine(previous,value),previous);}
+   Action seen=presentationChanged,previous;
+   do{previous=seen;seen=Interlocked.CompareExchange(ref presentationChanged,(Action)Delegate.Combine(previous,value),previous);}
    while(seen!=previous);
   }
   remove
   {
-   Action seen=ang,previous;
-   do{previous=seen;seen=Interlocked.CompareExchange(ref ang,(Action)Delegate.Remove(previous,value),previous);}
+   Action seen=presentationChanged,previous;
+   do{previous=seen;seen=Interlocked.CompareExchange(ref presentationChanged,(Action)Delegate.Remove(previous,value),previous);}
    while(seen!=previous);
   }
  }
@@ -247,7 +247,7 @@ public sealed partial class MainForm : ChromeForm
   // the shell exists.
   switch(command)
   {
-   case "lobby": case "launch": OpenFixedLobby();break;
+   case "lobby": case "launch": FixedLobbyClickAsync();break;
    case "cancel": cancel.InvokeAction();break;
    case "refresh": refresh.InvokeAction();break;
    case "recover": recover.InvokeAction();break;
@@ -344,7 +344,7 @@ public sealed partial class MainForm : ChromeForm
   }catch(OperationCanceledException){SupportNotice="";}catch(Exception x){SupportNotice=x.Message;}
   RefreshPresentation();
  }
- internal Task ExportSupportAsync(){return ExportLogs();}
+ internal Task ExportSupportAsync(){return ExportDiagnosticsAsync();}
  private bool CanApplyLauncherUpdate()
  {
   // An update may apply only when the launcher is completely idle: no operation, inspection, game

@@ -27,21 +27,21 @@ namespace SelreRa {
     void HidePathPlaceholder(object sender, EventArgs e) { pathPlaceholder.Visible = false; }
     void RefreshOnChange(object sender, EventArgs e) { RefreshPresentation(); }
     void ClearPathError(object sender, EventArgs e) { pathError = false; RefreshPresentation(); }
-    void PollTimerTick(object sender, EventArgs e) { PollGame(); if (updater != null) updater.Tick(); }
-    async void CheckNewsShown(object sender, EventArgs e) { await CheckNews(); }
+    void PollTimerTick(object sender, EventArgs e) { PollGameAsync(); if (updater != null) updater.Tick(); }
+    async void CheckNewsShown(object sender, EventArgs e) { await RefreshNews(false); }
     /// <summary>
     /// Client inspection and the news refresh run concurrently, and the handler resumes only when
     /// both finish.
     /// </summary>
     async void InspectOnLoad(object sender, EventArgs e) { await Task.WhenAll(InspectClientAsync(true), RefreshNews(false)); }
 
-    async void LaunchClicked() { await Run(); }
+    async void LaunchClicked() { await LaunchAsync(); }
     async void RefreshAllClicked() { await Task.WhenAll(InspectClientAsync(true), RefreshNews(true)); }
     async void UpdateClicked() {
       ShowUpdatePanel();
       if (updater != null) await updater.CheckAsync(true);
     }
-    async void SaveClicked() { await SaveSettings(true); }
+    async void SaveClicked() { await SaveSettingsAsync(true); }
 
     /// <summary>
     /// Disabling the button while opening makes a second click return early. When the shell is
@@ -123,9 +123,9 @@ namespace SelreRa {
     /// because an open is in progress, focus is deferred through the flag.
     /// </summary>
     void OpenEnhanced() { recordsWindow.Hide(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Show(); ShowSettings(false); Activate(); recordsReturnFocusPending = true; if (playerRecords.Enabled) { playerRecords.Focus(); recordsReturnFocusPending = false; } }
-    async void UploadLogs() { await ExportLogs(); }
-    async void OpenDiagnostics() { await ExportLogs(); }
-    async void ExportDiagnostics() { await ExportLogs(); }
+    async void UploadLogs() { await ExportDiagnosticsAsync(); }
+    async void OpenDiagnostics() { await ExportDiagnosticsAsync(); }
+    async void ExportDiagnostics() { await ExportDiagnosticsAsync(); }
 
     void OnClosing(object sender, FormClosingEventArgs e) {
       // Closing is blocked while an update applies, except once the updater has reached its

@@ -67,7 +67,7 @@ namespace SelreRa
             if (queuedNewsRefresh && !IsDisposed)
             {
                 queuedNewsRefresh = false;
-                await RefreshNewsCore(true);
+                await RefreshNews(true);
             }
         }
 
@@ -122,7 +122,7 @@ namespace SelreRa
                 failed = false;
                 // A detected path that differs from a previous non-empty one resets the query
                 // client.
-                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshQueryClient(null);
+                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsAccountAfterLaunch(null);
                 if (IsDisposed || revision != settingsRevision) return;
                 // A manually chosen path that no longer resolves sends the user to Settings
                 // instead of silently falling back to auto-detection.
@@ -131,7 +131,7 @@ namespace SelreRa
                     SetError("所选客户端路径已失效，请重新选择 steam.exe 或 steamchina.exe，或清空设置以自动检测。", RecoveryAction.Settings);
                     return;
                 }
-                await CheckClientProtocolAsync(found.SteamExe, revision, explicitProtocolCheck);
+                await CheckProtocolAsync(found.SteamExe, revision, explicitProtocolCheck);
                 // Status is chosen in this order: installation warning, missing client, missing
                 // Dota 2, game already running, ready prompt.
                 if (!closing && !IsDisposed && revision == settingsRevision)
@@ -177,7 +177,7 @@ namespace SelreRa
                 // Clearing the installation keeps data from the old client off screen until the
                 // re-inspection below finishes.
                 if (clientChanged) installation = new Installation();
-                if (clientChanged) RefreshQueryClient(null);
+                if (clientChanged) RefreshRecordsAccountAfterLaunch(null);
                 if (returnToLauncher) ShowSettings(false);
                 await InspectClientAsync(true);
             }
