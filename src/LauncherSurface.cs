@@ -82,6 +82,34 @@ namespace SelreRa
 		internal bool SettingsVisible { get; private set; }
 
 		/// <summary>
+		/// Whether the home page's launch command can be used now; the workspace enables its own
+		/// lobby and refresh entries by it.
+		/// </summary>
+		internal bool ActionsUsable
+		{
+			get { return this.commands["launch"].IsEnabled; }
+		}
+
+		/// <summary>
+		/// Called by the workspace once it may leave settings: a pending leave prompt is resolved as
+		/// leave and the drawer closes.
+		/// </summary>
+		internal void CloseExpandedSettings()
+		{
+			this.FinishSettingsExit(true);
+			this.ShowPage(false);
+		}
+
+		/// <summary>
+		/// The workspace's return to the launcher after settings: the home page is shown whichever
+		/// launcher page the workspace names.
+		/// </summary>
+		internal void ActivatePage(int page)
+		{
+			this.ShowPage(false);
+		}
+
+		/// <summary>
 		/// Raised only by Escape inside the settings drawer, and only when a handler is attached;
 		/// with no handler the key is left unhandled.
 		/// </summary>
@@ -2688,15 +2716,15 @@ namespace SelreRa
 				foreach (NoticeRun noticeRun in UpdateMarkdown.Parse(text))
 				{
 					Run run = new Run(noticeRun.Text);
-					if ((noticeRun.Style & NoticeStyle.Bold) != NoticeStyle.Body)
+					if ((noticeRun.Style & NoticeStyle.Bold) != NoticeStyle.Normal)
 					{
 						run.FontWeight = FontWeights.SemiBold;
 					}
-					if ((noticeRun.Style & NoticeStyle.Italic) != NoticeStyle.Body)
+					if ((noticeRun.Style & NoticeStyle.Italic) != NoticeStyle.Normal)
 					{
 						run.FontStyle = FontStyles.Italic;
 					}
-					if ((noticeRun.Style & NoticeStyle.Heading) != NoticeStyle.Body)
+					if ((noticeRun.Style & NoticeStyle.Heading) != NoticeStyle.Normal)
 					{
 						run.FontSize = 17.0;
 					}

@@ -3,7 +3,7 @@
  * hand-off to the records workspace, including its client picker and settings save. Download and
  * delivery share the form's operation, busy, installation, phase and status fields. Each sets them
  * before awaiting work and clears them in a finally block, then refreshes the buttons and finishes
- * a close requested meanwhile. InstallLobbyMapAsync and RepairMapAsync both use fixedLobbyOpening
+ * a close requested meanwhile. UpdateLocalGameMap and RepairLocalGameMap both use fixedLobbyOpening
  * as a reentrancy guard and funnel into DownloadMissingMapAsync. Several steps compare the
  * selected client path or settingsRevision with an earlier snapshot and stop if it changed.
  */
@@ -56,7 +56,7 @@ namespace SelreRa {
 						}
 					} catch (Exception exception) {
 						// confirmRepair is null only on the first install from
-						// InstallLobbyMapAsync, so the log code tells a first install from a
+						// UpdateLocalGameMap, so the log code tells a first install from a
 						// repair.
 						Log.Error("workshop", confirmRepair == null ? "initial_install_failed" : "repair_failed", "Map installation failed.", exception);
 						if (!closing && !IsDisposed) {
@@ -121,7 +121,7 @@ namespace SelreRa {
 			}
 		}
 
-		private async Task InstallLobbyMapAsync() {
+		internal async Task UpdateLocalGameMap() {
 			if (preview || !ShellSnapshot().CanConfigure || fixedLobbyOpening) return;
 			fixedLobbyOpening = true;
 			try {
@@ -148,7 +148,7 @@ namespace SelreRa {
 			}
 		}
 
-		private async Task RepairMapAsync(LauncherSteamAccount confirmed, string map) {
+		internal async Task RepairLocalGameMap(LauncherSteamAccount confirmed, string map) {
 			if (preview || fixedLobbyOpening || !ShellSnapshot().CanConfigure) return;
 			// A null selected map counts as "dota". Repair proceeds only if the map, the repair
 			// account and the client path all still match what was confirmed.
@@ -175,7 +175,7 @@ namespace SelreRa {
 			}
 		}
 
-		private async Task<NotesResult> LoadNotesAsync() {
+		internal async Task<NotesResult> RefreshLibraryNews() {
 			if (!preview) await RefreshNews(true);
 			return news;
 		}

@@ -10,7 +10,7 @@ namespace SelreRa
 {
     public sealed partial class MainForm : ChromeForm
     {
-        private enum RecoveryAction { Retry, Client, Settings }
+        private enum RecoveryAction { None, Retry, Client, Settings }
         private async Task PrimaryAsync()
         {
             if (updater != null) {

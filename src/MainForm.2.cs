@@ -258,33 +258,9 @@ namespace SelreRa
                 })
                     if (dialog.ShowDialog(DialogOwner) == DialogResult.OK) steamPath.Text = dialog.FileName;
             });
-            // Saving is refused while an inspection is still running, and also when no client path
-            // resolves. An empty text box is stored as auto-detect, while several options are
-            // always forced on. The client is inspected again only after startup has finished, and
-            // the notice reports whether Preferences.Save succeeded.
-            Add(save, "保存设置", async (s, e) =>
-            {
-                if (inspecting)
-                {
-                    SettingsNotice = L.T("等待客户端检测完成后再保存。");
-                    ShowSettings(true);
-                    return;
-                }
-                if (SelectedClientPath().Length == 0) { pathError = true; SettingsNotice = ApplyLanguage(pathErrorMessage); ShowSettings(true); return; }
-                preferences.SteamPath = steamPath.Text.Trim();
-                preferences.AutoDetectSteam = preferences.SteamPath.Length == 0;
-                preferences.AllowClientDownloads = true;
-                preferences.UpdateBeforeLaunch = true;
-                preferences.MinimizeAfterLaunch = autoMinimize.Checked;
-                preferences.WarnMetered = true;
-                if (Preferences.Save(preferences))
-                {
-                    if (initialized) await InspectAsync();
-                    SettingsNotice = L.T("首选项已保存。");
-                    ShowSettings(true);
-                }
-                else { SettingsNotice = L.T("无法保存首选项，请检查 AppData 目录。"); ShowSettings(true); }
-            });
+            // Saving stays on the settings page: SaveSettingsAsync checks the path, writes the
+            // preferences and inspects the client again.
+            Add(save, "保存设置", async (s, e) => await SaveSettingsAsync(false));
             save.Primary = true;
             Add(back, "返回主页", (s, e) => ShowSettings(false));
             Add(readNotes, "查看详情  →", (s, e) => { if (news != null && news.Notes != null) using (var reader = new NotesReader(news)) reader.ShowDialog(DialogOwner); });
@@ -318,7 +294,7 @@ namespace SelreRa
                 "3013669896").Load();
             if (cached != null) news = new NotesResult { Notes = cached, Offline = true };
             newsTimer.Interval = 60000;
-            newsTimer.Tick += async (s, e) => await MaybeLoadNewsAsync(false);
+            newsTimer.Tick += async (s, e) => await RefreshLocalVersion();
             if (!preview)
             {
                 // Startup is deferred to the first Shown event so it runs after the window is

@@ -440,7 +440,7 @@ namespace SelreRa
             foreach (CanvasText text in new[] { clientSemantic, dotaSemantic, mapSemantic, notesSemantic, consequenceSemantic }) text.Visible = main;
             // Tab order is rebuilt for whichever page is visible, starting at 0, while navigation
             // and window buttons keep fixed indices from 20 upward after them.
-            Control[] ordered = main ? new[] { launch, recover, cancel, refresh, downloads, folder, invite, logs, readNotes, errorDetails, diagnosticBadge } : new[] { steamPath, browse, autoMinimize, save, back, checkUpdate, uploadDiagnostics, exportDiagnostics, diagnosticReports };
+            Control[] ordered = main ? new Control[] { launch, recover, cancel, refresh, downloads, folder, invite, logs, readNotes, errorDetails, diagnosticBadge } : new Control[] { steamPath, browse, autoMinimize, save, back, checkUpdate, uploadDiagnostics, exportDiagnostics, diagnosticReports };
             for (int i = 0; i < ordered.Length; i++) ordered[i].TabIndex = i;
             home.TabIndex = 20; settings.TabIndex = 21; workshop.TabIndex = 22; language.TabIndex = 30; updateIcon.TabIndex = 31; minimize.TabIndex = 32; close.TabIndex = 33; languageMenu.TabIndex = 34; website.TabIndex = 24;
             UpdateDiagnosticUi();

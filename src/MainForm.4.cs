@@ -1,13 +1,10 @@
 /*
- * Runs the launcher's main form: it checks the local game setup, refreshes workshop news, starts
- * or reuses Dota 2 with a current map, handles recovery and diagnostics, and paints both the full
- * and the compact layouts. Control moves through a small set of shared flags (busy,
- * waitingForGame, running, inspecting, failed) together with status, phase and percent. The entry
- * points check these flags before they start, and the paint methods read them to pick colours,
- * text and progress bars. Each state change is followed by UpdatePresentation or
- * RefreshPresentation, so the screen always shows the latest values. Run is the long path: resolve
- * the installation, detect or close Dota, connect to Steam, download the map, launch, then watch
- * the process.
+ * Runs the launcher's main form: it picks the client path, handles errors and recovery, opens
+ * links, and paints both the full and the compact layouts. Control moves through a small set of
+ * shared flags (busy, waitingForGame, running, inspecting, failed) together with status, phase and
+ * percent. The entry points check these flags before they start, and the paint methods read them
+ * to pick colours, text and progress bars. Each state change is followed by RefreshPresentation,
+ * so the screen always shows the latest values.
  */
 namespace SelreRa;
 
@@ -26,8 +23,8 @@ using System.Linq;
 
 public sealed partial class MainForm : ChromeForm {
     /// <summary>
-    /// Holds the map chosen for the next fixed-lobby launch. OpenFixedLobby reads it once and
-    /// clears it, so a later launch never reuses a stale choice.
+    /// Holds the map of the lobby opened last; OpenLobbyAsync sets it and falls back to it when
+    /// no map is named.
     /// </summary>
     internal string SelectedLobbyMap { get; set; }
 
@@ -394,7 +391,7 @@ public sealed partial class MainForm : ChromeForm {
     }
     protected override void Dispose(bool disposing) {
         if (disposing) {
-            // Cancelling newsLifetime and operation lets any pending CheckNews or Run awaits end
+            // Cancelling newsLifetime and operation lets any pending RefreshNews or LaunchAsync awaits end
             // through their cancellation paths instead of working on a disposed form.
             shellControllerClosed = true;
             if (recordsWindow != null) recordsWindow.Close();

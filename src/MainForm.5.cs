@@ -62,8 +62,7 @@ public sealed partial class MainForm : ChromeForm
    // Shrinks, moves off-screen and minimizes the controller so only the shell window is seen while
    // this form keeps running.
    Width=Height=1;Left=Top=-32000;WindowState=FormWindowState.Minimized;
-   recordsWindow=new RecordsWorkspaceForm(this,queryDemo);recordsWindow.ShowInTaskbar=false;
-   recordsWindow.ShowInTaskbar=true;recordsWindow.Show();
+   OpenRecordsWorkspace(queryDemo);
   };
   // The flag is set before the shell window is closed, so it is already true while that window
   // closes.
@@ -104,11 +103,11 @@ public sealed partial class MainForm : ChromeForm
  /// </summary>
  private FixedLobbySurface CreateLobbySurface(string selected,LauncherSteamAccount account,string map,Installation selectedInstallation)
  {
-  FixedLobbySession session=new FixedLobbySession(selected,account,map);
+  FixedLobbySession session=new FixedLobbySession(new MatcherClient(MatcherClient.LauncherEndpoint,FixedLobbySession.LauncherWorkshopId,map),lobbyAccounts,account);
   session.AutoReconnect=preferences.AutoReconnect;
   session.MapFreshnessProbe=token=>LobbyMapUpdateCheck.Check(selectedInstallation,DateTime.UtcNow,token);
   FixedLobbySurface created=new FixedLobbySurface(session,
-   delegate(string match,bool automatic){return ConnectFixedLobbyMatchAsync(session,match,automatic);},
+   delegate(string match,bool automatic){return DeliverMatchConnectionAsync(session,match,automatic);},
    SaveLobbyAutoReconnect);
   // In preview, no ready-check sound loader is set.
   if(!preview) created.LoadReadyCheckSound=delegate{return ReadySoundResource.FixedReadyCheckSound();};
@@ -116,11 +115,11 @@ public sealed partial class MainForm : ChromeForm
   // changes later. Update-pending below works the same way.
   bool cachedDotaMissing=!selectedInstallation.DotaPresent;
   created.PartyDotaMissing=cachedDotaMissing;
-  // Evaluated on each call: a map update is offered only when a dismissed lobby exists, this is
+  // Evaluated on each call: a map update is offered only for a lobby with a map, this is
   // not a preview, and the surface both supports the radius and is faulted.
-  created.CanUpdateLobbyMap=()=>dismissedLobby!=null && !preview &&
+  created.CanUpdateLobbyMap=()=>map!=null && !preview &&
    created.SupportRadius && created.Faulted;
-  created.UpdateLobbyMapAsync=()=>RepairDismissedMap(session,dismissedLobby,account);
+  created.UpdateLobbyMapAsync=()=>RepairDismissedMap(session,map,account);
   int nextUpdateInspectTick=Environment.TickCount-15000;
   int inspectingDotaUpdate=0;
   bool cachedDotaUpdatePending=selectedInstallation.DotaUpdatePending;
@@ -300,7 +299,7 @@ public sealed partial class MainForm : ChromeForm
   {
    if(updaterError!=null)
    {
-    await CheckForApplicationUpdateAsync();
+    await CheckLauncherUpdateAsync();
     RefreshPresentation();
    }
    return;

@@ -3,7 +3,7 @@
  * update notes, polling the game and the self-updater on a timer, inspecting the client and news
  * together, opening the player-records window, and exporting logs. The records window hands
  * control back to this form through the OpenOld and OpenEnhanced callbacks, and the
- * recordsReturnFocusPending flag carries a focus request across the await in OpenPlayerRecords.
+ * recordsReturnFocusPending flag carries a focus request across the await in OpenPlayerRecordsAsync.
  * Closing is refused while an update is applying or an operation is busy. A nested accessibility
  * object exposes real controls and semantic text items to assistive tools.
  */
@@ -37,7 +37,7 @@ namespace SelreRa {
 
     async void LaunchClicked() { await LaunchAsync(); }
     async void RefreshAllClicked() { await Task.WhenAll(InspectClientAsync(true), RefreshNews(true)); }
-    async void UpdateClicked() {
+    async Task CheckLauncherUpdateAsync() {
       ShowUpdatePanel();
       if (updater != null) await updater.CheckAsync(true);
     }
@@ -47,7 +47,7 @@ namespace SelreRa {
     /// Disabling the button while opening makes a second click return early. When the shell is
     /// enabled and a records window exists, the window is switched to page 0 and activated instead.
     /// </summary>
-    async void OpenPlayerRecords() {
+    async Task OpenPlayerRecordsAsync() {
       if (!playerRecords.Enabled) return;
       if (shellEnabled && recordsWindow != null) {
         await recordsWindow.SelectPageAsync(0);
@@ -114,7 +114,7 @@ namespace SelreRa {
 
     void Exit() { Close(); }
     /// <summary>
-    /// Closing rather than hiding the records window means the next OpenPlayerRecords builds a
+    /// Closing rather than hiding the records window means the next OpenPlayerRecordsAsync builds a
     /// fresh one.
     /// </summary>
     void OpenOld() { recordsWindow.Close(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Show(); Activate(); ShowSettings(true); steamPath.Focus(); }

@@ -39,7 +39,7 @@ namespace SelreRa
                 {
                     return Network.GetJson<NotesResult>(Network.ConfiguredBaseUrl() + "/api/launcher/notes", 8 * 1024 * 1024, token);
                 });
-                LocalWorkshopVersion localLoaded = await Task.Run(LoadLocalVersion);
+                LocalWorkshopVersion localLoaded = await Task.Run(ReadLocalWorkshopVersion);
                 // If the form closed during either await, the stored notes and version stay as
                 // they were.
                 if (IsDisposed) return;
@@ -78,7 +78,7 @@ namespace SelreRa
             if (IsDisposed || refreshingNews || (fixedLobby != null && fixedLobby.DefersBackgroundMapCheck)) return;
             try
             {
-                LocalWorkshopVersion loaded = await Task.Run(LoadLocalVersion);
+                LocalWorkshopVersion loaded = await Task.Run(ReadLocalWorkshopVersion);
                 if (IsDisposed) return;
                 // A changed fingerprint triggers Inspect and a forced notes refresh. An unchanged
                 // one refreshes notes only once nextNewsCheck is due.

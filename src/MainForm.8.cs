@@ -53,16 +53,11 @@ namespace SelreRa {
 			// Progress<T> posts its callbacks to the context captured here, so the lambda runs on
 			// the UI thread while the operations run on a worker.
 			var progress = new System.Progress<OperationProgress>(p => {
-				if (!session.IsCurrent) return;
-				// A state name that is not a LaunchState member makes Enum.Parse throw.
-				if (!string.IsNullOrWhiteSpace(p.State)) session.Move((LaunchState)Enum.Parse(typeof(LaunchState), p.State));
-				if (p.Percent >= 0) {
-					session.ReportPercent(p.Percent);
-					percent = session.Percent;
-				}
-				else percent = session.Percent < 0 ? -1 : Math.Max(percent, session.Percent);
-				phase = p.Phase;
-				status = MinigameResources.StatusText(p.Status ?? p.Phase, LoginStateText(installation), installation == null ? "" : installation.ClientLanguage);
+				if (session != launchSession) return;
+				// LaunchWorkflow moves the session itself; a negative percent is indeterminate.
+				percent = p.Percent;
+				phase = LaunchPhase(p.Phase);
+				status = p.DisplayMessage;
 			});
 			try {
 				var token = operation.Token;
@@ -84,21 +79,14 @@ namespace SelreRa {
 				}
 				Log.Write("Launch attempt: version=" + System.Windows.Forms.Application.ProductVersion + " executable=" + System.Windows.Forms.Application.ExecutablePath
 					+ " Steam=" + installation.SteamExe + " liveDotaPids=" + String.Join(",", new WindowsGameProcesses(System.Windows.Forms.Application.ExecutablePath, false).LiveIds()));
-				await Task.Run(() => App.ResetComponentDownloadCheck(MacMode.IsEntryUpdaterEligible(installation, (new InstallMarkerStore()).Read(), Options.Current)));
 				var ops = new LauncherOperations(installation.SteamExe, System.Windows.Forms.Application.ExecutablePath, null, launchAccount);
 				ops.LaunchWtf = wtfMap;
-				await Task.Run(() => ops.Go(progress, token));
+				await Task.Run(() => LaunchWorkflow.Run(ops, session, token, progress));
 				token.ThrowIfCancellationRequested();
 				// The form can be disposed while a worker task is awaited, so each resume checks
 				// before touching the UI.
 				if (IsDisposed) return;
 				RefreshRecordsAccountAfterLaunch(ops.LaunchAccount);
-				await Task.Run(() => {
-					Options.Record(installation.SteamExe);
-					Options.RecordMap(ops.Profiles.Active.Selector);
-					Options.LoadOnce();
-				});
-				if (IsDisposed) return;
 				// When the request went to a game that was already running there is no process
 				// start to wait for, so the launch is reported as done now.
 				if (ops.ReusingGame) {

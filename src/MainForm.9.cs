@@ -66,7 +66,7 @@ namespace SelreRa
                 await openRecord(fixedLobby);
                 return;
             }
-            // This flag makes other callers of OpenLobbyAsync and CreateLobbySurfaceAsync return
+            // This flag makes other callers of OpenLobbyAsync and CreatePartyInboxAsync return
             // at once until the finally block clears it.
             fixedLobbyOpening = true;
             try
@@ -111,7 +111,7 @@ namespace SelreRa
                 // equal to the literal shown.
                 bool needsMapDownload = !storeOnly && !socialOnly && installation.DotaPresent && !loaded.Available &&
                     (openMapFolder || FixedLobbySession.LauncherWorkshopId == "3013669896");
-                // The account is read with true here, where CreateLobbySurfaceAsync passes false.
+                // The account is read with true here, where CreatePartyInboxAsync passes false.
                 LauncherSteamAccount lobbyAccount = await Task.Run(() => lobbyAccounts.Read(selected, true));
                 if (IsDisposed || closing || busy || inspecting || waitingForGame || UpdaterApplying) return;
                 if (!lobbyAccount.Active) throw new InvalidOperationException(L.T("请先登录所选 Steam 客户端。"));
@@ -181,7 +181,7 @@ namespace SelreRa
         /// returns null if the form is busy or closing, if the selected client differs from the
         /// account's, or if the account read again no longer matches.
         /// </summary>
-        private async Task<FixedLobbySurface> CreateLobbySurfaceAsync(LauncherSteamAccount account, string map)
+        internal async Task<FixedLobbySurface> CreatePartyInboxAsync(LauncherSteamAccount account, string map)
         {
             if (closing || IsDisposed || preview || fixedLobbyOpening || UpdaterApplying) return null;
             string selected = SelectedClientPath();
