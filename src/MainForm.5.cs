@@ -48,7 +48,7 @@ public sealed partial class MainForm : ChromeForm
  /// form.
  /// </summary>
  internal IWin32Window DialogOwner { get { return shellEnabled&&recordsWindow!=null ? (IWin32Window)recordsWindow : this; } }
- public RecordsWorkspaceForm ModernWindow { get { return shellEnabled ? recordsWindow : null; } }
+ internal RecordsWorkspaceForm ModernWindow { get { return shellEnabled ? recordsWindow : null; } }
  /// <summary>
  /// Does nothing once the shell is enabled. The shell window is created in the Shown handler, so
  /// this must run before the form is first shown, or recordsWindow stays null.
