@@ -33,12 +33,9 @@ namespace SelreRa
             try
             {
                 CancellationToken token = newsLifetime.Token;
-                // The response is capped at 8 * 1024 * 1024 bytes and carries the lifetime token,
-                // so cancellation surfaces as OperationCanceledException, which is ignored below.
-                NotesResult loaded = await Task.Run(delegate
-                {
-                    return Network.GetJson<NotesResult>(Network.ConfiguredBaseUrl() + "/api/launcher/notes", 8 * 1024 * 1024, token);
-                });
+                // The read goes through the notes cache and carries the lifetime token, so
+                // cancellation surfaces as OperationCanceledException, which is ignored below.
+                NotesResult loaded = await NotesApi.CurrentAsync(token, force);
                 LocalWorkshopVersion localLoaded = await Task.Run(ReadLocalWorkshopVersion);
                 // If the form closed during either await, the stored notes and version stay as
                 // they were.
