@@ -92,7 +92,7 @@ namespace SelreRa
             DraftState state;
             if (!drafts.TryGetValue(key, out state) || state.Original != contextualOriginal)
                 drafts[key] = state = new DraftState { Original = contextualOriginal, Value = original };
-            TextBox input = Input(length);
+            TextBox input = DesktopInput(length);
             input.MinHeight = 28; input.Padding = new Thickness(6, 3, 6, 3); input.FontSize = 13; input.Text = state.Value; input.IsEnabled = enabled;
             // The handler writes into the captured state object, so text typed here survives a
             // re-render that builds a new box for the same key.
@@ -201,25 +201,8 @@ namespace SelreRa
             };
             refresh = DesktopButton(L.T("刷新"), () => Act(session.RetryAsync, true), false);
             refresh.Content = ReplicaPath("M17,7 A7,7 0 1 0 17,13 M17,2 L17,7 12,7", 18, 18, ElectronDesktopTheme.Ink); refresh.Width = 36; refresh.Padding = new Thickness(6); refresh.ToolTip = L.T("刷新");
-            // Starts the reconnect with a 30-second limit and requires an operation context from
-            // it, passing a message for when none is created. The context is tagged with this
-            // control, and the completion wait then allows 35 seconds, which is longer than the
-            // reconnect limit itself.
-            reconnect = DesktopButton(L.T("返回对局"), async () => {
-                using (CancellationTokenSource tokenSource = new CancellationTokenSource())
-                {
-                    PlatformOperationContext context = PlatformOperationRegistry.Require(
-                        await session.ReconnectAsync(
-                            TimeSpan.FromSeconds(30),
-                            tokenSource.Token).ConfigureAwait(true), "无法创建恢复对局操作。");
-                    context.SourceReference = this;
-                    await AwaitManagedAction(
-                        PlatformOperationRegistry.WaitForCompletionAsync(
-                            context.OperationId,
-                            TimeSpan.FromSeconds(35)),
-                        L.T("全局操作已超时；正在向恢复对局发送取消请求。"));
-                }
-            }, true);
+            // Returning to the match is the manual connect.
+            reconnect = DesktopButton(L.T("返回对局"), () => OnConnect(false), true);
             abandon = DesktopButton(FixedLobbyCopy.T("TEXT_LOBBY_ABANDON_RETURN"), AbandonCurrentMatch, false);
             // While the local map is outdated or updating, quick match is blocked and the user
             // gets feedback instead.
@@ -285,67 +268,19 @@ namespace SelreRa
             UpdateDesktopLobby();
         }
         /// <summary>
-        /// The press state lives in variables captured by the closures and shared by all the
-        /// handlers below. A press on a room column records the point, the offset and the room id,
-        /// and captures the mouse to the board subtree so move and release still arrive when the
-        /// pointer leaves a child.
+        /// A DesktopRoomDrag holds the press state shared by the board's pointer handlers: a
+        /// sideways drag pans the board, and a click that lands on the pressed room joins it.
         /// </summary>
         private void BindDesktopRoomPointer()
         {
-            Point start = default(Point);
-            double offset = 0;
-            string roomId = null;
-            bool pressed = false, dragging = false;
-            Action reset = () => { pressed = dragging = false; roomId = null; Mouse.Capture(null); };
-            board.PreviewMouseLeftButtonDown += (sender, e) => {
-                FixedLobbySurface.UpstreamRoomColumn column = DesktopRoomAt(e.OriginalSource as DependencyObject);
-                if (column == null) return;
-                start = e.GetPosition(board); offset = board.HorizontalOffset; roomId = column.Room.Id; pressed = true; dragging = false;
-                Mouse.Capture(board, CaptureMode.SubTree);
-            };
-            board.PreviewMouseMove += (sender, e) => {
-                if (!pressed || e.LeftButton != MouseButtonState.Pressed) return;
-                Vector delta = e.GetPosition(board) - start;
-                // A drag starts once horizontal movement passes the system drag distance and is
-                // larger than the vertical movement. After that, ScrollRoomDragIntoView and the
-                // auto-scroll take over.
-                if (!dragging && Math.Abs(delta.X) > SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.X) > Math.Abs(delta.Y)) {
-                    dragging = true;
-                    ScrollRoomDragIntoView(e.GetPosition(board));
-                    ScheduleRoomDragAutoScroll();
-                }
-                if (dragging) {
-                    ScrollRoomDragIntoView(e.GetPosition(board));
-                    e.Handled = true;
-                    return;
-                }
-                // Before the drag threshold, the board follows the pointer, clamped to 0 through
-                // ScrollableWidth; an offset of 200 and a delta.X of 30 give 170.
-                e.Handled = board.ScrollableWidth > 0 || board.ScrollableHeight > 0;
-                board.ScrollToHorizontalOffset(Math.Max(0, Math.Min(board.ScrollableWidth, offset - delta.X)));
-            };
-            board.PreviewMouseLeftButtonUp += (sender, e) => {
-                FixedLobbySurface.UpstreamRoomColumn column = pressed ? DesktopRoomAt(e.OriginalSource as DependencyObject) : null;
-                CancelRoomDragAutoScroll();
-                double elapsed = (DateTime.UtcNow - desktopLastManualScroll).TotalMilliseconds;
-                // A drag, or a wheel scroll less than 1000 ms ago, marks the release handled; the
-                // elapsed >= 0 test ignores a clock that moved backwards.
-                bool handled = dragging || elapsed >= 0 && elapsed < 1000;
-                // A click joins only when the release lands on the same room id as the press and
-                // no drag happened, and BANNED rooms use bannedEntry instead of joinRoom.
-                if (!dragging && column != null && string.Equals(column.Room.Id, roomId, StringComparison.Ordinal)) {
-                    RunDesktopRoomAction("加入房间", () => roomActionAsync(column.Room, column.Room.Status == "BANNED" ? "bannedEntry" : "joinRoom"));
-                }
-                // Releasing capture here can raise LostMouseCapture, which calls reset a second
-                // time; reset only clears state, so repeating it changes nothing.
-                reset();
-                if (handled) e.Handled = true;
-            };
-            board.LostMouseCapture += (_, __) => reset();
-            // If the button was released outside the board, the stale press is cleared when the
-            // pointer leaves.
-            board.MouseLeave += (_, e) => { if (pressed && e.LeftButton != MouseButtonState.Pressed) reset(); };
-            board.IsVisibleChanged += (_, e) => { if (!(bool)e.NewValue) CancelRoomDragAutoScroll(); };
+            DesktopRoomDrag drag = new DesktopRoomDrag { lobby = this };
+            drag.reset = drag.Reset;
+            board.PreviewMouseLeftButtonDown += drag.BoardMouseDown;
+            board.PreviewMouseMove += drag.BoardMouseMove;
+            board.PreviewMouseLeftButtonUp += drag.BoardMouseUp;
+            board.LostMouseCapture += drag.BoardLostCapture;
+            board.MouseLeave += drag.BoardMouseLeave;
+            board.IsVisibleChanged += drag.BoardVisibilityChanged;
         }
         /// <summary>
         /// Walks up the visual parents, or the logical parents for non-visual content, to find a

@@ -10,7 +10,7 @@ using System.Windows.Input;
 
 namespace SelreRa {
     internal sealed partial class RecordsWorkspace : Grid {
-        private async void CloseSettings() {
+        private async void CloseLauncherSettings() {
             if (!LauncherVisible || !launcherSurface.SettingsVisible) return;
             if (!await CanLeaveSettingsAsync(false)) return;
             launcherSurface.ShowPage(false, false);
@@ -62,7 +62,7 @@ namespace SelreRa {
                 if (openingInboxGeneration == generation) openingInboxGeneration = -1;
             }
         }
-        async Task SignInWithBrowserAsync(LauncherSteamAccount local) {
+        async Task LoginSteamWebAsync() {
             if (connecting || stopped || demo) return;
             CloseAccountMenu(false);
             ResetConnection();
@@ -79,7 +79,7 @@ namespace SelreRa {
             overlay.Focusable = true;
             Grid.SetRowSpan(overlay, RowDefinitions.Count);
             Grid.SetColumnSpan(overlay, ColumnDefinitions.Count);
-            Panel.SetZIndex(overlay, 160);
+            System.Windows.Controls.Panel.SetZIndex(overlay, 160);
             StackPanel content = new StackPanel();
             FrameworkElement mark = LauncherGlyphs.Create("steam", 36, Gold);
             mark.HorizontalAlignment = HorizontalAlignment.Left;
@@ -116,7 +116,7 @@ namespace SelreRa {
                 });
                 browserReturn = returnBinding;
                 enabled = true;
-                query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, "http://203.0.113.10:23010", true, null, null, true);
+                query = new WorkspaceDeviceQuery(null, selected, lifetime.Token, WorkspaceDeviceQuery.ConfiguredEndpoint, true, null, null, true);
                 await query.LoginInBrowserAsync(delegate(Uri uri){
                     Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
                     message.Text = L.T("请在系统浏览器中完成 Steam 登录，允许打开 CYMETIX 后将自动返回。链接五分钟内有效，验证结果仅保存在本机。");
@@ -126,7 +126,7 @@ namespace SelreRa {
                 identity = query.WebAccount;
                 account.Text = identity.SteamId;
                 summary.Text = identity.SteamId;
-                ConnectionFailure = null;
+                connectionError = null;
                 connectionStage = ConnectionStage.Ready;
                 UpdateAccountEntry();
                 UpdateNavigationAvailability();
@@ -157,7 +157,7 @@ namespace SelreRa {
             if (launcherSurface != null) launcherSurface.SetAccountNotice(result);
             accountEntry.Focus();
         }
-        async Task SignOutBrowserAsync() {
+        async Task UseLocalQueryAccountAsync() {
             if (connecting || stopped) return;
             connecting = true;
             try {

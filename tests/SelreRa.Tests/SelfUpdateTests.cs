@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using SelreRa.Stubs;
+using Xunit;
+
+namespace SelreRa.Tests
+{
+    public class SelfUpdateTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "selrera-update-" + Guid.NewGuid().ToString("N"));
+        readonly string release;
+        public SelfUpdateTests()
+        {
+            // The release is a copy of the stand-ins' own executable: a PE file carrying file version 1.0.0.0.
+            Directory.CreateDirectory(folder); release = Path.Combine(folder, "SelreRa.exe");
+            File.Copy(typeof(UpdateServer).Assembly.Location, release);
+        }
+        public void Dispose() { try { Directory.Delete(folder, true); } catch (IOException) { } }
+
+        SelfUpdateController Controller(UpdateServer server, string trustedKey = null)
+        {
+            var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", trustedKey ?? server.PublicKey } });
+            return new SelfUpdateController(deployment, new HttpUpdateTransport(), new Version(0, 9, 0, 0), new Version(10, 0), 528040, null);
+        }
+        static async Task<SelfUpdateSnapshot> Settled(SelfUpdateController controller)
+        {
+            for (int i = 0; i < 200 && (controller.Snapshot.Checking || controller.Snapshot.State == SelfUpdateState.Available || controller.Snapshot.State == SelfUpdateState.Downloading); i++) await Task.Delay(50);
+            return controller.Snapshot;
+        }
+
+        [Fact]
+        public async Task CheckFindsNewerReleaseAndDownloadsItVerifiedToReady()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                await controller.CheckAsync(true);
+                SelfUpdateSnapshot view = await Settled(controller);
+                Assert.Equal(SelfUpdateState.Ready, view.State);
+                Assert.Equal(new Version(1, 0, 0, 0), view.Release.Version);
+                Assert.Equal(new FileInfo(release).Length, view.Received);
+            }
+        }
+
+        [Fact]
+        public void UpdateWindowChecksDownloadsToReadyThenDefersAndOpensTheDownloadPage()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            using (var panel = new SelfUpdatePanel(controller, null))
+            {
+                string opened = null; panel.BrowserRequested += uri => opened = uri;
+                panel.Show();
+                ArtButton[] buttons = panel.Controls.OfType<ArtButton>().ToArray();
+                ArtButton action = buttons.Single(b => b.Text == "重试更新");
+                // Mono's WinForms context posts to the thread that made the first one (maybe another
+                // test's); without it the controller continues on the pool and the panel marshals
+                // its refresh to this thread, pumped below.
+                SynchronizationContext.SetSynchronizationContext(null);
+                action.InvokeAction();
+                for (int i = 0; i < 200 && controller.Snapshot.State != SelfUpdateState.Ready; i++) { Application.DoEvents(); Thread.Sleep(50); }
+                Application.DoEvents();
+                Assert.Equal("立即重启更新", action.Text);
+                buttons.Single(b => b.Text.StartsWith("浏览器手动下载")).InvokeAction();
+                Assert.Equal(server.BaseAddress + "files/SelreRa.exe", opened);
+                buttons.Single(b => b.Text == "稍后").InvokeAction();
+                Assert.Equal(SelfUpdateState.Deferred, controller.Snapshot.State);
+            }
+        }
+
+        // Applying and rolling back run only on Windows (account SIDs, ACL'd Global mutex, kernel32
+        // process handles), none of which Mono has; what Prepare refuses before that is checked here.
+        [Fact]
+        public void PrepareRefusesStaleConfirmationAndATargetOtherThanTheRunningLauncher()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            {
+                var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", server.PublicKey } });
+                UpdateManifest manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(System.Threading.CancellationToken)).Manifest;
+                string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(System.Threading.CancellationToken));
+                string target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+                var installer = new SelfUpdateInstaller(deployment);
+                Assert.Equal("CHECK_NETWORK", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow.AddMinutes(-12))).Code);
+                Assert.Equal("MANIFEST_INVALID", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow)).Code);
+                Assert.False(Directory.Exists(Path.Combine(deployment.DataDirectory, "transactions")));
+            }
+        }
+
+        [Fact]
+        public async Task ManifestSignedWithAnUntrustedKeyIsRefused()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (var other = new RSACryptoServiceProvider(2048))
+            using (SelfUpdateController controller = Controller(server, other.ToXmlString(false)))
+            {
+                await controller.CheckAsync(true);
+                Assert.Equal(SelfUpdateState.CheckFailed, controller.Snapshot.State);
+                Assert.Equal("SIGNATURE_INVALID", controller.Snapshot.Error);
+            }
+        }
+
+        [Fact]
+        public async Task ManifestWithAnOlderSequenceIsRefused()
+        {
+            using (var server = (UpdateServer)new UpdateServer(null) { Sequence = 5 }.Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                await controller.CheckAsync(false);
+                Assert.Equal(SelfUpdateState.UpToDate, controller.Snapshot.State);
+                server.Sequence = 4;
+                await controller.CheckAsync(false);
+                Assert.Equal("MANIFEST_ROLLBACK", controller.Snapshot.CheckError);
+                Assert.Equal(5, controller.Snapshot.ManifestSequence);
+            }
+        }
+
+        [Fact]
+        public async Task ArtifactNotMatchingTheManifestHashFailsVerification()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (SelfUpdateController controller = Controller(server))
+            {
+                // The file changes after it was published: same size, other content.
+                byte[] bytes = File.ReadAllBytes(release); bytes[bytes.Length - 1] ^= 0xFF; File.WriteAllBytes(release, bytes);
+                await controller.CheckAsync(true);
+                SelfUpdateSnapshot view = await Settled(controller);
+                Assert.Equal(SelfUpdateState.VerificationFailed, view.State);
+                Assert.Equal("HASH_MISMATCH", view.Error);
+            }
+        }
+    }
+}
