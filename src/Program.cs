@@ -78,6 +78,7 @@ namespace SelreRa
         }
 
         /// <summary>The window start, kept out of Main so a command-line mode never loads a window class.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static int StartWindow(string[] args)
         {
             Preferences preferences;
@@ -88,6 +89,22 @@ namespace SelreRa
             // else CHECK_NETWORK.
             try { SelfUpdateInstaller installer = new SelfUpdateInstaller(UpdateDeployment.Current); UpdateStart = installer.Startup(args); installer.StartRecovery(UpdateStart); }
             catch (Exception ex) { UpdateError = ex is SelfUpdateError ? ((SelfUpdateError)ex).Code : "CHECK_NETWORK"; Log.Write("Self-update startup: " + ex); }
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            // HandyControl is served from the embedded copy and the WPF application made before any
+            // window or style asks for them.
+            ModernControls.Initialize();
+            ModernControls.ReduceMotion = preferences.ReduceMotion;
+            // --query-live or --query-integration, wherever it stands, chooses the records
+            // workspace's query mode; without either the workspace keeps its default.
+            bool? query = null;
+            foreach (string argument in args) query = query ?? WorkspaceQueryDeployment.ExplicitIntegration(argument);
+            using (MainForm form = new MainForm(preferences, false, UpdateStart.SkipIdentity, UpdateError))
+            {
+                // Before the first Shown, which is where the shell window is made.
+                form.EnableModernShell(query);
+                System.Windows.Forms.Application.Run(form);
+            }
             return 0;
         }
     }

@@ -410,7 +410,7 @@ namespace SelreRa {
       if(connected) {
         // Captured so the action disconnects this lobby even if lobbySurface is later replaced.
         var connectedLobby = lobbySurface;
-        AddAccountMenuAction("close", L.T("断开大厅连接"), delegate { connectedLobby.DisconnectFromAccountAsync(); return Task.FromResult(false); }, connectedLobby.CanDisconnectFromAccount, toolActions, false);
+        AddAccountMenuAction("close", L.T("断开大厅连接"), new LobbyDisconnectScope { scope = new AccountEntryScope { workspace = this, local = local }, connected = connectedLobby }.DisconnectAsync, connectedLobby.CanDisconnectFromAccount, toolActions, false);
       }
       if(fixedClientReady) AddAccountMenuAction("external", L.T("本机账号 Steam 资料"), delegate { Steam.Open("https://steamcommunity.com/profiles/" + local.SteamId); return Task.FromResult(false); }, !demo, toolActions, false);
       Action<bool> expand = delegate(bool open) {

@@ -46,7 +46,7 @@ namespace SelreRa {
         /// </summary>
         internal async Task OpenResultHomeAsync() {
             if (SupportVisible) {
-                launcherSurface.Surface = LauncherSurface.View.Games;
+                CloseSupport(false);
             }
             gameMap = libraryController.LaunchResultGame ?? gameMap;
             if (!await libraryController.TryClaimGameLaunchAsync()) {
@@ -60,7 +60,7 @@ namespace SelreRa {
             try {
                 HideGamePage();
                 gamePage = GamePage.Home;
-                launcherSurface.Surface = LauncherSurface.View.Games;
+                CloseSupport(false);
                 SyncNavigationStyle();
                 DrawGamePage();
                 if (!GamePageVisible) {
