@@ -50,7 +50,12 @@ namespace SelreRa
         /// Named per user SID in the Global namespace, so launchers and helpers of the same user in
         /// any session share one lock while other users get their own.
         /// </summary>
-        public static string MutexName { get { return "Global\\SelreRaLauncherSelfUpdate_" + WindowsIdentity.GetCurrent().User.Value; } }
+        public static string MutexName { get { return "Global\\SelreRaLauncherSelfUpdate_" + CurrentUser; } }
+        /// <summary>
+        /// The current user's SID; Mono has no Windows account identity, so off Windows the user
+        /// name stands for it.
+        /// </summary>
+        private static string CurrentUser { get { return Environment.OSVersion.Platform == PlatformID.Win32NT ? WindowsIdentity.GetCurrent().User.Value : Environment.UserName; } }
         /// <summary>
         /// Opens or creates the transaction mutex with an access list that drops inherited entries
         /// and grants full control only to the current user and LocalSystem. Callers take it with
@@ -60,8 +65,11 @@ namespace SelreRa
         {
             MutexSecurity ACL = new MutexSecurity();
             ACL.SetAccessRuleProtection(true, false);
+            // Mono has no Windows account identity, so off Windows the mutex gets no rules.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
             ACL.AddAccessRule(new MutexAccessRule(WindowsIdentity.GetCurrent().User, MutexRights.FullControl, AccessControlType.Allow));
             ACL.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), MutexRights.FullControl, AccessControlType.Allow));
+            }
             bool created; return new Mutex(false, MutexName, out created, ACL);
         }
 
@@ -97,7 +105,7 @@ namespace SelreRa
         private UpdateTransaction Read(string id, string nonce)
         {
             UpdateTransaction plan = UpdateFiles.ReadJson<UpdateTransaction>(Record(id, "plan.json"));
-            if (plan == null || plan.Id != id || plan.Nonce != nonce || nonce == null || !Regex.IsMatch(nonce, "^[0-9a-f]{64}$") || plan.User != WindowsIdentity.GetCurrent().User.Value || plan.ParentPid <= 0) throw new SelfUpdateError("MANIFEST_INVALID", "Unbound local transaction.");
+            if (plan == null || plan.Id != id || plan.Nonce != nonce || nonce == null || !Regex.IsMatch(nonce, "^[0-9a-f]{64}$") || plan.User != CurrentUser || plan.ParentPid <= 0) throw new SelfUpdateError("MANIFEST_INVALID", "Unbound local transaction.");
             string target = Path.GetFullPath(plan.Target); string launcherDirectory = Path.GetDirectoryName(target);
             bool flatScope = String.Equals(plan.Stage, Path.Combine(launcherDirectory, ".selrera-" + id + ".new.exe"), StringComparison.OrdinalIgnoreCase) && String.Equals(plan.Backup, Path.Combine(launcherDirectory, ".selrera-" + id + ".backup.exe"), StringComparison.OrdinalIgnoreCase);
             bool protectedDirectoryScope = String.Equals(plan.Stage, Path.Combine(InstallDirectory(target, id), "launcher.new"), StringComparison.OrdinalIgnoreCase) && String.Equals(plan.Backup, Path.Combine(InstallDirectory(target, id), "launcher.backup"), StringComparison.OrdinalIgnoreCase);
@@ -152,7 +160,7 @@ namespace SelreRa
             // The id is 32 hex digits and the nonce is two such strings, 64 digits, matching the
             // patterns that Read and DirectoryFor enforce. OldHash records the current image so
             // every later step can tell old content from new.
-            UpdateTransaction plan = new UpdateTransaction(); plan.Id = Guid.NewGuid().ToString("N"); plan.Nonce = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"); plan.User = WindowsIdentity.GetCurrent().User.Value; plan.Target = target; plan.OldHash = UpdateFiles.Hash(target); plan.OldVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(); plan.EnvelopeBase64 = Convert.ToBase64String(manifest.Envelope); plan.Phase = "Preparing"; plan.OnlineUtc = lastOnline;
+            UpdateTransaction plan = new UpdateTransaction(); plan.Id = Guid.NewGuid().ToString("N"); plan.Nonce = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N"); plan.User = CurrentUser; plan.Target = target; plan.OldHash = UpdateFiles.Hash(target); plan.OldVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(); plan.EnvelopeBase64 = Convert.ToBase64String(manifest.Envelope); plan.Phase = "Preparing"; plan.OnlineUtc = lastOnline;
             // Pid plus start time lets the helper confirm this exact process as its parent even if
             // the pid is reused later.
             using (Process current = Process.GetCurrentProcess()) { plan.ParentPid = current.Id; plan.ParentStarted = current.StartTime.ToFileTimeUtc(); }

@@ -23,6 +23,8 @@ namespace SelreRa.Stubs
         readonly RSACryptoServiceProvider key = new RSACryptoServiceProvider(2048);
         readonly string file, hash; readonly long size; readonly Version version;
         public int Sequence = 1;
+        /// <summary>The release's MinimumFramework; Mono keeps no registry record of the framework, so a run under it needs 0.</summary>
+        public int MinimumFramework = 528040;
         public string PublicKey { get { return key.ToXmlString(false); } }
         public UpdateServer() : this(Environment.GetEnvironmentVariable("SELRERA_UPDATE_RELEASE")) { Console.WriteLine("public key (id stand-in): " + PublicKey); }
         public UpdateServer(string releaseFile)
@@ -48,7 +50,7 @@ namespace SelreRa.Stubs
             object latest = file == null ? null : new Dictionary<string, object> {
                 { "Version", version.ToString() }, { "Identity", version + "-" + hash.Substring(0, 12) }, { "Hash", hash }, { "Size", size },
                 { "Urls", new[] { "files/" + Path.GetFileName(file) } }, { "Priority", "normal" }, { "PublishedUtc", File.GetLastWriteTimeUtc(file).ToString("yyyy-MM-ddTHH:mm:ssZ") },
-                { "MinimumWindows", "6.1" }, { "MinimumFramework", 528040 }, { "MinimumProtocol", 1 },
+                { "MinimumWindows", "6.1" }, { "MinimumFramework", MinimumFramework }, { "MinimumProtocol", 1 },
                 { "Notes", new Dictionary<string, object> { { "zh", new Dictionary<string, string> { { "Title", "版本 " + version }, { "Body", "- 启动器更新" } } } } } };
             byte[] manifest = Encoding.UTF8.GetBytes(Json.Serialize(new Dictionary<string, object> { { "Sequence", Sequence }, { "ExpiresUtc", DateTime.UtcNow.AddHours(1).ToString("yyyy-MM-ddTHH:mm:ssZ") }, { "Latest", latest } }));
             byte[] signature = key.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

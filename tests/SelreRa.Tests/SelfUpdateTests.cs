@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -74,8 +76,6 @@ namespace SelreRa.Tests
             }
         }
 
-        // Applying and rolling back run only on Windows (account SIDs, ACL'd Global mutex, kernel32
-        // process handles), none of which Mono has; what Prepare refuses before that is checked here.
         [Fact]
         public void PrepareRefusesStaleConfirmationAndATargetOtherThanTheRunningLauncher()
         {
@@ -89,6 +89,40 @@ namespace SelreRa.Tests
                 Assert.Equal("CHECK_NETWORK", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow.AddMinutes(-12))).Code);
                 Assert.Equal("MANIFEST_INVALID", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow)).Code);
                 Assert.False(Directory.Exists(Path.Combine(deployment.DataDirectory, "transactions")));
+            }
+        }
+
+        // The helper copy swaps in a new launcher that exits without reporting healthy and puts the
+        // old one back. The plan is laid out as Prepare writes it (Prepare runs only in the target
+        // image itself), and the helper runs in-process from its copy, since a helper process would
+        // trust only the shipped release key. The launcher being replaced is a real process of the
+        // target copy, held stopped until the helper is ready and then ended.
+        [Fact]
+        public async Task HelperRollsBackANewLauncherThatDoesNotReportHealthy()
+        {
+            using (var server = (UpdateServer)new UpdateServer(release) { MinimumFramework = 0 }.Start())
+            {
+                var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", server.PublicKey } });
+                UpdateManifest manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(CancellationToken)).Manifest;
+                string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(CancellationToken));
+                string target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+                string id = Guid.NewGuid().ToString("N"), records = Path.Combine(deployment.DataDirectory, "transactions", id), install = Path.Combine(folder, "app", ".selrera-" + id);
+                var plan = new UpdateTransaction { Id = id, Nonce = id + id, User = Environment.UserName, Target = target, Stage = Path.Combine(install, "launcher.new"), Backup = Path.Combine(install, "launcher.backup"), Helper = Path.Combine(records, "helper.exe"), OldHash = UpdateFiles.Hash(target), OldVersion = "0.9.0.0", EnvelopeBase64 = Convert.ToBase64String(manifest.Envelope), Phase = "Preparing", OnlineUtc = DateTime.UtcNow };
+                Directory.CreateDirectory(records); Directory.CreateDirectory(install); File.Copy(downloaded, plan.Stage); File.Copy(target, plan.Helper);
+                using (Process parent = Process.Start(new ProcessStartInfo(target) { UseShellExecute = false }))
+                {
+                    while (!File.ReadAllText("/proc/" + parent.Id + "/cmdline").Contains(target)) Thread.Sleep(5);
+                    Process.Start("kill", "-STOP " + parent.Id).WaitForExit();
+                    plan.ParentPid = parent.Id; plan.ParentStarted = parent.StartTime.ToFileTimeUtc(); UpdateFiles.AtomicJson(Path.Combine(records, "plan.json"), plan);
+                    Assembly helper = Assembly.LoadFile(plan.Helper);
+                    object installer = Activator.CreateInstance(helper.GetType("SelreRa.SelfUpdateInstaller"), Activator.CreateInstance(helper.GetType("SelreRa.UpdateDeployment"), deployment.Origin, deployment.DataDirectory, deployment.ManualUrl, deployment.TrustedKeys));
+                    Task<object> run = Task.Run(() => installer.GetType().GetMethod("RunHelper").Invoke(installer, new object[] { id, plan.Nonce, false }));
+                    while (!File.Exists(Path.Combine(records, "ready.json")) && !run.IsCompleted) Thread.Sleep(50);
+                    parent.Kill();
+                    Assert.Equal(1, await run);
+                }
+                Assert.Equal(plan.OldHash, UpdateFiles.Hash(target));
+                Assert.Equal("RolledBack", UpdateFiles.ReadJson<UpdateTransaction>(Path.Combine(records, "plan.json")).Phase);
             }
         }
 
