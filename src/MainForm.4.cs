@@ -1,13 +1,10 @@
 /*
- * Runs the launcher's main form: it checks the local game setup, refreshes workshop news, starts
- * or reuses Dota 2 with a current map, handles recovery and diagnostics, and paints both the full
- * and the compact layouts. Control moves through a small set of shared flags (busy,
- * waitingForGame, running, inspecting, failed) together with status, phase and percent. The entry
- * points check these flags before they start, and the paint methods read them to pick colours,
- * text and progress bars. Each state change is followed by UpdatePresentation or
- * RefreshPresentation, so the screen always shows the latest values. Run is the long path: resolve
- * the installation, detect or close Dota, connect to Steam, download the map, launch, then watch
- * the process.
+ * Runs the launcher's main form: it picks the client path, handles errors and recovery, opens
+ * links, and paints both the full and the compact layouts. Control moves through a small set of
+ * shared flags (busy, waitingForGame, running, inspecting, failed) together with status, phase and
+ * percent. The entry points check these flags before they start, and the paint methods read them
+ * to pick colours, text and progress bars. Each state change is followed by RefreshPresentation,
+ * so the screen always shows the latest values.
  */
 namespace SelreRa;
 
@@ -26,81 +23,10 @@ using System.Linq;
 
 public sealed partial class MainForm : ChromeForm {
     /// <summary>
-    /// Holds the map chosen for the next fixed-lobby launch. OpenFixedLobby reads it once and
-    /// clears it, so a later launch never reuses a stale choice.
+    /// Holds the map of the lobby opened last; OpenLobbyAsync sets it and falls back to it when
+    /// no map is named.
     /// </summary>
     internal string SelectedLobbyMap { get; set; }
-
-    private async Task CheckNews() {
-        // During the first StartupNewsDelay after startup, the fetch waits for the remaining time.
-        // Example: if the delay is D and D/4 has already passed, it waits 3D/4 while showing the
-        // refreshing state.
-        var deferred = startupNow.Elapsed < StartupNewsDelay;
-        if (deferred) {
-            refreshingNews = true;
-            UpdatePresentation();
-            // The wait uses newsLifetime's token, so disposing the form cancels it, and the
-            // OperationCanceledException ends this method.
-            await Task.Delay(StartupNewsDelay - startupNow.Elapsed, newsLifetime.Token);
-        }
-        // The checking indicator is set again only when there are no cached notes; a refresh on
-        // top of existing news keeps showing the cached state.
-        if (news == null) refreshingNews = true;
-        UpdatePresentation();
-        var result = await NotesApi.CurrentAsync(newsLifetime.Token);
-        refreshingNews = false;
-        // The form may have been disposed or cancelled during the await. Touching fields or
-        // painting after that would act on a dead form.
-        if (newsLifetime.IsCancellationRequested || IsDisposed) return;
-        news = result;
-        // A null Notes means the catalog could not be read. The status tells the user this does
-        // not block launching, and the local-version check below is skipped.
-        if (result.Notes == null) status = L.T("工坊公告暂时离线，不影响启动。");
-        UpdatePresentation();
-        if (result.Notes == null) return;
-        try {
-            // An empty path is passed when no workshop folder was detected, so Read still returns
-            // a version object that can be compared below.
-            var local = LocalWorkshopVersion.Read(
-                installation.WorkshopPresent ? installation.Workshop : "");
-            localVersion = local.WithCatalogIdentity(result.Notes);
-            // The local map is stale if either its download version or its file size differs from
-            // the catalog. In that case the cached map is deleted and the installation is marked
-            // as having no workshop map, so Run will download it again.
-            if (result.Notes.DownloadVersionMismatch(local.WorkshopUpdated) ||
-                result.Notes.MapArtifactMismatch(local.Size)) {
-                localVersion = local.MarkMismatched(result.Notes);
-                new LocalWorkshopCache().Delete(installation.Workshop);
-                installation.WorkshopPresent = false;
-                // The stale-map hint replaces the status only when the launcher is idle on the
-                // home page, so it never overwrites launch progress, an error, or the settings
-                // view.
-                if (!busy && !waitingForGame && !running && !compact &&
-                    !settingsPage && !failed) {
-                    status = L.T("检测到旧工坊图，请启动游戏进行更新。");
-                }
-            }
-            UpdatePresentation();
-        }
-        catch (OperationCanceledException) { return; }
-        catch (Exception x) {
-            Log.Write("Background local-version refresh failed: " + x.Message);
-        }
-        // The second fetch is skipped only when the change notes are already present, current, and
-        // were not reported as unavailable.
-        if (result.Notes.HasChanges && result.Notes.ChangesCurrent &&
-            !result.ChangesUnavailable) {
-            return;
-        }
-        // The two flags ask for file and map details only when the catalog actually has a file id
-        // and a map download URL, judged by whether those strings are non-empty.
-        var fetched = await NotesApi.FetchAsync(
-            result.Notes, result.Notes.FileId.Length > 0,
-            result.Notes.MapDownloadUrl.Length > 0, newsLifetime.Token);
-        if (newsLifetime.IsCancellationRequested || IsDisposed) return;
-        news = fetched;
-        UpdatePresentation();
-    }
 
     private string SelectedClientPath() {
         // Lookup order: a saved preference (normalized) first, then the path found during
@@ -111,415 +37,8 @@ public sealed partial class MainForm : ChromeForm {
         return Steam.FindExe("");
     }
 
-    /// <summary>
-    /// This is async void, so every exception is caught here and logged. An exception escaping an
-    /// async void method would be raised on the UI synchronization context.
-    /// </summary>
-    private async void RefreshQueryClient(LauncherSteamAccount observedAccount = null) {
-        try {
-            // An account passed in by the caller skips detection. If no account is available, or
-            // the script host is gone, nothing is sent.
-            var account = observedAccount ??
-                await new LauncherSteamAccountDetector().DetectAsync();
-            if (script == null || script.IsDisposed || account == null) return;
-            script.InvokeScript("setQueryClient",
-                account.SteamId64, account.AccountName, false);
-        }
-        catch (Exception x) {
-            Log.Write("Launcher account detection failed: " + x.Message);
-        }
-    }
-
     private Task Inspect() { return InspectClientAsync(false); }
 
-    private async Task InspectClientAsync(bool explicitProtocolCheck) {
-        // Inspection never runs during a launch or while waiting for the game, because replacing
-        // installation then would change the paths Run is using.
-        if (busy || waitingForGame) return;
-        // On the settings page the unsaved text box value is inspected; elsewhere the saved
-        // preference is used.
-        var requestedPath = settingsPage
-            ? Steam.NormalizePath(steamPath.Text) : preferences.SteamExe;
-        // Path errors are cleared only outside the settings page, so a validation message stays
-        // visible while the user edits the path.
-        if (!settingsPage) {
-            pathError = false;
-            pathErrorMessage = "";
-        }
-        failed = false;
-        inspecting = true;
-        status = L.T("正在检查本机游戏环境…");
-        UpdatePresentation();
-        // The news refresh starts alongside the installation lookup; it is not awaited here.
-        CheckNews();
-        try {
-            // The result replaces the shared installation that SelectedClientPath, the environment
-            // panel and CheckNews read.
-            installation = await Installation.ResolveAsync(requestedPath);
-            inspecting = false;
-            if (IsDisposed) return;
-            if (!installation.DotaPresent) {
-                SetError(L.T("未在 Steam 资料库中找到 DOTA 2。请确认 Dota 2（AppID 570）已安装并完成更新。"));
-                return;
-            }
-            // A missing workshop map is not an error here: the status says the map will be
-            // installed on launch. While the game is running it counts as detected.
-            status = installation.WorkshopPresent || running
-                ? L.T("已检测") : L.T("启动时将安装 SelreRa 地图");
-            phase = L.T("正在检查");
-            failed = false;
-            recoveryAction = RecoveryAction.None;
-            UpdatePresentation();
-        }
-        catch (Exception x) {
-            inspecting = false;
-            if (IsDisposed) return;
-            SetError(x.Message + "\n" + x.StackTrace);
-        }
-    }
-
-    private async Task SaveSettings(bool returnToLauncher = true) {
-        try {
-            // IOException while saving is retried with a linear backoff: 100 ms, 200 ms, up to
-            // 1500 ms, for 15 retries and about 12 s in total. On the sixteenth attempt the
-            // exception filter no longer matches, so the error reaches the outer catch and
-            // SetError.
-            for (int attempt = 0; ; attempt++) {
-                try {
-                    // Only the path text and an AutoDiagnostics value of true are written; every
-                    // other preference field keeps its default in the saved object.
-                    new Preferences {
-                        SteamExe = steamPath.Text,
-                        AutoDiagnostics = true
-                    }.Save();
-                    pathError = false;
-                    pathErrorMessage = "";
-                    status = returnToLauncher
-                        ? L.T("设置已保存") : L.T("请选择客户端路径");
-                    UpdatePresentation();
-                    if (returnToLauncher) await ShowLauncher();
-                    return;
-                }
-                catch (IOException) when (attempt < 15) {
-                    await Task.Delay(100 * (attempt + 1));
-                }
-            }
-        } catch (Exception x) {
-            SetError(x.Message);
-        }
-    }
-
-    private Task Run() { return Run(false); }
-
-    internal async Task Run(bool wtfMap) {
-        // Every blocking state is checked so two launches, or a launch during an update or an
-        // inspection, can never overlap.
-        if (busy || running || waitingForGame || UpdaterApplying || inspecting) return;
-        try {
-            failed = false;
-            recoveryAction = RecoveryAction.None;
-            // This token is what the cancel button cancels and what the later checks poll. The
-            // finally block disposes it only when Run is not handing off to game polling.
-            operation = new CancellationTokenSource();
-            busy = true;
-            status = L.T("正在准备 Dota 2"); phase = L.T("正在准备 Dota 2"); percent = -1;
-            UpdatePresentation();
-
-            // The installation is resolved again because the game or map may have changed since
-            // the last inspection.
-            var install = await Installation.ResolveAsync(preferences.SteamExe);
-            installation = install;
-            if (!install.DotaPresent) {
-                SetError(L.T("游戏文件状态已变化，请重新检查。"), RecoveryAction.Refresh);
-                return;
-            }
-            // A missing map clears localVersion and deletes any leftover cache, so the download
-            // below starts clean.
-            if (!install.WorkshopPresent) {
-                localVersion = null;
-                new LocalWorkshopCache().Delete(install.Workshop);
-            }
-
-            RunningDotaProcess process = null;
-            try {
-                process = await Task.Run(() => Dota.Detect(install.DotaDirectory));
-            }
-            catch (Exception x) {
-                // A defective running-game probe must not permanently brick the
-                // launcher. Treat it as absent, log the cause, and try once.
-                Log.Write(L.T("Dota process detection failed; opening a new launch. ") +
-                    x.Message);
-                process = null;
-            }
-            GameInstance activeGame = null;
-            // A running Dota that maps to a GameInstance is reused. A running Dota without one
-            // must be closed before a new launch.
-            if (process != null) {
-                try { activeGame = GameInstance.FindForDota(process); }
-                catch (Exception x) {
-                    activeGame = null;
-                    Log.Write("Unable to inspect running game: " + x.Message);
-                }
-            }
-            bool reuseRunningGame = activeGame != null;
-            if (!reuseRunningGame && process != null) {
-                // Declining the close prompt ends the launch with an error instead of starting a
-                // second Dota.
-                bool close = await ownedDotaClose.AskAsync(DialogOwner);
-                if (!close) {
-                    SetError(L.T("未结束现有 Dota 2，已取消本次连接。"));
-                    return;
-                }
-                busy = false;
-                status = L.T("正在结束 Dota 2"); phase = L.T("正在结束 Dota 2");
-                percent = -1;
-                UpdatePresentation();
-                bool closed = false;
-                try {
-                    // Dota.Close runs on the thread pool and gets 30 as its limit. A false result
-                    // or an exception both end the launch with the Retry recovery action.
-                    closed = await Task.Run(() => Dota.Close(install.DotaDirectory, 30));
-                }
-                catch (Exception x) {
-                    SetError(L.T("无法结束 Dota 2：") + x.Message,
-                        RecoveryAction.Retry);
-                    return;
-                }
-                if (!closed) {
-                    SetError(L.T("无法结束现有 Dota 2，已取消本次连接。"), RecoveryAction.Retry);
-                    return;
-                }
-                if (ownedDotaClose != null) ownedDotaClose.GameExited();
-                busy = true; status = phase;
-                UpdatePresentation();
-                if (operation != null && operation.IsCancellationRequested) return;
-            }
-            if (cancel.Visible) cancel.Text = L.T("取消");
-            status = L.T("正在连接 Steam");
-            phase = L.T("正在连接 Steam");
-            // The map flow is published before connecting, and the inner finally block clears it
-            // again whatever the download or launch outcome.
-            FixedLobbyLaunch.Publish(MapFlowForLaunch(wtfMap));
-            Task<SteamClientConnection> connection = SteamClient.ConnectAsync(
-                SelectedClientPath(), installation.SteamExe, acceptDetectedClient: true);
-            // If Steam connects within 800 ms, no waiting-for-login state is shown. Otherwise the
-            // loop checks about every 500 ms (250 ms of delay plus a 250 ms race) and leaves early
-            // if the records window is closing.
-            var ready = await Task.WhenAny(connection, Task.Delay(800));
-            if (ready != connection) {
-                if (ownedDotaClose != null)
-                    ownedDotaClose.SetStartupStep(StartupStep.SteamClientLogin);
-                waitingForGame = true;
-                status = L.T("正在等待 Steam 客户端登录…");
-                phase = status;
-                UpdatePresentation();
-                while (ready != connection) {
-                    if (recordsWindow != null && recordsWindow.IsClosing) return;
-                    await Task.Delay(250);
-                    if (recordsWindow != null && recordsWindow.IsClosing) return;
-                    ready = await Task.WhenAny(connection, Task.Delay(250));
-                }
-                waitingForGame = false;
-            }
-            // The connection is disposed after the map download and the launch request, before the
-            // launcher waits for the process.
-            using (var steam = await connection) {
-                if (operation != null && operation.IsCancellationRequested) return;
-                if (ownedDotaClose != null)
-                    ownedDotaClose.SetStartupStep(StartupStep.SteamClientReady);
-                if (!install.WorkshopPresent) {
-                    status = L.T("正在安装 SelreRa 地图"); phase = status;
-                } else {
-                    status = L.T("正在更新地图"); phase = status;
-                }
-                percent = 0;
-                notesOperation = new CancellationTokenSource();
-                try {
-                    await steam.WaitForReadyAsync(operation.Token);
-                    UpdatePresentation();
-                    // The linked token lets either the whole operation or just notesOperation
-                    // cancel the map download.
-                    var token = CancellationTokenSource.CreateLinkedTokenSource(
-                        operation.Token, notesOperation.Token);
-                    // Without cached news, a NotesResult with null Notes is passed in. The map is
-                    // downloaded through steam.DownloadUpdatedMapAsync, with Sha256File.Section
-                    // passed to FetchAsync.
-                    news = await NotesApi.FetchAsync(news ?? new NotesResult { Notes = null },
-                        true, true, token.Token, Sha256File.Section,
-                        steam.DownloadUpdatedMapAsync);
-                    // localVersion is re-read after the download so the environment panel shows
-                    // the map that is now installed.
-                    localVersion = LocalWorkshopVersion.Read(install.Workshop, news.Notes);
-                    if (ownedDotaClose != null)
-                        ownedDotaClose.MapReady();
-                    status = L.T("正在进入游戏");
-                    phase = L.T("正在进入游戏");
-                    percent = 100;
-                    UpdatePresentation();
-                    await steam.LaunchDotaAsync(install.DotaDirectory);
-                }
-                finally {
-                    notesOperation = null;
-                    FixedLobbyLaunch.Clear();
-                }
-            }
-            // Waits 5 s after the launch request, then checks cancellation again before the
-            // waiting state starts.
-            await Task.Delay(5000);
-            if (operation != null && operation.IsCancellationRequested) return;
-            busy = false;
-            waitingForGame = true;
-            // No Dota was running before, so the launcher waits for a new process.
-            // Dota.WaitForStart gets 180 as its limit and is polled like the Steam login, leaving
-            // early if the records window closes.
-            if (process == null) {
-                var task = Task.Run(() => Dota.WaitForStart(
-                    install.DotaDirectory, 180,
-                    ownedDotaClose == null ? (ProcessStartRequest)null : ownedDotaClose.BindStarted));
-                var started = await Task.WhenAny(task, Task.Delay(1000));
-                while (started != task) {
-                    if (recordsWindow != null && recordsWindow.IsClosing) return;
-                    await Task.Delay(250);
-                    if (recordsWindow != null && recordsWindow.IsClosing) return;
-                    started = await Task.WhenAny(task, Task.Delay(250));
-                }
-                waitingForGame = false;
-                if (ownedDotaClose != null) ownedDotaClose.SubmitEvidence();
-                // A null result means no Dota process appeared. The running state is cleared only
-                // when recoverDotaClose is unset; otherwise the crash-recovery view may be shown
-                // first, and both paths end with a timeout error.
-                if (task.Result == null) {
-                    if (recoverDotaClose == null) {
-                        running = false;
-                        community67Title.SetRunning(false);
-                    }
-                    else if (ownedDotaClose != null && ownedDotaClose.CrashRecoveryReady &&
-                        recoverDotaClose != null) {
-                        if (recordsWindow != null && !recordsWindow.IsDisposed) {
-                            recordsWindow.ShowDotaCloseHandling(recoverDotaClose);
-                            await recoverDotaClose.ObserveCrashRecoveryAsync();
-                        }
-                    }
-                    SetError(L.T("等待 Dota 2 启动超时。请确认游戏是否弹出了 Steam 认证或登录界面；关闭游戏后再重试。"), RecoveryAction.Retry);
-                    return;
-                }
-                process = task.Result;
-                GameInstance replacementInstance;
-                try {
-                    // The new process is bound to the records window when one exists, or else
-                    // watched through dotaProcess. Failing to inspect it is logged and the process
-                    // is still bound.
-                    replacementInstance = GameInstance.FindForDota(process);
-                }
-                catch (Exception x) {
-                    replacementInstance = null;
-                    Log.Write("Unable to inspect replacement Dota instance: " +
-                        x.Message);
-                }
-                if (recordsWindow != null)
-                    recordsWindow.BindDotaInstance(process, replacementInstance);
-                else
-                    dotaProcess.Observe(process);
-                if (ownedDotaClose != null) ownedDotaClose.SetStartupStep(StartupStep.DotaStarted);
-                status = L.T("Dota 2 已启动"); phase = status;
-                UpdatePresentation();
-                // Blocks until the launched Dota exits, then clears the running state and releases
-                // the process from dotaProcess.
-                process.WaitForExit();
-                running = false;
-                if (ownedDotaClose != null) ownedDotaClose.LocalGameExited();
-                community67Title.LocalGameExited();
-                dotaProcess.Clear(process);
-                UpdatePresentation();
-                return;
-            }
-            // This path runs when a Dota was already running before the launch. It binds that
-            // detected process only if it was closed rather than reused, and skips observing it
-            // again if dotaProcess already holds it.
-            if (!reuseRunningGame && process != null) {
-                GameInstance replacementInstance;
-                try { replacementInstance = GameInstance.FindForDota(process); }
-                catch (Exception x) {
-                    replacementInstance = null;
-                    Log.Write("Unable to inspect reset Dota instance: " + x.Message);
-                }
-                if (recordsWindow != null)
-                    recordsWindow.BindDotaInstance(process, replacementInstance);
-                else if (dotaProcess.Process != process)
-                    dotaProcess.Observe(process);
-            }
-            running = true; community67Title.SetRunning(true);
-            if (ownedDotaClose != null) {
-                // The launch is bound only once per LaunchId, so repeated calls for the same
-                // launch do not reset its state.
-                if (ownedDotaClose.Current == null || ownedDotaClose.Current.LaunchId != launch.LaunchId) {
-                    ownedDotaClose.Bind(launch, process, reuseRunningGame, ownsRunningGame: !reuseRunningGame,
-                        dotaAlreadyRunning: reuseRunningGame);
-                    // A bootstrap failure is stored at once as a crashed session record for this
-                    // process and launch, timestamped in Unix milliseconds.
-                    if (launch.BootstrapFailure != null) {
-                        recoveredRecord = new RunningGameRecord(
-                            installation.DotaDirectory, process.Id, process.StartTimeUtc,
-                            process.Handle, launch.LaunchId, "crashed",
-                            Evidence.ExperimentalToggleFailure,
-                            launch.BootstrapFailure, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                        new SessionRecordStore().Save(recoveredRecord);
-                    }
-                }
-                ownedDotaClose.MapReady();
-                ownedDotaClose.DetectionReady();
-            }
-            if (operation != null && operation.IsCancellationRequested) return;
-            // PollGame takes over while waitingForGame stays set. That is also why the finally
-            // block keeps operation alive in this case.
-            PollGame();
-        }
-        catch (OperationCanceledException) {
-            // Cancellation is not a failure: all flags return to idle and the status reads as
-            // cancelled, with no recovery action.
-            failed = false; busy = false; waitingForGame = false; running = false;
-            status = L.T("连接已取消"); phase = L.T("连接已取消");
-            recoveryAction = RecoveryAction.None;
-            community67Title.SetRunning(false);
-            UpdatePresentation();
-        }
-        catch (Exception x) { SetError(x.Message + "\n" + x.StackTrace); }
-        finally {
-            // Startup evidence is submitted according to the end state, which is labelled
-            // waiting_for_game, failed or idle.
-            if (ownedDotaClose != null && StartupEvidenceSink.ShouldSubmitListener(
-                waitingForGame ? "waiting_for_game" : failed ? "failed" : "idle"))
-                ownedDotaClose.SubmitEvidence();
-            if (!waitingForGame && !running) community67Title.SetRunning(false);
-            // The busy flag, the cancel label and the operation token are torn down only when Run
-            // is not handing off to PollGame or the game wait, because those still observe
-            // operation.
-            if (!waitingForGame) {
-                if (busy) busy = false;
-                if (cancel.Visible) cancel.Text = L.T("取消");
-                if (operation != null) { operation.Dispose(); operation = null; }
-                UpdatePresentation(); RefreshPresentation();
-            }
-        }
-    }
-
-    private async void PollGame() {
-        // Checks every 3 s and stops early on cancellation. The loop ends only when other code
-        // clears waitingForGame.
-        while (waitingForGame) {
-            await Task.Delay(3000);
-            if (operation != null && operation.IsCancellationRequested) return;
-        }
-        running = false;
-        community67Title.SetRunning(false);
-        if (news != null) {
-            // The map version is re-read after the game ends so the environment panel reflects any
-            // change. A failure is only logged.
-            try { localVersion = LocalWorkshopVersion.Read(installation.Workshop, news.Notes); }
-            catch (Exception x) { Log.Write("Final map refresh failed: " + x.Message); }
-        }
-        UpdatePresentation();
-    }
 
     private void SetError(string message, RecoveryAction recovery = RecoveryAction.Retry) {
         // Every error becomes the footer status and is logged. The recovery action defaults to
@@ -541,11 +60,11 @@ public sealed partial class MainForm : ChromeForm {
         }
         if (recoveryAction == RecoveryAction.Client) {
             try {
-                // If ane is set it is called with the selected client path. Otherwise the client
+                // If ClientRequested is set it is called with the selected client path. Otherwise the client
                 // is shown through Steam unless the form is in preview mode. A failure switches
                 // recovery to Settings so the user can fix the path.
-                if (ane != null) {
-                    ane(SelectedClientPath());
+                if (ClientRequested != null) {
+                    ClientRequested(SelectedClientPath());
                 } else if (!preview) Steam.ShowClient(SelectedClientPath());
             } catch (Exception x) { SetError(x.Message, RecoveryAction.Settings); }
         }
@@ -553,9 +72,9 @@ public sealed partial class MainForm : ChromeForm {
 
     private void OpenExternal(string target) {
         try {
-            // If anf is set the target is passed to it. Otherwise Steam.Open is used unless the
+            // If ExternalLinkRequested is set the target is passed to it. Otherwise Steam.Open is used unless the
             // form is in preview mode.
-            if (anf != null) anf(target);
+            if (ExternalLinkRequested != null) ExternalLinkRequested(target);
             else if (!preview) Steam.Open(target);
         }
         catch (Exception x) { SetError(x.Message); }
@@ -872,7 +391,7 @@ public sealed partial class MainForm : ChromeForm {
     }
     protected override void Dispose(bool disposing) {
         if (disposing) {
-            // Cancelling newsLifetime and operation lets any pending CheckNews or Run awaits end
+            // Cancelling newsLifetime and operation lets any pending RefreshNews or LaunchAsync awaits end
             // through their cancellation paths instead of working on a disposed form.
             shellControllerClosed = true;
             if (recordsWindow != null) recordsWindow.Close();
@@ -900,67 +419,6 @@ public sealed partial class MainForm : ChromeForm {
         }
     }
 
-    async Task CheckClientProtocolAsync(string selected, int revision, bool explicitCheck) {
-        if (string.IsNullOrWhiteSpace(selected)) return;
-        // One prompt instance is created lazily and kept in websitePrompt for later checks.
-        var prompt = websitePrompt ?? new SteamProtocolPrompt();
-        websitePrompt = prompt;
-        // The probe is started before the registration query is awaited, so the two run at the
-        // same time.
-        var availability = prompt.ProbeAsync();
-        var current = await prompt.HasRegisteredClientAsync();
-        if (availability != null) await availability;
-        var server = await SteamProtocolOwner.ReadListenerAsync();
-        // The evidence combines the selected path, whether a client is already registered, whether
-        // no listener process is present (no listener, or a process id of zero or less), and
-        // whether a registration draft can be resolved from the Steam roots.
-        var evidence = new SteamProtocolEvidence(selected, current,
-            server == null || server.Value.ProcessId <= 0,
-            ProtocolRegistrationDraft.Resolve(installation == null ? new string[0] :
-                installation.SteamRoots.ToArray()) != null);
-        var ownership = SteamProtocolPreflight.Evaluate(evidence);
-        // If the page revision changed during the awaits, this result is stale and is dropped
-        // without touching any state.
-        if (pageRevision != revision) return;
-        protocolAvailable = ownership.Writable;
-        // Without write access, every protocol-present field is cleared. A message is shown only
-        // when ownership could not be determined at all.
-        if (!ownership.Writable) {
-            protocolPresent = false;
-            protocolPresentKnown = false;
-            protocolSourcePath = "";
-            if (ownership.Unavailable) {
-                await prompt.ShowMessageAsync(shellEnabled ? recordsWindow : null,
-                    L.T("无法确认 Steam 客户端链接的当前归属。为保护配置，本次不会重新注册。"));
-            }
-            return;
-        }
-        // Registration that is writable but not applicable counts as already present and owned, so
-        // nothing is registered.
-        if (!ownership.Applicable) {
-            protocolPresent = true;
-            protocolOwned = true;
-            protocolPresentKnown = true;
-            protocolPrompted = false;
-            return;
-        }
-        bool registered;
-        try { registered = await prompt.RegisterAsync(); }
-        catch (Exception x) { Log.Write("Steam client-link registration failed: " + x.Message); return; }
-        // The revision is checked again after the awaited registration, and a false result leaves
-        // the state untouched.
-        if (pageRevision != revision || !registered) return;
-        protocolPresent = true;
-        protocolOwned = true;
-        protocolPresentKnown = true;
-        protocolPrompted = false;
-        // The restart hint appears only when the user asked for the check.
-        if (explicitCheck) {
-            await prompt.ShowMessageAsync(shellEnabled ? recordsWindow : null,
-                L.T("已配置 Steam 客户端链接，请重启客户端后再次检测。"));
-        }
-    }
-
     Task<bool> ProtocolPromptAsync(string title, string message, string accept, string cancel) {
         // The themed prompt is used when the shell window is available. Otherwise a MessageBox is
         // shown.
@@ -974,28 +432,5 @@ public sealed partial class MainForm : ChromeForm {
         // A null cancel label shows a single OK button, and the result is always true. Otherwise
         // Yes/No is shown with No as the default, and only Yes returns true.
         return Task.FromResult(cancel == null || result == DialogResult.Yes);
-    }
-
-    internal async void OpenFixedLobby() {
-        // Uses the same busy guards as Run, so a lobby launch cannot overlap another launch.
-        if (busy || running || waitingForGame || UpdaterApplying || inspecting) return;
-        ErrorRetryController retry = null;
-        // A retry clears the failure and the map choice, brings the lobby surface forward, and
-        // starts a plain Run without waiting for it.
-        retry = new ErrorRetryController(delegate {
-            failed = false; busy = false; SelectedLobbyMap = null;
-            CurrentRecordsWorkspace().Activate(RecordsWorkspaceSurface.Lobby);
-            Task ignored = Run(); ignored.GetHashCode();
-        });
-        RecordsWorkspaceForm workspace = recordsWindow;
-        // The selected map is captured and the property cleared before the async work, so the
-        // retry delegate and later calls never see this choice again.
-        string selectedMap = SelectedLobbyMap;
-        SelectedLobbyMap = null;
-        workspace.DiagnosticsButton.Visibility = System.Windows.Visibility.Collapsed;
-        await workspace.RunLobbyLaunchAsync(async delegate {
-            await OpenFixedLobbyAsync(selectedMap);
-            return true;
-        }, retry);
     }
 }

@@ -3,7 +3,7 @@
  * update notes, polling the game and the self-updater on a timer, inspecting the client and news
  * together, opening the player-records window, and exporting logs. The records window hands
  * control back to this form through the OpenOld and OpenEnhanced callbacks, and the
- * recordsReturnFocusPending flag carries a focus request across the await in OpenPlayerRecords.
+ * recordsReturnFocusPending flag carries a focus request across the await in OpenPlayerRecordsAsync.
  * Closing is refused while an update is applying or an operation is busy. A nested accessibility
  * object exposes real controls and semantic text items to assistive tools.
  */
@@ -27,27 +27,27 @@ namespace SelreRa {
     void HidePathPlaceholder(object sender, EventArgs e) { pathPlaceholder.Visible = false; }
     void RefreshOnChange(object sender, EventArgs e) { RefreshPresentation(); }
     void ClearPathError(object sender, EventArgs e) { pathError = false; RefreshPresentation(); }
-    void PollTimerTick(object sender, EventArgs e) { PollGame(); if (updater != null) updater.Tick(); }
-    async void CheckNewsShown(object sender, EventArgs e) { await CheckNews(); }
+    void PollTimerTick(object sender, EventArgs e) { PollGameAsync(); if (updater != null) updater.Tick(); }
+    async void CheckNewsShown(object sender, EventArgs e) { await RefreshNews(false); }
     /// <summary>
     /// Client inspection and the news refresh run concurrently, and the handler resumes only when
     /// both finish.
     /// </summary>
     async void InspectOnLoad(object sender, EventArgs e) { await Task.WhenAll(InspectClientAsync(true), RefreshNews(false)); }
 
-    async void LaunchClicked() { await Run(); }
+    async void LaunchClicked() { await LaunchAsync(); }
     async void RefreshAllClicked() { await Task.WhenAll(InspectClientAsync(true), RefreshNews(true)); }
-    async void UpdateClicked() {
+    async Task CheckLauncherUpdateAsync() {
       ShowUpdatePanel();
       if (updater != null) await updater.CheckAsync(true);
     }
-    async void SaveClicked() { await SaveSettings(true); }
+    async void SaveClicked() { await SaveSettingsAsync(true); }
 
     /// <summary>
     /// Disabling the button while opening makes a second click return early. When the shell is
     /// enabled and a records window exists, the window is switched to page 0 and activated instead.
     /// </summary>
-    async void OpenPlayerRecords() {
+    async Task OpenPlayerRecordsAsync() {
       if (!playerRecords.Enabled) return;
       if (shellEnabled && recordsWindow != null) {
         await recordsWindow.SelectPageAsync(0);
@@ -114,7 +114,7 @@ namespace SelreRa {
 
     void Exit() { Close(); }
     /// <summary>
-    /// Closing rather than hiding the records window means the next OpenPlayerRecords builds a
+    /// Closing rather than hiding the records window means the next OpenPlayerRecordsAsync builds a
     /// fresh one.
     /// </summary>
     void OpenOld() { recordsWindow.Close(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Show(); Activate(); ShowSettings(true); steamPath.Focus(); }

@@ -66,7 +66,7 @@ namespace SelreRa
                 await openRecord(fixedLobby);
                 return;
             }
-            // This flag makes other callers of OpenLobbyAsync and CreateLobbySurfaceAsync return
+            // This flag makes other callers of OpenLobbyAsync and CreatePartyInboxAsync return
             // at once until the finally block clears it.
             fixedLobbyOpening = true;
             try
@@ -111,7 +111,7 @@ namespace SelreRa
                 // equal to the literal shown.
                 bool needsMapDownload = !storeOnly && !socialOnly && installation.DotaPresent && !loaded.Available &&
                     (openMapFolder || FixedLobbySession.LauncherWorkshopId == "3013669896");
-                // The account is read with true here, where CreateLobbySurfaceAsync passes false.
+                // The account is read with true here, where CreatePartyInboxAsync passes false.
                 LauncherSteamAccount lobbyAccount = await Task.Run(() => lobbyAccounts.Read(selected, true));
                 if (IsDisposed || closing || busy || inspecting || waitingForGame || UpdaterApplying) return;
                 if (!lobbyAccount.Active) throw new InvalidOperationException(L.T("请先登录所选 Steam 客户端。"));
@@ -181,7 +181,7 @@ namespace SelreRa
         /// returns null if the form is busy or closing, if the selected client differs from the
         /// account's, or if the account read again no longer matches.
         /// </summary>
-        private async Task<FixedLobbySurface> CreateLobbySurfaceAsync(LauncherSteamAccount account, string map)
+        internal async Task<FixedLobbySurface> CreatePartyInboxAsync(LauncherSteamAccount account, string map)
         {
             if (closing || IsDisposed || preview || fixedLobbyOpening || UpdaterApplying) return null;
             string selected = SelectedClientPath();
@@ -194,125 +194,6 @@ namespace SelreRa
             if (installation == null || closing || IsDisposed || fixedLobbyOpening || UpdaterApplying || !InstallationPath.Same(selected, SelectedClientPath())) return null;
             return CreateLobbySurface(selected, account, map, installation);
         }
-        /// <summary>
-        /// The locals below are captured by the callbacks, so each surface keeps its own cached
-        /// game state. They are shared between the UI thread and one background inspection.
-        /// </summary>
-        private FixedLobbySurface CreateLobbySurface(string selected, LauncherSteamAccount account, string map, Installation installation)
-        {
-            bool cachedDotaMissing = false; int nextUpdateInspectTick = 0; int inspectingDotaUpdate = 0; bool cachedDotaUpdatePending = false;
-            FixedLobbySession session = null; FixedLobbySurface surface = null;
-            session = new FixedLobbySession(account.ClientPath, map);
-            surface = new FixedLobbySurface(account, session);
-            // Called with a cancellation token, and may run long because it checks online. The
-            // selection is checked before and after so that a result for an account that is no
-            // longer selected comes back as Unknown.
-            session.MapFreshness = delegate (CancellationToken token)
-            {
-                if (!InstallationPath.Same(SelectedClientPath(), account.ClientPath)) return LobbyMapFreshness.Unknown;
-                Installation current = Steam.InspectForWorkshop(account.ClientPath, FixedLobbySession.LauncherWorkshopId);
-                WorkshopVersionCheck check = StrictWorkshopVersion.CheckOnline(current, token);
-                if (!InstallationPath.Same(SelectedClientPath(), account.ClientPath)) return LobbyMapFreshness.Unknown;
-                if (!current.DotaPresent) return LobbyMapFreshness.Unknown;
-                return check.IsCurrent ? LobbyMapFreshness.Current : LobbyMapFreshness.Outdated;
-            };
-            session.TryConnectMatchAsync = (match, automatic) => ConnectFixedLobbyMatchAsync(session, match, automatic);
-            Func<byte[]> readyCheckSound = () => ReadyCheckSound.ReadWave(installation.DotaDirectory);
-            // A map update is only allowed when the form is idle, the session is not deferring its
-            // map check, and this surface's account is still selected.
-            surface.CanUpdateLobbyMap = () => !closing && !IsDisposed && !UpdaterApplying && !busy &&
-                !inspecting && !waitingForGame && !protocolPreparing && !fixedLobbyOpening &&
-                !session.DefersMapCheck && InstallationPath.Same(SelectedClientPath(), account.ClientPath);
-            surface.EnsureMapCurrentAsync = async delegate
-            {
-                if (!surface.CanUpdateLobbyMap()) return false;
-                var state = await Task.Run(delegate
-                {
-                    return new
-                    {
-                        Installation = Steam.InspectForWorkshop(selected, FixedLobbySession.LauncherWorkshopId),
-                        GameRunning = Steam.DotaRunning(),
-                        Account = lobbyAccounts.Read(selected, true)
-                    };
-                }, session.Cancellation);
-                // Everything is checked again after the background read. The update is refused if
-                // the game is running, the account changed, the surface is hidden, or the workshop
-                // id differs from the literal.
-                if (!surface.CanUpdateLobbyMap() || !surface.IsVisible || session.IsClosed || !surface.MatchesAccount(state.Account) || state.GameRunning || !state.Installation.DotaPresent ||
-                    state.Installation.WorkshopId != "3013669896") return false;
-                return await DownloadMissingMapAsync(state.Installation, account, null, session.Cancellation) != null;
-            };
-            // Returns cached values at once and refreshes them at most every 15 seconds in the
-            // background. The subtraction works across TickCount wraparound. With
-            // nextUpdateInspectTick 0 and a tick of 20000, the difference is 20000, so an
-            // inspection starts. Another call at 25000 gives 5000 and uses the cache.
-            session.CheckpointAvailable = delegate
-            {
-                surface.PartyDotaMissing = Volatile.Read(ref cachedDotaMissing);
-                int now = Environment.TickCount;
-                // The CompareExchange lets only one inspection run at a time. The finally block
-                // resets the flag even when the inspection throws.
-                if (now - nextUpdateInspectTick >= 15000 && Interlocked.CompareExchange(ref inspectingDotaUpdate, 1, 0) == 0)
-                {
-                    nextUpdateInspectTick = now;
-                    Task.Run(delegate
-                    {
-                        try
-                        {
-                            if (session.IsClosed) return;
-                            Installation running = Steam.Inspect(selected);
-                            Volatile.Write(ref cachedDotaUpdatePending, running.DotaUpdatePending);
-                            Volatile.Write(ref cachedDotaMissing, !running.DotaPresent);
-                        }
-                        catch (Exception ex) { Log.Info("lobby", "dota_update_state_unavailable", ex.GetType().Name); }
-                        finally { Interlocked.Exchange(ref inspectingDotaUpdate, 0); }
-                    });
-                }
-                return Volatile.Read(ref cachedDotaUpdatePending);
-            };
-            // The wave is read once, on the calling thread, before the surface is returned.
-            byte[] readyCheckWave = readyCheckSound();
-            if (readyCheckWave != null) surface.LoadReadyCheckSound(readyCheckWave);
-            return surface;
-        }
 
-        /// <summary>
-        /// With no confirmRepair, runs the update-only launch workflow. Otherwise runs a repair.
-        /// Either way, the installation is validated again afterwards and the call fails if the map
-        /// is still not local.
-        /// </summary>
-        private async Task<Installation> DownloadMissingMapAsync(Installation installation, LauncherSteamAccount account, Action confirmRepair = null, CancellationToken cancellationToken = default(CancellationToken))
-        {
-            var download = new CancellationTokenSource();
-            LauncherOperations operations = null;
-            // Progress is created on the calling thread, so its reports run on that context.
-            // Reports are dropped once the form's current operation is no longer this token
-            // source.
-            var progress = new Progress<OperationProgress>(p =>
-            {
-                if (operation != download || closing || IsDisposed) return;
-                phase = p.Phase == "download" ? "正在更新地图" : "正在检查地图更新";
-                status = p.Phase == "complete" ? "正在复核地图最新版本…" : p.DisplayMessage;
-                // The complete phase shows an indefinite -1 percent while the final version check
-                // runs.
-                percent = p.Phase == "complete" ? -1 : p.Percent;
-                RefreshPresentation();
-            });
-            return await RunOperation(delegate
-            {
-                if (confirmRepair == null)
-                {
-                    operations.SetUpdateOnly();
-                    var session = new LaunchSession();
-                    session.Move(LaunchState.Preparing);
-                    LaunchWorkflow.Run(operations, session, cancellationToken, progress, true);
-                }
-                else operations.Repair(cancellationToken, progress, confirmRepair);
-                Installation loaded = LauncherOperations.ValidateLaunch(account.ClientPath);
-                if (!WorkshopCheckPolicy.HasLocalMap(loaded))
-                    throw new InvalidOperationException("Steam 更新结束后仍未找到完整地图，已停止启动。请检查下载后重试。");
-                return loaded;
-            }, download);
-        }
     }
 }
