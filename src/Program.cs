@@ -89,6 +89,13 @@ namespace SelreRa
             // else CHECK_NETWORK.
             try { SelfUpdateInstaller installer = new SelfUpdateInstaller(UpdateDeployment.Current); UpdateStart = installer.Startup(args); installer.StartRecovery(UpdateStart); }
             catch (Exception ex) { UpdateError = ex is SelfUpdateError ? ((SelfUpdateError)ex).Code : "CHECK_NETWORK"; Log.Write("Self-update startup: " + ex); }
+            return OpenWindow(preferences, args);
+        }
+
+        /// <summary>The window itself, apart from the updater's start so that start runs even where WPF cannot load (Mono).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static int OpenWindow(Preferences preferences, string[] args)
+        {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             // HandyControl is served from the embedded copy and the WPF application made before any
