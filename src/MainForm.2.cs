@@ -30,11 +30,6 @@ namespace SelreRa
         /// drawn without a real client.
         /// </summary>
         Installation installation = new Installation();
-        /// <summary>
-        /// Non-null while a cancellable operation runs; both the cancel button and FormClosing call
-        /// Cancel on it rather than stopping anything directly.
-        /// </summary>
-        ILauncherOperation operation;
         Process operationProcess;
         /// <summary>
         /// Passed through ApplyLanguage when saving finds no usable client path, so the stored text
@@ -98,7 +93,7 @@ namespace SelreRa
         readonly CancellationTokenSource newsLifetime = new CancellationTokenSource();
         LocalWorkshopVersion localVersion = new LocalWorkshopVersion();
         DateTime nextNewsCheck = DateTime.MinValue;
-        readonly LaunchSession launchSession = new LaunchSession();
+        LaunchSession launchSession = new LaunchSession();
         string status = "正在检测本地游戏环境…";
         string phase = "等待操作";
         int percent = -1;
@@ -113,8 +108,8 @@ namespace SelreRa
         /// </summary>
         readonly HashSet<string> protocolPrompted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         readonly WindowsLauncherSteamAccounts lobbyAccounts = new WindowsLauncherSteamAccounts();
-        SupportDraft SupportDraft = new SupportDraft();
-        string SupportNotice = "";
+        internal readonly SupportDraft SupportDraft = new SupportDraft();
+        internal string SupportNotice = "";
 
         public MainForm(Preferences prefs, bool renderPreview, string skipRelease,
             string initializationError)
@@ -263,33 +258,9 @@ namespace SelreRa
                 })
                     if (dialog.ShowDialog(DialogOwner) == DialogResult.OK) steamPath.Text = dialog.FileName;
             });
-            // Saving is refused while an inspection is still running, and also when no client path
-            // resolves. An empty text box is stored as auto-detect, while several options are
-            // always forced on. The client is inspected again only after startup has finished, and
-            // the notice reports whether Preferences.Save succeeded.
-            Add(save, "保存设置", async (s, e) =>
-            {
-                if (inspecting)
-                {
-                    SettingsNotice = L.T("等待客户端检测完成后再保存。");
-                    ShowSettings(true);
-                    return;
-                }
-                if (SelectedClientPath().Length == 0) { pathError = true; SettingsNotice = ApplyLanguage(pathErrorMessage); ShowSettings(true); return; }
-                preferences.SteamPath = steamPath.Text.Trim();
-                preferences.AutoDetectSteam = preferences.SteamPath.Length == 0;
-                preferences.AllowClientDownloads = true;
-                preferences.UpdateBeforeLaunch = true;
-                preferences.MinimizeAfterLaunch = autoMinimize.Checked;
-                preferences.WarnMetered = true;
-                if (Preferences.Save(preferences))
-                {
-                    if (initialized) await InspectAsync();
-                    SettingsNotice = L.T("首选项已保存。");
-                    ShowSettings(true);
-                }
-                else { SettingsNotice = L.T("无法保存首选项，请检查 AppData 目录。"); ShowSettings(true); }
-            });
+            // Saving stays on the settings page: SaveSettingsAsync checks the path, writes the
+            // preferences and inspects the client again.
+            Add(save, "保存设置", async (s, e) => await SaveSettingsAsync(false));
             save.Primary = true;
             Add(back, "返回主页", (s, e) => ShowSettings(false));
             Add(readNotes, "查看详情  →", (s, e) => { if (news != null && news.Notes != null) using (var reader = new NotesReader(news)) reader.ShowDialog(DialogOwner); });
@@ -316,14 +287,14 @@ namespace SelreRa
             };
             foreach (CanvasText text in semanticTexts) text.Bind(this);
 
-            timer.Interval = 1000; timer.Tick += (s, e) => { PollGame(); if (updater != null) updater.Tick(); };
+            timer.Interval = 1000; timer.Tick += (s, e) => { PollGameAsync(); if (updater != null) updater.Tick(); };
             // Cached notes load synchronously and are marked Offline, so the notes panel has
             // content before any network check.
             CachedNotes cached = new NotesCache(NotesCache.DefaultPath,
                 "3013669896").Load();
             if (cached != null) news = new NotesResult { Notes = cached, Offline = true };
             newsTimer.Interval = 60000;
-            newsTimer.Tick += async (s, e) => await MaybeLoadNewsAsync(false);
+            newsTimer.Tick += async (s, e) => await RefreshLocalVersion();
             if (!preview)
             {
                 // Startup is deferred to the first Shown event so it runs after the window is

@@ -33,13 +33,10 @@ namespace SelreRa
             try
             {
                 CancellationToken token = newsLifetime.Token;
-                // The response is capped at 8 * 1024 * 1024 bytes and carries the lifetime token,
-                // so cancellation surfaces as OperationCanceledException, which is ignored below.
-                NotesResult loaded = await Task.Run(delegate
-                {
-                    return Network.GetJson<NotesResult>(Network.ConfiguredBaseUrl() + "/api/launcher/notes", 8 * 1024 * 1024, token);
-                });
-                LocalWorkshopVersion localLoaded = await Task.Run(LoadLocalVersion);
+                // The read goes through the notes cache and carries the lifetime token, so
+                // cancellation surfaces as OperationCanceledException, which is ignored below.
+                NotesResult loaded = await NotesApi.CurrentAsync(token, force);
+                LocalWorkshopVersion localLoaded = await Task.Run(ReadLocalWorkshopVersion);
                 // If the form closed during either await, the stored notes and version stay as
                 // they were.
                 if (IsDisposed) return;
@@ -67,7 +64,7 @@ namespace SelreRa
             if (queuedNewsRefresh && !IsDisposed)
             {
                 queuedNewsRefresh = false;
-                await RefreshNewsCore(true);
+                await RefreshNews(true);
             }
         }
 
@@ -78,7 +75,7 @@ namespace SelreRa
             if (IsDisposed || refreshingNews || (fixedLobby != null && fixedLobby.DefersBackgroundMapCheck)) return;
             try
             {
-                LocalWorkshopVersion loaded = await Task.Run(LoadLocalVersion);
+                LocalWorkshopVersion loaded = await Task.Run(ReadLocalWorkshopVersion);
                 if (IsDisposed) return;
                 // A changed fingerprint triggers Inspect and a forced notes refresh. An unchanged
                 // one refreshes notes only once nextNewsCheck is due.
@@ -122,7 +119,7 @@ namespace SelreRa
                 failed = false;
                 // A detected path that differs from a previous non-empty one resets the query
                 // client.
-                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshQueryClient(null);
+                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsAccountAfterLaunch(null);
                 if (IsDisposed || revision != settingsRevision) return;
                 // A manually chosen path that no longer resolves sends the user to Settings
                 // instead of silently falling back to auto-detection.
@@ -131,7 +128,7 @@ namespace SelreRa
                     SetError("所选客户端路径已失效，请重新选择 steam.exe 或 steamchina.exe，或清空设置以自动检测。", RecoveryAction.Settings);
                     return;
                 }
-                await CheckClientProtocolAsync(found.SteamExe, revision, explicitProtocolCheck);
+                await CheckProtocolAsync(found.SteamExe, revision, explicitProtocolCheck);
                 // Status is chosen in this order: installation warning, missing client, missing
                 // Dota 2, game already running, ready prompt.
                 if (!closing && !IsDisposed && revision == settingsRevision)
@@ -177,7 +174,7 @@ namespace SelreRa
                 // Clearing the installation keeps data from the old client off screen until the
                 // re-inspection below finishes.
                 if (clientChanged) installation = new Installation();
-                if (clientChanged) RefreshQueryClient(null);
+                if (clientChanged) RefreshRecordsAccountAfterLaunch(null);
                 if (returnToLauncher) ShowSettings(false);
                 await InspectClientAsync(true);
             }

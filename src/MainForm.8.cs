@@ -53,16 +53,11 @@ namespace SelreRa {
 			// Progress<T> posts its callbacks to the context captured here, so the lambda runs on
 			// the UI thread while the operations run on a worker.
 			var progress = new System.Progress<OperationProgress>(p => {
-				if (!session.IsCurrent) return;
-				// A state name that is not a LaunchState member makes Enum.Parse throw.
-				if (!string.IsNullOrWhiteSpace(p.State)) session.Move((LaunchState)Enum.Parse(typeof(LaunchState), p.State));
-				if (p.Percent >= 0) {
-					session.ReportPercent(p.Percent);
-					percent = session.Percent;
-				}
-				else percent = session.Percent < 0 ? -1 : Math.Max(percent, session.Percent);
-				phase = p.Phase;
-				status = MinigameResources.StatusText(p.Status ?? p.Phase, LoginStateText(installation), installation == null ? "" : installation.ClientLanguage);
+				if (session != launchSession) return;
+				// LaunchWorkflow moves the session itself; a negative percent is indeterminate.
+				percent = p.Percent;
+				phase = LaunchPhase(p.Phase);
+				status = p.DisplayMessage;
 			});
 			try {
 				var token = operation.Token;
@@ -75,30 +70,23 @@ namespace SelreRa {
 				// A configured path that no longer resolves gives an empty SteamExe rather than an
 				// exception, so it is checked explicitly.
 				if (!String.IsNullOrWhiteSpace(requestedClient) && installation.SteamExe == "") {
-					RefreshQueryClient(null);
+					RefreshRecordsAccountAfterLaunch(null);
 					throw new InvalidOperationException("所选客户端路径已失效，请重新选择 steam.exe 或 steamchina.exe，或清空设置以自动检测。");
 				}
 				if (!String.IsNullOrEmpty(verifiedClient) && !InstallationPath.Same(verifiedClient, installation.SteamExe)) {
-					RefreshQueryClient(null);
+					RefreshRecordsAccountAfterLaunch(null);
 					throw new InvalidOperationException("当前客户端已切换，请重新点击启动以检查对应地图版本。");
 				}
 				Log.Write("Launch attempt: version=" + System.Windows.Forms.Application.ProductVersion + " executable=" + System.Windows.Forms.Application.ExecutablePath
 					+ " Steam=" + installation.SteamExe + " liveDotaPids=" + String.Join(",", new WindowsGameProcesses(System.Windows.Forms.Application.ExecutablePath, false).LiveIds()));
-				await Task.Run(() => App.ResetComponentDownloadCheck(MacMode.IsEntryUpdaterEligible(installation, (new InstallMarkerStore()).Read(), Options.Current)));
 				var ops = new LauncherOperations(installation.SteamExe, System.Windows.Forms.Application.ExecutablePath, null, launchAccount);
 				ops.LaunchWtf = wtfMap;
-				await Task.Run(() => ops.Go(progress, token));
+				await Task.Run(() => LaunchWorkflow.Run(ops, session, token, progress));
 				token.ThrowIfCancellationRequested();
 				// The form can be disposed while a worker task is awaited, so each resume checks
 				// before touching the UI.
 				if (IsDisposed) return;
-				RefreshQueryClient(ops.LaunchAccount);
-				await Task.Run(() => {
-					Options.Record(installation.SteamExe);
-					Options.RecordMap(ops.Profiles.Active.Selector);
-					Options.LoadOnce();
-				});
-				if (IsDisposed) return;
+				RefreshRecordsAccountAfterLaunch(ops.LaunchAccount);
 				// When the request went to a game that was already running there is no process
 				// start to wait for, so the launch is reported as done now.
 				if (ops.ReusingGame) {
@@ -129,7 +117,7 @@ namespace SelreRa {
 				// These failures are recognised by their exact message text and reset the query
 				// client's account.
 				if (ex.Message == "当前 Steam 账号或登录会话已变化，已停止本次启动。请确认主页账号后重新启动。"
-					|| ex.Message == "暂时无法确认所选客户端的当前账号，已停止启动。请确认 Steam 已登录后重试。") RefreshQueryClient(null);
+					|| ex.Message == "暂时无法确认所选客户端的当前账号，已停止启动。请确认 Steam 已登录后重试。") RefreshRecordsAccountAfterLaunch(null);
 				HandleLaunchFailure(ex);
 			} finally {
 				busy = false;
