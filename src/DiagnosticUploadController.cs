@@ -282,14 +282,6 @@ public sealed class DiagnosticUploadController : IDisposable
         Consent = granted;
     }
     /// <summary>
-    /// The report history and the wait are read in the constructor, so what the views disclose
-    /// of past uploads is ready as soon as the controller exists.
-    /// </summary>
-    public Task DisclosureReadyAsync()
-    {
-        return Task.FromResult(0);
-    }
-    /// <summary>
     /// Writes the bundle's zip to a new file in the exports folder beside the diagnostic state,
     /// sets its FilePath and hands the same bundle back.
     /// </summary>

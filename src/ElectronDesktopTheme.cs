@@ -4,11 +4,8 @@
  */
 using System;
 using System.Windows;
-using System.IO;
 using System.Windows.Markup;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Imaging;
 
 namespace SelreRa
 {
@@ -59,31 +56,6 @@ namespace SelreRa
         internal static Brush Surface { get { return (Brush)Resources["Surface"]; } }
         internal static Brush Accent { get { return (Brush)Resources["Accent"]; } }
         internal static Brush Frame { get { return (Brush)Resources["Frame"]; } }
-        /// <summary>
-        /// Fades the element's opacity from one value to another over the given milliseconds, then
-        /// drops the animation, so Opacity returns to its base value, and runs completed. With
-        /// motion off, completed runs at once.
-        /// </summary>
-        internal static void AnimateOpacity(UIElement element, double from, double to, int milliseconds, Action completed)
-        {
-            if (!ModernControls.MotionAllowed) { completed(); return; }
-            DoubleAnimation fade = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(milliseconds));
-            fade.Completed += delegate { element.BeginAnimation(UIElement.OpacityProperty, null); completed(); };
-            element.BeginAnimation(UIElement.OpacityProperty, fade);
-        }
-        /// <summary>
-        /// Decodes the PNG bytes of a binding QR code into a frozen image.
-        /// </summary>
-        internal static ImageSource QrImage(byte[] png)
-        {
-            BitmapImage image = new BitmapImage();
-            image.BeginInit();
-            image.CacheOption = BitmapCacheOption.OnLoad;
-            image.StreamSource = new MemoryStream(png);
-            image.EndInit();
-            image.Freeze();
-            return image;
-        }
         /// <summary>
         /// Returns null for an unknown key, which leaves the receiving control's style unset.
         /// </summary>

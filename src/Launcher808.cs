@@ -391,20 +391,11 @@ namespace SelreRa {
         internal string WorkshopId="3013669896"; public string DotaBuildId="";
         public int DotaStateFlags; public bool DotaPresent, WorkshopPresent, DotaUpdatePending;
         /// <summary>
-        /// The client's interface language as it records it in the registry (such as schinese),
-        /// filled by Detect.
-        /// </summary>
-        public string ClientLanguage="";
-        /// <summary>
         /// The chosen client, or the one the registry names when none is chosen; a chosen path
         /// that is no longer a client gives an empty SteamExe.
         /// </summary>
         public static Installation Detect(string requested) {
-            Installation found=Steam.Inspect(Steam.FindExe(requested));
-            if(found.SteamExe=="") return found;
-            using(Microsoft.Win32.RegistryKey key=Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Steam.ClientScheme(found.SteamExe)=="steamchina"?"Software\\Valve\\SteamChina":"Software\\Valve\\Steam"))
-                if(key!=null) found.ClientLanguage=Convert.ToString(key.GetValue("Language"))??"";
-            return found;
+            return Steam.Inspect(Steam.FindExe(requested));
         }
     }
 }

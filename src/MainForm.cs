@@ -56,7 +56,6 @@ namespace SelreRa
         Stopwatch launchWaitClock;
         bool launchWaitNotice;
         bool compact;
-        Task activeNewsRead;
         bool pollingGame;
         bool protocolPreparing;
         FixedLobbySurface fixedLobby;

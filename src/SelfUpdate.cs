@@ -95,10 +95,6 @@ namespace SelreRa { public sealed class SelfUpdateController:IDisposable{
  /// </summary>
  public async Task ApplyAsync(){ if(disposed||checking||readyPath==null||!CanApply()||(state!=SelfUpdateState.Ready&&state!=SelfUpdateState.Deferred))return;string identity=manifest.Latest.Identity; if(UtcNow()-checker.Cache.LastOnlineUtc>TimeSpan.FromMinutes(10)){await CheckAsync(true);if(checkError!=null||manifest==null||manifest.Latest==null||manifest.Latest.Identity!=identity||UtcNow()-checker.Cache.LastOnlineUtc>TimeSpan.FromMinutes(10)){applyNotBefore=UtcNow().AddMinutes(5);countdown=DateTime.MinValue;Notify(); return;}}if(checking||!CanApply()||(state!=SelfUpdateState.Ready&&state!=SelfUpdateState.Deferred)||manifest.Latest.Identity!=identity)return;UpdateManifest installing=manifest;string installingPath=readyPath;DateTime confirmedUtc=checker.Cache.LastOnlineUtc;state=SelfUpdateState.Applying;countdown=DateTime.MinValue;Notify();try{PreparedUpdate result=await Task.Run(delegate{return installer.Prepare(installing,installingPath,Assembly.GetExecutingAssembly().Location,confirmedUtc);});using(result){if(disposed)return;state=SelfUpdateState.Restarting;Notify();if(ExitRequested!=null)ExitRequested();}}catch(Exception e){error=(e is SelfUpdateError)?((SelfUpdateError)e).Code:"TARGET_NOT_WRITABLE";state=SelfUpdateState.Deferred;deferred=true;Log.Write("Self-update apply failed: "+e);Notify();}}
  /// <summary>
- /// The map's state feeds CanApply, so a new map snapshot refreshes the listeners' view of it.
- /// </summary>
- public void MapSnapshotChanged(){ Notify(); }
- /// <summary>
  /// Cancelling lifetime also cancels every linked download token, and the disposed flag silences
  /// Notify and stale callbacks.
  /// </summary>
