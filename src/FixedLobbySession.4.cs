@@ -1,6 +1,6 @@
 /*
  * Sends one room command for the lobby session: it checks local state before any network call,
- * then confirms the result against the server. SendAsync first runs synchronous checks
+ * then confirms the result against the server. CommandCoreAsync first runs synchronous checks
  * (writability, room identity and version, ownership, editability, passwords). It then marks the
  * session busy with BeginWrite, waits for any refresh in progress on ready and start, and checks
  * the live snapshot again. A join may re-read the room list, abandon a match, or leave the current

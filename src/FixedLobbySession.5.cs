@@ -1,9 +1,9 @@
 /*
- * Sends room commands, chat and connection-test requests for the lobby session. Room retries a
- * command once after a 401 by checking identity and re-authenticating. Authenticate<T> wraps a
- * send: on PARTY_GATEWAY_REQUIRED it leaves the party once, then retries the send. Chat and
- * connection tests open a write with BeginWrite and always clear Busy in finally, refreshing state
- * with Read on success.
+ * Sends room commands, chat and connection-test requests for the lobby session. RoomRequestAsync
+ * retries a command once after a 401 by checking identity and re-authenticating.
+ * ExecuteWithPartyGatewayRecoveryAsync<T> wraps a send: on PARTY_GATEWAY_REQUIRED it leaves the
+ * party once, then retries the send. Chat and connection tests open a write with BeginWrite and
+ * always clear Busy in finally, refreshing state with Read on success.
  */
 using System;
 using System.Collections.Generic;

@@ -103,7 +103,7 @@ namespace SelreRa
                 if (epoch != activeZoneEpoch || IsClosed) return;
                 ActivePlayers = FixedLobbyProtocol.ParseActivePlayers(reply.Data);
                 activePlayersValidUntil = clock.Elapsed.TotalSeconds + 15;
-                // Mode 1 is counted as waiting and mode 2 as playing.
+                // Players in the playing group are counted as playing and the rest as waiting.
                 Log.Info("lobby", "active_players_sync", "waiting=" + ActivePlayers.Count(p => !p.Playing)
                     + "; playing=" + ActivePlayers.Count(p => p.Playing)
                     + "; selfListed=" + ActivePlayers.Any(p => p.Id == player));

@@ -2,9 +2,9 @@
  * Runs the session's match actions against the matcher service. Each public action checks session
  * flags, calls BeginWrite, checks identity, sends the request, re-reads state with Read, and
  * clears Busy when it finishes. Before an abandon is sent, the server's own record must confirm
- * the match. The match id of that abandon is then kept in pendingAbandon so AcceptMatchAsync can
- * wait for it. Connection delivery runs the caller's callback on a worker thread and passes it a
- * recheck action.
+ * the match. The match id of that abandon is then kept in pendingAbandon so
+ * ReleaseMatchForRoomEntryAsync can wait for it. Connection delivery runs the caller's callback on
+ * a worker thread and passes it a recheck action.
  */
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,8 @@
 /*
  * Prepares the connection to a matched game and runs the Steam party ticket check, calling
- * CheckIdentity before and after awaited steps. PrepareConnectionAsync fills a missing workshop or
+ * CheckIdentity before and after awaited steps. ConnectionAsync fills a missing workshop or
  * map from the owned active match, asks the client for the match reply and parses it into a
- * MatcherConnection. AnswerPartySteamTicketAuthAsync waits for other work to finish, installs a
+ * MatcherConnection. VerifyPartySteamCoreAsync waits for other work to finish, installs a
  * cached verified session, then reads the party. Its finally block always sets the next attempt
  * time.
  */

@@ -380,8 +380,7 @@ public sealed partial class MainForm : ChromeForm {
 
         Theme.CardBox(g, new RectangleF(240, 426, 742, 165), Theme.Card, 16);
         Theme.TextAt(g, "日志与诊断", 15, Theme.Text, new RectangleF(262, 444, 650, 27), true);
-        // The diagnostics text follows the AutoDiagnostics preference, which SaveSettings always
-        // stores as true.
+        // The diagnostics text follows the AutoDiagnostics preference.
         Theme.TextAt(g, preferences.AutoDiagnostics
             ? "启动失败会自动上传一次脱敏诊断，保留 30 天。"
             : "出现问题时可手动上传脱敏日志。",
