@@ -65,4 +65,11 @@ namespace SelreRa {
                 } catch(MatcherRequestException ex) { var uncertain=Uncertain||ex.Status==401||ex.Status==409; if(ex.Status==429 && ex.Code=="PARTY_INVITE_COOLDOWN" && ex.RetryAfterSeconds>0 && Party!=null) { var until=PartyNowUtc.AddSeconds(ex.RetryAfterSeconds); if(!Party.InviteAvailableUtc.HasValue || Party.InviteAvailableUtc.Value<until)Party.InviteAvailableUtc=until; } else if(action=="invite" && ex.Status==429 && ex.Code=="PARTY_INVITE_BLOCK_COOLDOWN" && ex.RetryAfterSeconds>0) { var now=PartyNowUtc; foreach(var stale in blockedInvites.Where(pair=>pair.Value<=now).Select(pair=>pair.Key).ToArray())blockedInvites.Remove(stale); blockedInvites[target]=now.AddSeconds(ex.RetryAfterSeconds); } else NoteFailure(ex,null,false); Uncertain|=uncertain||ex.WriteOutcomeUnknown;if(Uncertain)InvalidateZoneFeeds();throw; } finally { Busy = false; } }
     }
 
+    public sealed class FixedPartyMember { public string Id,Name;public bool Online; }
+    public sealed class FixedPartyOffer { public string Id,PlayerId,Name;public DateTime ExpiresUtc; }
+    /// <summary>
+    /// Within this code, InviteAvailableUtc is only ever raised, never lowered, by the cooldown
+    /// handler.
+    /// </summary>
+    public sealed class FixedParty { public string Id,LeaderId,LobbyKey;public FixedPartyMember[]Members;public FixedPartyOffer Invitation;public FixedPartyOffer[]Applications;public DateTime? InviteAvailableUtc;public int InviteBlockMinutes; }
 }
