@@ -193,7 +193,6 @@ namespace SelreRa
             {
                 localLaunchIdentity = LaunchAccountGuard.Copy(observedAccount);
                 UpdateAccountEntry();
-                UpdateAccountPortrait();
                 return;
             }
 
