@@ -140,11 +140,12 @@ public sealed class DiagnosticPanel : ChromeForm
   Theme.CardBox(g,new RectangleF(28,310,704,38),Theme.Card,10);
   Theme.CardBox(g,new RectangleF(28,366,704,188),Theme.Card,12);
   var result=controller==null?null:controller.Result;
-  // Message priority: no controller, then busy with percent, then result (fixed success text or
-  // the result's own message), then an idle hint.
+  // Message priority: an export notice while no upload runs, then no controller, then busy with
+  // percent, then result (fixed success text or the result's own message), then an idle hint.
   bool showNotice=notice!=null&&(controller==null||!controller.Busy);
   string message=showNotice?notice:controller==null?"诊断服务暂不可用，可导出日志。":controller.Busy?L.F("正在上传诊断 · {0}%",controller.Progress):result!=null?(result.Success?"诊断已上传。请将报告码发到 QQ 群 100000001，并描述问题。":result.Message):"诊断包含最近日志和基本环境信息，游戏文件不会上传。";
-  // The error colour is used only for a failed result that was not cancelled.
+  // The error colour is used only for a failed export notice or a failed result that was not
+  // cancelled.
   Theme.TextAt(g,message,12,showNotice?(noticeFailed?Theme.Error:Theme.Text):result!=null&&!result.Success&&!result.Cancelled?Theme.Error:Theme.Text,new RectangleF(46,382,666,44),false,true,false);
   if(controller!=null&&controller.Busy)
   {
