@@ -26,7 +26,7 @@ namespace SelreRa.Stubs
         readonly ConcurrentDictionary<string, Order> orders = new ConcurrentDictionary<string, Order>();
         int next;
 
-        sealed class Order { public string SteamId, ProductId, Wechat, Alipay; public volatile bool Paid; }
+        sealed class Order { public string SteamId, Wechat, Alipay; public volatile bool Paid; }
 
         public CommerceServer() : this(null, null) { }
 
@@ -85,7 +85,7 @@ namespace SelreRa.Stubs
         {
             if (productId.Length == 0) { Refuse(context, 400, "缺少 productId"); return; }
             int n = Interlocked.Increment(ref next);
-            var order = new Order { SteamId = steamId, ProductId = productId, Wechat = "WX" + n.ToString("D8"), Alipay = "ALI" + n.ToString("D8") };
+            var order = new Order { SteamId = steamId, Wechat = "WX" + n.ToString("D8"), Alipay = "ALI" + n.ToString("D8") };
             orders[order.Wechat] = order; orders[order.Alipay] = order;
             Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> {
                 { "productId", productId },

@@ -50,7 +50,7 @@ namespace SelreRa.Stubs
                     Expire();
                     if (request.HttpMethod == "GET" && string.Join("/", path) == "v1/lobby/sync") Await(request);
                     if (request.HttpMethod == "POST" && string.Join("/", path) == "v1/session") result = SignIn(body);
-                    else result = Serve(request.HttpMethod, path, body, Caller(request), request);
+                    else result = Serve(request.HttpMethod, path, body, Caller(request));
                     if (request.HttpMethod == "POST") { cursor++; System.Threading.Monitor.PulseAll(gate); }
                 }
                 Reply(context, 200, result);
@@ -97,7 +97,7 @@ namespace SelreRa.Stubs
             return players[id];
         }
 
-        object Serve(string method, string[] path, Dictionary<string, object> body, Player me, HttpListenerRequest request)
+        object Serve(string method, string[] path, Dictionary<string, object> body, Player me)
         {
             string route = method + " " + string.Join("/", path.Take(3));
             switch (route)
@@ -198,7 +198,7 @@ namespace SelreRa.Stubs
                     room.Ready[me.Id] = true;
                     if (room.Ready.Values.All(v => v))
                     {
-                        var match = NewMatch(room.Ready.Keys, false);
+                        NewMatch(room.Ready.Keys, false);
                         foreach (string id in room.Ready.Keys) { players[id].Room = ""; players[id].Notices.Add("match_ready"); }
                         room.Seats = new string[10]; room.Owner = ""; room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Visibility = "PUBLIC"; room.Password = "";
                     }

@@ -25,7 +25,7 @@ namespace SelreRa.Stubs
     {
         const string Origin = "https://stats-query.example";
         sealed class Token { public string SteamId, Device; public DateTime Expires; }
-        sealed class Binding { public string Id, SteamId, RequestId, Status; public DateTime Created, Expires; }
+        sealed class Binding { public string Id, SteamId, RequestId, Status; public DateTime Expires; }
 
         readonly object gate = new object();
         readonly Dictionary<string, IDictionary<string, object>> players = new Dictionary<string, IDictionary<string, object>>();
@@ -257,8 +257,7 @@ namespace SelreRa.Stubs
                 var binding = bindings.Values.FirstOrDefault(b => b.SteamId == steamId && b.RequestId == requestId);
                 if (binding == null)
                 {
-                    DateTime now = DateTime.UtcNow;
-                    binding = new Binding { Id = Random(), SteamId = steamId, RequestId = requestId, Status = "pending", Created = now, Expires = now.AddSeconds(BindingSeconds) };
+                    binding = new Binding { Id = Random(), SteamId = steamId, RequestId = requestId, Status = "pending", Expires = DateTime.UtcNow.AddSeconds(BindingSeconds) };
                     bindings[binding.Id] = binding;
                     status = 201;
                 }
