@@ -74,9 +74,15 @@ namespace SelreRa.Stubs
         {
             foreach (var room in rooms.Where(r => r.State == "READY_CHECK" && r.Deadline < DateTime.UtcNow))
             {
-                foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
-                room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Version++; cursor++;
+                Fail(room); room.Version++; cursor++;
             }
+        }
+
+        /// <summary>A failed ready check: its players are told, and the room is open again, out of the queue.</summary>
+        void Fail(Room room)
+        {
+            foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
+            room.State = "OPEN"; room.Queued = false; room.ReadyId = "";
         }
 
         object SignIn(Dictionary<string, object> body)
@@ -189,12 +195,7 @@ namespace SelreRa.Stubs
                     break;
                 case "ready":
                     if (room.State != "READY_CHECK" || Text(body, "readyCheckId") != room.ReadyId || !room.Ready.ContainsKey(me.Id)) throw new Failure(409, "INVALID_STATE");
-                    if (!(body.TryGetValue("accept", out object accept) && Equals(accept, true)))
-                    {
-                        foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
-                        room.State = "OPEN"; room.Queued = false; room.ReadyId = "";
-                        break;
-                    }
+                    if (!(body.TryGetValue("accept", out object accept) && Equals(accept, true))) { Fail(room); break; }
                     room.Ready[me.Id] = true;
                     if (room.Ready.Values.All(v => v))
                     {
