@@ -107,10 +107,12 @@ namespace SelreRa.Tests
                     panel.CopyRequested += code => copied = code;
                     panel.Show();
                     var buttons = panel.Controls.OfType<ArtButton>().ToList();
+                    ArtButton copy = buttons.Single(b => b.Text == "复制报告码");
                     buttons.Single(b => b.Text == "上传诊断").InvokeAction();
-                    for (int i = 0; i < 1000 && (controller.Busy || controller.Result == null); i++) { Application.DoEvents(); Thread.Sleep(10); }
+                    // The panel enables Copy in its refresh, which the controller's last Changed posts here after Busy clears.
+                    for (int i = 0; i < 1000 && (controller.Busy || controller.Result == null || !copy.Enabled); i++) { Application.DoEvents(); Thread.Sleep(10); }
                     Assert.True(controller.Result.Success, controller.Result.Message);
-                    buttons.Single(b => b.Text == "复制报告码").InvokeAction();
+                    copy.InvokeAction();
                     Assert.Equal(server.Accepted.Single().Code, copied);
                 }
             }
