@@ -25,10 +25,21 @@ namespace SelreRa.Tests
         }
         public void Dispose() { try { Directory.Delete(folder, true); } catch (IOException) { } }
 
+        UpdateDeployment Deployment(UpdateServer server, string trustedKey = null)
+        {
+            return new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", trustedKey ?? server.PublicKey } });
+        }
         SelfUpdateController Controller(UpdateServer server, string trustedKey = null)
         {
-            var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", trustedKey ?? server.PublicKey } });
-            return new SelfUpdateController(deployment, new HttpUpdateTransport(), new Version(0, 9, 0, 0), new Version(10, 0), 528040, null);
+            return new SelfUpdateController(Deployment(server, trustedKey), new HttpUpdateTransport(), new Version(0, 9, 0, 0), new Version(10, 0), 528040, null);
+        }
+        /// <summary>Checks and downloads the release as the controller does, and puts a copy of the launcher at app/SelreRa.exe as the target.</summary>
+        string Download(UpdateDeployment deployment, out UpdateManifest manifest, out string target)
+        {
+            manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(CancellationToken)).Manifest;
+            string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(CancellationToken));
+            target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+            return downloaded;
         }
         static async Task<SelfUpdateSnapshot> Settled(SelfUpdateController controller)
         {
@@ -81,10 +92,8 @@ namespace SelreRa.Tests
         {
             using (var server = (UpdateServer)new UpdateServer(release).Start())
             {
-                var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", server.PublicKey } });
-                UpdateManifest manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(System.Threading.CancellationToken)).Manifest;
-                string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(System.Threading.CancellationToken));
-                string target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+                UpdateDeployment deployment = Deployment(server);
+                string downloaded = Download(deployment, out UpdateManifest manifest, out string target);
                 var installer = new SelfUpdateInstaller(deployment);
                 Assert.Equal("CHECK_NETWORK", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow.AddMinutes(-12))).Code);
                 Assert.Equal("MANIFEST_INVALID", Assert.Throws<SelfUpdateError>(() => installer.Prepare(manifest, downloaded, target, DateTime.UtcNow)).Code);
@@ -103,10 +112,8 @@ namespace SelreRa.Tests
         {
             using (var server = (UpdateServer)new UpdateServer(release) { MinimumFramework = 0 }.Start())
             {
-                var deployment = new UpdateDeployment(server.BaseAddress, Path.Combine(folder, "data"), "https://launcher-site.example/download", new Dictionary<string, string> { { "stand-in", server.PublicKey } });
-                UpdateManifest manifest = new UpdateChecker(deployment, new HttpUpdateTransport()).Check(true, default(CancellationToken)).Manifest;
-                string downloaded = new UpdateDownloader(deployment, new HttpUpdateTransport()).Download(manifest, null, default(CancellationToken));
-                string target = Path.Combine(folder, "app", "SelreRa.exe"); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Copy(typeof(SelfUpdateInstaller).Assembly.Location, target);
+                UpdateDeployment deployment = Deployment(server);
+                string downloaded = Download(deployment, out UpdateManifest manifest, out string target);
                 string id = Guid.NewGuid().ToString("N"), records = Path.Combine(deployment.DataDirectory, "transactions", id), install = Path.Combine(folder, "app", ".selrera-" + id);
                 var plan = new UpdateTransaction { Id = id, Nonce = id + id, User = Environment.UserName, Target = target, Stage = Path.Combine(install, "launcher.new"), Backup = Path.Combine(install, "launcher.backup"), Helper = Path.Combine(records, "helper.exe"), OldHash = UpdateFiles.Hash(target), OldVersion = "0.9.0.0", EnvelopeBase64 = Convert.ToBase64String(manifest.Envelope), Phase = "Preparing", OnlineUtc = DateTime.UtcNow };
                 Directory.CreateDirectory(records); Directory.CreateDirectory(install); File.Copy(downloaded, plan.Stage); File.Copy(target, plan.Helper);
