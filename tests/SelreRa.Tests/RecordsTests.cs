@@ -131,13 +131,7 @@ namespace SelreRa.Tests
             string steamId = await SteamBrowserIdentity.LoginAsync(uri => browser = Task.Run(() =>
             {
                 string callback = SteamBrowserIdentity.Parse(uri.Query)["openid.return_to"];
-                var answer = new Dictionary<string, string>
-                {
-                    { "openid.ns", "http://specs.openid.net/auth/2.0" }, { "openid.mode", "id_res" }, { "openid.op_endpoint", SteamBrowserIdentity.Provider },
-                    { "openid.claimed_id", "https://steamcommunity.com/openid/id/" + Self }, { "openid.identity", "https://steamcommunity.com/openid/id/" + Self },
-                    { "openid.return_to", callback }, { "openid.response_nonce", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "n1" },
-                    { "openid.assoc_handle", "1234567890" }, { "openid.signed", "signed,op_endpoint,claimed_id,identity,return_to,response_nonce,assoc_handle" },
-                };
+                var answer = Answer(callback, DateTime.UtcNow);
                 answer["openid.sig"] = sign(answer);
                 var tampered = new Dictionary<string, string>(answer);
                 tampered["openid.identity"] = tampered["openid.claimed_id"] = "https://steamcommunity.com/openid/id/" + Other;
@@ -171,16 +165,21 @@ namespace SelreRa.Tests
         {
             string callback = "http://127.0.0.1:5000/steam/" + new string('x', 43);
             DateTime started = DateTime.UtcNow;
-            Func<string, DateTime, Dictionary<string, string>> answer = (returnTo, signed) => new Dictionary<string, string>
+            Assert.Equal(Self, SteamBrowserIdentity.Validate(Answer(callback, started.AddSeconds(-90)), callback, started));
+            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(Answer(callback + "x", started), callback, started));
+            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(Answer(callback, started.AddSeconds(-150)), callback, started));
+        }
+
+        /// <summary>A positive OpenID answer for Self to returnTo, its nonce stamped at signed.</summary>
+        static Dictionary<string, string> Answer(string returnTo, DateTime signed)
+        {
+            return new Dictionary<string, string>
             {
                 { "openid.ns", "http://specs.openid.net/auth/2.0" }, { "openid.mode", "id_res" }, { "openid.op_endpoint", SteamBrowserIdentity.Provider },
                 { "openid.claimed_id", "https://steamcommunity.com/openid/id/" + Self }, { "openid.identity", "https://steamcommunity.com/openid/id/" + Self },
                 { "openid.return_to", returnTo }, { "openid.response_nonce", signed.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") + "n1" }, { "openid.assoc_handle", "1" },
                 { "openid.signed", "signed,op_endpoint,claimed_id,identity,return_to,response_nonce,assoc_handle" }, { "openid.sig", "s" },
             };
-            Assert.Equal(Self, SteamBrowserIdentity.Validate(answer(callback, started.AddSeconds(-90)), callback, started));
-            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(answer(callback + "x", started), callback, started));
-            Assert.Throws<InvalidDataException>(() => SteamBrowserIdentity.Validate(answer(callback, started.AddSeconds(-150)), callback, started));
         }
 
         static int Visit(string callback, IDictionary<string, string> fields)
