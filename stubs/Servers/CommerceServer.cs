@@ -137,12 +137,6 @@ namespace SelreRa.Stubs
             return catalog.TryGetValue(path, out value) && value is IDictionary<string, object> ? (IDictionary<string, object>)value : new Dictionary<string, object>();
         }
 
-        static string Text(IDictionary<string, object> data, string key)
-        {
-            object value;
-            return data != null && data.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
-        }
-
         static void Refuse(HttpListenerContext context, int status, string message)
         {
             Reply(context, status, new Dictionary<string, object> { { "message", message } });

@@ -352,10 +352,5 @@ namespace SelreRa.Stubs
                     { "accepted", room.Ready.Values.Count(v => v) }, { "total", room.Ready.Count } };
             return json;
         }
-
-        static string Text(Dictionary<string, object> body, string key)
-        {
-            return body.TryGetValue(key, out object value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
-        }
     }
 }

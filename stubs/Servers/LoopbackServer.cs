@@ -67,6 +67,13 @@ namespace SelreRa.Stubs
             return text.Trim().Length == 0 ? new Dictionary<string, object>() : Json.Deserialize<Dictionary<string, object>>(text);
         }
 
+        /// <summary>A field of a JSON object as invariant text; "" when the object, the field or its value is missing.</summary>
+        protected static string Text(IDictionary<string, object> data, string key)
+        {
+            object value;
+            return data != null && data.TryGetValue(key, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : "";
+        }
+
         protected static void Reply(HttpListenerContext context, int status, object body, string contentType = "application/json; charset=utf-8")
         {
             byte[] bytes = body == null ? new byte[0] : body as byte[] ?? Encoding.UTF8.GetBytes(body as string ?? Json.Serialize(body));

@@ -54,7 +54,7 @@ namespace SelreRa.Stubs
             var data = (IDictionary<string, object>)Json.DeserializeObject(json);
             lock (gate)
             {
-                foreach (var player in List(data, "players")) players[Str(player, "steamId")] = player;
+                foreach (var player in List(data, "players")) players[Text(player, "steamId")] = player;
                 matches.AddRange(List(data, "matches"));
                 if (data.ContainsKey("seasons")) seasons = List(data, "seasons").Cast<object>().ToList();
             }
@@ -106,7 +106,7 @@ namespace SelreRa.Stubs
             if (path == "/v1/auth/device/challenge")
             {
                 var jwk = body.ContainsKey("publicKeyJwk") ? body["publicKeyJwk"] as IDictionary<string, object> : null;
-                if (jwk == null || Str(jwk, "kty") != "RSA") throw new Refusal(400, "INVALID_JWK");
+                if (jwk == null || Text(jwk, "kty") != "RSA") throw new Refusal(400, "INVALID_JWK");
                 string device = Thumbprint(jwk), challenge = Random();
                 challenges[device] = challenge;
                 return D("deviceId", device, "identitySource", "client-asserted-current-steam", "serverTime", (long)(DateTime.UtcNow - Epoch).TotalSeconds, "challenge", challenge);
@@ -115,8 +115,8 @@ namespace SelreRa.Stubs
             var proof = Proof(request, path, null, out thumb);
             if (path == "/v1/auth/device/session")
             {
-                string steamId = Str(body, "steamId"), expected;
-                if (!challenges.TryGetValue(thumb, out expected) || Str(proof, "nonce") != expected || Str(proof, "steamId") != steamId
+                string steamId = Text(body, "steamId"), expected;
+                if (!challenges.TryGetValue(thumb, out expected) || Text(proof, "nonce") != expected || Text(proof, "steamId") != steamId
                     || !Regex.IsMatch(steamId, @"\A7656119[0-9]{10}\z"))
                     throw new Refusal(401, "CHALLENGE_REJECTED");
                 challenges.Remove(thumb);
@@ -125,7 +125,7 @@ namespace SelreRa.Stubs
             if (path == "/v1/auth/device/refresh")
             {
                 Token old;
-                string presented = Str(body, "refreshToken");
+                string presented = Text(body, "refreshToken");
                 if (!refresh.TryGetValue(presented, out old) || old.Device != thumb || old.Expires <= DateTime.UtcNow)
                     throw new Refusal(401, "REFRESH_REJECTED");
                 refresh.Remove(presented);
@@ -164,16 +164,16 @@ namespace SelreRa.Stubs
             var head = Json.DeserializeObject(Encoding.UTF8.GetString(Unbase64(parts[0]))) as IDictionary<string, object>;
             var payload = Json.DeserializeObject(Encoding.UTF8.GetString(Unbase64(parts[1]))) as IDictionary<string, object>;
             var jwk = head == null ? null : head["jwk"] as IDictionary<string, object>;
-            if (jwk == null || payload == null || Str(head, "typ") != "dpop+jwt" || Str(head, "alg") != "RS256") throw new Refusal(401, "PROOF_INVALID");
+            if (jwk == null || payload == null || Text(head, "typ") != "dpop+jwt" || Text(head, "alg") != "RS256") throw new Refusal(401, "PROOF_INVALID");
             using (var rsa = new RSACryptoServiceProvider())
             {
-                rsa.ImportParameters(new RSAParameters { Modulus = Unbase64(Str(jwk, "n")), Exponent = Unbase64(Str(jwk, "e")) });
+                rsa.ImportParameters(new RSAParameters { Modulus = Unbase64(Text(jwk, "n")), Exponent = Unbase64(Text(jwk, "e")) });
                 if (!rsa.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]), "SHA256", Unbase64(parts[2]))) throw new Refusal(401, "PROOF_SIGNATURE");
             }
             long iat = Convert.ToInt64(payload.ContainsKey("iat") ? payload["iat"] : 0, CultureInfo.InvariantCulture);
-            if (Str(payload, "htm") != request.HttpMethod || Str(payload, "htu") != Origin + path
-                || Math.Abs(iat - (long)(DateTime.UtcNow - Epoch).TotalSeconds) > 300 || !seenProofs.Add(Str(payload, "jti"))
-                || (accessToken != null && Str(payload, "ath") != Hash(accessToken)))
+            if (Text(payload, "htm") != request.HttpMethod || Text(payload, "htu") != Origin + path
+                || Math.Abs(iat - (long)(DateTime.UtcNow - Epoch).TotalSeconds) > 300 || !seenProofs.Add(Text(payload, "jti"))
+                || (accessToken != null && Text(payload, "ath") != Hash(accessToken)))
                 throw new Refusal(401, "PROOF_REJECTED");
             thumb = Thumbprint(jwk);
             return payload;
@@ -219,7 +219,7 @@ namespace SelreRa.Stubs
                     }
                 case "/player/seasons":
                     {
-                        var ongoing = seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "status") == "ONGOING");
+                        var ongoing = seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Text(s, "status") == "ONGOING");
                         return D("items", seasons.ToArray(), "current", ongoing == null ? null : ongoing["code"], "freshness", Freshness());
                     }
                 case "/player/leaderboard":
@@ -227,11 +227,11 @@ namespace SelreRa.Stubs
                 case "/player/season-stat-leaderboard":
                     {
                         string metric = query["metric"] ?? "matches";
-                        return Board(p => matches.Where(m => Seat(m, Str(p, "steamId")) != null).Sum(m => metric == "wins" ? (Outcome(m, Str(p, "steamId")) == 1 ? 1 : 0)
-                            : metric == "matches" ? 1 : Num(Seat(m, Str(p, "steamId")), metric)), query, D("metric", metric));
+                        return Board(p => matches.Where(m => Seat(m, Text(p, "steamId")) != null).Sum(m => metric == "wins" ? (Outcome(m, Text(p, "steamId")) == 1 ? 1 : 0)
+                            : metric == "matches" ? 1 : Num(Seat(m, Text(p, "steamId")), metric)), query, D("metric", metric));
                     }
                 case "/player/stat-leaderboard":
-                    return Board(p => matches.Select(m => Seat(m, Str(p, "steamId"))).Where(s => s != null)
+                    return Board(p => matches.Select(m => Seat(m, Text(p, "steamId"))).Where(s => s != null)
                         .Sum(s => Strings(s, "designations").Count(d => d == query["designation"])), query, D("metric", "designations", "designation", query["designation"]));
                 case "/zenrilia/heroes":
                 case "/zenrilia/abilities":
@@ -252,7 +252,7 @@ namespace SelreRa.Stubs
                 return D("enabled", true, "steamId", steamId, "codeType", "miniapp-scan-string");
             if (path == "/v1/account/binding-transactions" && request.HttpMethod == "POST")
             {
-                string requestId = Str(ReadJson(request), "requestId");
+                string requestId = Text(ReadJson(request), "requestId");
                 if (!Regex.IsMatch(requestId, @"\A[A-Za-z0-9_-]{16,64}\z")) throw new Refusal(400, "INVALID_REQUEST_ID");
                 var binding = bindings.Values.FirstOrDefault(b => b.SteamId == steamId && b.RequestId == requestId);
                 if (binding == null)
@@ -299,7 +299,7 @@ namespace SelreRa.Stubs
             copy["players"] = List(match, "players").Select(p =>
             {
                 var player = new Dictionary<string, object>(p);
-                if (steamId != null) player["isSelf"] = Str(p, "steamId") == steamId;
+                if (steamId != null) player["isSelf"] = Text(p, "steamId") == steamId;
                 return (object)player;
             }).ToArray();
             copy["freshness"] = Freshness();
@@ -322,13 +322,13 @@ namespace SelreRa.Stubs
             var all = players.Values.ToList();
             var rows = all.Select((p, i) => new { Player = p, Id = p.ContainsKey("playerId") ? Num(p, "playerId") : i + 1, Score = score(p) })
                 .OrderByDescending(r => r.Score).ThenBy(r => r.Id)
-                .Select((r, i) => (IDictionary<string, object>)D("rank", i + 1, "playerId", r.Id, "steamId", Str(r.Player, "steamId"),
-                    "dotaId", (long)(ulong.Parse(Str(r.Player, "steamId"), CultureInfo.InvariantCulture) - 76561197960265728UL),
-                    "nickname", Str(r.Player, "nickname"), "seasonScore", r.Score, "total", r.Score.ToString(CultureInfo.InvariantCulture))).ToList();
+                .Select((r, i) => (IDictionary<string, object>)D("rank", i + 1, "playerId", r.Id, "steamId", Text(r.Player, "steamId"),
+                    "dotaId", (long)(ulong.Parse(Text(r.Player, "steamId"), CultureInfo.InvariantCulture) - 76561197960265728UL),
+                    "nickname", Text(r.Player, "nickname"), "seasonScore", r.Score, "total", r.Score.ToString(CultureInfo.InvariantCulture))).ToList();
             bool designation = echo != null && echo.ContainsKey("designation");
-            var season = designation ? null : seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "code") == (query["season"] ?? ""))
-                ?? seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Str(s, "status") == "ONGOING");
-            bool final = echo == null && season != null && Str(season, "status") == "FINAL";
+            var season = designation ? null : seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Text(s, "code") == (query["season"] ?? ""))
+                ?? seasons.OfType<IDictionary<string, object>>().FirstOrDefault(s => Text(s, "status") == "ONGOING");
+            bool final = echo == null && season != null && Text(season, "status") == "FINAL";
             int skip = 0;
             long beforeScore;
             if (echo != null && query["cursor"] != null && !int.TryParse(query["cursor"], NumberStyles.None, CultureInfo.InvariantCulture, out skip)) throw new Refusal(400, "INVALID_CURSOR");
@@ -358,8 +358,8 @@ namespace SelreRa.Stubs
             var seats = matches.Where(m =>
             {
                 DateTime ended;
-                return DateTime.TryParse(Str(m, "endedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out ended) && ended.Date >= start && ended.Date <= end;
-            }).SelectMany(m => List(m, "players").Select(p => new { Seat = p, Win = Outcome(m, Str(p, "steamId")) })).ToList();
+                return DateTime.TryParse(Text(m, "endedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out ended) && ended.Date >= start && ended.Date <= end;
+            }).SelectMany(m => List(m, "players").Select(p => new { Seat = p, Win = Outcome(m, Text(p, "steamId")) })).ToList();
             var items = seats.SelectMany(s => Strings(s.Seat, kind).Distinct().Select(name => new { Name = name, s.Win }))
                 .GroupBy(x => x.Name).Select(g =>
                 {
@@ -397,7 +397,7 @@ namespace SelreRa.Stubs
 
         static IDictionary<string, object> Seat(IDictionary<string, object> match, string steamId)
         {
-            return List(match, "players").FirstOrDefault(p => Str(p, "steamId") == steamId);
+            return List(match, "players").FirstOrDefault(p => Text(p, "steamId") == steamId);
         }
 
         /// <summary>1 when the player's team is the winner, 0 when the other team won, null while the match has no winner.</summary>
@@ -412,15 +412,14 @@ namespace SelreRa.Stubs
         static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         static string Iso(DateTime value) { return value.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture); }
         static object Value(IDictionary<string, object> data, string key) { object value; return data != null && data.TryGetValue(key, out value) ? value : null; }
-        static string Str(IDictionary<string, object> data, string key) { return Convert.ToString(Value(data, key), CultureInfo.InvariantCulture) ?? ""; }
-        static long Num(IDictionary<string, object> data, string key) { long n; return long.TryParse(Str(data, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
+        static long Num(IDictionary<string, object> data, string key) { long n; return long.TryParse(Text(data, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0; }
         static IEnumerable<string> Strings(IDictionary<string, object> data, string key) { return (Value(data, key) as object[] ?? new object[0]).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)); }
         static List<IDictionary<string, object>> List(IDictionary<string, object> data, string key) { return (Value(data, key) as object[] ?? new object[0]).OfType<IDictionary<string, object>>().ToList(); }
         static Dictionary<string, object> D(params object[] values) { var result = new Dictionary<string, object>(); for (int i = 0; i < values.Length; i += 2) result[(string)values[i]] = values[i + 1]; return result; }
         static string Base64(byte[] value) { return Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
         static byte[] Unbase64(string value) { string s = value.Replace('-', '+').Replace('_', '/'); return Convert.FromBase64String(s + new string('=', (4 - s.Length % 4) % 4)); }
         static string Hash(string value) { using (var sha = SHA256.Create()) return Base64(sha.ComputeHash(Encoding.UTF8.GetBytes(value))); }
-        static string Thumbprint(IDictionary<string, object> jwk) { return Hash("{\"e\":\"" + Str(jwk, "e") + "\",\"kty\":\"RSA\",\"n\":\"" + Str(jwk, "n") + "\"}"); }
+        static string Thumbprint(IDictionary<string, object> jwk) { return Hash("{\"e\":\"" + Text(jwk, "e") + "\",\"kty\":\"RSA\",\"n\":\"" + Text(jwk, "n") + "\"}"); }
         static string Random() { var bytes = new byte[32]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes); return Base64(bytes); }
     }
 }
