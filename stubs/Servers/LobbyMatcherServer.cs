@@ -50,7 +50,7 @@ namespace SelreRa.Stubs
                     Expire();
                     if (request.HttpMethod == "GET" && string.Join("/", path) == "v1/lobby/sync") Await(request);
                     if (request.HttpMethod == "POST" && string.Join("/", path) == "v1/session") result = SignIn(body);
-                    else result = Serve(request.HttpMethod, path, body, Caller(request), request);
+                    else result = Serve(request.HttpMethod, path, body, Caller(request));
                     if (request.HttpMethod == "POST") { cursor++; System.Threading.Monitor.PulseAll(gate); }
                 }
                 Reply(context, 200, result);
@@ -74,9 +74,15 @@ namespace SelreRa.Stubs
         {
             foreach (var room in rooms.Where(r => r.State == "READY_CHECK" && r.Deadline < DateTime.UtcNow))
             {
-                foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
-                room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Version++; cursor++;
+                Fail(room); room.Version++; cursor++;
             }
+        }
+
+        /// <summary>A failed ready check: its players are told, and the room is open again, out of the queue.</summary>
+        void Fail(Room room)
+        {
+            foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
+            room.State = "OPEN"; room.Queued = false; room.ReadyId = "";
         }
 
         object SignIn(Dictionary<string, object> body)
@@ -97,7 +103,7 @@ namespace SelreRa.Stubs
             return players[id];
         }
 
-        object Serve(string method, string[] path, Dictionary<string, object> body, Player me, HttpListenerRequest request)
+        object Serve(string method, string[] path, Dictionary<string, object> body, Player me)
         {
             string route = method + " " + string.Join("/", path.Take(3));
             switch (route)
@@ -189,16 +195,11 @@ namespace SelreRa.Stubs
                     break;
                 case "ready":
                     if (room.State != "READY_CHECK" || Text(body, "readyCheckId") != room.ReadyId || !room.Ready.ContainsKey(me.Id)) throw new Failure(409, "INVALID_STATE");
-                    if (!(body.TryGetValue("accept", out object accept) && Equals(accept, true)))
-                    {
-                        foreach (string id in room.Ready.Keys) players[id].Notices.Add("ready_check_failed");
-                        room.State = "OPEN"; room.Queued = false; room.ReadyId = "";
-                        break;
-                    }
+                    if (!(body.TryGetValue("accept", out object accept) && Equals(accept, true))) { Fail(room); break; }
                     room.Ready[me.Id] = true;
                     if (room.Ready.Values.All(v => v))
                     {
-                        var match = NewMatch(room.Ready.Keys, false);
+                        NewMatch(room.Ready.Keys, false);
                         foreach (string id in room.Ready.Keys) { players[id].Room = ""; players[id].Notices.Add("match_ready"); }
                         room.Seats = new string[10]; room.Owner = ""; room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Visibility = "PUBLIC"; room.Password = "";
                     }
@@ -350,11 +351,6 @@ namespace SelreRa.Stubs
                     { "players", room.Ready.Select(r => (object)new Dictionary<string, object> { { "playerId", r.Key }, { "state", r.Value ? "ACCEPTED" : "PENDING" } }).ToArray() },
                     { "accepted", room.Ready.Values.Count(v => v) }, { "total", room.Ready.Count } };
             return json;
-        }
-
-        static string Text(Dictionary<string, object> body, string key)
-        {
-            return body.TryGetValue(key, out object value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : "";
         }
     }
 }
