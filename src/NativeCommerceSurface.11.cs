@@ -128,7 +128,7 @@ async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool cov
 /// StopPaymentClock runs before the new handler is attached. The tick count is local to each
 /// handler.
 /// </summary>
-void StartPaymentClock(UIElement pictures,IEnumerable<string> ids,DateTime deadline){StopPaymentClock();int ticks=0;paymentClock.Tick+=async(_,__)=>{
+void StartPaymentClock(UIElement pictures,IEnumerable<string> ids,DateTime deadline){StopPaymentClock();int ticks=0;paymentTick=async(_,__)=>{
   if(disposed||dialog.Visibility!=Visibility.Visible){StopPaymentClock();return;}
   if(DateTime.UtcNow>=deadline){pictures.Visibility=Visibility.Collapsed;status.Text=L.T("二维码已到期，仍可核对支付结果");StopPaymentClock();return;}
   // Polls only on every third tick.
@@ -136,6 +136,6 @@ void StartPaymentClock(UIElement pictures,IEnumerable<string> ids,DateTime deadl
   // Cancellation is ignored. Other errors are shown in the status line, and the clock keeps
   // running.
   try{await CheckOrders(ids);}catch(OperationCanceledException){}catch(Exception ex){if(!disposed)status.Text=ex.Message;}
-};}
+};paymentClock.Tick+=paymentTick;paymentClock.Start();}
 }
 }
