@@ -118,7 +118,7 @@ namespace SelreRa
         internal async Task ShowStoreAsync(FixedLobbySurface surface)
         {
             if (page != 4) await SelectPageAsync(4);
-            await OpenCommercePageAsync(surface, null);
+            await OpenCommercePageAsync(surface, "shop");
         }
 
         /// <summary>Hides the store page and shows the body and footer again.</summary>
