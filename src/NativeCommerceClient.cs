@@ -35,15 +35,18 @@ namespace SelreRa
         private readonly Func<Task<LauncherSteamAccount>> identity;
         private readonly CancellationToken cancellation;
         private readonly string endpoint;
+        /// <summary>
+        /// The SELRERA_COMMERCE_URL setting points the store at a commerce service on this machine
+        /// (plain http on loopback, such as the stand-in); without it Base is used.
+        /// </summary>
         public NativeCommerceClient(Func<Task<LauncherSteamAccount>> identity, CancellationToken cancellation)
-        {
-            this.identity = identity; this.cancellation = cancellation; endpoint = Base;
-        }
+            : this(identity, cancellation, new Uri(Environment.GetEnvironmentVariable("SELRERA_COMMERCE_URL") ?? Base)) { }
         internal NativeCommerceClient(Func<Task<LauncherSteamAccount>> identity, CancellationToken cancellation, Uri loopback)
-            : this(identity, cancellation)
         {
-            if (loopback == null || !loopback.IsAbsoluteUri || !loopback.IsLoopback || loopback.Scheme != "http" || loopback.UserInfo.Length > 0 || loopback.Query.Length > 0 || loopback.Fragment.Length > 0)
-                throw new ArgumentException("Expected a loopback test endpoint");
+            this.identity = identity; this.cancellation = cancellation;
+            // Accepts Base exactly; any other address must be plain http on loopback.
+            if (loopback == null || !loopback.IsAbsoluteUri || loopback.AbsoluteUri != Base && (!loopback.IsLoopback || loopback.Scheme != "http" || loopback.UserInfo.Length > 0 || loopback.Query.Length > 0 || loopback.Fragment.Length > 0))
+                throw new ArgumentException("Expected a loopback commerce endpoint");
             endpoint = loopback.AbsoluteUri.TrimEnd('/');
         }
         internal Uri OrderImage(string type, string id)
