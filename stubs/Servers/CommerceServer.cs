@@ -1,13 +1,16 @@
 /*
  * Stand-in for the commerce (store) server that NativeCommerceClient talks to, on 127.0.0.1 only.
- * It is not a billing service: it serves the account and catalog it is given, creates orders with a
- * WeChat and an Alipay QR code, and reports every order unpaid. Only a test's own MarkPaid call marks
- * an order paid. Paths the client signs must carry a dota-signature header equal to the SHA3-512 of
- * the exact body; a wrong one is refused with a message.
+ * It is not a billing service: it serves the account and catalog it is given (from the command line,
+ * the JSON file named by the environment variable SELRERA_COMMERCE_DATA: {"account": <the /info
+ * reply>, "catalog": {<read path>: <its reply>}}), creates orders with a WeChat and an Alipay QR code
+ * for the products in its catalog only, and reports every order unpaid: nothing marks one paid. Paths
+ * the client signs must carry a dota-signature header equal to the SHA3-512 of the exact body; a
+ * wrong one is refused with a message.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -26,25 +29,21 @@ namespace SelreRa.Stubs
         readonly ConcurrentDictionary<string, Order> orders = new ConcurrentDictionary<string, Order>();
         int next;
 
-        sealed class Order { public string SteamId, Wechat, Alipay; public volatile bool Paid; }
+        sealed class Order { public string SteamId, Wechat, Alipay; }
 
-        public CommerceServer() : this(null, null) { }
+        public CommerceServer()
+        {
+            string file = Environment.GetEnvironmentVariable("SELRERA_COMMERCE_DATA");
+            var data = string.IsNullOrEmpty(file) ? null : (IDictionary<string, object>)Json.DeserializeObject(File.ReadAllText(file));
+            account = Object(data, "account"); catalog = Object(data, "catalog");
+        }
 
         /// <summary>account is the /info reply; catalog maps a read path ("/recharge", "/product",
         /// "/battle-pass/seasons", "/battle-pass", …) to its reply.</summary>
         public CommerceServer(IDictionary<string, object> account, IDictionary<string, object> catalog)
         {
-            this.account = account ?? new Dictionary<string, object>();
-            this.catalog = catalog ?? new Dictionary<string, object>();
-        }
-
-        /// <summary>The test's own call: marks the purchase that owns this order id paid.</summary>
-        public bool MarkPaid(string orderId)
-        {
-            Order order;
-            if (!orders.TryGetValue(orderId, out order)) return false;
-            order.Paid = true;
-            return true;
+            this.account = account;
+            this.catalog = catalog;
         }
 
         protected override void Handle(HttpListenerContext context)
@@ -73,7 +72,7 @@ namespace SelreRa.Stubs
             {
                 Order order;
                 if (!orders.TryGetValue(Text(request, "orderId"), out order) || order.SteamId != steamId) { Refuse(context, 404, "订单不存在"); return; }
-                Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> { { "status", order.Paid ? "SUCCESS" : "PADDING" }, { "message", order.Paid ? "支付成功" : "等待支付" } } } });
+                Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> { { "status", "PADDING" }, { "message", "等待支付" } } } });
                 return;
             }
             // Vouchers, daily coins and pass rewards: the stand-in keeps no ledger to grant them from.
@@ -84,24 +83,24 @@ namespace SelreRa.Stubs
         void Create(HttpListenerContext context, string steamId, string productId, bool gift)
         {
             if (productId.Length == 0) { Refuse(context, 400, "缺少 productId"); return; }
+            if (!gift && Row(productId) == null) { Refuse(context, 404, "商品不存在"); return; }
             int n = Interlocked.Increment(ref next);
             var order = new Order { SteamId = steamId, Wechat = "WX" + n.ToString("D8"), Alipay = "ALI" + n.ToString("D8") };
             orders[order.Wechat] = order; orders[order.Alipay] = order;
             Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> {
                 { "productId", productId },
-                { "priceCents", gift ? Cents(Catalog("/first-purchase-gift/status"), "priceCents") : Price(productId) },
+                { "priceCents", gift ? Cents(Catalog("/first-purchase-gift/status"), "priceCents") : Cents(Row(productId), "price") },
                 { "expiresAt", DateTime.UtcNow.AddMinutes(15).ToString("o") },
                 { "orders", new Dictionary<string, object> {
                     { "wechat", new Dictionary<string, object> { { "orderId", order.Wechat }, { "qrCode", Code("wechat", order.Wechat, gift) } } },
                     { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", Code("alipay", order.Alipay, gift) } } } } } } } });
         }
 
-        // The price of the catalog row whose id matches, in cents; 0 when the catalog has none.
-        decimal Price(string productId)
+        // The catalog row whose id matches; null when the catalog has none.
+        IDictionary<string, object> Row(string productId)
         {
-            var row = catalog.Values.OfType<IDictionary<string, object>>().SelectMany(c => c.Values.OfType<object[]>()).SelectMany(rows => rows)
+            return catalog.Values.OfType<IDictionary<string, object>>().SelectMany(c => c.Values.OfType<object[]>()).SelectMany(rows => rows)
                 .OfType<IDictionary<string, object>>().FirstOrDefault(r => Text(r, "id") == productId);
-            return Cents(row, "price");
         }
 
         static decimal Cents(IDictionary<string, object> row, string key)
@@ -131,10 +130,13 @@ namespace SelreRa.Stubs
             Reply(context, 200, Png(Code(type, id, false)), "image/png");
         }
 
-        IDictionary<string, object> Catalog(string path)
+        IDictionary<string, object> Catalog(string path) { return Object(catalog, path); }
+
+        // A JSON object's field that is itself an object; an empty one when missing.
+        static IDictionary<string, object> Object(IDictionary<string, object> data, string key)
         {
             object value;
-            return catalog.TryGetValue(path, out value) && value is IDictionary<string, object> ? (IDictionary<string, object>)value : new Dictionary<string, object>();
+            return data != null && data.TryGetValue(key, out value) && value is IDictionary<string, object> ? (IDictionary<string, object>)value : new Dictionary<string, object>();
         }
 
         static void Refuse(HttpListenerContext context, int status, string message)

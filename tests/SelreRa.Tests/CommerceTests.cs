@@ -34,7 +34,7 @@ namespace SelreRa.Tests
         }
 
         [Fact]
-        public async Task OrderCarriesBothQrCodesAndStaysUnpaidUntilMarkedPaid()
+        public async Task OrderCarriesBothQrCodesAndStaysUnpaid()
         {
             var order = await client.Post("/orders", new Dictionary<string, object> { { "productId", "shell-60" } });
             var orders = CommerceData.Object(order, "orders");
@@ -43,8 +43,6 @@ namespace SelreRa.Tests
             var id = CommerceData.Text(CommerceData.Object(orders, "wechat"), "orderId");
             Assert.Equal("PADDING", CommerceData.Text(await client.OrderStatus(id, 2000), "status"));
             Assert.Equal("PADDING", CommerceData.Text(await client.OrderStatus(id, 2000), "status"));
-            Assert.True(server.MarkPaid(id));
-            Assert.Equal("SUCCESS", CommerceData.Text(await client.OrderStatus(id, 2000), "status"));
         }
 
         // Changes the body on its way to the stand-in and keeps the client's dota-signature header.
