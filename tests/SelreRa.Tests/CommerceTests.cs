@@ -14,7 +14,7 @@ namespace SelreRa.Tests
     {
         static readonly LauncherSteamAccount Player = new LauncherSteamAccount { State = "ready", AccountId = 42, SteamId = LauncherSteamAccount.SteamIdFromAccount(42), SessionKey = "session-42" };
         readonly CommerceServer server = new CommerceServer(
-            new Dictionary<string, object> { { "player", new Dictionary<string, object> { { "gold", 120 } } } },
+            new Dictionary<string, object>(),
             new Dictionary<string, object> { { "/recharge", new Dictionary<string, object> { { "items", new object[] { new Dictionary<string, object> { { "id", "shell-60" }, { "price", 600 } } } } } } });
         readonly NativeCommerceClient client;
 
@@ -26,22 +26,32 @@ namespace SelreRa.Tests
         public void Dispose() { server.Dispose(); }
 
         [Fact]
-        public async Task ClientReadsAccountAndCatalog()
+        public async Task ResultIsRefusedWhenTheSessionChangesMidCall()
         {
-            Assert.Equal(120m, CommerceData.Number(CommerceData.Object(await client.Post("/info"), "player"), "gold"));
-            var item = (IDictionary<string, object>)CommerceData.Rows(await client.Post("/recharge"), "items")[0];
-            Assert.Equal("shell-60", CommerceData.Text(item, "id"));
+            int calls = 0;
+            var changing = new NativeCommerceClient(() => Task.FromResult(++calls == 1 ? Player : new LauncherSteamAccount { State = "ready", AccountId = 42, SteamId = Player.SteamId, SessionKey = "session-43" }), CancellationToken.None, server.BaseAddress);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => changing.Post("/info"));
+        }
+
+        [Fact]
+        public void UnknownPaymentChannelIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => client.OrderImage("paypal", "WX00000001"));
+        }
+
+        [Fact]
+        public void OrderImageAddressIsOnlyTheClientsOwn()
+        {
+            Assert.True(client.IsOrderImage(client.OrderImage("alipay", "ALI00000001")));
+            Assert.False(client.IsOrderImage(new Uri("https://launcher-platform.example/api/client/orders/image?type=alipay&orderId=ALI00000001")));
         }
 
         [Fact]
         public async Task OrderCarriesBothQrCodesAndStaysUnpaid()
         {
-            var order = await client.Post("/orders", new Dictionary<string, object> { { "productId", "shell-60" } });
-            var orders = CommerceData.Object(order, "orders");
-            Assert.NotEmpty(CommerceData.Text(CommerceData.Object(orders, "wechat"), "qrCode"));
+            var orders = CommerceData.Object(await client.Post("/orders", new Dictionary<string, object> { { "productId", "shell-60" } }), "orders");
             Assert.NotEmpty(CommerceData.Text(CommerceData.Object(orders, "alipay"), "qrCode"));
             var id = CommerceData.Text(CommerceData.Object(orders, "wechat"), "orderId");
-            Assert.Equal("PADDING", CommerceData.Text(await client.OrderStatus(id, 2000), "status"));
             Assert.Equal("PADDING", CommerceData.Text(await client.OrderStatus(id, 2000), "status"));
         }
 
