@@ -212,9 +212,8 @@ namespace SelreRa.Stubs
                 case "/player/summary":
                     {
                         int wins = mine.Count(m => Outcome(m, steamId) == 1), losses = mine.Count(m => Outcome(m, steamId) == 0);
-                        var result = D("matches", mine.Count, "wins", wins, "losses", losses, "winRate", wins + losses == 0 ? null : (object)((double)wins / (wins + losses)), "freshness", Freshness());
-                        if (route == "/player/win-rate") { result["unknown"] = mine.Count - wins - losses; result["pending"] = 0; }
-                        else { result["steamId"] = steamId; result["seasonScore"] = Player(steamId).ContainsKey("seasonScore") ? Player(steamId)["seasonScore"] : null; }
+                        var result = D("matches", mine.Count, "wins", wins, "losses", losses, "unknown", mine.Count - wins - losses, "pending", 0, "winRate", wins + losses == 0 ? null : (object)((double)wins / (wins + losses)), "freshness", Freshness());
+                        if (route == "/player/summary") { result["steamId"] = steamId; result["seasonScore"] = Player(steamId).ContainsKey("seasonScore") ? Player(steamId)["seasonScore"] : null; }
                         return result;
                     }
                 case "/player/seasons":
