@@ -33,6 +33,20 @@ namespace SelreRa
         /// the returned op_endpoint to match it exactly.
         /// </summary>
         internal const string Provider = "https://steamcommunity.com/openid/login";
+        /// <summary>
+        /// The provider a run uses in Provider's place: Provider, unless the SELRERA_STEAM_OPENID_URL
+        /// setting points at one on this machine (plain http on loopback, such as the stand-in).
+        /// </summary>
+        internal static string Endpoint
+        {
+            get
+            {
+                var address = new Uri(Environment.GetEnvironmentVariable("SELRERA_STEAM_OPENID_URL") ?? Provider);
+                if (address.AbsoluteUri != Provider && (!address.IsLoopback || address.Scheme != "http"))
+                    throw new ArgumentException("Unexpected OpenID provider.");
+                return address.AbsoluteUri;
+            }
+        }
         private const string Namespace = "http://specs.openid.net/auth/2.0";
 
         /// <summary>
@@ -108,7 +122,7 @@ namespace SelreRa
             // return_to must equal the full callback including its random path segment, which ties
             // the reply to this one attempt.
             if (Get(fields, "ns") != Namespace || Get(fields, "mode") != "id_res" ||
-                Get(fields, "op_endpoint") != Provider || Get(fields, "return_to") != callback ||
+                Get(fields, "op_endpoint") != Endpoint || Get(fields, "return_to") != callback ||
                 Get(fields, "identity") != Get(fields, "claimed_id") ||
                 !Get(fields, "identity").StartsWith("https://steamcommunity.com/openid/id/", StringComparison.Ordinal))
                 throw new InvalidDataException();
@@ -168,7 +182,7 @@ namespace SelreRa
             verify["openid.mode"] = "check_authentication";
             // Use the provider-dependent 2.0 verification path with explicit
             // client-controlled timeouts and no automatic redirects.
-            var request = (HttpWebRequest)WebRequest.Create(Provider);
+            var request = (HttpWebRequest)WebRequest.Create(Endpoint);
             request.Method = "POST";
             request.AllowAutoRedirect = false;
             request.KeepAlive = false;
@@ -311,7 +325,7 @@ namespace SelreRa
                                 {"openid.identity", "http://specs.openid.net/auth/2.0/identifier_select"},
                                 {"openid.claimed_id", "http://specs.openid.net/auth/2.0/identifier_select"}
                             };
-                            openBrowser(new Uri(Provider + "?" + Form(form)));
+                            openBrowser(new Uri(Endpoint + "?" + Form(form)));
                             // Stray connections, such as extra browser requests, get an error
                             // reply and the loop keeps waiting; only a verified callback returns.
                             while (true)

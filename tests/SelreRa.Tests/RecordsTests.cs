@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using SelreRa.Stubs;
@@ -122,23 +120,35 @@ namespace SelreRa.Tests
         }
 
         [Fact]
-        public async Task SteamLoopbackReturnAcceptsVerifiedAnswerAndRefusesTamperedOne()
+        public async Task BrowserSignInAtTheProviderStandInTakesItsSignedReturnRefusesAChangedIdAndReadsHistory()
         {
-            // The verify hook plays the provider: it confirms only answers whose signed fields are unchanged.
-            Func<IDictionary<string, string>, string> sign = fields => Convert.ToBase64String(new HMACSHA256(Encoding.UTF8.GetBytes("provider")).ComputeHash(
-                Encoding.UTF8.GetBytes(string.Join("\n", fields["openid.signed"].Split(',').Select(name => name + ":" + fields["openid." + name])))));
-            Task<int[]> browser = null;
-            string steamId = await SteamBrowserIdentity.LoginAsync(uri => browser = Task.Run(() =>
+            using (var provider = new SteamOpenIdServer { SteamId = Self })
+            using (var query = Query(web: true))
             {
-                string callback = SteamBrowserIdentity.Parse(uri.Query)["openid.return_to"];
-                var answer = Answer(callback, DateTime.UtcNow);
-                answer["openid.sig"] = sign(answer);
-                var tampered = new Dictionary<string, string>(answer);
-                tampered["openid.identity"] = tampered["openid.claimed_id"] = "https://steamcommunity.com/openid/id/" + Other;
-                return new[] { Visit(callback, tampered), Visit(callback, answer) };
-            }), CancellationToken.None, (fields, token) => Task.FromResult(fields["openid.sig"] == sign(fields)));
-            Assert.Equal(Self, steamId);
-            Assert.Equal(new[] { 403, 200 }, await browser);
+                provider.Start();
+                Environment.SetEnvironmentVariable("SELRERA_STEAM_OPENID_URL", provider.Login);
+                try
+                {
+                    Task<int[]> browser = null;
+                    await query.LoginInBrowserAsync(uri => browser = Task.Run(() =>
+                    {
+                        // The browser follows the provider's page back to the launcher, first with the claimed id changed after signing.
+                        var login = (HttpWebRequest)WebRequest.Create(uri);
+                        login.AllowAutoRedirect = false;
+                        string back;
+                        using (var response = login.GetResponse()) back = response.Headers["Location"];
+                        var answer = SteamBrowserIdentity.Parse(new Uri(back).Query);
+                        var changed = new Dictionary<string, string>(answer);
+                        changed["openid.identity"] = changed["openid.claimed_id"] = "https://steamcommunity.com/openid/id/" + Other;
+                        string callback = back.Substring(0, back.IndexOf('?'));
+                        return new[] { Visit(callback, changed), Visit(callback, answer) };
+                    }), CancellationToken.None);
+                    Assert.Equal(new[] { 403, 200 }, await browser);
+                    var page = await query.GetAsync("/v1/player/history?limit=20", CancellationToken.None);
+                    Assert.All((object[])page["items"], item => Assert.Equal(Self, ((IDictionary<string, object>)item)["steamId"]));
+                }
+                finally { Environment.SetEnvironmentVariable("SELRERA_STEAM_OPENID_URL", null); }
+            }
         }
 
         [Fact]
