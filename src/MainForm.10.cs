@@ -180,10 +180,9 @@ namespace SelreRa {
 			return news;
 		}
 
-		private void OpenRecordsWorkspace(bool? queryDemo) {
+		private void OpenRecordsWorkspace(bool? queryIntegration) {
 			try {
-				// A null queryDemo falls back to preview.
-				recordsWindow = new RecordsWorkspaceForm(SelectedClientPath, queryDemo ?? preview, default(bool?), () => {
+				recordsWindow = new RecordsWorkspaceForm(SelectedClientPath, preview, queryIntegration, () => {
 					if (ShellSnapshot().CanConfigure) {
 						ShowSettings(true);
 						((RecordsWorkspace)recordsWindow.ContentRoot).SelectClientSettings();

@@ -53,7 +53,7 @@ public sealed partial class MainForm : ChromeForm
  /// Does nothing once the shell is enabled. The shell window is created in the Shown handler, so
  /// this must run before the form is first shown, or recordsWindow stays null.
  /// </summary>
- public void EnableModernShell(bool? queryDemo=null)
+ public void EnableModernShell(bool? queryIntegration=null)
  {
   if(shellEnabled) return;
   ColorEmoji.Preload();
@@ -62,7 +62,7 @@ public sealed partial class MainForm : ChromeForm
    // Shrinks, moves off-screen and minimizes the controller so only the shell window is seen while
    // this form keeps running.
    Width=Height=1;Left=Top=-32000;WindowState=FormWindowState.Minimized;
-   OpenRecordsWorkspace(queryDemo);
+   OpenRecordsWorkspace(queryIntegration);
   };
   // The flag is set before the shell window is closed, so it is already true while that window
   // closes.

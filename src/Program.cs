@@ -102,17 +102,24 @@ namespace SelreRa
             // window or style asks for them.
             ModernControls.Initialize();
             ModernControls.ReduceMotion = preferences.ReduceMotion;
-            // --query-live or --query-integration, wherever it stands, chooses the records
-            // workspace's query mode; without either the workspace keeps its default.
-            bool? query = null;
-            foreach (string argument in args) query = query ?? WorkspaceQueryDeployment.ExplicitIntegration(argument);
             using (MainForm form = new MainForm(preferences, false, UpdateStart.SkipIdentity, UpdateError))
             {
                 // Before the first Shown, which is where the shell window is made.
-                form.EnableModernShell(query);
+                form.EnableModernShell(QueryIntegration(args));
                 System.Windows.Forms.Application.Run(form);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// The records workspace's documented-integration flag, not its demo flag: --query-live or
+        /// --query-integration, wherever it stands; without either WorkspaceQueryDeployment.IntegrationPreview.
+        /// </summary>
+        internal static bool QueryIntegration(string[] args)
+        {
+            bool? query = null;
+            foreach (string argument in args) query = query ?? WorkspaceQueryDeployment.ExplicitIntegration(argument);
+            return query ?? WorkspaceQueryDeployment.IntegrationPreview;
         }
     }
 

@@ -23,8 +23,7 @@ namespace SelreRa
             StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(960, 640);
             Size = new Size(1280, 800);
-            // A null documentedIntegration means the shipped deployment, which is the documented one.
-            workspace = new RecordsWorkspace(this, selected, demo, documentedIntegration ?? true, configureClient, returnToLauncher);
+            workspace = new RecordsWorkspace(this, selected, demo, documentedIntegration ?? WorkspaceQueryDeployment.IntegrationPreview, configureClient, returnToLauncher);
             Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = workspace });
         }
 

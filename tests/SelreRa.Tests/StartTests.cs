@@ -1,7 +1,8 @@
 /*
  * The start: Main serves a command-line mode with that mode's own code before anything of the
  * window is touched, so under Mono, where no WPF assembly exists, the built launcher still answers
- * the mode with its exit code.
+ * the mode with its exit code. The window's start reads the records workspace's query choice from
+ * the command line as its documented-integration flag.
  */
 using System.Diagnostics;
 using Xunit;
@@ -21,6 +22,14 @@ namespace SelreRa.Tests
                 Assert.Equal(3, launcher.ExitCode);
                 Assert.Equal("", errors);
             }
+        }
+
+        [Fact]
+        public void QueryFlagChoosesTheWorkspacesIntegrationFlagAndNoFlagItsDefault()
+        {
+            Assert.True(Program.QueryIntegration(new[] { "--updated-launcher", "--query-integration" }));
+            Assert.False(Program.QueryIntegration(new[] { "--query-live", "--query-integration" }));
+            Assert.Equal(WorkspaceQueryDeployment.IntegrationPreview, Program.QueryIntegration(new string[0]));
         }
     }
 }
