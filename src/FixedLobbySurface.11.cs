@@ -363,7 +363,7 @@ namespace SelreRa {
                 if (owner && (current().Queued || current().Mode != "RANK")) {
                     action.ColumnDefinitions.Add(new ColumnDefinition());
                     Button start = DesktopButton(current().Queued ? L.T("取消排队") : FixedLobbyCopy.T("TEXT_HTTP_MATCH_087"),
-                        delegate { return Act(delegate { return session.CommandAsync(current(), current().Queued ? "cancel" : "start", new Dictionary<string, object>()); }, true, false); }, !current().Queued);
+                        delegate { return Act(delegate { return session.CommandAsync(current(), current().Queued ? "cancel-queue" : "start", new Dictionary<string, object>()); }, true, false); }, !current().Queued);
                     Grid.SetColumn(start, 1);
                     start.Margin = new Thickness(8, 0, 0, 0);
                     start.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -432,12 +432,12 @@ namespace SelreRa {
                 if (MoveDesktopRoomFocus(initial.Summary.Id, eventArgs.Key)) {
                     eventArgs.Handled = true;
                 } else if (!eventArgs.Handled && plain && (eventArgs.Key == Key.Return || eventArgs.Key == Key.Space)) {
-                    // For a joined card the command is "cancel" during READY_CHECK, otherwise
+                    // For a joined card the command is "cancel-queue" during READY_CHECK, otherwise
                     // "start" for the owner and "leave" for others. So an owner pressing Return in
                     // READY_CHECK cancels. Neither task is awaited.
                     if (joined) {
                         Act(delegate {
-                            return session.CommandAsync(current(), current().State == "READY_CHECK" ? "cancel" : owner ? "start" : "leave", new Dictionary<string, object>());
+                            return session.CommandAsync(current(), current().State == "READY_CHECK" ? "cancel-queue" : owner ? "start" : "leave", new Dictionary<string, object>());
                         }, true, owner);
                     } else {
                         Join(current());

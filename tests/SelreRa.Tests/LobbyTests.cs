@@ -95,6 +95,18 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public async Task RoomCardCommandCancelsTheQueue()
+        {
+            var a = await SignIn(1001);
+            await a.CommandAsync(Room(a, 2), "join");
+            await a.CommandAsync(a.Room, "start");
+            await a.RefreshAsync();
+            await a.CommandAsync(a.Room, a.Room.Queued ? "cancel-queue" : "start", new Dictionary<string, object>());
+            await a.RefreshAsync();
+            Assert.False(a.Room.Queued);
+        }
+
+        [Fact]
         public async Task ReadyCheckAcceptedByBothDeliversTheMatchConnection()
         {
             FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
