@@ -396,11 +396,12 @@ namespace SelreRa
 		Task Read() { return Read(null, lifetime.Token); }
 		/// <summary>
 		/// Skipped while a zone is changing; a null result or a cancelled token leaves the current
-		/// snapshot untouched.
+		/// snapshot untouched. Whether the game runs is checked on a worker thread before each apply.
 		/// </summary>
 		async Task Read(FixedLobbySnapshot previous, CancellationToken token) {
 			if (ChangingZone) return;
 			var reply = await client.SyncAsync(previous == null ? null : previous.Cursor, previous == null ? 0 : 20, token);
+			gameRunning = await Task.Run(detectGame, token);
 			var final = FixedLobbyProtocol.ParseSnapshot(reply, player, previous, client.WorkshopId, client.Map);
 			var now = clock.Elapsed.TotalSeconds;
 			if (final == null || token.IsCancellationRequested) return;

@@ -147,16 +147,20 @@ public sealed partial class FixedLobbySession : IDisposable {
 
     /// <summary>
     /// Reads the lobby state once: signs in when needed, reloads the region and server catalog
-    /// when it is due, then reads the sync snapshot (a full read for a null previous, else an
-    /// incremental read from its cursor) and applies it. Changed is raised on every exit.
+    /// when it is due and starts measuring its pings (one round at a time), then reads the sync
+    /// snapshot (a full read for a null previous, else an incremental read from its cursor),
+    /// applies it, and starts auto-ready or the full-room start when the snapshot allows them.
+    /// Changed is raised on every exit.
     /// </summary>
     private async Task SyncCoreAsync(FixedLobbySnapshot previous,
                                      CancellationTokenSource request) {
         try {
             if (!authenticated) await Authenticate();
-            if (DateTime.UtcNow >= nextCatalog) await ReadCatalogAsync();
+            if (DateTime.UtcNow >= nextCatalog) { await ReadCatalogAsync(); if (pingTask == null || pingTask.IsCompleted) pingTask = MeasurePingsAsync(); }
             await Read(previous, request.Token);
             Uncertain = false;
+            if (CanAutoReady) _ = AutoReadyAsync();
+            if (CanAutoStartFullRoom) _ = AutoStartFullRoomAsync();
         } catch (MatcherRequestException error) {
             NoteFailure(error, null, false);
             throw;

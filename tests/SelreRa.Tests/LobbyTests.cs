@@ -107,6 +107,14 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public async Task SignInMeasuresServerPings()
+        {
+            var a = await SignIn(1001);
+            for (int i = 0; i < 100 && !a.Servers.Single().PingMs.HasValue; i++) await Task.Delay(50);
+            Assert.True(a.Servers.Single().PingMs.HasValue);
+        }
+
+        [Fact]
         public async Task ReadyCheckAcceptedByBothDeliversTheMatchConnection()
         {
             FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
