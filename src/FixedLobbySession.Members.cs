@@ -1,18 +1,16 @@
 /*
  * Members of FixedLobbySession that its built copies use and no copy declares: the ping helpers
  * MeasurePingsAsync filters and keys its report with, the events it raises after pings, chat,
- * room writes and abandon waits, the field behind MailboxScopeChanged, and the two constructors
- * the main window calls, which join the session to the matcher named by the launcher endpoint
- * and to the Windows Steam account reader.
+ * room writes and abandon waits, the field behind MailboxScopeChanged, and the constructor the
+ * main window calls, which joins the session to the matcher named by the launcher endpoint, to
+ * the Windows Steam account reader and to the map revision installed for the selected client.
  */
 using System;
 
 namespace SelreRa {
     public sealed partial class FixedLobbySession {
         public FixedLobbySession(string selectedClient, LauncherSteamAccount account, string map)
-            : this(new MatcherClient(MatcherClient.LauncherEndpoint, LauncherWorkshopId, map), new WindowsLauncherSteamAccounts(), account) { }
-        public FixedLobbySession(string clientPath, string map)
-            : this(clientPath, new WindowsLauncherSteamAccounts().Read(clientPath, true), map) { }
+            : this(new MatcherClient(MatcherClient.LauncherEndpoint, LauncherWorkshopId, map), new WindowsLauncherSteamAccounts(), account, () => InstalledMatcherRevision.Read(selectedClient)) { }
         /// <summary>Raised after a round of server pings has been measured and reported.</summary>
         internal event Action PingsUpdated;
         /// <summary>Raised after a chat line has been sent.</summary>

@@ -103,7 +103,7 @@ public sealed partial class MainForm : ChromeForm
  /// </summary>
  private FixedLobbySurface CreateLobbySurface(string selected,LauncherSteamAccount account,string map,Installation selectedInstallation)
  {
-  FixedLobbySession session=new FixedLobbySession(new MatcherClient(MatcherClient.LauncherEndpoint,FixedLobbySession.LauncherWorkshopId,map),lobbyAccounts,account);
+  FixedLobbySession session=new FixedLobbySession(selected,account,map);
   session.AutoReconnect=preferences.AutoReconnect;
   session.MapFreshnessProbe=token=>LobbyMapUpdateCheck.Check(selectedInstallation,DateTime.UtcNow,token);
   FixedLobbySurface created=new FixedLobbySurface(session,
