@@ -3,9 +3,13 @@
  * region and server catalog, the sync snapshot (rooms, me, party, chat, notices), room commands,
  * quick match, ready checks, chat, party actions, matches with their connection details, and
  * abandon. Rooms, seats, ready checks, parties and matches are kept in memory and changed only by
- * the requests of the players signed in to it. A ready check opens when the owner starts a room
- * holding two or more players; when everyone accepts, a match is made whose game server is this
- * machine (127.0.0.1:27015).
+ * the requests of the players signed in to it. Each map the client asks for ("dota", "wtf") has its
+ * own eight rooms. A ready check opens when the owner starts a room holding two or more players;
+ * when everyone accepts, a match is made whose game server is this machine (127.0.0.1:27015).
+ * Each abandoned match counts as missed for that player; from the threshold that the setting
+ * SELRERA_LOBBY_MISSED_THRESHOLD names (3 without it, 0 for none) the player is warned and may run
+ * a connection test match, which fails when abandoned. A player in no party is shown a party of
+ * one.
  */
 using System;
 using System.Collections.Generic;
@@ -17,24 +21,25 @@ namespace SelreRa.Stubs
 {
     public sealed class LobbyMatcherServer : LoopbackServer
     {
-        const string Zone = "main", Workshop = "3013669896", Map = "dota";
-        sealed class Player { public string Id, Name, Room = "", Party = "", Match = ""; public Offer Invitation; public List<string> Notices = new List<string>(); public int AnnouncementRead; }
+        const string Zone = "main", Workshop = "3013669896";
+        sealed class Player { public string Id, Name, Room = "", Party = "", Match = "", TestState = ""; public int Missed; public Offer Invitation; public List<string> Notices = new List<string>(); public int AnnouncementRead; }
         sealed class Offer { public string Id, From; public long Expires; }
-        sealed class Room { public int Number, Version = 1; public string Owner = "", Mode = "FUN", Visibility = "PUBLIC", Password = "", State = "OPEN", ReadyId = "", ServerId = ""; public bool Queued; public DateTime QueuedAt, Deadline; public string[] Seats = new string[10]; public Dictionary<string, bool> Ready = new Dictionary<string, bool>(); }
+        sealed class Room { public int Number, Version = 1; public string Map, Owner = "", Mode = "FUN", Visibility = "PUBLIC", Password = "", State = "OPEN", ReadyId = "", ServerId = ""; public bool Queued; public DateTime QueuedAt, Deadline; public string[] Seats = new string[10]; public Dictionary<string, bool> Ready = new Dictionary<string, bool>(); }
         sealed class Party { public string Id, Leader; public List<string> Members = new List<string>(); public List<Offer> Applications = new List<Offer>(); }
-        sealed class Match { public string Id, Password; public bool Test; public List<string> Players = new List<string>(); }
+        sealed class Match { public string Id, Password, Map; public bool Test; public List<string> Players = new List<string>(); }
         sealed class Failure : Exception { public readonly int Status; public readonly string Code; public Failure(int status, string code) : base(code) { Status = status; Code = code; } }
 
         readonly object gate = new object();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
         readonly Dictionary<string, Player> players = new Dictionary<string, Player>();
-        readonly List<Room> rooms = Enumerable.Range(1, 8).Select(n => new Room { Number = n }).ToList();
+        readonly List<Room> rooms = new[] { "dota", "wtf" }.SelectMany(map => Enumerable.Range(1, 8).Select(n => new Room { Number = n, Map = map })).ToList();
         readonly Dictionary<string, Party> parties = new Dictionary<string, Party>();
         readonly Dictionary<string, Match> matches = new Dictionary<string, Match>();
         readonly List<Dictionary<string, object>> chat = new List<Dictionary<string, object>>();
         int serial, cursor;
         public string Announcement = "欢迎来到大厅";
         public int AnnouncementVersion = 1;
+        public int MissedThreshold = int.TryParse(Environment.GetEnvironmentVariable("SELRERA_LOBBY_MISSED_THRESHOLD"), out int threshold) ? threshold : 3;
 
         protected override void Handle(HttpListenerContext context)
         {
@@ -50,7 +55,7 @@ namespace SelreRa.Stubs
                     Expire();
                     if (request.HttpMethod == "GET" && string.Join("/", path) == "v1/lobby/sync") Await(request);
                     if (request.HttpMethod == "POST" && string.Join("/", path) == "v1/session") result = SignIn(body);
-                    else result = Serve(request.HttpMethod, path, body, Caller(request));
+                    else result = Serve(request.HttpMethod, path, body, Caller(request), request.QueryString["map"]);
                     if (request.HttpMethod == "POST") { cursor++; System.Threading.Monitor.PulseAll(gate); }
                 }
                 Reply(context, 200, result);
@@ -103,7 +108,7 @@ namespace SelreRa.Stubs
             return players[id];
         }
 
-        object Serve(string method, string[] path, Dictionary<string, object> body, Player me)
+        object Serve(string method, string[] path, Dictionary<string, object> body, Player me, string map)
         {
             string route = method + " " + string.Join("/", path.Take(3));
             switch (route)
@@ -115,15 +120,17 @@ namespace SelreRa.Stubs
                 case "POST v1/active-players/friends": case "POST v1/lobby/matchmaking": return Active(((object[])body["playerIds"]).Cast<string>());
                 case "POST v1/lobby/announcement": me.AnnouncementRead = Math.Max(me.AnnouncementRead, Convert.ToInt32(body["version"])); return new Dictionary<string, object>();
                 case "POST v1/lobby/chat": return Chat(me, Text(body, "text"));
-                case "GET v1/lobby/rooms": return new Dictionary<string, object> { { "rooms", rooms.Select(RoomJson).ToArray() } };
-                case "GET v1/lobby/sync": return Snapshot(me);
+                case "GET v1/lobby/rooms": return new Dictionary<string, object> { { "rooms", rooms.Where(r => r.Map == map).Select(RoomJson).ToArray() } };
+                case "GET v1/lobby/sync": return Snapshot(me, map);
                 case "GET v1/players/me": return new Dictionary<string, object> { { "playerId", me.Id }, { "activeMatch", ActiveMatch(me) } };
-                case "POST v1/lobby/connection-test": var test = NewMatch(new[] { me.Id }, true); return new Dictionary<string, object> { { "matchId", test.Id }, { "state", "SERVER_READY" } };
+                case "POST v1/lobby/connection-test":
+                    if (MissedThreshold <= 0 || me.Missed < MissedThreshold || me.Match != "") throw new Failure(409, "INVALID_STATE");
+                    var test = NewMatch(new[] { me.Id }, true, map); me.TestState = "SERVER_READY"; return new Dictionary<string, object> { { "matchId", test.Id }, { "state", "SERVER_READY" } };
                 case "POST v1/lobby/quick-match":
-                    var open = rooms.FirstOrDefault(r => r.State == "OPEN" && r.Visibility == "PUBLIC" && r.Seats.Any(s => s == null)) ?? throw new Failure(409, "NO_ROOM");
+                    var open = rooms.FirstOrDefault(r => r.Map == map && r.State == "OPEN" && r.Visibility == "PUBLIC" && r.Seats.Any(s => s == null)) ?? throw new Failure(409, "NO_ROOM");
                     Join(me, open);
                     return new Dictionary<string, object> { { "status", "joined" }, { "room", RoomJson(open) } };
-                case "POST v1/lobby/rooms": return RoomCommand(me, Find(path), path.Length > 4 ? path[4] : "", body);
+                case "POST v1/lobby/rooms": return RoomCommand(me, Find(path, map), path.Length > 4 ? path[4] : "", body);
                 case "POST v1/lobby/party": return PartyAction(me, path.Length > 3 ? path[3] : "", body);
             }
             if (path.Length >= 3 && path[0] == "v1" && path[1] == "matches")
@@ -133,15 +140,15 @@ namespace SelreRa.Stubs
                 if (method == "GET" && action == "") return MatchJson(match);
                 if (method == "GET" && action == "connection") return new Dictionary<string, object> { { "matchId", match.Id }, { "checkedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) }, { "hasActiveMatch", me.Match == match.Id }, { "matchState", "SERVER_READY" }, { "gameState", "" }, { "connected", false }, { "connectionState", me.Match == match.Id ? "NOT_JOINED" : "ABANDONED" }, { "known", true } };
                 if (method == "POST" && action == "connection-observation") return new Dictionary<string, object>();
-                if (method == "POST" && action == "abandon") { if (me.Match == match.Id) me.Match = ""; return new Dictionary<string, object>(); }
+                if (method == "POST" && action == "abandon") { if (me.Match == match.Id) { me.Match = ""; if (match.Test) me.TestState = "FAILED"; else me.Missed++; } return new Dictionary<string, object>(); }
             }
             throw new Failure(404, "NOT_FOUND");
         }
 
-        Room Find(string[] path)
+        Room Find(string[] path, string map)
         {
             int number;
-            return path.Length > 3 && int.TryParse(path[3], out number) ? rooms.FirstOrDefault(r => r.Number == number) ?? throw new Failure(404, "ROOM_NOT_FOUND") : throw new Failure(404, "ROOM_NOT_FOUND");
+            return path.Length > 3 && int.TryParse(path[3], out number) ? rooms.FirstOrDefault(r => r.Map == map && r.Number == number) ?? throw new Failure(404, "ROOM_NOT_FOUND") : throw new Failure(404, "ROOM_NOT_FOUND");
         }
 
         object RoomCommand(Player me, Room room, string command, Dictionary<string, object> body)
@@ -199,7 +206,7 @@ namespace SelreRa.Stubs
                     room.Ready[me.Id] = true;
                     if (room.Ready.Values.All(v => v))
                     {
-                        NewMatch(room.Ready.Keys, false);
+                        NewMatch(room.Ready.Keys, false, room.Map);
                         foreach (string id in room.Ready.Keys) { players[id].Room = ""; players[id].Notices.Add("match_ready"); }
                         room.Seats = new string[10]; room.Owner = ""; room.State = "OPEN"; room.Queued = false; room.ReadyId = ""; room.Visibility = "PUBLIC"; room.Password = "";
                     }
@@ -229,9 +236,9 @@ namespace SelreRa.Stubs
             room.Version++;
         }
 
-        Match NewMatch(IEnumerable<string> ids, bool test)
+        Match NewMatch(IEnumerable<string> ids, bool test, string map)
         {
-            var match = new Match { Id = "match-" + (++serial), Password = "pw" + serial, Test = test, Players = ids.ToList() };
+            var match = new Match { Id = "match-" + (++serial), Password = "pw" + serial, Test = test, Map = map, Players = ids.ToList() };
             matches[match.Id] = match;
             foreach (string id in match.Players) players[id].Match = match.Id;
             return match;
@@ -296,11 +303,11 @@ namespace SelreRa.Stubs
 
         static long Millis(DateTime utc) { return (long)(utc - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
 
-        object Snapshot(Player me)
+        object Snapshot(Player me, string map)
         {
             var party = parties.TryGetValue(me.Party, out Party p) ? p : null;
-            var view = new Dictionary<string, object> { { "enabled", true }, { "id", party == null ? "" : party.Id }, { "leaderId", party == null ? "" : party.Leader }, { "lobbyKey", "" },
-                { "members", party == null ? new object[0] : party.Members.Select(id => (object)new Dictionary<string, object> { { "playerId", id }, { "name", players[id].Name }, { "online", true } }).ToArray() },
+            var view = new Dictionary<string, object> { { "enabled", true }, { "id", party == null ? "solo-" + me.Id : party.Id }, { "leaderId", party == null ? me.Id : party.Leader }, { "lobbyKey", "" },
+                { "members", (party == null ? new List<string> { me.Id } : party.Members).Select(id => (object)new Dictionary<string, object> { { "playerId", id }, { "name", players[id].Name }, { "online", true } }).ToArray() },
                 { "applications", party == null || party.Leader != me.Id ? new object[0] : party.Applications.Select(a => (object)new Dictionary<string, object> { { "id", a.Id }, { "playerId", a.From }, { "name", players[a.From].Name }, { "expiresAt", a.Expires } }).ToArray() } };
             if (me.Invitation != null) view["invitation"] = new Dictionary<string, object> { { "id", me.Invitation.Id }, { "fromPlayerId", me.Invitation.From }, { "fromName", players[me.Invitation.From].Name }, { "expiresAt", me.Invitation.Expires } };
             var notices = me.Notices.Select(type => (object)new Dictionary<string, object> { { "id", "notice-" + (++serial) }, { "type", type }, { "at", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) } }).ToArray();
@@ -308,9 +315,10 @@ namespace SelreRa.Stubs
             return new Dictionary<string, object> {
                 { "reset", true }, { "cursor", "c" + cursor },
                 { "status", new Dictionary<string, object> { { "maintenance", false }, { "announcement", Announcement }, { "announcementVersion", AnnouncementVersion }, { "announcementReadVersion", me.AnnouncementRead } } },
-                { "rooms", rooms.Select(RoomJson).ToArray() }, { "chat", chat.ToArray() }, { "notices", notices },
-                { "me", new Dictionary<string, object> { { "playerId", me.Id }, { "zone", Zone }, { "roomId", me.Room }, { "map", Map }, { "workshopId", Workshop },
+                { "rooms", rooms.Where(r => r.Map == map).Select(RoomJson).ToArray() }, { "chat", chat.ToArray() }, { "notices", notices },
+                { "me", new Dictionary<string, object> { { "playerId", me.Id }, { "zone", Zone }, { "roomId", me.Room }, { "map", map }, { "workshopId", Workshop },
                     { "activeMatch", ActiveMatch(me) }, { "matchmaking", new Dictionary<string, object> { { "enabled", true }, { "state", "IDLE" } } },
+                    { "connectionGuard", new Dictionary<string, object> { { "missed", me.Missed }, { "threshold", MissedThreshold }, { "policy", "WARN" }, { "testState", me.TestState } } },
                     { "party", view }, { "zones", new object[] { new Dictionary<string, object> { { "id", Zone }, { "name", "主大厅" } } } } } }
             };
         }
@@ -318,12 +326,12 @@ namespace SelreRa.Stubs
         object ActiveMatch(Player me)
         {
             if (me.Match == "") return null;
-            return new Dictionary<string, object> { { "matchId", me.Match }, { "state", "SERVER_READY" }, { "map", Map }, { "workshopId", Workshop }, { "connectionTest", matches[me.Match].Test } };
+            return new Dictionary<string, object> { { "matchId", me.Match }, { "state", "SERVER_READY" }, { "map", matches[me.Match].Map }, { "workshopId", Workshop }, { "connectionTest", matches[me.Match].Test } };
         }
 
         object MatchJson(Match match)
         {
-            return new Dictionary<string, object> { { "id", match.Id }, { "workshopId", Workshop }, { "map", Map }, { "state", "SERVER_READY" },
+            return new Dictionary<string, object> { { "id", match.Id }, { "workshopId", Workshop }, { "map", match.Map }, { "state", "SERVER_READY" },
                 { "players", match.Players.Select(id => (object)new Dictionary<string, object> { { "playerId", id } }).ToArray() },
                 { "instance", new Dictionary<string, object> { { "connectReady", true } } },
                 { "connection", new Dictionary<string, object> { { "strategy", "DIRECT" }, { "host", "127.0.0.1" }, { "port", 27015 }, { "password", match.Password } } } };
@@ -336,13 +344,13 @@ namespace SelreRa.Stubs
             return new Dictionary<string, object> { { "waiting", rows.Where(p => p.Match == "").Select(row).ToArray() }, { "playing", rows.Where(p => p.Match != "").Select(row).ToArray() } };
         }
 
-        static string Id(Room room) { return "room-" + room.Number; }
+        static string Id(Room room) { return "room-" + room.Map + "-" + room.Number; }
 
         object RoomJson(Room room)
         {
             Func<int, object[]> team = side => Enumerable.Range(side * 5, 5).Where(i => room.Seats[i] != null).Select(i => (object)new Dictionary<string, object> {
                 { "playerId", room.Seats[i] }, { "name", players[room.Seats[i]].Name }, { "team", side == 0 ? "RADIANT" : "DIRE" }, { "slot", i - side * 5 } }).ToArray();
-            var json = new Dictionary<string, object> { { "id", Id(room) }, { "map", Map }, { "workshopId", Workshop }, { "mode", room.Mode }, { "number", room.Number }, { "capacity", 10 },
+            var json = new Dictionary<string, object> { { "id", Id(room) }, { "map", room.Map }, { "workshopId", Workshop }, { "mode", room.Mode }, { "number", room.Number }, { "capacity", 10 },
                 { "players", room.Seats.Count(s => s != null) }, { "ownerId", room.Owner }, { "radiant", team(0) }, { "dire", team(1) }, { "version", room.Version },
                 { "state", room.State }, { "visibility", room.Visibility }, { "zone", Zone }, { "serverId", room.ServerId }, { "queued", room.Queued } };
             if (room.Queued) json["queue"] = new Dictionary<string, object> { { "position", 1 }, { "since", room.QueuedAt.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) } };

@@ -115,6 +115,17 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public async Task ConnectionTestStartsOnceMissedMatchesReachTheGuard()
+        {
+            server.MissedThreshold = 1;
+            FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
+            await a.AbandonAsync(await MatchAsync(a, b));
+            Assert.True(a.ConnectionGuard.Reached && a.CanStartConnectionTest);
+            await a.StartConnectionTestAsync();
+            Assert.True(a.Snapshot.Remote.MatchConnectionTest && a.ConnectionGuard.Testing);
+        }
+
+        [Fact]
         public async Task ReadyCheckAcceptedByBothDeliversTheMatchConnection()
         {
             FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
