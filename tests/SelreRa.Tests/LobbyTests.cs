@@ -95,6 +95,37 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public async Task RoomCardCommandCancelsTheQueue()
+        {
+            var a = await SignIn(1001);
+            await a.CommandAsync(Room(a, 2), "join");
+            await a.CommandAsync(a.Room, "start");
+            await a.RefreshAsync();
+            await a.CommandAsync(a.Room, a.Room.Queued ? "cancel-queue" : "start", new Dictionary<string, object>());
+            await a.RefreshAsync();
+            Assert.False(a.Room.Queued);
+        }
+
+        [Fact]
+        public async Task SignInMeasuresServerPings()
+        {
+            var a = await SignIn(1001);
+            for (int i = 0; i < 100 && !a.Servers.Single().PingMs.HasValue; i++) await Task.Delay(50);
+            Assert.True(a.Servers.Single().PingMs.HasValue);
+        }
+
+        [Fact]
+        public async Task ConnectionTestStartsOnceMissedMatchesReachTheGuard()
+        {
+            server.MissedThreshold = 1;
+            FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
+            await a.AbandonAsync(await MatchAsync(a, b));
+            Assert.True(a.ConnectionGuard.Reached && a.CanStartConnectionTest);
+            await a.StartConnectionTestAsync();
+            Assert.True(a.Snapshot.Remote.MatchConnectionTest && a.ConnectionGuard.Testing);
+        }
+
+        [Fact]
         public async Task ReadyCheckAcceptedByBothDeliversTheMatchConnection()
         {
             FixedLobbySession a = await SignIn(1001), b = await SignIn(1002);
