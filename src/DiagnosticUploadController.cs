@@ -97,7 +97,14 @@ public sealed class DiagnosticUploadController : IDisposable
         return Busy ? Task.FromResult(0) : UploadAsync("launch_failed", "", "");
     }
 
-    public async Task UploadAsync(string trigger, string description, string contact)
+    public Task UploadAsync(string trigger, string description, string contact) { return UploadAsync(trigger, logs => build(trigger, description, contact, logs)); }
+    /// <summary>
+    /// Sends a bundle built beforehand, such as the launch-failure one without logs, as it is,
+    /// also after a 413 reply; its trigger is read from its meta part.
+    /// </summary>
+    public Task UploadAsync(DiagnosticBundle bundle) { return UploadAsync((string)new Web.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(bundle.MetaJson)["trigger"], logs => bundle); }
+
+    async Task UploadAsync(string trigger, Func<bool, DiagnosticBundle> make)
     {
         // A failure marked not retryable blocks every later upload on this instance, while a
         // cancelled result or a retryable failure does not.
@@ -122,7 +129,7 @@ public sealed class DiagnosticUploadController : IDisposable
             await Task.Run(() => ReserveSlot(), token);
             // Set before the send, so even a successful upload blocks another for 10 seconds.
             RetryUtc = UtcNow().AddSeconds(10);
-            DiagnosticBundle bundle = await Task.Run(() => build(trigger, description, contact, true), token);
+            DiagnosticBundle bundle = await Task.Run(() => make(true), token);
             var progress = new Progress<int>(value =>
             {
                 if (Busy && !disposed && generation == attemptGeneration)
@@ -138,7 +145,7 @@ public sealed class DiagnosticUploadController : IDisposable
                 // Checked before rebuilding, so a cancel during the first send does not start a
                 // second build.
                 token.ThrowIfCancellationRequested();
-                bundle = await Task.Run(() => build(trigger, description, contact, false), token);
+                bundle = await Task.Run(() => make(false), token);
                 reply = await transport.SendAsync(bundle, progress, token);
             }
             // A reply that arrives after Cancel is thrown away and reported as cancelled.

@@ -160,7 +160,7 @@ namespace SelreRa
             UpdateDiagnosticUi();
             // The context is captured here and not earlier so that it holds the failure phase and
             // status set by SetError just before.
-            try { CaptureDiagnosticContext(); await diagnostics.UploadAsync("launch_failure", status, ""); }
+            try { CaptureDiagnosticContext(); await diagnostics.UploadAsync(BuildDiagnostics("launch_failure", status, "", false)); }
             catch (Exception exception) { Log.Error("diagnostics", "launch_failure_upload_failed", "", exception); }
             finally { if (diagnosticPanel != null && !diagnosticPanel.IsDisposed) diagnosticPanel.SetAutoDiagnostics(preferences.AutoDiagnostics); UpdateDiagnosticUi(); }
         }

@@ -69,6 +69,17 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public async Task LaunchFailureBundleAsUploadLaunchFailureBuildsItGoesWithoutLogs()
+        {
+            log.Write(LogLevel.Error, "launch", "failed", "game did not start");
+            var controller = Controller();
+            await controller.UploadAsync(DiagnosticBundleBuilder.Build(log, store.Read().MachineId, context, "launch_failure", "启动超时", "", false));
+            Assert.True(controller.Result.Success, controller.Result.Message);
+            Assert.Equal("launch_failure", server.Accepted.Single().Meta["trigger"]);
+            Assert.DoesNotContain("logs/launcher.log", server.Accepted[0].Entries);
+        }
+
+        [Fact]
         public async Task RateLimitReplySetsTheWaitAndRefusesTheNextUploadUntilThen()
         {
             server.Quota = 0;
