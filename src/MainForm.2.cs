@@ -330,23 +330,7 @@ namespace SelreRa
                 // SelfUpdateError contributes its own code and any other exception becomes
                 // CHECK_NETWORK, leaving updater null.
                 updaterError = initializationError;
-                try
-                {
-                    updater = new SelfUpdateController(UpdateDeployment.Current,
-                        new HttpUpdateTransport(), System.Reflection.Assembly.GetExecutingAssembly().GetName().Version,
-                        Environment.OSVersion.Version, UpdateEnvironment.InstalledFramework(), skipRelease);
-                    updater.CanApply = CanApplyLauncherUpdate;
-                    updater.Changed += UpdateUpdaterUi;
-                    updater.PromptRequested += ShowUpdatePanel;
-                    // This Close passes FormClosing only once the updater state is Restarting, if
-                    // an update is applying.
-                    updater.ExitRequested += () => Close();
-                }
-                catch (Exception error)
-                {
-                    updaterError = error is SelfUpdateError ? ((SelfUpdateError)error).Code : "CHECK_NETWORK";
-                    Log.Write("Self-update initialization: " + error);
-                }
+                StartUpdater(skipRelease);
                 // Runs whether or not the controller was built, so the update icon reflects either
                 // the controller or the stored error.
                 UpdateUpdaterUi();
@@ -362,6 +346,30 @@ namespace SelreRa
             ApplyLanguage();
             LayoutUi();
             UpdateButtons();
+        }
+        /// <summary>
+        /// Builds the update controller, at start and again when the update action retries after a
+        /// failed start.
+        /// </summary>
+        void StartUpdater(string skipRelease)
+        {
+            try
+            {
+                updater = new SelfUpdateController(UpdateDeployment.Current,
+                    new HttpUpdateTransport(), System.Reflection.Assembly.GetExecutingAssembly().GetName().Version,
+                    Environment.OSVersion.Version, UpdateEnvironment.InstalledFramework(), skipRelease);
+                updater.CanApply = CanApplyLauncherUpdate;
+                updater.Changed += UpdateUpdaterUi;
+                updater.PromptRequested += ShowUpdatePanel;
+                // This Close passes FormClosing only once the updater state is Restarting, if
+                // an update is applying.
+                updater.ExitRequested += () => Close();
+            }
+            catch (Exception error)
+            {
+                updaterError = error is SelfUpdateError ? ((SelfUpdateError)error).Code : "CHECK_NETWORK";
+                Log.Write("Self-update initialization: " + error);
+            }
         }
     }
 }

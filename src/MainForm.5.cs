@@ -299,7 +299,7 @@ public sealed partial class MainForm : ChromeForm
   {
    if(updaterError!=null)
    {
-    await CheckLauncherUpdateAsync();
+    await CheckForApplicationUpdateAsync();
     RefreshPresentation();
    }
    return;

@@ -41,6 +41,11 @@ namespace SelreRa {
       ShowUpdatePanel();
       if (updater != null) await updater.CheckAsync(true);
     }
+    /// <summary>
+    /// The update action's retry after a failed updater start: builds the controller again as the
+    /// constructor does and, once built, checks.
+    /// </summary>
+    async Task CheckForApplicationUpdateAsync() { StartUpdater(Program.UpdateStart.SkipIdentity); UpdateUpdaterUi(); if (updater != null) await updater.CheckAsync(true); }
     async void SaveClicked() { await SaveSettingsAsync(true); }
 
     /// <summary>
