@@ -5,8 +5,9 @@
  * is the file's own file version, its hash and size are taken when the file is given, and the
  * manifest is signed with an RSA key made for this stand-in, whose public half (PublicKey, key id
  * "stand-in") a test deployment trusts. Sequence is the publisher's manifest number.
- * From the command line the release file is named by SELRERA_UPDATE_RELEASE, and the public key is
- * printed.
+ * From the command line the release file is named by SELRERA_UPDATE_RELEASE and the minimum
+ * framework by SELRERA_UPDATE_MIN_FRAMEWORK, and the public key is printed as the launcher's
+ * SELRERA_UPDATE_KEY setting takes it: "SELRERA_UPDATE_KEY=stand-in:<RSAKeyValue>...".
  */
 using System;
 using System.Collections.Generic;
@@ -26,7 +27,11 @@ namespace SelreRa.Stubs
         /// <summary>The release's MinimumFramework; Mono keeps no registry record of the framework, so a run under it needs 0.</summary>
         public int MinimumFramework = 528040;
         public string PublicKey { get { return key.ToXmlString(false); } }
-        public UpdateServer() : this(Environment.GetEnvironmentVariable("SELRERA_UPDATE_RELEASE")) { Console.WriteLine("public key (id stand-in): " + PublicKey); }
+        public UpdateServer() : this(Environment.GetEnvironmentVariable("SELRERA_UPDATE_RELEASE"))
+        {
+            MinimumFramework = int.Parse(Environment.GetEnvironmentVariable("SELRERA_UPDATE_MIN_FRAMEWORK") ?? "528040");
+            Console.WriteLine("SELRERA_UPDATE_KEY=stand-in:" + PublicKey);
+        }
         public UpdateServer(string releaseFile)
         {
             file = releaseFile; if (file == null) return;

@@ -104,8 +104,8 @@ namespace SelreRa.Tests
         // The helper copy swaps in a new launcher that exits without reporting healthy and puts the
         // old one back. The plan is laid out as Prepare writes it (Prepare runs only in the target
         // image itself; OldVersion below the release's 1.0.0.0, which the launcher image carries
-        // too), and the helper runs in-process from its copy, since a helper process would
-        // trust only the shipped release key. The launcher being replaced is a real process of the
+        // too), and the helper runs in-process from its copy, since under Mono a helper process
+        // reads its parent's start time differently. The launcher being replaced is a real process of the
         // target copy, held stopped until the helper is ready and then ended.
         [Fact]
         public async Task HelperRollsBackANewLauncherThatDoesNotReportHealthy()
