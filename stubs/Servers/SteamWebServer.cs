@@ -4,10 +4,13 @@
  * answers each asked item's details in the shape of Steam's public web API, or result 9 (not
  * found) for an item it was not given. GET /sharedfiles/filedetails/changelog/<id> answers the
  * item's change-log page, newest first, one <p id="<unix time>"> per change note. The items and
- * their change notes are given through Publish and AddChange.
+ * their change notes are given through Publish and AddChange, or from the command line in the JSON
+ * file named by SELRERA_STEAM_WEB_DATA: {items:[{id, manifest, updated, description,
+ * changes:[{published, text}]}]}, times in Unix seconds.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -18,6 +21,17 @@ namespace SelreRa.Stubs
     {
         sealed class Item { public string Manifest, Description; public long Updated; public readonly SortedDictionary<long, string> Changes = new SortedDictionary<long, string>(); }
         readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
+
+        public SteamWebServer()
+        {
+            string file = Environment.GetEnvironmentVariable("SELRERA_STEAM_WEB_DATA");
+            if (string.IsNullOrEmpty(file)) return;
+            foreach (IDictionary<string, object> item in (object[])((IDictionary<string, object>)Json.DeserializeObject(File.ReadAllText(file)))["items"])
+            {
+                Publish(Text(item, "id"), Text(item, "manifest"), long.Parse(Text(item, "updated")), Text(item, "description"));
+                foreach (IDictionary<string, object> change in item.ContainsKey("changes") ? (object[])item["changes"] : new object[0]) AddChange(Text(item, "id"), long.Parse(Text(change, "published")), Text(change, "text"));
+            }
+        }
 
         /// <summary>
         /// Adds the item or gives it new details, as publishing an update does.
