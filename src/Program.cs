@@ -121,6 +121,19 @@ namespace SelreRa
             foreach (string argument in args) query = query ?? WorkspaceQueryDeployment.ExplicitIntegration(argument);
             return query ?? WorkspaceQueryDeployment.IntegrationPreview;
         }
+
+        /// <summary>
+        /// The address a SELRERA_* setting names in place of the shipped one: the shipped address
+        /// without the setting, else only plain http on loopback (a stand-in on this machine);
+        /// anything else is refused.
+        /// </summary>
+        internal static Uri Setting(string name, string shipped)
+        {
+            var address = new Uri(Environment.GetEnvironmentVariable(name) ?? shipped);
+            if (address.AbsoluteUri != new Uri(shipped).AbsoluteUri && (!address.IsLoopback || address.Scheme != "http"))
+                throw new ArgumentException("Unexpected " + name + " address.");
+            return address;
+        }
     }
 
     public sealed class HttpDiagnosticTransport : IDiagnosticTransport

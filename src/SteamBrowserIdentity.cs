@@ -37,16 +37,7 @@ namespace SelreRa
         /// The provider a run uses in Provider's place: Provider, unless the SELRERA_STEAM_OPENID_URL
         /// setting points at one on this machine (plain http on loopback, such as the stand-in).
         /// </summary>
-        internal static string Endpoint
-        {
-            get
-            {
-                var address = new Uri(Environment.GetEnvironmentVariable("SELRERA_STEAM_OPENID_URL") ?? Provider);
-                if (address.AbsoluteUri != Provider && (!address.IsLoopback || address.Scheme != "http"))
-                    throw new ArgumentException("Unexpected OpenID provider.");
-                return address.AbsoluteUri;
-            }
-        }
+        internal static string Endpoint { get { return Program.Setting("SELRERA_STEAM_OPENID_URL", Provider).AbsoluteUri; } }
         private const string Namespace = "http://specs.openid.net/auth/2.0";
 
         /// <summary>

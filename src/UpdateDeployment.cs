@@ -28,10 +28,9 @@ namespace SelreRa
         /// </summary>
         static UpdateDeployment Configured(UpdateDeployment shipped)
         {
-            string origin = Environment.GetEnvironmentVariable("SELRERA_UPDATE_ORIGIN"), key = Environment.GetEnvironmentVariable("SELRERA_UPDATE_KEY");
-            if (origin == null) return shipped;
-            var address = new Uri(origin);
-            if (address.AbsoluteUri != shipped.Origin.AbsoluteUri && (!address.IsLoopback || address.Scheme != "http")) throw new ArgumentException("Unexpected update origin.");
+            string key = Environment.GetEnvironmentVariable("SELRERA_UPDATE_KEY");
+            if (Environment.GetEnvironmentVariable("SELRERA_UPDATE_ORIGIN") == null) return shipped;
+            Uri address = Program.Setting("SELRERA_UPDATE_ORIGIN", shipped.Origin.AbsoluteUri);
             if (key != null && key.IndexOf(':') > 0) shipped.TrustedKeys[key.Substring(0, key.IndexOf(':'))] = key.Substring(key.IndexOf(':') + 1);
             return new UpdateDeployment(address, shipped.DataDirectory, shipped.ManualUrl, shipped.TrustedKeys);
         }
