@@ -3,9 +3,10 @@
  * It is not a billing service: it serves the account and catalog it is given (from the command line,
  * the JSON file named by the environment variable SELRERA_COMMERCE_DATA: {"account": <the /info
  * reply>, "catalog": {<read path>: <its reply>}}), creates orders with a WeChat and an Alipay QR code
- * for the products in its catalog only, and reports every order unpaid: nothing marks one paid. Paths
- * the client signs must carry a dota-signature header equal to the SHA3-512 of the exact body; a
- * wrong one is refused with a message.
+ * for the products in its catalog only (a row's id, productId or levelProductId), with the row's
+ * price left to pay (it applies no voucher) and a recharge row's coins, and reports every order
+ * unpaid: nothing marks one paid. Paths the client signs must carry a dota-signature header equal to
+ * the SHA3-512 of the exact body; a wrong one is refused with a message.
  */
 using System;
 using System.Collections.Concurrent;
@@ -87,20 +88,24 @@ namespace SelreRa.Stubs
             int n = Interlocked.Increment(ref next);
             var order = new Order { SteamId = steamId, Wechat = "WX" + n.ToString("D8"), Alipay = "ALI" + n.ToString("D8") };
             orders[order.Wechat] = order; orders[order.Alipay] = order;
-            Reply(context, 200, new Dictionary<string, object> { { "data", new Dictionary<string, object> {
-                { "productId", productId },
-                { "priceCents", gift ? Cents(Catalog("/first-purchase-gift/status"), "priceCents") : Cents(Row(productId), "price") },
+            var row = gift ? null : Row(productId);
+            // The stand-in applies no voucher: the whole price remains to be paid.
+            decimal price = gift ? Cents(Catalog("/first-purchase-gift/status"), "priceCents") : new[] { "price", "rmbPrice", "priceCents" }.Select(key => Cents(row, key)).FirstOrDefault(cents => cents > 0);
+            var data = new Dictionary<string, object> {
+                { "productId", productId }, { "priceCents", price }, { "remainingAmountCents", price }, { "voucherUsedAmountCents", 0 },
                 { "expiresAt", DateTime.UtcNow.AddMinutes(15).ToString("o") },
                 { "orders", new Dictionary<string, object> {
                     { "wechat", new Dictionary<string, object> { { "orderId", order.Wechat }, { "qrCode", Code("wechat", order.Wechat, gift) } } },
-                    { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", Code("alipay", order.Alipay, gift) } } } } } } } });
+                    { "alipay", new Dictionary<string, object> { { "orderId", order.Alipay }, { "qrCode", Code("alipay", order.Alipay, gift) } } } } } };
+            if (Text(row, "shellCoinNumber").Length > 0) data["recharge"] = new Dictionary<string, object> { { "shellCoinNumber", row["shellCoinNumber"] } };
+            Reply(context, 200, new Dictionary<string, object> { { "data", data } });
         }
 
-        // The catalog row whose id matches; null when the catalog has none.
+        // The catalog row whose id, productId or levelProductId matches; null when the catalog has none.
         IDictionary<string, object> Row(string productId)
         {
             return catalog.Values.OfType<IDictionary<string, object>>().SelectMany(c => c.Values.OfType<object[]>()).SelectMany(rows => rows)
-                .OfType<IDictionary<string, object>>().FirstOrDefault(r => Text(r, "id") == productId);
+                .OfType<IDictionary<string, object>>().FirstOrDefault(r => new[] { "id", "productId", "levelProductId" }.Any(key => Text(r, key) == productId));
         }
 
         static decimal Cents(IDictionary<string, object> row, string key)

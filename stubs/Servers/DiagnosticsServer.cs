@@ -1,5 +1,5 @@
 /*
- * Stand-in for the diagnostics upload service (jobs-servers.md §2.8), which cannot be had: it takes
+ * Stand-in for the diagnostics upload service, which cannot be had: it takes
  * the launcher's multipart POST to /api/v1/diag/bundles (a "meta" JSON part and a "bundle" part named
  * diag.zip), checks the parts and the limits the client promises, and answers 201 with a fresh
  * report code, the received and expiry times and the 30-day retention. Its own settings make it

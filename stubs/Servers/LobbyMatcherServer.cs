@@ -8,8 +8,9 @@
  * when everyone accepts, a match is made whose game server is this machine (127.0.0.1:27015).
  * Each abandoned match counts as missed for that player; from the threshold that the setting
  * SELRERA_LOBBY_MISSED_THRESHOLD names (3 without it, 0 for none) the player is warned and may run
- * a connection test match, which fails when abandoned. A player in no party is shown a party of
- * one.
+ * a connection test match, which fails when abandoned. A player in no party is shown a party with
+ * no id whose only member is that player. The owner's cancel-queue during a ready check ends it as
+ * a declined one does.
  */
 using System;
 using System.Collections.Generic;
@@ -187,6 +188,7 @@ namespace SelreRa.Stubs
                     }
                     break;
                 case "cancel-queue":
+                    if (room.State == "READY_CHECK") { Fail(room); break; }
                     if (room.State != "OPEN" || !room.Queued) throw new Failure(409, "INVALID_STATE");
                     room.Queued = false;
                     break;
@@ -306,7 +308,7 @@ namespace SelreRa.Stubs
         object Snapshot(Player me, string map)
         {
             var party = parties.TryGetValue(me.Party, out Party p) ? p : null;
-            var view = new Dictionary<string, object> { { "enabled", true }, { "id", party == null ? "solo-" + me.Id : party.Id }, { "leaderId", party == null ? me.Id : party.Leader }, { "lobbyKey", "" },
+            var view = new Dictionary<string, object> { { "enabled", true }, { "id", party == null ? "" : party.Id }, { "leaderId", party == null ? me.Id : party.Leader }, { "lobbyKey", "" },
                 { "members", (party == null ? new List<string> { me.Id } : party.Members).Select(id => (object)new Dictionary<string, object> { { "playerId", id }, { "name", players[id].Name }, { "online", true } }).ToArray() },
                 { "applications", party == null || party.Leader != me.Id ? new object[0] : party.Applications.Select(a => (object)new Dictionary<string, object> { { "id", a.Id }, { "playerId", a.From }, { "name", players[a.From].Name }, { "expiresAt", a.Expires } }).ToArray() } };
             if (me.Invitation != null) view["invitation"] = new Dictionary<string, object> { { "id", me.Invitation.Id }, { "fromPlayerId", me.Invitation.From }, { "fromName", players[me.Invitation.From].Name }, { "expiresAt", me.Invitation.Expires } };
