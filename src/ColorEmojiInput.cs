@@ -167,7 +167,7 @@ namespace SelreRa
             // Restores the native caret brush and stops the timer before the adorner leaves the
             // layer.
             SetActive(false);
-            AdornerLayer layer = Parent as AdornerLayer;
+            AdornerLayer layer = VisualTreeHelper.GetParent(this) as AdornerLayer;
             if (layer != null)
                 layer.Remove(this);
             attached = false;
