@@ -188,9 +188,12 @@ namespace SelreRa {
         /// is not fresh.
         /// </summary>
         async void PreparePartyTarget(int generation, Func<bool> fresh, Func<Task> refresh) {
-            await EnsurePartyAuthorizationAsync();
-            if (generation != partyTargetGeneration) return;
-            if (!fresh()) await refresh();
+            try {
+                await EnsurePartyAuthorizationAsync();
+                if (generation != partyTargetGeneration) return;
+                if (!fresh()) await refresh();
+            }
+            catch (Exception error) { DesktopAwait(error); }
         }
         /// <summary>
         /// Always returns a completed false task; authorization and refresh continue in the
@@ -280,7 +283,8 @@ namespace SelreRa {
                     invite.Focus();
                 else if (!checking && current == PartyTargetAction.Request) request.Focus();
                 else if (!checking && current == PartyTargetAction.None &&
-                         AutomationProperties.GetAutomationId(Keyboard.FocusedElement as FrameworkElement) != "party-target-refresh")
+                         !(Keyboard.FocusedElement is FrameworkElement focused &&
+                           AutomationProperties.GetAutomationId(focused) == "party-target-refresh"))
                     retry.Focus();
                 UpdatePartyErrorAccessibility();
             };
