@@ -161,6 +161,7 @@ namespace SelreRa {
                         }
                     }
                 } catch (WebException exception) { cancellation.ThrowIfCancellationRequested(); if (timeout.IsCancellationRequested) throw new PlayerQueryException("TIMEOUT"); var denied = exception.Response as HttpWebResponse; try { throw new PlayerQueryException(denied != null && denied.StatusCode == HttpStatusCode.Unauthorized ? "CREDENTIAL_REJECTED" : "AUTHORITY_UNAVAILABLE"); } finally { if (denied != null) denied.Dispose(); } } catch (IOException) { cancellation.ThrowIfCancellationRequested(); throw new PlayerQueryException(timeout.IsCancellationRequested ? "TIMEOUT" : "AUTHORITY_UNAVAILABLE"); }
+                catch (OperationCanceledException) { cancellation.ThrowIfCancellationRequested(); if (timeout.IsCancellationRequested) throw new PlayerQueryException("TIMEOUT"); throw; }
             }
         }
     }
