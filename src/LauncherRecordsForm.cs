@@ -232,7 +232,7 @@ namespace SelreRa
             });
             // Bumping steamRevision before cancelling makes any Steam continuation still in flight
             // drop its result instead of reconnecting after the user disconnected.
-            SetupButton(disconnect, "断开", delegate { steamRevision++; if (steamLogin != null) steamLogin.Cancel(); Disconnect(); });
+            SetupButton(disconnect, "断开", delegate { steamRevision++; if (steamLogin != null) steamLogin.Cancel(); connect.Enabled = true; Disconnect(); });
             SetupButton(refresh, "刷新", async delegate { await RefreshAsync(false); });
             SetupButton(more, "加载更多", async delegate { await RefreshAsync(true); });
             foreach (DateTimePicker picker in new DateTimePicker[] { start, end })
