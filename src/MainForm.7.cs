@@ -104,6 +104,7 @@ namespace SelreRa
             // in progress.
             if (busy || inspecting || waitingForGame || UpdaterApplying) return;
             inspecting = true;
+            int startRevision = settingsRevision;
             UpdateButtons();
             try
             {
@@ -140,6 +141,8 @@ namespace SelreRa
                 inspecting = false;
                 if (!IsDisposed) UpdateButtons();
             }
+            // A save during this run was skipped by the guard above, so inspect again for it.
+            if (!IsDisposed && !closing && startRevision != settingsRevision) await InspectClientAsync(true);
         }
 
         private async Task SaveSettingsAsync(bool returnToLauncher)
