@@ -149,7 +149,9 @@ namespace SelreRa
                         catch (WebException ex) { response = ex.Response as HttpWebResponse; if (response == null) throw; }
                         using (response)
                         {
-                            var raw = await Read(response, cts.Token);
+                            string raw;
+                            try { raw = await Read(response, cts.Token); }
+                            catch (Exception ex) { if (ex is OperationCanceledException || ex is WebException) throw; cancellation.ThrowIfCancellationRequested(); throw new NativeCommerceException(L.T(write ? "请求结果尚未确认，请查询订单或刷新账户；不要重复提交。" : "网络连接失败，请重试。"), (int)response.StatusCode, write); }
                             IDictionary<string, object> data;
                             try { data = new JavaScriptSerializer(){ MaxJsonLength = 2097152, RecursionLimit = 64 }.DeserializeObject(raw) as IDictionary<string, object>; }
                             catch(ArgumentException) { throw new NativeCommerceException(L.T(write ? "请求结果尚未确认，请查询订单或刷新账户；不要重复提交。" : "服务端返回的数据格式无效。"), (int)response.StatusCode, write); }

@@ -84,6 +84,30 @@ namespace SelreRa.Tests
             }
         }
 
+        // Answers in GBK rather than UTF-8, after taking the request as a server that applied it would.
+        sealed class GbkServer : LoopbackServer
+        {
+            protected override void Handle(HttpListenerContext context)
+            {
+                ReadBody(context.Request);
+                var body = Encoding.ASCII.GetBytes("{\"msg\":\"??\"}");
+                body[8] = 0xD6; body[9] = 0xD0;
+                Reply(context, 200, body);
+            }
+        }
+
+        [Fact]
+        public async Task AnOrderWhoseReplyCannotBeReadIsReportedUnconfirmed()
+        {
+            using (var gbk = new GbkServer())
+            {
+                gbk.Start();
+                var orders = new NativeCommerceClient(() => Task.FromResult(Player), CancellationToken.None, gbk.BaseAddress);
+                var error = await Assert.ThrowsAsync<NativeCommerceException>(() => orders.Post("/orders", new Dictionary<string, object> { { "productId", "shell-60" } }));
+                Assert.True(error.OutcomeUnknown);
+            }
+        }
+
         [Theory]
         [InlineData("", "a69f73cca23a9ac5c8b567dc185a756e97c982164fe25859e0d1dcc1475c80a615b2123af1f5f94c11e3e9402c3ac558f500199d95b6d3e301758586281dcd26")]
         [InlineData("abc", "b751850b1a57168a5693cd924b6b096e08f621827444f70d884f5d0240d2712e10e116e9192af3c91a7ec57647e3934057340b4cf408d5a56592f8274eec53f0")]
