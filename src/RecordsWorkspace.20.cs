@@ -142,7 +142,7 @@ namespace SelreRa
                 // Errors that are not WorkspaceQueryException record -1 as the failure status.
                 PageFailure = failure == null ? -1 : failure.Status;
                 status.Text = ErrorText(ex);
-                content.Children.Add(Action("重试", async () => await SelectReportAsync(pendingReportId)));
+                content.Children.Add(Action("重试", async () => { if (value == 0 && recordsLoaded) await SelectReportAsync(pendingReportId); else await LoadPageAsync(value); }));
             }
         }
 
