@@ -263,7 +263,10 @@ namespace SelreRa
                 try
                 {
                     await ConnectAsync();
-                    await LoadPageAsync(requestedPage);
+                    if (!stopped && connectEpoch == epoch)
+                    {
+                        await LoadPageAsync(requestedPage);
+                    }
                 }
                 catch (Exception error)
                 {
