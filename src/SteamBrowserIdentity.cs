@@ -390,6 +390,11 @@ namespace SelreRa
                                         { lifetime.Token.ThrowIfCancellationRequested(); continue; }
                                         catch (ObjectDisposedException)
                                         { lifetime.Token.ThrowIfCancellationRequested(); continue; }
+                                        catch (OperationCanceledException)
+                                        {
+                                            if (!attempt.IsCancellationRequested || lifetime.IsCancellationRequested) throw;
+                                            continue;
+                                        }
                                         // Reached after success or InvalidDataException; an
                                         // earlier IOException or ObjectDisposedException moves on
                                         // to the next connection without any reply.
@@ -408,6 +413,10 @@ namespace SelreRa
                                                     attempt.Token).ConfigureAwait(false);
                                         }
                                         catch (IOException) { } catch (ObjectDisposedException) { }
+                                        catch (OperationCanceledException)
+                                        {
+                                            if (!attempt.IsCancellationRequested || lifetime.IsCancellationRequested) throw;
+                                        }
                                         // Checked after the reply, so an overall timeout that
                                         // fires during the reply wins over a verified result.
                                         lifetime.Token.ThrowIfCancellationRequested();
