@@ -242,9 +242,9 @@ namespace SelreRa
             // Three clocks: start drives the overall and no-start limits, lastProgress drives the
             // stall limit, and lastState paces the periodic log.
             double start = seconds(), lastProgress = start, lastState = start;
-            // Highest byte count seen so far. Progress counts only when the count rises above it,
-            // so repeated or falling counts do not delay the stall limit.
-            ulong baseline = 0;
+            // Highest byte count seen in the current segment. Progress counts only when the count
+            // rises above it, so repeated or falling counts do not delay the stall limit.
+            ulong baseline = 0, segmentTotal = 0;
             // Starts at a value chosen so the first pass always logs.
             uint lastObserved = uint.MaxValue;
             bool installStarted = false, resumed = false;
@@ -271,6 +271,12 @@ namespace SelreRa
                 {
                     installStarted = true;
                     lastProgress = now;
+                }
+                // A new total starts a new segment, so its byte count is measured from zero.
+                if (validSegment && current.Total != segmentTotal)
+                {
+                    segmentTotal = current.Total;
+                    baseline = 0;
                 }
                 // Rising bytes count only while transfer is pending (flag set or bytes below
                 // total). Once bytes equal total without the flag, progress stops counting here.

@@ -184,6 +184,18 @@ namespace SelreRa.Tests
         }
 
         [Fact]
+        public void MapDownloadCountsTheBytesOfALaterSegmentFromZero()
+        {
+            // A first segment of 100 bytes, then ten seconds a pass a second one of 200 that takes
+            // 200 seconds to pass 100 bytes; the callback ends the download on the thirtieth pass.
+            int pass = 0;
+            WorkshopDownload.Run(() => { }, () => true, () => pass == 30 ? 1 : (int?)null,
+                () => new WorkshopDownloadSnapshot { State = 16, Available = true, Bytes = pass == 0 ? 100UL : 5UL * (ulong)pass, Total = pass == 0 ? 100UL : 200UL },
+                progress => { }, () => 10.0 * pass, () => pass++);
+            Assert.Equal(30, pass);
+        }
+
+        [Fact]
         public void OperationsProveACurrentMapThenStartTheClientAndNeedAFreshProofForTheNextLaunch()
         {
             string steamExe = Client(Manifest);
