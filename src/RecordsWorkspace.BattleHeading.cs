@@ -328,7 +328,7 @@ namespace SelreRa
             if ((kind == "heroes" || kind == "abilities") && id.Length <= nativeIdentifierLimit)
             {
                 // The popup closes and the hero or ability statistics page opens searching for this id.
-                statistics = RecordButton("查看出场统计", null, new adc { hjq = this, popup = popup, kind = kind, id = id }.OpenStatistics);
+                statistics = RecordButton("查看出场统计", null, new BattleAssetPopupContext { workspace = this, popup = popup, kind = kind, id = id }.OpenStatistics);
                 statistics.HorizontalAlignment = HorizontalAlignment.Left; statistics.Margin = new Thickness(0, 10, 0, 0);
                 body.Children.Add(statistics);
             }

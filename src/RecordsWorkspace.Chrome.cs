@@ -138,7 +138,7 @@ namespace SelreRa {
 		/// While resuming, the entry shows a confirming label and returns before any identity is
 		/// read.
 		/// </summary>
-		void UpdateAccountEntry(){if(bov!=null)bov();CloseAccountMenu(false);UpdateHomeIdentity();UpdateAccountPortrait();if(accountEntry==null)return;if(resuming){accountName.Text=L.T("正在确认账号…");clientName.Text="";accountEntry.ToolTip=L.T("确认完成后恢复上次阅读位置。");AutomationProperties.SetName(accountEntry,accountName.Text);return;}
+		void UpdateAccountEntry(){if(beforeEntryRestyle!=null)beforeEntryRestyle();CloseAccountMenu(false);UpdateHomeIdentity();UpdateAccountPortrait();if(accountEntry==null)return;if(resuming){accountName.Text=L.T("正在确认账号…");clientName.Text="";accountEntry.ToolTip=L.T("确认完成后恢复上次阅读位置。");AutomationProperties.SetName(accountEntry,accountName.Text);return;}
 			// The display name falls back from persona name to SteamId when the persona is empty;
 			// the tooltip adds the SteamId and client path only once the identity is query-ready.
 			bool known=identity!=null&&identity.QueryReady;string name=demo?L.T("演示玩家"):(known?(string.IsNullOrEmpty(identity.PersonaName)?identity.SteamId:identity.PersonaName):L.T("未连接账号"));ColorEmoji.SetText(accountName,name,null);string client=demo?L.T("离线演示"):known?L.T(identity.WebAuthenticated?"Steam 网页账号":Steam.ClientName(identity.ClientPath)):L.T("等待登录");clientName.Text=client+" · "+L.T("切换账号");string account=name+"\n"+client+(known?"\nSteamID "+identity.SteamId+"\n"+identity.ClientPath:"")+"\n"+L.T("切换账号 / 贝币");accountEntry.ToolTip=account;AutomationProperties.SetName(accountEntry,name+" · "+client+" · "+L.T("账号菜单"));

@@ -34,7 +34,7 @@ namespace SelreRa
         /// <summary>The width the records layouts adapt to: the workspace's own width.</summary>
         double ViewportWidth { get { return ActualWidth; } }
         /// <summary>Runs before an account entry or a ladder entry is restyled, when set; nothing sets it.</summary>
-        Action bov;
+        Action beforeEntryRestyle;
 
         /// <summary>Completes once the first connection and page load have finished, whether or not they succeeded.</summary>
         internal Task Ready { get { return ready.Task; } }

@@ -64,8 +64,8 @@ internal sealed partial class RecordsWorkspace {
                 entries.Children.Add(about);
                 if (gameMap == "dota") {
                     // The records and ladder shortcuts open those pages of the workspace.
-                    entries.Children.Add(SceneShortcut("战绩", "swords", SearchGame));
-                    entries.Children.Add(SceneShortcut("天梯", "ladder", OpenLibraryMap));
+                    entries.Children.Add(SceneShortcut("战绩", "swords", OpenRecordsPage));
+                    entries.Children.Add(SceneShortcut("天梯", "ladder", OpenLadderPage));
                 }
             } else entries.Children.Add(GameButton(L.T("游戏详情"), delegate { OpenGamePage(GamePage.Details, gameMap); }, false));
             // In this shortcut both link flags are false. The overview button further down passes

@@ -31,9 +31,9 @@ namespace SelreRa
         /// </summary>
         private void StyleLadderEntry(Grid row, int ordinal, bool mine)
         {
-            if (bov != null)
+            if (beforeEntryRestyle != null)
             {
-                bov();
+                beforeEntryRestyle();
             }
 
             // The frame is cast to LadderPlayerRow further down, so LadderFrame must return one or

@@ -66,7 +66,7 @@ namespace SelreRa
             Grid.SetColumn(searchHost,1);divider.Children.Add(searchHost);
             // Jump-to-top clears any filter first, so index 0 is the top of the full ladder and
             // not the first match.
-            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",LoadAkrePageAsync,"locate"); actions.Children.Add(ladderLocate);
+            var actions=new StackPanel{Orientation=Orientation.Horizontal}; var top=CompetitiveAction("回到榜首",()=>{if(ladderSearch.Text.Length>0)ladderSearch.Clear();FocusLadderIndex(0);return Task.FromResult(false);},"up");top.Width=36;top.Content=LauncherGlyphs.Create("up",16,LadderQuiet);actions.Children.Add(top); ladderLocate=CompetitiveAction("找本人",FindOwnLadderRowAsync,"locate"); actions.Children.Add(ladderLocate);
             if (ladderBoard == "score") {
                 // The button is declared as null first so the lambda can capture it and pass the
                 // button itself to ShowLadderSummaryAsync.

@@ -25,7 +25,7 @@ namespace SelreRa
 {
     internal sealed partial class RecordsWorkspace : Grid
     {
-        private sealed partial class adx
+        private sealed partial class UsageFilterContext
         {
         public async Task ReloadDesktopUsageAsync()
         {
@@ -214,7 +214,7 @@ namespace SelreRa
             await SelectReportAsync(reportId);
         }
 
-        private async Task LoadAkrePageAsync()
+        private async Task FindOwnLadderRowAsync()
         {
             if (ladderBusy || stopped || page != 1)
             {

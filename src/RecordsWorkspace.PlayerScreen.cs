@@ -158,7 +158,7 @@ internal sealed partial class RecordsWorkspace : Grid
         }
     }
 
-    private async Task Create_Store()
+    private async Task OpenWalletStoreAsync()
     {
         // The counter is bumped before the await, so the finally block can tell whether another
         // store open started meanwhile. Only the latest one refocuses a visible walletStore, and
@@ -201,7 +201,7 @@ internal sealed partial class RecordsWorkspace : Grid
     private async void Load_Page(object sender, RoutedEventArgs e) =>
         await SelectPageAsync(0);
 
-    private async void Load_WatchPage(object sender, RoutedEventArgs e) =>
+    private async void Load_LadderPage(object sender, RoutedEventArgs e) =>
         await SelectPageAsync(1);
 
     private sealed class LaunchAccountReader

@@ -222,7 +222,7 @@ namespace SelreRa {
   /// Acts only on page 0 with the battle heading visible and Alt as the sole modifier; Alt+Up calls
   /// MoveBattle(-1) and Alt+Down calls MoveBattle(1).
   /// </summary>
-  void DesktopPakVerticalKey(object sender,KeyEventArgs e){
+  void OnBattleStepKey(object sender,KeyEventArgs e){
    if(page!=0||!body.IsVisible||desktopBattleHeading==null||!desktopBattleHeading.IsVisible||Keyboard.Modifiers!=ModifierKeys.Alt)return;
    // While Alt is held, WPF reports Key.System and puts the actual key in SystemKey.
    Key key=e.Key==Key.System?e.SystemKey:e.Key;

@@ -89,7 +89,7 @@ namespace SelreRa
         /// </summary>
         void OpenUsageFilters(Button anchor, bool abilities, StatisticsMemory state)
         {
-            adx filter = new adx { workspace = this, abilities = abilities, state = state };
+            UsageFilterContext filter = new UsageFilterContext { workspace = this, abilities = abilities, state = state };
             StackPanel panel = new StackPanel();
             panel.Children.Add(T(L.T("日期与样本"), 16, Ink, true));
             filter.start = DateField("开始日期", state.StartDate, filter.StartDateChanged);

@@ -24,9 +24,9 @@ namespace SelreRa
 {
     internal sealed partial class RecordsWorkspace : Grid
     {
-        private sealed partial class adc
+        private sealed partial class BattleAssetPopupContext
         {
-            public RecordsWorkspace hjq;
+            public RecordsWorkspace workspace;
             public Popup popup;
             public FrameworkElement trigger;
             public TextBox value;
@@ -68,14 +68,14 @@ namespace SelreRa
             {
                 popup.IsOpen = false;
                 int target = kind == "heroes" ? 2 : 3;
-                RecordsWorkspace.StatisticsMemory memory = hjq.UsageMemory(target == 3);
+                RecordsWorkspace.StatisticsMemory memory = workspace.UsageMemory(target == 3);
                 memory.Search = id;
                 memory.Offset = 0d;
                 memory.ComparisonOpen = false;
                 // Switches to the global scope so that `StatisticsAsync` does not hand the request
                 // to the personal view.
-                hjq.statisticsPersonal = false;
-                await hjq.SelectPageAsync(target);
+                workspace.statisticsPersonal = false;
+                await workspace.SelectPageAsync(target);
             }
 
             public void PopupKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -100,12 +100,12 @@ namespace SelreRa
             public void PopupClosed(object sender, System.EventArgs e)
             {
                 trigger.Unloaded -= unloaded;
-                if (hjq.battleAssetPopup == popup)
+                if (workspace.battleAssetPopup == popup)
                 {
-                    hjq.battleAssetPopup = null;
+                    workspace.battleAssetPopup = null;
                 }
 
-                if (trigger.IsVisible && trigger.IsEnabled && hjq.page == 0)
+                if (trigger.IsVisible && trigger.IsEnabled && workspace.page == 0)
                 {
                     trigger.Focus();
                 }
@@ -482,7 +482,7 @@ namespace SelreRa
             }
         }
 
-        private sealed partial class adx
+        private sealed partial class UsageFilterContext
         {
             public System.Windows.Controls.StackPanel start;
             public System.Windows.Controls.StackPanel end;
@@ -491,7 +491,7 @@ namespace SelreRa
             public RecordsWorkspace workspace;
             public bool abilities;
             public RecordsWorkspace.StatisticsMemory state;
-            public adx()
+            public UsageFilterContext()
             {
             }
 

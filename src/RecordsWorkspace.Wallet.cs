@@ -19,7 +19,7 @@ namespace SelreRa
         DockPanel BuildWalletSummary(int request)
         {
             DockPanel balance = new DockPanel { Margin = new Thickness(16), LastChildFill = true };
-            walletStore = Action("商店", Create_Store);
+            walletStore = Action("商店", OpenWalletStoreAsync);
             walletStore.VerticalAlignment = VerticalAlignment.Center;
             walletStore.Margin = new Thickness(12, 0, 0, 0);
             walletStore.IsEnabled = libraryController != null && !libraryController.LibraryPreview;

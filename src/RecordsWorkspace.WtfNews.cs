@@ -23,11 +23,11 @@ namespace SelreRa
             // Preview mode skips opening the lobby.
             if (!libraryController.LibraryPreview) await libraryController.OpenFixedLobby(map);
         }
-        private async void SearchGame()
+        private async void OpenRecordsPage()
         {
             await SelectPageAsync(0);
         }
-        private async void OpenLibraryMap()
+        private async void OpenLadderPage()
         {
             await SelectPageAsync(1);
         }
