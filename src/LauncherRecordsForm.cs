@@ -1124,8 +1124,8 @@ namespace SelreRa
         /// </summary>
         void LayoutContent()
         {
-            Size client = ClientSize;
-            int width = client.Width, height = client.Height;
+            Size area = ClientSize;
+            int width = area.Width, height = area.Height;
             const int margin = 24;
             title.SetBounds(margin, 26, width - 290, 48);
             steamAccount.SetBounds(margin, 76, width - 250, 26);

@@ -193,16 +193,16 @@ sealed partial class RecordsWorkspace:Grid
   double density=BattleDensity();
   bool player=grid.Uid=="battle-player";
   grid.MinHeight=BattleSize(player?49:27,density);
-  // In compact mode the marker column is a fixed 158px. Otherwise it is the smaller of the scaled
+  // In compact mode the player column is a fixed 158px. Otherwise it is the smaller of the scaled
   // 232 and 20.5% of the width, so at width 1000 it is 205.
-  double marker=compact?158:Math.Min(BattleSize(232,density),width*0.205);
-  double toggle=compact&&!battleCombat?0:BattleSize(94,density);
-  double playerMargin=width-marker-toggle;
+  double playerColumn=compact?158:Math.Min(BattleSize(232,density),width*0.205);
+  double kdaColumn=compact&&!battleCombat?0:BattleSize(94,density);
+  double remainingWidth=width-playerColumn-kdaColumn;
   // In each layout the fractions add up to 1, so the columns fill the width exactly. At width 1000
   // and density 1, non-combat mode leaves 701 for the fractions: 247.5, 289.5 and 164.0. A
   // zero-width column hides its children.
-  double[] columns=!battleCombat?new[]{marker,toggle,0,playerMargin*(compact?.47:.353),playerMargin*(compact?.33:.413),0,0,0,0,playerMargin*(compact?.20:.234)}
-   :new[]{marker,toggle,playerMargin*.18,0,0,playerMargin*.23,playerMargin*.15,playerMargin*.23,playerMargin*.21,0};
+  double[] columns=!battleCombat?new[]{playerColumn,kdaColumn,0,remainingWidth*(compact?.47:.353),remainingWidth*(compact?.33:.413),0,0,0,0,remainingWidth*(compact?.20:.234)}
+   :new[]{playerColumn,kdaColumn,remainingWidth*.18,0,0,remainingWidth*.23,remainingWidth*.15,remainingWidth*.23,remainingWidth*.21,0};
   grid.Width=width;
   // The grid must already define at least ten columns.
   for(int index=0;index<columns.Length;index++)grid.ColumnDefinitions[index].Width=new GridLength(columns[index]);
@@ -216,27 +216,27 @@ sealed partial class RecordsWorkspace:Grid
    if(text!=null&&player&&(column==1||column==8))text.FontSize=BattleSize(column==1?15:13,density);
    if(column==0)
    {
-    // Expects a Border holding a Grid whose Tag is the outcome text, with a hero StackPanel and an
-    // age StackPanel as its first two children. The casts throw on any other layout.
+    // Expects a Border holding a Grid whose Tag is the compact KDA, with a hero StackPanel and an
+    // identity StackPanel as its first two children. The casts throw on any other layout.
     Border outcomeFrame=element as Border;
-    Grid outcome=outcomeFrame==null?null:outcomeFrame.Child as Grid;
-    TextBlock outcomeText=outcome==null?null:outcome.Tag as TextBlock;
-    if(outcomeText!=null)
+    Grid playerPanel=outcomeFrame==null?null:outcomeFrame.Child as Grid;
+    TextBlock compactKda=playerPanel==null?null:playerPanel.Tag as TextBlock;
+    if(compactKda!=null)
     {
-     // The outcome text appears only when the toggle column is hidden, that is, compact and
+     // The compact KDA appears only when the KDA column is hidden, that is, compact and
      // non-combat.
-     outcomeText.Visibility=compact&&!battleCombat?Visibility.Visible:Visibility.Collapsed;
-     outcomeText.FontSize=BattleSize(11,density);
-     StackPanel hero=(StackPanel)outcome.Children[0];
+     compactKda.Visibility=compact&&!battleCombat?Visibility.Visible:Visibility.Collapsed;
+     compactKda.FontSize=BattleSize(11,density);
+     StackPanel hero=(StackPanel)playerPanel.Children[0];
      Grid icon=(Grid)hero.Children[0];
-     int width64=BattleSize(64,density),height38=BattleSize(38,density);
-     outcome.ColumnDefinitions[0].Width=new GridLength(BattleSize(69,density));
-     icon.Width=width64;icon.Height=height38;
-     SizeBuildPicture((FrameworkElement)icon.Children[0],width64,height38,true);
-     StackPanel age=(StackPanel)outcome.Children[1];
-     Button popularity=(Button)age.Children[0];
-     popularity.Height=BattleSize(21,density);((TextBlock)popularity.Content).FontSize=BattleSize(13,density);
-     ((TextBlock)age.Children[1]).FontSize=BattleSize(11,density);
+     int avatarWidth=BattleSize(64,density),avatarHeight=BattleSize(38,density);
+     playerPanel.ColumnDefinitions[0].Width=new GridLength(BattleSize(69,density));
+     icon.Width=avatarWidth;icon.Height=avatarHeight;
+     SizeBuildPicture((FrameworkElement)icon.Children[0],avatarWidth,avatarHeight,true);
+     StackPanel identityPanel=(StackPanel)playerPanel.Children[1];
+     Button nameButton=(Button)identityPanel.Children[0];
+     nameButton.Height=BattleSize(21,density);((TextBlock)nameButton.Content).FontSize=BattleSize(13,density);
+     ((TextBlock)identityPanel.Children[1]).FontSize=BattleSize(11,density);
     }
    }
    else if(column==3)

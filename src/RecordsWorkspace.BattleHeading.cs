@@ -176,8 +176,8 @@ namespace SelreRa
             // and then to the reportId. "—" marks a missing value, and the label switches to the
             // report-number wording when no match ID exists.
             string battleRecordId = V(report, "matchId"); if (battleRecordId == "—") battleRecordId = V(selectedHistory, "matchId");
-            bool numericIdentifierKnown = battleRecordId != "—"; if (!numericIdentifierKnown) battleRecordId = V(report, "reportId");
-            string identifierLabel = numericIdentifierKnown ? "比赛ID" : "战报编号";
+            bool matchIdKnown = battleRecordId != "—"; if (!matchIdKnown) battleRecordId = V(report, "reportId");
+            string identifierLabel = matchIdKnown ? "比赛ID" : "战报编号";
             // A clipboard failure raises ExternalException, which shows a failure status instead
             // of propagating.
             var copyMatch = RecordButton("复制比赛ID", "⧉", () => { try { Clipboard.SetText(battleRecordId); status.Text = L.T("比赛ID已复制"); } catch (ExternalException) { status.Text = L.T("复制失败"); } });

@@ -203,7 +203,7 @@ internal sealed partial class RecordsWorkspace : Grid {
         copyToggle.Background = Brushes.Transparent;
         body.Children.Add(new Border { Child = copyToggle, BorderBrush = ElectronDesktopTheme.Line, BorderThickness = new Thickness(0, 1, 0, 0) });
         body.Children.Add(tools);
-        Action<string, string> identity = delegate(string label, string value) {
+        Action<string, string> addIdentifier = delegate(string label, string value) {
             // Null or empty values get no button, so missing identifiers simply don't appear.
             if (String.IsNullOrEmpty(value)) return;
             var copy = CompetitiveAction(label, delegate { return Task.FromResult(false); });
@@ -220,15 +220,15 @@ internal sealed partial class RecordsWorkspace : Grid {
             AutomationProperties.SetName(copy, L.T("复制") + " " + copy.Content);
             tools.Children.Add(copy);
         };
-        identity("SteamID", steamId);
+        addIdentifier("SteamID", steamId);
         var dotaId = System.Convert.ToString(Get(item, "dotaId"), CultureInfo.InvariantCulture);
         // On non-score boards with a SteamID, the Dota ID is the SteamID minus the fixed constant,
         // replacing the item's own value; for example a SteamID equal to the constant plus 42
         // gives "42". ulong.Parse throws if steamId isn't a non-negative integer.
         if (ladderBoard != "score" && steamId != null)
             dotaId = (ulong.Parse(steamId, CultureInfo.InvariantCulture) - 76561197960265728UL).ToString(CultureInfo.InvariantCulture);
-        identity("Dota ID", dotaId);
-        identity("平台玩家编号", V(item, "playerId"));
+        addIdentifier("Dota ID", dotaId);
+        addIdentifier("平台玩家编号", V(item, "playerId"));
         body.Children.Add(feedback);
         ShowUsagePopup(anchor, body, 380, frame.DetailAnchor, 16);
         // Must come after ShowUsagePopup, because usagePopup is read from the field it sets.

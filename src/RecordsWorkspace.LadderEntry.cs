@@ -43,7 +43,7 @@ namespace SelreRa
             var item = (IDictionary<string, object>)row.Tag;
             var rank = row.Children.OfType<TextBlock>()
                 .First(t => Grid.GetColumn(t) == 0);
-            var identity = row.Children.OfType<TextBlock>()
+            var nameCell = row.Children.OfType<TextBlock>()
                 .First(t => Grid.GetColumn(t) == 1);
             var values = row.Children.OfType<TextBlock>()
                 .First(t => Grid.GetColumn(t) == 2);
@@ -63,7 +63,7 @@ namespace SelreRa
             // Returns the three base cells to a neutral single-cell state. Otherwise a previous
             // podium pass could leak hidden visibility, centered text or row 2 into list mode, and
             // list settings could leak the other way.
-            foreach (var cell in new[] { rank, identity, values })
+            foreach (var cell in new[] { rank, nameCell, values })
             {
                 cell.Margin = new Thickness(0);
                 cell.VerticalAlignment = VerticalAlignment.Center;
@@ -98,7 +98,7 @@ namespace SelreRa
             frame.VerticalAlignment = podium ? VerticalAlignment.Bottom : VerticalAlignment.Stretch;
             row.MinHeight = 0;
             row.Background = Brushes.Transparent;
-            var playerId = LadderSteamId(item);
+            var steamId = LadderSteamId(item);
             // In the list, avatars are 38 only on the score board and only when the workspace is
             // wider than 1200; otherwise they are 36. The podium branch overrides this value.
             var avatarSize = ActualWidth > 1200 && ladderBoard == "score" ? 38.0 : 36.0;
@@ -132,12 +132,12 @@ namespace SelreRa
                 AddLadderDecoration(row, medal, 1, 0);
                 // The avatar takes exactly the height of the avatar row defined above.
                 avatarSize = podiumAvatar;
-                identity.FontSize = adaptive ? ordinal == 1 ? 16 : 14
+                nameCell.FontSize = adaptive ? ordinal == 1 ? 16 : 14
                     : ordinal == 1 ? 19 : 17;
-                identity.FontWeight = FontWeights.SemiBold;
-                identity.TextAlignment = TextAlignment.Center;
-                identity.Foreground = mine ? LadderGold : ElectronDesktopTheme.Ink;
-                Grid.SetRow(identity, 2);
+                nameCell.FontWeight = FontWeights.SemiBold;
+                nameCell.TextAlignment = TextAlignment.Center;
+                nameCell.Foreground = mine ? LadderGold : ElectronDesktopTheme.Ink;
+                Grid.SetRow(nameCell, 2);
                 var metric = new StackPanel
                 {
                     Orientation = Orientation.Horizontal,
@@ -171,10 +171,10 @@ namespace SelreRa
                 SizeLadderColumns(row);
                 rank.FontSize = 17;
                 rank.Foreground = LadderQuiet;
-                identity.FontSize = 16;
-                identity.FontWeight = FontWeights.SemiBold;
-                identity.Margin = new Thickness(48, 0, 12, 0);
-                identity.Foreground = mine ? LadderGold : ElectronDesktopTheme.Ink;
+                nameCell.FontSize = 16;
+                nameCell.FontWeight = FontWeights.SemiBold;
+                nameCell.Margin = new Thickness(48, 0, 12, 0);
+                nameCell.Foreground = mine ? LadderGold : ElectronDesktopTheme.Ink;
                 values.FontSize = 20;
                 values.FontWeight = FontWeights.SemiBold;
                 values.TextAlignment = TextAlignment.Right;
@@ -247,17 +247,17 @@ namespace SelreRa
             // The button content is rebuilt on every pass. The avatar docks to the top (podium) or
             // to the left (list), followed by a dock panel with the chevron and optional self
             // badge on the right and the name filling the rest.
-            var content = new DockPanel { LastChildFill = true };
+            var buttonContent = new DockPanel { LastChildFill = true };
             var avatar = LadderAvatar(
                 avatarSize, podium ? brush : Brushes.Transparent,
-                playerId, name, podium);
+                steamId, name, podium);
             DockPanel.SetDock(avatar, podium ? Dock.Top : Dock.Left);
             avatar.HorizontalAlignment = podium ? HorizontalAlignment.Center : HorizontalAlignment.Left;
             if (!podium)
             {
                 avatar.Margin = new Thickness(0, 0, 10, 0);
             }
-            content.Children.Add(avatar);
+            buttonContent.Children.Add(avatar);
             var identityContent = new DockPanel
             {
                 HorizontalAlignment = podium
@@ -291,7 +291,7 @@ namespace SelreRa
 
             // The name uses the font size and colour already chosen for the identity cell in this
             // mode. The cell itself is then hidden, so only the button shows the name.
-            var identityText = T(name, identity.FontSize, identity.Foreground, podium);
+            var identityText = T(name, nameCell.FontSize, nameCell.Foreground, podium);
             identityText.FontWeight = podium ? FontWeights.SemiBold : FontWeights.Medium;
             identityText.TextTrimming = TextTrimming.CharacterEllipsis;
             identityContent.Children.Add(identityText);
@@ -300,9 +300,9 @@ namespace SelreRa
                 identityContent.Height = adaptive ? 30 : 36;
             }
 
-            content.Children.Add(identityContent);
-            open.Content = content;
-            identity.Visibility = Visibility.Hidden;
+            buttonContent.Children.Add(identityContent);
+            open.Content = buttonContent;
+            nameCell.Visibility = Visibility.Hidden;
             var identityGroup = player.IdentityGroup;
             if (ladderIdentityPopup != null && ladderIdentityPopup.PlacementTarget == detailOld)
             {
@@ -319,11 +319,11 @@ namespace SelreRa
             Grid.SetRow(player.ProfileError, podium ? 3 : 0);
             // The copy button is created once, and only if the entry has an id at that moment.
             // Later passes only move it and show or hide it.
-            if (playerId != null && player.CopyIdentity == null)
+            if (steamId != null && player.CopyIdentity == null)
             {
                 var copy = player.CopyIdentity = CompetitiveAction(
                     "复制 SteamID", () => Task.FromResult(false), null);
-                // Click reads the id from row.Tag again instead of using the captured playerId, so
+                // Click reads the id from row.Tag again instead of using the captured steamId, so
                 // it copies the player the row shows at click time. A null id makes the click do
                 // nothing.
                 copy.Click += delegate
@@ -384,7 +384,7 @@ namespace SelreRa
             // When any of these changes, the error text is cleared and the copy icon and tooltip
             // are reset. Styling the same player again keeps a check mark or an error in place.
             var identityStateKey = ladderBoard + ":" + ladderSeasonCode +
-                ":" + V(item, "playerId") + ":" + playerId;
+                ":" + V(item, "playerId") + ":" + steamId;
             if (identityStateKey != player.IdentityKey)
             {
                 player.IdentityKey = identityStateKey;
@@ -394,7 +394,7 @@ namespace SelreRa
                 {
                     player.CopyIdentity.Content = LauncherGlyphs.Create(
                         "copy", 14, LadderQuiet);
-                    player.CopyIdentity.ToolTip = playerId;
+                    player.CopyIdentity.ToolTip = steamId;
                 }
             }
 
@@ -415,7 +415,7 @@ namespace SelreRa
                     ? new Thickness(0) : new Thickness(2, 0, 0, 0);
                 // The button exists from an earlier player but is collapsed whenever the current
                 // entry has no id.
-                copy.Visibility = playerId == null
+                copy.Visibility = steamId == null
                     ? Visibility.Collapsed : Visibility.Visible;
             }
 

@@ -32,7 +32,7 @@ namespace SelreRa
             summaryRead.Cancel(); reportRead.Cancel();
             // Raising reportEpoch makes any SelectReportAsync still running see a mismatch and
             // drop its result, so this refresh wins.
-            var epoch = this.epoch; var context = reportEpoch = ++reportEpoch;
+            var request = this.epoch; var context = reportEpoch = ++reportEpoch;
             // While loading, the selection moves to the current top entry, meaning the first
             // history item whose reportId equals history[0]'s. The choosing flag is raised around
             // this code-driven selection change.
@@ -45,20 +45,20 @@ namespace SelreRa
             status.Text = L.T("正在读取最新对局…");
             try
             {
-                var history = await recordsRead("/v1/player/history?limit=20", token);
+                var response = await recordsRead("/v1/player/history?limit=20", token);
                 token.ThrowIfCancellationRequested();
                 // Each reportId appears once in the result. For example, rows for report 7 with
                 // dotaPlayerId 12 and 5 collapse to the row with 5. Rows are ordered numerically,
                 // then by text, and the first is kept. Rows whose reportId is not positive are
                 // dropped.
-                var batches = Objects(Get(history, "items")).Where(item => Int(Get(item, "reportId")) > 0).GroupBy(item => Int(Get(item, "reportId"))).Select(group => group.OrderBy(item => Int(Get(item, "dotaPlayerId"), int.MaxValue)).ThenBy(item => Text(Get(item, "dotaPlayerId"))).First()).ToArray();
+                var batches = Objects(Get(response, "items")).Where(item => Int(Get(item, "reportId")) > 0).GroupBy(item => Int(Get(item, "reportId"))).Select(group => group.OrderBy(item => Int(Get(item, "dotaPlayerId"), int.MaxValue)).ThenBy(item => Text(Get(item, "dotaPlayerId"))).First()).ToArray();
                 // The newest entry's battle is fetched, and a reply for a different report counts
                 // as a failure, so the old report stays on screen.
                 IDictionary<string, object> latest = null; if (batches.Length > 0) { var id = Int(Get(batches[0], "reportId")); latest = await recordsRead("/v1/player/history/" + id + "/battle", token); if (Int(Get(latest, "reportId")) != id) throw new System.IO.InvalidDataException("Report identity mismatch"); }
                 // A stop, a newer refresh or selection, a session change or a cancellation throws
                 // away both replies without touching the screen.
-                if (stopped || context != reportEpoch || epoch != this.epoch || token.IsCancellationRequested) return;
-                this.history.Clear(); this.history.AddRange(batches); nextHistory = Get(history, "nextBeforeId") == null ? null : V(history, "nextBeforeId"); cachedReport = latest; PageFailure = null;
+                if (stopped || context != reportEpoch || request != this.epoch || token.IsCancellationRequested) return;
+                this.history.Clear(); this.history.AddRange(batches); nextHistory = Get(response, "nextBeforeId") == null ? null : V(response, "nextBeforeId"); cachedReport = latest; PageFailure = null;
                 content.Children.Clear(); this.frozenCells.Clear(); battleHeaders.Clear();
                 // Reset to 0 so that the old battle is not kept by SelectReportAsync's preserve
                 // check if this refresh later fails to render.
@@ -81,7 +81,7 @@ namespace SelreRa
                 // the old content.
                 savedRecentOffset = savedReportX = savedReportY = 0;
                 RecentScroll()?.ScrollToTop(); reportScroll.ScrollToTop(); reportScroll.ScrollToLeftEnd();
-                if (demo) status.Text = L.T("离线演示 · 虚构玩家与对局，不代表当前Steam账户战绩"); else ShowFreshness(latest ?? history);
+                if (demo) status.Text = L.T("离线演示 · 虚构玩家与对局，不代表当前Steam账户战绩"); else ShowFreshness(latest ?? response);
                 // The commit is done here, and committed marks that the new list and report are
                 // now on screen.
                 committedRecordStatus = status.Text;
@@ -89,18 +89,18 @@ namespace SelreRa
                 // The summary is not awaited, so it cannot hold latestBusy. It gets the session
                 // epoch, not reportEpoch, so a later report selection does not throw its result
                 // away.
-                optionalSummary = ObserveSummaryAsync(epoch);
+                optionalSummary = ObserveSummaryAsync(request);
             }
             catch (OperationCanceledException) { }
             catch (Exception failure)
             {
-                if (stopped || epoch != this.epoch || context != reportEpoch) return;
-                if (AuthorizationFailed(epoch, failure)) return;
+                if (stopped || request != this.epoch || context != reportEpoch) return;
+                if (AuthorizationFailed(request, failure)) return;
                 // Before the commit, the message says whether the previous report is still shown.
                 // After the commit, only the error text and the failure status are shown.
                 if (committed) { PageFailure = (failure as WorkspaceQueryException)?.Status ?? -1; status.Text = ErrorText(failure); } else status.Text = L.T(cachedReport == null ? "读取最新对局失败" : "读取最新对局失败，仍显示原对局") + " · " + ErrorText(failure);
             }
-            finally { if (!stopped && epoch == this.epoch) { latestBusy = false; UpdateHistoryActions(); } }
+            finally { if (!stopped && request == this.epoch) { latestBusy = false; UpdateHistoryActions(); } }
         }
         /// <summary>
         /// Wraps ReadSummaryAsync so that failures it rethrows become a status message or a sign-in
@@ -128,23 +128,23 @@ namespace SelreRa
         async Task ReadSummaryAsync(int context)
         {
             // Summary is optional.
-            var summaryEpoch = ++this.summaryEpoch; summaryRead.Cancel(); summaryRead.Dispose(); summaryRead = CancellationTokenSource.CreateLinkedTokenSource(selection.Token);
+            var revision = ++this.summaryEpoch; summaryRead.Cancel(); summaryRead.Dispose(); summaryRead = CancellationTokenSource.CreateLinkedTokenSource(selection.Token);
             var token = summaryRead.Token; summary.Text = "—"; summary.ToolTip = null;
             try
             {
                 var value = await recordsRead("/v1/player/win-rate", token);
                 // The text is written only if it is not stopped, not cancelled, the session is the
                 // same and no newer summary read has started.
-                if (!stopped && !token.IsCancellationRequested && context == epoch && summaryEpoch == this.summaryEpoch) summary.Text = V(value, "matches") + " " + L.T("场对局") + "   ·   " + V(value, "wins") + " " + L.T("胜场") + "   ·   " + Percent(Get(value, "winRate"));
+                if (!stopped && !token.IsCancellationRequested && context == epoch && revision == this.summaryEpoch) summary.Text = V(value, "matches") + " " + L.T("场对局") + "   ·   " + V(value, "wins") + " " + L.T("胜场") + "   ·   " + Percent(Get(value, "winRate"));
             }
             catch (OperationCanceledException) { }
             catch (Exception failure)
             {
-                if (stopped || token.IsCancellationRequested || context != epoch || summaryEpoch != this.summaryEpoch) return;
+                if (stopped || token.IsCancellationRequested || context != epoch || revision != this.summaryEpoch) return;
                 // Only 401 and 403 escape to ObserveSummaryAsync for sign-in handling. Other
                 // errors just show a dash with a tooltip.
                 if (failure is WorkspaceQueryException apiFailure && (apiFailure.Status == 401 || apiFailure.Status == 403)) throw;
-                if (!stopped && context == epoch && summaryEpoch == this.summaryEpoch) { summary.Text = "—"; summary.ToolTip = L.T("汇总暂不可用"); }
+                if (!stopped && context == epoch && revision == this.summaryEpoch) { summary.Text = "—"; summary.ToolTip = L.T("汇总暂不可用"); }
             }
         }
 
@@ -155,7 +155,7 @@ namespace SelreRa
             if (id <= 0 || stopped || page != 0 || !demo && (query == null || connectionStage != ConnectionStage.Ready)) return;
             // Cancelling latestRead aborts a Refresh in flight, and the new reportEpoch makes its
             // reply stale even if it has already returned.
-            var epoch = this.epoch; var context = reportEpoch = ++reportEpoch; latestRead.Cancel(); summaryRead.Cancel(); reportRead.Cancel(); reportRead.Dispose(); reportRead = CancellationTokenSource.CreateLinkedTokenSource(selection.Token);
+            var request = this.epoch; var context = reportEpoch = ++reportEpoch; latestRead.Cancel(); summaryRead.Cancel(); reportRead.Cancel(); reportRead.Dispose(); reportRead = CancellationTokenSource.CreateLinkedTokenSource(selection.Token);
             var token = reportRead.Token; compactOpen = false; Adapt(); status.Text = L.T("正在读取战报…");
             // A replacement request must not wipe out the battle the user is
             // currently reading. Retain the already-displayed content and
@@ -171,7 +171,7 @@ namespace SelreRa
                 var report = await recordsRead("/v1/player/history/" + id + "/battle", token);
                 // Staleness is checked before the identity check, so a late mismatching reply
                 // never shows a notice.
-                if (stopped || context != reportEpoch || epoch != this.epoch) return;
+                if (stopped || context != reportEpoch || request != this.epoch) return;
                 if (Int(Get(report, "reportId")) != id) throw new System.IO.InvalidDataException("Report identity mismatch");
                 ClearReportNotice();
                 content.Children.Clear(); this.frozenCells.Clear(); displayedReportId = id; cachedReport = report; RenderBattle(report); if (reportScroll != null) { reportScroll.ScrollToTop(); reportScroll.ScrollToLeftEnd(); } choosing = true; matches.SelectedItem = history.FirstOrDefault(item => Int(Get(item, "reportId")) == id); choosing = false;
@@ -180,8 +180,8 @@ namespace SelreRa
             catch (OperationCanceledException) { }
             catch (Exception failure)
             {
-                if (context != reportEpoch || epoch != this.epoch || stopped) return;
-                if (AuthorizationFailed(epoch, failure)) return;
+                if (context != reportEpoch || request != this.epoch || stopped) return;
+                if (AuthorizationFailed(request, failure)) return;
                 // With nothing left to keep, a placeholder and a retry action are shown that call
                 // this method again for the same id.
                 if (!preserveDisplayed) { content.Children.Clear(); content.Children.Add(T(L.T("战报暂不可用"), 22, Muted, false)); content.Children.Add(T("—", 32, Muted, false)); content.Children.Add(Action("重试", async () => await SelectReportAsync(id))); }

@@ -48,8 +48,8 @@ namespace SelreRa
             int revision=epoch;
             string accountKey=identity==null?null:identity.SessionKey;
             // A hard cast: the row's Tag must hold a dictionary when the popup is opened.
-            IDictionary<string,object> owner=(IDictionary<string,object>)row.Tag;
-            string id=V(owner,"playerId"),steam=LadderSteamId(owner),board=ladderBoard,season=ladderSeasonCode;
+            IDictionary<string,object> entry=(IDictionary<string,object>)row.Tag;
+            string id=V(entry,"playerId"),steam=LadderSteamId(entry),board=ladderBoard,season=ladderSeasonCode;
             Action check=delegate
             {
                 // Re-read with "as" because by now the Tag may hold another entry, or nothing, if

@@ -166,8 +166,8 @@ namespace SelreRa
                 columns.ColumnDefinitions.Add(new ColumnDefinition{Width = new GridLength(1.1, GridUnitType.Star)});
                 StackPanel history_panel = new StackPanel{Margin = new Thickness(14, 12, 14, 0)};
                 history_panel.Children.Add(T(L.T("最近对局"), 16, ElectronDesktopTheme.Ink, true));
-                TextBlock PersonalSyncLabel = RecordsWorkspace.PersonalSyncLabel(history);
-                if (PersonalSyncLabel != null) { PersonalSyncLabel.Margin = new Thickness(0, 4, 0, 0); history_panel.Children.Add(PersonalSyncLabel); }
+                TextBlock syncLabel = RecordsWorkspace.PersonalSyncLabel(history);
+                if (syncLabel != null) { syncLabel.Margin = new Thickness(0, 4, 0, 0); history_panel.Children.Add(syncLabel); }
                 for (int index = 0; index < Math.Min(items.Length, 3); index++) history_panel.Children.Add(PersonalMatchButton(items[index], index > 0, revision, request));
                 if (items.Length == 0) history_panel.Children.Add(T(L.T("暂无对局记录"), 14, LadderQuiet, false));
                 columns.Children.Add(PersonalCard(history_panel));

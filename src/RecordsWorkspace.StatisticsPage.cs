@@ -408,9 +408,9 @@ namespace SelreRa {
             // The clear-filters button appears only when filters hid everything; it zeroes
             // MinimumValid, empties the search and re-renders from the top.
             if(usageMatched.Length==0 && (state.MinimumValid>0 || needle.Length>0)) {
-                Button reset2=CompetitiveAction("清除筛选", ()=>{state.MinimumValid=0;state.Search="";statisticsSearch.Clear();RenderDesktopUsageRows(abilities, state, true);return Task.FromResult(false);}, null);
-                reset2.HorizontalAlignment=HorizontalAlignment.Center;
-                content.Children.Add(reset2);
+                Button clearFilters=CompetitiveAction("清除筛选", ()=>{state.MinimumValid=0;state.Search="";statisticsSearch.Clear();RenderDesktopUsageRows(abilities, state, true);return Task.FromResult(false);}, null);
+                clearFilters.HorizontalAlignment=HorizontalAlignment.Center;
+                content.Children.Add(clearFilters);
             }
             UpdateUsageChart(abilities, state);
             UpdateUsageFooter(state);
