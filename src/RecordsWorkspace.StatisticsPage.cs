@@ -34,8 +34,6 @@ using Forms=System.Windows.Forms;
 using Controls=System.Windows.Controls;
 using Media=System.Windows.Media;
 using Shapes=System.Windows.Shapes;
-using WpfControl=System.Windows.Forms.Control;
-using WpfLabel=System.Windows.Forms.Label;
 using QRCoder;
 
 namespace SelreRa {
