@@ -94,8 +94,8 @@ namespace SelreRa
                     Level = 27 - (i % 5), Kills = kills[i], Deaths = deaths[i], Assists = assists[i], Gold = 3091 + i * 179,
                     Elo = 3168 - i * 43, Delta = ((i < 5) == (id % 3 != 0)) ? 16 + i * 5 : -28 + i,
                     HeroDamage = partial && i == 4 ? (int?)null : heroDamage[i], BuildingKills = i % 4, DamageTaken = heroDamage[9 - i],
-                    Behavior = partial && i == 7 ? (string)null : "正常", Abilities = Builds[i % 5].ToArray(),
-                    Items = partial && i == 3 ? null : buys[i % 5].Select((item, slot) => slot == 5 && i % 3 == 0 ? (string)null : item).ToArray(),
+                    Behavior = partial && i == 7 ? null : "正常", Abilities = Builds[i % 5].ToArray(),
+                    Items = partial && i == 3 ? null : buys[i % 5].Select((item, slot) => slot == 5 && i % 3 == 0 ? null : item).ToArray(),
                     Honors = i == 2 ? new[] { "MVP", "controlling-the-field" } : i == 5 ? new[] { "SVP", "damage-king" } : i == 0 ? new[] { "longshot", "vanguard" } : i % 2 == 0 ? new[] { "angel" } : new string[0]
                 };
                 players.Add(p);

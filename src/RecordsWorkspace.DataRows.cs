@@ -42,7 +42,7 @@ sealed partial class RecordsWorkspace : Grid
         DataCell(data, T("", 14, Muted, false), 0);
         DataCell(data, T("", 16, Ink, false), 1);
         DataCell(data, T("", 18, Ink, true), 2, true);
-        var frame = new LadderPlayerRow { BorderThickness = new Thickness(1), BorderBrush = (Brush)Brushes.Transparent, Padding = new Thickness(27, 0, 27, 0), Child = new Border { Child = data, BorderBrush = B("#252B32"), BorderThickness = new Thickness(0, 0, 0, 1) } };
+        var frame = new LadderPlayerRow { BorderThickness = new Thickness(1), BorderBrush = Brushes.Transparent, Padding = new Thickness(27, 0, 27, 0), Child = new Border { Child = data, BorderBrush = B("#252B32"), BorderThickness = new Thickness(0, 0, 0, 1) } };
         AccessibleInfo(frame, "");
         ((ToolTip)frame.ToolTip).Placement = PlacementMode.Bottom;
         var rowTip = (ToolTip)frame.ToolTip;
@@ -407,7 +407,7 @@ sealed partial class RecordsWorkspace : Grid
             // Border elements get a Gold focus outline, which is cleared when focus leaves.
             if (element is Border border) border.BorderBrush = Gold;
         };
-        element.LostKeyboardFocus += (_, __) => { tip.IsOpen = false; if (element is Border border) border.BorderBrush = (Brush)Brushes.Transparent; };
+        element.LostKeyboardFocus += (_, __) => { tip.IsOpen = false; if (element is Border border) border.BorderBrush = Brushes.Transparent; };
     }
 }
 }

@@ -220,7 +220,7 @@ private sealed class LobbyDisconnectScope
 		// disconnecting, so a stale action does nothing. A copy of the account is kept as
 		// disconnectedIdentity, the launcher is shown first if the lobby is on screen, and then
 		// the surface is detached.
-		if ((object)scope.workspace.lobbySurface == (object)connected && connected.CanDisconnectFromAccount)
+		if (scope.workspace.lobbySurface == connected && connected.CanDisconnectFromAccount)
 		{
 			scope.workspace.disconnectedIdentity = LaunchAccountGuard.Copy(scope.local);
 			if (scope.workspace.LobbyVisible)

@@ -397,7 +397,7 @@ namespace SelreRa {
             // position. With pins [wtf] and recents [dota, wtf], the order is wtf, dota. Distinct
             // is required because each map has a single button, and adding it twice would throw.
             foreach (string map in pinnedGames.Concat(recentGames).Concat(libraryMaps).Distinct())
-                gameShortcuts.Children.Add(map == "dota" ? homeNavigation : (UIElement)wtfNavigation);
+                gameShortcuts.Children.Add(map == "dota" ? homeNavigation : wtfNavigation);
             // A 36 by 1 line separates the game shortcuts from the library entry.
             gameShortcuts.Children.Add(new Border {
                 Background = ElectronDesktopTheme.Line, Width = 36, Height = 1,
