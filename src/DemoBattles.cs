@@ -90,15 +90,14 @@ namespace SelreRa
                 // which is ember_spirit. Slots 0 to 4 form team 2 and slots 5 to 9 form team 3.
                 // Delta is positive exactly when the slot's team matches Winner. For id 3, slot 0
                 // gets -28 and slot 6 gets 46.
-                var p = new DemoBattlePlayer { Name = Names[i], Hero = Heroes[i == 0 ? (id - 1) % 10 : i], Self = i == 0, Team = i < 5 ? 2 : 3,
+                players.Add(new DemoBattlePlayer { Name = Names[i], Hero = Heroes[i == 0 ? (id - 1) % 10 : i], Self = i == 0, Team = i < 5 ? 2 : 3,
                     Level = 27 - (i % 5), Kills = kills[i], Deaths = deaths[i], Assists = assists[i], Gold = 3091 + i * 179,
                     Elo = 3168 - i * 43, Delta = ((i < 5) == (id % 3 != 0)) ? 16 + i * 5 : -28 + i,
                     HeroDamage = partial && i == 4 ? (int?)null : heroDamage[i], BuildingKills = i % 4, DamageTaken = heroDamage[9 - i],
                     Behavior = partial && i == 7 ? null : "正常", Abilities = Builds[i % 5].ToArray(),
                     Items = partial && i == 3 ? null : buys[i % 5].Select((item, slot) => slot == 5 && i % 3 == 0 ? null : item).ToArray(),
                     Honors = i == 2 ? new[] { "MVP", "controlling-the-field" } : i == 5 ? new[] { "SVP", "damage-king" } : i == 0 ? new[] { "longshot", "vanguard" } : i % 2 == 0 ? new[] { "angel" } : new string[0]
-                };
-                players.Add(p);
+                });
             }
             // The self row's stats are overwritten for every id after 1, and % binds before +. For
             // id 2, kills are 6 + 14 % 19 = 20, deaths are 4 + 6 % 12 = 10 and assists are 5 + 10

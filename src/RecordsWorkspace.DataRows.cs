@@ -352,8 +352,7 @@ sealed partial class RecordsWorkspace : Grid
     /// </summary>
     void UpdateWalletStatus()
     {
-        int? first = walletBalanceFailure;
-        PageFailure = first ?? rechargeFailure;
+        PageFailure = walletBalanceFailure ?? rechargeFailure;
         if (PageFailure != null) status.Text = L.T("部分数据暂不可用，请在对应区域重试");
         else if (demo) status.Text = L.T("离线演示 · 虚构玩家与对局，不代表当前Steam账户战绩");
     }

@@ -245,8 +245,7 @@ namespace SelreRa
             surface.Visibility = Visibility.Collapsed;
             AddLobbyLayer(surface, 8, false);
             Grid.SetRow(surface, 0); Grid.SetRowSpan(surface, RowDefinitions.Count);
-            double presentationMargin = RowDefinitions[0].Height.Value;
-            surface.InsetShellHeading(presentationMargin);
+            surface.InsetShellHeading(RowDefinitions[0].Height.Value);
             // The toggle is moved out of its previous panel before it is placed in the command
             // slot.
             if (surface.socialToggle.Parent is Panel previous) previous.Children.Remove(surface.socialToggle);

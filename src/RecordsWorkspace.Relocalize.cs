@@ -84,7 +84,7 @@ internal async void RelocalizeLauncher(MainForm controller)
 	// tooltip, content and automation name.
 	string[] names = {"战绩","天梯","统计","玩家中心","设置","游戏大厅"};
 	Button[] buttons = {navigation[0],navigation[1],navigation[2],playerNavigation,settingsNavigation,lobbyNavigation};
-	for (int i=0;i<buttons.Length;i++) {string text=L.T(names[i]);object tip=(buttons[i].ToolTip=text);buttons[i].Content=tip;AutomationProperties.SetName(buttons[i],text);}
+	for (int i=0;i<buttons.Length;i++) {string text=L.T(names[i]);buttons[i].ToolTip=text;buttons[i].Content=text;AutomationProperties.SetName(buttons[i],text);}
 	if(openPartySession!=null){openPartySession.ToolTip=L.T("好友与组队");AutomationProperties.SetName(openPartySession,(string)openPartySession.ToolTip);}
 	AutomationProperties.SetName(homeNavigation,L.T("主页"));
 	if(headerBrand is Button)
@@ -154,8 +154,7 @@ private sealed class AccountEntryScope
 	{
 		// The lobby is reshown only if settings may be left and the existing lobby surface matches
 		// this entry's account.
-		bool canLeave = await workspace.CanLeaveSettingsAsync(false);
-		if (canLeave && workspace.lobbySurface != null && workspace.lobbySurface.MatchesAccount(local))
+		if (await workspace.CanLeaveSettingsAsync(false) && workspace.lobbySurface != null && workspace.lobbySurface.MatchesAccount(local))
 		{
 			workspace.ShowLobby(workspace.lobbySurface);
 		}

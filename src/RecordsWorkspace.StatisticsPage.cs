@@ -129,8 +129,8 @@ namespace SelreRa {
             usageRefresh.Width=34;
             tools.Children.Add(usageRefresh);
             // Toggles the chart and redraws it from the page's memory.
-            Button columns=usageChartToggle=CompetitiveAction("图表", usageContext.ToggleChartAsync, "statistics");
-            tools.Children.Add(columns);
+            usageChartToggle=CompetitiveAction("图表", usageContext.ToggleChartAsync, "statistics");
+            tools.Children.Add(usageChartToggle);
             usageCompare=CompetitiveAction("对比", usageContext.ToggleComparisonAsync, "columns");
             tools.Children.Add(usageCompare);
             Grid.SetColumn(tools, 4);
@@ -382,8 +382,7 @@ namespace SelreRa {
                     // live checkbox of a visible row.
                     usageChecks[identifier]=check;
                     // Selected rows get a tinted background.
-                    Border row2=new Border{Height=rowHeight, Child=stats, BorderBrush=B("#07FFFFFF"), BorderThickness=new Thickness(0, 0, 0, 1), Background=state.Selected.Contains(identifier)?B("#15DFBF80"):Brushes.Transparent};
-                    return row2;
+                    return new Border{Height=rowHeight, Child=stats, BorderBrush=B("#07FFFFFF"), BorderThickness=new Thickness(0, 0, 0, 1), Background=state.Selected.Contains(identifier)?B("#15DFBF80"):Brushes.Transparent};
                 },
                 ReleaseRow=delegate(FrameworkElement element) {
                     // Relies on the shape CreateRow returns: a Border whose Child is the stats
