@@ -941,7 +941,7 @@ namespace SelreRa
                         // Amounts arrive in minor units and are divided by 100; 12345 is shown as
                         // 123.45.
                         grid.Rows.Add(LocalTime(item.RechargedUtc),
-                            (item.AmountMinor / 100m).ToString("N2", L.Culture),
+                            item.AmountYuan.ToString("N2", L.Culture),
                             item.ShellCoins.ToString("N0", L.Culture), item.OrderId);
                         rowCount++;
                     }

@@ -105,7 +105,7 @@ namespace SelreRa
         /// Each honour becomes an icon tagged with its key and given a description tooltip; an
         /// empty or missing list leaves only a dash.
         /// </summary>
-        private FrameworkElement BuildHonors(object value) { WrapPanel panel = new WrapPanel { Tag = "battle-honors" }; foreach (string honor in Strings(value)) { FrameworkElement icon = BattleAsset("honors", honor, 40, BodyInset); icon.Tag = honor; icon.Margin = new Thickness(0, 1, 6, 1); icon.ToolTip = QueryGameCatalog.HonorDescription(honor); panel.Children.Add(icon); } ConfigureLoadoutKeys(panel); if (panel.Children.Count == 0) panel.Children.Add(T("—", 12, Muted, false)); return panel; }
+        private FrameworkElement BuildHonors(object value) { WrapPanel panel = new WrapPanel { Tag = "battle-honors" }; foreach (string honor in Strings(value)) { FrameworkElement icon = BattleAsset("honors", honor, 40, 20); icon.Tag = honor; icon.Margin = new Thickness(0, 1, 6, 1); icon.ToolTip = QueryGameCatalog.HonorDescription(honor); panel.Children.Add(icon); } ConfigureLoadoutKeys(panel); if (panel.Children.Count == 0) panel.Children.Add(T("—", 12, Muted, false)); return panel; }
         /// <summary>
         /// The KDA never wraps or trims, so the three numbers always stay whole.
         /// </summary>

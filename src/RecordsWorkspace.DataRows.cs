@@ -362,7 +362,7 @@ sealed partial class RecordsWorkspace : Grid
         // Amount is divided by 100 with two decimals, so 3000 becomes 30.00. Shell coins are shown
         // whole with up to two decimals.
         string[] values = new[] { DisplayTime(Get(data, "rechargeTime"), "yyyy-MM-dd HH:mm"), WalletNumber(Get(data, "amount"), 100, "N2"), WalletNumber(Get(data, "shellCoinNumber"), 1, "#,0.##"), V(data, "orderId") };
-        for (int column = 0; column < values.Length; column++) { var t = T(values[column], column == 1 || column == 2 ? RailGap : 13, column == 1 || column == 2 ? Ink : Muted, column == 2); if (column == 3) { t.TextWrapping = TextWrapping.Wrap; t.TextTrimming = TextTrimming.None; } AccessibleInfo(t, values[column]); DataCell(grid, t, column, column == 1 || column == 2); }
+        for (int column = 0; column < values.Length; column++) { var t = T(values[column], column == 1 || column == 2 ? 16 : 13, column == 1 || column == 2 ? Ink : Muted, column == 2); if (column == 3) { t.TextWrapping = TextWrapping.Wrap; t.TextTrimming = TextTrimming.None; } AccessibleInfo(t, values[column]); DataCell(grid, t, column, column == 1 || column == 2); }
         // Tag keeps the raw, undivided amount, the id and the displayed strings for selection and
         // detail views.
         return new Border { Child = grid, Tag = new WalletOrderRow { Id = Int(Get(data, "id")), Amount = Convert.ToDecimal(Get(data, "amount"), CultureInfo.InvariantCulture), Values = values }, BorderBrush = ElectronDesktopTheme.Line, BorderThickness = new Thickness(0, 0, 0, 1), Background = ElectronDesktopTheme.Room };

@@ -203,9 +203,9 @@ namespace SelreRa {
         private static LinearGradientBrush SceneShade() {
             LinearGradientBrush b = new LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0),
                     EndPoint = new System.Windows.Point(0, 1) };
-            b.GradientStops.Add(new GradientStop(Color.FromArgb(30, 8, 12, RailGap), 0));
-            b.GradientStops.Add(new GradientStop(Color.FromArgb(12, 8, 12, RailGap), 0.4));
-            b.GradientStops.Add(new GradientStop(Color.FromArgb(214, 8, 12, RailGap), 1));
+            b.GradientStops.Add(new GradientStop(Color.FromArgb(30, 8, 12, 16), 0));
+            b.GradientStops.Add(new GradientStop(Color.FromArgb(12, 8, 12, 16), 0.4));
+            b.GradientStops.Add(new GradientStop(Color.FromArgb(214, 8, 12, 16), 1));
             return b;
         }
         private void BuildLibraryPosters() {

@@ -253,10 +253,10 @@ namespace SelreRa
             // Invite notices are held back while the account menu is open or any visible layer
             // sits above z 23, the critical layer.
             surface.SuppressPartyInviteNotice = () => accountMenuHost != null || Children.OfType<FrameworkElement>().Any(layer => layer.IsVisible && System.Windows.Controls.Panel.GetZIndex(layer) > 23);
-            // Z order from here: notice 19, backdrop BodyInset, drawer 21, dialog 22, critical
+            // Z order from here: notice 19, backdrop 20, drawer 21, dialog 22, critical
             // layer 23. Only the dialog and critical layer span the full workspace.
             AddLobbyLayer(surface.PartyInviteNotice, 19, false);
-            AddLobbyLayer(surface.socialBackdrop, BodyInset, false);
+            AddLobbyLayer(surface.socialBackdrop, 20, false);
             AddLobbyLayer(surface.socialDrawer, 21, false);
             AddLobbyLayer(surface.PartyDialog, 22, true);
             lobbyCriticalLayer = surface.ShellCriticalLayer();

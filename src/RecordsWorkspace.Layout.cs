@@ -141,8 +141,8 @@ internal sealed partial class RecordsWorkspace : Grid {
     body.RowDefinitions.Add(new RowDefinition());
     if (!split) body.Children.Add(dataHeader);
     if (split) {
-      body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(224) });
-      body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
+      body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RailWidth) });
+      body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RailGap) });
       body.ColumnDefinitions.Add(new ColumnDefinition());
       var list = new DockPanel { Background = B("#151619"), Margin = new Thickness(0, 6, 0, 0) };
       BuildHistoryTools(list);
@@ -337,7 +337,7 @@ internal sealed partial class RecordsWorkspace : Grid {
     token.ThrowIfCancellationRequested();
     // The fifth slash-separated segment of the path is read as the report id.
     if (path.EndsWith("/battle")) return Task.FromResult<IDictionary<string, object>>(DemoReport(Int(path.Split('/')[4])));
-    if (path.EndsWith("/win-rate")) return Task.FromResult<IDictionary<string, object>>(D("matches", 24, "wins", RailGap, "winRate", 24d / 36d));
+    if (path.EndsWith("/win-rate")) return Task.FromResult<IDictionary<string, object>>(D("matches", 24, "wins", 16, "winRate", 24d / 36d));
     int index = path.IndexOf("&beforeId=", StringComparison.Ordinal);
     // 10 is the length of "&beforeId=", so the id is read from just after it; without the marker
     // paging starts at 0.

@@ -136,7 +136,7 @@ namespace SelreRa
                     summary = D("matches", 24, "wins", 16, "losses", 8, "unknown", 0, "winRate", 0.6666666666666666666666666667m);
                     // Demo rows get report ids 201 upward and a played time of 21:00 on each of
                     // the previous days. Only the first row is Sentinel.
-                    history = D("items", Enumerable.Range(1, BodyInset).Select(index => D("reportId", 200L + index, "map", "DOTA Allstars 7 36 Beta", "team", index == 1 ? "Sentinel" : "Scourge", "played", DateTime.UtcNow.AddHours(8).Date.AddDays(-index).AddHours(21), "time", -1L, "visible", false, "ALL", D("rowKind", "date", "value", "07:20", "count", 5), "SS", D("rowKind", "placement"), "SC", D("rowKind", "placement"), "QS", D("rowKind", "placement"), "QC", D("rowKind", "placement"), "SSP", D("rowKind", "team"), "T73", D("rowKind", "none"), "T83", D("rowKind", "duration"), "T93", D("rowKind", "duration"), "T123", D("rowKind", "duration"), "C3WR", 0m, "C3M", 0, "C3W", 0, "C3L", 0, "CDWR", .5m, "CDM", 2, "CDW", 1, "CDL", 1, "CTWR", .74194m, "CTM", 31, "CTW", 23, "CTL", 8, "AWR", .70833m, "AWM", 24, "AWS", 17, "AWL", 7, "FAWR", .5m, "FAWM", 2, "FAWS", 1, "FAWL", 1, "GOLD", 1_234_567, "Rep", D("rowKind", "report"), "AKRE", 12L)).ToArray());
+                    history = D("items", Enumerable.Range(1, 20).Select(index => D("reportId", 200L + index, "map", "DOTA Allstars 7 36 Beta", "team", index == 1 ? "Sentinel" : "Scourge", "played", DateTime.UtcNow.AddHours(8).Date.AddDays(-index).AddHours(21), "time", -1L, "visible", false, "ALL", D("rowKind", "date", "value", "07:20", "count", 5), "SS", D("rowKind", "placement"), "SC", D("rowKind", "placement"), "QS", D("rowKind", "placement"), "QC", D("rowKind", "placement"), "SSP", D("rowKind", "team"), "T73", D("rowKind", "none"), "T83", D("rowKind", "duration"), "T93", D("rowKind", "duration"), "T123", D("rowKind", "duration"), "C3WR", 0m, "C3M", 0, "C3W", 0, "C3L", 0, "CDWR", .5m, "CDM", 2, "CDW", 1, "CDL", 1, "CTWR", .74194m, "CTM", 31, "CTW", 23, "CTL", 8, "AWR", .70833m, "AWM", 24, "AWS", 17, "AWL", 7, "FAWR", .5m, "FAWM", 2, "FAWS", 1, "FAWL", 1, "GOLD", 1_234_567, "Rep", D("rowKind", "report"), "AKRE", 12L)).ToArray());
                 }
                 else
                 {
@@ -155,9 +155,9 @@ namespace SelreRa
                 // the personal view was left, or the page is no longer 2 or 3.
                 if (stopped || request != epoch || revision != personalRevision || !statisticsPersonal || page != 2 && page != 3) return;
                 content.Children.Clear();
-                // History is capped at BodyInset rows. The recent list shows at most three of
+                // History is capped at 20 rows. The recent list shows at most three of
                 // them, but the trend chart gets them all.
-                IDictionary<string, object>[] items = Objects(Get(history, "items")).Take(BodyInset).ToArray();
+                IDictionary<string, object>[] items = Objects(Get(history, "items")).Take(20).ToArray();
                 Grid columns = new Grid{Margin = new Thickness(0, 10, 0, 0)};
                 // The gap column is fixed at 16, and the rest is split 0.9 to 1.1. From 1016 wide,
                 // the remaining 1000 gives 450 to history and 550 to the trend.

@@ -347,7 +347,7 @@ namespace SelreRa {
                         icon.Margin=new Thickness(0, 0, compact?10:RailGap, 0);
                         identity.Children.Add(icon);
                     }
-                    TextBlock nameText=T(name, compact?15:RailGap, ElectronDesktopTheme.Ink, false);
+                    TextBlock nameText=T(name, compact?15:16, ElectronDesktopTheme.Ink, false);
                     nameText.TextWrapping=TextWrapping.Wrap;
                     Grid.SetColumn(nameText, 1);
                     identity.Children.Add(nameText);

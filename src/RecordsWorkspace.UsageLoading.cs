@@ -192,7 +192,7 @@ namespace SelreRa
                 {
                     IDictionary<string, object> response;
                     // Demo rows are built to match the service shape: the first 10 heroes, or up
-                    // to `BodyInset` distinct non-blank ability identifiers from the builds.
+                    // to 20 distinct non-blank ability identifiers from the builds.
                     if (demo)
                     {
                         IEnumerable<string> identifiers;
@@ -206,7 +206,7 @@ namespace SelreRa
                                 .SelectMany(build => build)
                                 .Where(value => !string.IsNullOrWhiteSpace(value))
                                 .Distinct(StringComparer.Ordinal)
-                                .Take(BodyInset);
+                                .Take(20);
                         }
 
                         // Each demo row i drops by fixed steps. Row 0 has 1462 appearances, 780
