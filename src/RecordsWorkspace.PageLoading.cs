@@ -1,5 +1,5 @@
 /*
- * Switches the records workspace between its pages and loads match history in pages. Select
+ * Switches the records workspace between its pages and loads match history in pages. LoadPageAsync
  * cancels reads still in flight, raises the shared epoch counter and resets the body, then either
  * restores a page already loaded or fetches it. Each awaited step compares its captured request
  * with epoch, so results from a superseded switch are dropped. ReadHistoryAsync fetches 20 matches
