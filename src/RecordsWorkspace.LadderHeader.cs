@@ -164,7 +164,7 @@ namespace SelreRa
         /// backdrop. At 1200 the drawer overlays column 1 behind a backdrop.
         /// </summary>
         void ArrangeShellParty() {
-            bool immersive = lobbySurface != null && lobbySurface.socialDrawer.IsVisible && ActualWidth >= 1440;
+            bool immersive = lobbySurface != null && lobbySurface.socialDrawer.IsVisible && ActualWidth >= FixedLobbySurface.PartyDockBreakpoint;
             bool party = lobbySurface != null && lobbySurface.socialDrawer.IsVisible;
             double reserve = party ? lobbySurface.socialDrawer.Width : 0;
             partyColumn.Width = new GridLength(immersive ? reserve : 0);
