@@ -2,7 +2,7 @@
  * Shows a two-column notice panel: a scrollable list of row buttons built from the read delegate,
  * and a read-only reader for the selected entry, or the first entry when none is selected. Opening
  * an unread entry queues its id, and Drain sends queued entries one at a time through mark;
- * MarkAllUnread runs markAll and holds draining off until it finishes. Refresh is the single
+ * MarkAllRead runs markAll and holds draining off until it finishes. Refresh is the single
  * render path: it reloads entries for the bound scope, prunes per-entry state for ids that
  * vanished, and rebuilds rows only when a text snapshot changes. The generation counter voids
  * pending async results whenever the scope is cleared or the view goes inactive, and layoutTicket
@@ -117,7 +117,7 @@ namespace SelreRa {
       all.Style = ElectronDesktopTheme.Style("Button"); all.Content = L.T("全部标为已读");
       all.Margin = new Thickness(12, 0, 0, 8);
       AutomationProperties.SetName(all, L.T("全部标为已读"));
-      all.Click += async (sender, args) => await MarkAllUnread();
+      all.Click += async (sender, args) => await MarkAllRead();
       DockPanel.SetDock(all, Dock.Right);
       toolbar.Children.Add(all);
       hint.FontSize = 12; hint.Foreground = ElectronDesktopTheme.Muted; hint.TextWrapping = TextWrapping.Wrap;
@@ -417,7 +417,7 @@ namespace SelreRa {
       Drain();
     }
 
-    private async Task MarkAllUnread() {
+    private async Task MarkAllRead() {
       if (!active || scope == null || scope != currentScope() || draining || batching) return;
       // This Refresh disables mark-all and retry while the batch runs.
       int ticket = generation; batching = true; batchError = null; Refresh();

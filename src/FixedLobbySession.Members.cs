@@ -19,7 +19,7 @@ namespace SelreRa {
         internal event Action WatchdogReprobeRequested;
         /// <summary>Called just before a room write that follows an earlier write in the same command.</summary>
         internal Action roomWriteStarting;
-        Action ayn;
+        Action mailboxScopeChanged;
         static bool CanMeasurePing(MatcherServer server) { return !string.IsNullOrEmpty(server.PingUrl); }
         static bool IsReportablePing(MatcherServer server) { return server.PingMs.HasValue; }
         static string PingKey(MatcherServer server) { return server.Id; }

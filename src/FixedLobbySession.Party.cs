@@ -66,14 +66,14 @@ namespace SelreRa; public sealed partial class FixedLobbySession : IDisposable
     public static string CleanChat(string text) => Regex.Replace(text ?? "", "[\\x00-\\x1f\\x7f]", "").Trim();
     public static int ChatLength(string text) => MatcherClient.ChatLength(text);
     /// <summary>
-    /// Custom accessors update the backing field ayn with a compare-and-swap loop. If another
+    /// Custom accessors update the backing field mailboxScopeChanged with a compare-and-swap loop. If another
     /// thread changed the delegate between the read and the swap, the loop retries against the
     /// newly seen value, so concurrent subscriptions are never lost.
     /// </summary>
     internal event Action MailboxScopeChanged
     {
-        add { Action next = ayn; while (true) { var seen = Interlocked.CompareExchange(ref ayn, (Action)Delegate.Combine(next, value), next); if ((object)seen == next) break; next = seen; } }
-        remove { Action next = ayn; while (true) { var seen = Interlocked.CompareExchange(ref ayn, (Action)Delegate.Remove(next, value), next); if ((object)seen == next) break; next = seen; } }
+        add { Action next = mailboxScopeChanged; while (true) { var seen = Interlocked.CompareExchange(ref mailboxScopeChanged, (Action)Delegate.Combine(next, value), next); if ((object)seen == next) break; next = seen; } }
+        remove { Action next = mailboxScopeChanged; while (true) { var seen = Interlocked.CompareExchange(ref mailboxScopeChanged, (Action)Delegate.Remove(next, value), next); if ((object)seen == next) break; next = seen; } }
     }
     internal CancellationToken MailboxLifetime => cancellation;
     /// <summary>

@@ -165,7 +165,7 @@ namespace SelreRa {
                 // If the clipboard copy throws ExternalException, ShowIdentifier displays the
                 // value with a localized prompt, but only while the anchor button is still
                 // visible.
-                item.Click += (___, ____) => { try { CopyPartyFriendId(value); }
+                item.Click += (___, ____) => { try { CopyToClipboard(value); }
                     catch (ExternalException) {
                         FrameworkElement anchor =
                             menu.PlacementTarget as FrameworkElement;

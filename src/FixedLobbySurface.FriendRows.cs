@@ -168,7 +168,7 @@ namespace SelreRa {
         private void ActOnFriend(Button anchor, PartyFriend friend, bool copy) {
             if (!IsCurrentFriend(anchor, friend)) return;
             try {
-                if (copy) CopyPartyFriendId(friend.SteamId);
+                if (copy) CopyToClipboard(friend.SteamId);
                 else OpenPartyFriendProfile("https://steamcommunity.com/profiles/" + friend.SteamId);
                 if (copy) { if (friendProfile.IsOpen) ShowFriendProfile(anchor, friend, L.T("已复制到剪贴板")); else friendStatus.Text = L.T("已复制到剪贴板"); }
             }

@@ -193,7 +193,7 @@ namespace SelreRa
         }
 
         /// <summary>The mode tile's click shows the rules of the room's mode.</summary>
-        private void OpenSpigot(FixedLobbyRoom room)
+        private void ShowModeRules(FixedLobbyRoom room)
         {
             ShowMessage(Mode(room.Mode), ReplicaModeTips(room, true));
         }

@@ -169,11 +169,11 @@ namespace SelreRa {
         }
         /// <summary>
         /// Nothing awaits this async void wrapper, so any exception is caught here and passed to
-        /// DesktopAwait.
+        /// ReportBackgroundFailure.
         /// </summary>
         async void BeginPartyAuthorization() {
             try { await EnsurePartyAuthorizationAsync(); }
-            catch (Exception error) { DesktopAwait(error); }
+            catch (Exception error) { ReportBackgroundFailure(error); }
         }
         /// <summary>
         /// Party writes need the Steam-verified party session; the session starts (or reuses) its
@@ -193,7 +193,7 @@ namespace SelreRa {
                 if (generation != partyTargetGeneration) return;
                 if (!fresh()) await refresh();
             }
-            catch (Exception error) { DesktopAwait(error); }
+            catch (Exception error) { ReportBackgroundFailure(error); }
         }
         /// <summary>
         /// Always returns a completed false task; authorization and refresh continue in the

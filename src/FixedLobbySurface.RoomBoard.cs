@@ -283,7 +283,7 @@ namespace SelreRa
             {
                 try
                 {
-                    lobby.CopyPartyFriendId(live.Summary.Id);
+                    lobby.CopyToClipboard(live.Summary.Id);
                 }
                 catch (ExternalException)
                 {
@@ -564,7 +564,7 @@ namespace SelreRa
                 {
                     try
                     {
-                        lobby.CopyPartyFriendId(value);
+                        lobby.CopyToClipboard(value);
                         feedback.Text = L.T("已复制到剪贴板");
                     }
                     catch (ExternalException)

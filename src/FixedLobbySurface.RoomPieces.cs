@@ -82,8 +82,8 @@ namespace SelreRa
                 row.Children.Remove(info);
                 var edit=ReplicaPath("M1,4 L14,4 M10,1 L14,4 L10,7 M16,12 L3,12 M7,9 L3,12 L7,15",18,18,FmRoomStyle.Ink);
                 edit.Margin=new Thickness(4,0,0,0);DockPanel.SetDock(edit,Dock.Right);row.Children.Insert(1,edit);
-                button.Click+=delegate{OpenSpigot(room);};
-            }else button.Click+=delegate{OpenSpigot(room);};
+                button.Click+=delegate{ShowModeRules(room);};
+            }else button.Click+=delegate{ShowModeRules(room);};
             return host;
         }
         /// <summary>

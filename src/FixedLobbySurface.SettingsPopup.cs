@@ -18,31 +18,31 @@ using System.Windows.Input;
 
 namespace SelreRa {
     public sealed partial class FixedLobbySurface : UserControl, IDisposable {
-        private sealed partial class py {
+        private sealed partial class MemberProfileCommand {
             public async Task OpenProfile() {
                 // Any exception is logged by its type name only and shown as a visible feedback
                 // message, so a failure never leaves this method.
-                try { await eza.OpenProfile(member.Id); }
+                try { await lobby.OpenProfile(member.Id); }
                 catch (Exception exc) {
                     Log.Info("lobby", "public_profile_unavailable", exc.GetType().Name);
                     feedback.Text = L.T("无法打开 Steam 资料。");
                     feedback.Visibility = Visibility.Visible;
                 }
             }
-            internal sealed partial class pz {
+            internal sealed partial class FriendIdCopy {
                 /// <summary>
                 /// Only ExternalException is caught. Other exceptions still propagate. The
                 /// completed task lets this method serve as an async handler.
                 /// </summary>
                 public Task CopyFriendId() {
-                    try { ezj.eza.CopyPartyFriendId(value); ezj.feedback.Text = L.T("已复制到剪贴板"); }
+                    try { profile.lobby.CopyToClipboard(value); profile.feedback.Text = L.T("已复制到剪贴板"); }
                     catch (System.Runtime.InteropServices.ExternalException) {
                         // When the copy fails, focusing the field and selecting its text lets the
                         // user copy the ID by hand.
                         field.Focus(); field.SelectAll();
-                        ezj.feedback.Text = L.T("复制失败，请手动复制账号 ID。");
+                        profile.feedback.Text = L.T("复制失败，请手动复制账号 ID。");
                     }
-                    ezj.feedback.Visibility = Visibility.Visible;
+                    profile.feedback.Visibility = Visibility.Visible;
                     return Task.FromResult(false);
                 }
             }

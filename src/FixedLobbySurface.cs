@@ -139,7 +139,7 @@ namespace SelreRa
         /// </summary>
         private readonly Popup friendProfile = new Popup { AllowsTransparency = true, Placement = PlacementMode.Mouse, StaysOpen = false, Focusable = false };
         private ContextMenu openFriendMenu;
-        internal Action<string> CopyPartyFriendId;
+        internal Action<string> CopyToClipboard;
         internal Action<string> OpenPartyFriendProfile;
         private readonly FixedLobbySession session;
         private readonly PublicSteamAvatars avatars;

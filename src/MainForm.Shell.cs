@@ -116,9 +116,9 @@ public sealed partial class MainForm : ChromeForm
   bool cachedDotaMissing=!selectedInstallation.DotaPresent;
   created.PartyDotaMissing=cachedDotaMissing;
   // Evaluated on each call: a map update is offered only for a lobby with a map, this is
-  // not a preview, and the surface both supports the radius and is faulted.
+  // not a preview, and the surface is an interactive lobby whose map is outdated.
   created.CanUpdateLobbyMap=()=>map!=null && !preview &&
-   created.SupportRadius && created.Faulted;
+   created.InteractiveLobby && created.LobbyMapOutdated;
   created.UpdateLobbyMapAsync=()=>RepairDismissedMap(session,map,account);
   int nextUpdateInspectTick=Environment.TickCount-15000;
   int inspectingDotaUpdate=0;
