@@ -161,23 +161,23 @@ namespace SelreRa {
                     if (dataLength < MinimumDataSize || dataOffset < blockPosition + blockCount * 12L || dataOffset + dataLength > total) throw new InvalidDataException("Invalid Dota ready sound data.");
                     reader.BaseStream.Position = dataOffset;
                     // The low 14 bits of descriptor must equal one accepted value, and the next 16
-                    // bits give frames, which the output uses as its sample rate.
-                    uint descriptor = reader.ReadUInt32(), frames = (descriptor >> 14) & 0xffff;
+                    // bits give sampleRate, the output's sample rate.
+                    uint descriptor = reader.ReadUInt32(), sampleRate = (descriptor >> 14) & 0xffff;
                     reader.BaseStream.Position = dataOffset + PcmLengthOffset;
                     uint pcmLength = reader.ReadUInt32();
                     // The PCM length must be a positive multiple of 4, the size of one 16-bit
                     // stereo frame. The samples must fill the buffer exactly from total to its
                     // end, so a trailing or missing byte is rejected.
-                    if ((descriptor & 0x3fff) != 0x1941 || frames == 0 || pcmLength == 0 || pcmLength % 4 != 0 || (long)total + pcmLength != sound.Length) throw new InvalidDataException("Unsupported Dota ready sound format.");
+                    if ((descriptor & 0x3fff) != 0x1941 || sampleRate == 0 || pcmLength == 0 || pcmLength % 4 != 0 || (long)total + pcmLength != sound.Length) throw new InvalidDataException("Unsupported Dota ready sound format.");
                     using (MemoryStream output = new MemoryStream()) using (BinaryWriter writer = new BinaryWriter(output)) {
                         // The RIFF size counts everything after its own field: 4 bytes of WAVE, 24
                         // of fmt chunk and 8 of data header make 36. So 400000 PCM bytes give
                         // 400036 here and a 400044-byte WAV.
                         writer.Write(RIFF); writer.Write(pcmLength + 36u); writer.Write(WAVE); writer.Write(FMT); writer.Write(16u);
                         // The fmt chunk declares format 1, 2 channels, frames per second, a byte
-                        // rate of frames × 4, a block align of 4 and 16 bits, which is
+                        // rate of sampleRate × 4, a block align of 4 and 16 bits, which is
                         // uncompressed 16-bit stereo PCM.
-                        writer.Write((ushort)1); writer.Write((ushort)2); writer.Write(frames); writer.Write(frames * 4u); writer.Write((ushort)4); writer.Write((ushort)16);
+                        writer.Write((ushort)1); writer.Write((ushort)2); writer.Write(sampleRate); writer.Write(sampleRate * 4u); writer.Write((ushort)4); writer.Write((ushort)16);
                         // The samples are copied unchanged from the tail of the input, and only
                         // the first DATA block is used.
                         writer.Write(DATA); writer.Write(pcmLength); writer.Write(sound, (int)total, (int)pcmLength);

@@ -420,12 +420,12 @@ namespace SelreRa
             manualDispatchInit();
             user = getUser();
             IntPtr utils = getUtils();
-            int serverPipe = getPipe();
-            if (user == IntPtr.Zero || utils == IntPtr.Zero || serverPipe == 0 ||
+            int pipe = getPipe();
+            if (user == IntPtr.Zero || utils == IntPtr.Zero || pipe == 0 ||
                 appId(utils) != SteamAppId)
                 throw new InvalidOperationException();
             // This buffer receives the ticket bytes, while identity holds the verifier identity.
-            var remoteIdentity = new byte[MaximumTicketBytes];
+            var ticket = new byte[MaximumTicketBytes];
             IntPtr identity = Marshal.AllocHGlobal(SteamIdentitySize);
             try
             {
@@ -441,10 +441,10 @@ namespace SelreRa
                 Marshal.Copy(new byte[SteamIdentitySize], 0, identity, SteamIdentitySize);
                 setTarget(identity, verifierSteamId);
                 uint length;
-                ticketHandle = getTicket(user, remoteIdentity, remoteIdentity.Length, out length, identity);
+                ticketHandle = getTicket(user, ticket, ticket.Length, out length, identity);
                 // The reported length must be non-zero and fit the buffer before it is used to
                 // write the ticket.
-                if (ticketHandle == 0 || length == 0 || length > (uint)remoteIdentity.Length)
+                if (ticketHandle == 0 || length == 0 || length > (uint)ticket.Length)
                     throw new InvalidOperationException();
                 var wait = Stopwatch.StartNew();
                 bool acquired = false;
@@ -455,9 +455,9 @@ namespace SelreRa
                     checkOwner();
                     if (!loggedOn(user) || getSteamId(user) != expectedSteamId)
                         throw new InvalidOperationException();
-                    runFrame(serverPipe);
+                    runFrame(pipe);
                     SteamCallbackMessage message;
-                    while (nextCallback(serverPipe, out message))
+                    while (nextCallback(pipe, out message))
                     {
                         try
                         {
@@ -471,7 +471,7 @@ namespace SelreRa
                                 throw new InvalidOperationException();
                             acquired = true;
                         }
-                        finally { freeCallback(serverPipe); }
+                        finally { freeCallback(pipe); }
                     }
                     if (acquired) break;
                     Thread.Sleep(100);
@@ -487,7 +487,7 @@ namespace SelreRa
                     // The length prefix and bytes match ReadTicket. Flushing lets the parent's
                     // read complete while this process stays alive.
                     output.Write(unchecked((int)length));
-                    output.Write(remoteIdentity, 0, unchecked((int)length));
+                    output.Write(ticket, 0, unchecked((int)length));
                     output.Flush();
                 }
             }
@@ -495,7 +495,7 @@ namespace SelreRa
             {
                 // The ticket buffer is zeroed and the identity block freed whether or not the
                 // write succeeded.
-                Array.Clear(remoteIdentity, 0, remoteIdentity.Length);
+                Array.Clear(ticket, 0, ticket.Length);
                 Marshal.FreeHGlobal(identity);
             }
             // Keep Steam alive while the parent uses the ticket. Stop when the parent
