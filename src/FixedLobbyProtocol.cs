@@ -233,7 +233,7 @@ namespace SelreRa
             // only when enabled, and MatchmakingBusy below is true for SEARCHING, READY_CHECK,
             // STARTING and WAITING_SERVER.
             bool matchEnabled = matchmaking != null && Flag(matchmaking, "enabled");
-            string matchState2 = matchEnabled ? Text(matchmaking, "state", 32, false) : "";
+            string matchmakingState = matchEnabled ? Text(matchmaking, "state", 32, false) : "";
             // The status object is required, and its maintenance flag must be a bool.
             IDictionary<string, object> status = Object(root, "status", true);
             LobbyConnectionGuard guard = ParseConnectionGuard(me);
@@ -259,8 +259,8 @@ namespace SelreRa
                     Rooms = rooms,
                     Party = ParseParty(NetworkObject(me, "party"), playerId),
                     MatchmakingEnabled = matchEnabled,
-                    MatchmakingBusy = matchState2 == "SEARCHING" || matchState2 == "READY_CHECK" ||
-                        matchState2 == "STARTING" || matchState2 == "WAITING_SERVER",
+                    MatchmakingBusy = matchmakingState == "SEARCHING" || matchmakingState == "READY_CHECK" ||
+                        matchmakingState == "STARTING" || matchmakingState == "WAITING_SERVER",
                     PlayerId = playerId,
                     RoomId = lobbyMismatch ? "" : meRoom,
                     OtherLobby = lobbyMismatch,

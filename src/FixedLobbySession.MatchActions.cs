@@ -20,12 +20,12 @@ namespace SelreRa {
             if (!CanQuickMatch) return;
             // Zone and party id are captured before BeginWrite so the guard after it can reject
             // the request if either changed in between.
-            string start = client.Zone; string observedTeam = HasTeam ? Party.Id : null;
+            string startZone = client.Zone; string observedTeam = HasTeam ? Party.Id : null;
             BeginWrite(false);
             try {
                 // ownQuick and activeFlow are set before the request, so the failure paths clear
                 // them only when no room and no unfinished match resulted.
-                if (!LobbyWritable || !QuickMatchEligible || client.Zone != start || (HasTeam ? Party.Id : null) != observedTeam) throw new InvalidOperationException(L.T("房间状态已变化，请刷新后重试。")); await CheckIdentity(); ownQuick = true; activeFlow = true;
+                if (!LobbyWritable || !QuickMatchEligible || client.Zone != startZone || (HasTeam ? Party.Id : null) != observedTeam) throw new InvalidOperationException(L.T("房间状态已变化，请刷新后重试。")); await CheckIdentity(); ownQuick = true; activeFlow = true;
                 // The call counts as successful only when the reply status is "joined".
                 await ExecuteWithPartyGatewayRecoveryAsync(async()=>(await client.QuickMatchAsync(lifetime.Token)).Data.TryGetValue("status",out var status)&&status as string=="joined","quick-match");
                 await Read();

@@ -133,10 +133,10 @@ namespace SelreRa {
 
         async Task OpenProfile(string player) {
             LauncherSteamAccount account = await session.ReadCommerceIdentityAsync();
-            string privacyId = PublicSteamAvatars.FromDotaId(player);
+            string steamId = PublicSteamAvatars.FromDotaId(player);
             // If FromDotaId returns null, no page is opened.
-            if (privacyId == null) return;
-            Steam.OpenClientPage(account.ClientPath, "url/SteamIDPage/" + privacyId);
+            if (steamId == null) return;
+            Steam.OpenClientPage(account.ClientPath, "url/SteamIDPage/" + steamId);
         }
 
         void HandlePlayerContextMenu(
@@ -179,8 +179,8 @@ namespace SelreRa {
             // A null player is offered as "0". The second entry appears only when FromDotaId
             // yields a value.
             add("ID64", player == null ? "0" : player);
-            string privacy = PublicSteamAvatars.FromDotaId(player);
-            if (privacy != null) add(L.T("私密 ID"), privacy);
+            string steamId = PublicSteamAvatars.FromDotaId(player);
+            if (steamId != null) add(L.T("私密 ID"), steamId);
             button.Tag = menu;
         }
 

@@ -126,12 +126,12 @@ namespace SelreRa
                 if (upstreamPopoverAnchor == info) { CloseReplicaPopover(); return; }
                 string[] tipLines = FixedLobbySurface.ReplicaModeTips(room, true).Split('\n');
                 StackPanel tipPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
-                bool matchingBound = room.Mode == "RANK" && (room.MinRating > 0 || room.MaxRating > 0);
+                bool hasRatingLimits = room.Mode == "RANK" && (room.MinRating > 0 || room.MaxRating > 0);
                 for (int line = 0; line < tipLines.Length; line++)
                 {
                     // When a rating bound applies, the first tip line gets no bullet prefix; all
                     // other lines do.
-                    TextBlock tip = FixedLobbySurface.RoomText((matchingBound && line == 0 ? "" : "· ") + tipLines[line], 14, FmRoomStyle.ModeTipInk, false);
+                    TextBlock tip = FixedLobbySurface.RoomText((hasRatingLimits && line == 0 ? "" : "· ") + tipLines[line], 14, FmRoomStyle.ModeTipInk, false);
                     tip.TextWrapping = TextWrapping.Wrap;
                     tip.VerticalAlignment = VerticalAlignment.Top;
                     tip.Margin = new Thickness(0, 2, 0, 2);

@@ -321,11 +321,11 @@ namespace SelreRa
             DockPanel.SetDock(actions, Dock.Right); lobbyHeading.Children.Add(actions);
             desktopPageTitle.Text = L.T(session.Map == "wtf" ? "WTF 大厅" : "SelreRa 大厅");
             desktopPageTitle.Margin = new Thickness(0, 0, 12, 0);
-            StackPanel login = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            StackPanel titleRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             // The icon is decoded at 48 pixels for a 24-pixel image.
-            login.Children.Add(new Image { Width = 24, Height = 24, Margin = new Thickness(0, 0, 8, 0), Stretch = Stretch.UniformToFill, Source = DesktopAsset(session.Map == "wtf" ? "WtfIcon" : "LodIcon", 48) });
-            login.Children.Add(desktopPageTitle);
-            lobbyHeading.Children.Add(login);
+            titleRow.Children.Add(new Image { Width = 24, Height = 24, Margin = new Thickness(0, 0, 8, 0), Stretch = Stretch.UniformToFill, Source = DesktopAsset(session.Map == "wtf" ? "WtfIcon" : "LodIcon", 48) });
+            titleRow.Children.Add(desktopPageTitle);
+            lobbyHeading.Children.Add(titleRow);
         }
         private void BuildDesktopVersionNotice()
         {

@@ -214,9 +214,9 @@ namespace SelreRa {
             identity.Children.Add(PartyText(L.T("Steam 好友缓存"), 12, ElectronDesktopTheme.Muted));
             header.Children.Add(identity);
             panel.Children.Add(header);
-            TextBlock @id = PartyText(friend.SteamId, 12, ElectronDesktopTheme.Muted);
-            @id.Margin = new Thickness(0, 16, 0, 16);
-            panel.Children.Add(@id);
+            TextBlock steamIdText = PartyText(friend.SteamId, 12, ElectronDesktopTheme.Muted);
+            steamIdText.Margin = new Thickness(0, 16, 0, 16);
+            panel.Children.Add(steamIdText);
             WrapPanel actions = new WrapPanel();
             actions.Children.Add(FriendProfileCommand("复制账号 ID", "PartyFriendCopy", true, anchor, friend));
             actions.Children.Add(FriendProfileCommand("查看 Steam 资料", "PartyFriendOpen", false, anchor, friend));

@@ -59,7 +59,7 @@ namespace SelreRa
             FixedPartyOffer invite = view == null || view.Invitation == null || view.Invitation.ExpiresUtc <= now ? null : view.Invitation;
             // Only the leader sees applications, and expired ones are filtered out with the same
             // clock.
-            FixedPartyOffer[] vettingQueue = view == null || !session.PartyLeader ? new FixedPartyOffer[0] : view.Applications.Where(item => item.ExpiresUtc > now).ToArray();
+            FixedPartyOffer[] applications = view == null || !session.PartyLeader ? new FixedPartyOffer[0] : view.Applications.Where(item => item.ExpiresUtc > now).ToArray();
             // With no party, or a party with no members, a single placeholder seat for the local
             // account is shown; it is marked online only when a party view exists.
             FixedPartyMember[] displayedMembers = view != null && view.Members.Length > 0 ? view.Members : new[]
@@ -84,7 +84,7 @@ namespace SelreRa
                 partyZone == null ? "" : partyZone.Name,
                 partyToolsOpen.ToString(), partySelection ?? "",
                 string.Join(",", displayedMembers.Select(m => m.Id + ":" + m.Name + ":" + m.Online)),
-                OfferKey(invite), string.Join(",", vettingQueue.Select(OfferKey))
+                OfferKey(invite), string.Join(",", applications.Select(OfferKey))
             });
             // While the left button is held with capture inside the panel, the rebuild is deferred
             // so the control under the pointer is not replaced mid-click; the signature is not
@@ -92,7 +92,7 @@ namespace SelreRa
             if (!Equals(partySignature, signature) && !(Mouse.LeftButton == MouseButtonState.Pressed && partyPanel.IsMouseCaptureWithin))
             {
                 partySignature = signature;
-                RenderPartyPanel(view, displayedMembers, invite, vettingQueue, partyZone);
+                RenderPartyPanel(view, displayedMembers, invite, applications, partyZone);
             }
             // Runs after any rebuild so freshly created controls get current state immediately.
             foreach (Action update in partyUpdates) update();

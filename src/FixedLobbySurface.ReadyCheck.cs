@@ -40,8 +40,8 @@ namespace SelreRa
             string key = L.Current + "|" + room.Summary.Id + "|" + room.ReadyCheckId + "|" + room.ReadyDeadlineUtc;
             // A rebuild also happens when another overlay has taken matchLayer and its Tag is no
             // longer "replica-ready".
-            if (replicaReadyEpoch != key || !object.Equals(matchLayer.Tag, "replica-ready")) {
-                replicaReadyEpoch = key;
+            if (replicaReadyKey != key || !object.Equals(matchLayer.Tag, "replica-ready")) {
+                replicaReadyKey = key;
                 // Cached tiles and buttons belong to the old dialog tree, so they must be cleared
                 // before building; otherwise the loop below would reuse elements that are no
                 // longer displayed.
@@ -383,7 +383,7 @@ namespace SelreRa
         {
             readyClock = null;
             readyButtons.Clear();
-            replicaReadyEpoch = null;
+            replicaReadyKey = null;
             replicaReadyPortraits.Clear();
             replicaReadyPlayers = null;
             replicaReadyActions = null;

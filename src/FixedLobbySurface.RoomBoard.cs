@@ -175,7 +175,7 @@ namespace SelreRa
             /// Losing capture ends a drag; a press that never began dragging holds no capture and
             /// is kept.
             /// </summary>
-            public void BoardLostCapture(object param0, MouseEventArgs param1)
+            public void BoardLostCapture(object sender, MouseEventArgs e)
             {
                 if (dragging)
                 {
@@ -187,7 +187,7 @@ namespace SelreRa
             /// During a drag the capture keeps delivering events, so only a plain press is dropped
             /// when the pointer leaves.
             /// </summary>
-            public void BoardMouseLeave(object param0, MouseEventArgs param1)
+            public void BoardMouseLeave(object sender, MouseEventArgs e)
             {
                 if (pressed && !dragging)
                 {
@@ -198,7 +198,7 @@ namespace SelreRa
             /// <summary>
             /// A hidden board cannot finish a gesture, so any press is cleared.
             /// </summary>
-            public void BoardVisibilityChanged(object param0, DependencyPropertyChangedEventArgs param1)
+            public void BoardVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
             {
                 if (!lobby.board.IsVisible)
                 {
@@ -320,17 +320,17 @@ namespace SelreRa
                 card.ToolTip = enterable ? lobby.RoomJoinHint(live) : null;
             }
 
-            public void CardMouseEnter(object param0, MouseEventArgs param1)
+            public void CardMouseEnter(object sender, MouseEventArgs e)
             {
                 paint();
             }
 
-            public void CardMouseLeave(object param0, MouseEventArgs param1)
+            public void CardMouseLeave(object sender, MouseEventArgs e)
             {
                 paint();
             }
 
-            public void CardFocusChanged(object param0, DependencyPropertyChangedEventArgs param1)
+            public void CardFocusChanged(object sender, DependencyPropertyChangedEventArgs e)
             {
                 paint();
             }
@@ -597,12 +597,12 @@ namespace SelreRa
                 if (key.Key == Key.Escape) { key.Handled = true; popup.IsOpen = false; if (anchor.IsVisible) anchor.Focus(); }
             }
 
-            public void AnchorUnloaded(object param0, RoutedEventArgs param1)
+            public void AnchorUnloaded(object sender, RoutedEventArgs e)
             {
                 popup.IsOpen = false;
             }
 
-            public void AnchorVisibilityChanged(object param0, DependencyPropertyChangedEventArgs param1)
+            public void AnchorVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
             {
                 if (!anchor.IsVisible)
                 {
@@ -615,7 +615,7 @@ namespace SelreRa
             /// reference is cleared only if it still points here, so a newer popup is not dropped.
             /// Focus returns to the anchor only when it was inside the frame.
             /// </summary>
-            public void PopupClosed(object param0, EventArgs param1)
+            public void PopupClosed(object sender, EventArgs e)
             {
                 anchor.Unloaded -= unloaded;
                 anchor.IsVisibleChanged -= hidden;

@@ -101,14 +101,14 @@ namespace SelreRa {
             /// its label as a tooltip.
             /// </summary>
             public void AddRow(string label, FrameworkElement editor) {
-                var securityGrid = new Grid { MinHeight = 38, Margin = new Thickness(0,2,0,2) };
-                securityGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-                securityGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+                var rowGrid = new Grid { MinHeight = 38, Margin = new Thickness(0,2,0,2) };
+                rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+                rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
                 var caption = FixedLobbySurface.RoomCaption(label, 13, ElectronDesktopTheme.Muted, false);
                 caption.ToolTip = label;
-                securityGrid.Children.Add(caption);
-                Grid.SetColumn(editor, 1); securityGrid.Children.Add(editor);
-                body.Children.Add(securityGrid);
+                rowGrid.Children.Add(caption);
+                Grid.SetColumn(editor, 1); rowGrid.Children.Add(editor);
+                body.Children.Add(rowGrid);
             }
             /// <summary>
             /// Save is enabled only when the state is valid and at least one change is pending.

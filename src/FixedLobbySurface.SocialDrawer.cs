@@ -199,7 +199,7 @@ namespace SelreRa {
             // Does nothing unless the friends tab is showing in a visible drawer and
             // BuildPartyFriends has created friendStatus.
             if (!showingFriends || !socialDrawer.IsVisible || friendStatus == null) return;
-            var party = session.Party; var activePlayers = session.FriendPlayers;
+            var party = session.Party; var friendActivity = session.FriendPlayers;
             bool onlineOnly = friendInviteOnly.IsChecked == true;
             string query = friendSearch.Text.Trim();
             // The key covers every input besides presence and party: language, filter, query,
@@ -208,11 +208,11 @@ namespace SelreRa {
             string rowsKey = L.Current + "|" + onlineOnly + "|" + query + "|" + (session.Snapshot == null ? "" : session.Snapshot.Remote.Zone) + "|" + CanWriteParty + "|" + session.PartyMatchingBusy + "|" + session.PartyVerificationStatus;
             // Presence and party are compared by reference, so only a newly assigned object counts
             // as a change.
-            if (!force && friendRowsKey == rowsKey && lastFriendActivity == activePlayers && ReferenceEquals(lastFriendParty, party)) return;
-            friendRowsKey = rowsKey; lastFriendActivity = activePlayers; lastFriendParty = party;
+            if (!force && friendRowsKey == rowsKey && lastFriendActivity == friendActivity && ReferenceEquals(lastFriendParty, party)) return;
+            friendRowsKey = rowsKey; lastFriendActivity = friendActivity; lastFriendParty = party;
             // Grouping before ToDictionary keeps duplicate presence ids from throwing, and the
             // first entry wins; null presence becomes an empty map.
-            var playerByFriend = (activePlayers ?? new FixedActivePlayer[0]).GroupBy(player => player.Id).ToDictionary(group => group.Key, group => group.First());
+            var playerByFriend = (friendActivity ?? new FixedActivePlayer[0]).GroupBy(player => player.Id).ToDictionary(group => group.Key, group => group.First());
             var rows = new List<FriendEntry>();
             foreach (var friend in partyFriends ?? new PartyFriend[0]) {
                 FixedActivePlayer active; playerByFriend.TryGetValue(friend.Id, out active);
@@ -227,7 +227,7 @@ namespace SelreRa {
                 // Name matching ignores case under the current culture, while Id and SteamId use a
                 // case-sensitive substring test.
                 if (query.Length > 0 && friend.Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) < 0 && !friend.Id.Contains(query) && !friend.SteamId.Contains(query)) continue;
-                rows.Add(new FriendEntry { Owner = this, Friend = friend, Player = active, PresenceKnown = activePlayers != null, Actionable = actionable });
+                rows.Add(new FriendEntry { Owner = this, Friend = friend, Player = active, PresenceKnown = friendActivity != null, Actionable = actionable });
             }
             // Sort order is actionable first, then online, then name ignoring case, with Id as the
             // final tiebreak. For example, an online busy friend "Ann" sorts after an invitable
@@ -268,15 +268,15 @@ namespace SelreRa {
             // The message is picked by priority: read failure, then invite-only with no party,
             // then loading, then presence unavailable, then matching busy, then a list caption or
             // one of the three empty reasons.
-            string text = friendReadFailed ? "无法读取本机好友，请刷新重试。" : (onlineOnly && party == null) ? (session.PartyVerificationStatus ?? "正在连接队伍…") : readingFriends && (partyFriends == null || partyFriends.Length > 0 && activePlayers == null) ? "正在读取好友…" : activePlayers == null && partyFriends != null && partyFriends.Length > 0 ? "大厅在线名单暂不可用，请刷新重试。" : session.PartyMatchingBusy ? PartyMatchingHint : ordered.Length > 0 ? "本机 Steam 好友 · 在线状态来自大厅" : query.Length > 0 ? "没有找到匹配的好友。" : onlineOnly ? "当前没有可邀请的好友。" : "本机暂无好友记录。";
+            string text = friendReadFailed ? "无法读取本机好友，请刷新重试。" : (onlineOnly && party == null) ? (session.PartyVerificationStatus ?? "正在连接队伍…") : readingFriends && (partyFriends == null || partyFriends.Length > 0 && friendActivity == null) ? "正在读取好友…" : friendActivity == null && partyFriends != null && partyFriends.Length > 0 ? "大厅在线名单暂不可用，请刷新重试。" : session.PartyMatchingBusy ? PartyMatchingHint : ordered.Length > 0 ? "本机 Steam 好友 · 在线状态来自大厅" : query.Length > 0 ? "没有找到匹配的好友。" : onlineOnly ? "当前没有可邀请的好友。" : "本机暂无好友记录。";
             // The empty panel replaces the list only once the state is settled: loaded without
             // failure, not waiting for a party, not busy, and with presence known unless there are
             // no friends at all.
-            bool emptyState = ordered.Length == 0 && !readingFriends && partyFriends != null && !friendReadFailed && (!onlineOnly || party != null) && !session.PartyMatchingBusy && (partyFriends.Length == 0 || activePlayers != null);
+            bool emptyState = ordered.Length == 0 && !readingFriends && partyFriends != null && !friendReadFailed && (!onlineOnly || party != null) && !session.PartyMatchingBusy && (partyFriends.Length == 0 || friendActivity != null);
             friendEmpty.Visibility = emptyState ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; friendList.Visibility = emptyState ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible; friendStatus.Visibility = emptyState ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             // The empty caption and the status line share one message. Gold marks the read-failure
             // and presence-unavailable cases chosen above, and muted is used for everything else.
-            friendEmptyCaption.Text = friendStatus.Text = L.T(text); friendStatus.ToolTip = friendStatus.Text; clearEmptyFriendSearch.Visibility = query.Length > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; friendStatus.Foreground = friendReadFailed || (activePlayers == null && !readingFriends && partyFriends != null && partyFriends.Length > 0) ? ElectronDesktopTheme.Gold : ElectronDesktopTheme.Muted;
+            friendEmptyCaption.Text = friendStatus.Text = L.T(text); friendStatus.ToolTip = friendStatus.Text; clearEmptyFriendSearch.Visibility = query.Length > 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed; friendStatus.Foreground = friendReadFailed || (friendActivity == null && !readingFriends && partyFriends != null && partyFriends.Length > 0) ? ElectronDesktopTheme.Gold : ElectronDesktopTheme.Muted;
         }
     }
 }

@@ -357,7 +357,7 @@ namespace SelreRa
         private double toastUntil;
         private Button kickedConfirm;
         private FrameworkElement desktopModalFocus;
-        private string replicaReadyEpoch;
+        private string replicaReadyKey;
         private TextBlock replicaReadyCount;
         private Border replicaReadyAccepted;
         private Grid replicaReadyActions;
