@@ -54,15 +54,7 @@ public sealed class MatcherClient : IDisposable {
  internal string Endpoint { get { return origin.GetLeftPart(System.UriPartial.Authority); } }
  internal string Map { get; private set; }
  internal string WorkshopId { get; private set; }
- /// <summary>
- /// Also caps the UTF-8 size of every request body in SendCoreAsync, so a body may not exceed 4096
- /// bytes.
- /// </summary>
  internal const int MaxSyncCursorLength = 4096;
- /// <summary>
- /// SendCoreAsync also compares response statuses against this value, so 300 and above are treated
- /// as errors.
- /// </summary>
  internal const int MaxFriendBatch = 300;
  readonly Uri origin;
  readonly object gate = new object();
@@ -185,7 +177,7 @@ public sealed class MatcherClient : IDisposable {
   RequirePartyHttps();
   if (!ValidSteamAccountId(account) || persona == null || persona.Length > 64 || persona.Any(char.IsControl) || clientVersion < 0 || clientVersion > 999999999)
    throw new ArgumentException("Invalid local Matcher identity");
-  if (ticket == null || ticket.Length == 0 || ticket.Length > 2048)
+  if (ticket == null || ticket.Length == 0 || ticket.Length > SteamPartyTicketWorker.MaximumTicketBytes)
    throw new ArgumentException("Invalid Steam session ticket.");
   string locale = SessionLanguage(language);
   // Base64 grows the ticket by a third, so a 2048-byte ticket becomes 2732 characters of the JSON
@@ -441,7 +433,7 @@ public sealed class MatcherClient : IDisposable {
    request.AllowAutoRedirect = false;
    // Only the ticket POST carries "?" after this path, because it is always built through
    // SessionPath.
-   if (mutating && path.StartsWith("/v1/session/steam/ticket?", StringComparison.Ordinal)) {
+   if (mutating && path.StartsWith(SteamTicketPath + "?", StringComparison.Ordinal)) {
     /* The Steam ticket exchange is privileged: its body is neither buffered
         nor sent over a kept-alive connection. */
     request.AllowWriteStreamBuffering = false;
@@ -467,7 +459,7 @@ public sealed class MatcherClient : IDisposable {
      if (mutating) {
       // A null body serializes as "{}"; UTF-8 is written without a byte order mark.
       byte[] payload = new System.Text.UTF8Encoding(false).GetBytes(new JavaScriptSerializer().Serialize(body ?? new Dictionary<string, object>()));
-      if (payload.Length > MaxSyncCursorLength) throw new ArgumentException("Matcher request exceeds 4 KiB");
+      if (payload.Length > 4096) throw new ArgumentException("Matcher request exceeds 4 KiB");
       request.ContentType = "application/json; charset=utf-8";
       request.ContentLength = payload.Length;
       // Set before the connection is opened, since from here a partly sent body may already be
@@ -526,7 +518,7 @@ public sealed class MatcherClient : IDisposable {
       lock (gate) { if (disposed || requestEpoch != epoch) throw new OperationCanceledException(); }
       // Any status below 200 or at 300 and above becomes a MatcherRequestException built from the
       // body's "error" object when present.
-      if (status < 200 || status >= MaxFriendBatch) {
+      if (status < 200 || status >= 300) {
        object errorValue;
        IDictionary<string, object> error = values.TryGetValue("error", out errorValue) ? errorValue as IDictionary<string, object> : null;
        string code = error == null ? "HTTP_" + status : Text(error, "code");
