@@ -33,7 +33,7 @@ namespace SelreRa
         /// and throw, and one bad room rejects the whole list; at most 960 rooms are accepted, the
         /// same limit ValidateRooms enforces after merging.
         /// </summary>
-        public static FixedLobbyRoom[] ParseRoomList(MatcherReply reply, string player, string workshopId = "3013669896", string map = "dota")
+        public static FixedLobbyRoom[] ParseRoomList(MatcherReply reply, string player, string workshopId = Game.WorkshopId, string map = "dota")
         {
             return Array(reply.Data, "rooms", 960)
                 .Select(value => ParseRoom(value as IDictionary<string, object>, player, workshopId, map))
@@ -171,14 +171,14 @@ namespace SelreRa
             MatcherReply reply,
             string expectedPlayer,
             FixedLobbySnapshot previous = null,
-            string workshopId = "3013669896",
+            string workshopId = Game.WorkshopId,
             string map = "dota")
         {
             IDictionary<string, object> root = reply.Data;
             bool reset = Flag(root, "reset");
             // The cursor is required on delta replies and may be empty on reset replies; it is
             // also passed to ParseNotices to derive ids for notices that carry none.
-            string cursor = Text(root, "cursor", 4096, !reset);
+            string cursor = Text(root, "cursor", MatcherClient.MaxSyncCursorLength, !reset);
             IDictionary<string, object> me = Object(root, "me", true);
             string playerId = Id(me, "playerId", true);
             // A different player id throws LOCAL_ACCOUNT_CHANGED with 401 instead of the
@@ -349,7 +349,7 @@ namespace SelreRa
         internal static FixedLobbyRoom ParseRoom(
             IDictionary<string, object> data,
             string player,
-            string workshopId = "3013669896",
+            string workshopId = Game.WorkshopId,
             string map = "dota")
         {
             if (data == null || Text(data, "map", 64, true) != map) throw Invalid();

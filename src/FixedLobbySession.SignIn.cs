@@ -29,12 +29,12 @@ namespace SelreRa
                 var players = new List<FixedActivePlayer>();
                 // Ids go out in batches of 300: 650 ids give requests at offsets 0, 300 and 600,
                 // the last with 50 ids. An empty array skips the loop and publishes an empty list.
-                for (int offset = 0; offset < ids.Length; offset += 300)
+                for (int offset = 0; offset < ids.Length; offset += MatcherClient.MaxFriendBatch)
                 {
                     await CheckIdentity();
                     if (epoch != friendActivityEpoch || client.Zone != zone || IsClosed)
                         return;
-                    var batch = ids.Skip(offset).Take(300).ToArray();
+                    var batch = ids.Skip(offset).Take(MatcherClient.MaxFriendBatch).ToArray();
                     var reply = await client.FriendActivityAsync(batch, matchmaking, cancellation);
                     players.AddRange(FixedLobbyProtocol.ParseFriendActivity(reply.Data, batch, matchmaking));
                 }

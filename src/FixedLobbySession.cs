@@ -274,7 +274,7 @@ namespace SelreRa
 		/// slashes and case, equals the fixed test endpoint.
 		/// </summary>
 		internal static string LauncherWorkshopId {
-			get { return string.Equals(MatcherClient.LauncherEndpoint.TrimEnd('/'), "https://matcher-test.lobby.example:8444", StringComparison.OrdinalIgnoreCase) ? "3750201223" : "3013669896"; }
+			get { return string.Equals(MatcherClient.LauncherEndpoint.TrimEnd('/'), "https://matcher-test.lobby.example:8444", StringComparison.OrdinalIgnoreCase) ? "3750201223" : Game.WorkshopId; }
 		}
 		public readonly LauncherSteamAccount Account;
 		internal volatile bool AutoReconnect;
@@ -298,7 +298,7 @@ namespace SelreRa
 			this.identities = identities;
 			Account = LaunchAccountGuard.Copy(account);
 			cancellation = lifetime.Token;
-			readRevision = revision ?? (() => 101047);
+			readRevision = revision ?? (() => FixedLobbyProtocol.ClientVersion);
 			this.detectGame = gameRunning ?? Steam.DotaRunning;
 			player = Account.AccountId.ToString(CultureInfo.InvariantCulture);
 			networkProbe = new NativeNetworkProbe(client, lifetime.Token);

@@ -15,7 +15,7 @@ namespace SelreRa {
         /// <summary>
         /// Uses the built-in workshop id; the overload below takes any other id.
         /// </summary>
-        public static int Read(string selectedSteam) { return Read(selectedSteam, "3013669896"); }
+        public static int Read(string selectedSteam) { return Read(selectedSteam, Game.WorkshopId); }
         internal static int Read(string selectedSteam, string workshopId) {
             Installation installation = Steam.InspectForWorkshop(selectedSteam, workshopId);
             if (!installation.WorkshopPresent) return 0;

@@ -143,7 +143,7 @@ namespace SelreRa
             string expectedPlayer, string expectedWorkshop = null, string expectedMap = null)
         {
             RequireIdentity(reply, expectedMatch, expectedPlayer);
-            expectedWorkshop = expectedWorkshop ?? "3013669896";
+            expectedWorkshop = expectedWorkshop ?? Game.WorkshopId;
             expectedMap = expectedMap ?? "dota";
             // An invalid scope from the caller, such as workshop "0" or map "-x", throws here
             // before the reply is compared.
