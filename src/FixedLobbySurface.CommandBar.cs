@@ -217,7 +217,7 @@ namespace SelreRa
             content.Children.Add(region);
             // The keys "number", "players" and "seats" must match the values DesktopFilteredRooms
             // checks; any other value falls back to number order.
-            ComboBox order = DesktopSelect(L.T("排序"), new[] { new KeyValuePair<string, string>("number", L.T("房间编号")), new KeyValuePair<string, string>("players", L.T("在线人数")), new KeyValuePair<string, string>("seats", L.T("空余席位")) }, desktopOrder, value => { desktopOrder = value; RefreshDesktopRoomFilter(); return Task.FromResult(false); });
+            ComboBox order = DesktopSelect(L.T("排序"), new[] { new KeyValuePair<string, string>(DesktopRoomOrder.Number, L.T("房间编号")), new KeyValuePair<string, string>(DesktopRoomOrder.Participants, L.T("在线人数")), new KeyValuePair<string, string>(DesktopRoomOrder.Seats, L.T("空余席位")) }, desktopOrder, value => { desktopOrder = value; RefreshDesktopRoomFilter(); return Task.FromResult(false); });
             content.Children.Add(order);
             var only = new CheckBox { Content = L.T("仅显示有空位的房间"), IsChecked = desktopOnlyOpen, Foreground = ElectronDesktopTheme.Ink, Margin = new Thickness(0, 12, 0, 8) };
             only.Click += delegate { desktopOnlyOpen = only.IsChecked == true; RefreshDesktopRoomFilter(); };
@@ -242,7 +242,7 @@ namespace SelreRa
         private void ClearDesktopRoomFilters()
         {
             desktopMode = desktopRegion = "";
-            desktopOrder = "number";
+            desktopOrder = DesktopRoomOrder.Number;
             desktopOnlyOpen = false;
             desktopSearch.Clear();
             RefreshDesktopRoomFilter();
@@ -270,8 +270,8 @@ namespace SelreRa
             // Seats order sorts by free seats, largest first: capacity 8 with 3 players gives 5
             // and comes before 4 with 1, which gives 3. The ThenBy on number breaks ties, such as
             // two rooms with 5 free seats, and adds nothing in plain number order.
-            var ordered = desktopOrder == "players" ? rooms.OrderByDescending(room => room.Summary.Players)
-                : desktopOrder == "seats" ? rooms.OrderByDescending(room => room.Summary.Capacity - room.Summary.Players)
+            var ordered = desktopOrder == DesktopRoomOrder.Participants ? rooms.OrderByDescending(room => room.Summary.Players)
+                : desktopOrder == DesktopRoomOrder.Seats ? rooms.OrderByDescending(room => room.Summary.Capacity - room.Summary.Players)
                 : rooms.OrderBy(room => room.Number);
             var result = ordered.ThenBy(room => room.Number).ToList();
             // The user's own room is matched by Summary.Id and always listed. If the filters

@@ -167,7 +167,7 @@ namespace SelreRa {
             foreach(var item in desktopModeButtons){bool active=item.Key==desktopMode;item.Value.Background=active?ModernControls.Brush("#12FFFFFF"):Brushes.Transparent;item.Value.Foreground=active?ElectronDesktopTheme.Gold:ElectronDesktopTheme.Muted;}
             // Reset is enabled whenever any filter differs from its default: a mode or region,
             // open-only, an order other than "number", or search text.
-            desktopReset.IsEnabled=desktopMode.Length>0||desktopRegion.Length>0||desktopOnlyOpen||desktopOrder!="number"||desktopSearch.Text.Length>0;
+            desktopReset.IsEnabled=desktopMode.Length>0||desktopRegion.Length>0||desktopOnlyOpen||desktopOrder!=DesktopRoomOrder.Number||desktopSearch.Text.Length>0;
             quick.IsEnabled=!connecting&&session.CanQuickMatch;quick.ToolTip=session.ConnectionGuard!=null&&session.ConnectionGuard.BlocksRooms?FixedLobbyCopy.T("TEXT_MATCH_CONNECTION_REQUIRED"):L.T("快速匹配");ToolTipService.SetShowOnDisabled(quick,true);quick.Visibility=session.Room==null&&!session.HasUnfinishedMatch?Visibility.Visible:Visibility.Collapsed;
             // The connection-test view appears only when no unfinished match exists, so the
             // unfinished-match state always takes precedence in the shared bar.
