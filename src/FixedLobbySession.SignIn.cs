@@ -87,7 +87,7 @@ namespace SelreRa
             // session lifetime.
             int revision = knownRevision.HasValue
                 ? knownRevision.GetValueOrDefault()
-                : await Task.Run<int>(new Func<int>(ReadInstalledRevision), lifetime.Token);
+                : await Task.Run<int>(ReadInstalledRevision, lifetime.Token);
             RequireIdentity();
             // Feeds and friend activity are cleared so nothing fetched under the earlier sign-in
             // survives it.
@@ -128,7 +128,7 @@ namespace SelreRa
         async Task EnsureLaunchIdentityAsync()
         {
             lifetime.Token.ThrowIfCancellationRequested();
-            bool matches = await Task.Run<bool>(new Func<bool>(IdentityMatches)).ConfigureAwait(false);
+            bool matches = await Task.Run<bool>(IdentityMatches).ConfigureAwait(false);
             if (!matches)
             {
                 // Cancelling lifetime stops every operation using its token before the error is
