@@ -495,7 +495,7 @@ namespace SelreRa
             // explicitly NONE, so a RANK room without a shuffle field gives FORCE. Queued is true
             // when queued is exactly true or any queue object exists; a queue without position or
             // since leaves those null. Members are sorted by team, then slot.
-            FixedLobbyRoom room = new FixedLobbyRoom
+            return new FixedLobbyRoom
             {
                 Number = number,
                 MapChoiceId = Text(data, "mapChoiceId", 128, false),
@@ -545,7 +545,6 @@ namespace SelreRa
                 },
                 Members = members.OrderBy(m => m.Team).ThenBy(m => m.Slot).ToArray()
             };
-            return room;
         }
 
         /// <summary>

@@ -226,8 +226,7 @@ namespace SelreRa
         {
             // Anything within 32 pixels of the end counts as the bottom. For example, extent 1000,
             // offset 660 and viewport 320 leave 20, which returns true.
-            var itemsReady = chatScroll.ExtentHeight - chatScroll.VerticalOffset - chatScroll.ViewportHeight <= 32;
-            return itemsReady;
+            return chatScroll.ExtentHeight - chatScroll.VerticalOffset - chatScroll.ViewportHeight <= 32;
         }
         private bool CanSubmitChat(string value)
         {

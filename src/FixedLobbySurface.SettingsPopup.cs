@@ -240,11 +240,10 @@ namespace SelreRa {
                     // The tooltip is built from a temporary room carrying the candidate mode and
                     // the real shuffle flags.
                     item.ToolTip = FixedLobbySurface.ReplicaModeTips(new FixedLobbyRoom { Mode = value, Shuffle = room.Shuffle, PartyShuffle = room.PartyShuffle }, false);
-                    var picked = value;
                     // The click re-reads the session room. It sends only FUN, or RANK when ranked
                     // play is available, and only if the mode actually changes in the same
                     // editable room.
-                    item.Click += async (___, ____) => { var latest = owner.session.Room; if (latest != null && latest.Summary.Id == room.Summary.Id && owner.CanChangeDesktopRule(latest) && latest.Mode != picked && (picked == "FUN" || (picked == "RANK" && latest.RankedAvailable))) await owner.Settings(latest, "mode", picked); };
+                    item.Click += async (___, ____) => { var latest = owner.session.Room; if (latest != null && latest.Summary.Id == room.Summary.Id && owner.CanChangeDesktopRule(latest) && latest.Mode != value && (value == "FUN" || (value == "RANK" && latest.RankedAvailable))) await owner.Settings(latest, "mode", value); };
                     menu.Items.Add(item);
                 }
                 menu.IsOpen = true;

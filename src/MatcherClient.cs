@@ -136,8 +136,7 @@ public sealed class MatcherClient : IDisposable {
   body.Add("steamAccountId", id);
   body.Add("personaName", persona);
   body.Add("clientSource", "launcher");
-  IDictionary<string, object> payload = body;
-  MatcherReply reply = await SendAsync("POST", SessionPath("/v1/session", SessionLanguage(language), clientVersion), payload, false, requestTimeout, cancellation).ConfigureAwait(false);
+  MatcherReply reply = await SendAsync("POST", SessionPath("/v1/session", SessionLanguage(language), clientVersion), body, false, requestTimeout, cancellation).ConfigureAwait(false);
   // No replace here because ClearSession already retired the old lifetime.
   return InstallSession(reply, id, false);
  }
@@ -500,8 +499,7 @@ public sealed class MatcherClient : IDisposable {
       if (response.ContentLength >= 0 && raw.Length != response.ContentLength) throw TransportFailure(cancellation, requestEpoch, false, mutating && requestMayHaveReachedServer);
       // This decoder throws on invalid byte sequences, and that DecoderFallbackException is turned
       // into INVALID_RESPONSE further down.
-      string utf8Json = new UTF8Encoding(false, true).GetString(raw.ToArray());
-      string json = utf8Json.TrimStart('\uFEFF');
+      string json = new UTF8Encoding(false, true).GetString(raw.ToArray()).TrimStart('\uFEFF');
       /* HTTP 204 is valid without a body. */
       IDictionary<string, object> values;
       try {
