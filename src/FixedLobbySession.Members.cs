@@ -1,5 +1,5 @@
 /*
- * Members of FixedLobbySession that its built copies use and no copy declares: the ping helpers
+ * Remaining members of FixedLobbySession: the ping helpers
  * MeasurePingsAsync filters and keys its report with, the events it raises after pings, chat,
  * room writes and abandon waits, the field behind MailboxScopeChanged, and the constructor the
  * main window calls, which joins the session to the matcher named by the launcher endpoint, to

@@ -1,12 +1,10 @@
 /*
- * Keeps one player's lobby session in step with the matcher service: it reads the active-player
- * table and announcements, starts or abandons matches, obtains game-server connection details,
- * verifies Steam identity, and runs party commands. Most async paths capture gestureEpoch,
- * activeContextRevision, questTreeEpoch, the zone or the cancellation token before awaiting, and
- * compare them afterwards, so a reply that arrives after the context changed is dropped instead of
- * applied. Server rejections go through NoteFailure, which sets retry and lock deadlines measured
- * on the shared clock. Connection work is serialized by the connectionOperation semaphore and
- * re-checked against the current snapshot through CheckConnectionContext after each await.
+ * Party state and permissions of FixedLobbySession (Party, HasTeam, PartyLeader, seat needs,
+ * invite waits, CanPartyAction) and Steam party verification, plus smaller members: the connection
+ * gates (CanDispatchAutomatically, BeginManualConnect, CompleteConnect, CheckConnectionContext),
+ * NoteFailure, which turns a server rejection into retry, chat-cooldown and room-lock deadlines on
+ * the shared clock, chat cleaning, the mailbox scope and announcement acknowledgement,
+ * RefreshActiveAsync, quick-match eligibility and Dispose.
  */
 using System;
 using System.Collections.Generic;
