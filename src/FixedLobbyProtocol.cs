@@ -33,7 +33,7 @@ namespace SelreRa
         /// and throw, and one bad room rejects the whole list; at most 960 rooms are accepted, the
         /// same limit ValidateRooms enforces after merging.
         /// </summary>
-        public static FixedLobbyRoom[] ParseRoomList(MatcherReply reply, string player, string workshopId = "3013669896", string map = "dota")
+        public static FixedLobbyRoom[] ParseRoomList(MatcherReply reply, string player, string workshopId = Game.WorkshopId, string map = "dota")
         {
             return Array(reply.Data, "rooms", 960)
                 .Select(value => ParseRoom(value as IDictionary<string, object>, player, workshopId, map))
@@ -171,14 +171,14 @@ namespace SelreRa
             MatcherReply reply,
             string expectedPlayer,
             FixedLobbySnapshot previous = null,
-            string workshopId = "3013669896",
+            string workshopId = Game.WorkshopId,
             string map = "dota")
         {
             IDictionary<string, object> root = reply.Data;
             bool reset = Flag(root, "reset");
             // The cursor is required on delta replies and may be empty on reset replies; it is
             // also passed to ParseNotices to derive ids for notices that carry none.
-            string cursor = Text(root, "cursor", 4096, !reset);
+            string cursor = Text(root, "cursor", MatcherClient.MaxSyncCursorLength, !reset);
             IDictionary<string, object> me = Object(root, "me", true);
             string playerId = Id(me, "playerId", true);
             // A different player id throws LOCAL_ACCOUNT_CHANGED with 401 instead of the
@@ -233,7 +233,7 @@ namespace SelreRa
             // only when enabled, and MatchmakingBusy below is true for SEARCHING, READY_CHECK,
             // STARTING and WAITING_SERVER.
             bool matchEnabled = matchmaking != null && Flag(matchmaking, "enabled");
-            string matchState2 = matchEnabled ? Text(matchmaking, "state", 32, false) : "";
+            string matchmakingState = matchEnabled ? Text(matchmaking, "state", 32, false) : "";
             // The status object is required, and its maintenance flag must be a bool.
             IDictionary<string, object> status = Object(root, "status", true);
             LobbyConnectionGuard guard = ParseConnectionGuard(me);
@@ -259,8 +259,8 @@ namespace SelreRa
                     Rooms = rooms,
                     Party = ParseParty(NetworkObject(me, "party"), playerId),
                     MatchmakingEnabled = matchEnabled,
-                    MatchmakingBusy = matchState2 == "SEARCHING" || matchState2 == "READY_CHECK" ||
-                        matchState2 == "STARTING" || matchState2 == "WAITING_SERVER",
+                    MatchmakingBusy = matchmakingState == "SEARCHING" || matchmakingState == "READY_CHECK" ||
+                        matchmakingState == "STARTING" || matchmakingState == "WAITING_SERVER",
                     PlayerId = playerId,
                     RoomId = lobbyMismatch ? "" : meRoom,
                     OtherLobby = lobbyMismatch,
@@ -349,7 +349,7 @@ namespace SelreRa
         internal static FixedLobbyRoom ParseRoom(
             IDictionary<string, object> data,
             string player,
-            string workshopId = "3013669896",
+            string workshopId = Game.WorkshopId,
             string map = "dota")
         {
             if (data == null || Text(data, "map", 64, true) != map) throw Invalid();
@@ -495,7 +495,7 @@ namespace SelreRa
             // explicitly NONE, so a RANK room without a shuffle field gives FORCE. Queued is true
             // when queued is exactly true or any queue object exists; a queue without position or
             // since leaves those null. Members are sorted by team, then slot.
-            FixedLobbyRoom room = new FixedLobbyRoom
+            return new FixedLobbyRoom
             {
                 Number = number,
                 MapChoiceId = Text(data, "mapChoiceId", 128, false),
@@ -545,7 +545,6 @@ namespace SelreRa
                 },
                 Members = members.OrderBy(m => m.Team).ThenBy(m => m.Slot).ToArray()
             };
-            return room;
         }
 
         /// <summary>

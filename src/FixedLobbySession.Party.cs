@@ -1,12 +1,10 @@
 /*
- * Keeps one player's lobby session in step with the matcher service: it reads the active-player
- * table and announcements, starts or abandons matches, obtains game-server connection details,
- * verifies Steam identity, and runs party commands. Most async paths capture gestureEpoch,
- * activeContextRevision, questTreeEpoch, the zone or the cancellation token before awaiting, and
- * compare them afterwards, so a reply that arrives after the context changed is dropped instead of
- * applied. Server rejections go through NoteFailure, which sets retry and lock deadlines measured
- * on the shared clock. Connection work is serialized by the connectionOperation semaphore and
- * re-checked against the current snapshot through CheckConnectionContext after each await.
+ * Party state and permissions of FixedLobbySession (Party, HasTeam, PartyLeader, seat needs,
+ * invite waits, CanPartyAction) and Steam party verification, plus smaller members: the connection
+ * gates (CanDispatchAutomatically, BeginManualConnect, CompleteConnect, CheckConnectionContext),
+ * NoteFailure, which turns a server rejection into retry, chat-cooldown and room-lock deadlines on
+ * the shared clock, chat cleaning, the mailbox scope and announcement acknowledgement,
+ * RefreshActiveAsync, quick-match eligibility and Dispose.
  */
 using System;
 using System.Collections.Generic;
@@ -66,14 +64,14 @@ namespace SelreRa; public sealed partial class FixedLobbySession : IDisposable
     public static string CleanChat(string text) => Regex.Replace(text ?? "", "[\\x00-\\x1f\\x7f]", "").Trim();
     public static int ChatLength(string text) => MatcherClient.ChatLength(text);
     /// <summary>
-    /// Custom accessors update the backing field ayn with a compare-and-swap loop. If another
+    /// Custom accessors update the backing field mailboxScopeChanged with a compare-and-swap loop. If another
     /// thread changed the delegate between the read and the swap, the loop retries against the
     /// newly seen value, so concurrent subscriptions are never lost.
     /// </summary>
     internal event Action MailboxScopeChanged
     {
-        add { Action next = ayn; while (true) { var seen = Interlocked.CompareExchange(ref ayn, (Action)Delegate.Combine(next, value), next); if ((object)seen == next) break; next = seen; } }
-        remove { Action next = ayn; while (true) { var seen = Interlocked.CompareExchange(ref ayn, (Action)Delegate.Remove(next, value), next); if ((object)seen == next) break; next = seen; } }
+        add { Action next = mailboxScopeChanged; while (true) { var seen = Interlocked.CompareExchange(ref mailboxScopeChanged, (Action)Delegate.Combine(next, value), next); if ((object)seen == next) break; next = seen; } }
+        remove { Action next = mailboxScopeChanged; while (true) { var seen = Interlocked.CompareExchange(ref mailboxScopeChanged, (Action)Delegate.Remove(next, value), next); if ((object)seen == next) break; next = seen; } }
     }
     internal CancellationToken MailboxLifetime => cancellation;
     /// <summary>

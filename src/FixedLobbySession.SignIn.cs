@@ -29,12 +29,12 @@ namespace SelreRa
                 var players = new List<FixedActivePlayer>();
                 // Ids go out in batches of 300: 650 ids give requests at offsets 0, 300 and 600,
                 // the last with 50 ids. An empty array skips the loop and publishes an empty list.
-                for (int offset = 0; offset < ids.Length; offset += 300)
+                for (int offset = 0; offset < ids.Length; offset += MatcherClient.MaxFriendBatch)
                 {
                     await CheckIdentity();
                     if (epoch != friendActivityEpoch || client.Zone != zone || IsClosed)
                         return;
-                    var batch = ids.Skip(offset).Take(300).ToArray();
+                    var batch = ids.Skip(offset).Take(MatcherClient.MaxFriendBatch).ToArray();
                     var reply = await client.FriendActivityAsync(batch, matchmaking, cancellation);
                     players.AddRange(FixedLobbyProtocol.ParseFriendActivity(reply.Data, batch, matchmaking));
                 }
@@ -87,7 +87,7 @@ namespace SelreRa
             // session lifetime.
             int revision = knownRevision.HasValue
                 ? knownRevision.GetValueOrDefault()
-                : await Task.Run<int>(new Func<int>(ReadInstalledRevision), lifetime.Token);
+                : await Task.Run<int>(ReadInstalledRevision, lifetime.Token);
             RequireIdentity();
             // Feeds and friend activity are cleared so nothing fetched under the earlier sign-in
             // survives it.
@@ -128,7 +128,7 @@ namespace SelreRa
         async Task EnsureLaunchIdentityAsync()
         {
             lifetime.Token.ThrowIfCancellationRequested();
-            bool matches = await Task.Run<bool>(new Func<bool>(IdentityMatches)).ConfigureAwait(false);
+            bool matches = await Task.Run<bool>(IdentityMatches).ConfigureAwait(false);
             if (!matches)
             {
                 // Cancelling lifetime stops every operation using its token before the error is

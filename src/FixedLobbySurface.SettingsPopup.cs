@@ -18,31 +18,31 @@ using System.Windows.Input;
 
 namespace SelreRa {
     public sealed partial class FixedLobbySurface : UserControl, IDisposable {
-        private sealed partial class py {
+        private sealed partial class MemberProfileCommand {
             public async Task OpenProfile() {
                 // Any exception is logged by its type name only and shown as a visible feedback
                 // message, so a failure never leaves this method.
-                try { await eza.OpenProfile(member.Id); }
+                try { await lobby.OpenProfile(member.Id); }
                 catch (Exception exc) {
                     Log.Info("lobby", "public_profile_unavailable", exc.GetType().Name);
                     feedback.Text = L.T("无法打开 Steam 资料。");
                     feedback.Visibility = Visibility.Visible;
                 }
             }
-            internal sealed partial class pz {
+            internal sealed partial class FriendIdCopy {
                 /// <summary>
                 /// Only ExternalException is caught. Other exceptions still propagate. The
                 /// completed task lets this method serve as an async handler.
                 /// </summary>
                 public Task CopyFriendId() {
-                    try { ezj.eza.CopyPartyFriendId(value); ezj.feedback.Text = L.T("已复制到剪贴板"); }
+                    try { profile.lobby.CopyToClipboard(value); profile.feedback.Text = L.T("已复制到剪贴板"); }
                     catch (System.Runtime.InteropServices.ExternalException) {
                         // When the copy fails, focusing the field and selecting its text lets the
                         // user copy the ID by hand.
                         field.Focus(); field.SelectAll();
-                        ezj.feedback.Text = L.T("复制失败，请手动复制账号 ID。");
+                        profile.feedback.Text = L.T("复制失败，请手动复制账号 ID。");
                     }
-                    ezj.feedback.Visibility = Visibility.Visible;
+                    profile.feedback.Visibility = Visibility.Visible;
                     return Task.FromResult(false);
                 }
             }
@@ -101,14 +101,14 @@ namespace SelreRa {
             /// its label as a tooltip.
             /// </summary>
             public void AddRow(string label, FrameworkElement editor) {
-                var securityGrid = new Grid { MinHeight = 38, Margin = new Thickness(0,2,0,2) };
-                securityGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-                securityGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
+                var rowGrid = new Grid { MinHeight = 38, Margin = new Thickness(0,2,0,2) };
+                rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+                rowGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
                 var caption = FixedLobbySurface.RoomCaption(label, 13, ElectronDesktopTheme.Muted, false);
                 caption.ToolTip = label;
-                securityGrid.Children.Add(caption);
-                Grid.SetColumn(editor, 1); securityGrid.Children.Add(editor);
-                body.Children.Add(securityGrid);
+                rowGrid.Children.Add(caption);
+                Grid.SetColumn(editor, 1); rowGrid.Children.Add(editor);
+                body.Children.Add(rowGrid);
             }
             /// <summary>
             /// Save is enabled only when the state is valid and at least one change is pending.
@@ -240,11 +240,10 @@ namespace SelreRa {
                     // The tooltip is built from a temporary room carrying the candidate mode and
                     // the real shuffle flags.
                     item.ToolTip = FixedLobbySurface.ReplicaModeTips(new FixedLobbyRoom { Mode = value, Shuffle = room.Shuffle, PartyShuffle = room.PartyShuffle }, false);
-                    var picked = value;
                     // The click re-reads the session room. It sends only FUN, or RANK when ranked
                     // play is available, and only if the mode actually changes in the same
                     // editable room.
-                    item.Click += async (___, ____) => { var latest = owner.session.Room; if (latest != null && latest.Summary.Id == room.Summary.Id && owner.CanChangeDesktopRule(latest) && latest.Mode != picked && (picked == "FUN" || (picked == "RANK" && latest.RankedAvailable))) await owner.Settings(latest, "mode", picked); };
+                    item.Click += async (___, ____) => { var latest = owner.session.Room; if (latest != null && latest.Summary.Id == room.Summary.Id && owner.CanChangeDesktopRule(latest) && latest.Mode != value && (value == "FUN" || (value == "RANK" && latest.RankedAvailable))) await owner.Settings(latest, "mode", value); };
                     menu.Items.Add(item);
                 }
                 menu.IsOpen = true;
