@@ -41,13 +41,13 @@ namespace SelreRa
         /// </summary>
         public NativeCommerceClient(Func<Task<LauncherSteamAccount>> identity, CancellationToken cancellation)
             : this(identity, cancellation, new Uri(Environment.GetEnvironmentVariable("SELRERA_COMMERCE_URL") ?? Base)) { }
-        internal NativeCommerceClient(Func<Task<LauncherSteamAccount>> identity, CancellationToken cancellation, Uri loopback)
+        internal NativeCommerceClient(Func<Task<LauncherSteamAccount>> identity, CancellationToken cancellation, Uri endpointUri)
         {
             this.identity = identity; this.cancellation = cancellation;
             // Accepts Base exactly; any other address must be plain http on loopback.
-            if (loopback == null || !loopback.IsAbsoluteUri || loopback.AbsoluteUri != Base && (!loopback.IsLoopback || loopback.Scheme != "http" || loopback.UserInfo.Length > 0 || loopback.Query.Length > 0 || loopback.Fragment.Length > 0))
+            if (endpointUri == null || !endpointUri.IsAbsoluteUri || endpointUri.AbsoluteUri != Base && (!endpointUri.IsLoopback || endpointUri.Scheme != "http" || endpointUri.UserInfo.Length > 0 || endpointUri.Query.Length > 0 || endpointUri.Fragment.Length > 0))
                 throw new ArgumentException("Expected a loopback commerce endpoint");
-            endpoint = loopback.AbsoluteUri.TrimEnd('/');
+            endpoint = endpointUri.AbsoluteUri.TrimEnd('/');
         }
         internal Uri OrderImage(string type, string id)
         {

@@ -136,8 +136,8 @@ namespace SelreRa
             }
             // Each new read increments taskGeneration. A reply whose generation, season, tab or
             // section no longer matches is discarded.
-            int generation = ++taskGeneration;
-            taskReadGeneration = generation;
+            int readGeneration = ++taskGeneration;
+            taskReadGeneration = readGeneration;
             string requestSeason = season;
             taskSeason = requestSeason;
             Task<IDictionary<string, object>> read = client.Post("/battle-pass/daily-tasks", null);
@@ -148,7 +148,7 @@ namespace SelreRa
                 try
                 {
                     IDictionary<string, object> data = await read;
-                    if (disposed || generation != taskGeneration || season != requestSeason || tab != "pass" || passSection != "tasks")
+                    if (disposed || readGeneration != taskGeneration || season != requestSeason || tab != "pass" || passSection != "tasks")
                     {
                         return;
                     }
@@ -160,7 +160,7 @@ namespace SelreRa
                 {
                     // The failure state is drawn only if this is still the current request for the
                     // same season.
-                    if (!disposed && generation == taskGeneration && season == requestSeason)
+                    if (!disposed && readGeneration == taskGeneration && season == requestSeason)
                     {
                         DrawPassTasks(true);
                     }
@@ -170,7 +170,7 @@ namespace SelreRa
             {
                 // Only the current generation clears taskRead and redraws, so a late older read
                 // cannot clear a newer read in flight.
-                if (!disposed && generation == taskGeneration)
+                if (!disposed && readGeneration == taskGeneration)
                 {
                     taskRead = null;
                     DrawPassTasks(taskFailed);

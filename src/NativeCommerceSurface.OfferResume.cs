@@ -24,8 +24,8 @@ namespace SelreRa
         /// is none. The purchase runs only if the tab and season the player started from are still
         /// selected when they confirm.
         /// </summary>
-        private async Task ResumePassPenalty(string field, string id, string title,
-                                             decimal price)
+        private async Task ResumeOrConfirmOffer(string field, string id, string title,
+                                                decimal price)
         {
             // The tab and season are copied now so the confirm callback can compare them with the
             // live values after the dialog has been open for a while.
@@ -34,11 +34,11 @@ namespace SelreRa
             // Pass offers are keyed per season and other tabs are keyed by tab. For example, tab
             // "pass", season "s1" and id "x" give "pass:s1:x", while tab "gold" and id "x" give
             // "gold:x".
-            string prefix = selectedTab == "pass"
+            string offerKey = selectedTab == "pass"
                 ? "pass:" + season + ":" + id
                 : selectedTab + ":" + id;
             // If an existing order for this key was resumed, no second confirmation is shown.
-            if (await ResumePendingOrder(prefix)) return;
+            if (await ResumePendingOrder(offerKey)) return;
             await ConfirmOffer(title, price, delegate {
                 // A tab or season switch after the dialog opened makes the callback finish with
                 // false and skip Purchase.

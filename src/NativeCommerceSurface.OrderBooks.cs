@@ -36,18 +36,18 @@ namespace SelreRa {
                     // Polls the last order Read lists for the owner, in at most 10 rounds that all
                     // fit inside 10000 ms.
                     var order = Read(owner).Last();
-                    var deadline = Stopwatch.StartNew();
+                    var elapsed = Stopwatch.StartNew();
                     var closed = new HashSet<string>(StringComparer.Ordinal);
-                    for (var round = 0; round < 10 && deadline.ElapsedMilliseconds < 10000; round++) {
+                    for (var round = 0; round < 10 && elapsed.ElapsedMilliseconds < 10000; round++) {
                         foreach (var id in order.Ids) {
                             // An id already seen CLOSED is skipped. Once the deadline has passed,
                             // the remaining ids are skipped too, so the round ends without more
                             // remote calls.
-                            if (closed.Contains(id) || deadline.ElapsedMilliseconds >= 10000) continue;
+                            if (closed.Contains(id) || elapsed.ElapsedMilliseconds >= 10000) continue;
                             try {
                                 // Each remote status observation is bounded by the
                                 // remaining wallclock deadline.
-                                var remaining = (int)Math.Max(1, Math.Min(2000, 10000 - deadline.ElapsedMilliseconds));
+                                var remaining = (int)Math.Max(1, Math.Min(2000, 10000 - elapsed.ElapsedMilliseconds));
                                 var statusResponse = await client.OrderStatus(id, remaining);
                                 var status = CommerceData.Text(statusResponse, "status");
                                 // The first SUCCESS on any id wins, and its message and state are
@@ -60,7 +60,7 @@ namespace SelreRa {
                         // the loop sleeps for the rest of the second or the time left, whichever
                         // is shorter.
                         if (closed.Count == order.Ids.Length) { result.State = "CLOSED"; order.State = result.State; return result; }
-                        var remainingTime = (int)(10000 - deadline.ElapsedMilliseconds);
+                        var remainingTime = (int)(10000 - elapsed.ElapsedMilliseconds);
                         if (remainingTime > 0) await Task.Delay(Math.Min(1000, remainingTime));
                     }
                     // Running out of rounds or time leaves the state as "PADDING".
@@ -221,13 +221,13 @@ namespace SelreRa {
                 // With no ids there is nothing left to pay, so the order counts as SUCCESS at
                 // once.
                 if (ids.Length == 0) return new PassOrderResult { State = "SUCCESS", Message = "" };
-                var deadline = Stopwatch.StartNew();
+                var elapsed = Stopwatch.StartNew();
                 var closed = new HashSet<string>(StringComparer.Ordinal);
-                for (var round = 0; round < 10 && deadline.ElapsedMilliseconds < 10000; round++) {
+                for (var round = 0; round < 10 && elapsed.ElapsedMilliseconds < 10000; round++) {
                     foreach (var id in ids) {
-                        if (closed.Contains(id) || deadline.ElapsedMilliseconds >= 10000) continue;
+                        if (closed.Contains(id) || elapsed.ElapsedMilliseconds >= 10000) continue;
                         try {
-                            var remaining = (int)Math.Max(1, Math.Min(2000, 10000 - deadline.ElapsedMilliseconds));
+                            var remaining = (int)Math.Max(1, Math.Min(2000, 10000 - elapsed.ElapsedMilliseconds));
                             // A format error thrown by Status is a NativeCommerceException, so the
                             // catch below absorbs it like a failed call, and the id is retried in
                             // the next round.
@@ -238,7 +238,7 @@ namespace SelreRa {
                         catch (NativeCommerceException) { }
                     }
                     if (closed.Count == ids.Length) return new PassOrderResult { State = "CLOSED", Message = "" };
-                    var remainingTime = (int)(10000 - deadline.ElapsedMilliseconds);
+                    var remainingTime = (int)(10000 - elapsed.ElapsedMilliseconds);
                     if (remainingTime > 0) await Task.Delay(Math.Min(1000, remainingTime));
                 }
                 // The deadline or the round limit ran out without a final state, so the order is

@@ -91,13 +91,13 @@ namespace SelreRa
                         1000000000000m);
                 // Each pass must carry a rewards object array of at most 5000 entries. An empty
                 // array is allowed.
-                object[] versions = copy.TryGetValue("rewards", out value)
+                object[] rewardRows = copy.TryGetValue("rewards", out value)
                     ? value as object[] : null;
-                if (versions == null || versions.Length > 5000)
+                if (rewardRows == null || rewardRows.Length > 5000)
                     throw new InvalidDataException(L.T("服务端返回的数据格式无效。"));
                 var rewards = new List<object>();
                 var rewardIdentifiers = new HashSet<string>();
-                foreach (object rewardSource in versions)
+                foreach (object rewardSource in rewardRows)
                 {
                     var reward = rewardSource as IDictionary<string, object>;
                     string rewardIdentifier = CommerceData.Text(reward, "id");

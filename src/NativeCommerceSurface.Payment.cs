@@ -4,7 +4,7 @@
  * outdated work with the pending, loading and checkingOrders flags and the passViewEpoch counter.
  * It then creates the order through passOrderBook or CreateRetailOrder and either reloads
  * entitlements at once or hands the response to PaymentCore. PaymentCore gathers the order ids
- * into orderIds and owners, builds a two-column QR grid, and opens the pass or retail payment
+ * into orderIds and paymentIds, builds a two-column QR grid, and opens the pass or retail payment
  * view. StartPaymentClock then hides the QR at the deadline and calls CheckOrders on every third
  * tick.
  */
@@ -36,9 +36,9 @@ async Task CreateOrder(string field,string id){
     if(!pass)retailSelection=RetailOrderSelection(field,id);
     // NumberStyles.None rejects signs and spaces, so an id like "-5" or " 7" is sent as a string
     // and not as a long.
-    object order=id;long tier;if(pass&&long.TryParse(id,NumberStyles.None,CultureInfo.InvariantCulture,out tier))order=tier;
+    object product=id;long numericId;if(pass&&long.TryParse(id,NumberStyles.None,CultureInfo.InvariantCulture,out numericId))product=numericId;
     PassOrderResult passResult=null;
-    IDictionary<string,object> response=pass?((passResult=await passOrderBook.Create(passOrderClient,session.Account.SessionKey,order,creatingPassOrder)).Response):await CreateRetailOrder(field,order);
+    IDictionary<string,object> response=pass?((passResult=await passOrderBook.Create(passOrderClient,session.Account.SessionKey,product,creatingPassOrder)).Response):await CreateRetailOrder(field,product);
     if(disposed)return;
     if(pass)RestorePassOrders();
     if(epoch!=passViewEpoch||!IsVisible||(pass&&tab!="pass"))return;
@@ -59,7 +59,7 @@ async Task CreateOrder(string field,string id){
 async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool coveredChecked){
   IDictionary<string,object> channels=giftOrder?CommerceData.Object(result,"orders"):PaymentChannels(result);
   UniformGrid grid=new UniformGrid{Columns=2};
-  List<string> owners=new List<string>(PaymentOrderIds(result));
+  List<string> paymentIds=new List<string>(PaymentOrderIds(result));
   bool image=false;
   bool pass=!giftOrder&&tab=="pass";
   // The QR lifetime starts at 10 minutes for pass orders and 5 minutes otherwise, and is later
@@ -78,18 +78,18 @@ async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool cov
   if(giftOrder){
     IDictionary<string,object> alipay=CommerceData.Object(channels,"alipay");
     IDictionary<string,object> wechat=CommerceData.Object(channels,"wechat");
-    DateTime parsedExpit;
+    DateTime giftExpires;
     // A gift is rejected unless priceCents is exactly 600, expiresAt parses as a future UTC time,
     // both channels are valid, and their order ids differ.
-    if(CommerceData.Number(result,"priceCents")!=600||!DateTime.TryParse(CommerceData.Text(result,"expiresAt"),CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out parsedExpit)||parsedExpit<=DateTime.UtcNow||!ValidGiftChannel(alipay)||!ValidGiftChannel(wechat)||CommerceData.Text(alipay,"orderId")==CommerceData.Text(wechat,"orderId"))throw new NativeCommerceException(L.T("暂时无法确认结果，请先刷新原订单再重试"),200,true);
-    if(parsedExpit<expires)expires=parsedExpit;
+    if(CommerceData.Number(result,"priceCents")!=600||!DateTime.TryParse(CommerceData.Text(result,"expiresAt"),CultureInfo.InvariantCulture,DateTimeStyles.AdjustToUniversal|DateTimeStyles.AssumeUniversal,out giftExpires)||giftExpires<=DateTime.UtcNow||!ValidGiftChannel(alipay)||!ValidGiftChannel(wechat)||CommerceData.Text(alipay,"orderId")==CommerceData.Text(wechat,"orderId"))throw new NativeCommerceException(L.T("暂时无法确认结果，请先刷新原订单再重试"),200,true);
+    if(giftExpires<expires)expires=giftExpires;
   }
   foreach(string key in new[]{"wechat","alipay"}){
     IDictionary<string,object> channel=CommerceData.Object(channels,key);
     string id=CommerceData.Text(channel,"orderId");
     // Ids that are empty or longer than 128 characters (200 for gifts) are not recorded at all.
     if(id.Length==0||id.Length>(giftOrder?200:128))continue;
-    orderIds.Add(id);if(!owners.Contains(id))owners.Add(id);
+    orderIds.Add(id);if(!paymentIds.Contains(id))paymentIds.Add(id);
     if(pass)passOrders[id]=creatingPassOrder??new PassOrderView();
     // The id stays recorded for polling, but the channel gets no image.
     if(!giftOrder&&CommerceData.Text(channel,"qrCode").Length==0&&(pass||RetailCents(Raw(result,"remainingAmountCents"))<=0))continue;
@@ -106,18 +106,18 @@ async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool cov
       pictures.Source=decoded;
     }else LoadPassImage(pictures,client.OrderImage(key,id));
   }
-  foreach(string id in owners)orderIds.Add(id);
+  foreach(string id in paymentIds)orderIds.Add(id);
   if(image){
-    if(pass)ShowPassPayment(result,grid,owners,true,expires);
-    else ShowRetailPayment(result,grid,owners,giftOrder,expires);
+    if(pass)ShowPassPayment(result,grid,paymentIds,true,expires);
+    else ShowRetailPayment(result,grid,paymentIds,giftOrder,expires);
     status.Text=L.T("订单已创建，支付结果以服务器确认为准。");
-  }else if(owners.Count>0){
+  }else if(paymentIds.Count>0){
     if(pass){
-      ShowPassPayment(result,grid,owners,false,expires);
+      ShowPassPayment(result,grid,paymentIds,false,expires);
       status.Text=L.T("订单已提交，正在查询结果…");
       // Skipped when coveredChecked is true, which is always the case for pass orders coming from
       // CreateOrder.
-      if(!coveredChecked)await CheckOrders(owners);
+      if(!coveredChecked)await CheckOrders(paymentIds);
     }else if(RetailCents(Raw(result,"remainingAmountCents"))==0){
       status.Text=CommerceData.Text(result,"message");
       if(status.Text.Length==0)status.Text=L.T("订单已完成");

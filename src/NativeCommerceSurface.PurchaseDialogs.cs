@@ -233,8 +233,8 @@ namespace SelreRa {
         /// </summary>
         private static bool ValidGiftChannel(IDictionary<string, object> channel) {
             object image;
-            string encoded = CommerceData.Text(channel, "orderId");
-            return encoded.Length > 0 && encoded.Length <= 200
+            string orderId = CommerceData.Text(channel, "orderId");
+            return orderId.Length > 0 && orderId.Length <= 200
                 && channel.TryGetValue("qrCode", out image) && image is string
                 && ((string)image).StartsWith("iVBORw0KGgo", StringComparison.Ordinal)
                 && ((string)image).Length <= 180000;

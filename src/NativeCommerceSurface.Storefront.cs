@@ -34,12 +34,12 @@ namespace SelreRa {
                     .Select(row => {
                         // The expiry text is read once here for MemberUntil and again for Expiry;
                         // both read the same keys.
-                        string played = WireText(Alias(row, "expiredAt", "expired_at"));
+                        string expiry = WireText(Alias(row, "expiredAt", "expired_at"));
                         return new MonthlyMember {
                             Type = Convert.ToString(Alias(row, "type", "productType", "product_type"), CultureInfo.InvariantCulture),
                             Source = WireText(Raw(row, "source")),
                             Expiry = WireText(Alias(row, "expiredAt", "expired_at")),
-                            Until = MemberUntil(played),
+                            Until = MemberUntil(expiry),
                             Blocked = WireFlag(Raw(row, "remainingExceedsSixMonths"))
                         };
                     })
@@ -289,9 +289,9 @@ namespace SelreRa {
         /// </summary>
         private static Grant[] StoreGrants(IDictionary<string, object> response) {
             object raw = Alias(response, "rewards", "rewardList", "grantedItems", "getItems", "goods");
-            IDictionary<string, object> relative = raw as IDictionary<string, object>;
-            object[] rows = raw as object[] ?? (relative != null
-                ? (Alias(relative, "title", "name", "product") == null ? relative.Values.ToArray() : new object[] { relative })
+            IDictionary<string, object> rewardMap = raw as IDictionary<string, object>;
+            object[] rows = raw as object[] ?? (rewardMap != null
+                ? (Alias(rewardMap, "title", "name", "product") == null ? rewardMap.Values.ToArray() : new object[] { rewardMap })
                 : new object[0]);
             List<Grant> list = new List<Grant>();
             foreach (IDictionary<string, object> row in rows.OfType<IDictionary<string, object>>()) {
@@ -426,12 +426,12 @@ namespace SelreRa {
             // the account.
             IDictionary<string, object> penalty = CommerceData.Object(CommerceData.Object(account, "player"), "quickLeavePenalty")
                 ?? CommerceData.Object(account, "quickLeavePenalty");
-            DateTime played;
+            DateTime blockedUntil;
             // The time is parsed as UTC. A missing or unreadable value gives null, which means no
             // penalty.
             return DateTime.TryParse(CommerceData.Text(penalty, "signInBlockedUntil"),
-                CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out played)
-                ? played : (DateTime?)null;
+                CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out blockedUntil)
+                ? blockedUntil : (DateTime?)null;
         }
 
         private void UpdateDailyPenalty() {
