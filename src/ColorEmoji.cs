@@ -467,10 +467,10 @@ namespace SelreRa
             else
             {
                 var g = Geometry.Parse(current.Paths[Convert.ToInt32(node[1])]);
-                Brush fill = Ink(node[3]);
+                Brush stroke = Ink(node[3]);
                 // The one-unit, round-capped pen exists only when element 3 is non-zero and takes
                 // its brush from that colour; element 2 fills the path.
-                Pen pen = fill == null ? null : new Pen(fill, 1.0) {
+                Pen pen = stroke == null ? null : new Pen(stroke, 1.0) {
                     StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round, MiterLimit = 10.0 };
                 drawing.Children.Add(new GeometryDrawing(Ink(node[2]), pen, g));
                 drawing.Opacity = Number(node[4]);

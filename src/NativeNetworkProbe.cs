@@ -123,7 +123,7 @@ sealed class NativeNetworkProbe
   // An empty target means a full sweep. Example: started, nothing urgent, coverage set and server
   // B lacking a result since coverage, so B is requested; with every server covered on a periodic
   // tick, the target is empty.
-  string target2=!started?"":prioritize?urgentServer.Id:(coverage!=default(DateTime)&&fullServer!=null?fullServer.Id:(periodic?"":ordered[0].Id));
+  string priorityServerId=!started?"":prioritize?urgentServer.Id:(coverage!=default(DateTime)&&fullServer!=null?fullServer.Id:(periodic?"":ordered[0].Id));
   string reason=!started?"LOBBY_ENTER":prioritize&&ready.Length>0?"PRE_MATCH":"TARGET_STALE";
   while(rounds.Count>0&&elapsedPoll-rounds.Peek()>=600)rounds.Dequeue();
   // At most 20 requests start in any 600 s; when full, the next start waits until the oldest one
@@ -131,13 +131,13 @@ sealed class NativeNetworkProbe
   if(rounds.Count>=20){next=rounds.Peek()+600;return;}
   rounds.Enqueue(elapsedPoll);next=elapsedPoll+30;refreshAt=elapsedPoll+30;started=true;prioritized=prioritize;
   // A full sweep records coverage time so later sweeps can find servers it missed.
-  if(target2.Length>0)attempted[target2]=elapsedPoll;else coverage=wall;
-  if(urgent==target2)urgent="";
+  if(priorityServerId.Length>0)attempted[priorityServerId]=elapsedPoll;else coverage=wall;
+  if(urgent==priorityServerId)urgent="";
   // The generation is captured now; if StopAsync runs during the awaits, the mismatch makes this
   // run cancel its own lease.
   int observedGeneration=generation;var requestId=session+"-probe-"+(++serial);
   var data=new Dictionary<string,object>{{"requestId",requestId},{"lobbySession",session},{"reason",reason}};
-  if(target2.Length>0)data["priorityServerId"]=target2;
+  if(priorityServerId.Length>0)data["priorityServerId"]=priorityServerId;
   try
   {
    MatcherReply reply;
@@ -168,7 +168,7 @@ sealed class NativeNetworkProbe
    {
     stale=disposed||observedGeneration!=generation;
     // Generation is checked again under the lock because opening the page may take a while.
-    if(!stale){pendingId=pendingZone=null;page=opened;current=new Lease{Id=probeId,Zone=zone,At=clock.Elapsed.TotalSeconds,Wall=wall,Expires=expires,Full=target2.Length==0};}
+    if(!stale){pendingId=pendingZone=null;page=opened;current=new Lease{Id=probeId,Zone=zone,At=clock.Elapsed.TotalSeconds,Wall=wall,Expires=expires,Full=priorityServerId.Length==0};}
    }
    if(stale)
    {
