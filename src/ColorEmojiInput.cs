@@ -36,7 +36,7 @@ namespace SelreRa
                 "EmojiEditor",
                 typeof(ColorEmojiInput),
                 typeof(ColorEmojiInput),
-                new PropertyMetadata((PropertyChangedCallback)null)
+                new PropertyMetadata(null)
             );
 
         [DllImport("user32.dll")] static extern uint GetCaretBlinkTime();

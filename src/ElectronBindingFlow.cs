@@ -89,8 +89,7 @@ namespace SelreRa {
         // Revoking can take up to two seconds, so cancellation is rechecked before any new
         // request.
         owner.Token.ThrowIfCancellationRequested();
-        bool available = await query.BindingAvailableAsync(owner.Token).ConfigureAwait(false);
-        if (!available) {
+        if (!await query.BindingAvailableAsync(owner.Token).ConfigureAwait(false)) {
           Publish(epoch, new ElectronBindingSnapshot(ElectronBindingState.Unavailable));
           return;
         }

@@ -81,9 +81,8 @@ namespace SelreRa
                     throw new InvalidOperationException(
                         L.T("请求未完成，请稍后重试。"));
                 }
-                IDictionary<string, object> result = await passOrderClient.Post(
+                IDictionary<string, object> order = await passOrderClient.Post(
                     "/first-purchase-gift/claim", null);
-                IDictionary<string, object> order = result;
                 string outcome = CommerceData.Text(order, "status");
                 // Any status other than SUCCESS or RECEIVED is treated as an unconfirmed result,
                 // and the player is asked to refresh the original order.

@@ -103,8 +103,8 @@ namespace SelreRa {
                     if (disposed||!IsVisible||epoch!=passViewEpoch) {passFresh=false;refreshOnVisible=true;return;}
                     // The epoch is read again after Load because the user may switch views during
                     // that await.
-                    ClosePassPayment();ClosePassOverlay();StopPaymentClock();bool refreshed=await Load(tab);bool currentEpoch=epoch==passViewEpoch;
-                    if (!disposed&&IsVisible&&currentEpoch) {
+                    ClosePassPayment();ClosePassOverlay();StopPaymentClock();bool refreshed=await Load(tab);
+                    if (!disposed&&IsVisible&&epoch==passViewEpoch) {
                         // Pass orders get fixed wording chosen by success and refresh result;
                         // other orders prefer the server message.
                         status.Text=pass

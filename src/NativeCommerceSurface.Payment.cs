@@ -102,8 +102,7 @@ async Task PaymentCore(IDictionary<string,object> result,bool giftOrder,bool cov
       string encoded=(string)channel["qrCode"];
       // Decoding runs off the UI thread and is cancelled through lifetime. Any decode failure
       // becomes the same retryable exception.
-      BitmapSource decoded=await Task.Run(()=>{try{return DecodeGiftImage(encoded);}catch(Exception){throw new NativeCommerceException(L.T("暂时无法确认结果，请先刷新原订单再重试"),200,true);}},lifetime.Token);
-      pictures.Source=decoded;
+      pictures.Source=await Task.Run(()=>{try{return DecodeGiftImage(encoded);}catch(Exception){throw new NativeCommerceException(L.T("暂时无法确认结果，请先刷新原订单再重试"),200,true);}},lifetime.Token);
     }else LoadPassImage(pictures,client.OrderImage(key,id));
   }
   foreach(string id in paymentIds)orderIds.Add(id);

@@ -148,8 +148,7 @@ sealed class NativeNetworkProbe
     // happened in between.
     if((e.Status==0||e.Status>=500)&&e.Status!=503&&observedGeneration==generation)
     {
-     var retry=await client.CreateNetworkProbeAsync(data,zone,cancellation);
-     reply=retry;
+     reply=await client.CreateNetworkProbeAsync(data,zone,cancellation);
     }
     else throw;
    }
