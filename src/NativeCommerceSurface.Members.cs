@@ -1,5 +1,5 @@
 /*
- * The store surface's members that its other files call and no file defined: the wire readers for
+ * The store surface's wire readers for
  * catalog and account rows, the order list, the receipt hookup, focus, and the three page bodies
  * (storefront, first-purchase gift, season pass with its daily tasks) built from the surface's own
  * builders.

@@ -388,7 +388,7 @@ namespace SelreRa {
             footer.Children.Add(close);
             footer.Children.Add(PassStatus());
             // The overlay must be shown before the clock starts, because each tick stops polling
-            // as soon as `passOverlay` is missing or hidden.
+            // as soon as `dialog` is hidden.
             ShowPassEditor("retail-payment", DesktopOverlay.Dialog(L.T("扫码完成支付"), paymentBody, footer, gift ? 600 : 900));
             passDialogUpdate = null;
             UpdateRetailQuery();
