@@ -281,7 +281,7 @@ namespace SelreRa
             string transactionsRoot = Path.Combine(deployment.DataDirectory, "transactions"); if (!Directory.Exists(transactionsRoot)) return;
             string executable = Assembly.GetExecutingAssembly().Location; UpdateFiles.NoReparse(transactionsRoot); UpdateFiles.NoReparse(executable);
             string activeHash = UpdateFiles.Hash(executable);
-            List<UpdateTransaction> completed = new List<UpdateTransaction>(); Dictionary<string, UpdateManifest> allowedHashes = new Dictionary<string, UpdateManifest>(); bool releaseComplete = false;
+            List<UpdateTransaction> completed = new List<UpdateTransaction>(); Dictionary<string, UpdateManifest> manifests = new Dictionary<string, UpdateManifest>(); bool releaseComplete = false;
             foreach (string directory in Directory.GetDirectories(transactionsRoot)) try
                 {
                     string planPath = Path.Combine(directory, "plan.json"); if (!File.Exists(planPath)) continue;
@@ -289,7 +289,7 @@ namespace SelreRa
                     // A plan.json copied into a different folder, or one for a launcher at another
                     // path, is skipped.
                     if (!String.Equals(directory, DirectoryFor(verified.Id), StringComparison.OrdinalIgnoreCase) || !String.Equals(verified.Target, executable, StringComparison.OrdinalIgnoreCase)) continue;
-                    UpdateManifest manifest = Manifest(verified); completed.Add(verified); allowedHashes[verified.Id] = manifest; if (activeHash == verified.OldHash || activeHash == manifest.Latest.Hash) releaseComplete = true;
+                    UpdateManifest manifest = Manifest(verified); completed.Add(verified); manifests[verified.Id] = manifest; if (activeHash == verified.OldHash || activeHash == manifest.Latest.Hash) releaseComplete = true;
                 }
                 catch (Exception exception) { Log.Error("self_update", "cleanup_record_preserved", "Invalid transaction was left untouched.", exception); }
             if (!releaseComplete) return;
@@ -314,7 +314,7 @@ namespace SelreRa
                     // Each file is removed only if its content is what the plan expects. The stage
                     // holds the new release, which after a rollback is the image File.Replace
                     // moved there, while the backup and helper hold the old image.
-                    bool stageDone = DeleteBoundFile(plan.Stage, allowedHashes[plan.Id].Latest.Hash);
+                    bool stageDone = DeleteBoundFile(plan.Stage, manifests[plan.Id].Latest.Hash);
                     bool backupDone = DeleteBoundFile(plan.Backup, plan.OldHash);
                     bool helperDone = DeleteBoundFile(plan.Helper, plan.OldHash);
                     string installDirectory = InstallDirectory(plan.Target, plan.Id);
@@ -408,7 +408,7 @@ namespace SelreRa
         /// </summary>
         public int RunHelper(string id, string nonce, bool recovery)
         {
-            UpdateTransaction plan = null; bool destinationExists = false;
+            UpdateTransaction plan = null; bool targetChecked = false;
             using (Mutex mutex = TransactionMutex())
             {
                 bool locked = false; try
@@ -428,11 +428,11 @@ namespace SelreRa
                         if (!parent.IsAlive || !parent.IsInSession(current.SessionId) || parent.CreationTime != plan.ParentStarted || !String.Equals(parent.ImagePath, plan.Target, StringComparison.OrdinalIgnoreCase)) throw new SelfUpdateError("MANIFEST_INVALID", "Invalid helper parent.");
                         string targetHash = UpdateFiles.Hash(plan.Target);
                         if (targetHash != plan.OldHash && (!recovery || targetHash != manifest.Latest.Hash)) throw new SelfUpdateError("HASH_MISMATCH", "Parent image changed.");
-                        // destinationExists enables the recovery steps in the catch block once the
+                        // targetChecked enables the recovery steps in the catch block once the
                         // target has been checked. The helper pid and start time are saved before
                         // ready.json is written, so Startup and cleanup can see this helper as
                         // live.
-                        destinationExists = true; if (!recovery) UpdateFiles.ValidateArtifact(plan.Stage, manifest.Latest); if (plan.Phase == "Aborted") return 3; UpdateReceipt ready = OwnReceipt(plan); plan.HelperPid = ready.Pid; plan.HelperStarted = ready.Started; Change(plan, recovery ? "Recovering" : "AwaitingParent"); Save(plan); UpdateFiles.AtomicJson(Record(id, "ready.json"), ready);
+                        targetChecked = true; if (!recovery) UpdateFiles.ValidateArtifact(plan.Stage, manifest.Latest); if (plan.Phase == "Aborted") return 3; UpdateReceipt ready = OwnReceipt(plan); plan.HelperPid = ready.Pid; plan.HelperStarted = ready.Started; Change(plan, recovery ? "Recovering" : "AwaitingParent"); Save(plan); UpdateFiles.AtomicJson(Record(id, "ready.json"), ready);
                         // In recovery with the new release already in place, the parent is the
                         // relaunched launcher, which only has to report healthy or be rolled back.
                         if (recovery && targetHash == manifest.Latest.Hash)
@@ -464,7 +464,7 @@ namespace SelreRa
                         // else, Rollback runs only when the backup is intact and the parent is
                         // gone; otherwise the plan becomes RecoveryRequired. Failures here are
                         // only logged.
-                        if (destinationExists) { plan.Error = exception is SelfUpdateError ? ((SelfUpdateError)exception).Code : "TARGET_LOCKED"; try { if (File.Exists(plan.Target) && UpdateFiles.Hash(plan.Target) == plan.OldHash) { Change(plan, "Aborted"); Save(plan); if (!Live(plan.ParentPid, plan.ParentStarted, plan.Target)) using (Process oldClient = Start(plan.Target, "--rolled-back-launcher", plan)) { } } else if (File.Exists(plan.Backup) && UpdateFiles.Hash(plan.Backup) == plan.OldHash && !Live(plan.ParentPid, plan.ParentStarted, plan.Target)) Rollback(plan, null); else { Change(plan, "RecoveryRequired"); Save(plan); } } catch (Exception recoveryFailure) { Log.Write("Self-update recovery required: " + recoveryFailure); } }
+                        if (targetChecked) { plan.Error = exception is SelfUpdateError ? ((SelfUpdateError)exception).Code : "TARGET_LOCKED"; try { if (File.Exists(plan.Target) && UpdateFiles.Hash(plan.Target) == plan.OldHash) { Change(plan, "Aborted"); Save(plan); if (!Live(plan.ParentPid, plan.ParentStarted, plan.Target)) using (Process oldClient = Start(plan.Target, "--rolled-back-launcher", plan)) { } } else if (File.Exists(plan.Backup) && UpdateFiles.Hash(plan.Backup) == plan.OldHash && !Live(plan.ParentPid, plan.ParentStarted, plan.Target)) Rollback(plan, null); else { Change(plan, "RecoveryRequired"); Save(plan); } } catch (Exception recoveryFailure) { Log.Write("Self-update recovery required: " + recoveryFailure); } }
                     }
                     return 1; }
                 finally { if (locked) mutex.ReleaseMutex(); }
