@@ -37,7 +37,7 @@ namespace SelreRa {
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int Pipe();
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate IntPtr Interface();
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate ulong SteamId(IntPtr user);
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate void RunFrame(int pipe);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate void PipeCall(int pipe);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] delegate bool NextCallback(int pipe, out SteamCallbackMessage message);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] [return: MarshalAs(UnmanagedType.I1)] delegate bool LoggedOn(IntPtr user);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate ulong Subscribe(IntPtr ugc, ulong item);
@@ -55,7 +55,7 @@ namespace SelreRa {
         /// finds an exported interface version that returns a non-null pointer.
         /// </summary>
         IntPtr module, ugc, utils;
-        Empty shutdown, manualInit; Pipe getPipe; RunFrame runFrame, freeCallback; NextCallback nextCallback; WorkshopCallReader calls;
+        Empty shutdown, manualInit; Pipe getPipe; PipeCall runFrame, freeCallback; NextCallback nextCallback; WorkshopCallReader calls;
         Subscribe subscribe; Download download; SuspendDownloads suspendDownloads; State state; DownloadInfo downloadInfo; InstallInfo installInfo;
         readonly string selectedSteam, targetManifest;
         /// <summary>
@@ -109,7 +109,7 @@ namespace SelreRa {
         void Initialize() {
             // The dispatch exports are bound first because Pump needs them during the login wait.
             shutdown = Bind<Empty>("SteamAPI_Shutdown"); manualInit = Bind<Empty>("SteamAPI_ManualDispatch_Init"); getPipe = Bind<Pipe>("SteamAPI_GetHSteamPipe");
-            runFrame = Bind<RunFrame>("SteamAPI_ManualDispatch_RunFrame"); freeCallback = Bind<RunFrame>("SteamAPI_ManualDispatch_FreeLastCallback"); nextCallback = Bind<NextCallback>("SteamAPI_ManualDispatch_GetNextCallback");
+            runFrame = Bind<PipeCall>("SteamAPI_ManualDispatch_RunFrame"); freeCallback = Bind<PipeCall>("SteamAPI_ManualDispatch_FreeLastCallback"); nextCallback = Bind<NextCallback>("SteamAPI_ManualDispatch_GetNextCallback");
             // Prefers SteamAPI_InitFlat when exported; it succeeds on 0 and can write a message
             // into the error buffer. Otherwise it uses InitSafe if exported, else Init.
             bool flat = GetProcAddress(module, "SteamAPI_InitFlat") != IntPtr.Zero;
@@ -352,8 +352,8 @@ namespace SelreRa {
                     return completed;
                 },
                 delegate {
-                    ulong b, t; bool available = downloadInfo(ugc, WorkshopCompletion.Item, out b, out t);
-                    return new WorkshopDownloadSnapshot{ State = state(ugc, WorkshopCompletion.Item), Available = available, Bytes = b, Total = t };
+                    ulong bytes, total; bool available = downloadInfo(ugc, WorkshopCompletion.Item, out bytes, out total);
+                    return new WorkshopDownloadSnapshot{ State = state(ugc, WorkshopCompletion.Item), Available = available, Bytes = bytes, Total = total };
                 },
                 delegate(OperationProgress progress) { Report(progress.Phase, progress.Percent, progress.Message); },
                 delegate { return wait.Elapsed.TotalSeconds; }, delegate { Thread.Sleep(500); }

@@ -124,7 +124,7 @@ namespace SelreRa
                             PublicSteamProfile result = null;
                             try
                             {
-                                string webApi = (ulong.Parse(id, System.Globalization.CultureInfo.InvariantCulture) - 76561197960265728UL).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                                string accountId = (ulong.Parse(id, System.Globalization.CultureInfo.InvariantCulture) - 76561197960265728UL).ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 string avatar = "", publicAvatar = "", profileName = "";
                                 // Hosts are tried in order until one gives both a real name and a
                                 // non-fallback avatar.
@@ -134,7 +134,7 @@ namespace SelreRa
                                     wait.ThrowIfCancellationRequested();
                                     try
                                     {
-                                        byte[] body = read("https://" + host + "/miniprofile/" + webApi + "/json", wait);
+                                        byte[] body = read("https://" + host + "/miniprofile/" + accountId + "/json", wait);
                                         if (body == null || body.Length > 262144) continue;
                                         var json = new JavaScriptSerializer { MaxJsonLength = 262144, RecursionLimit = 16 }.DeserializeObject(Encoding.UTF8.GetString(body)) as Dictionary<string, object>;
                                         object value;

@@ -21,12 +21,12 @@ namespace SelreRa
         static extern void SHChangeNotify(uint change,uint flags,IntPtr first,IntPtr second);
         internal static SteamProtocolState Inspect(string selected){
             var client=Steam.ValidateSelectedClient(selected);var scheme=Steam.ClientScheme(client);
-            // The variable named same only records whether the owner path exists as a file. When
-            // it exists and InstallationPath.Same matches it to the client, owner becomes the
-            // client string so both hold identical text.
-            string owner;int status=MatchConnectionDelivery.ReadProtocolAssociation(scheme,out owner);bool same=File.Exists(owner);
-            if(same&&InstallationPath.Same(owner,client))owner=client;
-            return new SteamProtocolState(client,scheme,status,owner,same);
+            // handlerExists records whether the handler path exists as a file. When it exists and
+            // InstallationPath.Same matches it to the client, handler becomes the client string so
+            // both hold identical text.
+            string handler;int status=MatchConnectionDelivery.ReadProtocolAssociation(scheme,out handler);bool handlerExists=File.Exists(handler);
+            if(handlerExists&&InstallationPath.Same(handler,client))handler=client;
+            return new SteamProtocolState(client,scheme,status,handler,handlerExists);
         }
         internal static bool Repair(SteamProtocolState observed,bool approved){
             return Repair(observed,approved,()=>Inspect(observed.Client),(scheme,client)=>RegisterApproved(scheme,client));
