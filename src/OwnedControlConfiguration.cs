@@ -85,7 +85,7 @@ public static class OwnedControlConfiguration {
                             catch (IOException ex) {
                                 // The low 16 bits of HResult give the Win32 error code used in the
                                 // comparisons below.
-                                var win32 = unchecked((int)ex.HResult) & 0xFFFF;
+                                var win32 = ex.HResult & 0xFFFF;
                                 // A failed replace may have left the previous content only in the backup.
                                 // Restore it as the live copy, or drop the backup once the live copy
                                 // is proven to hold the previous content.
@@ -136,7 +136,7 @@ public static class OwnedControlConfiguration {
                         }
                         return;
                     } catch (IOException ex) {
-                        var win32 = unchecked((int)ex.HResult) & 0xFFFF;
+                        var win32 = ex.HResult & 0xFFFF;
                         // Only these two codes are retried, and only while attempt is below 2.
                         // Attempts 0 and 1 pause 100 ms and then 200 ms, and attempt 2 rethrows,
                         // so there are at most three tries.
