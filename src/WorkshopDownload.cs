@@ -50,7 +50,7 @@ namespace SelreRa
         /// Parsed once when the type is initialized, using the invariant culture so the value does
         /// not depend on the machine's locale.
         /// </summary>
-        public static readonly ulong Item = ulong.Parse("3013669896", CultureInfo.InvariantCulture);
+        public static readonly ulong Item = ulong.Parse(Game.WorkshopId, CultureInfo.InvariantCulture);
 
         /// <summary>
         /// Both fields must match; a completion for this item under another app, or for another

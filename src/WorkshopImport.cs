@@ -36,7 +36,7 @@ namespace SelreRa
         {
             // Goes up two parents from DotaDirectory, then down into the item folder; e.g.
             // X:\lib\apps\common\game yields X:\lib\apps\workshop\content\570\3013669896.
-            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(installation.DotaDirectory)), "workshop", "content", "570", "3013669896");
+            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(installation.DotaDirectory)), "workshop", "content", "570", Game.WorkshopId);
         }
         /// <summary>
         /// Only top-level .vpk files are tested; a null, empty or missing directory counts as
@@ -128,7 +128,7 @@ namespace SelreRa
         public static void ValidateStage(string tool, string manifest, CancellationToken token)
         {
             NoLinks(tool);
-            string content = Path.Combine(tool, "steamapps", "workshop", "content", "570", "3013669896");
+            string content = Path.Combine(tool, "steamapps", "workshop", "content", "570", Game.WorkshopId);
             // A throwaway Installation lets StrictWorkshopVersion locate the state file for the
             // staging folder rather than for the game.
             var workshop = new Installation { WorkshopDirectory = content, WorkshopPresent = true };
@@ -138,7 +138,7 @@ namespace SelreRa
             // Each Find is guarded, so a missing block leaves later lookups null instead of
             // throwing.
             Kv app = Kv.Parse(File.ReadAllText(state)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), details = app == null ? null : app.Find("WorkshopItemDetails");
-            Kv mapInstalled = installed == null ? null : installed.Find("3013669896"), mapDetails = details == null ? null : details.Find("3013669896");
+            Kv mapInstalled = installed == null ? null : installed.Find(Game.WorkshopId), mapDetails = details == null ? null : details.Find(Game.WorkshopId);
             // NeedsUpdate and NeedsDownload pass only when absent or exactly "0".
             if (!StrictWorkshopVersion.ValidManifest(manifest) || app == null || app.Get("appid") != "570" || mapInstalled == null || mapInstalled.Get("manifest") != manifest || mapDetails == null || mapDetails.Get("manifest") != manifest || new[] { "NeedsUpdate", "NeedsDownload" }.Any(k => app.Get(k) != null && app.Get(k) != "0") || StrictWorkshopVersion.PendingDownload(workshop) || !StrictWorkshopVersion.Matches(workshop, manifest))
                 throw new IOException("独立下载的地图版本不匹配或尚未完成，已停止安装。");
@@ -172,7 +172,7 @@ namespace SelreRa
             {
                 var proof = new JavaScriptSerializer().Deserialize<WorkshopImportProof>(ReadReceipt(Path.Combine(installation.WorkshopDirectory, ReceiptName)));
                 string installed = StrictWorkshopVersion.InstalledManifest(installation);
-                return proof != null && proof.App == "570" && proof.Item == "3013669896" && proof.SteamManifest != null && StrictWorkshopVersion.ValidManifest(installed) && installed != proof.SteamManifest && installed != proof.Manifest;
+                return proof != null && proof.App == "570" && proof.Item == Game.WorkshopId && proof.SteamManifest != null && StrictWorkshopVersion.ValidManifest(installed) && installed != proof.SteamManifest && installed != proof.Manifest;
             }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
@@ -193,7 +193,7 @@ namespace SelreRa
                 NoLinks(directory);
                 if (!File.Exists(receipt) || new FileInfo(receipt).Length > 16384) return false;
                 var proof = new JavaScriptSerializer().Deserialize<WorkshopImportProof>(ReadReceipt(receipt));
-                if (proof == null || proof.App != "570" || proof.Item != "3013669896" || proof.Manifest != manifest || !StrictWorkshopVersion.ValidManifest(manifest) || proof.Files == null) return false;
+                if (proof == null || proof.App != "570" || proof.Item != Game.WorkshopId || proof.Manifest != manifest || !StrictWorkshopVersion.ValidManifest(manifest) || proof.Files == null) return false;
                 var expected = Files(directory, CancellationToken.None);
                 // Zip pairs by position, which holds because both lists come from the same sorted
                 // order; the count check is needed since Zip stops at the shorter list.
@@ -239,7 +239,7 @@ namespace SelreRa
         public static void Install(string tool, Installation installation, string manifest, CancellationToken token, Action check)
         {
             ValidateStage(tool, manifest, token);
-            string source = Path.Combine(tool, "steamapps", "workshop", "content", "570", "3013669896");
+            string source = Path.Combine(tool, "steamapps", "workshop", "content", "570", Game.WorkshopId);
             // Keeping incoming and backup beside target puts all three on one volume, which
             // Directory.Move requires.
             string target = DirectoryFor(installation), incoming = target + ".selrera-incoming", backup = target + ".selrera-backup";
@@ -276,7 +276,7 @@ namespace SelreRa
                     // Records the manifest reported for the current target before it is replaced;
                     // SteamReplaced compares against it later.
                     string steam = StrictWorkshopVersion.InstalledManifest(new Installation { WorkshopDirectory = target });
-                    byte[] receipt = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new WorkshopImportProof { App = "570", Item = "3013669896", Manifest = manifest, SteamManifest = steam, Files = staged }));
+                    byte[] receipt = System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new WorkshopImportProof { App = "570", Item = Game.WorkshopId, Manifest = manifest, SteamManifest = steam, Files = staged }));
                     using (var output = new FileStream(Path.Combine(incoming, ReceiptName), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { output.Write(receipt, 0, receipt.Length); output.Flush(true); }
                     token.ThrowIfCancellationRequested(); check();
                     bool had = Directory.Exists(target);
