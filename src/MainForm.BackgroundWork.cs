@@ -91,7 +91,7 @@ namespace SelreRa
         /// An exception escaping an async void method is rethrown on the UI context, so every
         /// failure is caught and logged here.
         /// </summary>
-        private async void RefreshRecordsAccountAfterLaunch(LauncherSteamAccount observedAccount)
+        private async void RefreshRecordsLaunchAccount(LauncherSteamAccount observedAccount)
         {
             if (recordsWindow == null || recordsWindow.IsDisposed) return;
             try { await recordsWindow.RefreshLaunchAccountAsync(observedAccount); }
@@ -120,7 +120,7 @@ namespace SelreRa
                 failed = false;
                 // A detected path that differs from a previous non-empty one resets the query
                 // client.
-                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsAccountAfterLaunch(null);
+                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsLaunchAccount(null);
                 if (IsDisposed || revision != settingsRevision) return;
                 // A manually chosen path that no longer resolves sends the user to Settings
                 // instead of silently falling back to auto-detection.
@@ -177,7 +177,7 @@ namespace SelreRa
                 // Clearing the installation keeps data from the old client off screen until the
                 // re-inspection below finishes.
                 if (clientChanged) installation = new Installation();
-                if (clientChanged) RefreshRecordsAccountAfterLaunch(null);
+                if (clientChanged) RefreshRecordsLaunchAccount(null);
                 if (returnToLauncher) ShowSettings(false);
                 await InspectClientAsync(true);
             }

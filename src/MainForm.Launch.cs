@@ -70,11 +70,11 @@ namespace SelreRa {
 				// A configured path that no longer resolves gives an empty SteamExe rather than an
 				// exception, so it is checked explicitly.
 				if (!String.IsNullOrWhiteSpace(requestedClient) && installation.SteamExe == "") {
-					RefreshRecordsAccountAfterLaunch(null);
+					RefreshRecordsLaunchAccount(null);
 					throw new InvalidOperationException("所选客户端路径已失效，请重新选择 steam.exe 或 steamchina.exe，或清空设置以自动检测。");
 				}
 				if (!String.IsNullOrEmpty(verifiedClient) && !InstallationPath.Same(verifiedClient, installation.SteamExe)) {
-					RefreshRecordsAccountAfterLaunch(null);
+					RefreshRecordsLaunchAccount(null);
 					throw new InvalidOperationException("当前客户端已切换，请重新点击启动以检查对应地图版本。");
 				}
 				Log.Write("Launch attempt: version=" + System.Windows.Forms.Application.ProductVersion + " executable=" + System.Windows.Forms.Application.ExecutablePath
@@ -86,7 +86,7 @@ namespace SelreRa {
 				// The form can be disposed while a worker task is awaited, so each resume checks
 				// before touching the UI.
 				if (IsDisposed) return;
-				RefreshRecordsAccountAfterLaunch(ops.LaunchAccount);
+				RefreshRecordsLaunchAccount(ops.LaunchAccount);
 				// When the request went to a game that was already running there is no process
 				// start to wait for, so the launch is reported as done now.
 				if (ops.ReusingGame) {
@@ -117,7 +117,7 @@ namespace SelreRa {
 				// These failures are recognised by their exact message text and reset the query
 				// client's account.
 				if (ex.Message == "当前 Steam 账号或登录会话已变化，已停止本次启动。请确认主页账号后重新启动。"
-					|| ex.Message == "暂时无法确认所选客户端的当前账号，已停止启动。请确认 Steam 已登录后重试。") RefreshRecordsAccountAfterLaunch(null);
+					|| ex.Message == "暂时无法确认所选客户端的当前账号，已停止启动。请确认 Steam 已登录后重试。") RefreshRecordsLaunchAccount(null);
 				HandleLaunchFailure(ex);
 			} finally {
 				busy = false;

@@ -91,17 +91,17 @@ namespace SelreRa
                 // launch never uses data from a client that was switched away.
                 if (!string.Equals(SelectedClientPath(), selected, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException(L.T("当前 Steam 账号或登录会话已变化，已停止本次启动。请确认主页账号后重新启动。"));
-                Installation installation = loaded.Installation;
+                Installation lobbyInstallation = loaded.Installation;
                 if (fixedLobby != null && !fixedLobby.IsClosed)
-                    fixedLobby.PartyDotaMissing = !installation.DotaPresent;
+                    fixedLobby.PartyDotaMissing = !lobbyInstallation.DotaPresent;
                 if (openMapFolder && loaded.Available)
                 {
-                    Open(installation.WorkshopDirectory);
+                    Open(lobbyInstallation.WorkshopDirectory);
                     return;
                 }
-                if (openMapFolder && !installation.DotaPresent)
+                if (openMapFolder && !lobbyInstallation.DotaPresent)
                 {
-                    SetError(String.IsNullOrEmpty(installation.SteamExe)
+                    SetError(String.IsNullOrEmpty(lobbyInstallation.SteamExe)
                         ? "尚未找到客户端，请安装 Steam 或蒸汽平台，或在设置中选择其程序。"
                         : "请先在 Steam 中安装 Dota 2，再启动地图。", RecoveryAction.Retry);
                     return;
@@ -109,7 +109,7 @@ namespace SelreRa
                 // A download is only attempted for a plain lobby open when the game is installed
                 // but the map is not. It also needs a folder request or a session workshop id
                 // equal to the literal shown.
-                bool needsMapDownload = !storeOnly && !socialOnly && installation.DotaPresent && !loaded.Available &&
+                bool needsMapDownload = !storeOnly && !socialOnly && lobbyInstallation.DotaPresent && !loaded.Available &&
                     (openMapFolder || FixedLobbySession.LauncherWorkshopId == "3013669896");
                 // The account is read with true here, where CreatePartyInboxAsync passes false.
                 LauncherSteamAccount lobbyAccount = await Task.Run(() => lobbyAccounts.Read(selected, true));
@@ -119,14 +119,14 @@ namespace SelreRa
                     throw new InvalidOperationException(L.T("当前 Steam 账号或登录会话已变化，已停止本次启动。请确认主页账号后重新启动。"));
                 if (needsMapDownload)
                 {
-                    installation = await DownloadMissingMapAsync(installation, lobbyAccount, null, default(CancellationToken));
+                    lobbyInstallation = await DownloadMissingMapAsync(lobbyInstallation, lobbyAccount, null, default(CancellationToken));
                     // A null installation means the download ended without a result, so the open
                     // stops quietly.
-                    if (installation == null || closing || IsDisposed) return;
+                    if (lobbyInstallation == null || closing || IsDisposed) return;
                 }
                 if (openMapFolder)
                 {
-                    Open(installation.WorkshopDirectory);
+                    Open(lobbyInstallation.WorkshopDirectory);
                     return;
                 }
                 // A cancellation is thrown instead of returning, so this path also goes through
@@ -145,7 +145,7 @@ namespace SelreRa
                     if (fixedLobby.SwitchInProgress)
                         throw new InvalidOperationException(L.T("正在处理上一项操作，请稍候。"));
                 }
-                FixedLobbySurface replacement = CreateLobbySurface(selected, lobbyAccount, map, installation);
+                FixedLobbySurface replacement = CreateLobbySurface(selected, lobbyAccount, map, lobbyInstallation);
                 replacement.PartyInboxOnly = socialOnly || storeOnly;
                 try
                 {
@@ -186,13 +186,13 @@ namespace SelreRa
             if (closing || IsDisposed || preview || fixedLobbyOpening || UpdaterApplying) return null;
             string selected = SelectedClientPath();
             if (!InstallationPath.Same(selected, account.ClientPath)) return null;
-            Installation installation = await Task.Run(delegate
+            Installation inspected = await Task.Run(delegate
             {
                 if (!SameRepairAccount(account, lobbyAccounts.Read(selected, false))) return null;
                 return Steam.Inspect(selected);
             });
-            if (installation == null || closing || IsDisposed || fixedLobbyOpening || UpdaterApplying || !InstallationPath.Same(selected, SelectedClientPath())) return null;
-            return CreateLobbySurface(selected, account, map, installation);
+            if (inspected == null || closing || IsDisposed || fixedLobbyOpening || UpdaterApplying || !InstallationPath.Same(selected, SelectedClientPath())) return null;
+            return CreateLobbySurface(selected, account, map, inspected);
         }
 
     }

@@ -11,7 +11,7 @@ namespace SelreRa
     public sealed partial class MainForm : ChromeForm
     {
         private enum RecoveryAction { None, Retry, Client, Settings }
-        private async Task PrimaryAsync()
+        private async Task PauseOrRetryUpdateAsync()
         {
             if (updater != null) {
                 // While a download runs, a press pauses it. In any other state the press retries

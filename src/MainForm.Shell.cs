@@ -304,7 +304,7 @@ public sealed partial class MainForm : ChromeForm
    }
    return;
   }
-  await PrimaryAsync();
+  await PauseOrRetryUpdateAsync();
   RefreshPresentation();
  }
  internal void ShellUpdateLater(){if(updater!=null)updater.Later();}
