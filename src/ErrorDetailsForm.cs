@@ -135,11 +135,11 @@ namespace SelreRa
             copy.Click += delegate { document.CopyAll(); };
             LayoutReader();
         }
-        private void Open(string uri) { try { Steam.Open(uri); } catch (Exception opened) { BorderlessAlert.ShowError(opened.Message); } }
+        private void Open(string uri) { try { Steam.Open(uri); } catch (Exception error) { BorderlessAlert.ShowError(error.Message); } }
         /// <summary>
         /// Clipboard.SetText throws on an empty string, so empty text skips the clipboard.
         /// </summary>
-        private void Copy(string text) { try { if(text!="") Clipboard.SetText(text);feedback="已复制到剪贴板";Invalidate(); } catch (Exception copied) { BorderlessAlert.ShowError("暂时无法复制：" + copied.Message); } }
+        private void Copy(string text) { try { if(text!="") Clipboard.SetText(text);feedback="已复制到剪贴板";Invalidate(); } catch (Exception error) { BorderlessAlert.ShowError("暂时无法复制：" + error.Message); } }
         /// <summary>
         /// Scales design coordinates. At unit 1.5, the close button's (690,20,40,30) becomes
         /// (1035,30,60,45).

@@ -257,7 +257,7 @@ namespace SelreRa
             private static string FullDirectory(string value) { string text=Environment.ExpandEnvironmentVariables((value??"").Trim().Trim('"')); if(!Path.IsPathRooted(text) || (text.StartsWith("\\") && !text.StartsWith(@"\\")) || (text.Length>=2 && text[1]==':' && (text.Length==2 || (text[2]!='\\' && text[2]!='/')))) throw new ArgumentException(); return Path.GetFullPath(text); }
             private async void Navigate(string value)
             {
-                Listing listing2=null;
+                Listing listing=null;
                 Func<Listing> read=delegate
                 {
                     string requested=FullDirectory(value); var entries=new List<Entry>();
@@ -277,7 +277,7 @@ namespace SelreRa
                 int token=++epoch; ClearOverwrite(); navigating=true; SetBusy(); notice.Foreground=Muted; notice.Text=L.T("正在读取文件夹…"); files.ItemsSource=null;
                 // Writing the normalized path back into the address makes AddressCommitted true,
                 // which enables accept.
-                try { listing2=await Task.Run(read); if(closed || token!=epoch) return; directory=listing2.Directory; address.Text=directory; files.ItemsSource=listing2.Entries; notice.Foreground=Muted; notice.Text=listing2.Entries.Count==0 ? L.T("此文件夹中没有可选文件。") : saving ? L.F("选择文件夹并输入 {0} 文件名。",extension.ToUpperInvariant()) : L.T("仅显示 steam.exe、steamchina.exe 和文件夹。"); }
+                try { listing=await Task.Run(read); if(closed || token!=epoch) return; directory=listing.Directory; address.Text=directory; files.ItemsSource=listing.Entries; notice.Foreground=Muted; notice.Text=listing.Entries.Count==0 ? L.T("此文件夹中没有可选文件。") : saving ? L.F("选择文件夹并输入 {0} 文件名。",extension.ToUpperInvariant()) : L.T("仅显示 steam.exe、steamchina.exe 和文件夹。"); }
                 catch(OperationCanceledException) {}
                 catch(Exception error) { if(!FileError(error)) throw; if(!closed && token==epoch){ directory=""; Error("无法读取此文件夹，请检查路径和访问权限。"); } }
                 finally { if(!closed && token==epoch){ navigating=false; SetBusy(); } }
@@ -316,10 +316,10 @@ namespace SelreRa
                     if(Path.GetExtension(name).Length==0) name+=extension;
                     if(!string.Equals(Path.GetExtension(name),extension,StringComparison.OrdinalIgnoreCase)) throw new ArgumentException();
                 } else if(!Steam.IsClientExecutable(name)) throw new ArgumentException();
-                string base_=name.Split('.')[0].ToUpperInvariant(); string[] reserved={"CON","PRN","AUX","NUL","CONIN$","CONOUT$"};
+                string stem=name.Split('.')[0].ToUpperInvariant(); string[] reserved={"CON","PRN","AUX","NUL","CONIN$","CONOUT$"};
                 // Device names are matched on the part before the first dot: "nul.txt" gives NUL
                 // and "COM1.txt" gives COM1, both rejected, while "COMX.txt" passes.
-                if(reserved.Contains(base_) || (base_.Length==4 && (base_.StartsWith("COM",StringComparison.Ordinal) || base_.StartsWith("LPT",StringComparison.Ordinal)) && base_[3]>='0' && base_[3]<='9')) throw new ArgumentException();
+                if(reserved.Contains(stem) || (stem.Length==4 && (stem.StartsWith("COM",StringComparison.Ordinal) || stem.StartsWith("LPT",StringComparison.Ordinal)) && stem[3]>='0' && stem[3]<='9')) throw new ArgumentException();
                 // Combined with the listed folder, not with the address text.
                 return Path.Combine(directory,name);
             }

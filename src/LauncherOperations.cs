@@ -282,7 +282,7 @@ namespace SelreRa {
                 MatchConnectionSubmitted=true;
                 return;
             }
-            RunningGameControl existingGames=control as RunningGameControl;
+            RunningGameControl runningControl=control as RunningGameControl;
             ValidateMapProof();
             progress.Report(new OperationProgress("launch",-1,"正在进入游戏 · 启动 SelreRa…"));
             // A game reused in Prepare, or one marked reusable by the update session, receives the
@@ -310,7 +310,7 @@ namespace SelreRa {
             // Hub arguments are quoted unless the control is a RunningGameControl that reports
             // ColdWithoutConfiguration; for example, a non-RunningGameControl factory always gets
             // quoting.
-            bool quoteHubArguments=existingGames==null || !existingGames.ColdWithoutConfiguration;
+            bool quoteHubArguments=runningControl==null || !runningControl.ColdWithoutConfiguration;
             try {
                 // The callback re-checks cancellation and the map proof, and refuses if a game has
                 // appeared in the meantime.

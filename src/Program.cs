@@ -208,22 +208,22 @@ namespace SelreRa
                 // becomes a TimeoutException, and any other failure is rethrown unchanged.
                 try
                 {
-                    using (var request_stream = request.GetRequestStream())
+                    using (var requestStream = request.GetRequestStream())
                     {
-                        request_stream.Write(head, 0, head.Length);
+                        requestStream.Write(head, 0, head.Length);
                         // Writes the zip in 16 KiB slices and checks for cancellation between
                         // them.
                         for (int offset = 0; offset < bundle.Zip.Length; offset += 16384)
                         {
                             token.ThrowIfCancellationRequested();
                             int count = Math.Min(16384, bundle.Zip.Length - offset);
-                            request_stream.Write(bundle.Zip, offset, count);
+                            requestStream.Write(bundle.Zip, offset, count);
                             // Reports the percentage of the body written so far, held at 99 until
                             // a response arrives. Example: head 300, offset 0, count 16384 and
                             // length 1,000,360 give 16684*100/1,000,360 = 1.
                             if (progress != null) progress.Report(Math.Min(99, (int)((head.Length + offset + count) * 100L / length)));
                         }
-                        request_stream.Write(tail, 0, tail.Length);
+                        requestStream.Write(tail, 0, tail.Length);
                     }
                     System.Net.HttpWebResponse response;
                     // Error statuses arrive as a WebException; when it carries a response, that

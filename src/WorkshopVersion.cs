@@ -41,13 +41,13 @@ namespace SelreRa {
             return Path.GetFullPath(Path.Combine(installation.WorkshopDirectory, "..", "..", "..", "appworkshop_570.acf"));
         }
         private static Kv App(Installation installation) {
-            string manifests = ManifestPath(installation);
-            FileInfo manifest = new FileInfo(manifests);
+            string manifestPath = ManifestPath(installation);
+            FileInfo manifest = new FileInfo(manifestPath);
             // Oversized records are rejected before being read whole into memory; a missing file
             // makes FileInfo.Length throw FileNotFoundException, an IOException that callers
             // catch.
             if (manifest.Length > 8L * 1024 * 1024) throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
-            Kv app = Kv.Parse(File.ReadAllText(manifests)).Find("AppWorkshop");
+            Kv app = Kv.Parse(File.ReadAllText(manifestPath)).Find("AppWorkshop");
             // A root without AppWorkshop, or with any other appid, is treated as a corrupt record.
             if (app == null || app.Get("appid") != "570") throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
             return app;
@@ -83,8 +83,8 @@ namespace SelreRa {
             return false;
         }
         public static bool Matches(Installation installation, string remoteManifest) {
-            ulong size;
-            if (!ulong.TryParse(remoteManifest, out size) || size == 0 || size == ulong.MaxValue || !installation.WorkshopPresent) return false;
+            ulong manifestId;
+            if (!ulong.TryParse(remoteManifest, out manifestId) || manifestId == 0 || manifestId == ulong.MaxValue || !installation.WorkshopPresent) return false;
             if (!ClientMatches(installation, remoteManifest)) return false;
             // For this one item id, when WorkshopImport holds a receipt, a mismatch against that
             // receipt fails the check unless SteamReplaced reports true.
@@ -184,12 +184,12 @@ namespace SelreRa {
                 Log.Error("workshop", "target_version_unavailable", "No fresh content ID; refusing to substitute an SDK file handle or cached announcement.", ex);
                 throw new InvalidOperationException("暂时无法获取地图最新版本，已停止启动。请重试；若仍失败，请上传诊断日志。", ex);
             }
-            bool current = false; long metadata = total.ElapsedMilliseconds;
+            bool current = false; long metadataMilliseconds = total.ElapsedMilliseconds;
             // Current requires a non-empty fingerprint from before the fetch, a passing Matches,
             // and an unchanged fingerprint afterwards; local failures leave it false instead of
             // failing the check.
             try { current = before != "" && Matches(installation, remote.ContentManifest) && before == Fingerprint(installation); } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (FormatException) { }
-            Log.Info("workshop", "target_version_received", "source=SteamWebAPI; manifest=" + remote.ContentManifest + "; installedCurrent=" + current + "; metadataMs=" + metadata + "; localVerifyMs=" + (total.ElapsedMilliseconds - metadata));
+            Log.Info("workshop", "target_version_received", "source=SteamWebAPI; manifest=" + remote.ContentManifest + "; installedCurrent=" + current + "; metadataMs=" + metadataMilliseconds + "; localVerifyMs=" + (total.ElapsedMilliseconds - metadataMilliseconds));
             // The earlier fingerprint is returned so the caller can detect later changes against
             // the same baseline.
             return new WorkshopVersionCheck(remote.ContentManifest, current, before);
@@ -291,7 +291,7 @@ namespace SelreRa {
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
                 // Text before each tag takes the style of the tags open at that point; for
                 // example, "[b]a[i]b[/i][/b]" gives "a" as Bold and "b" as Bold|Italic.
-                NoticeStyle current = stack.Aggregate(NoticeStyle.Normal, (value2, frame) => value2 | frame.Style);
+                NoticeStyle current = stack.Aggregate(NoticeStyle.Normal, (combined, frame) => combined | frame.Style);
                 string currentUrl = stack.LastOrDefault(frame => frame.Tag == "url") == null ? null : stack.Last(frame => frame.Tag == "url").Url;
                 Plain(runs, source.Substring(cursor, match.Index - cursor), current, currentUrl, false);
                 string tag = match.Groups["tag"].Value.ToLowerInvariant();
@@ -323,7 +323,7 @@ namespace SelreRa {
                 cursor = match.Index + match.Length;
             }
             // Unclosed tags keep applying to the trailing text after the last tag.
-            NoticeStyle finalStyle = stack.Aggregate(NoticeStyle.Normal, (value2, frame) => value2 | frame.Style);
+            NoticeStyle finalStyle = stack.Aggregate(NoticeStyle.Normal, (combined, frame) => combined | frame.Style);
             Frame finalLink = stack.LastOrDefault(frame => frame.Tag == "url");
             Plain(runs, source.Substring(cursor), finalStyle, finalLink == null ? null : finalLink.Url, false);
             return runs;
