@@ -321,15 +321,15 @@ namespace SelreRa
 			// A missing resource leaves the arena without a background and changes nothing else.
 			// OnLoad caching reads the whole image during EndInit, which is why the stream can be
 			// disposed straight afterwards.
-			System.IO.Stream manifestResourceStream = typeof(LauncherSurface).Assembly.GetManifestResourceStream("SelreRa.Desktop.LodScene.png");
+			System.IO.Stream sceneStream = typeof(LauncherSurface).Assembly.GetManifestResourceStream("SelreRa.Desktop.LodScene.png");
 			try
 			{
-				if (manifestResourceStream != null)
+				if (sceneStream != null)
 				{
 					BitmapImage bitmapImage = new BitmapImage();
 					bitmapImage.BeginInit();
 					bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-					bitmapImage.StreamSource = manifestResourceStream;
+					bitmapImage.StreamSource = sceneStream;
 					bitmapImage.EndInit();
 					bitmapImage.Freeze();
 					this.arena.Background = new ImageBrush(bitmapImage)
@@ -342,9 +342,9 @@ namespace SelreRa
 			}
 			finally
 			{
-				if (manifestResourceStream != null)
+				if (sceneStream != null)
 				{
-					manifestResourceStream.Dispose();
+					sceneStream.Dispose();
 				}
 			}
 			Grid.SetColumnSpan(this.arena, 2);
@@ -365,17 +365,17 @@ namespace SelreRa
 			});
 			// A second, vertical gradient darkens the lower part of the backdrop behind the launch
 			// dock.
-			LinearGradientBrush linearGradientBrush3 = new LinearGradientBrush
+			LinearGradientBrush lowerShade = new LinearGradientBrush
 			{
 				StartPoint = new Point(0.5, 0.0),
 				EndPoint = new Point(0.5, 1.0)
 			};
-			linearGradientBrush3.GradientStops.Add(new GradientStop(Color.FromArgb(0, 7, 10, 14), 0.35));
-			linearGradientBrush3.GradientStops.Add(new GradientStop(Color.FromArgb(170, 7, 10, 14), 0.75));
-			linearGradientBrush3.GradientStops.Add(new GradientStop(Color.FromArgb(245, 7, 10, 14), 1.0));
+			lowerShade.GradientStops.Add(new GradientStop(Color.FromArgb(0, 7, 10, 14), 0.35));
+			lowerShade.GradientStops.Add(new GradientStop(Color.FromArgb(170, 7, 10, 14), 0.75));
+			lowerShade.GradientStops.Add(new GradientStop(Color.FromArgb(245, 7, 10, 14), 1.0));
 			this.arena.Children.Add(new Border
 			{
-				Background = linearGradientBrush3
+				Background = lowerShade
 			});
 			this.launchConsole.Children.Add(this.arena);
 			this.launchLead = new StackPanel();
@@ -413,12 +413,12 @@ namespace SelreRa
 			};
 			// This refresh command is built here but placed in column 2 of accountPanel further
 			// down, not in the title row's DockPanel.
-			Button button = this.Command("refresh", "重新检测");
-			button.Style = ModernControls.QuietButtonStyle();
-			button.FontSize = 12.0;
-			button.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
-			button.VerticalAlignment = VerticalAlignment.Center;
-			button.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+			Button refreshButton = this.Command("refresh", "重新检测");
+			refreshButton.Style = ModernControls.QuietButtonStyle();
+			refreshButton.FontSize = 12.0;
+			refreshButton.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
+			refreshButton.VerticalAlignment = VerticalAlignment.Center;
+			refreshButton.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
 			StackPanel stackPanel = new StackPanel
 			{
 				HorizontalAlignment = HorizontalAlignment.Left
@@ -429,25 +429,25 @@ namespace SelreRa
 				Stretch = Stretch.Uniform,
 				HorizontalAlignment = HorizontalAlignment.Left
 			};
-			System.IO.Stream manifestResourceStream2 = typeof(LauncherSurface).Assembly.GetManifestResourceStream("SelreRa.LauncherWordmark.png");
+			System.IO.Stream wordmarkStream = typeof(LauncherSurface).Assembly.GetManifestResourceStream("SelreRa.LauncherWordmark.png");
 			try
 			{
-				if (manifestResourceStream2 != null)
+				if (wordmarkStream != null)
 				{
-					BitmapImage bitmapImage2 = new BitmapImage();
-					bitmapImage2.BeginInit();
-					bitmapImage2.CacheOption = BitmapCacheOption.OnLoad;
-					bitmapImage2.StreamSource = manifestResourceStream2;
-					bitmapImage2.EndInit();
-					bitmapImage2.Freeze();
-					this.launchTitle.Source = bitmapImage2;
+					BitmapImage wordmark = new BitmapImage();
+					wordmark.BeginInit();
+					wordmark.CacheOption = BitmapCacheOption.OnLoad;
+					wordmark.StreamSource = wordmarkStream;
+					wordmark.EndInit();
+					wordmark.Freeze();
+					this.launchTitle.Source = wordmark;
 				}
 			}
 			finally
 			{
-				if (manifestResourceStream2 != null)
+				if (wordmarkStream != null)
 				{
-					manifestResourceStream2.Dispose();
+					wordmarkStream.Dispose();
 				}
 			}
 			AutomationProperties.SetName(this.launchTitle, "SelreRa");
@@ -509,8 +509,8 @@ namespace SelreRa
 			frameworkElement.VerticalAlignment = VerticalAlignment.Center;
 			frameworkElement.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
 			this.accountPanel.Children.Add(frameworkElement);
-			Grid.SetColumn(button, 2);
-			this.accountPanel.Children.Add(button);
+			Grid.SetColumn(refreshButton, 2);
+			this.accountPanel.Children.Add(refreshButton);
 			this.accountWords = new StackPanel();
 			this.accountWords.Children.Add(this.localAccount);
 			this.accountWords.Children.Add(this.accountNotice);
@@ -560,16 +560,16 @@ namespace SelreRa
 			this.identityLaunch.Children.Add(this.accountPanel);
 			// The launch command; Refresh later replaces its label, tooltip and enabled state from
 			// the snapshot's Launch, Consequence and CanLaunch.
-			Button button2 = this.Command("launch", "进入游戏大厅");
-			button2.Style = LauncherSurface.LaunchButtonStyle();
-			button2.FontSize = 18.0;
-			button2.FontWeight = FontWeights.SemiBold;
-			button2.MinHeight = 56.0;
-			button2.Width = 320.0;
-			button2.HorizontalAlignment = HorizontalAlignment.Left;
-			button2.VerticalAlignment = VerticalAlignment.Center;
-			Grid.SetColumn(button2, 1);
-			this.identityLaunch.Children.Add(button2);
+			Button launchButton = this.Command("launch", "进入游戏大厅");
+			launchButton.Style = LauncherSurface.LaunchButtonStyle();
+			launchButton.FontSize = 18.0;
+			launchButton.FontWeight = FontWeights.SemiBold;
+			launchButton.MinHeight = 56.0;
+			launchButton.Width = 320.0;
+			launchButton.HorizontalAlignment = HorizontalAlignment.Left;
+			launchButton.VerticalAlignment = VerticalAlignment.Center;
+			Grid.SetColumn(launchButton, 1);
+			this.identityLaunch.Children.Add(launchButton);
 			this.launchLead.Children.Add(this.identityLaunch);
 			this.consequence.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
 			this.consequence.Foreground = LauncherSurface.Brush("#AFBEC9");
@@ -612,13 +612,13 @@ namespace SelreRa
 			{
 				this.environmentRows.ColumnDefinitions.Add(new ColumnDefinition());
 			}
-			string[] array = new string[]
+			string[] environmentLabels = new string[]
 			{
 				"Steam",
 				"Dota 2",
 				"SelreRa"
 			};
-			TextBlock[] array2 = new TextBlock[]
+			TextBlock[] environmentValues = new TextBlock[]
 			{
 				this.client,
 				this.dota,
@@ -637,11 +637,11 @@ namespace SelreRa
 				frameworkElement2.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
 				grid.Children.Add(frameworkElement2);
 				StackPanel stackPanel2 = new StackPanel();
-				stackPanel2.Children.Add(LauncherSurface.Text(array[j], 13.0, LauncherSurface.Ink, false));
-				array2[j].FontSize = 12.0;
-				array2[j].Margin = new Thickness(0.0, 5.0, 0.0, 0.0);
-				array2[j].Foreground = LauncherSurface.Muted;
-				stackPanel2.Children.Add(array2[j]);
+				stackPanel2.Children.Add(LauncherSurface.Text(environmentLabels[j], 13.0, LauncherSurface.Ink, false));
+				environmentValues[j].FontSize = 12.0;
+				environmentValues[j].Margin = new Thickness(0.0, 5.0, 0.0, 0.0);
+				environmentValues[j].Foreground = LauncherSurface.Muted;
+				stackPanel2.Children.Add(environmentValues[j]);
 				Grid.SetColumn(stackPanel2, 1);
 				grid.Children.Add(stackPanel2);
 				// The first item gets no left padding so it lines up with the dock edge; AdaptHome
@@ -679,17 +679,17 @@ namespace SelreRa
 			{
 				Margin = new Thickness(-8.0, 10.0, 0.0, 0.0)
 			};
-			Button button3 = this.Command("notes", "公告全文");
-			button3.Style = ModernControls.QuietButtonStyle();
-			button3.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
-			button3.MinHeight = 34.0;
-			wrapPanel.Children.Add(button3);
-			Button button4 = this.Command("workshop", "工坊原文");
-			button4.Style = ModernControls.QuietButtonStyle();
-			button4.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
-			button4.Margin = new Thickness(16.0, 0.0, 0.0, 0.0);
-			button4.MinHeight = 34.0;
-			wrapPanel.Children.Add(button4);
+			Button notesButton = this.Command("notes", "公告全文");
+			notesButton.Style = ModernControls.QuietButtonStyle();
+			notesButton.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
+			notesButton.MinHeight = 34.0;
+			wrapPanel.Children.Add(notesButton);
+			Button workshopButton = this.Command("workshop", "工坊原文");
+			workshopButton.Style = ModernControls.QuietButtonStyle();
+			workshopButton.Padding = new Thickness(8.0, 6.0, 8.0, 6.0);
+			workshopButton.Margin = new Thickness(16.0, 0.0, 0.0, 0.0);
+			workshopButton.MinHeight = 34.0;
+			wrapPanel.Children.Add(workshopButton);
 			stackPanel3.Children.Add(wrapPanel);
 			// The margin, padding and title clamping set here are overridden by AdaptHome on its
 			// first pass.
@@ -770,22 +770,22 @@ namespace SelreRa
 			// The width is floored at 320. Below 900 counts as narrow and uses a 20-pixel gutter
 			// instead of 40. For example, a width of 800 gives max(280, min(1120, 800 − 40)) =
 			// 760; a width of 1600 gives min(1120, 1520) = 1120.
-			double num = Math.Max(320.0, this.scroll.ActualWidth);
-			bool flag = num < 900.0;
-			double num2 = (double)(flag ? 20 : 40);
+			double width = Math.Max(320.0, this.scroll.ActualWidth);
+			bool narrow = width < 900.0;
+			double gutter = (double)(narrow ? 20 : 40);
 			this.launchConsole.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
 			this.launchConsole.ColumnDefinitions[1].Width = new GridLength(1.0, GridUnitType.Star);
 			this.launchConsole.MinHeight = 0.0;
 			this.arena.MinHeight = 0.0;
-			this.launchZone.Width = Math.Max(280.0, Math.Min(1120.0, num - num2 * 2.0));
+			this.launchZone.Width = Math.Max(280.0, Math.Min(1120.0, width - gutter * 2.0));
 			this.launchZone.HorizontalAlignment = HorizontalAlignment.Center;
 			// A viewport shorter than 760 pixels counts as short. Narrow or short layouts shrink
 			// the title image from 352×96 to 276×76 and reduce the top margin.
-			bool flag2 = this.scroll.ActualHeight < 760.0;
-			this.launchZone.Margin = new Thickness(num2, (double)(flag2 ? 20 : 40), num2, 20.0);
-			this.launchTitle.Height = (double)((flag || flag2) ? 76 : 96);
-			this.launchTitle.Width = (double)((flag || flag2) ? 276 : 352);
-			this.launchDock.Padding = new Thickness((double)(flag ? 18 : 24));
+			bool shortViewport = this.scroll.ActualHeight < 760.0;
+			this.launchZone.Margin = new Thickness(gutter, (double)(shortViewport ? 20 : 40), gutter, 20.0);
+			this.launchTitle.Height = (double)((narrow || shortViewport) ? 76 : 96);
+			this.launchTitle.Width = (double)((narrow || shortViewport) ? 276 : 352);
+			this.launchDock.Padding = new Thickness((double)(narrow ? 18 : 24));
 			this.launchDock.Margin = new Thickness(0.0, 20.0, 0.0, 0.0);
 			this.identityLaunch.Margin = new Thickness(0.0);
 			this.identityLaunch.ColumnDefinitions[0].Width = new GridLength(1.0, GridUnitType.Star);
@@ -793,23 +793,23 @@ namespace SelreRa
 			// row 1, spanning both columns. Its width becomes min(320, zone − 36); a 760 zone
 			// gives 320 and a 300 zone gives 264. Wide layouts use a fixed 300 with a 28-pixel
 			// left gap.
-			this.identityLaunch.ColumnDefinitions[1].Width = (flag ? new GridLength(0.0) : GridLength.Auto);
-			Grid.SetRow(this.commands["launch"], flag ? 1 : 0);
-			Grid.SetColumn(this.commands["launch"], flag ? 0 : 1);
-			Grid.SetColumnSpan(this.commands["launch"], flag ? 2 : 1);
-			this.commands["launch"].Width = (flag ? Math.Min(320.0, this.launchZone.Width - 36.0) : 300.0);
-			this.commands["launch"].Margin = new Thickness(flag ? 0.0 : 28.0, (double)(flag ? 18 : 0), 0.0, 0.0);
-			Grid.SetColumnSpan(this.accountPanel, flag ? 2 : 1);
+			this.identityLaunch.ColumnDefinitions[1].Width = (narrow ? new GridLength(0.0) : GridLength.Auto);
+			Grid.SetRow(this.commands["launch"], narrow ? 1 : 0);
+			Grid.SetColumn(this.commands["launch"], narrow ? 0 : 1);
+			Grid.SetColumnSpan(this.commands["launch"], narrow ? 2 : 1);
+			this.commands["launch"].Width = (narrow ? Math.Min(320.0, this.launchZone.Width - 36.0) : 300.0);
+			this.commands["launch"].Margin = new Thickness(narrow ? 0.0 : 28.0, (double)(narrow ? 18 : 0), 0.0, 0.0);
+			Grid.SetColumnSpan(this.accountPanel, narrow ? 2 : 1);
 			this.accountPanel.Background = Brushes.Transparent;
 			this.accountPanel.Margin = new Thickness(0.0);
-			this.environmentZone.Margin = new Thickness((double)(flag ? 0 : 24), 20.0, (double)(flag ? 0 : 24), 0.0);
+			this.environmentZone.Margin = new Thickness((double)(narrow ? 0 : 24), 20.0, (double)(narrow ? 0 : 24), 0.0);
 			// The first environment item keeps no left padding; the others get 8 pixels in narrow
 			// layouts and 24 in wide ones.
 			for (int i = 0; i < this.environmentItems.Count; i++)
 			{
-				this.environmentItems[i].Padding = new Thickness((double)((i == 0) ? 0 : (flag ? 8 : 24)), 0.0, 0.0, 0.0);
+				this.environmentItems[i].Padding = new Thickness((double)((i == 0) ? 0 : (narrow ? 8 : 24)), 0.0, 0.0, 0.0);
 			}
-			this.announcementZone.Margin = new Thickness(num2, 0.0, num2, 0.0);
+			this.announcementZone.Margin = new Thickness(gutter, 0.0, gutter, 0.0);
 			this.announcementZone.Padding = new Thickness(0.0, 16.0, 0.0, 16.0);
 			// The announcement is clamped to two lines: the title to 48 pixels (two 24-pixel
 			// lines) and the note to 42 (two 21-pixel lines), each ending in an ellipsis.
@@ -823,14 +823,14 @@ namespace SelreRa
 			// without ever being shorter than its own content. Console height = max(rail height +
 			// zone top and bottom margins, viewport − announcement height); for example max(500 +
 			// 60, 900 − 160) = 740.
-			this.announcementZone.Measure(new Size(Math.Max(280.0, num - num2 * 2.0), double.PositiveInfinity));
+			this.announcementZone.Measure(new Size(Math.Max(280.0, width - gutter * 2.0), double.PositiveInfinity));
 			this.launchRail.Measure(new Size(this.launchZone.Width, double.PositiveInfinity));
 			Size desiredSize = this.launchRail.DesiredSize;
-			double num3 = desiredSize.Height + this.launchZone.Margin.Top + this.launchZone.Margin.Bottom;
+			double railHeight = desiredSize.Height + this.launchZone.Margin.Top + this.launchZone.Margin.Bottom;
 			// ViewportHeight is used when positive; otherwise ActualHeight, since the viewport is
 			// still 0 before the scroll viewer's first layout.
-			double num4 = (this.scroll.ViewportHeight > 0.0) ? this.scroll.ViewportHeight : this.scroll.ActualHeight;
-			this.launchConsole.Height = Math.Max(num3, num4 - this.announcementZone.DesiredSize.Height);
+			double viewportHeight = (this.scroll.ViewportHeight > 0.0) ? this.scroll.ViewportHeight : this.scroll.ActualHeight;
+			this.launchConsole.Height = Math.Max(railHeight, viewportHeight - this.announcementZone.DesiredSize.Height);
 			// Stops 1 to 3 are reset on every pass, so the shading set in BuildHome only holds
 			// until the first AdaptHome.
 			this.homeShade.GradientStops[1].Offset = 0.28;
@@ -999,13 +999,13 @@ namespace SelreRa
 		/// </summary>
 		private void AdaptTask()
 		{
-			bool flag = this.launchTask.ActualWidth < 1000.0;
-			Grid.SetColumnSpan(this.taskCopy, flag ? 2 : 1);
-			this.taskCopy.Margin = new Thickness(0.0, 0.0, (double)(flag ? 0 : 24), 0.0);
-			Grid.SetRow(this.taskActions, flag ? 1 : 0);
-			Grid.SetColumn(this.taskActions, flag ? 0 : 1);
-			Grid.SetColumnSpan(this.taskActions, flag ? 2 : 1);
-			this.taskActions.Margin = new Thickness(0.0, (double)(flag ? 8 : 0), 0.0, 0.0);
+			bool narrow = this.launchTask.ActualWidth < 1000.0;
+			Grid.SetColumnSpan(this.taskCopy, narrow ? 2 : 1);
+			this.taskCopy.Margin = new Thickness(0.0, 0.0, (double)(narrow ? 0 : 24), 0.0);
+			Grid.SetRow(this.taskActions, narrow ? 1 : 0);
+			Grid.SetColumn(this.taskActions, narrow ? 0 : 1);
+			Grid.SetColumnSpan(this.taskActions, narrow ? 2 : 1);
+			this.taskActions.Margin = new Thickness(0.0, (double)(narrow ? 8 : 0), 0.0, 0.0);
 		}
 
 		/// <summary>
@@ -1024,7 +1024,7 @@ namespace SelreRa
 				this.notesPanel = null;
 			}
 			this.scroll.Visibility = Visibility.Visible;
-			bool flag = this.SettingsVisible != settingsView;
+			bool viewChanged = this.SettingsVisible != settingsView;
 			this.SettingsVisible = settingsView;
 			this.scroll.Content = this.home;
 			this.settingsDrawer.Visibility = (settingsView ? Visibility.Visible : Visibility.Collapsed);
@@ -1032,7 +1032,7 @@ namespace SelreRa
 			this.AdaptDrawer();
 			if (settingsView)
 			{
-				if (flag)
+				if (viewChanged)
 				{
 					ModernControls.Enter(this.settingsDrawer);
 					this.settingsScroll.ScrollToTop();
@@ -1170,13 +1170,13 @@ namespace SelreRa
 			// True when the launch is idle and holds a result whose message equals Status. The
 			// status line is then hidden (and settingsState skips it) because the task bar already
 			// shows the same text.
-			bool flag = !launcherSnapshot.Active && launcherSnapshot.HasResult && launcherSnapshot.Status == launcherSnapshot.ResultMessage;
+			bool resultRepeatsStatus = !launcherSnapshot.Active && launcherSnapshot.HasResult && launcherSnapshot.Status == launcherSnapshot.ResultMessage;
 			this.state.Text = launcherSnapshot.Status;
 			this.state.Foreground = (launcherSnapshot.Failed ? LauncherSurface.Brush("#F39A91") : LauncherSurface.Muted);
 			// The status line shows only while idle, when it would not repeat the result, and when
 			// something needs attention: failure, launch blocked, missing client or an inspection
 			// in progress.
-			this.state.Visibility = (((!launcherSnapshot.Active && !flag) && (launcherSnapshot.Failed || !launcherSnapshot.CanLaunch || launcherSnapshot.MissingClient || launcherSnapshot.Inspecting)) ? Visibility.Visible : Visibility.Collapsed);
+			this.state.Visibility = (((!launcherSnapshot.Active && !resultRepeatsStatus) && (launcherSnapshot.Failed || !launcherSnapshot.CanLaunch || launcherSnapshot.MissingClient || launcherSnapshot.Inspecting)) ? Visibility.Visible : Visibility.Collapsed);
 			// The label is replaced on every refresh. The "steam" glyph is fixed by the first
 			// SetIconText call, so the "play" Viewbox branch is never taken for this button.
 			LauncherSurface.SetIconText(this.commands["launch"], "steam", launcherSnapshot.Launch);
@@ -1199,12 +1199,12 @@ namespace SelreRa
 			// "Patch\r\nFixed X" the title is "Patch" (the \r trimmed) and the note is "Fixed X".
 			// When the first newline is at position 0 or absent, or there is no news, the title
 			// falls back to the fixed heading and the note gets the whole news text.
-			int num = launcherSnapshot.HasNews ? launcherSnapshot.News.IndexOf('\n') : -1;
-			this.announcementTitle.Text = ((num > 0) ? launcherSnapshot.News.Substring(0, num).TrimEnd(new char[]
+			int newlineIndex = launcherSnapshot.HasNews ? launcherSnapshot.News.IndexOf('\n') : -1;
+			this.announcementTitle.Text = ((newlineIndex > 0) ? launcherSnapshot.News.Substring(0, newlineIndex).TrimEnd(new char[]
 			{
 				'\r'
 			}) : L.T("公告与公开说明"));
-			this.note.Text = ((num > 0) ? launcherSnapshot.News.Substring(num).TrimStart(new char[]
+			this.note.Text = ((newlineIndex > 0) ? launcherSnapshot.News.Substring(newlineIndex).TrimStart(new char[]
 			{
 				'\r',
 				'\n'
@@ -1214,34 +1214,34 @@ namespace SelreRa
 			// The settings status is blank while inspecting or repairing a map. Otherwise it shows
 			// Status on a failure that is not a duplicate of the result, or when configuration is
 			// locked, and is blank in every other case.
-			this.settingsState.Text = ((launcherSnapshot.Inspecting || this.controller.RepairingMap) ? "" : ((launcherSnapshot.Failed && !flag) ? launcherSnapshot.Status : (launcherSnapshot.CanConfigure ? "" : launcherSnapshot.Status)));
+			this.settingsState.Text = ((launcherSnapshot.Inspecting || this.controller.RepairingMap) ? "" : ((launcherSnapshot.Failed && !resultRepeatsStatus) ? launcherSnapshot.Status : (launcherSnapshot.CanConfigure ? "" : launcherSnapshot.Status)));
 			this.settingsState.Visibility = ((this.settingsState.Text == "") ? Visibility.Collapsed : Visibility.Visible);
 			this.settingsState.Foreground = (launcherSnapshot.Failed ? LauncherSurface.Brush("#F39A91") : LauncherSurface.Muted);
-			// flag2 means a diagnostic upload is running or has left a result; flag3 means a
+			// diagnosticsVisible means a diagnostic upload is running or has left a result; resultPending means a
 			// finished launch result is waiting to be dismissed.
 			DiagnosticUploadController supportController = this.controller.SupportController;
-			bool flag2 = supportController != null && (supportController.Busy || supportController.Result != null);
-			bool flag3 = !launcherSnapshot.Active && launcherSnapshot.HasResult;
+			bool diagnosticsVisible = supportController != null && (supportController.Busy || supportController.Result != null);
+			bool resultPending = !launcherSnapshot.Active && launcherSnapshot.HasResult;
 			// The task bar shows while a launch is active, a result is pending, diagnostics have
 			// something to show or a support notice is set. Within it, progress and cancel follow
 			// Active, and the title and dismiss button follow the pending result.
-			this.TaskBar.Visibility = (((launcherSnapshot.Active || flag3) || flag2) || this.controller.SupportNotice != "") ? Visibility.Visible : Visibility.Collapsed;
-			this.launchTask.Visibility = ((launcherSnapshot.Active || flag3) ? Visibility.Visible : Visibility.Collapsed);
+			this.TaskBar.Visibility = (((launcherSnapshot.Active || resultPending) || diagnosticsVisible) || this.controller.SupportNotice != "") ? Visibility.Visible : Visibility.Collapsed;
+			this.launchTask.Visibility = ((launcherSnapshot.Active || resultPending) ? Visibility.Visible : Visibility.Collapsed);
 			this.progress.Visibility = (this.cancelTask.Visibility = (launcherSnapshot.Active ? Visibility.Visible : Visibility.Collapsed));
-			this.taskTitle.Visibility = (this.taskDismiss.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed));
+			this.taskTitle.Visibility = (this.taskDismiss.Visibility = (resultPending ? Visibility.Visible : Visibility.Collapsed));
 			RecordsWorkspace recordsWorkspace = this.Parent as RecordsWorkspace;
 			// The go-home button appears only for a failed result, and only when the parent is not
 			// a RecordsWorkspace already showing its result home, unless the notes panel is
 			// covering the page.
-			this.taskHome.Visibility = (((flag3 && launcherSnapshot.ResultFailed) && (recordsWorkspace == null || !recordsWorkspace.ResultHomeVisible || this.notesPanel != null)) ? Visibility.Visible : Visibility.Collapsed);
+			this.taskHome.Visibility = (((resultPending && launcherSnapshot.ResultFailed) && (recordsWorkspace == null || !recordsWorkspace.ResultHomeVisible || this.notesPanel != null)) ? Visibility.Visible : Visibility.Collapsed);
 			this.taskTitle.Text = launcherSnapshot.ResultTitle;
 			this.taskTitle.Foreground = (launcherSnapshot.ResultFailed ? LauncherSurface.Brush("#F39A91") : LauncherSurface.Ink);
-			this.diagnosticStatus.Visibility = (flag2 ? Visibility.Visible : Visibility.Collapsed);
-			// This is evaluated only when flag2 holds, so supportController is non-null and either
+			this.diagnosticStatus.Visibility = (diagnosticsVisible ? Visibility.Visible : Visibility.Collapsed);
+			// This is evaluated only when diagnosticsVisible holds, so supportController is non-null and either
 			// Busy or Result is set. The non-busy branch can therefore read Result.Success: busy
 			// gives the percentage, success gives the report code, and otherwise a failure text is
 			// shown.
-			this.diagnosticStatus.Content = (flag2 ? (supportController.Busy ? L.F("正在上传诊断 · {0}%", new object[]
+			this.diagnosticStatus.Content = (diagnosticsVisible ? (supportController.Busy ? L.F("正在上传诊断 · {0}%", new object[]
 			{
 				supportController.Progress
 			}) : (supportController.Result.Success ? L.F("诊断报告 · {0}", new object[]
@@ -1256,7 +1256,7 @@ namespace SelreRa
 			// While active, Status is shown alone when Phase is empty, equals Status or already
 			// prefixes it; otherwise "Phase · Status". For example Phase "Download" with Status
 			// "50%" gives "Download · 50%", while Status "Download · 50%" is left unchanged.
-			this.taskText.Text = (flag3 ? ((string.IsNullOrEmpty(launcherSnapshot.ResultPhase) ? "" : (L.F("停止阶段：{0}", new object[]
+			this.taskText.Text = (resultPending ? ((string.IsNullOrEmpty(launcherSnapshot.ResultPhase) ? "" : (L.F("停止阶段：{0}", new object[]
 			{
 				launcherSnapshot.ResultPhase
 			}) + "\n")) + launcherSnapshot.ResultMessage) : ((string.IsNullOrEmpty(launcherSnapshot.Phase) || launcherSnapshot.Status == launcherSnapshot.Phase || launcherSnapshot.Status.StartsWith(launcherSnapshot.Phase + " · ", StringComparison.Ordinal)) ? launcherSnapshot.Status : (launcherSnapshot.Phase + " · " + launcherSnapshot.Status)));
@@ -1392,9 +1392,9 @@ namespace SelreRa
 			this.settingCategory = id;
 			foreach (KeyValuePair<string, StackPanel> keyValuePair in this.settingsSections)
 			{
-				bool flag = keyValuePair.Key == id;
-				keyValuePair.Value.Visibility = (flag ? Visibility.Visible : Visibility.Collapsed);
-				this.settingsNavigation[keyValuePair.Key].Style = ElectronDesktopTheme.Style(flag ? "SelectedSettingsNav" : "SettingsNav");
+				bool selected = keyValuePair.Key == id;
+				keyValuePair.Value.Visibility = (selected ? Visibility.Visible : Visibility.Collapsed);
+				this.settingsNavigation[keyValuePair.Key].Style = ElectronDesktopTheme.Style(selected ? "SelectedSettingsNav" : "SettingsNav");
 			}
 			this.settingsScroll.ScrollToTop();
 		}
@@ -1508,12 +1508,12 @@ namespace SelreRa
 			{
 				return;
 			}
-			bool flag = ((FrameworkElement)Window.GetWindow(this) ?? this).ActualWidth <= 1200.0;
-			this.settingsNavigationWidth.Width = new GridLength((double)(flag ? 166 : 184));
-			this.settings.Margin = (flag ? new Thickness(24.0) : new Thickness(32.0, 28.0, 32.0, 28.0));
+			bool compact = ((FrameworkElement)Window.GetWindow(this) ?? this).ActualWidth <= 1200.0;
+			this.settingsNavigationWidth.Width = new GridLength((double)(compact ? 166 : 184));
+			this.settings.Margin = (compact ? new Thickness(24.0) : new Thickness(32.0, 28.0, 32.0, 28.0));
 			foreach (FrameworkElement frameworkElement in this.settingRowIcons)
 			{
-				frameworkElement.Visibility = (flag ? Visibility.Collapsed : Visibility.Visible);
+				frameworkElement.Visibility = (compact ? Visibility.Collapsed : Visibility.Visible);
 			}
 			this.Background = (this.SettingsVisible ? ElectronDesktopTheme.Ground : LauncherSurface.Ground);
 			this.AdaptHome();
@@ -1580,26 +1580,26 @@ namespace SelreRa
 				SelectedValuePath = "Tag"
 			};
 			AutomationProperties.SetName(this.settingLanguage, L.T("语言"));
-			string[] array = new string[]
+			string[] languageCodes = new string[]
 			{
 				"auto",
 				"zh",
 				"en",
 				"ru"
 			};
-			string[] array2 = new string[]
+			string[] languageCaptions = new string[]
 			{
 				L.T("自动检测"),
 				"简体中文",
 				"English",
 				"Русский"
 			};
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < languageCodes.Length; i++)
 			{
 				this.settingLanguage.Items.Add(new ComboBoxItem
 				{
-					Tag = array[i],
-					Content = array2[i]
+					Tag = languageCodes[i],
+					Content = languageCaptions[i]
 				});
 			}
 			// The initial selection is set before the SelectionChanged handler is attached, so
@@ -1659,11 +1659,11 @@ namespace SelreRa
 		private void SaveBehavior()
 		{
 			MainForm controller = this.controller;
-			bool flag = controller.ShellSetBehavior(this.minimize.IsChecked.GetValueOrDefault() && this.minimize.IsChecked != null, this.reducedMotion.IsChecked.GetValueOrDefault() && this.reducedMotion.IsChecked != null, this.autoDiagnostics.IsChecked.GetValueOrDefault() && this.autoDiagnostics.IsChecked != null);
+			bool saved = controller.ShellSetBehavior(this.minimize.IsChecked.GetValueOrDefault() && this.minimize.IsChecked != null, this.reducedMotion.IsChecked.GetValueOrDefault() && this.reducedMotion.IsChecked != null, this.autoDiagnostics.IsChecked.GetValueOrDefault() && this.autoDiagnostics.IsChecked != null);
 			this.minimize.IsChecked = new bool?(this.controller.ShellSnapshot().Minimize);
 			this.reducedMotion.IsChecked = new bool?(this.controller.ShellReducedMotion);
 			this.autoDiagnostics.IsChecked = new bool?(this.controller.ShellAutoDiagnostics);
-			this.settingFeedback.Text = L.T(flag ? "偏好已保存。" : "无法保存偏好，请重试。");
+			this.settingFeedback.Text = L.T(saved ? "偏好已保存。" : "无法保存偏好，请重试。");
 			this.Refresh();
 		}
 
@@ -1942,12 +1942,12 @@ namespace SelreRa
 				return;
 			}
 			LauncherSteamAccount repairAccount = this.controller.RepairAccount;
-			bool flag = enabled && !dirty && repairAccount != null;
-			if (!flag || !MainForm.SameRepairAccount(this.confirmedRepairAccount, repairAccount) || this.confirmedRepairMap != (this.controller.SelectedLobbyMap ?? "dota"))
+			bool canRepair = enabled && !dirty && repairAccount != null;
+			if (!canRepair || !MainForm.SameRepairAccount(this.confirmedRepairAccount, repairAccount) || this.confirmedRepairMap != (this.controller.SelectedLobbyMap ?? "dota"))
 			{
 				this.confirmedRepairAccount = null;
 			}
-			this.repairMap.IsEnabled = (flag && this.confirmedRepairAccount == null);
+			this.repairMap.IsEnabled = (canRepair && this.confirmedRepairAccount == null);
 			if (this.confirmedRepairAccount != null)
 			{
 				// The identity line shows the map label ("WTF" for the "wtf" map, otherwise the
@@ -2614,38 +2614,38 @@ namespace SelreRa
 		}
 
 		/// <summary>
-		/// flag is the dirty test: an ordinal compare of the draft with the applied path, null
-		/// treated as "". flag2 means editable: configuration allowed, no save running and no file
+		/// dirty is an ordinal compare of the draft with the applied path, null
+		/// treated as "". editable means configuration allowed, no save running and no file
 		/// picker open. The exit dialog's buttons are updated only while a dialog is pending.
 		/// </summary>
 		private void RefreshSettings(LauncherSnapshot data)
 		{
-			bool flag = !string.Equals(this.path.Text, data.Path ?? "", StringComparison.Ordinal);
-			bool flag2 = data.CanConfigure && !this.settingsSaving && !this.settingsPicking;
+			bool dirty = !string.Equals(this.path.Text, data.Path ?? "", StringComparison.Ordinal);
+			bool editable = data.CanConfigure && !this.settingsSaving && !this.settingsPicking;
 			if (this.exitDecision != null)
 			{
 				this.discardExit.IsEnabled = (!this.settingsSaving && !this.settingsPicking);
-				this.saveExit.IsEnabled = flag2;
+				this.saveExit.IsEnabled = editable;
 			}
 			// Apply and discard both need a dirty draft and an editable state.
-			this.save.IsEnabled = (flag && flag2);
-			this.discardPath.IsEnabled = (flag2 && flag);
+			this.save.IsEnabled = (dirty && editable);
+			this.discardPath.IsEnabled = (editable && dirty);
 			// One chained assignment gives browse, the path box, minimize, language and
 			// reduced-motion the same editable flag.
-			this.browse.IsEnabled = (this.path.IsEnabled = (this.minimize.IsEnabled = (this.settingLanguage.IsEnabled = (this.reducedMotion.IsEnabled = flag2))));
-			this.autoPath.IsEnabled = (flag2 && this.path.Text.Length > 0);
+			this.browse.IsEnabled = (this.path.IsEnabled = (this.minimize.IsEnabled = (this.settingLanguage.IsEnabled = (this.reducedMotion.IsEnabled = editable))));
+			this.autoPath.IsEnabled = (editable && this.path.Text.Length > 0);
 			// Opening the client requires a detected path and a clean draft, since it opens the
 			// applied client, not the draft.
-			this.openClient.IsEnabled = (flag2 && !flag && !string.IsNullOrEmpty(data.DetectedPath));
+			this.openClient.IsEnabled = (editable && !dirty && !string.IsNullOrEmpty(data.DetectedPath));
 			// Picks between the two open-client labels by whether Steam.ClientName returns
 			// "Steam"; the "link" glyph stays as first built.
 			LauncherSurface.SetIconText(this.openClient, "link", L.T((Steam.ClientName(data.DetectedPath) == "Steam") ? "打开 Steam" : "打开蒸汽平台"));
-			this.inspectClient.IsEnabled = (!flag && data.CanRefresh);
-			this.RefreshRepairSettings(data, flag2, flag);
-			this.autoDiagnostics.IsEnabled = flag2;
+			this.inspectClient.IsEnabled = (!dirty && data.CanRefresh);
+			this.RefreshRepairSettings(data, editable, dirty);
+			this.autoDiagnostics.IsEnabled = editable;
 			DiagnosticUploadController supportController = this.controller.SupportController;
-			bool flag3 = supportController != null && supportController.Busy;
-			this.diagnosticDescription.IsEnabled = (this.diagnosticContact.IsEnabled = !flag3);
+			bool uploading = supportController != null && supportController.Busy;
+			this.diagnosticDescription.IsEnabled = (this.diagnosticContact.IsEnabled = !uploading);
 			// The boxes are re-synced from SupportDraft only when not keyboard-focused, so a
 			// refresh cannot overwrite text the user is typing.
 			if (!this.diagnosticDescription.IsKeyboardFocused && this.diagnosticDescription.Text != this.controller.SupportDraft.Description)
@@ -2660,9 +2660,9 @@ namespace SelreRa
 			// Upload is allowed only when support actions are permitted, a controller exists and
 			// is idle, its UtcNow has reached RetryUtc, and the last result is absent, successful,
 			// cancelled or marked retryable.
-			this.settingsDiagnosticUpload.IsEnabled = (this.controller.SupportActionsAllowed && supportController != null && !flag3 && supportController.UtcNow() >= supportController.RetryUtc && (diagnosticResult == null || diagnosticResult.Success || diagnosticResult.Cancelled || diagnosticResult.CanRetry));
-			this.settingsDiagnosticCancel.Visibility = (flag3 ? Visibility.Visible : Visibility.Collapsed);
-			this.settingsDiagnosticResult.Text = (flag3 ? L.F("正在上传诊断 · {0}%", new object[]
+			this.settingsDiagnosticUpload.IsEnabled = (this.controller.SupportActionsAllowed && supportController != null && !uploading && supportController.UtcNow() >= supportController.RetryUtc && (diagnosticResult == null || diagnosticResult.Success || diagnosticResult.Cancelled || diagnosticResult.CanRetry));
+			this.settingsDiagnosticCancel.Visibility = (uploading ? Visibility.Visible : Visibility.Collapsed);
+			this.settingsDiagnosticResult.Text = (uploading ? L.F("正在上传诊断 · {0}%", new object[]
 			{
 				supportController.Progress
 			}) : ((diagnosticResult != null) ? (diagnosticResult.Success ? L.F("诊断报告 · {0}", new object[]
@@ -2674,31 +2674,31 @@ namespace SelreRa
 			// LastCheckedUtc is still default (never checked); any other state gets
 			// UpdateMessages.Status.
 			this.settingsUpdateStatus.Text = ((shellUpdateState != null && (shellUpdateState.State != SelfUpdateState.Idle || !(shellUpdateState.LastCheckedUtc == default(DateTime)))) ? L.T(UpdateMessages.Status(shellUpdateState)) : L.T("检查启动器更新"));
-			// flag4 means an update is ready or deferred, flag5 means it is being applied or
-			// restarting, and flag6 means the state calls for updateAction instead of the plain
+			// updateReady means an update is ready or deferred, updateApplying means it is being applied or
+			// restarting, and showUpdateAction means the state calls for updateAction instead of the plain
 			// check button.
-			bool flag4 = shellUpdateState != null && (shellUpdateState.State == SelfUpdateState.Ready || shellUpdateState.State == SelfUpdateState.Deferred);
-			bool flag5 = shellUpdateState != null && (shellUpdateState.State == SelfUpdateState.Applying || shellUpdateState.State == SelfUpdateState.Restarting);
-			bool flag6 = shellUpdateState != null && (flag4 || shellUpdateState.State == SelfUpdateState.Downloading || shellUpdateState.State == SelfUpdateState.Paused || shellUpdateState.State == SelfUpdateState.CheckFailed || shellUpdateState.Error != null || shellUpdateState.CheckError != null);
-			this.updateAction.Visibility = (flag6 ? Visibility.Visible : Visibility.Collapsed);
-			this.commands["updates"].Visibility = (flag6 ? Visibility.Collapsed : Visibility.Visible);
+			bool updateReady = shellUpdateState != null && (shellUpdateState.State == SelfUpdateState.Ready || shellUpdateState.State == SelfUpdateState.Deferred);
+			bool updateApplying = shellUpdateState != null && (shellUpdateState.State == SelfUpdateState.Applying || shellUpdateState.State == SelfUpdateState.Restarting);
+			bool showUpdateAction = shellUpdateState != null && (updateReady || shellUpdateState.State == SelfUpdateState.Downloading || shellUpdateState.State == SelfUpdateState.Paused || shellUpdateState.State == SelfUpdateState.CheckFailed || shellUpdateState.Error != null || shellUpdateState.CheckError != null);
+			this.updateAction.Visibility = (showUpdateAction ? Visibility.Visible : Visibility.Collapsed);
+			this.commands["updates"].Visibility = (showUpdateAction ? Visibility.Collapsed : Visibility.Visible);
 			// Enabled only with an updater, not while applying or checking, not while a ready
 			// update would restart during a busy game, and never for an Incompatible state.
-			this.updateAction.IsEnabled = (this.controller.ShellHasUpdater && !flag5 && !shellUpdateState.Checking && (!flag4 || !shellUpdateState.GameBusy) && (shellUpdateState.State != SelfUpdateState.Incompatible));
+			this.updateAction.IsEnabled = (this.controller.ShellHasUpdater && !updateApplying && !shellUpdateState.Checking && (!updateReady || !shellUpdateState.GameBusy) && (shellUpdateState.State != SelfUpdateState.Incompatible));
 			// The label follows the state: ready or deferred gives restart-now, Downloading gives
 			// pause and Paused gives resume; everything else gives retry. Tag caches the key so
 			// SetIconText runs only when the key changes.
-			string key = (shellUpdateState == null) ? "检查启动器更新" : (flag4 ? "立即重启更新" : ((shellUpdateState.State == SelfUpdateState.Downloading) ? "暂停下载" : ((shellUpdateState.State == SelfUpdateState.Paused) ? "继续下载" : "重试更新")));
+			string key = (shellUpdateState == null) ? "检查启动器更新" : (updateReady ? "立即重启更新" : ((shellUpdateState.State == SelfUpdateState.Downloading) ? "暂停下载" : ((shellUpdateState.State == SelfUpdateState.Paused) ? "继续下载" : "重试更新")));
 			if (!object.Equals(this.updateAction.Tag, key))
 			{
 				this.updateAction.Tag = key;
 				LauncherSurface.SetIconText(this.updateAction, "download", L.T(key));
 			}
-			this.updateLater.Visibility = (flag4 ? Visibility.Visible : Visibility.Collapsed);
+			this.updateLater.Visibility = (updateReady ? Visibility.Visible : Visibility.Collapsed);
 			// Manual download is offered whenever an error or check error exists or release
 			// information is known.
 			this.updateManual.Visibility = (((shellUpdateState != null && (shellUpdateState.Error != null || shellUpdateState.CheckError != null)) || (shellUpdateState != null && shellUpdateState.Release != null)) ? Visibility.Visible : Visibility.Collapsed);
-			this.updateManual.IsEnabled = !flag5;
+			this.updateManual.IsEnabled = !updateApplying;
 			this.releaseProgress.Visibility = ((shellUpdateState != null && shellUpdateState.State == SelfUpdateState.Downloading) ? Visibility.Visible : Visibility.Collapsed);
 			// Percentage of bytes received, capped at 100; for example 25 MB of 100 MB gives 25. A
 			// Total of 0 or less shows 0.
@@ -2754,7 +2754,7 @@ namespace SelreRa
 			this.inspectedVersion.Text = data.Map;
 			// The save bar stays up while saving even if the draft has just become clean. The red
 			// border follows the "invalid" marker that ApplySettingsPath sets and any edit clears.
-			this.settingsSavebar.Visibility = ((flag || this.settingsSaving) ? Visibility.Visible : Visibility.Collapsed);
+			this.settingsSavebar.Visibility = ((dirty || this.settingsSaving) ? Visibility.Visible : Visibility.Collapsed);
 			this.path.BorderBrush = (object.Equals(this.path.Tag, "invalid") ? ElectronDesktopTheme.Dire : ElectronDesktopTheme.Line);
 		}
 
