@@ -51,15 +51,15 @@ namespace SelreRa
 			this.BuildTask();
 			// AdaptHome reads the scroll viewer's width and viewport height and measures the home
 			// content, so a size change on either element triggers it again.
-			this.home.SizeChanged += delegate(object param0, SizeChangedEventArgs param1)
+			this.home.SizeChanged += delegate
 			{
 				this.AdaptHome();
 			};
-			this.scroll.SizeChanged += delegate(object param0, SizeChangedEventArgs param1)
+			this.scroll.SizeChanged += delegate
 			{
 				this.AdaptHome();
 			};
-			this.SizeChanged += delegate(object param0, SizeChangedEventArgs param1)
+			this.SizeChanged += delegate
 			{
 				this.AdaptDrawer();
 			};
@@ -69,7 +69,7 @@ namespace SelreRa
 			this.Refresh();
 			// A second IsVisibleChanged handler, added in BuildSettings, resolves any pending exit
 			// dialog when the surface is hidden; this one only re-syncs the controls.
-			this.IsVisibleChanged += delegate(object param0, DependencyPropertyChangedEventArgs param1)
+			this.IsVisibleChanged += delegate
 			{
 				this.Refresh();
 			};
@@ -183,7 +183,7 @@ namespace SelreRa
 			};
 			LauncherSurface.SetIconText(button, LauncherSurface.CommandIcon(id), L.T(label));
 			AutomationProperties.SetName(button, L.T(label));
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.controller.ShellCommand(id);
 			};
@@ -468,16 +468,16 @@ namespace SelreRa
 			this.localAccount.Focusable = true;
 			ModernControls.ConfigureText(this.accountTip);
 			this.localAccount.ToolTip = this.accountTip;
-			this.localAccount.GotKeyboardFocus += delegate(object param0, KeyboardFocusChangedEventArgs param1)
+			this.localAccount.GotKeyboardFocus += delegate
 			{
 				this.accountTip.PlacementTarget = this.localAccount;
 				this.accountTip.IsOpen = true;
 			};
-			this.localAccount.LostKeyboardFocus += delegate(object param0, KeyboardFocusChangedEventArgs param1)
+			this.localAccount.LostKeyboardFocus += delegate
 			{
 				this.accountTip.IsOpen = false;
 			};
-			this.localAccount.IsVisibleChanged += delegate(object param0, DependencyPropertyChangedEventArgs param1)
+			this.localAccount.IsVisibleChanged += delegate
 			{
 				if (!this.localAccount.IsVisible)
 				{
@@ -522,7 +522,7 @@ namespace SelreRa
 			// The action is read at click time, and the busy flag blocks a second run while the
 			// first is awaited. The finally block clears the flag and recomputes the enabled state
 			// from a fresh snapshot even if the action throws.
-			this.accountRecovery.Click += async delegate(object param0, RoutedEventArgs param1)
+			this.accountRecovery.Click += async delegate
 			{
 				Func<Task> action = this.accountRecoveryAction;
 				if (action == null || this.accountRecoveryBusy)
@@ -594,7 +594,7 @@ namespace SelreRa
 				BorderBrush = LauncherSurface.Gold
 			};
 			LauncherSurface.SetIconText(this.chooseClient, "folder", L.T("选择客户端"));
-			this.chooseClient.Click += delegate(object param0, RoutedEventArgs param1)
+			this.chooseClient.Click += delegate
 			{
 				this.controller.ShowShell(true);
 				this.SelectSettingsCategory("client");
@@ -909,7 +909,7 @@ namespace SelreRa
 				BorderBrush = LauncherSurface.Line
 			};
 			// Shares the "cancel" command with the map-repair cancel button in settings.
-			this.cancelTask.Click += delegate(object param0, RoutedEventArgs param1)
+			this.cancelTask.Click += delegate
 			{
 				this.controller.ShellCommand("cancel");
 			};
@@ -923,7 +923,7 @@ namespace SelreRa
 			};
 			// The result is dismissed first. Only when the parent is a RecordsWorkspace does the
 			// handler also await its result home page.
-			this.taskHome.Click += async delegate(object param0, RoutedEventArgs param1)
+			this.taskHome.Click += async delegate
 			{
 				this.controller.DismissLaunchResult();
 				RecordsWorkspace recordsWorkspace = this.Parent as RecordsWorkspace;
@@ -941,7 +941,7 @@ namespace SelreRa
 			};
 			// Dismisses the result and, inside a RecordsWorkspace, hands focus back to the current
 			// navigation item.
-			this.taskDismiss.Click += delegate(object param0, RoutedEventArgs param1)
+			this.taskDismiss.Click += delegate
 			{
 				this.controller.DismissLaunchResult();
 				RecordsWorkspace recordsWorkspace = this.Parent as RecordsWorkspace;
@@ -951,7 +951,7 @@ namespace SelreRa
 				}
 			};
 			this.taskActions.Children.Add(this.taskDismiss);
-			this.launchTask.SizeChanged += delegate(object param0, SizeChangedEventArgs param1)
+			this.launchTask.SizeChanged += delegate
 			{
 				this.AdaptTask();
 			};
@@ -965,7 +965,7 @@ namespace SelreRa
 				Margin = new Thickness(24.0, 6.0, 24.0, 6.0)
 			};
 			// Passes the clicked button itself to OpenShellSupport.
-			this.diagnosticStatus.Click += delegate(object param0, RoutedEventArgs param1)
+			this.diagnosticStatus.Click += delegate
 			{
 				this.controller.OpenShellSupport(this.diagnosticStatus);
 			};
@@ -980,7 +980,7 @@ namespace SelreRa
 				Content = L.T("关闭提示"),
 				MinHeight = 36.0
 			};
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.controller.DismissSupportNotice();
 			};
@@ -1302,7 +1302,7 @@ namespace SelreRa
 		private Button SettingsCommand(string command, string label, bool primary = false)
 		{
 			Button button = LauncherSurface.SettingsButton(label, LauncherSurface.CommandIcon(command), primary);
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				if (command == "diagnostics")
 				{
@@ -1346,7 +1346,7 @@ namespace SelreRa
 			button.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
 			button.MinHeight = 40.0;
 			AutomationProperties.SetAutomationId(button, "settings-nav-" + id);
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.SelectSettingsCategory(id);
 			};
@@ -1483,7 +1483,7 @@ namespace SelreRa
 			};
 			// Hiding the surface counts as choosing to stay, so a pending CanLeaveSettingsAsync
 			// task never waits forever.
-			this.IsVisibleChanged += delegate(object param0, DependencyPropertyChangedEventArgs param1)
+			this.IsVisibleChanged += delegate
 			{
 				if (!this.IsVisible)
 				{
@@ -1606,7 +1606,7 @@ namespace SelreRa
 			// building the list never triggers a language change. Later changes call ShellLanguage
 			// only when the chosen code differs from the current preference.
 			this.settingLanguage.SelectedValue = L.Normalize(this.controller.ShellPreferredLanguage);
-			this.settingLanguage.SelectionChanged += (SelectionChangedEventHandler)delegate(object param0, SelectionChangedEventArgs param1)
+			this.settingLanguage.SelectionChanged += (SelectionChangedEventHandler)delegate
 			{
 				string text = this.settingLanguage.SelectedValue as string;
 				if (text != null && text != this.controller.ShellPreferredLanguage)
@@ -1630,11 +1630,11 @@ namespace SelreRa
 			AutomationProperties.SetName(this.reducedMotion, L.T("减少动态效果"));
 			// Click fires only for user toggles, so SaveBehavior resetting IsChecked from
 			// controller state does not call SaveBehavior again.
-			this.minimize.Click += delegate(object param0, RoutedEventArgs param1)
+			this.minimize.Click += delegate
 			{
 				this.SaveBehavior();
 			};
-			this.reducedMotion.Click += delegate(object param0, RoutedEventArgs param1)
+			this.reducedMotion.Click += delegate
 			{
 				this.SaveBehavior();
 			};
@@ -1702,7 +1702,7 @@ namespace SelreRa
 			this.autoPath = LauncherSurface.SettingsIconButton("自动检测", "refresh");
 			DockPanel.SetDock(this.autoPath, Dock.Right);
 			dockPanel2.Children.Add(this.autoPath);
-			this.autoPath.Click += delegate(object param0, RoutedEventArgs param1)
+			this.autoPath.Click += delegate
 			{
 				this.path.Clear();
 				this.path.Focus();
@@ -1714,7 +1714,7 @@ namespace SelreRa
 			// disables the settings controls while the picker is open. The returned string
 			// replaces the draft. Focus returns to the browse button only if it is still visible
 			// and enabled, no exit dialog is pending and its window is active.
-			this.browse.Click += async delegate(object param0, RoutedEventArgs param1)
+			this.browse.Click += async delegate
 			{
 				if (!this.settingsPicking)
 				{
@@ -1762,7 +1762,7 @@ namespace SelreRa
 			// Any edit clears the "invalid" marker so the red border goes away, and re-runs
 			// RefreshSettings. The null check skips that during construction, before the pages
 			// that RefreshSettings reads all exist.
-			this.path.TextChanged += delegate(object param0, TextChangedEventArgs param1)
+			this.path.TextChanged += delegate
 			{
 				this.path.Tag = null;
 				placeholder.Visibility = ((this.path.Text.Length == 0) ? Visibility.Visible : Visibility.Collapsed);
@@ -1777,7 +1777,7 @@ namespace SelreRa
 				Margin = new Thickness(0.0, 12.0, 0.0, 0.0)
 			};
 			this.openClient = LauncherSurface.SettingsButton("打开 Steam", "link", false);
-			this.openClient.Click += delegate(object param0, RoutedEventArgs param1)
+			this.openClient.Click += delegate
 			{
 				this.controller.ShellOpenAppliedClient();
 			};
@@ -1803,7 +1803,7 @@ namespace SelreRa
 			// A separate button from the home commands["refresh"]; it sends the same command, but
 			// RefreshSettings disables it while the path draft is dirty.
 			this.inspectClient = LauncherSurface.SettingsButton("重新检测", "refresh", false);
-			this.inspectClient.Click += delegate(object param0, RoutedEventArgs param1)
+			this.inspectClient.Click += delegate
 			{
 				this.controller.ShellCommand("refresh");
 			};
@@ -1861,7 +1861,7 @@ namespace SelreRa
 			panel.Children.Add(this.repairConfirmation);
 			// The confirmation appears only if RefreshSettings keeps the stored account; focus
 			// moves to its cancel button so keyboard users land inside it.
-			this.repairMap.Click += delegate(object param0, RoutedEventArgs param1)
+			this.repairMap.Click += delegate
 			{
 				this.confirmedRepairAccount = this.controller.RepairAccount;
 				this.confirmedRepairMap = (this.controller.SelectedLobbyMap ?? "dota");
@@ -1871,7 +1871,7 @@ namespace SelreRa
 					back.Focus();
 				}
 			};
-			back.Click += delegate(object param0, RoutedEventArgs param1)
+			back.Click += delegate
 			{
 				this.confirmedRepairAccount = null;
 				this.RefreshSettings(this.controller.ShellSnapshot());
@@ -1881,7 +1881,7 @@ namespace SelreRa
 			// editability changed since the first click. The repair then uses only what survived,
 			// clearing the field before awaiting so a second click cannot start it again. Focus
 			// returns to the repair button only if the client page is still showing.
-			button.Click += async delegate(object param0, RoutedEventArgs param1)
+			button.Click += async delegate
 			{
 				this.RefreshSettings(this.controller.ShellSnapshot());
 				LauncherSteamAccount account = this.confirmedRepairAccount;
@@ -1897,7 +1897,7 @@ namespace SelreRa
 			};
 			// Any way the confirmation becomes hidden also drops the stored account, so a later
 			// confirm cannot reuse a stale choice.
-			this.repairConfirmation.IsVisibleChanged += delegate(object param0, DependencyPropertyChangedEventArgs param1)
+			this.repairConfirmation.IsVisibleChanged += delegate
 			{
 				if (!this.repairConfirmation.IsVisible)
 				{
@@ -1919,7 +1919,7 @@ namespace SelreRa
 			// cancels the launch task.
 			this.cancelRepair = LauncherSurface.SettingsButton("取消", "close", false);
 			this.cancelRepair.HorizontalAlignment = HorizontalAlignment.Left;
-			this.cancelRepair.Click += delegate(object param0, RoutedEventArgs param1)
+			this.cancelRepair.Click += delegate
 			{
 				if (this.controller.RepairingMap)
 				{
@@ -2005,7 +2005,7 @@ namespace SelreRa
 			this.discardPath.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
 			// Resets the draft to the applied path and clears the invalid marker; Refresh then
 			// hides the save bar.
-			this.discardPath.Click += delegate(object param0, RoutedEventArgs param1)
+			this.discardPath.Click += delegate
 			{
 				this.path.Text = (this.controller.ShellSnapshot().Path ?? "");
 				this.path.Tag = null;
@@ -2014,7 +2014,7 @@ namespace SelreRa
 			DockPanel.SetDock(this.discardPath, Dock.Right);
 			content.Children.Add(this.discardPath);
 			content.Children.Add(LauncherSurface.Text(L.T("客户端路径尚未应用。"), 12.0, ElectronDesktopTheme.Muted, false));
-			this.save.Click += async delegate(object param0, RoutedEventArgs param1)
+			this.save.Click += async delegate
 			{
 				await this.ApplySettingsPath();
 			};
@@ -2171,13 +2171,13 @@ namespace SelreRa
 				button2.Margin = new Thickness(6.0, 4.0, 0.0, 0.0);
 				wrapPanel.Children.Add(button2);
 			}
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.FinishSettingsExit(false);
 			};
 			// Drops the draft, clears draftInitialized so the next visit reloads from the
 			// snapshot, then leaves.
-			this.discardExit.Click += (RoutedEventHandler)delegate(object param0, RoutedEventArgs param1)
+			this.discardExit.Click += (RoutedEventHandler)delegate
 			{
 				this.path.Text = (this.controller.ShellSnapshot().Path ?? "");
 				this.path.Tag = null;
@@ -2187,7 +2187,7 @@ namespace SelreRa
 			};
 			// ApplySettingsPath itself finishes the dialog on success, or shows the failure inside
 			// it.
-			this.saveExit.Click += async delegate(object param0, RoutedEventArgs param1)
+			this.saveExit.Click += async delegate
 			{
 				await this.ApplySettingsPath();
 			};
@@ -2327,7 +2327,7 @@ namespace SelreRa
 			this.updateAction = LauncherSurface.SettingsButton("重试更新", "refresh", true);
 			// Any exception from the update action is caught and shown in the status line instead
 			// of escaping the async handler.
-			this.updateAction.Click += (RoutedEventHandler)async delegate(object param0, RoutedEventArgs param1)
+			this.updateAction.Click += (RoutedEventHandler)async delegate
 			{
 				try
 				{
@@ -2339,12 +2339,12 @@ namespace SelreRa
 				}
 			};
 			this.updateLater = LauncherSurface.SettingsButton("稍后", "clock", false);
-			this.updateLater.Click += delegate(object param0, RoutedEventArgs param1)
+			this.updateLater.Click += delegate
 			{
 				this.controller.ShellUpdateLater();
 			};
 			this.updateManual = LauncherSurface.SettingsButton("浏览器手动下载  ↗", "link", false);
-			this.updateManual.Click += delegate(object param0, RoutedEventArgs param1)
+			this.updateManual.Click += delegate
 			{
 				this.controller.ShellUpdateDownload();
 			};
@@ -2377,7 +2377,7 @@ namespace SelreRa
 			Button button = LauncherSurface.SettingsButton("描述问题", "help", true);
 			button.MinHeight = 40.0;
 			button.Margin = new Thickness(0.0, 0.0, 10.0, 0.0);
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.diagnosticDescription.BringIntoView();
 				this.diagnosticDescription.Focus();
@@ -2414,7 +2414,7 @@ namespace SelreRa
 				IsChecked = new bool?(this.controller.ShellAutoDiagnostics)
 			};
 			AutomationProperties.SetName(this.autoDiagnostics, L.T("启动失败时发送诊断"));
-			this.autoDiagnostics.Click += delegate(object param0, RoutedEventArgs param1)
+			this.autoDiagnostics.Click += delegate
 			{
 				this.SaveBehavior();
 			};
@@ -2424,11 +2424,11 @@ namespace SelreRa
 			// 1000 is also what makes the description multi-line in DiagnosticField.
 			this.diagnosticDescription = LauncherSurface.DiagnosticField(panel, "问题描述（选填）", this.controller.SupportDraft.Description, 1000);
 			this.diagnosticContact = LauncherSurface.DiagnosticField(panel, "联系方式（选填）", this.controller.SupportDraft.Contact, 64);
-			this.diagnosticDescription.TextChanged += delegate(object param0, TextChangedEventArgs param1)
+			this.diagnosticDescription.TextChanged += delegate
 			{
 				this.controller.SupportDraft.Description = this.diagnosticDescription.Text;
 			};
-			this.diagnosticContact.TextChanged += delegate(object param0, TextChangedEventArgs param1)
+			this.diagnosticContact.TextChanged += delegate
 			{
 				this.controller.SupportDraft.Contact = this.diagnosticContact.Text;
 			};
@@ -2436,13 +2436,13 @@ namespace SelreRa
 			this.settingsDiagnosticUpload = LauncherSurface.SettingsButton("上传诊断", "upload", false);
 			// Refresh after the await updates the result text and re-enables controls, since an
 			// upload may finish while other state is unchanged.
-			this.settingsDiagnosticUpload.Click += (RoutedEventHandler)async delegate(object param0, RoutedEventArgs param1)
+			this.settingsDiagnosticUpload.Click += (RoutedEventHandler)async delegate
 			{
 				await this.controller.UploadSupportAsync(this.diagnosticDescription.Text, this.diagnosticContact.Text);
 				this.Refresh();
 			};
 			this.settingsDiagnosticCancel = LauncherSurface.SettingsButton("取消上传", "close", false);
-			this.settingsDiagnosticCancel.Click += delegate(object param0, RoutedEventArgs param1)
+			this.settingsDiagnosticCancel.Click += delegate
 			{
 				if (this.controller.SupportController != null)
 				{
@@ -2517,7 +2517,7 @@ namespace SelreRa
 			copy.Margin = new Thickness(25.0, 0.0, 0.0, 16.0);
 			copy.LineHeight = 21.0;
 			copy.Visibility = Visibility.Collapsed;
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				bool flag = copy.Visibility != Visibility.Visible;
 				foreach (FrameworkElement frameworkElement2 in answers)
@@ -2579,7 +2579,7 @@ namespace SelreRa
 			panel.Children.Add(LauncherSurface.SettingsProduct(66, L.T("平台版本") + " " + typeof(LauncherSurface).Assembly.GetName().Version.ToString(3)));
 			StackPanel stackPanel = new StackPanel();
 			Button button = LauncherSurface.SettingsButton("客户端更新", "download", false);
-			button.Click += delegate(object param0, RoutedEventArgs param1)
+			button.Click += delegate
 			{
 				this.SelectSettingsCategory("updates");
 			};
@@ -2742,7 +2742,7 @@ namespace SelreRa
 							NavigateUri = new Uri(url),
 							Foreground = ElectronDesktopTheme.Gold
 						};
-						hyperlink.Click += delegate(object param0, RoutedEventArgs param1)
+						hyperlink.Click += delegate
 						{
 							this.controller.ShellUpdateLink(url);
 						};
