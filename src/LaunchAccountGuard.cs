@@ -40,7 +40,7 @@ public sealed class LauncherSteamAccount
  {
   // A leading BOM is stripped. The entry is found under users by Steam ID, and a missing entry
   // yields an empty name.
-  var loginUsers=Kv.Parse(text.TrimStart('\uFEFF')).Find("users"); var user=loginUsers==null?null:loginUsers.Find(steamId);
+  var loginUsers=KeyValues.Parse(text.TrimStart('\uFEFF')).Find("users"); var user=loginUsers==null?null:loginUsers.Find(steamId);
   var persona=user==null?null:user.Get("PersonaName")??"";
   // Keeps at most 64 non-control characters, trimmed.
   return new string((persona??"").Where(c=>!char.IsControl(c)).Take(64).ToArray()).Trim();

@@ -6,7 +6,7 @@
  * ProcessLaunchPolicy.Start runs a caller-supplied launch delegate and, only for an eligible
  * client executable, retries once through the shell and then optionally through an elevated
  * "runas" start. Preferences round-trips settings through an XML file that is written to a
- * temporary copy first, and Kv turns Steam configuration text into an ordered key tree.
+ * temporary copy first, and KeyValues turns Steam configuration text into an ordered key tree.
  */
 using System;
 using System.Collections.Generic;
@@ -313,27 +313,27 @@ namespace SelreRa {
         }
     }
     // Parser for Steam's VDF; children preserves sibling order at every level.
-    public sealed class Kv {
+    public sealed class KeyValues {
         /// <summary>
         /// Value stays null for a node whose value was a brace block; such a node holds its entries
         /// in Children.
         /// </summary>
         public string Key, Value;
-        public List<Kv> Children = new List<Kv>();
+        public List<KeyValues> Children = new List<KeyValues>();
         /// <summary>
         /// Comparison ignores case, and with duplicate keys the first sibling wins.
         /// </summary>
-        public Kv Find(string key) { return Children.FirstOrDefault(n => string.Equals(n.Key,key,StringComparison.OrdinalIgnoreCase)); }
-        public string Get(string key) { Kv n=Find(key); return n==null?null:n.Value; }
+        public KeyValues Find(string key) { return Children.FirstOrDefault(n => string.Equals(n.Key,key,StringComparison.OrdinalIgnoreCase)); }
+        public string Get(string key) { KeyValues n=Find(key); return n==null?null:n.Value; }
         /// <summary>
         /// The returned root has a null key, and the top-level pairs are its children.
         /// </summary>
-        public static Kv Parse(string text) { int i=0; Kv r=new Kv(); ParseChildren(text,ref i,r,false,0); return r; }
+        public static KeyValues Parse(string text) { int i=0; KeyValues r=new KeyValues(); ParseChildren(text,ref i,r,false,0); return r; }
         /// <summary>
         /// nested tells whether a closing brace is expected. Depth beyond 32 throws, which bounds
         /// recursion on hostile or broken files.
         /// </summary>
-        private static void ParseChildren(string text, ref int offset, Kv parent, bool nested, int depth) {
+        private static void ParseChildren(string text, ref int offset, KeyValues parent, bool nested, int depth) {
             if(depth>32) throw new FormatException("Steam 配置文件嵌套过深。");
             string key;
             while((key=Token(text,ref offset))!=null) {
@@ -344,7 +344,7 @@ namespace SelreRa {
                 string value=Token(text,ref offset);
                 // A key followed by end of text or '}' has no value.
                 if(value==null || value=="}") throw new FormatException("Steam 配置缺少键值。");
-                Kv child=new Kv { Key=key }; parent.Children.Add(child);
+                KeyValues child=new KeyValues { Key=key }; parent.Children.Add(child);
                 if(value=="{") ParseChildren(text,ref offset,child,true,depth+1); else child.Value=value;
             }
             if(nested) throw new FormatException("Steam 配置缺少结束括号。");

@@ -45,10 +45,10 @@ namespace SelreRa {
             var roots = new List<string> { Path.GetFullPath(steamDirectory) };
             string file = Path.Combine(steamDirectory, "steamapps", "libraryfolders.vdf");
             if (!File.Exists(file)) return roots;
-            Kv root = Kv.Parse(File.ReadAllText(file));
-            Kv folders = root.Find("libraryfolders");
+            KeyValues root = KeyValues.Parse(File.ReadAllText(file));
+            KeyValues folders = root.Find("libraryfolders");
             if (folders == null) return roots;
-            foreach (Kv entry in folders.Children) {
+            foreach (KeyValues entry in folders.Children) {
                 if (entry.Key.Length == 0 || !entry.Key.All(char.IsDigit)) continue;
                 string path = entry.Value ?? entry.Get("path");
                 if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path)) continue;
@@ -82,7 +82,7 @@ namespace SelreRa {
             foreach (string library in libraries) {
                 string manifest = Path.Combine(library, "steamapps", "appmanifest_" + DotaAppId + ".acf");
                 if (!File.Exists(manifest)) continue;
-                Kv app = Kv.Parse(File.ReadAllText(manifest)).Find("AppState");
+                KeyValues app = KeyValues.Parse(File.ReadAllText(manifest)).Find("AppState");
                 if (app == null || app.Get("appid") != DotaAppId) continue;
                 int flags;
                 result.DotaDirectory = Path.Combine(library, "steamapps", "common", app.Get("installdir") ?? "dota 2 beta");

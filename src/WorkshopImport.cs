@@ -137,8 +137,8 @@ namespace SelreRa
             if (!File.Exists(state) || new FileInfo(state).Length > 8L << 20) throw new IOException("独立下载未完成，已停止安装地图。");
             // Each Find is guarded, so a missing block leaves later lookups null instead of
             // throwing.
-            Kv app = Kv.Parse(File.ReadAllText(state)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), details = app == null ? null : app.Find("WorkshopItemDetails");
-            Kv mapInstalled = installed == null ? null : installed.Find("3013669896"), mapDetails = details == null ? null : details.Find("3013669896");
+            KeyValues app = KeyValues.Parse(File.ReadAllText(state)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), details = app == null ? null : app.Find("WorkshopItemDetails");
+            KeyValues mapInstalled = installed == null ? null : installed.Find("3013669896"), mapDetails = details == null ? null : details.Find("3013669896");
             // NeedsUpdate and NeedsDownload pass only when absent or exactly "0".
             if (!StrictWorkshopVersion.ValidManifest(manifest) || app == null || app.Get("appid") != "570" || mapInstalled == null || mapInstalled.Get("manifest") != manifest || mapDetails == null || mapDetails.Get("manifest") != manifest || new[] { "NeedsUpdate", "NeedsDownload" }.Any(k => app.Get(k) != null && app.Get(k) != "0") || StrictWorkshopVersion.PendingDownload(workshop) || !StrictWorkshopVersion.Matches(workshop, manifest))
                 throw new IOException("独立下载的地图版本不匹配或尚未完成，已停止安装。");

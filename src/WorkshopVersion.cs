@@ -1,7 +1,7 @@
 /*
  * Decides whether an installed workshop map matches the newest published content manifest, and
  * turns its notes into styled text runs. StrictWorkshopVersion reads the client's workshop record
- * through Kv and checks several things: the installed and details entries, status flags, pending
+ * through KeyValues and checks several things: the installed and details entries, status flags, pending
  * download folders, total size and package files. It also hashes these into a fingerprint.
  * CheckOnline fetches the remote manifest under a timeout and counts the install current only if
  * the fingerprint taken before the fetch still equals one taken after local verification.
@@ -40,14 +40,14 @@ namespace SelreRa {
             // the ".." segments so PendingDownload can take its directory.
             return Path.GetFullPath(Path.Combine(installation.WorkshopDirectory, "..", "..", "..", "appworkshop_570.acf"));
         }
-        private static Kv App(Installation installation) {
+        private static KeyValues App(Installation installation) {
             string manifestPath = ManifestPath(installation);
             FileInfo manifest = new FileInfo(manifestPath);
             // Oversized records are rejected before being read whole into memory; a missing file
             // makes FileInfo.Length throw FileNotFoundException, an IOException that callers
             // catch.
             if (manifest.Length > 8L * 1024 * 1024) throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
-            Kv app = Kv.Parse(File.ReadAllText(manifestPath)).Find("AppWorkshop");
+            KeyValues app = KeyValues.Parse(File.ReadAllText(manifestPath)).Find("AppWorkshop");
             // A root without AppWorkshop, or with any other appid, is treated as a corrupt record.
             if (app == null || app.Get("appid") != "570") throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
             return app;
@@ -56,13 +56,13 @@ namespace SelreRa {
         /// Returns null when either the group or the item id is absent, so every caller must
         /// null-check.
         /// </summary>
-        private static Kv Item(Kv app, string group, string workshopId) {
-            Kv root = app.Find(group);
+        private static KeyValues Item(KeyValues app, string group, string workshopId) {
+            KeyValues root = app.Find(group);
             return root == null ? null : root.Find(workshopId);
         }
         public static string InstalledManifest(Installation installation) {
             try {
-                Kv item = Item(App(installation), "WorkshopItemsInstalled", installation.WorkshopId);
+                KeyValues item = Item(App(installation), "WorkshopItemsInstalled", installation.WorkshopId);
                 // Never throws for the caught failure types; a missing entry or missing manifest
                 // field both yield "".
                 return item == null ? "" : item.Get("manifest") ?? "";
@@ -101,15 +101,15 @@ namespace SelreRa {
         /// </summary>
         public static string ClientMismatch(Installation installation, string remoteManifest) {
             if (!ValidManifest(remoteManifest) || !installation.WorkshopPresent) return "missing_map_or_invalid_target";
-            Kv app = App(installation);
-            Kv installed = Item(app, "WorkshopItemsInstalled", installation.WorkshopId), details = Item(app, "WorkshopItemDetails", installation.WorkshopId);
+            KeyValues app = App(installation);
+            KeyValues installed = Item(app, "WorkshopItemsInstalled", installation.WorkshopId), details = Item(app, "WorkshopItemDetails", installation.WorkshopId);
             if (installed == null || installed.Get("manifest") != remoteManifest) return "installed_manifest=" + (installed == null ? "missing" : installed.Get("manifest"));
             // A missing details entry or an empty details manifest is tolerated; only a non-empty,
             // different value counts as a mismatch.
             if (details != null && !string.IsNullOrEmpty(details.Get("manifest")) && details.Get("manifest") != remoteManifest) return "details_manifest=" + details.Get("manifest");
             // A flag that is absent counts as clear; any present value other than "0" in either
             // entry means the client still has work pending.
-            foreach (Kv item in new[] { installed, details }) if (item != null) foreach (string field in new[] { "NeedsUpdate", "Downloading", "DownloadPending" }) if (item.Get(field) != null && item.Get(field) != "0") return field + "=" + item.Get(field);
+            foreach (KeyValues item in new[] { installed, details }) if (item != null) foreach (string field in new[] { "NeedsUpdate", "Downloading", "DownloadPending" }) if (item.Get(field) != null && item.Get(field) != "0") return field + "=" + item.Get(field);
             if (PendingDownload(installation)) return "pending_download_files";
             if (installed.Get("size") != null) {
                 ulong expected;
@@ -127,11 +127,11 @@ namespace SelreRa {
             // Any change to the record or the packages between two calls changes the result, which
             // CheckOnline relies on to detect an install changing during verification.
             if (installation.WorkshopId == "3013669896" && WorkshopImport.HasReceipt(installation)) return WorkshopImport.Fingerprint(installation);
-            Kv app = App(installation);
+            KeyValues app = App(installation);
             var builder = new System.Text.StringBuilder(Path.GetFullPath(installation.WorkshopDirectory));
             builder.Append('|').Append(installation.DotaDirectory).Append('|').Append(PendingDownload(installation));
             foreach (string group in new[] { "WorkshopItemsInstalled", "WorkshopItemDetails" }) {
-                Kv item = Item(app, group, installation.WorkshopId);
+                KeyValues item = Item(app, group, installation.WorkshopId);
                 builder.Append('|').Append(group);
                 if (item != null) foreach (string field in new[] { "manifest", "size", "NeedsUpdate", "Downloading", "DownloadPending" })
                     builder.Append('|').Append(field).Append('=').Append(item.Get(field) ?? (field == "NeedsUpdate" || field == "Downloading" || field == "DownloadPending" ? "0" : ""));
@@ -217,7 +217,7 @@ namespace SelreRa {
                 try {
                     // A null at any level skips the root; parse or read errors are logged and also
                     // skip it.
-                    Kv app = Kv.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find("3013669896");
+                    KeyValues app = KeyValues.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find("3013669896");
                     if (item == null) continue;
                     string manifest = item.Get("manifest") ?? ""; parts.Add(root + ":" + manifest + ":" + (item.Get("timeupdated") ?? ""));
                     result.Manifest = manifest;
