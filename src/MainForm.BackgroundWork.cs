@@ -32,10 +32,9 @@ namespace SelreRa
             RefreshPresentation();
             try
             {
-                CancellationToken token = newsLifetime.Token;
                 // The read goes through the notes cache and carries the lifetime token, so
                 // cancellation surfaces as OperationCanceledException, which is ignored below.
-                NotesResult loaded = await NotesApi.CurrentAsync(token, force);
+                NotesResult loaded = await NotesApi.CurrentAsync(newsLifetime.Token, force);
                 LocalWorkshopVersion localLoaded = await Task.Run(ReadLocalWorkshopVersion);
                 // If the form closed during either await, the stored notes and version stay as
                 // they were.
@@ -160,10 +159,9 @@ namespace SelreRa
             }
             try
             {
-                string path = sourcePath;
                 // Only the path and the minimize option come from the form. UpdateBeforeLaunch is
                 // always true, and the other options are copied from the current preferences.
-                Preferences next = new Preferences { SteamExe = path, Language = preferences.Language, UpdateBeforeLaunch = true, MinimizeAfterLaunch = autoMinimize.Checked, ReduceMotion = preferences.ReduceMotion, AutoDiagnostics = preferences.AutoDiagnostics, AutoReconnect = preferences.AutoReconnect };
+                Preferences next = new Preferences { SteamExe = sourcePath, Language = preferences.Language, UpdateBeforeLaunch = true, MinimizeAfterLaunch = autoMinimize.Checked, ReduceMotion = preferences.ReduceMotion, AutoDiagnostics = preferences.AutoDiagnostics, AutoReconnect = preferences.AutoReconnect };
                 // The comparison ignores case, so changing only the letter case of the path does
                 // not count as a client change.
                 bool clientChanged = !String.Equals(preferences.SteamExe, next.SteamExe, StringComparison.OrdinalIgnoreCase);

@@ -39,7 +39,7 @@ namespace SelreRa {
 						// ReportDownloadProgress runs on the UI thread even though
 						// InstallMissingMap runs on the thread pool.
 						Progress<OperationProgress> progress = new Progress<OperationProgress>(value => ReportDownloadProgress(download, value));
-						LauncherOperations operations = new LauncherOperations(account.ClientPath, Application.ExecutablePath, (ILauncherSteamAccounts)null, account);
+						LauncherOperations operations = new LauncherOperations(account.ClientPath, Application.ExecutablePath, null, account);
 						Installation ready = await Task.Run(() => InstallMissingMap(operations, progress, confirmRepair, token));
 						// Checked after the await, so a cancel that lands as the worker finishes
 						// takes the cancelled path instead of reporting ready.

@@ -142,7 +142,7 @@ namespace SelreRa
         internal bool EnableMap(string map)
         {
             if ((map != "dota" && map != "wtf") || !ShellSnapshot().CanConfigure || preview) return false;
-            Task launch = LaunchAsync(map == "wtf");
+            LaunchAsync(map == "wtf");
             return true;
         }
 

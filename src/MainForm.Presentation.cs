@@ -46,9 +46,8 @@ namespace SelreRa
         /// </summary>
         DiagnosticBundle BuildDiagnostics(string trigger, string description, string contact, bool includeLogs)
         {
-            DiagnosticContext context = diagnosticContext;
             string machineId = new DiagnosticStore(Preferences.DataDirectory).Read().MachineId;
-            return DiagnosticBundleBuilder.Build(Log.Current, machineId, context, trigger, description, contact, includeLogs);
+            return DiagnosticBundleBuilder.Build(Log.Current, machineId, diagnosticContext, trigger, description, contact, includeLogs);
         }
         /// <summary>
         /// Locale maps "en" to en-US, "ru" to ru-RU and anything else to zh-CN. Platform is
@@ -195,8 +194,7 @@ namespace SelreRa
             if (!waitingForGame || launchSession.State != LaunchState.WaitingForGame) return;
             launchFailurePhase = phase; launchSession.Move(LaunchState.Failed); waitingForGame = false; phase = "启动超时";
             string text = clientExited ? "客户端已退出，尚未检测到 Dota 2。请打开所选客户端并完成登录后重试。" : "等待 Dota 2 启动超时。请查看所选客户端的登录、游戏更新或确认弹窗；启动请求不会自动重复发送。";
-            TimeoutException exception = new TimeoutException(text);
-            Log.Error("launch", "game_start_timeout", "elapsedSeconds=" + (launchWaitClock == null ? 0 : (int)launchWaitClock.Elapsed.TotalSeconds) + "; clientExited=" + clientExited + "; requestResent=False", exception);
+            Log.Error("launch", "game_start_timeout", "elapsedSeconds=" + (launchWaitClock == null ? 0 : (int)launchWaitClock.Elapsed.TotalSeconds) + "; clientExited=" + clientExited + "; requestResent=False", new TimeoutException(text));
             SetError(text, RecoveryAction.Client); RecordLaunchResult("启动超时", status, true, launchFailurePhase); UploadLaunchFailure();
         }
         /// <summary>

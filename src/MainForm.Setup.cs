@@ -179,12 +179,10 @@ namespace SelreRa
                 try
                 {
                     ShowSettings(false);
-                    string received = LauncherLogging.RootDirectory;
                     Status(L.T("正在导出诊断包…"));
                     var bundle = await System.Threading.Tasks.Task.Run(() =>
                         diagnostics.ExportAsync(BuildDiagnostics("export", "", "", true)));
-                    received = bundle.FilePath;
-                    Explorer.Reveal(received);
+                    Explorer.Reveal(bundle.FilePath);
                     Status(L.T("诊断包已导出并已在资源管理器中定位。"));
                 }
                 catch (Exception error)
@@ -230,12 +228,10 @@ namespace SelreRa
                 try
                 {
                     ShowSettings(false);
-                    string received = LauncherLogging.RootDirectory;
                     Status(L.T("正在导出诊断包…"));
                     var bundle = await System.Threading.Tasks.Task.Run(() =>
                         diagnostics.ExportAsync(BuildDiagnostics("export", "", "", true)));
-                    received = bundle.FilePath;
-                    Explorer.Reveal(received);
+                    Explorer.Reveal(bundle.FilePath);
                     Status(L.T("诊断包已导出并已在资源管理器中定位。"));
                 }
                 catch (Exception error) { SetError(error.Message, RecoveryAction.Retry); }

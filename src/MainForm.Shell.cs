@@ -113,15 +113,12 @@ public sealed partial class MainForm : ChromeForm
   if(!preview) created.LoadReadyCheckSound=delegate{return ReadySoundResource.FixedReadyCheckSound();};
   // Dota presence is read once here, so the surface keeps this value even if the installation
   // changes later. Update-pending below works the same way.
-  bool cachedDotaMissing=!selectedInstallation.DotaPresent;
-  created.PartyDotaMissing=cachedDotaMissing;
+  created.PartyDotaMissing=!selectedInstallation.DotaPresent;
   // Evaluated on each call: a map update is offered only for a lobby with a map, this is
   // not a preview, and the surface both supports the radius and is faulted.
   created.CanUpdateLobbyMap=()=>map!=null && !preview &&
    created.SupportRadius && created.Faulted;
   created.UpdateLobbyMapAsync=()=>RepairDismissedMap(session,map,account);
-  int nextUpdateInspectTick=Environment.TickCount-15000;
-  int inspectingDotaUpdate=0;
   bool cachedDotaUpdatePending=selectedInstallation.DotaUpdatePending;
   created.DotaUpdatePending=()=>cachedDotaUpdatePending;
   return created;
