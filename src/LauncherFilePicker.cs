@@ -223,7 +223,7 @@ namespace SelreRa
                     // epoch check skips the initial navigation if the user already navigated while
                     // the start folder was resolving, so their choice is kept.
                     start=await Task.Run(getStart); if(closed) return; if(saving) extension=string.IsNullOrEmpty(Path.GetExtension(start[1]))?".txt":Path.GetExtension(start[1]); if(epoch==0){filename.Text=start[1]; Navigate(start[0]);}
-                    Func<string[]> drivesRead=delegate{ return Directory.GetLogicalDrives(); }; string[] driveNames=await Task.Run(drivesRead); if(closed) return;
+                    string[] driveNames=await Task.Run(() => Directory.GetLogicalDrives()); if(closed) return;
                     // target copies the loop variable so each drive button navigates to its own
                     // drive.
                     foreach(string drive in driveNames){ string target=drive; var button=Button(drive,"folder",delegate{ Navigate(target); }); button.Margin=new Thickness(0,0,0,4); button.Width=80; button.MinHeight=42; button.HorizontalContentAlignment=HorizontalAlignment.Left; button.Padding=new Thickness(10,8,10,8); drives.Children.Add(button); }
@@ -347,7 +347,7 @@ namespace SelreRa
                     // An existing log file opens the overwrite panel. Focus goes to the first
                     // button in its action row, the return button, so pressing Enter does not
                     // overwrite by default.
-                    if(saving && kind==1) { pendingOverwrite=candidate; overwriteText.Text=L.F("文件“{0}”已存在。确认后将由导出操作覆盖此文件。",Path.GetFileName(candidate)); overwrite.Visibility=Visibility.Visible; overwrite.BringIntoView(); ((Button)((StackPanel)overwrite.Child).Children.OfType<StackPanel>().First().Children.OfType<Button>().First()).Focus(); }
+                    if(saving && kind==1) { pendingOverwrite=candidate; overwriteText.Text=L.F("文件“{0}”已存在。确认后将由导出操作覆盖此文件。",Path.GetFileName(candidate)); overwrite.Visibility=Visibility.Visible; overwrite.BringIntoView(); ((StackPanel)overwrite.Child).Children.OfType<StackPanel>().First().Children.OfType<Button>().First().Focus(); }
                     else Finish(candidate);
                 } catch(Exception error) { if(!FileError(error)) throw; if(!closed) Error("目标不存在或无法访问，请重新选择。"); }
                 finally { if(!closed){ validating=false; SetBusy(); } }

@@ -219,10 +219,9 @@ namespace SelreRa {
             } else {
                 if(GamePresent()) {
                     if(updateOnly) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
-                    RunningGameControl running2=control as RunningGameControl;
-                    if(matcher != null && running2 != null && running2.CanPrepareUnloggedMatch) {
+                    if(matcher != null && running != null && running.CanPrepareUnloggedMatch) {
                         accountGuard.Check();
-                        running2.PrepareUnloggedMatch(token);
+                        running.PrepareUnloggedMatch(token);
                         ReusingGame=true;
                         prepared=true;
                         return;
@@ -233,10 +232,9 @@ namespace SelreRa {
                     }
                     // A restart is allowed only when the control object reports that it needs
                     // initialization; any other running game is left alone and the launch stops.
-                    RunningGameControl rebinder=control as RunningGameControl;
-                    if(rebinder==null || !rebinder.NeedsInitialization) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
+                    if(running==null || !running.NeedsInitialization) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
                     accountGuard.Check();
-                    rebinder.PrepareRestart(token);
+                    running.PrepareRestart(token);
                     progress.Report(new OperationProgress("check",-1,"首次准备游戏控制通道 · 需要重启 Dota 2…"));
                     Log.Info("launch","control_initialization_restart","No usable saved control binding; restarting once before any map command.");
                     // Stop is reached here only without a match provider, since match mode
