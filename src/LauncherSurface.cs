@@ -197,28 +197,27 @@ namespace SelreRa
 		/// </summary>
 		private static string CommandIcon(string id)
 		{
-			string text = id;
-			if (!(text == "launch"))
+			if (!(id == "launch"))
 			{
-				if (!(text == "refresh") && !(text == "updates"))
+				if (!(id == "refresh") && !(id == "updates"))
 				{
-					if (!(text == "notes") && !(text == "logs") && !(text == "diagnostics"))
+					if (!(id == "notes") && !(id == "logs") && !(id == "diagnostics"))
 					{
-						if (!(text == "workshop") && !(text == "website"))
+						if (!(id == "workshop") && !(id == "website"))
 						{
-							if (text == "downloads")
+							if (id == "downloads")
 							{
 								return "download";
 							}
-							if (text == "folder")
+							if (id == "folder")
 							{
 								return "folder";
 							}
-							if (text == "recover")
+							if (id == "recover")
 							{
 								return "steam";
 							}
-							if (text == "invite")
+							if (id == "invite")
 							{
 								return "user";
 							}
@@ -1606,7 +1605,7 @@ namespace SelreRa
 			// building the list never triggers a language change. Later changes call ShellLanguage
 			// only when the chosen code differs from the current preference.
 			this.settingLanguage.SelectedValue = L.Normalize(this.controller.ShellPreferredLanguage);
-			this.settingLanguage.SelectionChanged += (SelectionChangedEventHandler)delegate
+			this.settingLanguage.SelectionChanged += delegate
 			{
 				string text = this.settingLanguage.SelectedValue as string;
 				if (text != null && text != this.controller.ShellPreferredLanguage)
@@ -1658,8 +1657,7 @@ namespace SelreRa
 		/// </summary>
 		private void SaveBehavior()
 		{
-			MainForm controller = this.controller;
-			bool saved = controller.ShellSetBehavior(this.minimize.IsChecked.GetValueOrDefault() && this.minimize.IsChecked != null, this.reducedMotion.IsChecked.GetValueOrDefault() && this.reducedMotion.IsChecked != null, this.autoDiagnostics.IsChecked.GetValueOrDefault() && this.autoDiagnostics.IsChecked != null);
+			bool saved = this.controller.ShellSetBehavior(this.minimize.IsChecked.GetValueOrDefault() && this.minimize.IsChecked != null, this.reducedMotion.IsChecked.GetValueOrDefault() && this.reducedMotion.IsChecked != null, this.autoDiagnostics.IsChecked.GetValueOrDefault() && this.autoDiagnostics.IsChecked != null);
 			this.minimize.IsChecked = new bool?(this.controller.ShellSnapshot().Minimize);
 			this.reducedMotion.IsChecked = new bool?(this.controller.ShellReducedMotion);
 			this.autoDiagnostics.IsChecked = new bool?(this.controller.ShellAutoDiagnostics);
@@ -1722,8 +1720,7 @@ namespace SelreRa
 					this.Refresh();
 					try
 					{
-						TextBox textBox = this.path;
-						textBox.Text = await this.controller.ShellBrowse(this.path.Text);
+						this.path.Text = await this.controller.ShellBrowse(this.path.Text);
 					}
 					finally
 					{
@@ -2045,10 +2042,7 @@ namespace SelreRa
 				bool success;
 				try
 				{
-					MainForm mainForm = this.controller;
-					string text = this.path.Text;
-					bool? flag = this.minimize.IsChecked;
-					success = await mainForm.ShellSave(text, flag.GetValueOrDefault() && flag != null);
+					success = await this.controller.ShellSave(this.path.Text, this.minimize.IsChecked == true);
 					if (success)
 					{
 						this.path.Text = (this.controller.ShellSnapshot().Path ?? "");
@@ -2177,7 +2171,7 @@ namespace SelreRa
 			};
 			// Drops the draft, clears draftInitialized so the next visit reloads from the
 			// snapshot, then leaves.
-			this.discardExit.Click += (RoutedEventHandler)delegate
+			this.discardExit.Click += delegate
 			{
 				this.path.Text = (this.controller.ShellSnapshot().Path ?? "");
 				this.path.Tag = null;
@@ -2327,7 +2321,7 @@ namespace SelreRa
 			this.updateAction = LauncherSurface.SettingsButton("重试更新", "refresh", true);
 			// Any exception from the update action is caught and shown in the status line instead
 			// of escaping the async handler.
-			this.updateAction.Click += (RoutedEventHandler)async delegate
+			this.updateAction.Click += async delegate
 			{
 				try
 				{
@@ -2436,7 +2430,7 @@ namespace SelreRa
 			this.settingsDiagnosticUpload = LauncherSurface.SettingsButton("上传诊断", "upload", false);
 			// Refresh after the await updates the result text and re-enables controls, since an
 			// upload may finish while other state is unchanged.
-			this.settingsDiagnosticUpload.Click += (RoutedEventHandler)async delegate
+			this.settingsDiagnosticUpload.Click += async delegate
 			{
 				await this.controller.UploadSupportAsync(this.diagnosticDescription.Text, this.diagnosticContact.Text);
 				this.Refresh();
