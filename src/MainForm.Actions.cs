@@ -94,7 +94,7 @@ namespace SelreRa {
 
     #endregion
 
-    #region World rendering
+    #region Accessibility
 
     sealed class MainAccessibility : Control.ControlAccessibleObject {
       readonly MainForm form;
