@@ -125,7 +125,7 @@ namespace SelreRa
             // 823×704.
             Rectangle area=Screen.PrimaryScreen.WorkingArea; float dpi=0; using(Graphics measure=this.CreateGraphics())dpi=measure.DpiX/96f; float fit=Math.Min(dpi,Math.Min((area.Width-24)/760f,(area.Height-24)/650f));this.Size=new System.Drawing.Size((int)(760*fit),(int)(650*fit));
             close.Click += delegate { Close(); };
-            workshop.Click += delegate { Open("https://steamcommunity.com/sharedfiles/filedetails/?id=3013669896"); };
+            workshop.Click += delegate { Open(Game.WorkshopPage); };
             history.Click += delegate { Open("https://steamcommunity.com/sharedfiles/filedetails/changelog/3013669896"); };
             this.Controls.Add(close); this.Controls.Add(workshop); this.Controls.Add(history); this.Controls.Add(copy);
             document = new NotesDocument(result);

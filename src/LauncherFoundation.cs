@@ -388,7 +388,7 @@ namespace SelreRa {
         /// checks.
         /// </summary>
         public string SteamExe="", DotaDirectory="", WorkshopDirectory="", Warning="", SelectionReason="";
-        internal string WorkshopId="3013669896"; public string DotaBuildId="";
+        internal string WorkshopId=Game.WorkshopId; public string DotaBuildId="";
         public int DotaStateFlags; public bool DotaPresent, WorkshopPresent, DotaUpdatePending;
         /// <summary>
         /// The chosen client, or the one the registry names when none is chosen; a chosen path

@@ -33,7 +33,7 @@ internal sealed class LauncherNotesPanel : Grid {
     /// </summary>
     internal LauncherNotesPanel(NotesResult notes, Action close, Action<string> openLink, Action<string> copyText, Func<Task<NotesResult>> refresh, string workshopId) {
         open = openLink ?? Steam.Open; this.copyText = copyText ?? Clipboard.SetText;
-        this.refresh = refresh; this.workshopId = workshopId ?? "3013669896";
+        this.refresh = refresh; this.workshopId = workshopId ?? Game.WorkshopId;
         Background = ElectronDesktopTheme.Ground;
         Grid frame = new Grid();
         Children.Add(new Border {

@@ -110,7 +110,7 @@ namespace SelreRa
                 // but the map is not. It also needs a folder request or a session workshop id
                 // equal to the literal shown.
                 bool needsMapDownload = !storeOnly && !socialOnly && lobbyInstallation.DotaPresent && !loaded.Available &&
-                    (openMapFolder || FixedLobbySession.LauncherWorkshopId == "3013669896");
+                    (openMapFolder || FixedLobbySession.LauncherWorkshopId == Game.WorkshopId);
                 // The account is read with true here, where CreatePartyInboxAsync passes false.
                 LauncherSteamAccount lobbyAccount = await Task.Run(() => lobbyAccounts.Read(selected, true));
                 if (IsDisposed || closing || busy || inspecting || waitingForGame || UpdaterApplying) return;

@@ -136,7 +136,7 @@ namespace SelreRa
             Add(home, "游戏主页", (s, e) => { if (!busy) ShowSettings(false); });
             Add(settings, "启动设置", (s, e) => { if (!busy && !inspecting) ShowSettings(true); });
             Add(playerRecords, "战绩与天梯", async (s, e) => await OpenPlayerRecordsAsync());
-            Add(workshop, "工坊与更新日志  ↗", (s, e) => Open("https://steamcommunity.com/sharedfiles/filedetails/?id=3013669896"));
+            Add(workshop, "工坊与更新日志  ↗", (s, e) => Open(Game.WorkshopPage));
             Add(website, "launcher-site.example  ↗", (s, e) => OpenExternal("https://launcher-site.example/"));
             Add(launch, "启动 SelreRa  →", async (s, e) => await LaunchAsync());
             // A running operation is only asked to cancel. Without one, a pending wait for the
@@ -287,7 +287,7 @@ namespace SelreRa
             // Cached notes load synchronously and are marked Offline, so the notes panel has
             // content before any network check.
             CachedNotes cached = new NotesCache(NotesCache.DefaultPath,
-                "3013669896").Load();
+                Game.WorkshopId).Load();
             if (cached != null) news = new NotesResult { Notes = cached, Offline = true };
             newsTimer.Interval = 60000;
             newsTimer.Tick += async (s, e) => await RefreshLocalVersion();

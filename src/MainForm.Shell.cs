@@ -149,7 +149,7 @@ public sealed partial class MainForm : ChromeForm
  internal NotesResult LibraryLodNews{get{return news;}}
  internal void OpenGameLink(bool community,bool wtfNews)
  {
-  OpenExternal(community ? "https://group.example/q/community" : "https://steamcommunity.com/sharedfiles/filedetails/?id="+(wtfNews?"3836640244":"3013669896"));
+  OpenExternal(community ? "https://group.example/q/community" : "https://steamcommunity.com/sharedfiles/filedetails/?id="+(wtfNews?"3836640244":Game.WorkshopId));
  }
  internal LauncherSteamAccount RepairAccount
  {

@@ -21,7 +21,7 @@ namespace SelreRa
     public sealed class CachedNotes : WorkshopNotes { }
     public sealed class NotesCache
     {
-        public static string DefaultPath { get { return Path.Combine(Preferences.DataDirectory, "workshop-notes-3013669896.json"); } }
+        public static string DefaultPath { get { return Path.Combine(Preferences.DataDirectory, "workshop-notes-" + Game.WorkshopId + ".json"); } }
         private readonly string path, workshopId;
         public NotesCache(string path, string workshopId) { this.path = path; this.workshopId = workshopId; }
         /// <summary>
@@ -115,7 +115,7 @@ namespace SelreRa
         /// </summary>
         public static Task<NotesResult> CurrentAsync(CancellationToken token, bool force = false)
         {
-            var service = new NotesService(new SteamNotesSource("3013669896"), new NotesCache(NotesCache.DefaultPath, "3013669896"), () => WorkshopNotes.Now);
+            var service = new NotesService(new SteamNotesSource(Game.WorkshopId), new NotesCache(NotesCache.DefaultPath, Game.WorkshopId), () => WorkshopNotes.Now);
             return Task.Run(() => service.Refresh(force, token), token);
         }
     }

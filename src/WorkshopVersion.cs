@@ -88,7 +88,7 @@ namespace SelreRa {
             if (!ClientMatches(installation, remoteManifest)) return false;
             // For this one item id, when WorkshopImport holds a receipt, a mismatch against that
             // receipt fails the check unless SteamReplaced reports true.
-            if (installation.WorkshopId == "3013669896" && WorkshopImport.HasReceipt(installation) && !WorkshopImport.Matches(installation, remoteManifest) && !WorkshopImport.SteamReplaced(installation))
+            if (installation.WorkshopId == Game.WorkshopId && WorkshopImport.HasReceipt(installation) && !WorkshopImport.Matches(installation, remoteManifest) && !WorkshopImport.SteamReplaced(installation))
                 return false;
             return true;
         }
@@ -126,7 +126,7 @@ namespace SelreRa {
         public static string Fingerprint(Installation installation) {
             // Any change to the record or the packages between two calls changes the result, which
             // CheckOnline relies on to detect an install changing during verification.
-            if (installation.WorkshopId == "3013669896" && WorkshopImport.HasReceipt(installation)) return WorkshopImport.Fingerprint(installation);
+            if (installation.WorkshopId == Game.WorkshopId && WorkshopImport.HasReceipt(installation)) return WorkshopImport.Fingerprint(installation);
             KeyValues app = App(installation);
             var builder = new System.Text.StringBuilder(Path.GetFullPath(installation.WorkshopDirectory));
             builder.Append('|').Append(installation.DotaDirectory).Append('|').Append(PendingDownload(installation));
@@ -217,7 +217,7 @@ namespace SelreRa {
                 try {
                     // A null at any level skips the root; parse or read errors are logged and also
                     // skip it.
-                    KeyValues app = KeyValues.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find("3013669896");
+                    KeyValues app = KeyValues.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find(Game.WorkshopId);
                     if (item == null) continue;
                     string manifest = item.Get("manifest") ?? ""; parts.Add(root + ":" + manifest + ":" + (item.Get("timeupdated") ?? ""));
                     result.Manifest = manifest;
