@@ -125,7 +125,7 @@ namespace SelreRa
             // 823×704.
             Rectangle area=Screen.PrimaryScreen.WorkingArea; float dpi=0; using(Graphics measure=this.CreateGraphics())dpi=measure.DpiX/96f; float fit=Math.Min(dpi,Math.Min((area.Width-24)/760f,(area.Height-24)/650f));this.Size=new System.Drawing.Size((int)(760*fit),(int)(650*fit));
             close.Click += delegate { Close(); };
-            workshop.Click += delegate { Open("https://steamcommunity.com/sharedfiles/filedetails/?id=3013669896"); };
+            workshop.Click += delegate { Open(Game.WorkshopPage); };
             history.Click += delegate { Open("https://steamcommunity.com/sharedfiles/filedetails/changelog/3013669896"); };
             this.Controls.Add(close); this.Controls.Add(workshop); this.Controls.Add(history); this.Controls.Add(copy);
             document = new NotesDocument(result);
@@ -135,11 +135,11 @@ namespace SelreRa
             copy.Click += delegate { document.CopyAll(); };
             LayoutReader();
         }
-        private void Open(string uri) { try { Steam.Open(uri); } catch (Exception opened) { BorderlessAlert.ShowError(opened.Message); } }
+        private void Open(string uri) { try { Steam.Open(uri); } catch (Exception error) { BorderlessAlert.ShowError(error.Message); } }
         /// <summary>
         /// Clipboard.SetText throws on an empty string, so empty text skips the clipboard.
         /// </summary>
-        private void Copy(string text) { try { if(text!="") Clipboard.SetText(text);feedback="已复制到剪贴板";Invalidate(); } catch (Exception copied) { BorderlessAlert.ShowError("暂时无法复制：" + copied.Message); } }
+        private void Copy(string text) { try { if(text!="") Clipboard.SetText(text);feedback="已复制到剪贴板";Invalidate(); } catch (Exception error) { BorderlessAlert.ShowError("暂时无法复制：" + error.Message); } }
         /// <summary>
         /// Scales design coordinates. At unit 1.5, the close button's (690,20,40,30) becomes
         /// (1035,30,60,45).

@@ -219,10 +219,9 @@ namespace SelreRa {
             } else {
                 if(GamePresent()) {
                     if(updateOnly) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
-                    RunningGameControl running2=control as RunningGameControl;
-                    if(matcher != null && running2 != null && running2.CanPrepareUnloggedMatch) {
+                    if(matcher != null && running != null && running.CanPrepareUnloggedMatch) {
                         accountGuard.Check();
-                        running2.PrepareUnloggedMatch(token);
+                        running.PrepareUnloggedMatch(token);
                         ReusingGame=true;
                         prepared=true;
                         return;
@@ -233,10 +232,9 @@ namespace SelreRa {
                     }
                     // A restart is allowed only when the control object reports that it needs
                     // initialization; any other running game is left alone and the launch stops.
-                    RunningGameControl rebinder=control as RunningGameControl;
-                    if(rebinder==null || !rebinder.NeedsInitialization) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
+                    if(running==null || !running.NeedsInitialization) throw new InvalidOperationException("Dota 2 控制通道尚未就绪，已停止开图。请等待主菜单后重试。");
                     accountGuard.Check();
-                    rebinder.PrepareRestart(token);
+                    running.PrepareRestart(token);
                     progress.Report(new OperationProgress("check",-1,"首次准备游戏控制通道 · 需要重启 Dota 2…"));
                     Log.Info("launch","control_initialization_restart","No usable saved control binding; restarting once before any map command.");
                     // Stop is reached here only without a match provider, since match mode
@@ -282,7 +280,7 @@ namespace SelreRa {
                 MatchConnectionSubmitted=true;
                 return;
             }
-            RunningGameControl existingGames=control as RunningGameControl;
+            RunningGameControl runningControl=control as RunningGameControl;
             ValidateMapProof();
             progress.Report(new OperationProgress("launch",-1,"正在进入游戏 · 启动 SelreRa…"));
             // A game reused in Prepare, or one marked reusable by the update session, receives the
@@ -310,7 +308,7 @@ namespace SelreRa {
             // Hub arguments are quoted unless the control is a RunningGameControl that reports
             // ColdWithoutConfiguration; for example, a non-RunningGameControl factory always gets
             // quoting.
-            bool quoteHubArguments=existingGames==null || !existingGames.ColdWithoutConfiguration;
+            bool quoteHubArguments=runningControl==null || !runningControl.ColdWithoutConfiguration;
             try {
                 // The callback re-checks cancellation and the map proof, and refuses if a game has
                 // appeared in the meantime.

@@ -32,10 +32,9 @@ namespace SelreRa
             RefreshPresentation();
             try
             {
-                CancellationToken token = newsLifetime.Token;
                 // The read goes through the notes cache and carries the lifetime token, so
                 // cancellation surfaces as OperationCanceledException, which is ignored below.
-                NotesResult loaded = await NotesApi.CurrentAsync(token, force);
+                NotesResult loaded = await NotesApi.CurrentAsync(newsLifetime.Token, force);
                 LocalWorkshopVersion localLoaded = await Task.Run(ReadLocalWorkshopVersion);
                 // If the form closed during either await, the stored notes and version stay as
                 // they were.
@@ -91,7 +90,7 @@ namespace SelreRa
         /// An exception escaping an async void method is rethrown on the UI context, so every
         /// failure is caught and logged here.
         /// </summary>
-        private async void RefreshRecordsAccountAfterLaunch(LauncherSteamAccount observedAccount)
+        private async void RefreshRecordsLaunchAccount(LauncherSteamAccount observedAccount)
         {
             if (recordsWindow == null || recordsWindow.IsDisposed) return;
             try { await recordsWindow.RefreshLaunchAccountAsync(observedAccount); }
@@ -120,7 +119,7 @@ namespace SelreRa
                 failed = false;
                 // A detected path that differs from a previous non-empty one resets the query
                 // client.
-                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsAccountAfterLaunch(null);
+                if (!String.IsNullOrEmpty(previous) && !InstallationPath.Same(previous, found.SteamExe)) RefreshRecordsLaunchAccount(null);
                 if (IsDisposed || revision != settingsRevision) return;
                 // A manually chosen path that no longer resolves sends the user to Settings
                 // instead of silently falling back to auto-detection.
@@ -160,10 +159,9 @@ namespace SelreRa
             }
             try
             {
-                string path = sourcePath;
                 // Only the path and the minimize option come from the form. UpdateBeforeLaunch is
                 // always true, and the other options are copied from the current preferences.
-                Preferences next = new Preferences { SteamExe = path, Language = preferences.Language, UpdateBeforeLaunch = true, MinimizeAfterLaunch = autoMinimize.Checked, ReduceMotion = preferences.ReduceMotion, AutoDiagnostics = preferences.AutoDiagnostics, AutoReconnect = preferences.AutoReconnect };
+                Preferences next = new Preferences { SteamExe = sourcePath, Language = preferences.Language, UpdateBeforeLaunch = true, MinimizeAfterLaunch = autoMinimize.Checked, ReduceMotion = preferences.ReduceMotion, AutoDiagnostics = preferences.AutoDiagnostics, AutoReconnect = preferences.AutoReconnect };
                 // The comparison ignores case, so changing only the letter case of the path does
                 // not count as a client change.
                 bool clientChanged = !String.Equals(preferences.SteamExe, next.SteamExe, StringComparison.OrdinalIgnoreCase);
@@ -177,7 +175,7 @@ namespace SelreRa
                 // Clearing the installation keeps data from the old client off screen until the
                 // re-inspection below finishes.
                 if (clientChanged) installation = new Installation();
-                if (clientChanged) RefreshRecordsAccountAfterLaunch(null);
+                if (clientChanged) RefreshRecordsLaunchAccount(null);
                 if (returnToLauncher) ShowSettings(false);
                 await InspectClientAsync(true);
             }

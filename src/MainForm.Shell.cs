@@ -113,15 +113,12 @@ public sealed partial class MainForm : ChromeForm
   if(!preview) created.LoadReadyCheckSound=delegate{return ReadySoundResource.FixedReadyCheckSound();};
   // Dota presence is read once here, so the surface keeps this value even if the installation
   // changes later. Update-pending below works the same way.
-  bool cachedDotaMissing=!selectedInstallation.DotaPresent;
-  created.PartyDotaMissing=cachedDotaMissing;
+  created.PartyDotaMissing=!selectedInstallation.DotaPresent;
   // Evaluated on each call: a map update is offered only for a lobby with a map, this is
   // not a preview, and the surface is an interactive lobby whose map is outdated.
   created.CanUpdateLobbyMap=()=>map!=null && !preview &&
    created.InteractiveLobby && created.LobbyMapOutdated;
   created.UpdateLobbyMapAsync=()=>RepairDismissedMap(session,map,account);
-  int nextUpdateInspectTick=Environment.TickCount-15000;
-  int inspectingDotaUpdate=0;
   bool cachedDotaUpdatePending=selectedInstallation.DotaUpdatePending;
   created.DotaUpdatePending=()=>cachedDotaUpdatePending;
   return created;
@@ -152,7 +149,7 @@ public sealed partial class MainForm : ChromeForm
  internal NotesResult LibraryLodNews{get{return news;}}
  internal void OpenGameLink(bool community,bool wtfNews)
  {
-  OpenExternal(community ? "https://group.example/q/community" : "https://steamcommunity.com/sharedfiles/filedetails/?id="+(wtfNews?"3836640244":"3013669896"));
+  OpenExternal(community ? "https://group.example/q/community" : "https://steamcommunity.com/sharedfiles/filedetails/?id="+(wtfNews?"3836640244":Game.WorkshopId));
  }
  internal LauncherSteamAccount RepairAccount
  {
@@ -304,7 +301,7 @@ public sealed partial class MainForm : ChromeForm
    }
    return;
   }
-  await PrimaryAsync();
+  await PauseOrRetryUpdateAsync();
   RefreshPresentation();
  }
  internal void ShellUpdateLater(){if(updater!=null)updater.Later();}

@@ -1,7 +1,7 @@
 /*
  * Decides whether an installed workshop map matches the newest published content manifest, and
  * turns its notes into styled text runs. StrictWorkshopVersion reads the client's workshop record
- * through Kv and checks several things: the installed and details entries, status flags, pending
+ * through KeyValues and checks several things: the installed and details entries, status flags, pending
  * download folders, total size and package files. It also hashes these into a fingerprint.
  * CheckOnline fetches the remote manifest under a timeout and counts the install current only if
  * the fingerprint taken before the fetch still equals one taken after local verification.
@@ -40,14 +40,14 @@ namespace SelreRa {
             // the ".." segments so PendingDownload can take its directory.
             return Path.GetFullPath(Path.Combine(installation.WorkshopDirectory, "..", "..", "..", "appworkshop_570.acf"));
         }
-        private static Kv App(Installation installation) {
-            string manifests = ManifestPath(installation);
-            FileInfo manifest = new FileInfo(manifests);
+        private static KeyValues App(Installation installation) {
+            string manifestPath = ManifestPath(installation);
+            FileInfo manifest = new FileInfo(manifestPath);
             // Oversized records are rejected before being read whole into memory; a missing file
             // makes FileInfo.Length throw FileNotFoundException, an IOException that callers
             // catch.
             if (manifest.Length > 8L * 1024 * 1024) throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
-            Kv app = Kv.Parse(File.ReadAllText(manifests)).Find("AppWorkshop");
+            KeyValues app = KeyValues.Parse(File.ReadAllText(manifestPath)).Find("AppWorkshop");
             // A root without AppWorkshop, or with any other appid, is treated as a corrupt record.
             if (app == null || app.Get("appid") != "570") throw new IOException("地图安装记录无效，请在客户端完成更新后重试。");
             return app;
@@ -56,13 +56,13 @@ namespace SelreRa {
         /// Returns null when either the group or the item id is absent, so every caller must
         /// null-check.
         /// </summary>
-        private static Kv Item(Kv app, string group, string workshopId) {
-            Kv root = app.Find(group);
+        private static KeyValues Item(KeyValues app, string group, string workshopId) {
+            KeyValues root = app.Find(group);
             return root == null ? null : root.Find(workshopId);
         }
         public static string InstalledManifest(Installation installation) {
             try {
-                Kv item = Item(App(installation), "WorkshopItemsInstalled", installation.WorkshopId);
+                KeyValues item = Item(App(installation), "WorkshopItemsInstalled", installation.WorkshopId);
                 // Never throws for the caught failure types; a missing entry or missing manifest
                 // field both yield "".
                 return item == null ? "" : item.Get("manifest") ?? "";
@@ -83,12 +83,12 @@ namespace SelreRa {
             return false;
         }
         public static bool Matches(Installation installation, string remoteManifest) {
-            ulong size;
-            if (!ulong.TryParse(remoteManifest, out size) || size == 0 || size == ulong.MaxValue || !installation.WorkshopPresent) return false;
+            ulong manifestId;
+            if (!ulong.TryParse(remoteManifest, out manifestId) || manifestId == 0 || manifestId == ulong.MaxValue || !installation.WorkshopPresent) return false;
             if (!ClientMatches(installation, remoteManifest)) return false;
             // For this one item id, when WorkshopImport holds a receipt, a mismatch against that
             // receipt fails the check unless SteamReplaced reports true.
-            if (installation.WorkshopId == "3013669896" && WorkshopImport.HasReceipt(installation) && !WorkshopImport.Matches(installation, remoteManifest) && !WorkshopImport.SteamReplaced(installation))
+            if (installation.WorkshopId == Game.WorkshopId && WorkshopImport.HasReceipt(installation) && !WorkshopImport.Matches(installation, remoteManifest) && !WorkshopImport.SteamReplaced(installation))
                 return false;
             return true;
         }
@@ -101,15 +101,15 @@ namespace SelreRa {
         /// </summary>
         public static string ClientMismatch(Installation installation, string remoteManifest) {
             if (!ValidManifest(remoteManifest) || !installation.WorkshopPresent) return "missing_map_or_invalid_target";
-            Kv app = App(installation);
-            Kv installed = Item(app, "WorkshopItemsInstalled", installation.WorkshopId), details = Item(app, "WorkshopItemDetails", installation.WorkshopId);
+            KeyValues app = App(installation);
+            KeyValues installed = Item(app, "WorkshopItemsInstalled", installation.WorkshopId), details = Item(app, "WorkshopItemDetails", installation.WorkshopId);
             if (installed == null || installed.Get("manifest") != remoteManifest) return "installed_manifest=" + (installed == null ? "missing" : installed.Get("manifest"));
             // A missing details entry or an empty details manifest is tolerated; only a non-empty,
             // different value counts as a mismatch.
             if (details != null && !string.IsNullOrEmpty(details.Get("manifest")) && details.Get("manifest") != remoteManifest) return "details_manifest=" + details.Get("manifest");
             // A flag that is absent counts as clear; any present value other than "0" in either
             // entry means the client still has work pending.
-            foreach (Kv item in new[] { installed, details }) if (item != null) foreach (string field in new[] { "NeedsUpdate", "Downloading", "DownloadPending" }) if (item.Get(field) != null && item.Get(field) != "0") return field + "=" + item.Get(field);
+            foreach (KeyValues item in new[] { installed, details }) if (item != null) foreach (string field in new[] { "NeedsUpdate", "Downloading", "DownloadPending" }) if (item.Get(field) != null && item.Get(field) != "0") return field + "=" + item.Get(field);
             if (PendingDownload(installation)) return "pending_download_files";
             if (installed.Get("size") != null) {
                 ulong expected;
@@ -126,12 +126,12 @@ namespace SelreRa {
         public static string Fingerprint(Installation installation) {
             // Any change to the record or the packages between two calls changes the result, which
             // CheckOnline relies on to detect an install changing during verification.
-            if (installation.WorkshopId == "3013669896" && WorkshopImport.HasReceipt(installation)) return WorkshopImport.Fingerprint(installation);
-            Kv app = App(installation);
+            if (installation.WorkshopId == Game.WorkshopId && WorkshopImport.HasReceipt(installation)) return WorkshopImport.Fingerprint(installation);
+            KeyValues app = App(installation);
             var builder = new System.Text.StringBuilder(Path.GetFullPath(installation.WorkshopDirectory));
             builder.Append('|').Append(installation.DotaDirectory).Append('|').Append(PendingDownload(installation));
             foreach (string group in new[] { "WorkshopItemsInstalled", "WorkshopItemDetails" }) {
-                Kv item = Item(app, group, installation.WorkshopId);
+                KeyValues item = Item(app, group, installation.WorkshopId);
                 builder.Append('|').Append(group);
                 if (item != null) foreach (string field in new[] { "manifest", "size", "NeedsUpdate", "Downloading", "DownloadPending" })
                     builder.Append('|').Append(field).Append('=').Append(item.Get(field) ?? (field == "NeedsUpdate" || field == "Downloading" || field == "DownloadPending" ? "0" : ""));
@@ -184,12 +184,12 @@ namespace SelreRa {
                 Log.Error("workshop", "target_version_unavailable", "No fresh content ID; refusing to substitute an SDK file handle or cached announcement.", ex);
                 throw new InvalidOperationException("暂时无法获取地图最新版本，已停止启动。请重试；若仍失败，请上传诊断日志。", ex);
             }
-            bool current = false; long metadata = total.ElapsedMilliseconds;
+            bool current = false; long metadataMilliseconds = total.ElapsedMilliseconds;
             // Current requires a non-empty fingerprint from before the fetch, a passing Matches,
             // and an unchanged fingerprint afterwards; local failures leave it false instead of
             // failing the check.
             try { current = before != "" && Matches(installation, remote.ContentManifest) && before == Fingerprint(installation); } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (FormatException) { }
-            Log.Info("workshop", "target_version_received", "source=SteamWebAPI; manifest=" + remote.ContentManifest + "; installedCurrent=" + current + "; metadataMs=" + metadata + "; localVerifyMs=" + (total.ElapsedMilliseconds - metadata));
+            Log.Info("workshop", "target_version_received", "source=SteamWebAPI; manifest=" + remote.ContentManifest + "; installedCurrent=" + current + "; metadataMs=" + metadataMilliseconds + "; localVerifyMs=" + (total.ElapsedMilliseconds - metadataMilliseconds));
             // The earlier fingerprint is returned so the caller can detect later changes against
             // the same baseline.
             return new WorkshopVersionCheck(remote.ContentManifest, current, before);
@@ -217,7 +217,7 @@ namespace SelreRa {
                 try {
                     // A null at any level skips the root; parse or read errors are logged and also
                     // skip it.
-                    Kv app = Kv.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find("3013669896");
+                    KeyValues app = KeyValues.Parse(File.ReadAllText(path)).Find("AppWorkshop"), installed = app == null ? null : app.Find("WorkshopItemsInstalled"), item = installed == null ? null : installed.Find(Game.WorkshopId);
                     if (item == null) continue;
                     string manifest = item.Get("manifest") ?? ""; parts.Add(root + ":" + manifest + ":" + (item.Get("timeupdated") ?? ""));
                     result.Manifest = manifest;
@@ -291,7 +291,7 @@ namespace SelreRa {
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
                 // Text before each tag takes the style of the tags open at that point; for
                 // example, "[b]a[i]b[/i][/b]" gives "a" as Bold and "b" as Bold|Italic.
-                NoticeStyle current = stack.Aggregate(NoticeStyle.Normal, (value2, frame) => value2 | frame.Style);
+                NoticeStyle current = stack.Aggregate(NoticeStyle.Normal, (combined, frame) => combined | frame.Style);
                 string currentUrl = stack.LastOrDefault(frame => frame.Tag == "url") == null ? null : stack.Last(frame => frame.Tag == "url").Url;
                 Plain(runs, source.Substring(cursor, match.Index - cursor), current, currentUrl, false);
                 string tag = match.Groups["tag"].Value.ToLowerInvariant();
@@ -323,7 +323,7 @@ namespace SelreRa {
                 cursor = match.Index + match.Length;
             }
             // Unclosed tags keep applying to the trailing text after the last tag.
-            NoticeStyle finalStyle = stack.Aggregate(NoticeStyle.Normal, (value2, frame) => value2 | frame.Style);
+            NoticeStyle finalStyle = stack.Aggregate(NoticeStyle.Normal, (combined, frame) => combined | frame.Style);
             Frame finalLink = stack.LastOrDefault(frame => frame.Tag == "url");
             Plain(runs, source.Substring(cursor), finalStyle, finalLink == null ? null : finalLink.Url, false);
             return runs;
