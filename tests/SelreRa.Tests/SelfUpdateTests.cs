@@ -162,6 +162,34 @@ namespace SelreRa.Tests
             }
         }
 
+        /// <summary>The stand-in's manifest, with every mirror answering 404 after a network's delay.</summary>
+        sealed class MirrorsGone : IUpdateTransport
+        {
+            public int Checks;
+            public UpdateResponse Send(UpdateRequest request, CancellationToken token)
+            {
+                if (request.Address.AbsolutePath != "/manifest") { Thread.Sleep(50); return new UpdateResponse { Status = 404, Body = new byte[0] }; }
+                Interlocked.Increment(ref Checks);
+                return new HttpUpdateTransport().Send(request, token);
+            }
+        }
+
+        [Fact]
+        public async Task MissingMirrorRechecksOnceAndDoesNotLoopCheckAndDownload()
+        {
+            var transport = new MirrorsGone();
+            using (var server = (UpdateServer)new UpdateServer(release).Start())
+            using (var controller = new SelfUpdateController(Deployment(server), transport, new Version(0, 9, 0, 0), new Version(10, 0), 528040, null))
+            {
+                // The scheduled check finds the release, and the download's missing mirror asks for one recheck.
+                await controller.CheckAsync(false);
+                await Settled(controller);
+                await Task.Delay(1000);
+                Assert.Equal(SelfUpdateState.DownloadFailed, controller.Snapshot.State);
+                Assert.Equal(2, transport.Checks);
+            }
+        }
+
         [Fact]
         public async Task ArtifactNotMatchingTheManifestHashFailsVerification()
         {
