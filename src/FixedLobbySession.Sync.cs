@@ -410,9 +410,9 @@ public sealed partial class FixedLobbySession : IDisposable {
             room.Members.Any(member => member.Id == id));
 
     /// <summary>
-    /// Tries the reply first. Otherwise it refreshes up to three times, with waits of 0, 200 and
-    /// 400 ms (200 shifted left by attempt-1), and succeeds once Room matches the target's id and
-    /// number.
+    /// Tries the reply first. Otherwise it re-reads the lobby up to three times, with waits of 0,
+    /// 200 and 400 ms (200 shifted left by attempt-1), and succeeds once Room matches the target's
+    /// id and number. Read is used because RefreshAsync does nothing while the command holds Busy.
     /// </summary>
     private async Task<bool> ConfirmRoomReplyAsync(FixedLobbyRoom target,
         string command, IDictionary<string, object> body, MatcherReply reply,
@@ -420,7 +420,7 @@ public sealed partial class FixedLobbySession : IDisposable {
         if (ApplyOpenRoomReply(target, command, body, reply, partyMembers)) return true;
         for (int attempt = 0; attempt < 3; attempt++) {
             if (attempt > 0) await Task.Delay(200 << (attempt - 1));
-            await RefreshAsync();
+            await Read();
             if (Room != null && Room.Summary.Id == target.Summary.Id &&
                 Room.Number == target.Number) return true;
         }

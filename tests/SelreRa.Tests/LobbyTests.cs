@@ -89,6 +89,8 @@ namespace SelreRa.Tests
             await a.CommandAsync(a.Room, "settings", new Dictionary<string, object> { { "expectedVersion", a.Room.Version }, { "serverId", "local-1" } });
             Assert.Equal("local-1", a.Room.ServerId);
             await a.CommandAsync(a.Room, "start");
+            // The start's reply shows a queued room, which the command confirms by reading the lobby.
+            Assert.True(a.Room.Queued);
             await a.RefreshAsync();
             Assert.True(a.Room.Queued);
             Assert.False(a.Editable);
