@@ -118,7 +118,6 @@ namespace SelreRa
                 AutomationProperties.SetName(bounds, show ? FixedLobbyCopy.F("TEXT_HTTP_RATING_RANGE", new object[] { current.MinRating > 0 ? (object)current.MinRating : FixedLobbyCopy.T("TEXT_HTTP_RATING_ANY"), current.MaxRating > 0 ? (object)current.MaxRating : FixedLobbyCopy.T("TEXT_HTTP_RATING_ANY") }) : "");
                 row.Margin = new Thickness(5, 0, 5, show ? 13 : 0);
             };
-            info.Click += async delegate { await Settings(room, "mode", room.Mode == "RANK" ? "FUN" : "RANK"); };
             // Clicking again while the popover is anchored on this button closes it instead of
             // reopening it.
             info.Click += delegate
