@@ -51,7 +51,7 @@ namespace SelreRa {
         public static ILauncherQueryIssuer Create(ILauncherSteamAccounts accounts, Func<string> selected) {
             string authority = TrustedAuthorityOrigin;
             if (string.IsNullOrEmpty(authority)) return new UnconfiguredLauncherQueryIssuer();
-            return new MatcherLauncherQueryIssuer("http://203.0.113.10:18080", authority, account => { if (!InstallationPath.Same(selected(), account.ClientPath)) return false; var read = accounts.Read(account.ClientPath, false); return read.Active && read.SessionKey == account.SessionKey; });
+            return new MatcherLauncherQueryIssuer("https://203.0.113.10:18080", authority, account => { if (!InstallationPath.Same(selected(), account.ClientPath)) return false; var read = accounts.Read(account.ClientPath, false); return read.Active && read.SessionKey == account.SessionKey; });
         }
     }
 
@@ -64,16 +64,16 @@ namespace SelreRa {
         /// the first request.
         /// </summary>
         public MatcherLauncherQueryIssuer(string matcherOrigin, string authorityOrigin, Func<LauncherSteamAccount, bool> currentAccount) {
-            matcher = Origin(matcherOrigin, true);
-            authority = Origin(authorityOrigin, false);
+            matcher = Origin(matcherOrigin);
+            authority = Origin(authorityOrigin);
             if (currentAccount == null) throw new ArgumentNullException("currentAccount");
             current = currentAccount;
         }
-        private static Uri Origin(string value, bool existingMatcher) {
+        private static Uri Origin(string value) {
             Uri uri;
             System.Net.IPAddress address;
             if (!Uri.TryCreate(value, UriKind.Absolute, out uri) || uri.AbsolutePath != "/" || uri.UserInfo.Length > 0 || uri.Query.Length > 0 || uri.Fragment.Length > 0
-                || (uri.Scheme != "https" && !(uri.Scheme == "http" && (existingMatcher || (System.Net.IPAddress.TryParse(uri.Host, out address) && System.Net.IPAddress.IsLoopback(address))))))
+                || (uri.Scheme != "https" && !(uri.Scheme == "http" && System.Net.IPAddress.TryParse(uri.Host, out address) && System.Net.IPAddress.IsLoopback(address))))
                 throw new ArgumentException("Invalid authority origin");
             return uri;
         }
