@@ -74,8 +74,8 @@ namespace SelreRa {
             TextBlock placeholder=T(L.T(abilities?"技能名或 ID":"英雄名或 ID"), 13, LadderQuiet, false);
             placeholder.Margin=new Thickness(32, 0, 28, 0);
             placeholder.IsHitTestVisible=false;
-            // The placeholder's visibility is decided here only, from the remembered search text
-            // at build time.
+            // The placeholder's visibility starts from the remembered search text; the search
+            // box's TextChanged handler (SearchChanged) updates it as the user types.
             placeholder.Visibility=state.Search.Length==0?Visibility.Visible:Visibility.Collapsed;
             searchGrid.Children.Add(placeholder);
             // The toolbar's buttons and the search box act on this page's memory through one
